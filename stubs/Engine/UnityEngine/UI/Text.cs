@@ -1,0 +1,15 @@
+// Engine stand-in: UnityEngine.UI.Text.
+namespace UnityEngine.UI
+{
+    public class Text : MaskableGraphic
+    {
+        [SerializeField]
+        protected string m_Text = "";
+
+        public virtual string text
+        {
+            get { return m_Text; }
+            set { m_Text = value ?? ""; }
+        }
+    }
+}

@@ -5,7 +5,6 @@ using ExtensionMethods;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using Utils = ExtensionMethods.Utils;
 
 /// <summary>
 /// ComponentManages building & upgrading state of the room

@@ -454,7 +454,7 @@ public class BuildWorldInput : MonoBehaviour, IDragHandler, IBeginDragHandler, I
     /// <summary>
     /// br must not be null. The edit panel stays hidden unless showEditRoomPanel is true.
     /// </summary>
-    public void SetSelected(BuildRoom br, bool showEditRoomPanel)
+    public void SetSelected(BuildRoom br, bool showEditRoomPanel = false)
     {
         if(Selected != null)
         {

@@ -100,7 +100,7 @@ public abstract class CrewMember : MonoBehaviour
 	/// The search targets the door-front cell outside the room. The door cell inside is then
 	/// appended as the last node.
 	/// </summary>
-	protected bool SetDestination(IntVector2 destination, IntVector2 inRoomDestination = null)
+	protected bool SetDestination(IntVector2 destination, IntVector2? inRoomDestination = null)
 	{
 		if(!CalculateCurrentPath(destination)) // may receive destination sel, or destination door in room if a crew member is walking between points outside of a room in testing
         {
@@ -110,7 +110,7 @@ public abstract class CrewMember : MonoBehaviour
 		// Last node is the one inside the destination room because we used the door front position as the target position
 		if (currentPath != null && inRoomDestination != null)
 		{		
-			currentPath.Add(crewPathfinder.GetNode(inRoomDestination.x, inRoomDestination.y));
+			currentPath.Add(crewPathfinder.GetNode(inRoomDestination.Value.x, inRoomDestination.Value.y));
         }
 	    return true;
 	}

@@ -71,7 +71,7 @@ public class DialogController : MonoBehaviour {
 	/// Untagged lines keep the previous tag's side and sprite; lines before any tag go right with
 	/// no sprite.
 	/// </summary>
-	public void PlayDialogDynamic(string key, Callback onEndIn) {
+	public void PlayDialogDynamic(string key, Callback onEndIn = null) {
 		if (gameObject.activeSelf) {
 			Debug.LogError("not playing dialog " + key + " because another dialog already in progress");
 			return;
@@ -105,7 +105,7 @@ public class DialogController : MonoBehaviour {
 	/// All lines share one sprite and one side. With dontWaitForSceneLoadingToFinish the dialog
 	/// starts while a scene may still be loading.
 	/// </summary>
-	public void PlayDialog(string key, Sprite characterSprite, Callback onEndIn, bool left, bool dontWaitForSceneLoadingToFinish = false) {
+	public void PlayDialog(string key, Sprite characterSprite, Callback onEndIn = null, bool left = true, bool dontWaitForSceneLoadingToFinish = false) {
 		if (gameObject.activeSelf) {
 			Debug.LogError("not playing dialog " + key + " because another dialog already in progress");
 			return;

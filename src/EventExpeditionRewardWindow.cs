@@ -48,7 +48,7 @@ public class EventExpeditionRewardWindow : TimedScript {
 			//update reward display
 			LootDisplay lootDisplay = reward.GetLootDisplay();
 			var lootDisplayContainer = rewardChest.Find("LootDisplayContainer").GetComponent<LootDisplayContainer>();
-			lootDisplayContainer.Set(new [] { lootDisplay }, null, leftAlign: true, fitContainer: false, showNext: false);
+			lootDisplayContainer.Set(new [] { lootDisplay }, null);
 			rewardChest.Find("RewardText").GetComponent<TextMeshProUGUI>().text = lootDisplay.displayString;
 			string progressString = "";
 			if (isUnlocked)

@@ -727,7 +727,7 @@ public class FightRoom : TimedScript
 					break;
 				case TraitType.ROCKETDISRUPTORTORPEDO:
 					Vector3 dest = new Vector3(0,0.3f,0);
-					float radiusTorpedo = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
+					float radiusTorpedo = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
 					// Torpedo and area shots pass a null target and hit by radius around the
 					// point.
 					StartCoroutine(FireOneProjectile(destination + dest, null, radiusTorpedo, 0, false, true, false, TraitType.ROCKETDISRUPTORTORPEDO, charge));
@@ -735,13 +735,13 @@ public class FightRoom : TimedScript
 				default:
 					switch (traitType) {
 					case TraitType.ROCKET:
-						float radius = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
+						float radius = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
 						StartCoroutine(FireOneProjectile(destination, null, radius, 0, false, false, true, TraitType.ROCKET, charge));
 						break;
 					case TraitType.ROCKETSTRINGBARRAGE:
 						Trait specialAbilityTrait = crewHero.Hero.getSpecialAbilityTrait();
 
-						float radiusDestination = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(this.Room.data.roomType, this.Room.data.upgradeLevel).radius * specialAbilityTrait.values[2][crewHero.Hero.GetTraitLevels()[specialAbilityTrait.GetTraitIndex()] - 1];
+						float radiusDestination = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(this.Room.data.roomType, this.Room.data.upgradeLevel).radius * specialAbilityTrait.values[2][crewHero.Hero.GetTraitLevels()[specialAbilityTrait.GetTraitIndex()] - 1];
 						float toTheLeftOrRight = specialAbilityTrait.values[3][crewHero.Hero.GetTraitLevels()[specialAbilityTrait.GetTraitIndex()] - 1];
 
 						int numberOfRockets = (int)specialAbilityTrait.values[1][crewHero.Hero.GetTraitLevels()[specialAbilityTrait.GetTraitIndex()] - 1];
@@ -775,12 +775,12 @@ public class FightRoom : TimedScript
 
 				switch (traitType) {
 				case TraitType.EMP:
-					float radius = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.EmpRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
+					float radius = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.EmpRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
 					StartCoroutine(FireOneProjectile(destination, null, radius, 0, false, false, true, TraitType.EMP, charge));
 					break;
 
 				case TraitType.EMPBLACKHOLE:
-					float radiusBlackHole = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.EmpRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
+					float radiusBlackHole = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.EmpRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
 					StartCoroutine(FireOneProjectile(destination, null, radiusBlackHole, 0, false, true, true, TraitType.EMPBLACKHOLE, charge));
 					break;
 				default:
@@ -794,7 +794,7 @@ public class FightRoom : TimedScript
 				
 				switch (traitType) {
 				case TraitType.PLASMA:
-					float radius = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.PlasmaRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
+					float radius = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.PlasmaRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
 					// i is the shot count and j the shot index, so shots land at random points
 					// within the radius, 0.1 s apart.
 					for (int i = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.PlasmaRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).numberOfShots, j = 0; j < i; j++) {
@@ -813,7 +813,7 @@ public class FightRoom : TimedScript
 					break;
 				case TraitType.PLASMASUPERNOVACANNON:
 				case TraitType.PLASMASHURIKEN:
-					float radiusSuperNovaCannon = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.PlasmaRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
+					float radiusSuperNovaCannon = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.PlasmaRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
 					
 					Trait specialAbilityTrait1 = crewHero.Hero.getSpecialAbilityTrait();
 					
@@ -834,7 +834,7 @@ public class FightRoom : TimedScript
 					}
 					break;
 				case TraitType.PLASMATACHYONBEAM:
-					float radiusTachyonBeam = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.PlasmaRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
+					float radiusTachyonBeam = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.PlasmaRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
 					
 					Trait specialAbilityTrait2 = crewHero.Hero.getSpecialAbilityTrait();
 
@@ -910,12 +910,12 @@ public class FightRoom : TimedScript
 					target = repairTargetRoom.FightRoom;
 
 					UpgradeValue.RepairRoomUpgradeValue repairroomUpgradeValues = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RepairRoomUpgradeValue> (Room.data.roomType, Room.data.upgradeLevel);
-					float repairDurationFinal = repairroomUpgradeValues.repairDuration;
-					float totalHealthReparationFinal = repairroomUpgradeValues.repairAmount;
+					float repairDurationFinal = (float)repairroomUpgradeValues.repairDuration;
+					float totalHealthReparationFinal = (float)repairroomUpgradeValues.repairAmount;
 
 					if (crewHero != null) {
 						// A crewed repair station adds this factor as a flat amount of repair.
-						totalHealthReparationFinal += repairroomUpgradeValues.commander_damage_factor;
+						totalHealthReparationFinal += (float)repairroomUpgradeValues.commander_damage_factor;
 					}
 
 					target.gameObject.AddComponent<RepairAbilityEffect> ().Init (target, repairDurationFinal, totalHealthReparationFinal, false);

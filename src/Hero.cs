@@ -21,7 +21,7 @@ public class Hero
 	/// </summary>
 	private float? power;
 
-	public Hero(HeroData data, Ship ship)
+	public Hero(HeroData data, Ship ship = null)
     {
         this.data = data;
         this.ship = ship;

@@ -55,7 +55,7 @@ public class HeroSelectionLine : MonoBehaviour, ConfirmPremiumPanel.IConfirmPrem
 			notSelectableErrorLocaKey = null;
 			switch (Instance.selectionType) {
 			case HeroSelectionType.BATTLE_SELECTION: {
-				if (hero.GetCategory() != Hero.HeroCategory.BATTLE) {
+				if (hero.GetCategory() != HeroCategory.NORMAL_HERO) {
 					notSelectableErrorLocaKey = "HeroSelection_HeroUnusableForBattle";
 					return false;
 				}
@@ -327,7 +327,7 @@ public class HeroSelectionLine : MonoBehaviour, ConfirmPremiumPanel.IConfirmPrem
 				image.material = (flag ? BuildUi.Instance.uiGrayscaleMaterial : null);
 			}
 			// Non-battle heroes are hidden in battle mode but keep their card and index.
-			if (selectionType == HeroSelectionType.BATTLE_SELECTION && item.GetCategory() != Hero.HeroCategory.BATTLE) {
+			if (selectionType == HeroSelectionType.BATTLE_SELECTION && item.GetCategory() != HeroCategory.NORMAL_HERO) {
 				transform2.gameObject.SetActive(false);
 			} else {
 				transform2.gameObject.SetActive(true);

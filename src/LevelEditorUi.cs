@@ -310,7 +310,7 @@ public class LevelEditorUi : MonoBehaviour
                 {
                     UpgradeValue.ModuleRoomUpgradeValue upgradeValues = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.ModuleRoomUpgradeValue>(data.roomType, data.upgradeLevel);
                     data.moduleData                     = new RoomData.ModuleData();
-                    data.moduleData.moduleBonusFactor   = upgradeValues.maxEffectRange;
+                    data.moduleData.moduleBonusFactor   = (float)upgradeValues.maxEffectRange;
                     data.moduleData.moduleExpirationDate = DateTime.MaxValue.ToUniversalTime();
                     data.moduleData.stardustExpirationDate = TitanTime.TitanUtcNow();
                 }
@@ -345,14 +345,14 @@ public class LevelEditorUi : MonoBehaviour
     {
         for (int i = 0; i < editorShip.Ship.ShipController.RoomDatas.Count; i++)
         {
-            RoomData data = editorShip.Ship.ShipController.RoomDatas[i];
+            RoomData roomData = editorShip.Ship.ShipController.RoomDatas[i];
 
-            data.roomId = string.Empty;
+            roomData.roomId = string.Empty;
 
-            data.heroId = null;
+            roomData.heroId = null;
 
-            data.buildFinished = true;
-            data.destroyed = false;
+            roomData.buildFinished = true;
+            roomData.destroyed = false;
         }
 
         foreach (Hero.HeroData commander in editorShip.Ship.ShipController.ShipData.activeHeroes)
@@ -1450,6 +1450,8 @@ public class LevelEditorUi : MonoBehaviour
         NONE,
         ROTATED,
         EASY,
-        HARD
+        HARD,
+        EASY_DOOR = ROTATED,
+        NOT_NECESSARY = NONE
     }
 }

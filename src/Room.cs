@@ -7,7 +7,6 @@ using JetBrains.Annotations;
 using Newtonsoft.Json;
 using UnityEngine;
 using ExtensionMethods;
-using IntVector2 = Stores.MapStore.IntVector2;
 using Random = UnityEngine.Random;
 
 public class Room : MonoBehaviour
@@ -204,7 +203,7 @@ public class Room : MonoBehaviour
         lastSuccessfulgridPosition = roomData.GetGridPositions();
     }
 
-    public void UpdateFloaterPosition(bool uiPosition, bool worldPosition)
+    public void UpdateFloaterPosition(bool uiPosition = true, bool worldPosition = true)
     {
         // Only setup floater when not in level editor
         if (UiFloater != null)

@@ -1204,7 +1204,7 @@ public class Ship : MonoBehaviour
     /// neighbours and any adjacent doors. The tiles are merged into one mesh and then returned to
     /// the pool. The ceiling is rebuilt from the same corridor set.
     /// </summary>
-    public void UpdateCorridors(bool quick)
+    public void UpdateCorridors(bool quick = false)
     {
         Dictionary<IntVector2, GraphNode> corridorLocations = this.GetCorridorTiles(quick);
         GameObject[] corridors = new GameObject[corridorLocations.Count];

@@ -139,8 +139,8 @@ public class TechLabWindow : MonoBehaviour, BuildConfirmReceiver, ConfirmPremium
         List<string> propertyValue;
         List<string> propertyIcon;
 
-        float minRange = Mathf.Abs(RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.ModuleRoomUpgradeValue>(type, upgradeLevel).minEffectRange * 100);
-        float maxRange = Mathf.Abs(RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.ModuleRoomUpgradeValue>(type, upgradeLevel).maxEffectRange * 100);
+        float minRange = Mathf.Abs((float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.ModuleRoomUpgradeValue>(type, upgradeLevel).minEffectRange * 100);
+        float maxRange = Mathf.Abs((float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.ModuleRoomUpgradeValue>(type, upgradeLevel).maxEffectRange * 100);
         const string PERCENTAGE_FORMAT = "{0:0}%";
         // Values are shown as absolute whole percents. Min 0.1 and max 0.25 give "10% - 25%".
         // Equal values, or values within 0.001 of each other after scaling, give only "10%".
@@ -434,8 +434,8 @@ public class TechLabWindow : MonoBehaviour, BuildConfirmReceiver, ConfirmPremium
         List<string> propertyValue;
         List<string> propertyIcon;
 
-        float minRange = Mathf.Abs(RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.ModuleRoomUpgradeValue>(moduleType, upgradeLevel).minEffectRange * 100);
-        float maxRange = Mathf.Abs(RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.ModuleRoomUpgradeValue>(moduleType, upgradeLevel).maxEffectRange * 100);
+        float minRange = Mathf.Abs((float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.ModuleRoomUpgradeValue>(moduleType, upgradeLevel).minEffectRange * 100);
+        float maxRange = Mathf.Abs((float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.ModuleRoomUpgradeValue>(moduleType, upgradeLevel).maxEffectRange * 100);
         const string PERCENTAGE_FORMAT = "{0:0}%";
         string basePropertyValue = string.Format(PERCENTAGE_FORMAT, minRange) + ((maxRange - minRange > 0.001f) ? " - " + string.Format(PERCENTAGE_FORMAT, maxRange) : string.Empty);
         Room techLab = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.TECH_LAB)[0]; // necessarily there (actually also possibly more than one...)

@@ -9,8 +9,6 @@ namespace UnityEngine
 
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int value) => Math.Abs(value);
-        // Not in the engine; callers pass double upgrade values and take a float.
-        public static float Abs(double arg0) => (float)Math.Abs(arg0);
 
         public static float Sin(float f) => MathF.Sin(f);
         public static float Pow(float f, float p) => MathF.Pow(f, p);

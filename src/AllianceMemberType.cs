@@ -1,0 +1,7 @@
+public enum AllianceMemberType
+{
+    NO_ALLIANCE,
+    MEMBER,
+    OFFICER,
+    LEADER
+}

@@ -1,0 +1,11 @@
+public enum ArmoryResearchType
+{
+    EXPLOSIVE_SHELLS,
+    SUPERCHARGE,
+    SHIELD_PIERCING,
+    HULLBREAKER,
+    SHOCK_SHOTS,
+    HARDENED_HULL,
+    REINFORCED_WALLS,
+    MEGASHIELDS
+}

@@ -1,0 +1,26 @@
+/// <summary>
+/// What a payment was made for (PlayerDataManager.PayLocal).
+/// </summary>
+public enum CurrencySink
+{
+    BUILD,
+    BUILD_ROOM,
+    BUILD_MODULE,
+    BUILD_UPGRADE_ROOM,
+    INSTANT_UPGRADE,
+    FORCEFINISH_UPGRADE,
+    FORCEFINISH_REBUILD,
+    START_RESEARCH,
+    INSTANT_RESEARCH,
+    FORCEFINISH_RESEARCH,
+    OPEN_STARDUST,
+    USE_STARDUST,
+    HERO_FUSION,
+    HERO_EVOLUTION,
+    BUY_HERO_INVENTORY_SLOTS,
+    GACHA_PURCHASE,
+    PURCHASE_BUILDER,
+    PURCHASE_SKIN,
+    RESET_EXPEDITION,
+    ALLIANCE_DONATION
+}

@@ -1,0 +1,7 @@
+public enum OfferCategory
+{
+    MATERIAL,
+    PACK_SMALL,
+    PACK_LARGE,
+    DISCOUNT
+}

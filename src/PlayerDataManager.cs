@@ -1,0 +1,419 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using ExtensionMethods;
+using UnityEngine;
+
+/// <summary>
+/// The player's own data: currencies, progress, alliance, league, map, research and shop state.
+/// The *Local methods change this copy at once; the server stays the authority, and
+/// SyncWithServer replaces the copy with its data.
+/// </summary>
+public class PlayerDataManager : MonoBehaviour
+{
+    public static PlayerDataManager Instance { get; private set; }
+
+    public string playerUUID;
+
+    /// <summary>
+    /// The same id as playerUUID.
+    /// </summary>
+    public string Uuid
+    {
+        get { return playerUUID; }
+    }
+
+    public string PlayerName { get; set; }
+    public int Level { get; set; }
+    public int Xp { get; set; }
+    public int Score { get; set; }
+
+    public CurrencyBag CurrencyBag { get; set; } = new CurrencyBag();
+
+    public int Coins
+    {
+        get { return CurrencyBag.coins; }
+        set { CurrencyBag.coins = value; }
+    }
+
+    public int Titanium
+    {
+        get { return CurrencyBag.titanium; }
+        set { CurrencyBag.titanium = value; }
+    }
+
+    public int Uranium
+    {
+        get { return CurrencyBag.uranium; }
+        set { CurrencyBag.uranium = value; }
+    }
+
+    /// <summary>
+    /// The gems.
+    /// </summary>
+    public int Premium
+    {
+        get { return CurrencyBag.gems; }
+        set { CurrencyBag.gems = value; }
+    }
+
+    public MapResources MapResources { get; set; }
+    public MapState MapState { get; set; }
+
+    /// <summary>
+    /// Expedition id to state: the same dictionary as MapState.multiExpeditionState.
+    /// </summary>
+    public Dictionary<string, ExpeditionState> ExpeditionState
+    {
+        get { return MapState == null ? null : MapState.multiExpeditionState; }
+    }
+
+    public TutorialController.TutorialState TutorialState { get; set; }
+    public bool FusionTutorialDone { get; set; }
+    public bool EvolutionTutorialDone { get; set; }
+
+    public int BuilderCount { get; set; }
+    public int CombatSlots { get; set; }
+    public int PremiumCombatSlots { get; set; }
+    public int HeroInventorySlotLevel { get; set; }
+    public List<string> newlyWonHeroIds = new List<string>();
+
+    public int MegaBombCharges { get; set; }
+    public int ThermalBeamCharges { get; set; }
+    public DateTime ReviveAvailableAt { get; set; }
+    public DateTime TreasureBoxAvailableAt { get; set; }
+    public DateTime NextFreeNormalGachaRoll { get; set; }
+    public DateTime NextFreePremiumGachaRoll { get; set; }
+
+    public ArmoryResearchType? CurrentResearchType { get; set; }
+    public DateTime CurrentResearchStartDate { get; set; }
+    /// <summary>
+    /// Seconds.
+    /// </summary>
+    public float CurrentResearchTime { get; set; }
+    /// <summary>
+    /// The camel-case name of the research FinishResearchLocal just finished, until the ship reads
+    /// it.
+    /// </summary>
+    public string ResearchJustFinished { get; set; }
+
+    public AllianceData Alliance { get; set; }
+    /// <summary>
+    /// Ids of the alliances applied to.
+    /// </summary>
+    public List<string> AllianceRequests { get; set; } = new List<string>();
+    public DateTime LatestAllianceDonation { get; set; }
+    /// <summary>
+    /// Boosted room types to the end of their boost.
+    /// </summary>
+    public Dictionary<RoomType, DateTime> ActiveBoosts { get; set; }
+
+    public League League { get; set; }
+
+    public SpecialOffer SpecialOffer { get; set; }
+    public LoyaltyCard CurrentLoyaltyCard { get; set; }
+    public List<string> ShipSkins { get; set; }
+
+    public bool IsSyncing { get; private set; }
+
+    // Cost paid for the running build or upgrade of each room, refunded when it is cancelled.
+    private readonly Dictionary<string, CurrencyBag> buildCosts = new Dictionary<string, CurrencyBag>();
+    private CurrencyBag currentResearchCost;
+
+    internal void Awake()
+    {
+        Instance = this;
+    }
+
+    /// <summary>
+    /// The player's own role in Alliance; NO_ALLIANCE outside one. Setting it sets the role of the
+    /// player's member entry.
+    /// </summary>
+    public AllianceMemberType AllianceRole
+    {
+        get
+        {
+            AllianceMemberData self = Alliance == null ? null : Alliance.GetPlayerById(playerUUID);
+            return self == null ? AllianceMemberType.NO_ALLIANCE : self.allianceRole;
+        }
+        set
+        {
+            AllianceMemberData self = Alliance == null ? null : Alliance.GetPlayerById(playerUUID);
+            if (self != null)
+            {
+                self.allianceRole = value;
+            }
+        }
+    }
+
+    public int getTotalNumberOfCombatSlots()
+    {
+        return CombatSlots + PremiumCombatSlots;
+    }
+
+    public bool CanPay(CurrencyBag cost)
+    {
+        return CurrencyBag.IsHigher(cost);
+    }
+
+    /// <summary>
+    /// Takes cost from the player; with useGemsForMissing the part the player lacks is paid in
+    /// gems instead (CurrencyBag.ConvertMissingToPremium). False, and nothing taken, when the
+    /// player can't pay.
+    /// </summary>
+    public bool PayLocal(CurrencyBag cost, CurrencySink paymentType, bool useGemsForMissing = false)
+    {
+        CurrencyBag payment = useGemsForMissing ? CurrencyBag.ConvertMissingToPremium(cost, paymentType) : cost;
+        if (!CanPay(payment))
+        {
+            return false;
+        }
+        CurrencyBag.Remove(payment);
+        return true;
+    }
+
+    /// <summary>
+    /// The flag is passed as false or left out by every caller and changes nothing here.
+    /// </summary>
+    public void WinResourcesLocal(CurrencyBag winnings, CurrencySource source, bool flag = false)
+    {
+        CurrencyBag.Add(winnings);
+    }
+
+    /// <summary>
+    /// Adds the currency, and each hero to the inventory as newly won. The last three arguments
+    /// are passed only as false and null by the callers and change nothing here.
+    /// </summary>
+    public void WinLootLocal(Loot loot, CurrencySource source, bool flag = false, string detail = null, string detailId = null)
+    {
+        if (loot.currency != null)
+        {
+            WinResourcesLocal(loot.currency, source);
+        }
+        if (loot.heroes != null)
+        {
+            foreach (Hero.HeroData heroData in loot.heroes)
+            {
+                HeroSelectionLine.Instance.HeroInventory.Add(new Hero(heroData, SceneController.Instance.PlayerShip));
+                newlyWonHeroIds.Add(heroData.heroId);
+            }
+        }
+    }
+
+    public void WinXp(int xpReward)
+    {
+        Xp += xpReward;
+        Level = GameSettingsManager.Instance.GameSettings.Xp2Level(Xp);
+    }
+
+    public void SetCurrentBuildCost(string roomId, CurrencyBag cost)
+    {
+        buildCosts[roomId] = cost;
+    }
+
+    /// <summary>
+    /// Gives back what the build or upgrade of the room cost.
+    /// </summary>
+    public void GetConstructionCancelResources(string roomId)
+    {
+        CurrencyBag cost;
+        if (buildCosts.TryGetValue(roomId, out cost))
+        {
+            buildCosts.Remove(roomId);
+            CurrencyBag.Add(cost);
+        }
+    }
+
+    public void StartResearchLocal(ArmoryResearchType selectedType)
+    {
+        int level = SceneController.Instance.PlayerShip.ShipController.ShipData.ArmoryUpgrades[selectedType];
+        CurrentResearchType = selectedType;
+        CurrentResearchStartDate = TitanTime.TitanUtcNow();
+        CurrentResearchTime = ArmoryManager.GetResearchArmoryData()[selectedType][level + 1].buildTime;
+    }
+
+    public void SetCurrentResearchCost(CurrencyBag cost)
+    {
+        currentResearchCost = cost;
+    }
+
+    /// <summary>
+    /// Raises the ship's level of the running research and ends it. Does nothing when no research
+    /// runs.
+    /// </summary>
+    public void FinishResearchLocal()
+    {
+        if (CurrentResearchType == null)
+        {
+            return;
+        }
+        ArmoryResearchType researchType = CurrentResearchType.Value;
+        SceneController.Instance.PlayerShip.ShipController.ShipData.ArmoryUpgrades[researchType]++;
+        ResearchJustFinished = researchType.ToString().EnumNameToCamelCase();
+        CurrentResearchType = null;
+        currentResearchCost = null;
+    }
+
+    public bool CoinDonationReady()
+    {
+        return LatestAllianceDonation.AddSeconds(GameSettingsManager.Instance.GameSettings.allianceSettings.donationCooldown) <= TitanTime.TitanUtcNow();
+    }
+
+    /// <summary>
+    /// The donation product of the player's alliance center level.
+    /// </summary>
+    public string GetCurrentAllianceDonationTitanId()
+    {
+        RoomData allianceCenter = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.ALLIANCE_CENTER)[0].data;
+        return RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.AllianceCenterRoomUpgradeValue>(RoomType.ALLIANCE_CENTER, allianceCenter.upgradeLevel).donationTitanId;
+    }
+
+    public InAppPurchase GetCurrentAllianceDonationIAP()
+    {
+        return GetIAP(GetCurrentAllianceDonationTitanId());
+    }
+
+    /// <summary>
+    /// Null when billing lists no product for titanId.
+    /// </summary>
+    public InAppPurchase GetIAP(string titanId)
+    {
+        InAppPurchase iap;
+        return IapController.Instance.Products.TryGetValue(titanId, out iap) ? iap : null;
+    }
+
+    /// <summary>
+    /// SpecialOffer while it is a running DISCOUNT offer, else null.
+    /// </summary>
+    public SpecialOffer GetCurrentDiscountOffer()
+    {
+        if (SpecialOffer == null || SpecialOffer.offerCategory != OfferCategory.DISCOUNT
+            || SpecialOffer.startDate.ToUniversalTime().AddSeconds(SpecialOffer.duration) < TitanTime.TitanUtcNow())
+        {
+            return null;
+        }
+        return SpecialOffer;
+    }
+
+    /// <summary>
+    /// 0 or less when a free roll is available.
+    /// </summary>
+    public int SecondsToNextFreeNormalGachaRoll()
+    {
+        return (int)NextFreeNormalGachaRoll.ToUniversalTime().Subtract(TitanTime.TitanUtcNow()).TotalSeconds;
+    }
+
+    public int SecondsToNextFreePremiumGachaRoll()
+    {
+        return (int)NextFreePremiumGachaRoll.ToUniversalTime().Subtract(TitanTime.TitanUtcNow()).TotalSeconds;
+    }
+
+    public bool IsRegionRevealed(string regionId)
+    {
+        return MapState != null && MapState.discoveredRegions != null && MapState.discoveredRegions.ContainsKey(regionId);
+    }
+
+    public void ClearEncounterAtLocation(string locationId)
+    {
+        foreach (List<DiscoveredLocationData> locations in MapState.discoveredRegions.Values)
+        {
+            foreach (DiscoveredLocationData location in locations)
+            {
+                if (location.locationId == locationId)
+                {
+                    location.encounter = null;
+                }
+            }
+        }
+    }
+
+    public void BuyBuilder()
+    {
+        StartCoroutine(BuyBuilderRoutine());
+    }
+
+    /// <summary>
+    /// Reloads every player data from the server.
+    /// </summary>
+    public IEnumerator SyncWithServer(bool flag0 = false, bool flag1 = false)
+    {
+        throw new NotImplementedException();
+        yield break;
+    }
+
+    public void SyncMapState()
+    {
+        throw new NotImplementedException();
+    }
+
+    public IEnumerator BuyBuilderRoutine()
+    {
+        throw new NotImplementedException();
+        yield break;
+    }
+
+    public void BuySkin(string skinId)
+    {
+        throw new NotImplementedException();
+    }
+
+    public void SetShipSkin(string skinId)
+    {
+        throw new NotImplementedException();
+    }
+
+    public void FinishResearchServer()
+    {
+        throw new NotImplementedException();
+    }
+
+    public void CancelResearch()
+    {
+        throw new NotImplementedException();
+    }
+
+    public void SetTutorialStage(TutorialController.TutorialState tutorialState)
+    {
+        throw new NotImplementedException();
+    }
+
+    public int CalculateHonorPoints()
+    {
+        throw new NotImplementedException();
+    }
+
+    public void DebugSetToDefault()
+    {
+        throw new NotImplementedException();
+    }
+
+    public void DebugGiveResources()
+    {
+        throw new NotImplementedException();
+    }
+
+    public void DebugGivePremiumCurrency()
+    {
+        throw new NotImplementedException();
+    }
+
+    public void DebugSetPlayerLevel(int level)
+    {
+        throw new NotImplementedException();
+    }
+
+    public void DebugSetPlayerScore(int score)
+    {
+        throw new NotImplementedException();
+    }
+
+    public void DebugResetAchievementFull()
+    {
+        throw new NotImplementedException();
+    }
+
+    public void DebugResetAchievementCollection()
+    {
+        throw new NotImplementedException();
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public class RegionData
+{
+    public string regionId;
+    public int requiredRadarLevel;
+}

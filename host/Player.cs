@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Server;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -24,15 +25,30 @@ namespace Host
             this.screen = screen;
         }
 
+        /// <summary>The game server stand-in that this start runs.</summary>
+        public GameServer Server { get; private set; }
+
         public bool Quit
         {
             get { return Application.quitting; }
         }
 
-        /// <summary>Registers the scenes, loads the first one and runs the loop until the game has started.</summary>
-        public void Start(string scene)
+        /// <summary>
+        /// Registers the scenes and prefabs, starts the game server stand-in on this machine (port from the setting
+        /// GAME_SERVER_PORT, else a free one) and points the client's server setting at it (or at the server address
+        /// given), loads the first one and runs the loop until
+        /// the game has started.
+        /// </summary>
+        public void Start(string scene, string serverAddress = null)
         {
             Scenes.Register();
+            if (serverAddress == null)
+            {
+                int.TryParse(Environment.GetEnvironmentVariable("GAME_SERVER_PORT"), out int port);
+                Server = GameServer.Start(port);
+                serverAddress = Server.Address;
+            }
+            Properties.instance.serverAddress = serverAddress;
             SceneManager.Load(scene);
             PlayerLoop.Run(1f);
         }
@@ -91,7 +107,7 @@ namespace Host
                 return byPath;
             }
             List<GameObject> matches = UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject)
-                .Where(go => go.activeInHierarchy && (go.name == name || PathOf(go).EndsWith("/" + name))).ToList();
+                .Where(go => go.activeInHierarchy && ("/" + PathOf(go)).EndsWith("/" + name)).ToList();
             return matches.Count == 1 ? matches[0] : null;
         }
 

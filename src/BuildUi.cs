@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
@@ -12,6 +14,11 @@ public class BuildUi : MonoBehaviour
 
     public BuildWorldInput WorldInput;
 
+    /// <summary>
+    /// The build menu window (an overlay).
+    /// </summary>
+    public BuildMenu buildMenu;
+
     public ConfirmPremiumPanel confirmPremiumPanel;
 
     public Material uiGrayscaleMaterial;
@@ -22,9 +29,40 @@ public class BuildUi : MonoBehaviour
 
     public Sprite reverseTimerIcon;
 
+    private bool initialized;
+
     private void Awake()
     {
         Instance = this;
+    }
+
+    /// <summary>
+    /// Makes the build menu's room buttons and the world input's panels; once, when the room
+    /// properties and the player's ship are there.
+    /// </summary>
+    public void Init()
+    {
+        if (initialized)
+        {
+            return;
+        }
+        initialized = true;
+        buildMenu.Init();
+        buildMenu.gameObject.SetActive(false);
+        WorldInput.Init();
+    }
+
+    /// <summary>
+    /// Shows the build view's interface and its badges.
+    /// </summary>
+    public void Show()
+    {
+        Init();
+        gameObject.SetActive(true);
+        WorldInput.enabled = true;
+        BuildMenu.Instance.UpdateBuildNotifications();
+        UpdateGachaNotification();
+        UpdateHeroNotification();
     }
 
     /// <summary>
@@ -79,5 +117,23 @@ public class BuildUi : MonoBehaviour
     {
         bool newHeroes = PlayerDataManager.Instance.newlyWonHeroIds != null && PlayerDataManager.Instance.newlyWonHeroIds.Count > 0;
         transform.Find("CommanderButton/Notification").gameObject.SetActive(newHeroes);
+    }
+
+    /// <summary>
+    /// The commander button: the hero panel opens on the first hero of the inventory, read anew from the server.
+    /// </summary>
+    public void CommanderClicked()
+    {
+        StartCoroutine(OpenHeroInfoPanel());
+    }
+
+    private IEnumerator OpenHeroInfoPanel()
+    {
+        yield return HeroSelectionLine.Instance.SyncHeroInventoryInternal();
+        List<Hero> heroes = HeroSelectionLine.Instance.HeroInventory;
+        if (heroes != null && heroes.Count > 0)
+        {
+            HeroInfoPanel.Instance.Open(heroes[0], HeroInfoPanel.HeroInfoPanelTab.INFO);
+        }
     }
 }

@@ -49,6 +49,20 @@ public class CommonUi : MonoBehaviour
 
     public MiscButtons MiscButtons;
 
+    // The overlay windows; Init readies each one once the game settings are there.
+    public AllianceWindow allianceWindow;
+    public JoinAllianceWindow joinAllianceWindow;
+    public DonationWindow donationWindow;
+    public SocialWindow socialWindow;
+    public HeroInfoPanel heroInfoPanel;
+    public LeagueRankingWindow leagueRankingWindow;
+    public LeagueInfoOnLoginWindow leagueInfoOnLoginWindow;
+    public PremiumShopMenu premiumShopMenu;
+    public ExpeditionWindow expeditionWindow;
+    public ExpeditionResetWindow expeditionResetWindow;
+    public EventExpeditionRewardWindow eventExpeditionRewardWindow;
+    public ChestUIWindow chestUIWindow;
+
     public AllianceButtons AllianceButtons;
 
     // Every window registered or shown as an overlay.
@@ -74,6 +88,54 @@ public class CommonUi : MonoBehaviour
         {
             serverRequestLoadingWheel.SetActive(loadingWheelShown);
         }
+        UpdateOverlayState();
+    }
+
+    /// <summary>
+    /// Readies each overlay window (its Instance and the parts it finds) and registers it, hidden.
+    /// A window that fails to ready logs why, and the others are readied all the same.
+    /// </summary>
+    public void Init()
+    {
+        InitOverlay(allianceWindow, w => w.Init());
+        InitOverlay(joinAllianceWindow, w => w.Init());
+        InitOverlay(donationWindow, w => w.Init());
+        InitOverlay(socialWindow, w => w.Init());
+        InitOverlay(heroInfoPanel, w => w.Init());
+        InitOverlay(leagueRankingWindow, w => w.Init());
+        InitOverlay(leagueInfoOnLoginWindow, w => w.Init());
+        InitOverlay(premiumShopMenu, w => w.Init());
+        InitOverlay(expeditionWindow, w => w.Init());
+        InitOverlay(expeditionResetWindow, w => w.Init());
+        InitOverlay(eventExpeditionRewardWindow, w => w.Init());
+        InitOverlay(chestUIWindow, w => w.Init());
+        // The windows that ready themselves in Awake wait hidden in the container until switched to.
+        foreach (Transform child in OverlayContainer)
+        {
+            if (child.gameObject.activeSelf)
+            {
+                AddOverlay(child.gameObject);
+            }
+        }
+    }
+
+    private void InitOverlay<T>(T window, Action<T> init) where T : MonoBehaviour
+    {
+        if (window == null)
+        {
+            return;
+        }
+        try
+        {
+            init(window);
+        }
+        catch (Exception e)
+        {
+            Debug.LogError("Overlay " + window.name + " failed to initialize");
+            Debug.LogException(e);
+        }
+        Register(window.gameObject);
+        window.gameObject.SetActive(false);
         UpdateOverlayState();
     }
 

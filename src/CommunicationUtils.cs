@@ -52,7 +52,7 @@ public class CommunicationUtils
     /// </summary>
     public IEnumerator WaitForRequest(TitanWWW request, bool silent = false)
     {
-        yield return request;
+        yield return request.sending;
         if (!request.answer.isSuccess && !silent)
         {
             Debug.LogWarning("Request failed: " + request.url + " (" + request.answer.error + ")");

@@ -1,5 +1,6 @@
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 /// <summary>
 /// Shows an error to the player above everything else.
@@ -10,9 +11,16 @@ public class ErrorWindow : MonoBehaviour
 
     public TextMeshProUGUI messageText;
 
+    public Button closeButton;
+
+    /// <summary>
+    /// The window is in the scene active, so that it wakes; it then hides until an error pops.
+    /// </summary>
     private void Awake()
     {
         Instance = this;
+        closeButton.onClick.AddListener(CloseClicked);
+        gameObject.SetActive(false);
     }
 
     /// <summary>

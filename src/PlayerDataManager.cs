@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using ExtensionMethods;
+using Newtonsoft.Json;
 using UnityEngine;
 
 /// <summary>
@@ -333,13 +334,41 @@ public class PlayerDataManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Reloads every player data from the server.
+    /// Reloads every player data from the server: the player document's fields are this class's
+    /// public fields and properties by name, and each one the document holds replaces the one here.
+    /// The callers do not tell what the flags change; the reload is the same either way. A failed
+    /// load shows a message and raises the error popup.
     /// </summary>
     public IEnumerator SyncWithServer(bool flag0 = false, bool flag1 = false)
     {
-        throw new NotImplementedException();
-        yield break;
+        IsSyncing = true;
+        TitanWWW request = new TitanWWW(Properties.instance.urls.client.getPlayerData);
+        yield return CommunicationUtils.Instance.WaitForRequest(request);
+        IsSyncing = false;
+
+        if (!request.answer.isSuccess)
+        {
+            MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_Load_Player_Data"));
+            throw new TitanException("Failed to load player data", request.answer.statusCode);
+        }
+
+        JsonConvert.PopulateObject(request.answer.text, this, PlayerDocumentSettings);
+        if (CurrencyBag == null)
+        {
+            CurrencyBag = new CurrencyBag();
+        }
+        if (ResourcesPanel.Instance != null)
+        {
+            ResourcesPanel.Instance.UpdateResources();
+        }
     }
+
+    // Lists and objects of the document replace the ones held, so that a reload adds nothing twice.
+    private static readonly JsonSerializerSettings PlayerDocumentSettings = new JsonSerializerSettings
+    {
+        ObjectCreationHandling = ObjectCreationHandling.Replace,
+        Converters = CommunicationUtils.converters
+    };
 
     public void SyncMapState()
     {

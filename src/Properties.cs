@@ -84,6 +84,9 @@ public class Properties
 
     public class ClientUrls
     {
+        public string getPlayerData;
+        public string getGameSettings;
+        public string getRoomProperties;
         public string getShip;
         public string getOtherShip;
         public string collectCargo;

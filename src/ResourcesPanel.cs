@@ -42,7 +42,7 @@ public class ResourcesPanel : MonoBehaviour
         titaniumText.text = player.Titanium.ToString();
         uraniumText.text = player.Uranium.ToString();
         Ship ship = SceneController.Instance != null ? SceneController.Instance.PlayerShip : null;
-        int busy = ship != null && ship.BuildShip != null ? ship.BuildShip.BusyBuilders() : 0;
+        int busy = ship != null && ship.RoomContainer != null && ship.BuildShip != null ? ship.BuildShip.BusyBuilders() : 0;
         buildersText.text = (player.BuilderCount - busy) + "/" + player.BuilderCount;
     }
 

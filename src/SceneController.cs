@@ -1,11 +1,13 @@
 using System;
+using System.Collections;
 using UnityEngine;
 
 /// <summary>
 /// Lives for the whole run and is never deactivated, so it hosts the coroutines that must outlive
 /// the windows that start them. It knows which view is current and holds the ships and the
 /// location of the coming fight. The views (build, fight, scout, star map, expedition, gacha)
-/// switch inside the Common scene; the start-up and the switching are not written yet.
+/// switch inside the Common scene. Start runs the start-up: properties, game settings, room
+/// properties, texts, player data and the player's ship, then the build view.
 /// </summary>
 public class SceneController : MonoBehaviour
 {
@@ -18,6 +20,24 @@ public class SceneController : MonoBehaviour
     }
 
     public static SceneController Instance { get; private set; }
+
+    /// <summary>
+    /// The player's ship in the scene (isPlayer set).
+    /// </summary>
+    public Ship playerShip;
+
+    /// <summary>
+    /// The black screen that fades in and out around a view switch.
+    /// </summary>
+    public LoadingScreenFade loadingScreenFade;
+
+    /// <summary>The fight's HUD, made once at the start.</summary>
+    public FightUi fightUi;
+
+    /// <summary>
+    /// The build view's world root, with the children "RampPosition" and "BackgroundLocator".
+    /// </summary>
+    public GameObject buildSceneContainer;
 
     /// <summary>
     /// True once the application is quitting or reloading, so that objects being destroyed then
@@ -77,7 +97,60 @@ public class SceneController : MonoBehaviour
     {
         Instance = this;
         CurrentScene = global::Scene.STARTUP;
+        PlayerShip = playerShip;
         DontDestroyOnLoad(gameObject);
+    }
+
+    /// <summary>
+    /// The start-up: each step needs the ones before it. A step that fails shows its message and
+    /// raises the error popup, and its exception ends the start there (each step runs nested in
+    /// this coroutine).
+    /// </summary>
+    private IEnumerator Start()
+    {
+        LoadingScene = true;
+        // One frame, so that every object of the scene has run its Start.
+        yield return null;
+        if (loadingScreenFade != null)
+        {
+            loadingScreenFade.FadeIn();
+        }
+
+        Properties properties = Properties.instance;
+        Debug.Log("Server: " + CommunicationUtils.ServerAddress);
+
+        GameSettingsManager gameSettings = GameSettingsManager.Instance;
+        if (string.IsNullOrEmpty(gameSettings.getGameSettingsUrl))
+        {
+            gameSettings.getGameSettingsUrl = properties.urls.client.getGameSettings;
+        }
+        yield return gameSettings.Load();
+
+        RoomPropertiesManager roomProperties = RoomPropertiesManager.Instance;
+        if (string.IsNullOrEmpty(roomProperties.getRoomPropertiesUrl))
+        {
+            roomProperties.getRoomPropertiesUrl = properties.urls.client.getRoomProperties;
+        }
+        yield return roomProperties.Load();
+
+        // The texts are read once, before the first window shows one.
+        LocalizationController.instance.Exists(string.Empty);
+
+        yield return PlayerDataManager.Instance.SyncWithServer();
+        CommonUi.Instance.Init();
+
+        if (PlayerShip == null)
+        {
+            throw new TitanException("The scene has no player ship", -1);
+        }
+        // The build menu counts the rooms still to build as soon as the ship is loaded.
+        BuildUi.Instance.Init();
+        // The fight's HUD is made once; the rooms' fight floaters read its health bar sprites.
+        fightUi.Init();
+        yield return PlayerShip.LoadNetwork();
+
+        Loaded = true;
+        SwitchToBuildScene();
     }
 
     private void OnApplicationQuit()
@@ -87,7 +160,57 @@ public class SceneController : MonoBehaviour
 
     public void SwitchToBuildScene()
     {
-        throw new NotImplementedException();
+        StartCoroutine(SwitchToBuildSceneRoutine());
+    }
+
+    /// <summary>
+    /// Fades to black, sets the player's ship up for building in the build view and fades back.
+    /// </summary>
+    private IEnumerator SwitchToBuildSceneRoutine()
+    {
+        LoadingScene = true;
+        if (MusicManager.Instance != null)
+        {
+            MusicManager.Instance.PlayTransitionSound(global::Scene.BUILD);
+        }
+        if (loadingScreenFade != null && CurrentScene != global::Scene.STARTUP)
+        {
+            loadingScreenFade.FadeIn();
+            yield return new WaitForSeconds(loadingScreenFade.fadeTime);
+        }
+        if (CommonUi.Instance != null)
+        {
+            CommonUi.Instance.CloseAllOverlays();
+        }
+
+        SceneContainer = buildSceneContainer;
+        SceneContainer.SetActive(true);
+        EnemyShip = null;
+        IsScoutingFriend = false;
+        CurrentScene = global::Scene.BUILD;
+
+        PlayerShip.gameObject.SetActive(true);
+        PlayerShip.SetupForScene();
+        PlayerShip.BuildShip.Init();
+        BuildUi.Instance.Show();
+        if (CameraControl.Instance != null)
+        {
+            CameraControl.Instance.CenterOnPos(PlayerShip.transform.position);
+        }
+        if (ResourcesPanel.Instance != null)
+        {
+            ResourcesPanel.Instance.UpdateResources();
+        }
+        if (MusicManager.Instance != null)
+        {
+            MusicManager.Instance.SwitchToScene(global::Scene.BUILD);
+        }
+
+        if (loadingScreenFade != null)
+        {
+            loadingScreenFade.FadeOut();
+        }
+        LoadingScene = false;
     }
 
     public void SwitchToFightScene(ShipData tutoShipData)

@@ -46,6 +46,12 @@ public class TitanWWW : CustomYieldInstruction
         task = Send(body);
     }
 
+    /// <summary>The request on its way; a coroutine that yields it goes on once it has an answer.</summary>
+    public Task sending
+    {
+        get { return task; }
+    }
+
     public bool isDone
     {
         get { return task.IsCompleted; }

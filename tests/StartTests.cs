@@ -1,5 +1,5 @@
-using System.IO;
-using Host;
+using Server;
+using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -11,15 +11,39 @@ namespace Tests
     public class StartTests
     {
         [Fact]
-        public void StartingAsTheHostDoesReachesCommon()
+        public void TheStartReachesTheBaseWithThePlayersShipAndCurrencies()
         {
-            StringWriter screen = new StringWriter();
-            Player player = new Player(screen);
-            player.Start(Player.BootScene);
+            Game game = new Game();
             Assert.Equal("Common", SceneManager.activeScene);
-            player.Command("show");
-            Assert.Contains("Common", screen.ToString());
-            Assert.DoesNotContain("AutoLoad", screen.ToString());
+            Assert.True(SceneController.Instance.Loaded);
+            Assert.Equal(Scene.BUILD, SceneController.Instance.CurrentScene);
+            Assert.Equal(((Newtonsoft.Json.Linq.JArray)game.Document("ship")["rooms"]).Count, SceneController.Instance.PlayerShip.Rooms.Length);
+
+            string panel = game.Run("show CommonUi/ResourcesPanel");
+            Assert.Contains("coinsText \"" + (int)game.Document("player")["CurrencyBag"]["coins"] + "\"", panel);
+            Assert.Contains("premiumText \"" + (int)game.Document("player")["CurrencyBag"]["gems"] + "\"", panel);
+
+            Assert.Contains("BRIDGERoom", game.Run("show PlayerShip"));
+            game.Run("click BuildUi/BuildButton");
+            Assert.True(BuildMenuOpen());
+        }
+
+        [Fact]
+        public void WithTheServerNotAnsweringTheStartShowsWhyAndGoesOn()
+        {
+            GameServer gone = GameServer.Start(0);
+            gone.Stop();
+            Game game = new Game(serverAddress: gone.Address);
+            Assert.False(SceneController.Instance.Loaded);
+            Assert.Contains(LocalizationController.instance.Localize("MsgSystem_Fail_Load_Game_Settings"), game.Run("show MessageSystem"));
+            game.Run("wait 1");
+            Assert.Equal("Common", SceneManager.activeScene);
+        }
+
+        static bool BuildMenuOpen()
+        {
+            BuildMenu menu = Object.FindObjectOfType<BuildMenu>();
+            return menu != null && menu.gameObject.activeInHierarchy;
         }
     }
 }

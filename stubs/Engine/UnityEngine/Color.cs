@@ -1,15 +1,17 @@
 // Engine stand-in's Color and Color32.
 using System;
 using System.Globalization;
+using System.Runtime.Serialization;
 
 namespace UnityEngine
 {
+    [DataContract]
     public struct Color
     {
-        public float r;
-        public float g;
-        public float b;
-        public float a;
+        [DataMember] public float r;
+        [DataMember] public float g;
+        [DataMember] public float b;
+        [DataMember] public float a;
 
         public Color(float r, float g, float b, float a)
         {

@@ -1,16 +1,18 @@
 // Engine stand-in's Quaternion.
 using System;
+using System.Runtime.Serialization;
 
 namespace UnityEngine
 {
+    [DataContract]
     public struct Quaternion
     {
         private const float Deg2Rad = MathF.PI / 180f;
 
-        public float x;
-        public float y;
-        public float z;
-        public float w;
+        [DataMember] public float x;
+        [DataMember] public float y;
+        [DataMember] public float z;
+        [DataMember] public float w;
 
         public Quaternion(float x, float y, float z, float w)
         {

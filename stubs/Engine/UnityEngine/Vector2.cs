@@ -1,13 +1,15 @@
 // Engine stand-in's Vector2.
 using System;
 using System.Globalization;
+using System.Runtime.Serialization;
 
 namespace UnityEngine
 {
+    [DataContract]
     public struct Vector2
     {
-        public float x;
-        public float y;
+        [DataMember] public float x;
+        [DataMember] public float y;
 
         public Vector2(float x, float y)
         {

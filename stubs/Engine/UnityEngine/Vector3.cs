@@ -1,14 +1,16 @@
 // Engine stand-in's Vector3.
 using System;
 using System.Globalization;
+using System.Runtime.Serialization;
 
 namespace UnityEngine
 {
+    [DataContract]
     public struct Vector3
     {
-        public float x;
-        public float y;
-        public float z;
+        [DataMember] public float x;
+        [DataMember] public float y;
+        [DataMember] public float z;
 
         public Vector3(float x, float y, float z)
         {

@@ -1,12 +1,14 @@
 // Engine stand-in's Vector4.
+using System.Runtime.Serialization;
 namespace UnityEngine
 {
+    [DataContract]
     public struct Vector4
     {
-        public float x;
-        public float y;
-        public float z;
-        public float w;
+        [DataMember] public float x;
+        [DataMember] public float y;
+        [DataMember] public float z;
+        [DataMember] public float w;
 
         public Vector4(float x, float y, float z, float w)
         {

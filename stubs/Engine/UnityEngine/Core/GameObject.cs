@@ -74,7 +74,8 @@ namespace UnityEngine
                     {
                         return go;
                     }
-                    Transform found = go.transform.Find(name);
+                    // A path starts at a root object.
+                    Transform found = name.StartsWith(go.name + "/") ? go.transform.Find(name.Substring(go.name.Length + 1)) : null;
                     if (found != null && found.gameObject.activeInHierarchy)
                     {
                         return found.gameObject;

@@ -152,6 +152,7 @@ namespace UnityEngine
         internal string methodName;
         internal bool done;
         Func<bool> waiting;
+        internal System.Threading.Tasks.Task pendingTask;
         internal bool atEndOfFrame;
         int yieldFrame;
 
@@ -182,6 +183,7 @@ namespace UnityEngine
         internal void Step()
         {
             waiting = null;
+            pendingTask = null;
             atEndOfFrame = false;
             while (!done)
             {
@@ -241,6 +243,8 @@ namespace UnityEngine
                     waiting = () => custom.keepWaiting;
                     break;
                 case System.Threading.Tasks.Task task:
+                    // A web request: the player loop waits for it before the next frame.
+                    pendingTask = task;
                     waiting = () => !task.IsCompleted;
                     break;
                 default:

@@ -16,9 +16,19 @@ namespace UnityEngine
         static GameObject assetHolder;
         internal static bool loading;
 
-        /// <summary>Runs one frame: Start, Update, coroutines, LateUpdate, end-of-frame coroutines, destroys, a pending scene load.</summary>
+        /// <summary>Runs one frame (the web requests that coroutines wait for answer first): Start, Update, coroutines, LateUpdate, end-of-frame coroutines, destroys, a pending scene load.</summary>
         public static void Step()
         {
+            foreach (Coroutine c in Running().SelectMany(b => b.coroutines).Where(c => c.pendingTask != null).ToList())
+            {
+                try
+                {
+                    c.pendingTask.Wait(TimeSpan.FromSeconds(30));
+                }
+                catch (AggregateException)
+                {
+                }
+            }
             Time.Advance();
             foreach (MonoBehaviour b in Running())
             {

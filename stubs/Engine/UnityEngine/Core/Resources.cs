@@ -14,7 +14,7 @@ namespace UnityEngine
         /// <summary>The folder that holds the game's resources.</summary>
         public static string root = Path.Combine(AppContext.BaseDirectory, "Resources");
 
-        /// <summary>The host registers how a prefab is built; it is built once, out of the scene.</summary>
+        /// <summary>The host registers how a prefab is built (a path, or "folder/*" for all below it); it is built once, out of the scene.</summary>
         public static void AddPrefab(string path, Func<GameObject> build)
         {
             prefabBuilders[path] = build;
@@ -50,7 +50,7 @@ namespace UnityEngine
         static Object Find(string path, Type type)
         {
             string file = File(path);
-            if (type == typeof(GameObject) || type == typeof(Object) && file == null && prefabBuilders.ContainsKey(path))
+            if (type == typeof(GameObject) || type == typeof(Object) && file == null && Builder(path) != null)
             {
                 return Prefab(path);
             }
@@ -84,11 +84,23 @@ namespace UnityEngine
         {
             GameObject prefab = PlayerLoop.Load(() =>
             {
-                GameObject go = prefabBuilders.TryGetValue(path, out Func<GameObject> build) ? build() : new GameObject(Path.GetFileName(path));
+                GameObject go = Builder(path)?.Invoke() ?? new GameObject(Path.GetFileName(path));
+                go.name = Path.GetFileName(path);
                 go.transform.SetParent(PlayerLoop.AssetHolder.transform, false);
                 return go;
             });
             return prefab;
+        }
+
+        /// <summary>The builder registered for the path, else for the longest "folder/*" that holds it.</summary>
+        static Func<GameObject> Builder(string path)
+        {
+            if (prefabBuilders.TryGetValue(path, out Func<GameObject> build))
+            {
+                return build;
+            }
+            return prefabBuilders.Where(p => p.Key.EndsWith("/*") && path.StartsWith(p.Key.Substring(0, p.Key.Length - 1)))
+                .OrderByDescending(p => p.Key.Length).Select(p => p.Value).FirstOrDefault();
         }
 
         static string File(string path)

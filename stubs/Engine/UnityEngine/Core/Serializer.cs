@@ -10,7 +10,15 @@ namespace UnityEngine
     internal static class Serializer
     {
         static readonly Assembly engine = typeof(Object).Assembly;
-        static readonly Dictionary<Type, Type> concrete = new Dictionary<Type, Type>();
+        /// <summary>What the editor holds where a field names an abstract engine type.</summary>
+        static readonly Dictionary<Type, Type> concrete = new Dictionary<Type, Type>
+        {
+            { typeof(Renderer), typeof(MeshRenderer) },
+            { typeof(Collider), typeof(BoxCollider) },
+            { typeof(UI.Graphic), typeof(UI.Image) },
+            { typeof(UI.MaskableGraphic), typeof(UI.Image) },
+            { typeof(TMPro.TMP_Text), typeof(TMPro.TextMeshProUGUI) }
+        };
 
         public static void SetConcreteType(Type abstractType, Type concreteType)
         {
@@ -79,7 +87,12 @@ namespace UnityEngine
             if (typeof(Component).IsAssignableFrom(type))
             {
                 Type made = ConcreteType(type);
-                return made.Assembly != engine || made.IsAbstract ? null : Child(owner, name).gameObject.AddComponent(made);
+                if (made.Assembly != engine || made.IsAbstract)
+                {
+                    return null;
+                }
+                GameObject holder = Child(owner, name).gameObject;
+                return holder.GetComponent(type) ?? holder.AddComponent(made);
             }
             if (type.IsArray)
             {
@@ -104,8 +117,14 @@ namespace UnityEngine
             return null;
         }
 
+        /// <summary>The object of the field's name below the owner, as the editor would have put it there; made if missing.</summary>
         static Transform Child(Component owner, string name)
         {
+            Transform existing = owner.transform.Find(name);
+            if (existing != null)
+            {
+                return existing;
+            }
             GameObject child = new GameObject(name);
             child.transform.SetParent(owner.transform, false);
             return child.transform;

@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Host
+{
+    /// <summary>
+    /// Builds the child objects that the scripts find by path, from data files: Views/&lt;Name&gt;.txt holds one line per
+    /// child, "relative/path Component Component ..." (a path with spaces in quotes); the path "." is the object itself. Words after the components:
+    /// "-Type" adds a component disabled; "inactive" makes the object start inactive, "tag=NAME" tags it, "name=value" sets a field of its components (JSON for the field's type), "click=Type.Method(arg,...)" adds the call that the
+    /// editor would have put on its Button's onClick (on Type.Instance, else the Type above the button or in the scene).
+    /// A line "# ..." is a comment.
+    /// </summary>
+    public static class Views
+    {
+        static readonly string folder = Path.Combine(AppContext.BaseDirectory, "Views");
+        static readonly string[] namespaces = { "", "UnityEngine.", "UnityEngine.UI.", "UnityEngine.EventSystems.", "TMPro." };
+        static readonly Assembly[] assemblies = { typeof(SceneController).Assembly, typeof(GameObject).Assembly };
+        static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
+
+        public static bool Has(string name)
+        {
+            return File.Exists(Path.Combine(folder, name + ".txt"));
+        }
+
+        /// <summary>Builds the view of that name under an object; each game component that it adds gets its own view too.</summary>
+        public static void Build(GameObject root, string name)
+        {
+            foreach (string raw in File.ReadAllLines(Path.Combine(folder, name + ".txt")))
+            {
+                string line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith("#"))
+                {
+                    continue;
+                }
+                // A path with spaces is written in quotes.
+                int end = line.StartsWith("\"") ? line.IndexOf('"', 1) : -1;
+                string[] words = end > 0
+                    ? new[] { line.Substring(1, end - 1) }.Concat(line.Substring(end + 1).Split(' ', StringSplitOptions.RemoveEmptyEntries)).ToArray()
+                    : line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                GameObject go = Child(root, words[0]);
+                foreach (string word in words.Skip(1))
+                {
+                    if (word == "inactive")
+                    {
+                        go.SetActive(false);
+                    }
+                    else if (word.StartsWith("click="))
+                    {
+                        Click(go, word.Substring(6));
+                    }
+                    else if (word.StartsWith("tag="))
+                    {
+                        go.tag = word.Substring(4);
+                    }
+                    else if (word.Contains('='))
+                    {
+                        Set(go, word.Substring(0, word.IndexOf('=')), word.Substring(word.IndexOf('=') + 1));
+                    }
+                    else
+                    {
+                        AddWord(go, word);
+                    }
+                }
+            }
+        }
+
+        /// <summary>A value the editor set on a component of the object: the first component with a field or property of that name.</summary>
+        static void Set(GameObject go, string name, string value)
+        {
+            foreach (Component c in go.GetComponents<Component>())
+            {
+                FieldInfo f = c.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                PropertyInfo p = f == null ? c.GetType().GetProperty(name) : null;
+                Type type = f?.FieldType ?? p?.PropertyType;
+                if (type != null)
+                {
+                    object parsed = type.IsEnum ? Enum.Parse(type, value) : Newtonsoft.Json.JsonConvert.DeserializeObject(type == typeof(string) ? Newtonsoft.Json.JsonConvert.ToString(value) : value, type);
+                    if (f != null)
+                    {
+                        f.SetValue(c, parsed);
+                    }
+                    else
+                    {
+                        p.SetValue(c, parsed);
+                    }
+                    return;
+                }
+            }
+            throw new ArgumentException("No component of " + go.name + " has " + name);
+        }
+
+        /// <summary>A component word: "Type", or "-Type" for a component that the scene or prefab holds disabled.</summary>
+        public static Component AddWord(GameObject go, string word)
+        {
+            Component c = Add(go, Type(word.TrimStart('-')));
+            if (word.StartsWith("-") && c is Behaviour b)
+            {
+                b.enabled = false;
+            }
+            return c;
+        }
+
+        /// <summary>Adds a component unless the object has one of that type; a game component brings its views (its class's and its base classes').</summary>
+        public static Component Add(GameObject go, Type type)
+        {
+            Component c = go.GetComponent(type);
+            if (c != null)
+            {
+                return c;
+            }
+            c = go.AddComponent(type);
+            for (Type t = type; t != null && t.Assembly == assemblies[0]; t = t.BaseType)
+            {
+                if (Has(t.Name))
+                {
+                    Build(go, t.Name);
+                }
+            }
+            return c;
+        }
+
+        /// <summary>The editor's call on a button's onClick: "Type.Method(arg,...)", arguments by the method's parameter types.</summary>
+        static void Click(GameObject go, string call)
+        {
+            int open = call.IndexOf('(');
+            string target = open < 0 ? call : call.Substring(0, open);
+            string[] args = open < 0 ? new string[0] : call.Substring(open + 1).TrimEnd(')').Split(',', StringSplitOptions.RemoveEmptyEntries);
+            Type type = Type(target.Substring(0, target.LastIndexOf('.')));
+            string name = target.Substring(target.LastIndexOf('.') + 1);
+            MethodInfo method = type.GetMethods().First(m => m.Name == name && m.GetParameters().Length >= args.Length
+                && m.GetParameters().Skip(args.Length).All(p => p.IsOptional));
+            object[] values = method.GetParameters().Select((p, i) => i >= args.Length ? p.DefaultValue
+                : args[i] == "null" ? null
+                : p.ParameterType.IsEnum ? Enum.Parse(p.ParameterType, args[i])
+                : Convert.ChangeType(args[i], p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            Button button = go.GetComponent<Button>() ?? go.AddComponent<Button>();
+            button.onClick.AddListener(() =>
+            {
+                try
+                {
+                    method.Invoke(method.IsStatic ? null : Target(type, go), values);
+                }
+                catch (TargetException e)
+                {
+                    Debug.LogException(e);
+                }
+                catch (TargetInvocationException e)
+                {
+                    // As the engine does with a listener that throws: logged, and the click goes on.
+                    Debug.LogException(e.InnerException);
+                }
+            });
+        }
+
+        static object Target(Type type, GameObject go)
+        {
+            object instance = type.GetProperty("Instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null)
+                ?? type.GetField("Instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
+            if (instance is UnityEngine.Object o && o != null)
+            {
+                return instance;
+            }
+            for (Transform t = go.transform; t != null; t = t.parent)
+            {
+                Component c = t.GetComponent(type);
+                if (c != null)
+                {
+                    return c;
+                }
+            }
+            return UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null)
+                .SelectMany(t => t.GetComponentsInChildren<Component>(true)).FirstOrDefault(type.IsInstanceOfType);
+        }
+
+        /// <summary>The object at a path under root; the objects on the way are made as needed.</summary>
+        public static GameObject Child(GameObject root, string path)
+        {
+            Transform current = root.transform;
+            if (path == ".")
+            {
+                return root;
+            }
+            foreach (string part in path.Split('/'))
+            {
+                Transform next = current.Find(part);
+                if (next == null)
+                {
+                    next = new GameObject(part).transform;
+                    next.SetParent(current, false);
+                }
+                current = next;
+            }
+            return current.gameObject;
+        }
+
+        /// <summary>A component type by its name, in the engine's namespaces or the game.</summary>
+        public static Type Type(string name)
+        {
+            if (!types.TryGetValue(name, out Type type))
+            {
+                type = namespaces.SelectMany(ns => assemblies.Select(a => a.GetType(ns + name.Replace('.', '+')))).FirstOrDefault(t => t != null);
+                if (type == null || !typeof(Component).IsAssignableFrom(type))
+                {
+                    throw new ArgumentException("no component type " + name);
+                }
+                types[name] = type;
+            }
+            return type;
+        }
+    }
+}

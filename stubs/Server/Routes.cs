@@ -13,7 +13,7 @@ namespace Server
     /// answer success with the body the client reads. No game rules are computed here: nothing is
     /// charged, produced or fought out.
     /// </summary>
-    public class Routes
+    public partial class Routes
     {
         private delegate JToken Handler(string[] args, JToken body);
 

@@ -951,10 +951,10 @@ public class AllianceWindow : MonoBehaviour
         var alliance = PlayerDataManager.Instance.Alliance;
         var allianceSettings = GameSettingsManager.Instance.GameSettings.allianceSettings;
         var allianceProgression = allianceSettings.allianceProgression;
-        var nextLevel = allianceProgression[alliance.level + 1];
 
         if (alliance.level < allianceProgression.Length - 1)
         {
+            var nextLevel = allianceProgression[alliance.level + 1];
             alliance.level++;
             alliance.treasury -= nextLevel.levelUpCost;                     //temporarily only for ui which is wrong anyway
 

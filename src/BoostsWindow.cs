@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using ExtensionMethods;
 using UnityEngine;
 
 /// <summary>
@@ -41,6 +42,19 @@ public class BoostsWindow : MonoBehaviour
                 active.gameObject.SetActive(IsActive(type));
             }
         }
+    }
+
+    /// <summary>
+    /// Funds the boost of that line: the donation window for boosts.
+    /// </summary>
+    public void BoostClicked(RoomType boostType)
+    {
+        DonationWindow.Instance.Open(LocalizationController.instance.Localize("AllianceBoost_" + Utils.EnumNameToCamelCase(boostType.ToString())), boostType);
+    }
+
+    public void CloseClicked()
+    {
+        AllianceWindow.Instance.Open(true);
     }
 
     /// <summary>

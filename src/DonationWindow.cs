@@ -78,7 +78,7 @@ public class DonationWindow : MonoBehaviour, IPointerDownHandler, ConfirmPremium
 			// cooldown and a donation 600 s ago, 3000 s remain, and the display truncates this to
 			// whole seconds.
 			var cooldownEnd = PlayerDataManager.Instance.LatestAllianceDonation.AddSeconds(GameSettingsManager.Instance.GameSettings.allianceSettings.donationCooldown);
-			var timeToCooldown = cooldownEnd.Subtract(TitanTime.TitanNow());
+			var timeToCooldown = cooldownEnd.Subtract(TitanTime.TitanUtcNow());
 			var onCooldown = timeToCooldown.TotalSeconds > 0;
 			if (onCooldown)
 			{

@@ -159,6 +159,8 @@ public class Properties
         public string coinDonationToAllianceRestWithPremium;
         public string gemDonationToAlliance;
         public string skipDonationCooldownWithGems;
+        public string createAlliance;
+        public string editAlliance;
     }
 
     public class LeagueUrls

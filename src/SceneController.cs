@@ -201,6 +201,10 @@ public class SceneController : MonoBehaviour
         {
             ResourcesPanel.Instance.UpdateResources();
         }
+        if (AllianceButtons.Instance != null)
+        {
+            AllianceButtons.Instance.UpdateButtons();
+        }
         if (MusicManager.Instance != null)
         {
             MusicManager.Instance.SwitchToScene(global::Scene.BUILD);

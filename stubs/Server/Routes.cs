@@ -84,6 +84,8 @@ namespace Server
             handlers["client/alliance/coinDonationToAllianceRestWithPremium"] = (a, b) => Donate();
             handlers["client/alliance/gemDonationToAlliance"] = (a, b) => Ok();
             handlers["client/alliance/skipDonationCooldownWithGems"] = (a, b) => SkipDonationCooldown();
+            handlers["client/alliance/createAlliance"] = (a, b) => CreateAlliance(b);
+            handlers["client/alliance/editAlliance"] = (a, b) => EditAlliance(b);
 
             handlers["client/league/getLeagueData"] = (a, b) => docs.Get("league");
             handlers["client/league/claimLeagueRewards"] = (a, b) => ClaimLeagueRewards();

@@ -132,29 +132,41 @@ namespace Host
             string[] args = open < 0 ? new string[0] : call.Substring(open + 1).TrimEnd(')').Split(',', StringSplitOptions.RemoveEmptyEntries);
             Type type = Type(target.Substring(0, target.LastIndexOf('.')));
             string name = target.Substring(target.LastIndexOf('.') + 1);
+            Toggle toggle = go.GetComponent<Toggle>();
             MethodInfo method = type.GetMethods().First(m => m.Name == name && m.GetParameters().Length >= args.Length
-                && m.GetParameters().Skip(args.Length).All(p => p.IsOptional));
+                && m.GetParameters().Skip(args.Length).All(p => p.IsOptional)
+                || m.Name == name && toggle != null && args.Length == 0 && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == typeof(bool));
             object[] values = method.GetParameters().Select((p, i) => i >= args.Length ? p.DefaultValue
                 : args[i] == "null" ? null
                 : p.ParameterType.IsEnum ? Enum.Parse(p.ParameterType, args[i])
                 : Convert.ChangeType(args[i], p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            Button button = go.GetComponent<Button>() ?? go.AddComponent<Button>();
-            button.onClick.AddListener(() =>
+            if (toggle != null && args.Length == 0 && method.GetParameters().Length == 1 && method.GetParameters()[0].ParameterType == typeof(bool))
             {
-                try
-                {
-                    method.Invoke(method.IsStatic ? null : Target(type, go), values);
-                }
-                catch (TargetException e)
-                {
-                    Debug.LogException(e);
-                }
-                catch (TargetInvocationException e)
-                {
-                    // As the engine does with a listener that throws: logged, and the click goes on.
-                    Debug.LogException(e.InnerException);
-                }
-            });
+                // A toggle's onValueChanged with the editor's dynamic bool: the method gets the new value. A toggle
+                // under a ToggleGroup belongs to it.
+                toggle.group = toggle.transform.parent?.GetComponent<ToggleGroup>();
+                toggle.onValueChanged.AddListener(on => Invoke(method, type, go, new object[] { on }));
+                return;
+            }
+            Button button = go.GetComponent<Button>() ?? go.AddComponent<Button>();
+            button.onClick.AddListener(() => Invoke(method, type, go, values));
+        }
+
+        static void Invoke(MethodInfo method, Type type, GameObject go, object[] values)
+        {
+            try
+            {
+                method.Invoke(method.IsStatic ? null : Target(type, go), values);
+            }
+            catch (TargetException e)
+            {
+                Debug.LogException(e);
+            }
+            catch (TargetInvocationException e)
+            {
+                // As the engine does with a listener that throws: logged, and the click goes on.
+                Debug.LogException(e.InnerException);
+            }
         }
 
         static object Target(Type type, GameObject go)

@@ -194,6 +194,11 @@ public class BuildShip : MonoBehaviour
     /// </summary>
     public void UpdateCrewheroes()
     {
+        // Before Init has made the crew's pathfinder there is no crew to refresh.
+        if (crewPathfinder == null)
+        {
+            return;
+        }
         DestroyAllCrewHeroes();
 
         for (int i = 0; i < Ship.GetActiveHeroes().Count; i++)

@@ -448,6 +448,7 @@ public class Hero
         Analytics.HeroEvolution(GetHeroType().heroTypeId, data.currentStars, GetEvolutionCost());
         
         data.currentStars++;
+        ResetPower();
     }
 
     /// <summary>

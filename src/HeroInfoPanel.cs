@@ -636,13 +636,18 @@ public class HeroInfoPanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumL
                                  (hero.GetLevel(0) - 1) * GameSettingsManager.Instance.GameSettings.heroSettings.heroSellLevelMultiplicative);
 
             // Only heroes with more than two max stars return evolution badges. The previous-star
-            // material index needs a current star level of at least 1.
+            // material index needs a current star level of at least 1; at max stars there is no
+            // next step, so its last cost stands in.
             if (hero.GetHeroType().maxStars > 2)
             {
-                var firstMaterial = hero.GetHeroType().evolutionMaterial[hero.GetCurrentStarLevel()];
+                var firstMaterial = hero.GetHeroType().evolutionMaterial[Math.Min(hero.GetCurrentStarLevel(), hero.GetHeroType().evolutionMaterial.Length - 1)];
                 foreach (var display in firstMaterial.GetDisplays())
                 {
-                    reward.SetFieldAmount(display.fieldName, GameSettingsManager.Instance.GameSettings.heroSettings.heroSellBadgeBaseAmount);
+                    // Added, not set, so materials that share a field with the coins or with each
+                    // other add up.
+                    var badges = new CurrencyBag();
+                    badges.SetFieldAmount(display.fieldName, GameSettingsManager.Instance.GameSettings.heroSettings.heroSellBadgeBaseAmount);
+                    reward.Add(badges);
                 }
 
                 var secondMaterial = hero.GetHeroType().evolutionMaterial[hero.GetCurrentStarLevel() - 1];
@@ -650,9 +655,11 @@ public class HeroInfoPanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumL
                 {
                     // Example: base amount 5, display amount 10, heroSellBadgeFactor 0.5 gives 5 +
                     // 5 = 10. The product is truncated before adding.
-                    reward.SetFieldAmount(display.fieldName,
+                    var badges = new CurrencyBag();
+                    badges.SetFieldAmount(display.fieldName,
                         GameSettingsManager.Instance.GameSettings.heroSettings.heroSellBadgeBaseAmount + 
                         (int)(display.amount * GameSettingsManager.Instance.GameSettings.heroSettings.starProgression[hero.GetHeroType().maxStars].heroSellBadgeFactor));
+                    reward.Add(badges);
                 }
             }
         }
@@ -1086,6 +1093,7 @@ public class HeroInfoPanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumL
         Hero.HeroData newData = Newtonsoft.Json.JsonConvert.DeserializeObject<Hero.HeroData>(www.answer.text);
 
         fusedHero.data = newData;
+        fusedHero.UpdateTraitLevels();
         fusedHero.ResetPower();
 
         SetupCommon();

@@ -98,7 +98,7 @@ public class HeroSelectionLine : MonoBehaviour, ConfirmPremiumPanel.IConfirmPrem
 					notSelectableErrorLocaKey = "HeroSelection_HeroIsFusing";
 				} else if (hero.RequiredForMininumTeam(HeroInfoPanel.Instance.SelectedHeroes)) {
 					notSelectableErrorLocaKey = "HeroSelection_HeroRequiredForMinimumTeam";
-				} else if (Instance.activeHero.GetLevel(HeroInfoPanel.Instance.GetFusionXp()) > Instance.activeHero.GetMaxLevel(0)) {
+				} else if (Instance.activeHero.GetLevel(HeroInfoPanel.Instance.GetFusionXp()) >= Instance.activeHero.GetMaxLevel(0)) {
 					notSelectableErrorLocaKey = "HeroSelection_HeroAlreadyMaxLevel";
 				} else if (!Instance.activeHero.CanUpgradeTrait(HeroInfoPanel.Instance.GetFusionTraitLevels())) {
 					notSelectableErrorLocaKey = "HeroSelection_HeroAlreadyMaxTraitLevels";
@@ -442,6 +442,8 @@ public class HeroSelectionLine : MonoBehaviour, ConfirmPremiumPanel.IConfirmPrem
 					// and inventory share one instance per hero.
 					hero = activeHero;
 					hero.data = heroData;
+					hero.UpdateTraitLevels();
+					hero.ResetPower();
 					break;
 				}
 			}

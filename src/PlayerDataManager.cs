@@ -170,6 +170,10 @@ public class PlayerDataManager : MonoBehaviour
             return false;
         }
         CurrencyBag.Remove(payment);
+        if (ResourcesPanel.Instance != null)
+        {
+            ResourcesPanel.Instance.UpdateResources();
+        }
         return true;
     }
 
@@ -179,6 +183,10 @@ public class PlayerDataManager : MonoBehaviour
     public void WinResourcesLocal(CurrencyBag winnings, CurrencySource source, bool flag = false)
     {
         CurrencyBag.Add(winnings);
+        if (ResourcesPanel.Instance != null)
+        {
+            ResourcesPanel.Instance.UpdateResources();
+        }
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System.Collections;
 using TMPro;
 using UnityEngine;
 
@@ -21,21 +22,66 @@ public class MiscButtons : MonoBehaviour
     }
 
     /// <summary>
-    /// The league button shows for a player in a league; its badge while the league was not joined
-    /// yet.
+    /// Once the base shows after the start-up, a league that was not joined yet (an invitation or
+    /// a new season) shows its result window.
+    /// </summary>
+    private IEnumerator Start()
+    {
+        while (!SceneController.Instance.Loaded || SceneController.Instance.LoadingScene)
+        {
+            yield return null;
+        }
+        UpdateButtons();
+        if (leagueNotification.activeSelf && LeagueInfoOnLoginWindow.Instance != null)
+        {
+            LeagueInfoOnLoginWindow.Instance.Open();
+        }
+    }
+
+    /// <summary>
+    /// The league button shows for a player in a league whose bridge has the level the league
+    /// asks for; its badge while the league was not joined yet. The social badge counts the
+    /// friends who can help with the running upgrade.
     /// </summary>
     public void UpdateButtons()
     {
         League league = PlayerDataManager.Instance.League;
-        leagueButton.SetActive(league != null);
-        leagueNotification.SetActive(league != null && !league.joined);
+        Ship ship = SceneController.Instance.PlayerShip;
+        bool bridgeReady = ship != null && ship.Loaded && ship.Bridge != null
+            && ship.Bridge.data.upgradeLevel >= GameSettingsManager.Instance.GameSettings.leagueSettings.bridgeLevelRequired;
+        leagueButton.SetActive(league != null && bridgeReady);
+        leagueNotification.SetActive(league != null && bridgeReady && !league.joined);
+
+        FacebookManager.Instance.GetFriendsListWithInstalledApp(friends =>
+        {
+            int count = 0;
+            foreach (FacebookFriend friend in friends)
+            {
+                if (friend.buildTimeReductionAvailableAt.ToUniversalTime() <= TitanTime.TitanUtcNow())
+                {
+                    count++;
+                }
+            }
+            socialWindowNotificationCount.text = count.ToString();
+            socialWindowNotificationCount.transform.parent.gameObject.SetActive(count > 0);
+        });
     }
 
     /// <summary>
-    /// Opens the rankings, asking to log in to the social network first.
+    /// The social button: opens the rankings.
+    /// </summary>
+    public void OpenRankingWindow()
+    {
+        CommonUi.Instance.SwitchOverlay(SocialWindow.Instance.gameObject);
+        SocialWindow.Instance.Open();
+    }
+
+    /// <summary>
+    /// Opens the rankings on the friends tab, asking to log in to the social network first.
     /// </summary>
     public void OpenRankingWindowWithFbLogin()
     {
+        CommonUi.Instance.SwitchOverlay(SocialWindow.Instance.gameObject);
         SocialWindow.Instance.OpenWithSocialLogin();
     }
 }

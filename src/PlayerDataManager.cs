@@ -179,6 +179,10 @@ public class PlayerDataManager : MonoBehaviour
     public void WinResourcesLocal(CurrencyBag winnings, CurrencySource source, bool flag = false)
     {
         CurrencyBag.Add(winnings);
+        if (ResourcesPanel.Instance != null)
+        {
+            ResourcesPanel.Instance.UpdateResources();
+        }
     }
 
     /// <summary>

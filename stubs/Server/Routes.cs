@@ -831,6 +831,7 @@ namespace Server
             league["previousLeagueRank"] = 0;
             league["previousLeagueLevel"] = 0;
             league["previousLeagueHighScore"] = false;
+            league["joined"] = true;
             docs.Save("league");
             return league;
         }

@@ -26,8 +26,8 @@ namespace UnityEngine.EventSystems
         }
 
         // Nothing is drawn, so a hit is an active raycast target Graphic whose rect holds the
-        // pointer (a screen space canvas: world corners are screen pixels). What is drawn last is
-        // on top and comes first.
+        // pointer (a screen space canvas: world corners are screen pixels; a world space canvas:
+        // corners seen by its camera). What is drawn last is on top and comes first.
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
@@ -41,8 +41,21 @@ namespace UnityEngine.EventSystems
                     continue;
                 }
                 graphic.rectTransform.GetWorldCorners(corners);
+                Canvas canvas = graphic.GetComponentInParent<Canvas>();
+                Camera camera = canvas == null || canvas.renderMode != RenderMode.WorldSpace ? null : canvas.worldCamera ?? Camera.main;
+                if (camera != null)
+                {
+                    for (int i = 0; i < 4; i++)
+                    {
+                        corners[i] = camera.WorldToScreenPoint(corners[i]);
+                    }
+                    if (corners.Any(c => c.z <= 0))
+                    {
+                        continue;
+                    }
+                }
                 Vector2 p = eventData.position;
-                if (p.x >= corners[0].x && p.x <= corners[2].x && p.y >= corners[0].y && p.y <= corners[2].y)
+                if (p.x >= corners.Min(c => c.x) && p.x <= corners.Max(c => c.x) && p.y >= corners.Min(c => c.y) && p.y <= corners.Max(c => c.y))
                 {
                     hits.Add((DrawOrder(graphic.transform, roots), graphic.gameObject));
                 }

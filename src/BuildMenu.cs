@@ -298,7 +298,7 @@ public class BuildMenu : MonoBehaviour, BuildConfirmReceiver
                 // listener's true makes BuildRoom convert the rest to premium.
                 BuildUi.Instance.ShowConfirmPremiumPanel(LocalizationController.instance.Localize("ConfirmPremium_FinishOtherUpgradeTitle"),
                     string.Format(LocalizationController.instance.Localize("ConfirmPremium_FinishOtherUpgradeAndBuyMissingResourcesMessage"), runningBuildRoom.data.roomType.GetLocalizedName()),
-                    GameSettingsManager.Instance.ConvertSecondsToPremium(remainingBuildtime, passedBuildTime) + missingResourcesAsPremium.gems,
+                    GameSettingsManager.Instance.ConvertSecondsToPremium(remainingBuildtime, passedBuildTime, true) + missingResourcesAsPremium.gems,
                     null, new FinishOtherUpgradePremiumListener(runningBuildRoom, type, true),
             CurrencySink.FORCEFINISH_UPGRADE);
             }
@@ -320,7 +320,7 @@ public class BuildMenu : MonoBehaviour, BuildConfirmReceiver
             int remainingBuildtime = runningProp.upgradeValues[runningBuildRoom.data.upgradeLevel + 1].upgradeTime;
             TimeSpan passedTime = TitanTime.TitanUtcNow().Subtract(runningBuildRoom.data.upgradeDate);
             int passedBuildTime = (int)(passedTime.TotalMilliseconds / 1000) + runningBuildRoom.data.speedupInSeconds;
-            int remainingTimeAsPremium = GameSettingsManager.Instance.ConvertSecondsToPremium(remainingBuildtime, passedBuildTime);
+            int remainingTimeAsPremium = GameSettingsManager.Instance.ConvertSecondsToPremium(remainingBuildtime, passedBuildTime, true);
             // The running upgrade is charged only if time remains.
             if (remainingTimeAsPremium > 0)
             {
@@ -435,6 +435,7 @@ public class BuildMenu : MonoBehaviour, BuildConfirmReceiver
             if (remaining[key] > 0)
             {
                 current.transform.Find("Text").GetComponent<TextMeshProUGUI>().text = remaining[key].ToString();
+                current.SetActive(true);
                 if (!totalRemainingPerCategory.ContainsKey(key.GetCategory()))
                 {
                     totalRemainingPerCategory.Add(key.GetCategory(), 0);

@@ -2074,9 +2074,9 @@ public class Ship : MonoBehaviour
 
         IntVector2 roomSize = room.data.roomType.Size();
 
-        for (int x = Mathf.RoundToInt(shipPos.x - gridWidth / 2); x < shipPos.x + gridWidth / 2 - roomSize.x; x++)
+        for (int x = Mathf.RoundToInt(shipPos.x - gridWidth / 2); x <= shipPos.x + gridWidth / 2 - roomSize.x; x++)
         {
-            for (int y = Mathf.RoundToInt(shipPos.y - gridHeight / 2); y < shipPos.y + gridHeight / 2 - roomSize.y; y++)
+            for (int y = Mathf.RoundToInt(shipPos.z - gridHeight / 2); y <= shipPos.z + gridHeight / 2 - roomSize.y; y++)
             {
                 room.transform.position = new Vector3(x, roomPositionY, y);
                 room.UpdateGridPosition();

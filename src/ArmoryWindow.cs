@@ -222,7 +222,7 @@ public class ArmoryWindow : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumLi
             researchLevel = SceneController.Instance.PlayerShip.ShipController.ShipData.ArmoryUpgrades[research];
         }
         
-        if (researchLevel >= researchData[research].Length)
+        if (researchLevel >= researchData[research].Length - 1)
         {
             detailsUpgradePossible.SetActive(false);
             detailsUpgradeImpossible.SetActive(true);

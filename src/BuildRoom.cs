@@ -485,7 +485,7 @@ public class BuildRoom : TimedScript
             {
                 // Research ends at its start date plus its duration in seconds; nothing happens
                 // until that moment has passed.
-                DateTime researchFinishDate = PlayerDataManager.Instance.CurrentResearchStartDate
+                DateTime researchFinishDate = PlayerDataManager.Instance.CurrentResearchStartDate.ToUniversalTime()
                                                    + TimeSpan.FromSeconds(PlayerDataManager.Instance.CurrentResearchTime);
                 if (researchFinishDate > TitanTime.TitanUtcNow())
                 {

@@ -153,7 +153,7 @@ public class EditRoomPanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumL
 				GetFinishCost(), 
 				null,
 				this, 
-				CurrencySink.FORCEFINISH_REBUILD);
+				CurrencySink.FORCEFINISH_RESEARCH);
 		return;
 		}
 

@@ -391,14 +391,54 @@ public class PlayerDataManager : MonoBehaviour
         throw new NotImplementedException();
     }
 
+    /// <summary>
+    /// Finishes the running research at once (its gems are paid by the caller) and tells the
+    /// server; a refusal resyncs the player and reloads the ship.
+    /// </summary>
     public void FinishResearchServer()
     {
-        throw new NotImplementedException();
+        if (CurrentResearchType == null)
+        {
+            return;
+        }
+        string research = CurrentResearchType.Value.ToString().EnumNameToCamelCaseStartingLower();
+        FinishResearchLocal();
+        StartCoroutine(ResearchRequest(string.Format(Properties.instance.urls.client.research.finishResearchPremium, research)));
     }
 
+    /// <summary>
+    /// Stops the running research and gives back what starting it cost.
+    /// </summary>
     public void CancelResearch()
     {
-        throw new NotImplementedException();
+        if (CurrentResearchType == null)
+        {
+            return;
+        }
+        string research = CurrentResearchType.Value.ToString().EnumNameToCamelCaseStartingLower();
+        if (currentResearchCost != null)
+        {
+            CurrencyBag.Add(currentResearchCost);
+        }
+        CurrentResearchType = null;
+        currentResearchCost = null;
+        if (ResourcesPanel.Instance != null)
+        {
+            ResourcesPanel.Instance.UpdateResources();
+        }
+        NotificationManager.Instance.CancelNotification(NotificationType.RESEARCH_FINISHED);
+        StartCoroutine(ResearchRequest(string.Format(Properties.instance.urls.client.research.cancelResearch, research)));
+    }
+
+    private IEnumerator ResearchRequest(string url)
+    {
+        TitanWWW www = new TitanWWW(url);
+        yield return CommunicationUtils.Instance.WaitForRequest(www);
+        if (!www.answer.isSuccess)
+        {
+            StartCoroutine(SyncWithServer());
+            SceneController.Instance.StartCoroutine(SceneController.Instance.PlayerShip.LoadNetwork());
+        }
     }
 
     public void SetTutorialStage(TutorialController.TutorialState tutorialState)

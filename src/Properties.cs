@@ -125,6 +125,8 @@ public class Properties
         public string startResearch;
         public string startResearchInstantPremium;
         public string startResearchRestWithPremium;
+        public string finishResearchPremium;
+        public string cancelResearch;
     }
 
     public class HeroUrls

@@ -33,7 +33,7 @@ namespace Server
             handlers["client/getShip"] = (a, b) => ShipAnswer();
             handlers["client/getOtherShip"] = (a, b) => OtherShip(Arg(a, 0));
             handlers["client/collectCargo"] = (a, b) => Totals(null);
-            handlers["client/fuseModuleParts"] = (a, b) => Ok();
+            handlers["client/fuseModuleParts"] = (a, b) => FuseModuleParts(Arg(a, 0), Arg(a, 1));
             handlers["client/getSpecialOffersForShop"] = (a, b) => docs.Get("offers");
             handlers["client/toplistGlobal"] = (a, b) => TopList();
             handlers["client/toplistAlliances"] = (a, b) => new JArray(docs.Array("alliances").OrderByDescending(x => (int?)x["rankingPoints"] ?? 0));
@@ -50,12 +50,14 @@ namespace Server
             handlers["client/rooms/cancelBuild"] = (a, b) => CancelBuild(Arg(a, 0));
             handlers["client/rooms/cancelUpgrade"] = (a, b) => CancelUpgrade(Arg(a, 0));
             handlers["client/rooms/collectResources"] = (a, b) => Totals(0);
-            handlers["client/rooms/applyStardust"] = (a, b) => RoomExists(Arg(a, 0));
-            handlers["client/rooms/applyStardustWithGems"] = (a, b) => RoomExists(Arg(a, 0));
+            handlers["client/rooms/applyStardust"] = (a, b) => ApplyStardust(Arg(a, 0));
+            handlers["client/rooms/applyStardustWithGems"] = (a, b) => ApplyStardust(Arg(a, 0));
 
             handlers["client/research/startResearch"] = (a, b) => StartResearch(Arg(a, 0));
             handlers["client/research/startResearchRestWithPremium"] = (a, b) => StartResearch(Arg(a, 0));
             handlers["client/research/startResearchInstantPremium"] = (a, b) => FinishResearchNow(Arg(a, 0));
+            handlers["client/research/finishResearchPremium"] = (a, b) => FinishResearchNow(Arg(a, 0));
+            handlers["client/research/cancelResearch"] = (a, b) => CancelResearch();
 
             handlers["client/heroes/getHeroInventory"] = (a, b) => docs.Get("heroes");
             handlers["client/heroes/addInventorySlots"] = (a, b) => AddInventorySlots();

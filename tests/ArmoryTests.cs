@@ -72,5 +72,21 @@ namespace Tests
             Assert.Equal(coins, PlayerDataManager.Instance.Coins);
             Assert.Equal(3, Level(ArmoryResearchType.MEGASHIELDS));
         }
+
+        [Fact]
+        public void PartsAreFusedOnlyFromEnoughOfTheLevelBelow()
+        {
+            Game game = new Game();
+            Select(RoomType.TECH_LAB);
+            EditRoomPanel.Instance.TechLabClicked();
+            EditRoomPanel.Instance.TechLabWindowInstance.PartsButtonClicked();
+            EditRoomPanel.Instance.TechLabWindowInstance.FuseClicked(ModulePartType.ALLOY, 1);
+            EditRoomPanel.Instance.TechLabWindowInstance.FuseClicked(ModulePartType.CIRCUIT, 1);
+            game.Run("wait 1");
+            Assert.Equal(0, PlayerDataManager.Instance.CurrencyBag.GetPartCount(ModulePartType.ALLOY, 1));
+            Assert.Equal(1, (int)game.Document("player")["CurrencyBag"]["alloy2"]);
+            Assert.Equal(2, PlayerDataManager.Instance.CurrencyBag.GetPartCount(ModulePartType.CIRCUIT, 1));
+            Assert.Contains(string.Format(LocalizationController.instance.Localize("TechLab_NeedPartsToFuse"), 3), game.Run("show MessageSystem"));
+        }
     }
 }

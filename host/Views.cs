@@ -124,37 +124,69 @@ namespace Host
             return c;
         }
 
-        /// <summary>The editor's call on a button's onClick: "Type.Method(arg,...)", arguments by the method's parameter types.</summary>
+        /// <summary>
+        /// The editor's call on a button's onClick: "Type.Method(arg,...)", arguments by the method's parameter types. It is
+        /// kept on the object (EditorClick), so that a clone of a prefab calls it too, on its own target.
+        /// </summary>
         static void Click(GameObject go, string call)
         {
-            int open = call.IndexOf('(');
-            string target = open < 0 ? call : call.Substring(0, open);
-            string[] args = open < 0 ? new string[0] : call.Substring(open + 1).TrimEnd(')').Split(',', StringSplitOptions.RemoveEmptyEntries);
-            Type type = Type(target.Substring(0, target.LastIndexOf('.')));
-            string name = target.Substring(target.LastIndexOf('.') + 1);
-            MethodInfo method = type.GetMethods().First(m => m.Name == name && m.GetParameters().Length >= args.Length
-                && m.GetParameters().Skip(args.Length).All(p => p.IsOptional));
-            object[] values = method.GetParameters().Select((p, i) => i >= args.Length ? p.DefaultValue
-                : args[i] == "null" ? null
-                : p.ParameterType.IsEnum ? Enum.Parse(p.ParameterType, args[i])
-                : Convert.ChangeType(args[i], p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            Button button = go.GetComponent<Button>() ?? go.AddComponent<Button>();
-            button.onClick.AddListener(() =>
+            if (go.GetComponent<Button>() == null)
             {
-                try
+                go.AddComponent<Button>();
+            }
+            go.AddComponent<EditorClick>().Set(call);
+        }
+
+        /// <summary>An editor-set onClick call of the object's Button, copied with the object as the engine copies it.</summary>
+        public class EditorClick : MonoBehaviour
+        {
+            public string call;
+
+            void Awake()
+            {
+                if (!string.IsNullOrEmpty(call))
                 {
-                    method.Invoke(method.IsStatic ? null : Target(type, go), values);
+                    Listen();
                 }
-                catch (TargetException e)
+            }
+
+            public void Set(string editorCall)
+            {
+                call = editorCall;
+                Listen();
+            }
+
+            void Listen()
+            {
+                int open = call.IndexOf('(');
+                string target = open < 0 ? call : call.Substring(0, open);
+                string[] args = open < 0 ? new string[0] : call.Substring(open + 1).TrimEnd(')').Split(',', StringSplitOptions.RemoveEmptyEntries);
+                Type type = Type(target.Substring(0, target.LastIndexOf('.')));
+                string name = target.Substring(target.LastIndexOf('.') + 1);
+                MethodInfo method = type.GetMethods().First(m => m.Name == name && m.GetParameters().Length >= args.Length
+                    && m.GetParameters().Skip(args.Length).All(p => p.IsOptional));
+                object[] values = method.GetParameters().Select((p, i) => i >= args.Length ? p.DefaultValue
+                    : args[i] == "null" ? null
+                    : p.ParameterType.IsEnum ? Enum.Parse(p.ParameterType, args[i])
+                    : Convert.ChangeType(args[i], p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                GameObject go = gameObject;
+                GetComponent<Button>().onClick.AddListener(() =>
                 {
-                    Debug.LogException(e);
-                }
-                catch (TargetInvocationException e)
-                {
-                    // As the engine does with a listener that throws: logged, and the click goes on.
-                    Debug.LogException(e.InnerException);
-                }
-            });
+                    try
+                    {
+                        method.Invoke(method.IsStatic ? null : Target(type, go), values);
+                    }
+                    catch (TargetException e)
+                    {
+                        Debug.LogException(e);
+                    }
+                    catch (TargetInvocationException e)
+                    {
+                        // As the engine does with a listener that throws: logged, and the click goes on.
+                        Debug.LogException(e.InnerException);
+                    }
+                });
+            }
         }
 
         static object Target(Type type, GameObject go)

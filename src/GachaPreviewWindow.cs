@@ -195,6 +195,7 @@ public class GachaPreviewWindow : MonoBehaviour, ConfirmPremiumPanel.IConfirmPre
 			// the multi button is disabled.
 			multiButton.SetInteractable(false);
 			singleCostText.text = GameSettingsManager.Instance.GameSettings.gacha.gacha4StarCost.ToString();
+			singleCostIcon.overrideSprite = new CurrencyBag { gachaShard4 = 1 }.GetDisplays()[0].icon;
 			guaranteedText.gameObject.SetActive(false);
 			singlePaymentType = GachaUi.GachaPayment.SHARDS;
 			break;
@@ -204,6 +205,7 @@ public class GachaPreviewWindow : MonoBehaviour, ConfirmPremiumPanel.IConfirmPre
 			singleButton.SetInteractable(true);
 			multiButton.SetInteractable(false);
 			singleCostText.text = GameSettingsManager.Instance.GameSettings.gacha.gacha5StarCost.ToString();
+			singleCostIcon.overrideSprite = new CurrencyBag { gachaShard5 = 1 }.GetDisplays()[0].icon;
 			guaranteedText.gameObject.SetActive(false);
 			singlePaymentType = GachaUi.GachaPayment.SHARDS;
 			break;

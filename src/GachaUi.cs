@@ -1,5 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -39,6 +43,26 @@ public class GachaUi : MonoBehaviour
     /// </summary>
     public Sprite[] backgrounds;
 
+    /// <summary>
+    /// The card that reveals each reward of a draw in "RewardRecap/Cards".
+    /// </summary>
+    public GachaRewardPreviewCard rewardCardPrefab;
+
+    /// <summary>
+    /// The build view's buttons, hidden while the gacha view is shown.
+    /// </summary>
+    private static readonly string[] baseButtons = { "MapButton", "CommanderButton", "BuildButton", "GachaButton" };
+
+    private GameObject rewardRecap;
+
+    private Transform rewardCards;
+
+    private GachaType lastType;
+
+    private bool lastMultiple;
+
+    private bool revealing;
+
     public GachaSelection GachaSelectionInstance { get; private set; }
 
     public GachaPreviewWindow GachaPreviewInstance { get; private set; }
@@ -58,6 +82,17 @@ public class GachaUi : MonoBehaviour
     /// </summary>
     public void Init()
     {
+        rewardRecap = transform.Find("RewardRecap").gameObject;
+        rewardCards = transform.Find("RewardRecap/Cards");
+        rewardRecap.transform.Find("Title").GetComponent<TextMeshProUGUI>().text = LocalizationController.instance.Localize("Gacha_RewardRecapTitle");
+        rewardRecap.transform.Find("OkButton/Text").GetComponent<TextMeshProUGUI>().text = LocalizationController.instance.Localize("Gacha_RewardRecapOk");
+        rewardRecap.SetActive(false);
+        gameObject.SetActive(false);
+        if (HeroTypes == null)
+        {
+            SceneController.Instance.StartCoroutine(LoadHeroTypes());
+        }
+
         GachaSelectionInstance = Instantiate(gachaSelectionPrefab);
         GachaSelectionInstance.gameObject.SetActive(false);
         GachaSelectionInstance.Init();
@@ -67,6 +102,102 @@ public class GachaUi : MonoBehaviour
         GachaPreviewInstance.gameObject.SetActive(false);
         GachaPreviewInstance.Init();
         CommonUi.Instance.AddOverlay(GachaPreviewInstance.gameObject);
+    }
+
+    /// <summary>
+    /// The hero catalog comes with the hero inventory; a failed load is retried after a second.
+    /// </summary>
+    private IEnumerator LoadHeroTypes()
+    {
+        while (HeroTypes == null)
+        {
+            TitanWWW request = new TitanWWW(Properties.instance.urls.client.heroes.getHeroInventory, null, false, false, string.Empty);
+            yield return CommunicationUtils.Instance.WaitForRequest(request, false);
+            if (request.answer.isSuccess)
+            {
+                HeroSelectionLine.AllHeroes answer = JsonConvert.DeserializeObject<HeroSelectionLine.AllHeroes>(request.answer.text);
+                HeroTypes = answer.heroTypes.ToDictionary(t => t.heroTypeId);
+            }
+            else
+            {
+                Debug.LogWarning("failed to load the hero types: " + request.answer.error);
+                yield return new WaitForSeconds(1f);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Shows the gacha view (SceneController.SwitchToGachaScene): the selection of the draws over
+    /// the background of the normal draw.
+    /// </summary>
+    public void Show()
+    {
+        gameObject.SetActive(true);
+        SetBaseButtonsActive(false);
+        BuildUi.Instance.WorldInput.enabled = false;
+        rewardRecap.SetActive(false);
+        SetBackground(GachaType.NORMAL);
+        UpdateCurrencies();
+        CommonUi.Instance.SwitchOverlay(GachaSelectionInstance.gameObject);
+    }
+
+    /// <summary>
+    /// The home button: back to the build view.
+    /// </summary>
+    public void HomeClicked()
+    {
+        CommonUi.Instance.CloseAllOverlays();
+        rewardRecap.SetActive(false);
+        gameObject.SetActive(false);
+        SetBaseButtonsActive(true);
+        SceneController.Instance.SwitchToBuildScene();
+    }
+
+    private void SetBaseButtonsActive(bool active)
+    {
+        foreach (string button in baseButtons)
+        {
+            BuildUi.Instance.transform.Find(button).gameObject.SetActive(active);
+        }
+    }
+
+    /// <summary>
+    /// The prices, the free rolls and the shard progress of the selection after a change of the
+    /// player's currencies.
+    /// </summary>
+    public void UpdateCurrencies()
+    {
+        GachaSelectionInstance.UpdateCurrencies();
+        GachaSelectionInstance.TriggerAtInterval();
+        if (ResourcesPanel.Instance != null)
+        {
+            ResourcesPanel.Instance.UpdateResources();
+        }
+    }
+
+    /// <summary>
+    /// The recap's OK: the recap closes over the preview; a reveal still running ends at once.
+    /// </summary>
+    public void RewardRecapOkClicked()
+    {
+        FinishReveal();
+        rewardRecap.SetActive(false);
+    }
+
+    /// <summary>
+    /// The recap's draw-again: the same draw once more, paid as the preview says.
+    /// </summary>
+    public void RewardRecapAgainClicked()
+    {
+        RewardRecapOkClicked();
+        if (lastMultiple)
+        {
+            GachaPreviewInstance.MultiClicked();
+        }
+        else
+        {
+            GachaPreviewInstance.SingleClicked();
+        }
     }
 
     public Hero.HeroType GetHeroType(string heroTypeId)
@@ -147,6 +278,139 @@ public class GachaUi : MonoBehaviour
     /// </summary>
     public void Gacha(GachaType type, GachaPayment payment, bool multiple = false)
     {
-        throw new NotImplementedException();
+        bool special = (FusionTutorial.Instance != null && FusionTutorial.Instance.useSpecialGachaCall)
+            || (EvolutionTutorial.Instance != null && EvolutionTutorial.Instance.useSpecialGachaCall);
+        CurrencyBag cost = special ? new CurrencyBag() : GetGachaCost(type, payment, multiple);
+        if (!PlayerDataManager.Instance.PayLocal(cost, CurrencySink.GACHA_PURCHASE))
+        {
+            // Nothing is drawn; the preview comes back once its button has closed it.
+            MessageSystem.Instance.Message(LocalizationController.instance.Localize(cost.gems > 0 ? "MsgSystem_Gacha_NotEnoughGems" : "MsgSystem_Gacha_NotEnoughCurrency"));
+            SceneController.Instance.StartCoroutine(ShowPreviewAgain(type, true));
+            return;
+        }
+        lastType = type;
+        lastMultiple = multiple;
+        UpdateCurrencies();
+        SceneController.Instance.StartCoroutine(GachaRoutine(type, payment, multiple, special, cost));
+    }
+
+    private class GachaAnswer
+    {
+        public Loot loot;
+        public DateTime NextFreeNormalGachaRoll;
+        public DateTime NextFreePremiumGachaRoll;
+    }
+
+    /// <summary>
+    /// The draw on the server; the heroes won join the inventory and each reward is revealed on
+    /// its card. A failed draw gives the payment back.
+    /// </summary>
+    private IEnumerator GachaRoutine(GachaType type, GachaPayment payment, bool multiple, bool special, CurrencyBag cost)
+    {
+        if (HeroSelectionLine.Instance.HeroInventory == null)
+        {
+            yield return HeroSelectionLine.Instance.SyncHeroInventoryInternal();
+        }
+        var urls = Properties.instance.urls.client.gacha;
+        string url = special ? string.Format(urls.specialGacha, type, multiple) : string.Format(urls.gacha, type, payment, multiple);
+        CommonUi.Instance.ToggleServerRequestLoadingWheel(true);
+        TitanWWW request = new TitanWWW(url);
+        yield return CommunicationUtils.Instance.WaitForRequest(request);
+        CommonUi.Instance.ToggleServerRequestLoadingWheel(false);
+        if (!request.answer.isSuccess)
+        {
+            PlayerDataManager.Instance.CurrencyBag.Add(cost);
+            UpdateCurrencies();
+            MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Gacha_Failed"));
+            SceneController.Instance.StartCoroutine(ShowPreviewAgain(type, false));
+            throw new TitanException("Gacha failed: " + request.answer.error, request.answer.statusCode);
+        }
+        GachaAnswer answer = JsonConvert.DeserializeObject<GachaAnswer>(request.answer.text, CommunicationUtils.converters);
+        PlayerDataManager.Instance.NextFreeNormalGachaRoll = answer.NextFreeNormalGachaRoll;
+        PlayerDataManager.Instance.NextFreePremiumGachaRoll = answer.NextFreePremiumGachaRoll;
+        PlayerDataManager.Instance.WinLootLocal(answer.loot, CurrencySource.GACHA);
+        UpdateCurrencies();
+        BuildUi.Instance.UpdateGachaNotification();
+        BuildUi.Instance.UpdateHeroNotification();
+        yield return Reveal(answer.loot);
+        yield return ShowPreviewAgain(type, false);
+    }
+
+    /// <summary>
+    /// The recap opens with one card per reward, each revealed after the one before.
+    /// </summary>
+    private IEnumerator Reveal(Loot loot)
+    {
+        foreach (Transform card in rewardCards.Cast<Transform>().ToList())
+        {
+            Destroy(card.gameObject);
+        }
+        List<Loot> rewards = new List<Loot>();
+        if (loot.heroes != null)
+        {
+            rewards.AddRange(loot.heroes.Select(hero => new Loot { heroes = new[] { hero } }));
+        }
+        if (loot.currency != null)
+        {
+            foreach (LootDisplay display in loot.currency.GetDisplays())
+            {
+                CurrencyBag one = new CurrencyBag();
+                one.SetFieldAmount(display.fieldName, (int)display.amount);
+                rewards.Add(new Loot { currency = one });
+            }
+        }
+        rewardRecap.transform.Find("MultiButton/Text").GetComponent<TextMeshProUGUI>().text = lastMultiple
+            ? string.Format(LocalizationController.instance.Localize("GachaPreview_MultiButton"), GameSettingsManager.Instance.GameSettings.gacha.multiCount)
+            : LocalizationController.instance.Localize("GachaPreview_SingleButton");
+        rewardRecap.SetActive(true);
+        revealing = true;
+        List<GachaRewardPreviewCard> cards = rewards.Select(reward =>
+        {
+            GachaRewardPreviewCard card = Instantiate(rewardCardPrefab);
+            card.transform.SetParent(rewardCards, false);
+            card.UpdateDisplay(reward);
+            card.gameObject.SetActive(false);
+            return card;
+        }).ToList();
+        foreach (GachaRewardPreviewCard card in cards)
+        {
+            card.gameObject.SetActive(true);
+            if (revealing)
+            {
+                yield return card.Animate();
+            }
+            card.ResetAnimation();
+        }
+        revealing = false;
+    }
+
+    /// <summary>
+    /// Ends the reveal: every card shows at once.
+    /// </summary>
+    private void FinishReveal()
+    {
+        revealing = false;
+        foreach (GachaRewardPreviewCard card in rewardCards.GetComponentsInChildren<GachaRewardPreviewCard>(true))
+        {
+            card.gameObject.SetActive(true);
+            card.ResetAnimation();
+        }
+    }
+
+    /// <summary>
+    /// The preview of the draw's type comes back with its new prices, once the button that made
+    /// the draw has closed it (a frame later when asked to wait).
+    /// </summary>
+    private IEnumerator ShowPreviewAgain(GachaType type, bool waitAFrame)
+    {
+        if (waitAFrame)
+        {
+            yield return null;
+        }
+        GachaPreviewInstance.Setup(type);
+        if (!GachaPreviewInstance.gameObject.activeSelf)
+        {
+            CommonUi.Instance.SwitchOverlay(GachaPreviewInstance.gameObject, true);
+        }
     }
 }

@@ -101,6 +101,7 @@ public class Properties
         public AllianceUrls alliance;
         public LeagueUrls league;
         public ExpeditionUrls expeditions;
+        public GachaUrls gacha;
     }
 
     public class RoomUrls
@@ -165,6 +166,12 @@ public class Properties
     {
         public string getLeagueData;
         public string claimLeagueRewards;
+    }
+
+    public class GachaUrls
+    {
+        public string gacha;
+        public string specialGacha;
     }
 
     public class ExpeditionUrls

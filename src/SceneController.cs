@@ -138,6 +138,7 @@ public class SceneController : MonoBehaviour
 
         yield return PlayerDataManager.Instance.SyncWithServer();
         CommonUi.Instance.Init();
+        GachaUi.Instance.Init();
 
         if (PlayerShip == null)
         {
@@ -206,6 +207,41 @@ public class SceneController : MonoBehaviour
             MusicManager.Instance.SwitchToScene(global::Scene.BUILD);
         }
 
+        if (loadingScreenFade != null)
+        {
+            loadingScreenFade.FadeOut();
+        }
+        LoadingScene = false;
+    }
+
+    public void SwitchToGachaScene()
+    {
+        StartCoroutine(SwitchToGachaSceneRoutine());
+    }
+
+    /// <summary>
+    /// Fades to black, puts the build view away and shows the gacha view.
+    /// </summary>
+    private IEnumerator SwitchToGachaSceneRoutine()
+    {
+        LoadingScene = true;
+        if (loadingScreenFade != null)
+        {
+            loadingScreenFade.FadeIn();
+            yield return new WaitForSeconds(loadingScreenFade.fadeTime);
+        }
+        CommonUi.Instance.CloseAllOverlays();
+        if (SceneContainer != null)
+        {
+            SceneContainer.SetActive(false);
+        }
+        PlayerShip.gameObject.SetActive(false);
+        CurrentScene = global::Scene.GACHA;
+        GachaUi.Instance.Show();
+        if (MusicManager.Instance != null)
+        {
+            MusicManager.Instance.SwitchToScene(global::Scene.GACHA);
+        }
         if (loadingScreenFade != null)
         {
             loadingScreenFade.FadeOut();

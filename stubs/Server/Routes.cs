@@ -65,6 +65,8 @@ namespace Server
             handlers["client/heroes/fusionWithPremium"] = (a, b) => Fuse(b);
             handlers["client/heroes/fusionTutorial"] = (a, b) => TutorialAnswer("FusionTutorialDone", "fusionDestinationId");
             handlers["client/heroes/sell"] = (a, b) => SellHero(Arg(a, 0));
+            handlers["client/gacha/gacha"] = (a, b) => Gacha(Arg(a, 0), Arg(a, 1), Arg(a, 2));
+            handlers["client/gacha/specialGacha"] = (a, b) => SpecialGacha(Arg(a, 0), Arg(a, 1));
 
             handlers["client/alliance/getAllianceInfo"] = (a, b) => Alliance(Arg(a, 0));
             handlers["client/alliance/getPendingAllianeRequests"] = (a, b) => Alliance(Arg(a, 0))["memberRequests"] ?? new JArray();

@@ -14,9 +14,10 @@ namespace UnityEngine.UI
         [SerializeField]
         private float m_VerticalNormalizedPosition = 1f;
 
+        // Unset, it is the view's "Content" child, as the editor sets it.
         public RectTransform content
         {
-            get { return m_Content; }
+            get { return m_Content != null ? m_Content : m_Content = transform.Find("Content") as RectTransform; }
             set { m_Content = value; }
         }
 

@@ -142,6 +142,9 @@ namespace Host
         {
             public string call;
 
+            // Not copied: a clone listens anew.
+            bool listening;
+
             void Awake()
             {
                 if (!string.IsNullOrEmpty(call))
@@ -158,6 +161,11 @@ namespace Host
 
             void Listen()
             {
+                if (listening)
+                {
+                    return;
+                }
+                listening = true;
                 int open = call.IndexOf('(');
                 string target = open < 0 ? call : call.Substring(0, open);
                 string[] args = open < 0 ? new string[0] : call.Substring(open + 1).TrimEnd(')').Split(',', StringSplitOptions.RemoveEmptyEntries);

@@ -124,39 +124,88 @@ namespace Host
             return c;
         }
 
-        /// <summary>The editor's call on a button's onClick: "Type.Method(arg,...)", arguments by the method's parameter types.</summary>
+        /// <summary>
+        /// The editor's call on a button's onClick: "Type.Method(arg,...)", arguments by the method's parameter types. It is
+        /// kept on the object (EditorClick), so that a clone of a prefab calls it too, on its own target.
+        /// </summary>
         static void Click(GameObject go, string call)
         {
-            int open = call.IndexOf('(');
-            string target = open < 0 ? call : call.Substring(0, open);
-            string[] args = open < 0 ? new string[0] : call.Substring(open + 1).TrimEnd(')').Split(',', StringSplitOptions.RemoveEmptyEntries);
-            Type type = Type(target.Substring(0, target.LastIndexOf('.')));
-            string name = target.Substring(target.LastIndexOf('.') + 1);
-            Toggle toggle = go.GetComponent<Toggle>();
-            MethodInfo method = type.GetMethods().First(m => m.Name == name && m.GetParameters().Length >= args.Length
-                && m.GetParameters().Skip(args.Length).All(p => p.IsOptional)
-                || m.Name == name && toggle != null && args.Length == 0 && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == typeof(bool));
-            object[] values = method.GetParameters().Select((p, i) => i >= args.Length ? p.DefaultValue
-                : args[i] == "null" ? null
-                : p.ParameterType.IsEnum ? Enum.Parse(p.ParameterType, args[i])
-                : Convert.ChangeType(args[i], p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            if (toggle != null && args.Length == 0 && method.GetParameters().Length == 1 && method.GetParameters()[0].ParameterType == typeof(bool))
+            if (go.GetComponent<Toggle>() == null && go.GetComponent<Button>() == null)
             {
-                // A toggle's onValueChanged with the editor's dynamic bool: the method gets the new value. A toggle
-                // under a ToggleGroup belongs to it.
-                toggle.group = toggle.transform.parent?.GetComponent<ToggleGroup>();
-                toggle.onValueChanged.AddListener(on => Invoke(method, type, go, new object[] { on }));
-                return;
+                go.AddComponent<Button>();
             }
-            Button button = go.GetComponent<Button>() ?? go.AddComponent<Button>();
-            button.onClick.AddListener(() => Invoke(method, type, go, values));
+            go.AddComponent<EditorClick>().Set(call);
         }
 
-        static void Invoke(MethodInfo method, Type type, GameObject go, object[] values)
+        /// <summary>
+        /// An editor-set call of the object's Button (onClick) or Toggle (onValueChanged, the method getting the new value
+        /// where it takes a bool), copied with the object as the engine copies it.
+        /// </summary>
+        public class EditorClick : MonoBehaviour
+        {
+            public string call;
+
+            // Not copied: a clone listens anew.
+            bool listening;
+
+            void Awake()
+            {
+                if (!string.IsNullOrEmpty(call))
+                {
+                    Listen();
+                }
+            }
+
+            public void Set(string editorCall)
+            {
+                call = editorCall;
+                Listen();
+            }
+
+            void Listen()
+            {
+                if (listening)
+                {
+                    return;
+                }
+                listening = true;
+                int open = call.IndexOf('(');
+                string target = open < 0 ? call : call.Substring(0, open);
+                string[] args = open < 0 ? new string[0] : call.Substring(open + 1).TrimEnd(')').Split(',', StringSplitOptions.RemoveEmptyEntries);
+                Type type = Type(target.Substring(0, target.LastIndexOf('.')));
+                string name = target.Substring(target.LastIndexOf('.') + 1);
+                Toggle toggle = GetComponent<Toggle>();
+                MethodInfo method = type.GetMethods().First(m => m.Name == name && m.GetParameters().Length >= args.Length
+                    && m.GetParameters().Skip(args.Length).All(p => p.IsOptional)
+                    || m.Name == name && toggle != null && args.Length == 0 && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == typeof(bool));
+                GameObject go = gameObject;
+                if (toggle != null && args.Length == 0 && method.GetParameters().Length == 1 && method.GetParameters()[0].ParameterType == typeof(bool))
+                {
+                    // A toggle's onValueChanged with the editor's dynamic bool. A toggle under a ToggleGroup belongs to it.
+                    toggle.group = toggle.transform.parent?.GetComponent<ToggleGroup>();
+                    toggle.onValueChanged.AddListener(on => Call(method, type, go, () => new object[] { on }));
+                    return;
+                }
+                Func<object[]> values = () => method.GetParameters().Select((p, i) => i >= args.Length ? p.DefaultValue
+                    : args[i] == "null" ? null
+                    : p.ParameterType.IsEnum ? Enum.Parse(p.ParameterType, args[i])
+                    : Convert.ChangeType(args[i], p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                if (toggle != null)
+                {
+                    toggle.onValueChanged.AddListener(on => Call(method, type, go, values));
+                }
+                else
+                {
+                    GetComponent<Button>().onClick.AddListener(() => Call(method, type, go, values));
+                }
+            }
+        }
+
+        static void Call(MethodInfo method, Type type, GameObject go, Func<object[]> values)
         {
             try
             {
-                method.Invoke(method.IsStatic ? null : Target(type, go), values);
+                method.Invoke(method.IsStatic ? null : Target(type, go), values());
             }
             catch (TargetException e)
             {

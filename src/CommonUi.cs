@@ -62,6 +62,7 @@ public class CommonUi : MonoBehaviour
     public ExpeditionResetWindow expeditionResetWindow;
     public EventExpeditionRewardWindow eventExpeditionRewardWindow;
     public ChestUIWindow chestUIWindow;
+    public NameEntryWindow nameEntryWindow;
 
     public AllianceButtons AllianceButtons;
 
@@ -224,7 +225,7 @@ public class CommonUi : MonoBehaviour
     /// </summary>
     public bool AutoPopDone()
     {
-        throw new NotImplementedException();
+        return SceneController.Instance.Loaded && !SceneController.Instance.LoadingScene && !IsOverlayOpen();
     }
 
     /// <summary>
@@ -232,7 +233,7 @@ public class CommonUi : MonoBehaviour
     /// </summary>
     public void ShowNameEntryWindow()
     {
-        throw new NotImplementedException();
+        nameEntryWindow.Open();
     }
 
     /// <summary>

@@ -370,9 +370,27 @@ public class PlayerDataManager : MonoBehaviour
         Converters = CommunicationUtils.converters
     };
 
+    /// <summary>
+    /// Reads the map state anew from the server in place of the copy held, which the tutorial trims.
+    /// </summary>
     public void SyncMapState()
     {
-        throw new NotImplementedException();
+        StartCoroutine(SyncMapStateRoutine());
+    }
+
+    private IEnumerator SyncMapStateRoutine()
+    {
+        TitanWWW request = new TitanWWW(Properties.instance.urls.client.getPlayerData);
+        yield return CommunicationUtils.Instance.WaitForRequest(request);
+        if (request.answer.isSuccess)
+        {
+            MapState = JsonConvert.DeserializeObject<PlayerMapState>(request.answer.text, PlayerDocumentSettings).MapState;
+        }
+    }
+
+    private class PlayerMapState
+    {
+        public MapState MapState;
     }
 
     public IEnumerator BuyBuilderRoutine()
@@ -401,9 +419,14 @@ public class PlayerDataManager : MonoBehaviour
         throw new NotImplementedException();
     }
 
+    /// <summary>
+    /// Records the stage here at once and on the server, so that a restart resumes at it.
+    /// </summary>
     public void SetTutorialStage(TutorialController.TutorialState tutorialState)
     {
-        throw new NotImplementedException();
+        TutorialState = tutorialState;
+        TitanWWW request = new TitanWWW(string.Format(Properties.instance.urls.client.setTutorialStage, tutorialState));
+        StartCoroutine(CommunicationUtils.Instance.WaitForRequest(request));
     }
 
     public int CalculateHonorPoints()

@@ -89,6 +89,8 @@ public class Properties
         public string getRoomProperties;
         public string getShip;
         public string getOtherShip;
+        public string setTutorialStage;
+        public string setPlayerName;
         public string collectCargo;
         public string fuseModuleParts;
         public string getSpecialOffersForShop;

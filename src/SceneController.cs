@@ -151,6 +151,7 @@ public class SceneController : MonoBehaviour
 
         Loaded = true;
         SwitchToBuildScene();
+        StartCoroutine(Tutorials.StartAfterLoad());
     }
 
     private void OnApplicationQuit()

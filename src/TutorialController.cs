@@ -316,7 +316,7 @@ public class TutorialController : MonoBehaviour
         }
         FightHeroSelectionUI.Instance.transform.Find("AttackButton").GetComponent<TitanButton>().SetInteractable(true);
         FightHeroSelectionUI.Instance.transform.Find("StarmapButton").GetComponent<TitanButton>().SetInteractable(true);
-        FightHeroSelectionUI.Instance.GetComponentInChildren<ScoutWorldInput>().enabled = true;
+        FightHeroSelectionUI.Instance.GetComponentInChildren<ScoutWorldInput>(true).enabled = true;
 
         var heroCards = HeroSelectionLine.Instance.GetComponentsInChildren<HeroCard>(true);
         foreach (var card in heroCards)

@@ -24,6 +24,7 @@ namespace Server
         public Routes(Documents docs)
         {
             this.docs = docs;
+            SelectPlayer(Environment.GetEnvironmentVariable("GAME_PLAYER"));
 
             // Start-up reads, the urls the managers are given in the scene.
             handlers["client/getPlayerData"] = (a, b) => PlayerAnswer();
@@ -38,6 +39,8 @@ namespace Server
             handlers["client/toplistGlobal"] = (a, b) => TopList();
             handlers["client/toplistAlliances"] = (a, b) => new JArray(docs.Array("alliances").OrderByDescending(x => (int?)x["rankingPoints"] ?? 0));
             handlers["client/videoAdCallback"] = (a, b) => Ok();
+            handlers["client/setTutorialStage"] = (a, b) => SetTutorialStage(Arg(a, 0));
+            handlers["client/setPlayerName"] = (a, b) => SetPlayerName(Arg(a, 0));
 
             handlers["client/rooms/getRoom"] = (a, b) => RoomAnswer(Room(Arg(a, 0)));
             handlers["client/rooms/createRoom"] = (a, b) => CreateRoom(b);

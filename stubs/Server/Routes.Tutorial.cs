@@ -1,0 +1,49 @@
+// Stand-in for the game's server: the tutorial's urls and the choice of the player who starts new.
+using System;
+using Newtonsoft.Json.Linq;
+
+namespace Server
+{
+    public partial class Routes
+    {
+        /// <summary>
+        /// The setting GAME_PLAYER names the seed document the player starts from ("newplayer": a
+        /// player whose tutorial is not done); unset, the player document is kept as it is.
+        /// </summary>
+        private void SelectPlayer(string seed)
+        {
+            if (!string.IsNullOrEmpty(seed) && seed != "player")
+            {
+                docs.Set("player", docs.Get(seed).DeepClone());
+            }
+        }
+
+        private JToken SetTutorialStage(string stage)
+        {
+            string[] stages = { "FIRST_FIGHT", "FIRST_BUILD", "SECOND_FIGHT", "SECOND_BUILD", "DONE" };
+            if (Array.IndexOf(stages, stage) < 0)
+            {
+                throw new ServerError(400, "unknown tutorial stage " + stage);
+            }
+            Player["TutorialState"] = stage;
+            docs.Save("player");
+            return Ok();
+        }
+
+        /// <summary>
+        /// The name the player gave: the player's and the ship's.
+        /// </summary>
+        private JToken SetPlayerName(string name)
+        {
+            if (string.IsNullOrWhiteSpace(name))
+            {
+                throw new ServerError(400, "empty name");
+            }
+            Player["PlayerName"] = name.Trim();
+            Ship["name"] = name.Trim();
+            docs.Save("player");
+            docs.Save("ship");
+            return Ok();
+        }
+    }
+}

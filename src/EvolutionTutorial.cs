@@ -42,9 +42,9 @@ public class EvolutionTutorial : MonoBehaviour
         ServerAnswer answer = JsonConvert.DeserializeObject<ServerAnswer>(www.answer.text);
         toEvolveId = answer.toEvolveId;
 
-        // Loot is granted and the UI is locked only once the map scene is active, even though the
-        // request may have finished earlier.
-        while (SceneController.Instance.CurrentScene != Scene.MAP)
+        // Loot is granted and the UI is locked only once the build scene is active, even though the
+        // request may have finished earlier: the buttons below are looked up on BuildUi.
+        while (SceneController.Instance.CurrentScene != Scene.BUILD)
             yield return new WaitForEndOfFrame();
         PlayerDataManager.Instance.WinLootLocal(answer.loot, CurrencySource.EVOLUTION_TUTORIAL);
 
@@ -279,7 +279,8 @@ public class EvolutionTutorial : MonoBehaviour
     /// </summary>
     private void DisableButton(Component button)
     {
-        DisableButton(button.GetComponent<TitanButton>());
+        if (button.GetComponent<TitanButton>() != null)
+            DisableButton(button.GetComponent<TitanButton>());
     }
 
     private void DisableButton(TitanButton button)
@@ -316,6 +317,7 @@ public class EvolutionTutorial : MonoBehaviour
 
         HeroInfoPanel.Instance.transform.Find("TabContainer/Info").GetComponent<Toggle>().interactable = true;
         HeroInfoPanel.Instance.transform.Find("TabContainer/Fusion").GetComponent<Toggle>().interactable = true;
+        HeroInfoPanel.Instance.transform.Find("TabContainer/Sell").GetComponent<Toggle>().interactable = true;
 
         GachaUi.Instance.enabled = true;
         
@@ -349,13 +351,13 @@ public class EvolutionTutorial : MonoBehaviour
     }
 
     /// <summary>
-    /// Sorts and reverses the list returned by HeroInventory in place, then returns the first hero
+    /// Sorts and reverses a copy of HeroInventory, so the shown order stays, then returns the first hero
     /// below its type's maxStars. This pick only decides whether the tutorial runs; the hero
     /// actually walked through is the one the server names.
     /// </summary>
     private static Hero GetHeroToEvolve()
     {
-        List<Hero> heroes = HeroSelectionLine.Instance.HeroInventory;
+        List<Hero> heroes = new List<Hero>(HeroSelectionLine.Instance.HeroInventory);
         heroes.Sort(new Hero.HeroComparer());
         heroes.Reverse();
 

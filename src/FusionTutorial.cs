@@ -359,6 +359,8 @@ public class FusionTutorial : MonoBehaviour
 		HeroInfoPanel.Instance.transform.Find("TabContainer/Info").GetComponent<Toggle>().interactable = true;
 		HeroInfoPanel.Instance.transform.Find("TabContainer/Fusion").GetComponent<Toggle>().interactable = true;
 		HeroInfoPanel.Instance.transform.Find("TabContainer/Evolution").GetComponent<Toggle>().interactable = true;
+		HeroInfoPanel.Instance.transform.Find("TabContainer/Sell").GetComponent<Toggle>().interactable = true;
+		GachaUi.Instance.enabled = true;
 
 		BuildUi.Instance.WorldInput.enabled = true;
 
@@ -367,7 +369,8 @@ public class FusionTutorial : MonoBehaviour
 
 	private void DisableButton(Component button)
 	{
-		DisableButton(button.GetComponent<TitanButton>());
+		if (button.GetComponent<TitanButton>() != null)
+			DisableButton(button.GetComponent<TitanButton>());
 	}
 
 	private void DisableButton(TitanButton button)

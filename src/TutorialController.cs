@@ -181,6 +181,7 @@ public class TutorialController : MonoBehaviour
         BuildUi.Instance.transform.Find("BuildButton").gameObject.SetActive(true);
         BuildUi.Instance.transform.Find("BuildButton").GetComponent<TitanButton>().SetInteractable(true);
         CommonUi.Instance.MiscButtons.gameObject.SetActive(true);
+        CommonUi.Instance.AllianceButtons.gameObject.SetActive(true);
         CommonUi.Instance.overlayFadeOut.GetComponent<TitanButton>().interactable = true;
         var premiumButton = ResourcesPanel.Instance.transform.Find("VerticalAlignment/Premium/PremiumPanel")
             .GetComponent<TitanButton>();
@@ -326,6 +327,7 @@ public class TutorialController : MonoBehaviour
         
         HeroSelectionLine.Instance.transform.Find("Content/Grid/InventoryLimit/AddSlotsButton").gameObject.SetActive(true);
         GachaUi.Instance.GachaSelectionInstance.enabled = true;
+        GachaUi.Instance.enabled = true;
 
         //back to starmap
         PlayerDataManager.Instance.SyncMapState();

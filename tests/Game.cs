@@ -11,11 +11,20 @@ namespace Tests
     {
         public readonly StringWriter Screen = new StringWriter();
         public readonly Player Player;
+        readonly Server.GameServer server;
 
-        public Game(string scene = Player.BootScene, string serverAddress = null)
+        public Game(string scene = Player.BootScene, string serverAddress = null, System.Action<JObject> player = null)
         {
             PlayerPrefs.DeleteAll();
             Player = new Player(Screen);
+            if (player != null)
+            {
+                // The player document edited before the start, e.g. a tutorial not done yet.
+                server = Server.GameServer.Start(0);
+                player(server.Documents.Object("player"));
+                server.Documents.Save("player");
+                serverAddress = server.Address;
+            }
             Player.Start(scene, serverAddress);
             Run("wait 2");
         }
@@ -34,7 +43,7 @@ namespace Tests
         /// <summary>A document of the server stand-in as it stands now.</summary>
         public JToken Document(string name)
         {
-            return Player.Server.Documents.Get(name);
+            return (Player.Server ?? server).Documents.Get(name);
         }
     }
 }

@@ -152,6 +152,7 @@ public class SceneController : MonoBehaviour
 
         Loaded = true;
         SwitchToBuildScene();
+        StartCoroutine(Tutorials.StartAfterLoad());
     }
 
     private void OnApplicationQuit()

@@ -134,15 +134,16 @@ namespace Host
             string name = target.Substring(target.LastIndexOf('.') + 1);
             MethodInfo method = type.GetMethods().First(m => m.Name == name && m.GetParameters().Length >= args.Length
                 && m.GetParameters().Skip(args.Length).All(p => p.IsOptional));
-            object[] values = method.GetParameters().Select((p, i) => i >= args.Length ? p.DefaultValue
-                : args[i] == "null" ? null
-                : p.ParameterType.IsEnum ? Enum.Parse(p.ParameterType, args[i])
-                : Convert.ChangeType(args[i], p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             Button button = go.GetComponent<Button>() ?? go.AddComponent<Button>();
             button.onClick.AddListener(() =>
             {
                 try
                 {
+                    object[] values = method.GetParameters().Select((p, i) => i >= args.Length ? p.DefaultValue
+                        : args[i] == "null" ? null
+                        : p.ParameterType == typeof(GameObject) ? Named(go, args[i])
+                        : p.ParameterType.IsEnum ? Enum.Parse(p.ParameterType, args[i])
+                        : Convert.ChangeType(args[i], p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
                     method.Invoke(method.IsStatic ? null : Target(type, go), values);
                 }
                 catch (TargetException e)
@@ -155,6 +156,13 @@ namespace Host
                     Debug.LogException(e.InnerException);
                 }
             });
+        }
+
+        /// <summary>An object of the clicked object's scene root, by its path from that root ("Root/a/b"), active or not.</summary>
+        static GameObject Named(GameObject go, string path)
+        {
+            Transform root = go.transform.root;
+            return path == root.name ? root.gameObject : path.StartsWith(root.name + "/") ? root.Find(path.Substring(root.name.Length + 1))?.gameObject : null;
         }
 
         static object Target(Type type, GameObject go)

@@ -237,6 +237,11 @@ public class HeroInfoPanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumL
         fusionParticlesInstance.transform.SetParent(heroPortrait.transform.parent);
         fusionParticlesInstance.transform.localPosition = new Vector3(0f,0f,-60f);
 
+        // The rules window that HelpClicked shows is made once, hidden until then.
+        rulesWindow = Instantiate(rulesWindowPrefab);
+        rulesWindow.Init();
+        CommonUi.Instance.AddOverlay(rulesWindow.gameObject);
+
         descriptionContainer.SetActive(true);
     }
 

@@ -187,14 +187,16 @@ public class MusicManager : MonoBehaviour
 			}
 		}
 		// nextAmbientSoundTime starts at float.MaxValue, so this branch never runs before
-		// SwitchToScene. The next time adds a random gap from ambientSoundTimeRange (x to y), plus
-		// a random clip's length only when the ambient source is idle.
+		// SwitchToScene. When the ambient source is idle a random ambient clip plays on it; the next
+		// time adds its length and a random gap from ambientSoundTimeRange (x to y).
 		if (Time.time > this.nextAmbientSoundTime && this.currentScene != null && this.currentScene.Value != Scene.FIGHT)
 		{
 			float num = 0f;
 			if (!this.ambientSource.isPlaying)
 			{
 				AudioClip audioClip = this.ambientSounds.RandomElement<AudioClip>();
+				this.ambientSource.clip = audioClip;
+				this.ambientSource.Play();
 				num += audioClip.length;
 			}
 			this.nextAmbientSoundTime = Time.time + num + UnityEngine.Random.Range(this.ambientSoundTimeRange.x, this.ambientSoundTimeRange.y);

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using ExtensionMethods;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -411,38 +412,76 @@ public class PlayerDataManager : MonoBehaviour
         throw new NotImplementedException();
     }
 
+    /// <summary>
+    /// Debug: the player back to a new player's level, score and tutorial start, on the server too.
+    /// </summary>
     public void DebugSetToDefault()
     {
-        throw new NotImplementedException();
+        DebugSetPlayerData(new JObject
+        {
+            ["Level"] = 1, ["Xp"] = 0, ["Score"] = 0,
+            ["TutorialState"] = TutorialController.TutorialState.FIRST_FIGHT.ToString(),
+            ["FusionTutorialDone"] = false, ["EvolutionTutorialDone"] = false
+        });
     }
 
+    /// <summary>
+    /// Debug: ten thousand of each basic resource more.
+    /// </summary>
     public void DebugGiveResources()
     {
-        throw new NotImplementedException();
+        CurrencyBag gift = new CurrencyBag { coins = 10000, titanium = 10000, uranium = 10000 };
+        DebugGive(gift);
     }
 
+    /// <summary>
+    /// Debug: a thousand gems more.
+    /// </summary>
     public void DebugGivePremiumCurrency()
     {
-        throw new NotImplementedException();
+        DebugGive(new CurrencyBag { gems = 1000 });
+    }
+
+    private void DebugGive(CurrencyBag gift)
+    {
+        CurrencyBag total = new CurrencyBag(CurrencyBag);
+        total.Add(gift);
+        DebugSetPlayerData(new JObject { ["CurrencyBag"] = JObject.FromObject(total) });
     }
 
     public void DebugSetPlayerLevel(int level)
     {
-        throw new NotImplementedException();
+        DebugSetPlayerData(new JObject { ["Level"] = level });
     }
 
     public void DebugSetPlayerScore(int score)
     {
-        throw new NotImplementedException();
+        DebugSetPlayerData(new JObject { ["Score"] = score });
     }
 
+    /// <summary>
+    /// Debug: the player's fields changed on the server through its admin url, then the player's data read anew.
+    /// </summary>
+    private void DebugSetPlayerData(JObject fields)
+    {
+        TitanWWW request = new TitanWWW(string.Format(Properties.instance.urls.admin.setPlayerData, Uuid), fields);
+        CommunicationUtils.WaitForAdminRequest(request);
+        if (request.answer.isSuccess)
+        {
+            SceneController.Instance.StartCoroutine(SyncWithServer());
+        }
+    }
+
+    /// <summary>
+    /// Debug: achievements live on the sign-in services, which answer that the player is not signed in.
+    /// </summary>
     public void DebugResetAchievementFull()
     {
-        throw new NotImplementedException();
+        Debug.Log("Achievements not reset: not signed in");
     }
 
     public void DebugResetAchievementCollection()
     {
-        throw new NotImplementedException();
+        Debug.Log("Achievements not reset: not signed in");
     }
 }

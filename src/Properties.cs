@@ -183,6 +183,7 @@ public class Properties
         public string resetFusionTuto;
         public string resetEvolutionTuto;
         public string triggerReconquering;
+        public string setPlayerData;
     }
 
     private static Properties Load()

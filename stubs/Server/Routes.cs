@@ -99,6 +99,7 @@ namespace Server
             handlers["admin/resetFusionTuto"] = (a, b) => SetPlayerFlag("FusionTutorialDone", false);
             handlers["admin/resetEvolutionTuto"] = (a, b) => SetPlayerFlag("EvolutionTutorialDone", false);
             handlers["admin/triggerReconquering"] = (a, b) => Ok();
+            handlers["admin/setPlayerData"] = (a, b) => SetPlayerData(b);
         }
 
         /// <summary>
@@ -197,6 +198,14 @@ namespace Server
                 answer["leftInRoom"] = leftInRoom.Value;
             }
             return answer;
+        }
+
+        /// <summary>The debug menu's edit: the posted fields replace the player's.</summary>
+        private JToken SetPlayerData(JToken body)
+        {
+            Player.Merge(body, new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
+            docs.Save("player");
+            return PlayerAnswer();
         }
 
         private JToken SetPlayerFlag(string name, bool value)

@@ -96,6 +96,7 @@ public class SceneController : MonoBehaviour
     private void Awake()
     {
         Instance = this;
+        ApplicationQuittingOrReloading = false;
         CurrentScene = global::Scene.STARTUP;
         PlayerShip = playerShip;
         DontDestroyOnLoad(gameObject);
@@ -259,13 +260,22 @@ public class SceneController : MonoBehaviour
         throw new NotImplementedException();
     }
 
+    /// <summary>
+    /// Starts the game anew with what the prefs hold now: this object goes and the scene loads again, its start-up
+    /// with it.
+    /// </summary>
     public void ReloadApplication()
     {
-        throw new NotImplementedException();
+        ApplicationQuittingOrReloading = true;
+        Destroy(gameObject);
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Common");
     }
 
+    /// <summary>
+    /// The device has no mail client: the log stays in the console.
+    /// </summary>
     public void SendLogsByMail()
     {
-        throw new NotImplementedException();
+        Debug.Log("No mail client on this device: the log stays in the console");
     }
 }

@@ -3,6 +3,11 @@ namespace UnityEngine
 {
     public class RenderTexture : Texture
     {
+        // A blank one, where an asset of the game is not there.
+        internal RenderTexture() : this(256, 32, 24)
+        {
+        }
+
         public RenderTexture(int width, int height, int depth)
         {
             this.width = width;

@@ -188,6 +188,7 @@ namespace Host
                 }
                 Func<object[]> values = () => method.GetParameters().Select((p, i) => i >= args.Length ? p.DefaultValue
                     : args[i] == "null" ? null
+                    : p.ParameterType == typeof(GameObject) ? Named(go, args[i])
                     : p.ParameterType.IsEnum ? Enum.Parse(p.ParameterType, args[i])
                     : Convert.ChangeType(args[i], p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
                 if (toggle != null)
@@ -216,6 +217,13 @@ namespace Host
                 // As the engine does with a listener that throws: logged, and the click goes on.
                 Debug.LogException(e.InnerException);
             }
+        }
+
+        /// <summary>An object of the clicked object's scene root, by its path from that root ("Root/a/b"), active or not.</summary>
+        static GameObject Named(GameObject go, string path)
+        {
+            Transform root = go.transform.root;
+            return path == root.name ? root.gameObject : path.StartsWith(root.name + "/") ? root.Find(path.Substring(root.name.Length + 1))?.gameObject : null;
         }
 
         static object Target(Type type, GameObject go)

@@ -172,7 +172,9 @@ namespace Host
             Transform named = Named(owner.transform, f.Name);
             if (named == null && scene != null)
             {
-                named = scene.Select(r => r.name == f.Name ? r.transform : Named(r.transform, f.Name)).FirstOrDefault(t => t != null);
+                // A scene's root of that name; below the roots, only for the game's own types (names such as "messageText"
+                // stand in many windows).
+                named = scene.Select(r => r.name == f.Name ? r.transform : type.Assembly == game ? Named(r.transform, f.Name) : null).FirstOrDefault(t => t != null);
             }
             if (type.Assembly != game)
             {

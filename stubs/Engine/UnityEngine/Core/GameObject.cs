@@ -59,6 +59,35 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The roots of the scene (the prefabs' holder aside).</summary>
+        internal static List<GameObject> SceneRoots()
+        {
+            return all.Where(go => !go.destroyed && go.transform.parent == null && !PlayerLoop.IsAssetHolder(go)).ToList();
+        }
+
+        /// <summary>The objects active in the scene, each root with its children.</summary>
+        internal static List<GameObject> ActiveObjects()
+        {
+            List<GameObject> active = new List<GameObject>();
+            foreach (GameObject root in SceneRoots())
+            {
+                root.CollectActive(active);
+            }
+            return active;
+        }
+
+        void CollectActive(List<GameObject> active)
+        {
+            if (this.active && !destroyed)
+            {
+                active.Add(this);
+                foreach (Transform child in transform.children.ToArray())
+                {
+                    child.gameObject.CollectActive(active);
+                }
+            }
+        }
+
         internal static IEnumerable<GameObject> SceneObjects()
         {
             return all.Where(go => !go.destroyed).ToList();

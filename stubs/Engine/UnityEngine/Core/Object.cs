@@ -100,7 +100,7 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object
         {
-            return GameObject.SceneObjects().Where(go => go.activeInHierarchy)
+            return GameObject.ActiveObjects()
                 .SelectMany(go => go.components).OfType<T>()
                 .Where(c => !(c is Behaviour b) || b.enabled).ToArray();
         }

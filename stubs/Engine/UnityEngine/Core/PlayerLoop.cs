@@ -19,7 +19,8 @@ namespace UnityEngine
         /// <summary>Runs one frame (the web requests that coroutines wait for answer first): Start, Update, coroutines, LateUpdate, end-of-frame coroutines, destroys, a pending scene load.</summary>
         public static void Step()
         {
-            foreach (Coroutine c in Running().SelectMany(b => b.coroutines).Where(c => c.pendingTask != null).ToList())
+            List<MonoBehaviour> running = Running();
+            foreach (Coroutine c in running.SelectMany(b => b.coroutines).Where(c => c.pendingTask != null).ToList())
             {
                 try
                 {
@@ -30,7 +31,7 @@ namespace UnityEngine
                 }
             }
             Time.Advance();
-            foreach (MonoBehaviour b in Running())
+            foreach (MonoBehaviour b in running)
             {
                 if (!b.started && Runs(b))
                 {
@@ -42,15 +43,16 @@ namespace UnityEngine
                     }
                 }
             }
-            foreach (MonoBehaviour b in Running())
+            foreach (MonoBehaviour b in running)
             {
                 if (b.started && Runs(b))
                 {
                     Send(b, "Update");
                 }
             }
-            ResumeCoroutines(false);
-            foreach (MonoBehaviour b in Running())
+            running = Running();
+            ResumeCoroutines(running, false);
+            foreach (MonoBehaviour b in running)
             {
                 if (b.started && Runs(b))
                 {
@@ -58,7 +60,7 @@ namespace UnityEngine
                 }
             }
             Camera.PostRenderAll();
-            ResumeCoroutines(true);
+            ResumeCoroutines(running, true);
             foreach ((Object obj, float at) in toDestroy.Where(d => d.Item2 <= Time.time).ToList())
             {
                 toDestroy.Remove((obj, at));
@@ -82,15 +84,15 @@ namespace UnityEngine
             return !b.destroyed && b.awoken && b.enabled && b.gameObject.activeInHierarchy;
         }
 
+        /// <summary>The behaviours of the objects active in the scene: the roots in the order they were made, each with its children.</summary>
         static List<MonoBehaviour> Running()
         {
-            return GameObject.SceneObjects().Where(go => go.activeInHierarchy)
-                .SelectMany(go => go.components.OfType<MonoBehaviour>()).ToList();
+            return GameObject.ActiveObjects().SelectMany(go => go.components).OfType<MonoBehaviour>().ToList();
         }
 
-        static void ResumeCoroutines(bool endOfFrame)
+        static void ResumeCoroutines(List<MonoBehaviour> running, bool endOfFrame)
         {
-            List<Coroutine> ready = Running().SelectMany(b => b.coroutines).Where(c => endOfFrame ? c.atEndOfFrame && !c.done : c.Ready).ToList();
+            List<Coroutine> ready = running.Where(b => !b.destroyed).SelectMany(b => b.coroutines).Where(c => endOfFrame ? c.atEndOfFrame && !c.done : c.Ready).ToList();
             foreach (Coroutine c in ready)
             {
                 if (!c.done)

@@ -148,7 +148,7 @@ namespace Host
             }
             string field = f.DeclaringType.Name + "." + f.Name;
             bool prefab = f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || prefabFields.Contains(field);
-            if ((type == typeof(GameObject) || type == typeof(Transform)) && prefab)
+            if ((type == typeof(GameObject) || typeof(Transform).IsAssignableFrom(type)) && prefab)
             {
                 string path = TypePrefabs + field;
                 Resources.AddPrefab(path, () => Prefab(f.Name, Views.Has(field) ? new[] { "@" + field } : new string[0]));

@@ -25,6 +25,7 @@ public class ExpeditionLocation : MonoBehaviour
 	public virtual void Init()
 	{
 		RectTransform template = ExpeditionUi.Instance.locationFloaterPrefab;
+		if (floater != null) Destroy(floater.gameObject);
 		floater = Instantiate(template);
 		ExpeditionUi.Instance.AddOverlay(floater.gameObject);
 		currentStageIndicator = floater.Find("CurrentStage").GetComponent<ParticleSystem>();

@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using Newtonsoft.Json;
 using UnityEngine;
 
 /// <summary>
@@ -65,9 +67,30 @@ public class ExpeditionUi : MonoBehaviour
         get { return treasureModelContainer.transform.Find("TreasureChests/Lid").gameObject; }
     }
 
+    // The base's buttons, hidden while the expedition shows.
+    private static readonly string[] baseButtons = { "MapButton", "CommanderButton", "BuildButton", "GachaButton" };
+
     private void Awake()
     {
         Instance = this;
+    }
+
+    private void OnEnable()
+    {
+        SetBaseButtonsActive(false);
+    }
+
+    private void OnDisable()
+    {
+        SetBaseButtonsActive(true);
+    }
+
+    private static void SetBaseButtonsActive(bool active)
+    {
+        foreach (string button in baseButtons)
+        {
+            BuildUi.Instance.transform.Find(button).gameObject.SetActive(active);
+        }
     }
 
     /// <summary>
@@ -83,7 +106,38 @@ public class ExpeditionUi : MonoBehaviour
     /// </summary>
     public void UpdateUI()
     {
-        throw new NotImplementedException();
+        ExpeditionController map = ExpeditionController.Instance;
+        if (map == null || map.stageLocations == null)
+        {
+            return;
+        }
+        string expeditionId = SceneController.Instance.CurrentExpeditionId;
+        ExpeditionState state = PlayerDataManager.Instance.ExpeditionState[expeditionId];
+        GameSettings.ExpeditionSettings settings = GameSettingsManager.Instance.GameSettings.expeditions[expeditionId];
+        Hero.HeroType boss = settings.eventExpeditionSettings != null ? settings.eventExpeditionSettings.GetHeroType() : null;
+        // Stage i is location i; treasure i lies behind it and opens with its victory. Stage -1:
+        // the whole tier is done.
+        int stages = Math.Min(settings.maxStage, map.stageLocations.Count);
+        for (int i = 0; i < map.stageLocations.Count; i++)
+        {
+            bool defeated = state.stage == -1 || i < state.stage;
+            bool current = i == state.stage;
+            bool last = i == stages - 1;
+            map.stageLocations[i].gameObject.SetActive(i < stages);
+            map.stageLocations[i].floater.gameObject.SetActive(i < stages);
+            map.stageLocations[i].UpdateLocation(current ? state.encounter : null, defeated, current, last ? boss : null);
+        }
+        for (int i = 0; i < map.stageTreasures.Count; i++)
+        {
+            bool last = i == stages - 1;
+            map.stageTreasures[i].gameObject.SetActive(i < stages);
+            map.stageTreasures[i].floater.gameObject.SetActive(i < stages);
+            map.stageTreasures[i].UpdateLocation(null, state.stage == -1 || i < state.stage, false, last ? boss : null);
+        }
+        if (resetButton != null)
+        {
+            resetButton.SetInteractable(state.tier > 1 || state.stage != 0);
+        }
     }
 
     /// <summary>
@@ -109,7 +163,15 @@ public class ExpeditionUi : MonoBehaviour
     /// </summary>
     public void PlayResetReminderDialogue()
     {
-        throw new NotImplementedException();
+        string key = "ExpeditionDynamicDialogue_ResetReminder";
+        if (DialogController.Instance.Exists(key))
+        {
+            DialogController.Instance.PlayDialogDynamic(key);
+        }
+        else
+        {
+            MessageSystem.Instance.Message(LocalizationController.instance.Localize("Expedition_ResetReminder"));
+        }
     }
 
     /// <summary>
@@ -117,17 +179,139 @@ public class ExpeditionUi : MonoBehaviour
     /// </summary>
     public void StageIndicatorClicked()
     {
-        throw new NotImplementedException();
+        string expeditionId = SceneController.Instance.CurrentExpeditionId;
+        ExpeditionState state = PlayerDataManager.Instance.ExpeditionState[expeditionId];
+        if (state.stage == -1 || state.encounter == null)
+        {
+            return;
+        }
+        SceneController.Instance.CurrentLocation = new DiscoveredLocationData
+        {
+            locationId = GameSettingsManager.Instance.GameSettings.expeditions[expeditionId].locationId,
+            encounter = state.encounter
+        };
+        CommonUi.Instance.CloseAllOverlays();
+        string preBattleKey = $"ExpeditionDynamicDialogue_{expeditionId}_T{state.tier}_S{state.stage + 1}_PreBattle";
+        if (DialogController.Instance.Exists(preBattleKey) && PlayerPrefs.GetInt(preBattleKey + "_SEEN", 0) == 0)
+        {
+            PlayerPrefs.SetInt(preBattleKey + "_SEEN", 1);
+            DialogController.Instance.PlayDialogDynamic(preBattleKey, StartStageFight);
+            return;
+        }
+        StartStageFight();
     }
 
+    private void StartStageFight()
+    {
+        gameObject.SetActive(false);
+        SceneController.Instance.StartFight();
+    }
+
+    /// <summary>
+    /// Opens the chest that the last victory won; its loot comes from the server.
+    /// </summary>
     public void OpenChestButtonClicked()
     {
-        throw new NotImplementedException();
+        SceneController.Instance.StartCoroutine(OpenChest(false));
     }
 
+    /// <summary>
+    /// Opens the premium chest for gems, after the premium panel confirms them.
+    /// </summary>
     public void PremiumChestOpenClicked()
     {
-        throw new NotImplementedException();
+        int gems = GameSettingsManager.Instance.GameSettings.expeditions[SceneController.Instance.CurrentExpeditionId].premiumChestCost;
+        BuildUi.Instance.ShowConfirmPremiumPanel(LocalizationController.instance.Localize("ConfirmPremium_PremiumChestTitle"),
+            LocalizationController.instance.Localize("ConfirmPremium_PremiumChestMessage"), new CurrencyBag { gems = gems }, null, CurrencySink.OPEN_PREMIUM_CHEST,
+            (confirmed, cost) =>
+            {
+                if (!confirmed)
+                {
+                    return;
+                }
+                if (!PlayerDataManager.Instance.PayLocal(cost, CurrencySink.OPEN_PREMIUM_CHEST))
+                {
+                    MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_NotEnoughGems"));
+                    return;
+                }
+                SceneController.Instance.StartCoroutine(OpenChest(true));
+            });
+    }
+
+    private IEnumerator OpenChest(bool premium)
+    {
+        string url = premium ? Properties.instance.urls.client.expeditions.openPremiumChest : Properties.instance.urls.client.expeditions.openChest;
+        TitanWWW request = new TitanWWW(string.Format(url, SceneController.Instance.CurrentExpeditionId), null, false);
+        yield return CommunicationUtils.Instance.WaitForRequest(request);
+        if (!request.answer.isSuccess)
+        {
+            MessageSystem.Instance.Message(LocalizationController.instance.Localize("Expedition_ErrorOpeningChest"));
+            yield break;
+        }
+        Loot loot = JsonConvert.DeserializeObject<Loot>(request.answer.text);
+        ShowChestModel(premium);
+        yield return PlayAnimationThenReset();
+        HideChestUiPlusModel();
+        PlayerDataManager.Instance.WinLootLocal(loot, CurrencySource.EXPEDITION_CHEST);
+        ChestsRewardWindow.Instance.Open(loot, premium, true);
+    }
+
+    private void ShowChestModel(bool premium)
+    {
+        if (treasureModelContainer == null)
+        {
+            treasureModelContainer = Instantiate(treasureModelContainerPrefab);
+            treasureModelContainer.transform.SetParent(CameraControl.Instance.CameraModelOverlay.transform, false);
+        }
+        treasureModelContainer.SetActive(true);
+        treasureModelContainer.transform.Find("TreasureChests").GetComponent<Animation>().Play();
+        if (!premium)
+        {
+            treasureModelBottom.GetComponent<MeshRenderer>().material = standardChestRef;
+            treasureModelLid.GetComponent<MeshRenderer>().material = standardChestRef;
+        }
+    }
+
+    /// <summary>
+    /// Shows the chest window after a victory in the expedition.
+    /// </summary>
+    public void ShowChestWindow()
+    {
+        CommonUi.Instance.SwitchOverlay(ChestUIWindow.Instance.gameObject, true);
+    }
+
+    /// <summary>
+    /// Opens the info window of an expedition (the star map's expedition location, or the info
+    /// button inside the expedition).
+    /// </summary>
+    public static void ShowExpeditionWindow(string expeditionId)
+    {
+        SceneController.Instance.CurrentExpeditionId = expeditionId;
+        CommonUi.Instance.SwitchOverlay(CommonUi.Instance.expeditionWindow.gameObject, true);
+        CommonUi.Instance.expeditionWindow.UpdateUI();
+    }
+
+    public void InfoClicked()
+    {
+        ShowExpeditionWindow(SceneController.Instance.CurrentExpeditionId);
+    }
+
+    public void ResetClicked()
+    {
+        ExpeditionResetWindow.Instance.Show();
+    }
+
+    public void EventRewardsClicked()
+    {
+        CommonUi.Instance.SwitchOverlay(EventExpeditionRewardWindow.Instance.gameObject, true);
+        EventExpeditionRewardWindow.Instance.UpdateUI();
+    }
+
+    public void HomeClicked()
+    {
+        gameObject.SetActive(false);
+        SceneController.Instance.CurrentExpeditionId = null;
+        SceneController.Instance.SwitchToBuildScene();
     }
 
     /// <summary>

@@ -419,6 +419,10 @@ public class GameSettings
         public List<RoomType> restrictions;
         public Dictionary<RoomType, float> bonusDamage;
         public Loot rewardPreview;
+        /// <summary>
+        /// Gems to open the premium chest after a victory.
+        /// </summary>
+        public int premiumChestCost;
 
         /// <summary>
         /// Null for an expedition that is not an event.

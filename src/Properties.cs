@@ -184,6 +184,8 @@ public class Properties
     {
         public string expeditionReset;
         public string expeditionResetWithPremium;
+        public string openChest;
+        public string openPremiumChest;
     }
 
     public class AdminUrls

@@ -39,6 +39,9 @@ public class SceneController : MonoBehaviour
     /// </summary>
     public GameObject buildSceneContainer;
 
+    /// <summary>The expedition view: its map (ExpeditionController) and interface.</summary>
+    public ExpeditionUi expeditionUi;
+
     /// <summary>
     /// True once the application is quitting or reloading, so that objects being destroyed then
     /// skip their clean-up work.
@@ -267,7 +270,47 @@ public class SceneController : MonoBehaviour
 
     public void SwitchToExpeditionScene(bool victory)
     {
-        throw new NotImplementedException();
+        StartCoroutine(SwitchToExpeditionSceneRoutine(victory));
+    }
+
+    /// <summary>
+    /// Fades to black, puts the base away and shows the map of CurrentExpeditionId (its
+    /// controller builds it on enable); after a victory the chest it won waits to be opened.
+    /// </summary>
+    private IEnumerator SwitchToExpeditionSceneRoutine(bool victory)
+    {
+        LoadingScene = true;
+        if (MusicManager.Instance != null)
+        {
+            MusicManager.Instance.PlayTransitionSound(global::Scene.EXPEDITION);
+        }
+        if (loadingScreenFade != null)
+        {
+            loadingScreenFade.FadeIn();
+            yield return new WaitForSeconds(loadingScreenFade.fadeTime);
+        }
+        CommonUi.Instance.CloseAllOverlays();
+        buildSceneContainer.SetActive(false);
+        BuildUi.Instance.WorldInput.enabled = false;
+        PlayerShip.gameObject.SetActive(false);
+        EnemyShip = null;
+        CurrentScene = global::Scene.EXPEDITION;
+        SceneContainer = expeditionUi.transform.Find("SceneContainer").gameObject;
+        expeditionUi.gameObject.SetActive(false);
+        expeditionUi.gameObject.SetActive(true);
+        if (victory)
+        {
+            expeditionUi.ShowChestWindow();
+        }
+        if (MusicManager.Instance != null)
+        {
+            MusicManager.Instance.SwitchToScene(global::Scene.EXPEDITION);
+        }
+        if (loadingScreenFade != null)
+        {
+            loadingScreenFade.FadeOut();
+        }
+        LoadingScene = false;
     }
 
     /// <summary>

@@ -99,6 +99,8 @@ namespace Server
 
             handlers["client/expeditions/expeditionReset"] = (a, b) => ResetExpedition(Arg(a, 0), Arg(a, 1));
             handlers["client/expeditions/expeditionResetWithPremium"] = (a, b) => ResetExpedition(Arg(a, 0), Arg(a, 1));
+            handlers["client/expeditions/openChest"] = (a, b) => OpenExpeditionChest(Arg(a, 0), false);
+            handlers["client/expeditions/openPremiumChest"] = (a, b) => OpenExpeditionChest(Arg(a, 0), true);
 
             handlers["admin/createShip"] = (a, b) => CreateShip(b);
             handlers["admin/updateShip"] = (a, b) => UpdateShip(b);

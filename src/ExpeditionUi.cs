@@ -87,6 +87,10 @@ public class ExpeditionUi : MonoBehaviour
 
     private static void SetBaseButtonsActive(bool active)
     {
+        if (BuildUi.Instance == null)
+        {
+            return;
+        }
         foreach (string button in baseButtons)
         {
             BuildUi.Instance.transform.Find(button).gameObject.SetActive(active);
@@ -125,6 +129,7 @@ public class ExpeditionUi : MonoBehaviour
             bool last = i == stages - 1;
             map.stageLocations[i].gameObject.SetActive(i < stages);
             map.stageLocations[i].floater.gameObject.SetActive(i < stages);
+            map.stageLocations[i].floater.name = "Stage" + (i + 1);
             map.stageLocations[i].UpdateLocation(current ? state.encounter : null, defeated, current, last ? boss : null);
         }
         for (int i = 0; i < map.stageTreasures.Count; i++)
@@ -132,6 +137,7 @@ public class ExpeditionUi : MonoBehaviour
             bool last = i == stages - 1;
             map.stageTreasures[i].gameObject.SetActive(i < stages);
             map.stageTreasures[i].floater.gameObject.SetActive(i < stages);
+            map.stageTreasures[i].floater.name = "Treasure" + (i + 1);
             map.stageTreasures[i].UpdateLocation(null, state.stage == -1 || i < state.stage, false, last ? boss : null);
         }
         if (resetButton != null)
@@ -261,7 +267,10 @@ public class ExpeditionUi : MonoBehaviour
         if (treasureModelContainer == null)
         {
             treasureModelContainer = Instantiate(treasureModelContainerPrefab);
-            treasureModelContainer.transform.SetParent(CameraControl.Instance.CameraModelOverlay.transform, false);
+            if (CameraControl.Instance.CameraModelOverlay != null)
+            {
+                treasureModelContainer.transform.SetParent(CameraControl.Instance.CameraModelOverlay.transform, false);
+            }
         }
         treasureModelContainer.SetActive(true);
         treasureModelContainer.transform.Find("TreasureChests").GetComponent<Animation>().Play();
@@ -299,6 +308,12 @@ public class ExpeditionUi : MonoBehaviour
     public void ResetClicked()
     {
         ExpeditionResetWindow.Instance.Show();
+        // The chapters' rows by their number, for the device.
+        Transform rows = ExpeditionResetWindow.Instance.transform.Find("ScrollRect/Content/Grid");
+        for (int i = 0; i < rows.childCount; i++)
+        {
+            rows.GetChild(i).name = "Chapter" + (i + 1);
+        }
     }
 
     public void EventRewardsClicked()

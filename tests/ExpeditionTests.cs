@@ -6,11 +6,19 @@ namespace Tests
     {
         // The star map's expedition location opens the info window (the fight issue's star map);
         // its enter button takes the player in.
-        static Game InTheExpedition(string expeditionId = "expedition1")
+        static Game InTheExpedition(string expeditionId = "expedition1", bool victory = false)
         {
             Game game = new Game();
             SceneController.Instance.CurrentExpeditionId = expeditionId;
-            CommonUi.Instance.expeditionWindow.EnterClicked();
+            if (victory)
+            {
+                // Where the fight's end panel leads after a victory in the expedition.
+                SceneController.Instance.SwitchToExpeditionScene(true);
+            }
+            else
+            {
+                CommonUi.Instance.expeditionWindow.EnterClicked();
+            }
             game.Run("wait 2");
             return game;
         }
@@ -21,9 +29,82 @@ namespace Tests
             Game game = InTheExpedition();
             Assert.Equal(Scene.EXPEDITION, SceneController.Instance.CurrentScene);
             string map = game.Run("show ExpeditionUi/floaterContainer");
-            System.Console.WriteLine(map);
-            Assert.Contains("Sky Guard", map);
+            Assert.Contains("Name \"Sky Guard\"", map);
+            Assert.Contains("[image ExpeditionUi.basicChestOpen]", map);
             Assert.True(DialogController.Instance.gameObject.activeSelf);
+            Assert.DoesNotContain("MapButton", game.Run("show BuildUi"));
+
+            game.Run("click ExpeditionUi/HomeButton", "wait 2");
+            Assert.Contains("MapButton", game.Run("show BuildUi"));
+            DialogController.Instance.gameObject.SetActive(false);
+            CommonUi.Instance.expeditionWindow.EnterClicked();
+            game.Run("wait 2");
+            Assert.Equal(6, ExpeditionUi.Instance.floaterContainer.childCount);
+            Assert.False(DialogController.Instance.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void TheCurrentStageStartsItsFight()
+        {
+            Game game = InTheExpedition();
+            game.Run("click DialogController", "click DialogController", "wait 1");
+            // The fight itself is the fight issue's (SceneController.StartFight).
+            Record.Exception(() => game.Run("click ExpeditionUi/floaterContainer/Stage2/Encounter/Image"));
+            Assert.False(ExpeditionUi.Instance.gameObject.activeSelf);
+            Assert.Equal("Sky Guard", SceneController.Instance.CurrentLocation.encounter.name);
+            Assert.True(SceneController.Instance.CurrentLocation.IsExpedition());
+        }
+
+        [Fact]
+        public void AVictoryChestOpensWithItsLoot()
+        {
+            Game game = InTheExpedition(victory: true);
+            int coins = PlayerDataManager.Instance.CurrencyBag.coins;
+            string reward = game.Run("click ChestUIWindow/OpenTreasureButton", "wait 2", "show ChestsRewardWindow");
+            Assert.Equal(coins + 300, PlayerDataManager.Instance.CurrencyBag.coins);
+            Assert.Contains("300", reward);
+            Assert.False(ChestUIWindow.Instance.gameObject.activeSelf);
+
+            int gems = PlayerDataManager.Instance.Premium;
+            game.Run("click ChestsRewardWindow/CloseButton", "wait 1");
+            SceneController.Instance.SwitchToExpeditionScene(true);
+            game.Run("wait 2", "click ChestUIWindow/OpenPremiumChestButton", "click ConfirmButton", "wait 2");
+            Assert.Equal(gems - 20 + 40, PlayerDataManager.Instance.Premium);
+            Assert.True(ChestsRewardWindow.Instance.premiumChest.activeSelf);
+        }
+
+        [Fact]
+        public void AResetGoesBackToAnEarlierChapterForChronoSpheresAndGems()
+        {
+            Game game = InTheExpedition();
+            string rows = game.Run("click ExpeditionUi/resetButton", "wait 1", "show ExpeditionResetWindow");
+            Assert.Contains("Chapter I", rows);
+            Assert.Contains("\"2\"", rows);
+            game.Run("click Chapter1/ActionButton", "wait 1", "click ConfirmButton", "wait 2");
+            Assert.Equal(1, PlayerDataManager.Instance.ExpeditionState["expedition1"].tier);
+            Assert.Equal(1, (int)game.Document("player")["MapState"]["multiExpeditionState"]["expedition1"]["tier"]);
+            Assert.Equal(0, PlayerDataManager.Instance.CurrencyBag.chronoSphere);
+        }
+
+        [Fact]
+        public void AResetWithoutEnoughGemsIsRefused()
+        {
+            Game game = InTheExpedition();
+            PlayerDataManager.Instance.Premium = 0;
+            game.Run("click ExpeditionUi/resetButton", "wait 1", "click Chapter1/ActionButton", "wait 1", "click ConfirmButton", "wait 2");
+            Assert.Equal(2, PlayerDataManager.Instance.ExpeditionState["expedition1"].tier);
+            Assert.Equal(1, PlayerDataManager.Instance.CurrencyBag.chronoSphere);
+        }
+
+        [Fact]
+        public void TheEventRewardsShowTheTiersTheTokensUnlock()
+        {
+            Game game = InTheExpedition("event1");
+            string window = game.Run("click ExpeditionUi/EventRewardsButton", "wait 2", "show EventExpeditionRewardWindow");
+            Assert.Contains("3/5", window);
+            Assert.Contains("Unlocked", window);
+            Assert.Contains("5 tokens", window);
+            Assert.NotEqual("", game.Run("show EventExpeditionRewardWindow/Window/InfoPanel/Timer/TimerPanel/Text"));
         }
     }
 }

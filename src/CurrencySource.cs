@@ -9,5 +9,6 @@ public enum CurrencySource
     VIDEO_AD,
     LEAGUE_REWARD,
     FUSION_TUTORIAL,
-    EVOLUTION_TUTORIAL
+    EVOLUTION_TUTORIAL,
+    BATTLE_REWARD
 }

@@ -1,10 +1,12 @@
 using System;
 using System.Collections;
+using Newtonsoft.Json;
 using UnityEngine;
 
 /// <summary>
 /// Runs a battle between the player's ship and the enemy: the clocks, the start of the fight,
 /// lost rooms, revives and the end. The strike prefabs are set on the component in the scene.
+/// Its object is active only during a fight.
 /// </summary>
 public class FightController : MonoBehaviour
 {
@@ -28,9 +30,14 @@ public class FightController : MonoBehaviour
     /// <summary>
     /// Seconds the battle lasts once started; positive infinity for no limit.
     /// </summary>
-    public float maxBattleTime;
+    public float maxBattleTime = 180f;
 
     public float IntroDuration;
+
+    /// <summary>
+    /// Seconds between the end of a battle and its end panel.
+    /// </summary>
+    public float endPanelDelay = 1f;
 
     public bool FightStarted { get; private set; }
     public bool FightStartedAfterRevive { get; private set; }
@@ -54,6 +61,11 @@ public class FightController : MonoBehaviour
     public Loot treasureBoxLoot;
 
     /// <summary>
+    /// True while the revive panel waits for the player: the battle is frozen.
+    /// </summary>
+    public bool WaitingForRevive { get; private set; }
+
+    /// <summary>
     /// Instance is set only while the fight's controller is active: callers take null for "not in
     /// a fight".
     /// </summary>
@@ -71,8 +83,30 @@ public class FightController : MonoBehaviour
     }
 
     /// <summary>
+    /// Starts a new battle's preparation phase against SceneController's enemy ship; the battle
+    /// itself starts with the first shot or when the preparation time is over.
+    /// </summary>
+    public void Prepare()
+    {
+        FightStarted = false;
+        FightStartedAfterRevive = false;
+        Gameover = false;
+        WaitingForRevive = false;
+        PreparationStartTime = Time.time;
+        PauseTimeMS = 0;
+        ReviveCounter = 0;
+        alreadyRevivedThisFight = false;
+        ThermalBeamCounter = 0;
+        MegaBombCounter = 0;
+        treasureBoxLoot = null;
+        currentlyAnimating = false;
+        WaitingForBattleFinishedRequest = false;
+        new CombatLog();
+    }
+
+    /// <summary>
     /// Called on every shot. The first call ends the preparation phase and starts the battle
-    /// clock; later calls change nothing but the post-revive pause.
+    /// clock and the enemy's AI; later calls end the pause after a revive.
     /// </summary>
     public void StartFight(string reason)
     {
@@ -80,33 +114,212 @@ public class FightController : MonoBehaviour
         {
             FightStarted = true;
             FightStartTime = Time.time;
-            Debug.Log("Fight started: " + reason);
+            CombatLog.Instance.Log(CombatLog.EventType.EVENT, true, "Fight started: " + reason);
+            FightAi ai = SceneController.Instance.EnemyShip.FightShip.FightAi;
+            if (ai != null)
+            {
+                ai.enabled = true;
+            }
         }
         FightStartedAfterRevive = true;
     }
 
+    internal void Update()
+    {
+        if (Gameover || WaitingForRevive)
+        {
+            return;
+        }
+        if (!FightStarted)
+        {
+            if (Time.time - PreparationStartTime >= Properties.instance.preparationPhaseLength)
+            {
+                StartFight("PreparationOver");
+            }
+            return;
+        }
+        if (!FightStartedAfterRevive && FightUi.Instance.reviveStartTime <= Time.realtimeSinceStartup)
+        {
+            FightStartedAfterRevive = true;
+        }
+
+        // The enemy's rooms do not report their loss: its bridge is watched here.
+        if (SceneController.Instance.EnemyShip.Bridge.FightRoom.IsDestroyed)
+        {
+            CombatLog.Instance.Log(CombatLog.EventType.EVENT, true, "WON");
+            SceneController.Instance.StartCoroutine(EndGame(true, EndGameReason.VICTORY));
+            return;
+        }
+        if (SceneController.Instance.PlayerShip.Bridge.FightRoom.IsDestroyed)
+        {
+            OfferRevive(EndGameReason.DEFEAT);
+            return;
+        }
+        if (!float.IsPositiveInfinity(maxBattleTime) && Time.time - FightStartTime >= maxBattleTime)
+        {
+            OfferRevive(EndGameReason.TIME_OUT);
+        }
+    }
+
+    /// <summary>
+    /// A lost room of the player's ship (or a room of either ship that starts the battle
+    /// destroyed). The loss of the player's bridge stops the battle and offers a revive.
+    /// </summary>
     public void RoomDestroyed(Room room)
     {
-        throw new NotImplementedException();
+        if (room.ParentShip.isPlayer && room.data.roomType == RoomType.BRIDGE && FightStarted && !Gameover)
+        {
+            OfferRevive(EndGameReason.DEFEAT);
+        }
+        if (FightUi.Instance.gameObject.activeSelf && !Gameover)
+        {
+            FightUi.Instance.RoomDestroyed(room);
+        }
     }
 
+    /// <summary>
+    /// Freezes the battle and shows the revive panel; its retreat ends the battle.
+    /// </summary>
+    private void OfferRevive(EndGameReason reason)
+    {
+        if (WaitingForRevive || Gameover)
+        {
+            return;
+        }
+        WaitingForRevive = true;
+        SetAiEnabled(false);
+        FreezeScene(0f, false);
+        FightUi.Instance.ShowRevivePanel(reason);
+    }
+
+    /// <summary>
+    /// Ends the battle: sends the result with the combat log and the strike counters, then shows
+    /// the victory panel with the rewards of the answer, or the defeat screen. A second call does
+    /// nothing.
+    /// </summary>
     public IEnumerator EndGame(bool victory, EndGameReason reason)
     {
-        throw new NotImplementedException();
+        if (Gameover)
+        {
+            yield break;
+        }
+        Gameover = true;
+        WaitingForRevive = false;
+        Time.timeScale = 1f;
+        SetAiEnabled(false);
+
+        DiscoveredLocationData location = SceneController.Instance.CurrentLocation;
+        WaitingForBattleFinishedRequest = true;
+        var result = new
+        {
+            locationId = location != null ? location.locationId : null,
+            enemyShipId = SceneController.Instance.EnemyShip.ShipController.ShipId,
+            victory,
+            reason = reason.ToString(),
+            combatLog = CombatLog.Instance.SerializeLog(),
+            thermalBeamCounter = ThermalBeamCounter,
+            megaBombCounter = MegaBombCounter,
+            reviveCounter = ReviveCounter,
+            pauseTimeMS = PauseTimeMS
+        };
+        TitanWWW request = new TitanWWW(Properties.instance.urls.client.fight.battleFinished, result);
+        yield return CommunicationUtils.Instance.WaitForRequest(request);
+        WaitingForBattleFinishedRequest = false;
+
+        if (request.answer.isSuccess)
+        {
+            BattleResult answer = JsonConvert.DeserializeObject<BattleResult>(request.answer.text, CommunicationUtils.converters);
+            treasureBoxLoot = answer.treasureBoxLoot;
+            if (victory && answer.reward != null)
+            {
+                // The end panel shows the encounter's rewards: they are the ones granted.
+                if (location != null && location.encounter != null)
+                {
+                    location.encounter.reward = answer.reward;
+                    location.encounter.heroXp = answer.heroXp;
+                    location.encounter.rankingPointsReward = answer.rankingPointsReward;
+                }
+                PlayerDataManager.Instance.WinLootLocal(answer.reward, CurrencySource.BATTLE_REWARD);
+                if (ResourcesPanel.Instance != null)
+                {
+                    ResourcesPanel.Instance.UpdateResources();
+                }
+            }
+        }
+        else
+        {
+            MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_Battle_Result"));
+        }
+
+        FightUi.Instance.ShowGameEndPanel(victory, reason, endPanelDelay);
     }
 
+    /// <summary>
+    /// Brings the player's ship back after a defeat or a timeout: every room gets 1 hp if it was
+    /// destroyed, the shield comes back, the gems are paid unless an ad was watched, and the
+    /// battle clock starts again once the revive pause is over.
+    /// </summary>
     public void Revive(bool adWatched)
     {
-        throw new NotImplementedException();
+        if (!adWatched)
+        {
+            int cost = (int)(GameSettingsManager.Instance.GetReviveBaseCost() * Mathf.Pow(2f, ReviveCounter));
+            PlayerDataManager.Instance.Premium -= cost;
+            if (ResourcesPanel.Instance != null)
+            {
+                ResourcesPanel.Instance.UpdateResources();
+            }
+        }
+        Ship ship = SceneController.Instance.PlayerShip;
+        foreach (Room room in ship.Rooms)
+        {
+            room.FightRoom.Revive();
+        }
+        ship.FightShip.ReviveShield();
+        ReviveCounter++;
+        alreadyRevivedThisFight = true;
+        CombatLog.Instance.Log(CombatLog.EventType.REVIVE, true, adWatched ? "ad" : "gems");
+
+        WaitingForRevive = false;
+        FightStartedAfterRevive = false;
+        FightStartTime = Time.time;
+        SetAiEnabled(true);
     }
 
+    /// <summary>
+    /// Slows or stops the battle; showOverlay darkens the screen.
+    /// </summary>
     public void FreezeScene(float timeScale, bool showOverlay)
     {
-        throw new NotImplementedException();
+        Time.timeScale = timeScale;
+        if (showOverlay)
+        {
+            CommonUi.Instance.overlayFadeOut.SetActive(true);
+        }
     }
 
     public void UnfreezeScene()
     {
-        throw new NotImplementedException();
+        Time.timeScale = 1f;
+    }
+
+    private static void SetAiEnabled(bool aiEnabled)
+    {
+        Ship enemy = SceneController.Instance.EnemyShip;
+        if (enemy != null && enemy.FightShip.FightAi != null)
+        {
+            enemy.FightShip.FightAi.enabled = aiEnabled;
+        }
+    }
+
+    /// <summary>
+    /// The answer to the battle result.
+    /// </summary>
+    private class BattleResult
+    {
+        public Loot reward;
+        public int heroXp;
+        public int rankingPointsReward;
+        public Loot treasureBoxLoot;
     }
 }

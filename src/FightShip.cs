@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -10,6 +9,14 @@ public class FightShip : MonoBehaviour
 {
     private Ship ship;
     private FightAi fightAi;
+    private GameObject crewContainer;
+
+    /// <summary>
+    /// Units between the two ships' grids in a fight.
+    /// </summary>
+    private const float BattleGap = 6f;
+
+    private const string ShieldPrefabPath = "Prefabs/Shield";
 
     public Ship Ship
     {
@@ -54,19 +61,122 @@ public class FightShip : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// Readies the ship for a fight: the shield first (a room's crew reads its capacity), then the
+    /// crew, one hero per active hero with a room, walking from their room's centre. A second call
+    /// replaces the crew and shield of the first.
+    /// </summary>
     public void Init()
     {
-        throw new NotImplementedException();
+        Clear();
+        AllUseableAbilitiesDestroyed = false;
+
+        GameObject shieldObject = Instantiate(ResourceLoader.Instance.Load<GameObject>(ShieldPrefabPath));
+        shieldObject.name = "Shield";
+        shieldObject.transform.SetParent(transform, true);
+        ActiveShield = shieldObject.GetComponent<Shield>();
+        ActiveShield.Init(Ship, Shield.ShieldType.BASIC);
+
+        Ship.AssignHeroesToRooms();
+        CrewPathfinder = new CrewPathfinder(Ship);
+        crewContainer = new GameObject("Crew Container Fight Scene");
+        crewContainer.transform.SetParent(transform, false);
+        CrewManager = crewContainer.AddComponent<CrewManager>();
+        CrewManager.Init(Ship);
+        CrewPathfinder.MustUpdate();
+
+        List<CrewHero> crew = new List<CrewHero>();
+        foreach (Hero hero in Ship.GetActiveHeroes())
+        {
+            if (hero == null || hero.GetAssignedRoom() == null)
+            {
+                continue;
+            }
+            CrewHero crewHero = Instantiate(Properties.instance.crewHero);
+            crewHero.transform.SetParent(crewContainer.transform, true);
+            crewHero.Init(Ship, CrewPathfinder, hero);
+            crewHero.enabled = true;
+            crew.Add(crewHero);
+        }
+        Crew = crew.ToArray();
+
+        FightAi ai = FightAi;
+        if (ai != null && !Ship.isPlayer)
+        {
+            ShipData data = Ship.ShipController.ShipData;
+            ai.SetAiLevel(data.aiDifficultyLevel, data.aiDifficultyFactor);
+            if (data.aiDifficultyLevel == FightAi.AiDifficultyLevel.NIGHTMARE)
+            {
+                ai.CalculatePriorityRoomValues();
+            }
+            // The AI acts once the battle has started.
+            ai.enabled = false;
+        }
     }
 
+    /// <summary>
+    /// The ships face each other across the origin: the player's on the left, the enemy's on the
+    /// right, a gap between their grids.
+    /// </summary>
     public void PositionShipForBattle()
     {
-        throw new NotImplementedException();
+        float offset = Ship.GridWidth / 2f + BattleGap / 2f;
+        transform.position = new Vector3(Ship.isPlayer ? -offset : offset, 0, 0);
+        foreach (Room room in Ship.Rooms)
+        {
+            room.UpdateFloaterPosition();
+        }
     }
 
+    /// <summary>
+    /// Every room starts charging from nothing.
+    /// </summary>
     public void SetChargeTime()
     {
-        throw new NotImplementedException();
+        foreach (Room room in Ship.Rooms)
+        {
+            room.FightRoom.Charge = 0;
+        }
+    }
+
+    /// <summary>
+    /// The shield after a revive: back on, with the capacity of the rooms now intact.
+    /// </summary>
+    public void ReviveShield()
+    {
+        if (ActiveShield == null)
+        {
+            return;
+        }
+        ActiveShield.gameObject.SetActive(true);
+        ActiveShield.UpdateMaxShieldHps();
+    }
+
+    private void OnDisable()
+    {
+        Clear();
+    }
+
+    /// <summary>
+    /// Removes the crew and the shield of the last fight.
+    /// </summary>
+    private void Clear()
+    {
+        if (crewContainer != null)
+        {
+            foreach (Room room in Ship.Rooms)
+            {
+                room.FightRoom.crewHero = null;
+            }
+            Destroy(crewContainer);
+            crewContainer = null;
+        }
+        if (ActiveShield != null)
+        {
+            Destroy(ActiveShield.gameObject);
+            ActiveShield = null;
+        }
+        Crew = new CrewHero[0];
     }
 
     public void switchShield(Shield.ShieldType shieldType)

@@ -101,6 +101,7 @@ public class Properties
         public AllianceUrls alliance;
         public LeagueUrls league;
         public ExpeditionUrls expeditions;
+        public FightUrls fight;
     }
 
     public class RoomUrls
@@ -165,6 +166,12 @@ public class Properties
     {
         public string getLeagueData;
         public string claimLeagueRewards;
+    }
+
+    public class FightUrls
+    {
+        public string getStarmap;
+        public string battleFinished;
     }
 
     public class ExpeditionUrls

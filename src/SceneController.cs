@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using Newtonsoft.Json;
 using UnityEngine;
 
 /// <summary>
@@ -33,6 +34,18 @@ public class SceneController : MonoBehaviour
 
     /// <summary>The fight's HUD, made once at the start.</summary>
     public FightUi fightUi;
+
+    /// <summary>The ship that the fights are against; inactive outside fights.</summary>
+    public Ship enemyShip;
+
+    /// <summary>The fight's controller; its object is active only during a fight.</summary>
+    public FightController fightController;
+
+    /// <summary>The star map view's interface.</summary>
+    public StarmapUi starmapUi;
+
+    // The parts of the base's interface that another view hid, shown again in the base.
+    private readonly System.Collections.Generic.List<GameObject> hiddenBuildUi = new System.Collections.Generic.List<GameObject>();
 
     /// <summary>
     /// The build view's world root, with the children "RampPosition" and "BackgroundLocator".
@@ -182,6 +195,12 @@ public class SceneController : MonoBehaviour
         {
             CommonUi.Instance.CloseAllOverlays();
         }
+        LeaveCurrentView();
+        foreach (GameObject hidden in hiddenBuildUi)
+        {
+            hidden.SetActive(true);
+        }
+        hiddenBuildUi.Clear();
 
         SceneContainer = buildSceneContainer;
         SceneContainer.SetActive(true);
@@ -213,14 +232,159 @@ public class SceneController : MonoBehaviour
         LoadingScene = false;
     }
 
+    /// <summary>
+    /// Goes straight into a fight against the given ship (the tutorial's first fight).
+    /// </summary>
     public void SwitchToFightScene(ShipData tutoShipData)
     {
-        throw new NotImplementedException();
+        StartCoroutine(SwitchToFightSceneRoutine(tutoShipData));
     }
 
     public void SwitchToStarmapScene(bool victory)
     {
-        throw new NotImplementedException();
+        StartCoroutine(SwitchToStarmapSceneRoutine());
+    }
+
+    /// <summary>
+    /// Fades to black, puts the fight or the base away, loads the star map and shows its
+    /// locations.
+    /// </summary>
+    private IEnumerator SwitchToStarmapSceneRoutine()
+    {
+        LoadingScene = true;
+        if (MusicManager.Instance != null)
+        {
+            MusicManager.Instance.PlayTransitionSound(global::Scene.STARMAP);
+        }
+        if (loadingScreenFade != null)
+        {
+            loadingScreenFade.FadeIn();
+            yield return new WaitForSeconds(loadingScreenFade.fadeTime);
+        }
+        LeaveCurrentView();
+        CurrentScene = global::Scene.STARMAP;
+        SceneContainer = buildSceneContainer;
+        PlayerShip.SetupForScene();
+
+        yield return StarmapManager.Instance.Load();
+        starmapUi.Show();
+        if (MusicManager.Instance != null)
+        {
+            MusicManager.Instance.SwitchToScene(global::Scene.STARMAP);
+        }
+        if (loadingScreenFade != null)
+        {
+            loadingScreenFade.FadeOut();
+        }
+        LoadingScene = false;
+    }
+
+    /// <summary>
+    /// Loads the enemy ship of CurrentLocation's encounter and sets the fight up against it.
+    /// </summary>
+    private IEnumerator StartFightRoutine()
+    {
+        LoadingScene = true;
+        string url = string.Format(Properties.instance.urls.client.getOtherShip, CurrentLocation.encounter.shipId);
+        TitanWWW request = new TitanWWW(url);
+        yield return CommunicationUtils.Instance.WaitForRequest(request);
+        if (!request.answer.isSuccess)
+        {
+            LoadingScene = false;
+            MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_Load_EnemyShip"));
+            throw new TitanException("Failed to load the enemy ship", request.answer.statusCode);
+        }
+        ShipData enemyData = JsonConvert.DeserializeObject<ShipData>(request.answer.text);
+        yield return SwitchToFightSceneRoutine(enemyData);
+    }
+
+    /// <summary>
+    /// Fades to black and sets both ships up for the fight: rooms, crew, shields, the enemy's AI
+    /// and the fight's HUD; the preparation countdown starts.
+    /// </summary>
+    private IEnumerator SwitchToFightSceneRoutine(ShipData enemyData)
+    {
+        LoadingScene = true;
+        if (MusicManager.Instance != null)
+        {
+            MusicManager.Instance.PlayTransitionSound(global::Scene.FIGHT);
+        }
+        if (loadingScreenFade != null)
+        {
+            loadingScreenFade.FadeIn();
+            yield return new WaitForSeconds(loadingScreenFade.fadeTime);
+        }
+        LeaveCurrentView();
+        CurrentScene = global::Scene.FIGHT;
+        SceneContainer = buildSceneContainer;
+
+        enemyShip.isPlayer = false;
+        enemyShip.otherShip = PlayerShip;
+        PlayerShip.otherShip = enemyShip;
+        enemyShip.gameObject.SetActive(true);
+        // The ship's Start, which it needs before Load, runs before the next frame.
+        yield return null;
+        EnemyShip = enemyShip;
+        enemyShip.LoadFromData(enemyData);
+
+        fightController.gameObject.SetActive(true);
+        fightController.Prepare();
+        PlayerShip.SetupForScene();
+        EnemyShip.SetupForScene();
+        PlayerShip.FightShip.Init();
+        EnemyShip.FightShip.Init();
+
+        fightUi.SetEnabled(true);
+        fightUi.BuildFightUi();
+        if (CameraControl.Instance != null)
+        {
+            CameraControl.Instance.CenterOnPos((PlayerShip.transform.position + EnemyShip.transform.position) / 2f);
+        }
+        if (MusicManager.Instance != null)
+        {
+            MusicManager.Instance.SwitchToScene(global::Scene.FIGHT);
+        }
+        if (loadingScreenFade != null)
+        {
+            loadingScreenFade.FadeOut();
+        }
+        LoadingScene = false;
+    }
+
+    /// <summary>
+    /// Puts away what the current view shows: its windows, the base's interface, the star map,
+    /// the fight's HUD and the enemy ship.
+    /// </summary>
+    private void LeaveCurrentView()
+    {
+        if (CommonUi.Instance != null)
+        {
+            CommonUi.Instance.CloseAllOverlays();
+        }
+        Time.timeScale = 1f;
+        // The base's interface keeps its premium confirmation, which fights use too.
+        foreach (Transform child in BuildUi.Instance.transform)
+        {
+            if (child.gameObject.activeSelf && child.gameObject != BuildUi.Instance.confirmPremiumPanel.gameObject)
+            {
+                child.gameObject.SetActive(false);
+                hiddenBuildUi.Add(child.gameObject);
+            }
+        }
+        if (starmapUi != null)
+        {
+            starmapUi.Hide();
+        }
+        if (fightUi.gameObject.activeSelf)
+        {
+            fightUi.SetEnabled(false);
+        }
+        fightController.gameObject.SetActive(false);
+        if (enemyShip != null)
+        {
+            enemyShip.gameObject.SetActive(false);
+        }
+        EnemyShip = null;
     }
 
     public void SwitchToExpeditionScene(bool victory)
@@ -241,17 +405,45 @@ public class SceneController : MonoBehaviour
     /// </summary>
     public void StartFight()
     {
-        throw new NotImplementedException();
+        StartCoroutine(StartFightRoutine());
     }
 
+    /// <summary>
+    /// Pays a mega bomb: an owned charge if there is one, else its gems.
+    /// </summary>
     public void StartMegaBomb()
     {
-        throw new NotImplementedException();
+        PayPremiumAbility(PremiumAbilityButton.PremiumAbilityType.MEGABOMB);
     }
 
+    /// <summary>
+    /// Pays a thermal beam: an owned charge if there is one, else its gems.
+    /// </summary>
     public void StartThermalBeam()
     {
-        throw new NotImplementedException();
+        PayPremiumAbility(PremiumAbilityButton.PremiumAbilityType.THERMALBEAM);
+    }
+
+    private void PayPremiumAbility(PremiumAbilityButton.PremiumAbilityType type)
+    {
+        PlayerDataManager player = PlayerDataManager.Instance;
+        if (type == PremiumAbilityButton.PremiumAbilityType.MEGABOMB && player.MegaBombCharges > 0)
+        {
+            player.MegaBombCharges--;
+        }
+        else if (type == PremiumAbilityButton.PremiumAbilityType.THERMALBEAM && player.ThermalBeamCharges > 0)
+        {
+            player.ThermalBeamCharges--;
+        }
+        else
+        {
+            PremiumAbility ability = GameSettingsManager.Instance.GameSettings.GetPremiumAbilities().Find(pair => pair.Key == type).Value[PlayerShip.Bridge.data.upgradeLevel];
+            player.Premium -= ability.cost;
+        }
+        if (ResourcesPanel.Instance != null)
+        {
+            ResourcesPanel.Instance.UpdateResources();
+        }
     }
 
     public void TriggerSpecialOfferEvent()

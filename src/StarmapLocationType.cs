@@ -1,7 +1,9 @@
 /// <summary>
-/// The kind of a location on the star map; HOME is the player's own station.
+/// The kind of a location on the star map; HOME is the player's own station, ENCOUNTER a place
+/// where an enemy may wait.
 /// </summary>
 public enum StarmapLocationType
 {
-    HOME
+    HOME,
+    ENCOUNTER
 }

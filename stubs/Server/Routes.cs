@@ -90,6 +90,8 @@ namespace Server
 
             handlers["client/expeditions/expeditionReset"] = (a, b) => ResetExpedition(Arg(a, 0), Arg(a, 1));
             handlers["client/expeditions/expeditionResetWithPremium"] = (a, b) => ResetExpedition(Arg(a, 0), Arg(a, 1));
+            handlers["client/fight/getStarmap"] = (a, b) => docs.Get("starmap");
+            handlers["client/fight/battleFinished"] = (a, b) => BattleFinished(b);
 
             handlers["admin/createShip"] = (a, b) => CreateShip(b);
             handlers["admin/updateShip"] = (a, b) => UpdateShip(b);

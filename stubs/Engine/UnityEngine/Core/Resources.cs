@@ -14,7 +14,7 @@ namespace UnityEngine
         /// <summary>The folder that holds the game's resources.</summary>
         public static string root = Path.Combine(AppContext.BaseDirectory, "Resources");
 
-        /// <summary>The host registers how a prefab is built (a path, or "folder/*" for all below it); it is built once, out of the scene.</summary>
+        /// <summary>The host registers how a prefab is built (a path, or a pattern with one "*": "folder/*", "folder/*/name"); it is built once, out of the scene.</summary>
         public static void AddPrefab(string path, Func<GameObject> build)
         {
             prefabBuilders[path] = build;
@@ -92,14 +92,15 @@ namespace UnityEngine
             return prefab;
         }
 
-        /// <summary>The builder registered for the path, else for the longest "folder/*" that holds it.</summary>
+        /// <summary>The builder registered for the path, else for the longest pattern that holds it: "folder/*" for all below it, "folder/*/name" for that name in each folder below it.</summary>
         static Func<GameObject> Builder(string path)
         {
             if (prefabBuilders.TryGetValue(path, out Func<GameObject> build))
             {
                 return build;
             }
-            return prefabBuilders.Where(p => p.Key.EndsWith("/*") && path.StartsWith(p.Key.Substring(0, p.Key.Length - 1)))
+            return prefabBuilders.Where(p => p.Key.Contains("/*") && path.StartsWith(p.Key.Substring(0, p.Key.IndexOf('*'))) && path.EndsWith(p.Key.Substring(p.Key.IndexOf('*') + 1))
+                    && path.Length > p.Key.Length - 1)
                 .OrderByDescending(p => p.Key.Length).Select(p => p.Value).FirstOrDefault();
         }
 

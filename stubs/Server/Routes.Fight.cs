@@ -1,0 +1,44 @@
+// Stand-in for the game's server: the star map and the end of a battle.
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace Server
+{
+    public partial class Routes
+    {
+        /// <summary>
+        /// The result of a battle: a victory clears the encounter at the location in the player's
+        /// map state (expedition and league locations are not on the map, so nothing changes
+        /// there), and the answer carries what the encounter gives. The battle itself is not
+        /// checked: the client's word is taken.
+        /// </summary>
+        private JToken BattleFinished(JToken body)
+        {
+            string locationId = (string)body?["locationId"];
+            bool victory = (bool?)body?["victory"] ?? false;
+            JObject answer = Ok();
+            JObject location = DiscoveredLocation(locationId);
+            JToken encounter = location?["encounter"];
+            if (victory && encounter != null && encounter.Type == JTokenType.Object)
+            {
+                answer["reward"] = encounter["reward"]?.DeepClone();
+                answer["heroXp"] = encounter["heroXp"]?.DeepClone();
+                answer["rankingPointsReward"] = encounter["rankingPointsReward"]?.DeepClone();
+                location["encounter"] = null;
+                docs.Save("player");
+            }
+            answer["treasureBoxLoot"] = null;
+            return answer;
+        }
+
+        private JObject DiscoveredLocation(string locationId)
+        {
+            JObject regions = Player["MapState"]?["discoveredRegions"] as JObject;
+            if (regions == null || locationId == null)
+            {
+                return null;
+            }
+            return regions.Properties().SelectMany(r => r.Value.Children<JObject>()).FirstOrDefault(l => (string)l["locationId"] == locationId);
+        }
+    }
+}

@@ -147,8 +147,11 @@ namespace Host
         /// <summary>A touch on the world: the pointer goes down at one screen point and up at another, over the world's input.</summary>
         void Pointer(Vector2 from, Vector2 to)
         {
+            // The world's input takes the pointer down, up and drags; a click handler alone on its object is a button of the
+            // interface, which the world touch does not reach.
             List<MonoBehaviour> inputs = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()
-                .Where(b => (b is IPointerDownHandler || b is IPointerClickHandler || b is IDragHandler) && !(b is Selectable)).ToList();
+                .Where(b => (b is IPointerDownHandler || b is IPointerClickHandler || b is IDragHandler) && !(b is Selectable)
+                    && b.GetComponents<MonoBehaviour>().Any(o => o is IPointerDownHandler || o is IDragHandler)).ToList();
             PointerEventData data = new PointerEventData(EventSystem.current) { position = from, pressPosition = from };
             Input.pointerDown = true;
             inputs.OfType<IPointerDownHandler>().ToList().ForEach(h => h.OnPointerDown(data));

@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -12,6 +14,18 @@ namespace Tests
             game.Run("click BuildUi/MapButton", "wait 2", "click StarmapUi/LocationContainer/location1/Floater",
                 "click StarmapUi/AttackPanel/AttackButton", "wait 2");
             return game;
+        }
+
+        /// <summary>A tap on the screen where the world point is.</summary>
+        static string Tap(Vector3 world)
+        {
+            Vector3 p = CameraControl.Instance.Camera.WorldToScreenPoint(world);
+            return FormattableString.Invariant($"tap {p.x} {p.y}");
+        }
+
+        static Room EnemyRoom(RoomType type)
+        {
+            return SceneController.Instance.EnemyShip.Rooms.First(r => r.data.roomType == type);
         }
 
         [Fact]
@@ -29,6 +43,48 @@ namespace Tests
             Assert.Contains("PlayerName \"Scout Drone\"", hud);
             Assert.Contains("PreparationPhaseCounter", hud);
             Assert.Contains("PremiumButton - MEGABOMB", hud);
+        }
+    
+        [Fact]
+        public void ATapOnTheEnemyFiresTheQueuedRoomsAndTheEnemyRoomTakesDamage()
+        {
+            Game game = ReachBattle();
+            Room laser = EnemyRoom(RoomType.LASER);
+            // The battle starts when the preparation is over; the crew charge their rooms.
+            game.Run("wait 12", Tap(laser.Center), "wait 0.5", Tap(laser.Center), "wait 2");
+
+            Assert.True(FightController.Instance.FightStarted);
+            Assert.True(laser.FightRoom.CurrentHp < laser.FightRoom.MaxHp);
+            Assert.True(EnemyRoom(RoomType.BRIDGE).FightRoom.CurrentHp < EnemyRoom(RoomType.BRIDGE).FightRoom.MaxHp);
+            Assert.True(SceneController.Instance.PlayerShip.FightShip.ShieldPercent > 0);
+        }
+    
+        [Fact]
+        public void ATapOutsideTheEnemyWithAWeaponQueuedFiresNothingAndSaysWhy()
+        {
+            Game game = ReachBattle();
+            game.Run("wait 12");
+            FightRoom laser = SceneController.Instance.PlayerShip.Rooms.First(r => r.data.roomType == RoomType.LASER).FightRoom;
+            Assert.True(laser.IsCharged);
+
+            // The shield, when it is queued first, takes any tap; the laser comes next.
+            game.Run(Tap(new Vector3(60, 0, 40)), "wait 0.5", Tap(new Vector3(60, 0, 40)));
+
+            Assert.True(laser.IsCharged);
+            Assert.Contains(LocalizationController.instance.Localize("Fight_ShootInsideEnemy"), game.Run("show MessageSystem"));
+        }
+
+        [Fact]
+        public void TheEnemyAiFiresAtThePlayersShipOnceTheBattleStarts()
+        {
+            Game game = ReachBattle();
+            Ship player = SceneController.Instance.PlayerShip;
+            Assert.All(player.Rooms, r => Assert.Equal(r.FightRoom.MaxHp, r.FightRoom.CurrentHp));
+
+            game.Run("wait 12");
+
+            Assert.Contains(player.Rooms, r => r.FightRoom.CurrentHp < r.FightRoom.MaxHp);
+            Assert.True(player.Bridge.FightRoom.CurrentHp < player.Bridge.FightRoom.MaxHp);
         }
     }
 }

@@ -148,6 +148,11 @@ namespace Host
             }
             string field = f.DeclaringType.Name + "." + f.Name;
             bool prefab = f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || prefabFields.Contains(field);
+            if ((type == typeof(GameObject) || type == typeof(Transform)) && prefab && Named(owner.transform, f.Name) is Transform template)
+            {
+                // A template that the object holds as its own child (its view names it): its clones go beside it.
+                return type == typeof(GameObject) ? template.gameObject : (object)template;
+            }
             if ((type == typeof(GameObject) || type == typeof(Transform)) && prefab)
             {
                 string path = TypePrefabs + field;

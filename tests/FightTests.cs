@@ -86,5 +86,33 @@ namespace Tests
             Assert.Contains(player.Rooms, r => r.FightRoom.CurrentHp < r.FightRoom.MaxHp);
             Assert.True(player.Bridge.FightRoom.CurrentHp < player.Bridge.FightRoom.MaxHp);
         }
+    
+        [Fact]
+        public void DestroyingTheEnemyBridgeWinsTheRewardsAndClearsTheLocation()
+        {
+            Game game = ReachBattle();
+            int coins = PlayerDataManager.Instance.Coins;
+            Room bridge = EnemyRoom(RoomType.BRIDGE);
+            game.Run("wait 12", Tap(bridge.Center), "wait 0.5", Tap(bridge.Center), "wait 8");
+
+            Assert.True(FightController.Instance.Gameover);
+            Assert.Equal(coins + 300, PlayerDataManager.Instance.Coins);
+            Assert.Equal(Newtonsoft.Json.Linq.JTokenType.Null, game.Document("player")["MapState"]["discoveredRegions"]["region1"][0]["encounter"].Type);
+            Assert.Contains("Text \"Fight_VICTORY\"", game.Run("show EndgamePanel(Clone)"));
+        }
+
+        [Fact]
+        public void RetreatTakesTwoTapsAndEndsTheBattleInDefeat()
+        {
+            Game game = ReachBattle();
+            game.Run("click FightUi/RetreatButton");
+            Assert.False(FightController.Instance.Gameover);
+
+            game.Run("click FightUi/RetreatButton", "wait 6");
+            Assert.True(FightController.Instance.Gameover);
+            string screen = game.Run("show DefeatScreen(Clone)");
+            Assert.Contains("Fight_RETREAT", screen);
+            Assert.Contains("DefeatTip_Upgrade_Title", screen);
+        }
     }
 }

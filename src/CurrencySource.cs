@@ -11,5 +11,6 @@ public enum CurrencySource
     LEAGUE_REWARD,
     FUSION_TUTORIAL,
     EVOLUTION_TUTORIAL,
-    GACHA
+    GACHA,
+    BATTLE_REWARD
 }

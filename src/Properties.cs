@@ -104,6 +104,7 @@ public class Properties
         public LeagueUrls league;
         public ExpeditionUrls expeditions;
         public GachaUrls gacha;
+        public FightUrls fight;
     }
 
     public class RoomUrls
@@ -178,6 +179,12 @@ public class Properties
     {
         public string gacha;
         public string specialGacha;
+    }
+
+    public class FightUrls
+    {
+        public string getStarmap;
+        public string battleFinished;
     }
 
     public class ExpeditionUrls

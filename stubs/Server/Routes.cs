@@ -101,6 +101,8 @@ namespace Server
             handlers["client/expeditions/expeditionResetWithPremium"] = (a, b) => ResetExpedition(Arg(a, 0), Arg(a, 1));
             handlers["client/expeditions/openChest"] = (a, b) => OpenExpeditionChest(Arg(a, 0), false);
             handlers["client/expeditions/openPremiumChest"] = (a, b) => OpenExpeditionChest(Arg(a, 0), true);
+            handlers["client/fight/getStarmap"] = (a, b) => docs.Get("starmap");
+            handlers["client/fight/battleFinished"] = (a, b) => BattleFinished(b);
 
             handlers["admin/createShip"] = (a, b) => CreateShip(b);
             handlers["admin/updateShip"] = (a, b) => UpdateShip(b);

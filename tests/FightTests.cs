@@ -1,0 +1,118 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class FightTests
+    {
+        /// <summary>From the base to the star map, a location's enemy and its battle.</summary>
+        static Game ReachBattle()
+        {
+            Game game = new Game();
+            game.Run("click BuildUi/MapButton", "wait 2", "click StarmapUi/LocationContainer/location1/Floater",
+                "click StarmapUi/AttackPanel/AttackButton", "wait 2");
+            return game;
+        }
+
+        /// <summary>A tap on the screen where the world point is.</summary>
+        static string Tap(Vector3 world)
+        {
+            Vector3 p = CameraControl.Instance.Camera.WorldToScreenPoint(world);
+            return FormattableString.Invariant($"tap {p.x} {p.y}");
+        }
+
+        static Room EnemyRoom(RoomType type)
+        {
+            return SceneController.Instance.EnemyShip.Rooms.First(r => r.data.roomType == type);
+        }
+
+        [Fact]
+        public void TheStarmapLeadsToABattleAgainstTheLocationsEnemy()
+        {
+            Game game = new Game();
+            Assert.Contains("Scout Drone (1)", game.Run("click BuildUi/MapButton", "wait 2", "show StarmapUi"));
+            game.Run("click StarmapUi/LocationContainer/location1/Floater", "click StarmapUi/AttackPanel/AttackButton", "wait 2");
+
+            Assert.Equal(Scene.FIGHT, SceneController.Instance.CurrentScene);
+            Assert.Equal("Scout Drone", SceneController.Instance.EnemyShip.ShipController.ShipData.name);
+            Assert.Equal(2, SceneController.Instance.PlayerShip.FightShip.Crew.Length);
+            Assert.False(FightController.Instance.FightStarted);
+            string hud = game.Run("show FightUi");
+            Assert.Contains("PlayerName \"Scout Drone\"", hud);
+            Assert.Contains("PreparationPhaseCounter", hud);
+            Assert.Contains("PremiumButton - MEGABOMB", hud);
+        }
+    
+        [Fact]
+        public void ATapOnTheEnemyFiresTheQueuedRoomsAndTheEnemyRoomTakesDamage()
+        {
+            Game game = ReachBattle();
+            Room laser = EnemyRoom(RoomType.LASER);
+            // The battle starts when the preparation is over; the crew charge their rooms.
+            game.Run("wait 12", Tap(laser.Center), "wait 0.5", Tap(laser.Center), "wait 2");
+
+            Assert.True(FightController.Instance.FightStarted);
+            Assert.True(laser.FightRoom.CurrentHp < laser.FightRoom.MaxHp);
+            Assert.True(EnemyRoom(RoomType.BRIDGE).FightRoom.CurrentHp < EnemyRoom(RoomType.BRIDGE).FightRoom.MaxHp);
+            Assert.True(SceneController.Instance.PlayerShip.FightShip.ShieldPercent > 0);
+        }
+    
+        [Fact]
+        public void ATapOutsideTheEnemyWithAWeaponQueuedFiresNothingAndSaysWhy()
+        {
+            Game game = ReachBattle();
+            game.Run("wait 12");
+            FightRoom laser = SceneController.Instance.PlayerShip.Rooms.First(r => r.data.roomType == RoomType.LASER).FightRoom;
+            Assert.True(laser.IsCharged);
+
+            // The shield, when it is queued first, takes any tap; the laser comes next.
+            game.Run(Tap(new Vector3(60, 0, 40)), "wait 0.5", Tap(new Vector3(60, 0, 40)));
+
+            Assert.True(laser.IsCharged);
+            Assert.Contains(LocalizationController.instance.Localize("Fight_ShootInsideEnemy"), game.Run("show MessageSystem"));
+        }
+
+        [Fact]
+        public void TheEnemyAiFiresAtThePlayersShipOnceTheBattleStarts()
+        {
+            Game game = ReachBattle();
+            Ship player = SceneController.Instance.PlayerShip;
+            Assert.All(player.Rooms, r => Assert.Equal(r.FightRoom.MaxHp, r.FightRoom.CurrentHp));
+
+            game.Run("wait 12");
+
+            Assert.Contains(player.Rooms, r => r.FightRoom.CurrentHp < r.FightRoom.MaxHp);
+            Assert.True(player.Bridge.FightRoom.CurrentHp < player.Bridge.FightRoom.MaxHp);
+        }
+    
+        [Fact]
+        public void DestroyingTheEnemyBridgeWinsTheRewardsAndClearsTheLocation()
+        {
+            Game game = ReachBattle();
+            int coins = PlayerDataManager.Instance.Coins;
+            Room bridge = EnemyRoom(RoomType.BRIDGE);
+            game.Run("wait 12", Tap(bridge.Center), "wait 0.5", Tap(bridge.Center), "wait 8");
+
+            Assert.True(FightController.Instance.Gameover);
+            Assert.Equal(coins + 300, PlayerDataManager.Instance.Coins);
+            Assert.Equal(Newtonsoft.Json.Linq.JTokenType.Null, game.Document("player")["MapState"]["discoveredRegions"]["region1"][0]["encounter"].Type);
+            Assert.Contains("Text \"Fight_VICTORY\"", game.Run("show EndgamePanel(Clone)"));
+        }
+
+        [Fact]
+        public void RetreatTakesTwoTapsAndEndsTheBattleInDefeat()
+        {
+            Game game = ReachBattle();
+            game.Run("click FightUi/RetreatButton");
+            Assert.False(FightController.Instance.Gameover);
+
+            game.Run("click FightUi/RetreatButton", "wait 6");
+            Assert.True(FightController.Instance.Gameover);
+            string screen = game.Run("show DefeatScreen(Clone)");
+            Assert.Contains("Fight_RETREAT", screen);
+            Assert.Contains("DefeatTip_Upgrade_Title", screen);
+        }
+    }
+}

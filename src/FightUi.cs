@@ -367,7 +367,7 @@ public class FightUi : MonoBehaviour {
 		if (Time.timeScale != 1f)
 			return;
 
-		if (selectedPremiumButton != null) {
+		if (selectedPremiumButton != null && selectedPremiumButton.Selected) {
 
 			var premiumType = selectedPremiumButton.AbilityType;
 			if (!ValidatePremiumAbilityPosition(premiumType, eventData.position)) {

@@ -223,8 +223,8 @@ public class Shield : MonoBehaviour
             if (hero.GetRoomType() == RoomType.SHIELD)
                 activeShieldRooms++;
 
-        // Intact rooms are summed in array order. The loop stops after one more room than there
-        // are active shield heroes, so 1 hero counts the first two intact rooms.
+        // Intact rooms are summed in array order, as many as there are active shield heroes: 1
+        // hero counts the first intact room.
         int currentShieldRoom = 0;
         for (int i = 0; i < shieldRooms.Length; i++)
         {
@@ -232,7 +232,7 @@ public class Shield : MonoBehaviour
                 continue;
             maxShieldHps += shieldRooms[i].GetFinalShieldHp(shieldRooms[i].crewHero != null ? shieldRooms[i].crewHero.Hero : null) * GameSettingsManager.Instance.GameSettings.fightSettings.GetMaxOverchargeValue();
             currentShieldRoom++;
-            if (activeShieldRooms < currentShieldRoom)
+            if (activeShieldRooms <= currentShieldRoom)
                 break;
         }
 

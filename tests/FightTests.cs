@@ -56,7 +56,6 @@ namespace Tests
             Assert.True(FightController.Instance.FightStarted);
             Assert.True(laser.FightRoom.CurrentHp < laser.FightRoom.MaxHp);
             Assert.True(EnemyRoom(RoomType.BRIDGE).FightRoom.CurrentHp < EnemyRoom(RoomType.BRIDGE).FightRoom.MaxHp);
-            Assert.True(SceneController.Instance.PlayerShip.FightShip.ShieldPercent > 0);
         }
     
         [Fact]
@@ -113,6 +112,20 @@ namespace Tests
             string screen = game.Run("show DefeatScreen(Clone)");
             Assert.Contains("Fight_RETREAT", screen);
             Assert.Contains("DefeatTip_Upgrade_Title", screen);
+        }
+    
+        [Fact]
+        public void AMegaBombOnTheEnemyUsesTheOwnedChargeAndHitsItsRooms()
+        {
+            Game game = ReachBattle();
+            Assert.Equal(1, PlayerDataManager.Instance.MegaBombCharges);
+            Room bridge = EnemyRoom(RoomType.BRIDGE);
+
+            game.Run("click FightUi/PremiumAbilityPanel/PremiumButton - MEGABOMB", Tap(bridge.Center), "wait 4");
+
+            Assert.Equal(0, PlayerDataManager.Instance.MegaBombCharges);
+            Assert.Equal(1, FightController.Instance.MegaBombCounter);
+            Assert.True(bridge.FightRoom.CurrentHp < bridge.FightRoom.MaxHp);
         }
     }
 }

@@ -257,10 +257,10 @@ public class EndgamePanel : MonoBehaviour
 
 
 		// Read before the encounter is cleared at this location.
-		EncounterData encounterData = SceneController.Instance.CurrentLocation.encounter;
+		EncounterData encounterData = SceneController.Instance.CurrentLocation != null ? SceneController.Instance.CurrentLocation.encounter : null;
 
 		// Expeditions and the league location keep their encounter.
-		if (victory && (!SceneController.Instance.CurrentLocation.IsExpedition() &&
+		if (victory && SceneController.Instance.CurrentLocation != null && (!SceneController.Instance.CurrentLocation.IsExpedition() &&
 		                SceneController.Instance.CurrentLocation.locationId!=StarmapManager.Instance.leagueFakeLocationID))
 		{
 			PlayerDataManager.Instance.ClearEncounterAtLocation(SceneController.Instance.CurrentLocation.locationId);

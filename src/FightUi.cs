@@ -343,7 +343,7 @@ public class FightUi : MonoBehaviour {
 
 		if (SceneController.Instance.GoToBuildSceneAfterBattle) {
 			SceneController.Instance.SwitchToBuildScene();
-		} else if (SceneController.Instance.CurrentLocation.IsExpedition()) {
+		} else if (SceneController.Instance.CurrentLocation != null && SceneController.Instance.CurrentLocation.IsExpedition()) {
 			SceneController.Instance.SwitchToExpeditionScene(victory);
 		} else {
 			SceneController.Instance.SwitchToStarmapScene(victory);

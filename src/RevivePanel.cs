@@ -51,7 +51,7 @@ public class RevivePanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumLis
 
         ///Close revive panel
         FightUi.Instance.CloseRevivePanel();
-        // The scene is unfrozen even if the gem check below fails.
+        // Unfrozen here; a failed gem check below freezes it again and reopens the offer.
         FightController.Instance.UnfreezeScene();
         // A watched ad bypasses the gem check.
         if (PlayerDataManager.Instance.Premium >= reviveCost ||
@@ -96,6 +96,9 @@ public class RevivePanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumLis
         else
         {
             MessageSystem.Instance.Message(LocalizationController.instance.Localize("ConfirmPremium_InsufficientGemsTitle"));
+            // The offer stands: the battle stays frozen until a revive or a retreat.
+            FightController.Instance.FreezeScene(0f, false);
+            FightUi.Instance.ShowRevivePanel(defeatReason);
         }
     }
 

@@ -49,6 +49,12 @@ namespace Host
                 serverAddress = Server.Address;
             }
             Properties.instance.serverAddress = serverAddress;
+            if (scene == LevelEditorScene)
+            {
+                // The editor works in its project folder: the ships it writes go to Assets/Resources/EditorShips there.
+                Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+                Directory.CreateDirectory(Path.Combine("Assets", "Resources", "EditorShips"));
+            }
             SceneManager.Load(scene);
             PlayerLoop.Run(1f);
         }

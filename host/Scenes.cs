@@ -38,7 +38,8 @@ namespace Host
         public static void Register()
         {
             SceneManager.AddScene(Player.BootScene, Boot);
-            SceneManager.AddScene("Common", Common);
+            SceneManager.AddScene("Common", () => Common("Common"));
+            SceneManager.AddScene(Player.LevelEditorScene, () => Common(Player.LevelEditorScene));
             RegisterPrefabs();
         }
 
@@ -48,11 +49,11 @@ namespace Host
             new GameObject("AutoLoad").AddComponent<AutoLoad>();
         }
 
-        /// <summary>The scene that holds the managers and the user interface (view "Common").</summary>
-        static void Common()
+        /// <summary>A scene that holds the managers and the user interface (view "Common", or "LevelEditor" for the level editor's).</summary>
+        static void Common(string view)
         {
-            GameObject scene = new GameObject("~Common");
-            Views.Build(scene, "Common");
+            GameObject scene = new GameObject("~" + view);
+            Views.Build(scene, view);
             List<GameObject> roots = scene.transform.Cast<Transform>().Select(t => t.gameObject).ToList();
             foreach (GameObject root in roots)
             {

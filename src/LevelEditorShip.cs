@@ -154,7 +154,7 @@ public class LevelEditorShip : MonoBehaviour
 			} else
 				roomsTwoMany.Add(room.data);
 			Ship.ShipController.ShipData.rooms.Remove(room.data);
-			UnityEngine.Object.DestroyImmediate(room);
+			UnityEngine.Object.DestroyImmediate(room.gameObject);
 		}
 
 		Ship.Rooms = null;

@@ -1403,7 +1403,7 @@ public class LevelEditorUi : MonoBehaviour
             return false;
         }
 
-        if (!CustomDateEqual(a.moduleExpirationDate, b.moduleExpirationDate))
+        if (!CustomDateEqual(a.stardustExpirationDate, b.stardustExpirationDate))
         {
             Debug.LogError("Different stardust expiration");
             return false;

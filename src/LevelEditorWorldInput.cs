@@ -1,10 +1,13 @@
+using ExtensionMethods;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
 /// <summary>
 /// The world input of the level editor: a tap selects the room under it on the edited ship (or
-/// nothing), drags move the camera, and roomText names the selected room.
+/// nothing), a drag that begins on the selected room moves it cell by cell (anywhere: the
+/// validation tells the invalid rooms), other drags move the camera, and roomText names the
+/// selected room.
 /// </summary>
 public class LevelEditorWorldInput : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler, IPointerDownHandler, IPointerUpHandler
 {
@@ -16,25 +19,52 @@ public class LevelEditorWorldInput : MonoBehaviour, IBeginDragHandler, IDragHand
 
     private bool isDrag;
 
+    private bool isDraggingRoom;
+
+    private Room touchedOnGestureStart;
+
+    private Vector3 offsetToSelected;
+
     public void OnBeginDrag(PointerEventData eventData)
     {
         isDrag = true;
+        isDraggingRoom = Selected != null && Selected == touchedOnGestureStart;
+        if (isDraggingRoom)
+        {
+            offsetToSelected = CameraControl.Instance.ScreenToWorldPoint(eventData.position) - Selected.transform.position;
+            return;
+        }
         CameraControl.Instance.OnBeginDrag(eventData);
     }
 
     public void OnDrag(PointerEventData eventData)
     {
-        CameraControl.Instance.OnDrag(eventData);
+        if (!isDraggingRoom)
+        {
+            CameraControl.Instance.OnDrag(eventData);
+            return;
+        }
+        Selected.transform.position = CameraControl.Instance.ScreenToWorldPoint(eventData.position) - offsetToSelected;
+        Selected.gameObject.SnapToGrid();
     }
 
     public void OnEndDrag(PointerEventData eventData)
     {
-        CameraControl.Instance.OnEndDrag(eventData);
+        if (!isDraggingRoom)
+        {
+            CameraControl.Instance.OnEndDrag(eventData);
+            return;
+        }
+        isDraggingRoom = false;
+        // The room's data and the ship's cells follow the room to its new cell.
+        Selected.UpdateGridPosition();
+        editorShip.Ship.CorridorPathfinder.MustUpdate();
     }
 
     public void OnPointerDown(PointerEventData eventData)
     {
         isDrag = false;
+        touchedOnGestureStart = editorShip.Ship.GetRoomAtPosition(CameraControl.Instance.ScreenToWorldPoint(eventData.position));
     }
 
     public void OnPointerUp(PointerEventData eventData)

@@ -137,6 +137,20 @@ public class SceneController : MonoBehaviour
         // The texts are read once, before the first window shows one.
         LocalizationController.instance.Exists(string.Empty);
 
+        // The level editor's scene has no player: the editor works on its own ship, a new one to begin with.
+        if (LevelEditorUi.Instance != null)
+        {
+            CurrentScene = global::Scene.LEVELEDITOR;
+            Loaded = true;
+            LevelEditorUi.Instance.NewClicked();
+            if (loadingScreenFade != null)
+            {
+                loadingScreenFade.FadeOut();
+            }
+            LoadingScene = false;
+            yield break;
+        }
+
         yield return PlayerDataManager.Instance.SyncWithServer();
         CommonUi.Instance.Init();
         GachaUi.Instance.Init();

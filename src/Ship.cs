@@ -1303,9 +1303,9 @@ public class Ship : MonoBehaviour
     public void SaveLocal(String filename)
     {
         String json = this.ShipController.SerializeData();
-        // The last five characters are cut unconditionally. The filename must therefore end in
-        // .json to match the key LoadLocal reads, and shorter names throw.
-        filename = filename.Substring(0, filename.Length - ".json".Length);
+        // The key is the name without .json, the key LoadLocal reads.
+        if (filename.EndsWith(".json"))
+            filename = filename.Substring(0, filename.Length - ".json".Length);
 
         PlayerPrefs.SetString(filename, json);
         PlayerPrefs.Save();

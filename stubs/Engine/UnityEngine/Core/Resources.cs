@@ -103,9 +103,15 @@ namespace UnityEngine
                 .OrderByDescending(p => p.Key.Length).Select(p => p.Value).FirstOrDefault();
         }
 
+        /// <summary>The game's resources, else the editor's: the project's Assets/Resources folder in the working directory.</summary>
         static string File(string path)
         {
-            string full = Path.Combine(root, path.Replace('/', Path.DirectorySeparatorChar));
+            return File(root, path) ?? File(Path.Combine("Assets", "Resources"), path);
+        }
+
+        static string File(string folder, string path)
+        {
+            string full = Path.Combine(folder, path.Replace('/', Path.DirectorySeparatorChar));
             string dir = Path.GetDirectoryName(full);
             if (!Directory.Exists(dir))
             {

@@ -583,7 +583,8 @@ public class LevelEditorUi : MonoBehaviour
             filename = filename.Substring(0, filename.Length - 5); // .json
 
             TextAsset ta = ResourceLoader.Instance.Load<TextAsset>("EditorShips/" + filename);
-            string json = ta.text;
+            // As in Ship.LoadLocal, a ship saved locally overrides the file.
+            string json = PlayerPrefs.HasKey("EditorShips/" + filename) ? PlayerPrefs.GetString("EditorShips/" + filename) : ta.text;
             ShipData data = JsonConvert.DeserializeObject<ShipData>(json);
             ships.Add(data);
         }

@@ -1,8 +1,13 @@
 /// <summary>
-/// The group an AI ship is filed under in the level editor (ShipData.category). The first commit
-/// names no member, so there is only the one every ship starts with.
+/// The group an AI ship is filed under in the level editor (ShipData.category), after where the
+/// player meets it: any fight, the tutorial's fight, a star map location, an expedition or an
+/// event location.
 /// </summary>
 public enum ShipCategory
 {
-    DEFAULT
+    DEFAULT,
+    TUTORIAL,
+    STARMAP,
+    EXPEDITION,
+    EVENT
 }

@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class LevelEditorTests
+    {
+        readonly Game game = new Game(Host.Player.LevelEditorScene);
+
+        static Ship Ship
+        {
+            get { return LevelEditorUi.Instance.editorShip.Ship; }
+        }
+
+        static ShipData Data
+        {
+            get { return Ship.ShipController.ShipData; }
+        }
+
+        static Room Room(RoomType type)
+        {
+            return Ship.Rooms.Last(r => r.data.roomType == type);
+        }
+
+        static Vector3 Screen(Room room)
+        {
+            return CameraControl.Instance.Camera.WorldToScreenPoint(room.Center);
+        }
+
+        static string Tap(Room room)
+        {
+            Vector3 p = Screen(room);
+            return FormattableString.Invariant($"tap {p.x} {p.y}");
+        }
+
+        static string Drag(Room room, Room onto)
+        {
+            Vector3 a = Screen(room), b = Screen(onto);
+            return FormattableString.Invariant($"drag {a.x} {a.y} {b.x} {b.y}");
+        }
+
+        /// <summary>Builds a shield generator and moves it onto the bridge.</summary>
+        void MoveShieldOntoBridge()
+        {
+            game.Run("click Build SHIELD Button");
+            game.Run(Tap(Room(RoomType.SHIELD)));
+            game.Run(Drag(Room(RoomType.SHIELD), Room(RoomType.BRIDGE)));
+        }
+
+        [Fact]
+        public void ARoomIsBuiltUpgradedAndTheShipAndItsHeroesEdited()
+        {
+            game.Run("click Build SHIELD Button");
+            string screen = game.Run(Tap(Room(RoomType.SHIELD)), "click UpgradeButton", "click Category STARMAP Button", "click AI Level HARD Button",
+                "click AddHeroButton", "click HeroCard NORMAL (Gunner stars:5 level:1)", "click LevelEditorUi.heroLinePrefab(Clone)/PlusButton",
+                "click LevelEditorUi.heroLinePrefab(Clone)/StarContainer", "show LevelEditorUi");
+            game.Run(Tap(Room(RoomType.LASER)), "click RemoveButton", "wait 0.1");
+            Assert.Equal(2, Room(RoomType.SHIELD).data.upgradeLevel);
+            Assert.Contains("roomText \"Shield Generator - Level 2\"", screen);
+            Assert.Equal(ShipCategory.STARMAP, Data.category);
+            Assert.Equal(FightAi.AiDifficultyLevel.HARD, Data.aiDifficultyLevel);
+            Hero gunner = Ship.GetActiveHeroes().Single();
+            Assert.Equal((4, 2), (gunner.GetLevel(), gunner.data.currentStars));
+            Assert.DoesNotContain(Data.rooms, r => r.roomType == RoomType.LASER);
+            Assert.Null(GameObject.Find("LASERRoom"));
+        }
+
+        [Fact]
+        public void ARoomMovedOntoTheBridgeFailsTheValidationAndIsTintedRed()
+        {
+            MoveShieldOntoBridge();
+            game.Run("click ValidateButton");
+            Assert.Equal(Color.red, Room(RoomType.SHIELD).GetComponentInChildren<Renderer>().material.color);
+            Assert.Equal(Color.red, Room(RoomType.BRIDGE).GetComponentInChildren<Renderer>().material.color);
+            Assert.Equal(Color.white, Room(RoomType.LASER).GetComponentInChildren<Renderer>().material.color);
+        }
+
+        [Fact]
+        public void AShipSavedLocallyIsLoadedAndListedByItsName()
+        {
+            File.Delete("Assets/Resources/EditorShips/raider.json");
+            game.Run("type fileNameInput raider", "click NewButton", "click Build SHIELD Button", "type shipNameInput Raider", "click SaveLocalButton",
+                "type fileNameInput ", "click NewButton");
+            Assert.DoesNotContain(Data.rooms, r => r.roomType == RoomType.SHIELD);
+            string browser = game.Run("type fileNameInput raider", "click LoadLocalButton", "click LocalBrowserButton", "show browser");
+            Assert.Equal("Raider", Data.name);
+            Assert.Contains(Data.rooms, r => r.roomType == RoomType.SHIELD);
+            Assert.Contains("Ship Raider Button", browser);
+        }
+    }
+}

@@ -95,6 +95,11 @@ public class SceneController : MonoBehaviour
 
     private void Awake()
     {
+        // One at a time: a scene loaded after another's (the level editor's test fight) brings its own.
+        if (Instance != null && Instance != this)
+        {
+            Destroy(Instance.gameObject);
+        }
         Instance = this;
         ApplicationQuittingOrReloading = false;
         CurrentScene = global::Scene.STARTUP;

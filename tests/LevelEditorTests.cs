@@ -91,5 +91,40 @@ namespace Tests
             Assert.Contains(Data.rooms, r => r.roomType == RoomType.SHIELD);
             Assert.Contains("Ship Raider Button", browser);
         }
+
+        [Fact]
+        public void AServerShipPickedInTheBrowserIsSavedWithItsNewRoomAndANewShipCreated()
+        {
+            game.Run("click ServerBrowserButton", "wait 1", "click Ship Scout Drone Button", "click LoadServerButton", "wait 1", "click Build SHIELD Button",
+                "click SaveServerButton", "wait 1");
+            JToken saved = game.Document("othership").Single(s => (string)s["name"] == "Scout Drone");
+            Assert.Contains(saved["rooms"], r => (string)r["roomType"] == "SHIELD" && !string.IsNullOrEmpty((string)r["roomId"]));
+            game.Run("type shipUuidInput ", "type shipNameInput Raider", "click SaveServerButton", "wait 1");
+            JToken created = game.Document("othership").Single(s => (string)s["name"] == "Raider");
+            Assert.Equal((string)created["shipId"], Data.shipId);
+            Assert.Equal(4, created["rooms"].Count());
+        }
+
+        [Fact]
+        public void ConvertingABrokenShipFitsItsRoomsAgain()
+        {
+            MoveShieldOntoBridge();
+            game.Run("click ConvertButton", "click ValidateButton");
+            Assert.All(Ship.Rooms, r => Assert.Equal(Color.white, r.GetComponentInChildren<Renderer>().material.color));
+            Assert.Equal(3, Data.rooms.Count);
+        }
+
+        [Fact]
+        public void TheTestFightWritesBothShipsAndStartsTheGameWithTheEditorFight()
+        {
+            string enemy = "s0000000-0000-4000-8000-000000000002";
+            File.Delete("Assets/Resources/EditorShips/EditorEnemyShip.json");
+            File.Delete("Assets/Resources/EditorShips/EditorPlayerShip.json");
+            game.Run("type fightPlayerShip " + (string)game.Document("ship")["shipId"], "type shipUuidInput " + enemy, "click FightButton", "wait 2");
+            Assert.Equal(enemy, (string)JObject.Parse(File.ReadAllText("Assets/Resources/EditorShips/EditorEnemyShip.json"))["shipId"]);
+            Assert.Equal(game.Document("ship")["shipId"], JObject.Parse(File.ReadAllText("Assets/Resources/EditorShips/EditorPlayerShip.json"))["shipId"]);
+            Assert.Equal("true", PlayerPrefs.GetString("EditorFight"));
+            Assert.Equal("Common", UnityEngine.SceneManagement.SceneManager.activeScene);
+        }
     }
 }

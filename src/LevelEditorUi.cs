@@ -583,7 +583,8 @@ public class LevelEditorUi : MonoBehaviour
             filename = filename.Substring(0, filename.Length - 5); // .json
 
             TextAsset ta = ResourceLoader.Instance.Load<TextAsset>("EditorShips/" + filename);
-            string json = ta.text;
+            // As in Ship.LoadLocal, a ship saved locally overrides the file.
+            string json = PlayerPrefs.HasKey("EditorShips/" + filename) ? PlayerPrefs.GetString("EditorShips/" + filename) : ta.text;
             ShipData data = JsonConvert.DeserializeObject<ShipData>(json);
             ships.Add(data);
         }
@@ -1403,7 +1404,7 @@ public class LevelEditorUi : MonoBehaviour
             return false;
         }
 
-        if (!CustomDateEqual(a.moduleExpirationDate, b.moduleExpirationDate))
+        if (!CustomDateEqual(a.stardustExpirationDate, b.stardustExpirationDate))
         {
             Debug.LogError("Different stardust expiration");
             return false;

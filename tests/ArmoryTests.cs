@@ -1,21 +1,16 @@
-using System.Reflection;
+using System;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
 {
     public class ArmoryTests
     {
-        /// <summary>
-        /// Selects the player's room of this type as a tap on it does (BuildWorldInput.TapRoom and
-        /// what OnPointerUp does after it): the build scene's camera maps no screen point onto the ship yet.
-        /// </summary>
-        static void Select(RoomType type)
+        /// <summary>A tap on the player's room of this type, at its screen point through the camera.</summary>
+        static string Tap(RoomType type)
         {
-            BuildRoom room = SceneController.Instance.PlayerShip.GetAllRoomsOfType(type)[0].BuildRoom;
-            typeof(BuildWorldInput).GetMethod("TapRoom", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(BuildUi.Instance.WorldInput, new object[] { room });
-            room.Select();
-            EditRoomPanel.Instance.UpdateButtons();
-            EditRoomPanel.Instance.gameObject.SetActive(true);
+            Vector3 p = CameraControl.Instance.Camera.WorldToScreenPoint(SceneController.Instance.PlayerShip.GetAllRoomsOfType(type)[0].Center);
+            return FormattableString.Invariant($"tap {p.x} {p.y}");
         }
 
         static UnityEngine.UI.Button ResearchButton(int index)
@@ -32,27 +27,20 @@ namespace Tests
         public void AResearchStartedWithCoinsRunsOnTheArmoryAndRaisesItsLevelWhenFinishedWithGems()
         {
             Game game = new Game();
-            Select(RoomType.ARMORY);
-            // The editor's calls on the buttons of instantiated windows do not survive Instantiate in
-            // the engine stand-in: those buttons are pressed by their calls.
-            EditRoomPanel.Instance.ArmoryClicked();
-            string grid = game.Run("show ResearchGrid");
+            string grid = game.Run(Tap(RoomType.ARMORY), "click ArmoryButton", "show ResearchGrid");
             Assert.Contains("Cost \"500\"", grid);
             Assert.Contains("Requirement \"" + LocalizationController.instance.Localize("Armory_MaxLevel") + "\"", grid);
 
             int coins = PlayerDataManager.Instance.Coins;
             ResearchButton((int)ArmoryResearchType.SUPERCHARGE).onClick.Invoke();
             Assert.Contains("Text \"500\"", game.Run("show ResearchDetails"));
-            EditRoomPanel.Instance.ArmoryWindowInstance.StartResearchNormalClicked();
-            game.Run("wait 1");
+            game.Run("click UpgradeNormalButton", "wait 1");
             Assert.Equal(coins - 500, PlayerDataManager.Instance.Coins);
             Assert.Equal(ArmoryResearchType.SUPERCHARGE, PlayerDataManager.Instance.CurrentResearchType);
             Assert.Equal("SUPERCHARGE", (string)game.Document("player")["CurrentResearchType"]);
 
             int gems = PlayerDataManager.Instance.Premium;
-            EditRoomPanel.Instance.FinishClicked();
-            BuildUi.Instance.confirmPremiumPanel.ConfirmClicked();
-            game.Run("wait 1");
+            game.Run("click EditRoomPanel(Clone)/Buttons/FinishButton", "click confirmPremiumPanel/ConfirmButton", "wait 1");
             Assert.Null(PlayerDataManager.Instance.CurrentResearchType);
             Assert.True(PlayerDataManager.Instance.Premium < gems);
             Assert.Equal(1, Level(ArmoryResearchType.SUPERCHARGE));
@@ -63,8 +51,7 @@ namespace Tests
         public void AResearchAtItsTopLevelCannotBeStarted()
         {
             Game game = new Game();
-            Select(RoomType.ARMORY);
-            EditRoomPanel.Instance.ArmoryClicked();
+            game.Run(Tap(RoomType.ARMORY), "click ArmoryButton");
             int coins = PlayerDataManager.Instance.Coins;
             Assert.False(ResearchButton((int)ArmoryResearchType.MEGASHIELDS).IsInteractable());
             Assert.Contains(LocalizationController.instance.Localize("Armory_MaxLevel"), game.Run("show ResearchGrid"));
@@ -77,9 +64,7 @@ namespace Tests
         public void PartsAreFusedOnlyFromEnoughOfTheLevelBelow()
         {
             Game game = new Game();
-            Select(RoomType.TECH_LAB);
-            EditRoomPanel.Instance.TechLabClicked();
-            EditRoomPanel.Instance.TechLabWindowInstance.PartsButtonClicked();
+            game.Run(Tap(RoomType.TECH_LAB), "click TechLabButton", "click PartsButton", "show FuseContainer");
             EditRoomPanel.Instance.TechLabWindowInstance.FuseClicked(ModulePartType.ALLOY, 1);
             EditRoomPanel.Instance.TechLabWindowInstance.FuseClicked(ModulePartType.CIRCUIT, 1);
             game.Run("wait 1");

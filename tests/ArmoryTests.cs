@@ -73,5 +73,22 @@ namespace Tests
             Assert.Equal(2, PlayerDataManager.Instance.CurrencyBag.GetPartCount(ModulePartType.CIRCUIT, 1));
             Assert.Contains(string.Format(LocalizationController.instance.Localize("TechLab_NeedPartsToFuse"), 3), game.Run("show MessageSystem"));
         }
+
+        [Fact]
+        public void AModuleBuiltFromTheTechLabIsPaidAndStartsBuilding()
+        {
+            Game game = new Game();
+            string grid = game.Run(Tap(RoomType.TECH_LAB), "click TechLabButton", "show GridContainer");
+            Assert.Contains("Title \"Damage Amplifier 1\"", grid);
+            // The module cards are copies of one name: the device names none of them alone.
+            EditRoomPanel.Instance.TechLabWindowInstance.transform.Find("Window/MainContainer/GridContainer/Grid").GetChild(3).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            game.Run("wait 1");
+            Room module = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.MODULE_DAMAGE_AMPLIFIER)[0];
+            Vector3 p = CameraControl.Instance.Camera.WorldToScreenPoint(module.WorldFloaterBuild.transform.Find("BuildMenu.buildConfirmPrefab(Clone)/BuildRoomConfirm").position);
+            game.Run(FormattableString.Invariant($"tap {p.x} {p.y}"), "wait 1");
+            Assert.Equal(4800, PlayerDataManager.Instance.Coins);
+            Assert.Contains("MODULE_DAMAGE_AMPLIFIER", game.Document("ship")["rooms"].ToString());
+            Assert.False(module.data.buildFinished);
+        }
     }
 }

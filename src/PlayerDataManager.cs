@@ -288,8 +288,7 @@ public class PlayerDataManager : MonoBehaviour
     /// </summary>
     public InAppPurchase GetIAP(string titanId)
     {
-        InAppPurchase iap;
-        return IapController.Instance.Products.TryGetValue(titanId, out iap) ? iap : null;
+        return IapController.Instance.GetProduct(titanId);
     }
 
     /// <summary>
@@ -402,20 +401,73 @@ public class PlayerDataManager : MonoBehaviour
         public MapState MapState;
     }
 
+    /// <summary>
+    /// Pays the gems of the next builder (builderCost[BuilderCount]) and adds it, here and on the
+    /// server; without the gems, or at the most builders, a message and nothing bought. A refusal
+    /// of the server resyncs the player.
+    /// </summary>
     public IEnumerator BuyBuilderRoutine()
     {
-        throw new NotImplementedException();
-        yield break;
+        int[] builderCost = GameSettingsManager.Instance.GameSettings.builderCost;
+        if (BuilderCount >= builderCost.Length || !PayLocal(new CurrencyBag { gems = builderCost[BuilderCount] }, CurrencySink.PURCHASE_BUILDER))
+        {
+            MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_NotEnoughPremium"));
+            yield break;
+        }
+        BuilderCount++;
+        if (ResourcesPanel.Instance != null)
+        {
+            ResourcesPanel.Instance.UpdateResources();
+        }
+        yield return ShopRequest(Properties.instance.urls.client.shop.buyBuilder);
     }
 
-    public void BuySkin(string skinId)
+    /// <summary>
+    /// Pays the skin's gems and adds it to ShipSkins, here and on the server. False, with a
+    /// message and nothing bought, when the player lacks the gems.
+    /// </summary>
+    public bool BuySkin(string skinId)
     {
-        throw new NotImplementedException();
+        if (!PayLocal(new CurrencyBag { gems = GameSettingsManager.Instance.GetSkinCostbyId(skinId) }, CurrencySink.PURCHASE_SKIN))
+        {
+            MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_NotEnoughPremium"));
+            return false;
+        }
+        if (ShipSkins == null)
+        {
+            ShipSkins = new List<string>();
+        }
+        ShipSkins.Add(skinId);
+        StartCoroutine(ShopRequest(string.Format(Properties.instance.urls.client.shop.buySkin, skinId)));
+        return true;
     }
 
+    /// <summary>
+    /// Records the skin the player's ship wears on the server.
+    /// </summary>
     public void SetShipSkin(string skinId)
     {
-        throw new NotImplementedException();
+        StartCoroutine(ShopRequest(string.Format(Properties.instance.urls.client.shop.setShipSkin, skinId)));
+    }
+
+    private int shopRequestsStarted;
+    private int shopRequestsDone;
+
+    // One after the other, in the order made: a skin is bought before it is worn.
+    private IEnumerator ShopRequest(string url)
+    {
+        int turn = shopRequestsStarted++;
+        while (shopRequestsDone < turn)
+        {
+            yield return null;
+        }
+        TitanWWW www = new TitanWWW(url);
+        yield return CommunicationUtils.Instance.WaitForRequest(www);
+        shopRequestsDone++;
+        if (!www.answer.isSuccess)
+        {
+            StartCoroutine(SyncWithServer());
+        }
     }
 
     /// <summary>

@@ -476,6 +476,7 @@ public class PremiumShopMenu : TimedScript {
 			offerVisual.transform.localScale = imageBaseScale;
 
 			// Timer section
+			buttonTransform.Find("Timer").gameObject.SetActive(specialOffer.displayTimer);
 			if (specialOffer.displayTimer) {
 				// The map is rebuilt on every call, and each button has its own timer text, so a
 				// key never repeats.
@@ -575,7 +576,7 @@ public class PremiumShopMenu : TimedScript {
 	}
 
 	void RefreshShipIcons() {
-		for (int i = 1; i < 9; i++) {
+		for (int i = 1; i < shipSkinsButtons.Count; i++) {
 			shipSkinsButtons[i].transform.Find("Visual").GetComponent<RawImage>().texture =
 				ShipIconRenderer.Instance.GetShipIconWithIndex(i - 1);
 		}
@@ -819,11 +820,11 @@ public class PremiumShopMenu : TimedScript {
 	}
 
 	public void SkinPurchased(string skinId, TitanButton button) {
+		if (!PlayerDataManager.Instance.BuySkin(skinId)) return;
 		// availableShipSkins is filled only once, so each new purchase has to be added here for
 		// the labels and later clicks to see it.
 		availableShipSkins.Add(skinId);
 		SceneController.Instance.PlayerShip.SetShipSkin(skinId);
-		PlayerDataManager.Instance.BuySkin(skinId);
 		PlayerDataManager.Instance.SetShipSkin(skinId);
 		// The old listener captured the skin as not owned when the button was built, so it is
 		// replaced with an equip-only one; otherwise a later click would ask for payment again.

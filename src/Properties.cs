@@ -104,6 +104,14 @@ public class Properties
         public LeagueUrls league;
         public ExpeditionUrls expeditions;
         public GachaUrls gacha;
+        public ShopUrls shop;
+    }
+
+    public class ShopUrls
+    {
+        public string buyBuilder;
+        public string buySkin;
+        public string setShipSkin;
     }
 
     public class RoomUrls

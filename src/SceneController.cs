@@ -139,6 +139,7 @@ public class SceneController : MonoBehaviour
 
         yield return PlayerDataManager.Instance.SyncWithServer();
         CommonUi.Instance.Init();
+        PremiumShopMenu.Instance.SyncSpecialOffers();
         GachaUi.Instance.Init();
 
         if (PlayerShip == null)

@@ -36,6 +36,9 @@ namespace Server
             handlers["client/collectCargo"] = (a, b) => Totals(null);
             handlers["client/fuseModuleParts"] = (a, b) => FuseModuleParts(Arg(a, 0), Arg(a, 1));
             handlers["client/getSpecialOffersForShop"] = (a, b) => docs.Get("offers");
+            handlers["client/shop/buyBuilder"] = (a, b) => BuyBuilder();
+            handlers["client/shop/buySkin"] = (a, b) => BuySkin(Arg(a, 0));
+            handlers["client/shop/setShipSkin"] = (a, b) => SetShipSkin(Arg(a, 0));
             handlers["client/toplistGlobal"] = (a, b) => TopList();
             handlers["client/toplistAlliances"] = (a, b) => new JArray(docs.Array("alliances").OrderByDescending(x => (int?)x["rankingPoints"] ?? 0));
             handlers["client/videoAdCallback"] = (a, b) => Ok();

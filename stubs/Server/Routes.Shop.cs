@@ -1,0 +1,62 @@
+// Stand-in for the game's server: the premium shop's urls (builders and ship skins bought with gems, the skin worn).
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace Server
+{
+    public partial class Routes
+    {
+        /// <summary>Takes the gems of the next builder from the settings' builderCost and adds the builder; refused at the most builders or without the gems.</summary>
+        private JToken BuyBuilder()
+        {
+            JArray costs = (JArray)docs.Get("gamesettings")["builderCost"];
+            int builders = (int?)Player["BuilderCount"] ?? 0;
+            if (builders >= costs.Count)
+            {
+                throw new ServerError(400, "no more builders to buy");
+            }
+            PayGems((int)costs[builders]);
+            Player["BuilderCount"] = builders + 1;
+            docs.Save("player");
+            return Ok();
+        }
+
+        /// <summary>Takes the skin's gems from the settings' offeredShipSkins and adds the skin; refused for a skin not offered or owned, or without the gems.</summary>
+        private JToken BuySkin(string skinId)
+        {
+            JToken skin = docs.Get("gamesettings")["offeredShipSkins"].FirstOrDefault(s => (string)s["shipSkinID"] == skinId);
+            JArray owned = (JArray)(Player["ShipSkins"] as JArray ?? (Player["ShipSkins"] = new JArray()));
+            if (skin == null || owned.Any(s => (string)s == skinId))
+            {
+                throw new ServerError(400, "skin " + skinId + " not for sale");
+            }
+            PayGems((int)skin["cost"]);
+            owned.Add(skinId);
+            docs.Save("player");
+            return Ok();
+        }
+
+        /// <summary>The ship wears the skin: the default one or an owned one.</summary>
+        private JToken SetShipSkin(string skinId)
+        {
+            if (skinId != "default" && !(Player["ShipSkins"] as JArray ?? new JArray()).Any(s => (string)s == skinId))
+            {
+                throw new ServerError(400, "skin " + skinId + " not owned");
+            }
+            Ship["skinId"] = skinId;
+            docs.Save("ship");
+            return Ok();
+        }
+
+        private void PayGems(int gems)
+        {
+            JObject bag = (JObject)Player["CurrencyBag"];
+            int held = (int?)bag["gems"] ?? 0;
+            if (held < gems)
+            {
+                throw new ServerError(400, "not enough gems");
+            }
+            bag["gems"] = held - gems;
+        }
+    }
+}

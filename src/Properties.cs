@@ -105,6 +105,14 @@ public class Properties
         public ExpeditionUrls expeditions;
         public GachaUrls gacha;
         public FightUrls fight;
+        public ShopUrls shop;
+    }
+
+    public class ShopUrls
+    {
+        public string buyBuilder;
+        public string buySkin;
+        public string setShipSkin;
     }
 
     public class RoomUrls

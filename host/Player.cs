@@ -42,6 +42,8 @@ namespace Host
         public void Start(string scene, string serverAddress = null)
         {
             Scenes.Register();
+            // The server stand-in on this machine keeps the device's time, which the loop advances.
+            GameServer.Clock = TitanTime.TitanUtcNow;
             if (serverAddress == null)
             {
                 int.TryParse(Environment.GetEnvironmentVariable("GAME_SERVER_PORT"), out int port);

@@ -32,6 +32,12 @@ namespace Server
 
         public Documents Documents { get; private set; }
 
+        /// <summary>
+        /// The time the server keeps (UTC): the machine's, or the one the host sets so that the
+        /// server and the device share one clock.
+        /// </summary>
+        public static Func<DateTime> Clock = () => DateTime.UtcNow;
+
         private GameServer(TcpListener listener, Documents documents)
         {
             this.listener = listener;

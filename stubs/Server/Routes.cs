@@ -153,14 +153,14 @@ namespace Server
 
         private static string Now()
         {
-            return DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
+            return GameServer.Clock().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
         }
 
         private static DateTime Date(JToken value)
         {
             if (value == null || value.Type == JTokenType.Null)
             {
-                return DateTime.UtcNow;
+                return GameServer.Clock();
             }
             if (value.Type == JTokenType.Date)
             {
@@ -333,8 +333,8 @@ namespace Server
 
         private static void AddSeconds(JObject room)
         {
-            room["secondsSinceBuild"] = (long)(DateTime.UtcNow - Date(room["buildDate"])).TotalSeconds;
-            room["secondsSinceUpgrade"] = (long)(DateTime.UtcNow - Date(room["upgradeDate"])).TotalSeconds;
+            room["secondsSinceBuild"] = (long)(GameServer.Clock() - Date(room["buildDate"])).TotalSeconds;
+            room["secondsSinceUpgrade"] = (long)(GameServer.Clock() - Date(room["upgradeDate"])).TotalSeconds;
         }
 
         private List<string> UpdateBuilds()
@@ -348,7 +348,7 @@ namespace Server
                 }
                 int next = ((int?)room["upgradeLevel"] ?? 0) + 1;
                 JToken started = next == 1 ? room["buildDate"] : room["upgradeDate"];
-                double elapsed = (DateTime.UtcNow - Date(started)).TotalSeconds + ((int?)room["speedupInSeconds"] ?? 0);
+                double elapsed = (GameServer.Clock() - Date(started)).TotalSeconds + ((int?)room["speedupInSeconds"] ?? 0);
                 if (elapsed >= UpgradeTime((string)room["roomType"], next))
                 {
                     room["upgradeLevel"] = next;

@@ -393,7 +393,7 @@ public class BuildMenu : MonoBehaviour, BuildConfirmReceiver
 
         // The save runs as a coroutine on the ship. The room's id can stay empty until it
         // completes, which FinishCurrentUpgradeAndStartNextBuild waits for.
-        SceneController.Instance.PlayerShip.StartCoroutine(SceneController.Instance.PlayerShip.NewRoomNetwork(newRoom, usePremiumForRest));
+        SceneController.Instance.PlayerShip.StartCoroutine(SceneController.Instance.PlayerShip.NewRoomNetwork(newRoom, usePremiumForRest, bagToPayLocal));
         BuildUi.Instance.WorldInput.SetSelected(newRoom.BuildRoom, true);
         UpdateBuildNotifications();
         CommonUi.Instance.CloseAllOverlays();

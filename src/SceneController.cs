@@ -296,9 +296,17 @@ public class SceneController : MonoBehaviour
         throw new NotImplementedException();
     }
 
+    /// <summary>
+    /// Gems spent on a weapon room: the player's running special offer, if any, is shown over the open window.
+    /// </summary>
     public void TriggerSpecialOfferEvent()
     {
-        throw new NotImplementedException();
+        SpecialOffer offer = PlayerDataManager.Instance.SpecialOffer;
+        if (offer != null && offer.startDate.ToUniversalTime().AddSeconds(offer.duration) >= TitanTime.TitanUtcNow())
+        {
+            SpecialOfferWindow.Instance.UpdateUI(offer);
+            CommonUi.Instance.SwitchOverlay(SpecialOfferWindow.Instance.gameObject, true);
+        }
     }
 
     /// <summary>

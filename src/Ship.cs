@@ -1744,7 +1744,7 @@ public class Ship : MonoBehaviour
         }
     }
 
-    public IEnumerator NewRoomNetwork(Room newRoom, bool usePremiumForRest)
+    public IEnumerator NewRoomNetwork(Room newRoom, bool usePremiumForRest, CurrencyBag paid = null)
     {
         string url = usePremiumForRest ? Properties.instance.urls.client.rooms.createRoomRestWithPremium : Properties.instance.urls.client.rooms.createRoom;
         TitanWWW request = new TitanWWW(url, newRoom.data);
@@ -1797,9 +1797,9 @@ public class Ship : MonoBehaviour
 
 			if(usePremiumForRest)
 			{
-				// With premium, the missing part of the cost is converted, and the converted bag
-				// is what gets recorded.
-				cost = PlayerDataManager.Instance.CurrencyBag.ConvertMissingToPremium(cost, reason);
+				// With premium, the bag paid (held resources plus gems for the missing part) is
+				// what gets recorded.
+				cost = paid ?? PlayerDataManager.Instance.CurrencyBag.ConvertMissingToPremium(cost, reason);
 			}
 
 			PlayerDataManager.Instance.SetCurrentBuildCost(newRoom.data.roomId, cost);

@@ -8,11 +8,22 @@ namespace Tests
 {
     public class BaseTests
     {
-        readonly Game game = new Game();
+        Game started;
 
-        static Room Room(RoomType type)
+        /// <summary>The game as it starts, unless the test started it with a player of its own.</summary>
+        Game game
         {
-            return SceneController.Instance.PlayerShip.Rooms.Last(r => r.data.roomType == type);
+            get { return started ?? (started = new Game()); }
+        }
+
+        void Start(Action<JObject> player)
+        {
+            started = new Game(player: player);
+        }
+
+        Room Room(RoomType type)
+        {
+            return game == null ? null : SceneController.Instance.PlayerShip.Rooms.Last(r => r.data.roomType == type);
         }
 
         static Vector3 Screen(Vector3 world)
@@ -62,7 +73,85 @@ namespace Tests
             Assert.Equal(2900, PlayerDataManager.Instance.Titanium);
             Assert.Equal(0, (int)ServerRoom(laser.data.roomId)["upgradeLevel"]);
             Assert.Contains("coinsText \"4800\"", game.Run("show ResourcesPanel"));
+        }
 
+        [Fact]
+        public void ARoomShortOfResourcesAsksForGemsAndPaysNothing()
+        {
+            Start(p => p["CurrencyBag"]["coins"] = 100);
+            game.Run("click BuildUi/BuildButton", "click Build LASER Button", "wait 1");
+            string panel = game.Run(Tap(Room(RoomType.LASER).WorldFloaterBuild.transform.Find("BuildMenu.buildConfirmPrefab(Clone)/BuildRoomConfirm").position), "wait 1", "show confirmPremiumPanel");
+            Assert.Contains("titleText \"ConfirmPremium_InsufficientResourcesTitle\"", panel);
+            Assert.Equal(100, PlayerDataManager.Instance.Coins);
+            Assert.Equal(250, PlayerDataManager.Instance.CurrencyBag.gems);
+            Assert.Equal(1, game.Document("ship")["rooms"].Count(r => (string)r["roomType"] == "LASER"));
+        }
+
+        [Fact]
+        public void ABuildFinishesAfterItsTimeAndWinsXp()
+        {
+            PlaceLaser();
+            game.Run("wait 31");
+            Room laser = Room(RoomType.LASER);
+            Assert.True(laser.data.buildFinished);
+            Assert.Equal(1, (int)ServerRoom(laser.data.roomId)["upgradeLevel"]);
+            Assert.Equal(1460, PlayerDataManager.Instance.Xp);
+        }
+
+        [Fact]
+        public void AnUpgradeShowsTheNewStatsAndIsPaid()
+        {
+            Room shield = Room(RoomType.SHIELD);
+            string info = game.Run(Tap(shield.Center), "wait 1", "click UpgradeButton", "show RoomInfoPanel(Clone)");
+            Assert.Contains("UpgradeValue \"+100\"", info);
+            game.Run("click UpgradeNormalButton", "wait 1");
+            Assert.Equal(4200, PlayerDataManager.Instance.Coins);
+            Assert.False((bool)ServerRoom(shield.data.roomId)["buildFinished"]);
+        }
+
+        [Fact]
+        public void TheRoomInfoArrowsGoThroughTheRoomsOfOneType()
+        {
+            PlaceLaser();
+            Room first = SceneController.Instance.PlayerShip.Rooms.First(r => r.data.roomType == RoomType.LASER);
+            Assert.Contains("RoomLevel \"RoomInfo_Level\"", game.Run(Tap(first.Center), "wait 1", "click InfoButton", "show RoomInfoPanel(Clone)/Window/Common"));
+            Assert.Contains("RoomLevel \"RoomInfo_InConstruction\"", game.Run("click ArrowLeft", "show RoomInfoPanel(Clone)/Window/Common"));
+        }
+
+        [Fact]
+        public void AnUpgradeFinishedWithGems()
+        {
+            Room shield = Room(RoomType.SHIELD);
+            game.Run(Tap(shield.Center), "wait 1", "click UpgradeButton", "click UpgradeNormalButton", "wait 1");
+            game.Run("click EditRoomPanel(Clone)/Buttons/FinishButton", "click confirmPremiumPanel/ConfirmButton", "wait 1");
+            Assert.Equal(248, PlayerDataManager.Instance.CurrencyBag.gems);
+            Assert.Equal(2, (int)ServerRoom(shield.data.roomId)["upgradeLevel"]);
+            Assert.Equal(1470, PlayerDataManager.Instance.Xp);
+        }
+
+        [Fact]
+        public void ACancelledBuildPaidWithGemsIsRefundedInFull()
+        {
+            Start(p => p["CurrencyBag"]["coins"] = 100);
+            game.Run("click BuildUi/BuildButton", "click Build LASER Button", "wait 1");
+            Room laser = Room(RoomType.LASER);
+            game.Run(Tap(laser.WorldFloaterBuild.transform.Find("BuildMenu.buildConfirmPrefab(Clone)/BuildRoomConfirm").position), "wait 1", "click confirmPremiumPanel/ConfirmButton", "wait 1");
+            Assert.Equal(249, PlayerDataManager.Instance.CurrencyBag.gems);
+            game.Run(Tap(laser.Center), "wait 1", "click EditRoomPanel(Clone)/Buttons/CancelButton", "wait 1");
+            Assert.Equal(new[] { 100, 3000, 250 }, new[] { PlayerDataManager.Instance.Coins, PlayerDataManager.Instance.Titanium, PlayerDataManager.Instance.CurrencyBag.gems });
+            Assert.Null(game.Document("ship")["rooms"].FirstOrDefault(r => (string)r["roomId"] == laser.data.roomId));
+        }
+
+        [Fact]
+        public void CollectingAFoundryFillsTheTitaniumThatTheServerKeeps()
+        {
+            Start(p => p["CurrencyBag"]["titanium"] = 2000);
+            Room foundry = Room(RoomType.TITANIUM_FOUNDRY);
+            string panel = game.Run("wait 20", Tap(foundry.Center), "wait 1", "click CollectResourceButton", "wait 1", "show ResourcesPanel");
+            int titanium = PlayerDataManager.Instance.Titanium;
+            Assert.InRange(titanium, 2004, 2010);
+            Assert.Contains("titaniumText \"" + titanium + "\"", panel);
+            Assert.Equal(titanium, (int)game.Document("player")["CurrencyBag"]["titanium"]);
         }
 
         [Fact]
@@ -71,6 +160,14 @@ namespace Tests
             Room shield = Room(RoomType.SHIELD);
             game.Run(Tap(shield.Center), Drag(shield.Center, shield.Center + new Vector3(0, 0, 4)), "wait 1");
             Assert.Equal(11, (int)ServerRoom(shield.data.roomId)["gridY"]);
+        }
+
+        [Fact]
+        public void RotatingARoomMovesItsDoor()
+        {
+            Room shield = Room(RoomType.SHIELD);
+            game.Run(Tap(shield.Center), "wait 1", "click RotateButton", "wait 1");
+            Assert.Equal(5, (int)ServerRoom(shield.data.roomId)["doorPlacement"]);
         }
     }
 }

@@ -52,7 +52,7 @@ namespace Server
             handlers["client/rooms/finishUpgradePremium"] = (a, b) => FinishNow(Arg(a, 0), false);
             handlers["client/rooms/cancelBuild"] = (a, b) => CancelBuild(Arg(a, 0));
             handlers["client/rooms/cancelUpgrade"] = (a, b) => CancelUpgrade(Arg(a, 0));
-            handlers["client/rooms/collectResources"] = (a, b) => Totals(0);
+            handlers["client/rooms/collectResources"] = (a, b) => Collect(b);
             handlers["client/rooms/applyStardust"] = (a, b) => ApplyStardust(Arg(a, 0));
             handlers["client/rooms/applyStardustWithGems"] = (a, b) => ApplyStardust(Arg(a, 0));
 

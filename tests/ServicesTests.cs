@@ -40,6 +40,20 @@ namespace Tests
         }
 
         [Fact]
+        public void TheHeroPanelsHelpShowsTheFusionRulesAndClosingReturnsToThePanel()
+        {
+            Game game = new Game();
+            game.Run("click BuildUi/CommanderButton", "wait 1", "click HeroInfoPanel/TabContainer/Fusion", "click FusionContainer/HelpButton");
+            string rules = game.Run("show RulesWindow(Clone)");
+            Assert.Contains("Title \"" + LocalizationController.instance.Localize("HeroInfo_FusionRulesTitle") + "\"", rules);
+            Assert.Contains(LocalizationController.instance.Localize("HeroInfo_FusionRules3"), rules);
+            Assert.Equal(3, rules.Split("Rule(Clone)").Length - 1);
+            game.Run("click RulesWindow(Clone)/CloseButton");
+            Assert.Contains("no single active object", game.Run("show RulesWindow(Clone)"));
+            Assert.True(HeroInfoPanel.Instance.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
         public void TheDebugMenuGivesResourcesWhereDebugIsEnabled()
         {
             Properties.instance.debugEnabled = true;

@@ -81,7 +81,7 @@ namespace Tests
             Start(p => p["CurrencyBag"]["coins"] = 100);
             game.Run("click BuildUi/BuildButton", "click Build LASER Button", "wait 1");
             string panel = game.Run(Tap(Room(RoomType.LASER).WorldFloaterBuild.transform.Find("BuildMenu.buildConfirmPrefab(Clone)/BuildRoomConfirm").position), "wait 1", "show confirmPremiumPanel");
-            Assert.Contains("titleText \"ConfirmPremium_InsufficientResourcesTitle\"", panel);
+            Assert.Contains("titleText \"" + LocalizationController.instance.Localize("ConfirmPremium_InsufficientResourcesTitle") + "\"", panel);
             Assert.Equal(100, PlayerDataManager.Instance.Coins);
             Assert.Equal(250, PlayerDataManager.Instance.CurrencyBag.gems);
             Assert.Equal(1, game.Document("ship")["rooms"].Count(r => (string)r["roomType"] == "LASER"));
@@ -114,8 +114,8 @@ namespace Tests
         {
             PlaceLaser();
             Room first = SceneController.Instance.PlayerShip.Rooms.First(r => r.data.roomType == RoomType.LASER);
-            Assert.Contains("RoomLevel \"RoomInfo_Level\"", game.Run(Tap(first.Center), "wait 1", "click InfoButton", "show RoomInfoPanel(Clone)/Window/Common"));
-            Assert.Contains("RoomLevel \"RoomInfo_InConstruction\"", game.Run("click ArrowLeft", "show RoomInfoPanel(Clone)/Window/Common"));
+            Assert.Contains("RoomLevel \"" + LocalizationController.instance.Localize("RoomInfo_Level").Split('{')[0], game.Run(Tap(first.Center), "wait 1", "click InfoButton", "show RoomInfoPanel(Clone)/Window/Common"));
+            Assert.Contains("RoomLevel \"" + LocalizationController.instance.Localize("RoomInfo_InConstruction").Split('{')[0], game.Run("click ArrowLeft", "show RoomInfoPanel(Clone)/Window/Common"));
         }
 
         [Fact]

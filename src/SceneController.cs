@@ -381,6 +381,8 @@ public class SceneController : MonoBehaviour
         LeaveCurrentView();
         CurrentScene = global::Scene.FIGHT;
         SceneContainer = buildSceneContainer;
+        // The scout view hides the player's ship.
+        PlayerShip.gameObject.SetActive(true);
 
         enemyShip.isPlayer = false;
         enemyShip.otherShip = PlayerShip;
@@ -501,7 +503,58 @@ public class SceneController : MonoBehaviour
     /// </summary>
     public void ScoutPlayer(string shipId, string name, int level, bool isFriend, int power, bool attackable = false)
     {
-        throw new NotImplementedException();
+        StartCoroutine(ScoutPlayerRoutine(shipId, name, level, isFriend, power, attackable));
+    }
+
+    /// <summary>
+    /// Loads the other ship, fades to black and shows it alone in the scout view under the scout
+    /// screen (FightHeroSelectionUI): its owner, the way back to the base and, when attackable, the
+    /// attack on CurrentLocation.
+    /// </summary>
+    private IEnumerator ScoutPlayerRoutine(string shipId, string name, int level, bool isFriend, int power, bool attackable)
+    {
+        LoadingScene = true;
+        TitanWWW request = new TitanWWW(string.Format(Properties.instance.urls.client.getOtherShip, shipId));
+        yield return CommunicationUtils.Instance.WaitForRequest(request);
+        if (!request.answer.isSuccess)
+        {
+            LoadingScene = false;
+            MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_Load_EnemyShip"));
+            throw new TitanException("Failed to load the scouted ship", request.answer.statusCode);
+        }
+        ShipData shipData = JsonConvert.DeserializeObject<ShipData>(request.answer.text);
+        if (loadingScreenFade != null)
+        {
+            loadingScreenFade.FadeIn();
+            yield return new WaitForSeconds(loadingScreenFade.fadeTime);
+        }
+        LeaveCurrentView();
+        // The ship's colours are chosen while it loads.
+        IsScoutingFriend = isFriend;
+        CurrentScene = global::Scene.SCOUT;
+        SceneContainer = buildSceneContainer;
+        PlayerShip.gameObject.SetActive(false);
+
+        enemyShip.isPlayer = false;
+        enemyShip.otherShip = PlayerShip;
+        enemyShip.gameObject.SetActive(true);
+        // The ship's Start, which it needs before Load, runs before the next frame.
+        yield return null;
+        EnemyShip = enemyShip;
+        enemyShip.LoadFromData(shipData);
+        EnemyShip.SetupForScene();
+
+        CommonUi.Instance.SwitchOverlay(FightHeroSelectionUI.Instance.gameObject);
+        FightHeroSelectionUI.Instance.ShowScout(name, level, power, attackable);
+        if (CameraControl.Instance != null)
+        {
+            CameraControl.Instance.CenterOnPos(EnemyShip.transform.position);
+        }
+        if (loadingScreenFade != null)
+        {
+            loadingScreenFade.FadeOut();
+        }
+        LoadingScene = false;
     }
 
     /// <summary>

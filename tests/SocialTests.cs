@@ -73,6 +73,52 @@ namespace Tests
             server.Stop();
         }
 
+        [Fact]
+        public void ScoutingTheLeaguesTopPlayerShowsTheirShipAndBackLeadsToTheBase()
+        {
+            Game game = new Game();
+            string scout = game.Run("click CommonUi/MiscButtons/leagueButton", "wait 1", "click LeagueRankingWindow/HeaderHighscore/ActionButton",
+                "click PlayerActionPanel/Content/Grid/ScoutButton", "wait 2", "show " + ScoutView);
+            Assert.Equal(Scene.SCOUT, SceneController.Instance.CurrentScene);
+            Assert.Equal("Vega's Ship", SceneController.Instance.EnemyShip.ShipController.ShipData.name);
+            Assert.Matches("Name \"Vega\"\\s*Level \"4\"\\s*Power \"400\"", scout);
+            Assert.DoesNotContain("AttackButton", scout);
+
+            game.Run("click " + ScoutView + "/StarmapButton", "wait 2");
+            Assert.Equal(Scene.BUILD, SceneController.Instance.CurrentScene);
+            Assert.Contains("MapButton", game.Run("show BuildUi"));
+        }
+
+        [Fact]
+        public void AttackingALeaguePlayerFromTheRankingStartsTheFightAgainstTheirShip()
+        {
+            Game game = new Game();
+            game.Run("click CommonUi/MiscButtons/leagueButton", "wait 1", "click Grid/LeagueRankingWindow.leagueRankingLinePrefab(Clone)/ActionButton",
+                "click PlayerActionPanel/Content/Grid/AttackButton", "wait 3");
+            Assert.Equal(Scene.FIGHT, SceneController.Instance.CurrentScene);
+            Assert.Equal(StarmapManager.Instance.leagueFakeLocationID, SceneController.Instance.CurrentLocation.locationId);
+            Assert.Contains("PlayerName \"Vega\"", game.Run("show FightUi/EnemyHealthBar"));
+        }
+
+        [Fact]
+        public void AShipNotOnTheServerKeepsTheBaseAndAnAllianceMembersScoutShowsAFriend()
+        {
+            Game game = new Game();
+            // Rigel, first on the leaderboard, has no ship on the server: the scout says so and the base stays.
+            game.Run("click CommonUi/MiscButtons/SocialButton", "wait 1", "click SocialWindow/Tabs/PlayerRankingsTab",
+                "click CommonUi/OverlayContainer/SocialWindow/PlayersContainer/ScrollRect/Content/Grid/SocialWindow.rankingPrefabNormal(Clone)/ActionButton", "wait 2");
+            Assert.Equal(Scene.BUILD, SceneController.Instance.CurrentScene);
+            Assert.Contains(LocalizationController.instance.Localize("MsgSystem_Fail_Load_EnemyShip"), game.Run("show MessageSystem"));
+
+            game.Run("click CommonUi/AllianceButtons/allianceButton", "wait 1", "click InfoContainer/CancelButton",
+                "click AllianceWindow.AllianceMemberLinePrefab(Clone)/EditMemberButton", "click EditMemberPanel/Content/Grid/ScoutButton", "wait 2");
+            Assert.Equal(Scene.SCOUT, SceneController.Instance.CurrentScene);
+            Assert.True(SceneController.Instance.IsScoutingFriend);
+            Assert.Contains("Name \"Vega\"", game.Run("show " + ScoutView));
+        }
+
+        const string ScoutView = "FightHeroSelectionUI(Clone)";
+
         static GameServer Server(Action<Documents> change)
         {
             GameServer server = GameServer.Start(0);

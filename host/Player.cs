@@ -98,17 +98,31 @@ namespace Host
             return text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
         }
 
-        /// <summary>An active object by its path from a root ("Canvas/Panel/Button") or by its unique name.</summary>
+        /// <summary>
+        /// An active object by its path from a root ("Canvas/Panel/Button") or by its unique name; "NAME#N" is the Nth
+        /// of several so named, in the order that show prints them.
+        /// </summary>
         public static GameObject FindActive(string name)
         {
-            GameObject byPath = GameObject.Find(name);
+            int mark = name.LastIndexOf('#');
+            int nth = 0;
+            if (mark > 0 && int.TryParse(name.Substring(mark + 1), out nth))
+            {
+                name = name.Substring(0, mark);
+            }
+            GameObject byPath = nth > 0 ? null : GameObject.Find(name);
             if (byPath != null)
             {
                 return byPath;
             }
             List<GameObject> matches = UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject)
-                .Where(go => go.activeInHierarchy && ("/" + PathOf(go)).EndsWith("/" + name)).ToList();
-            return matches.Count == 1 ? matches[0] : null;
+                .Where(go => go.activeInHierarchy && ("/" + PathOf(go)).EndsWith("/" + name)).OrderBy(Order).ToList();
+            return nth > 0 ? matches.ElementAtOrDefault(nth - 1) : matches.Count == 1 ? matches[0] : null;
+        }
+
+        static string Order(GameObject go)
+        {
+            return go.transform.parent == null ? "" : Order(go.transform.parent.gameObject) + go.transform.GetSiblingIndex().ToString("D6");
         }
 
         GameObject Target(string name)

@@ -3,17 +3,34 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>
-/// Reports every click on its object. A click on a control that is not interactable does not count.
+/// Reports every click on its object. A click on a control that was not interactable when pressed
+/// does not count; the control's own click may lock it before this listener hears the click.
 /// </summary>
-public class TutoClickListener : TutoListener, IPointerClickHandler
+public class TutoClickListener : TutoListener, IPointerDownHandler, IPointerClickHandler
 {
+    private bool pressed;
+    private bool interactableAtPress;
+
+    public void OnPointerDown(PointerEventData eventData)
+    {
+        pressed = true;
+        interactableAtPress = IsInteractable();
+    }
+
     public virtual void OnPointerClick(PointerEventData eventData)
     {
-        Selectable control = GetComponent<Selectable>();
-        if (control != null && !control.IsInteractable())
+        bool interactable = pressed ? interactableAtPress : IsInteractable();
+        pressed = false;
+        if (!interactable)
         {
             return;
         }
         Report();
+    }
+
+    private bool IsInteractable()
+    {
+        Selectable control = GetComponent<Selectable>();
+        return control == null || control.IsInteractable();
     }
 }

@@ -31,6 +31,16 @@ namespace Server
         }
 
         /// <summary>
+        /// The evolution tutorial's supplies: the normal gacha tickets of the multi draw that it walks through.
+        /// </summary>
+        private JToken EvolutionTutorialAnswer()
+        {
+            JToken answer = TutorialAnswer("EvolutionTutorialDone", "toEvolveId");
+            answer["loot"]["currency"]["normalGachaTicket"] = docs.Get("gamesettings")["gacha"]["multiCount"];
+            return answer;
+        }
+
+        /// <summary>
         /// The name the player gave: the player's and the ship's.
         /// </summary>
         private JToken SetPlayerName(string name)

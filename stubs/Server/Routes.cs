@@ -65,7 +65,7 @@ namespace Server
             handlers["client/heroes/getHeroInventory"] = (a, b) => docs.Get("heroes");
             handlers["client/heroes/addInventorySlots"] = (a, b) => AddInventorySlots();
             handlers["client/heroes/evolution"] = (a, b) => Evolve(Arg(a, 0));
-            handlers["client/heroes/evolutionTutorial"] = (a, b) => TutorialAnswer("EvolutionTutorialDone", "toEvolveId");
+            handlers["client/heroes/evolutionTutorial"] = (a, b) => EvolutionTutorialAnswer();
             handlers["client/heroes/fusion"] = (a, b) => Fuse(b);
             handlers["client/heroes/fusionWithPremium"] = (a, b) => Fuse(b);
             handlers["client/heroes/fusionTutorial"] = (a, b) => TutorialAnswer("FusionTutorialDone", "fusionDestinationId");

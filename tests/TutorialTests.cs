@@ -1,3 +1,4 @@
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -31,13 +32,47 @@ namespace Tests
             Assert.Equal(0, second);
         }
 
-        [Fact]
-        public void TheLastStageEndsWithTheNameEnteredAndUnlocksTheBase()
+        /// <summary>A new player (the setting GAME_PLAYER=newplayer) at the given stage of the main tutorial.</summary>
+        static Game NewPlayer(string stage, int level = 1)
         {
-            // The seed ship's bridge is upgraded already: the stage resumes at the name entry.
-            Game game = new Game(player: p => p["TutorialState"] = "SECOND_BUILD");
+            System.Environment.SetEnvironmentVariable("GAME_PLAYER", "newplayer");
+            try
+            {
+                return new Game(player: p => { p["TutorialState"] = stage; p["Level"] = level; });
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_PLAYER", null);
+            }
+        }
+
+        [Fact]
+        public void TheFirstBuildStageBuildsASecondLaserAndDrawsAHeroThenPointsAtTheMap()
+        {
+            Game game = NewPlayer("FIRST_BUILD");
+            game.Run("wait 2", "click DialogController", "wait 2", "click BuildUi/BuildButton", "wait 1", "click Build LASER Button", "wait 1");
+            game.Run("click BuildRoomConfirm", "wait 2", "click FinishButton", "wait 2");
+            Assert.Equal(2, game.Document("ship")["rooms"].Count(r => (string)r["roomType"] == "LASER" && (bool)r["buildFinished"]));
+            Assert.Contains(LocalizationController.instance.Localize("DIALOG_PREGACHA_0"), game.Run("show DialogController"));
+            game.Run("click DialogController", "wait 2", "click BuildUi/GachaButton", "wait 2", "click GachaSelection(Clone)/Grid/Normal", "wait 1", "click GachaPreviewWindow(Clone)/SingleButton", "wait 3");
+            Assert.Equal(2, ((JArray)game.Document("heroes")["heroes"]).Count);
+            game.Run("click DialogController", "wait 2", "click GachaUi/HomeButton", "wait 2", "click DialogController", "wait 2");
+            // The map button leads to SECOND_FIGHT, whose star map is the fight's (issue 7).
+            Assert.Contains("MapButton [button]\n    Arrow", game.Run("show BuildUi"));
+            Assert.Equal("FIRST_BUILD", (string)game.Document("player")["TutorialState"]);
+        }
+
+        [Fact]
+        public void TheLastStageUpgradesTheBridgeTakesTheNameAndUnlocksTheBase()
+        {
+            Game game = NewPlayer("SECOND_BUILD", 2);
+            game.Run("wait 1", "click DialogController", "wait 2");
             Assert.False(GameObject.Find("BuildUi/BuildButton") != null);
-            game.Run("wait 1", "click DialogController", "wait 2", "type nameInput Nebula", "click okButton", "wait 2", "click DialogController", "wait 2");
+            Vector3 bridge = CameraControl.Instance.Camera.WorldToScreenPoint(SceneController.Instance.PlayerShip.Bridge.Center);
+            game.Run(System.FormattableString.Invariant($"tap {bridge.x} {bridge.y}"), "wait 1", "click UpgradeButton", "wait 1", "click UpgradeNormalButton", "wait 2");
+            game.Run("click FinishButton", "wait 1", "click BuildUi/confirmPremiumPanel/ConfirmButton", "wait 2");
+            Assert.Equal(2, (int)game.Document("ship")["rooms"][0]["upgradeLevel"]);
+            game.Run("click DialogController", "wait 2", "type nameInput Nebula", "click okButton", "wait 2", "click DialogController", "wait 2");
             Assert.Equal("DONE", (string)game.Document("player")["TutorialState"]);
             Assert.Equal("Nebula", (string)game.Document("player")["PlayerName"]);
             Assert.NotNull(GameObject.Find("BuildUi/BuildButton"));

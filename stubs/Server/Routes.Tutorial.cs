@@ -8,13 +8,22 @@ namespace Server
     {
         /// <summary>
         /// The setting GAME_PLAYER names the seed document the player starts from ("newplayer": a
-        /// player whose tutorial is not done); unset, the player document is kept as it is.
+        /// player whose tutorial is not done, with the ship and heroes "newship" and "newheroes");
+        /// unset, the player document is kept as it is.
         /// </summary>
         private void SelectPlayer(string seed)
         {
             if (!string.IsNullOrEmpty(seed) && seed != "player")
             {
                 docs.Set("player", docs.Get(seed).DeepClone());
+                foreach (string name in new[] { "ship", "heroes" })
+                {
+                    string own = seed.Replace("player", name);
+                    if (System.IO.File.Exists(System.IO.Path.Combine(docs.Folder, own + ".json")))
+                    {
+                        docs.Set(name, docs.Get(own).DeepClone());
+                    }
+                }
             }
         }
 

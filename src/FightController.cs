@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
 using UnityEngine;
 
@@ -114,6 +116,11 @@ public class FightController : MonoBehaviour
         {
             FightStarted = true;
             FightStartTime = Time.time;
+            // The heroes are picked before the battle: their screen closes when it starts.
+            if (FightHeroSelectionUI.Instance != null && FightHeroSelectionUI.Instance.gameObject.activeSelf)
+            {
+                FightHeroSelectionUI.Instance.AttackClicked();
+            }
             CombatLog.Instance.Log(CombatLog.EventType.EVENT, true, "Fight started: " + reason);
             FightAi ai = SceneController.Instance.EnemyShip.FightShip.FightAi;
             if (ai != null)
@@ -209,6 +216,16 @@ public class FightController : MonoBehaviour
         SetAiEnabled(false);
 
         DiscoveredLocationData location = SceneController.Instance.CurrentLocation;
+        // A victory gives the encounter's XP to each active hero; the heroes' new XP goes with the
+        // result.
+        List<Hero> heroes = SceneController.Instance.PlayerShip.GetActiveHeroes();
+        if (victory && location != null && location.encounter != null && location.encounter.heroXp > 0)
+        {
+            foreach (Hero hero in heroes)
+            {
+                hero.GainXp(location.encounter.heroXp);
+            }
+        }
         WaitingForBattleFinishedRequest = true;
         var result = new
         {
@@ -220,7 +237,8 @@ public class FightController : MonoBehaviour
             thermalBeamCounter = ThermalBeamCounter,
             megaBombCounter = MegaBombCounter,
             reviveCounter = ReviveCounter,
-            pauseTimeMS = PauseTimeMS
+            pauseTimeMS = PauseTimeMS,
+            heroes = heroes.Select(h => new { heroId = h.GetHeroId(), xp = h.data.xp }).ToArray()
         };
         TitanWWW request = new TitanWWW(Properties.instance.urls.client.fight.battleFinished, result);
         yield return CommunicationUtils.Instance.WaitForRequest(request);

@@ -1,13 +1,24 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// The screen before a fight, over the scouted ship: the player's heroes ("Player/HeroGrid"),
-/// the attack button ("AttackButton") and the way back to the star map ("StarmapButton"). A
-/// ScoutWorldInput below it moves the camera.
+/// The screen before a fight, over the scouted ship: the player's heroes ("Player/HeroGrid", a
+/// card per combat slot), the attack button ("AttackButton") and the way back to the star map
+/// ("StarmapButton"). A ScoutWorldInput below it moves the camera. A slot's card opens the hero
+/// line in battle mode; the hero picked there takes the slot, and the crew is assigned anew.
 /// </summary>
-public class FightHeroSelectionUI : MonoBehaviour
+public class FightHeroSelectionUI : MonoBehaviour, IHeroSelectionLineListener
 {
     public static FightHeroSelectionUI Instance { get; private set; }
+
+    public HeroCard heroCardPrefab;
+
+    private Transform heroGrid;
+
+    /// <summary>
+    /// The hero of the slot being filled; null for an empty slot.
+    /// </summary>
+    private Hero slotHero;
 
     /// <summary>
     /// Must run before the screen is used.
@@ -15,11 +26,91 @@ public class FightHeroSelectionUI : MonoBehaviour
     public void Init()
     {
         Instance = this;
+        heroGrid = transform.Find("Player/HeroGrid");
     }
 
+    /// <summary>
+    /// Opens the screen with the ship's active heroes in their slots.
+    /// </summary>
+    public void Show()
+    {
+        if (!gameObject.activeSelf)
+        {
+            CommonUi.Instance.SwitchOverlay(gameObject);
+        }
+        UpdateSlots();
+    }
+
+    private void UpdateSlots()
+    {
+        int slots = PlayerDataManager.Instance.getTotalNumberOfCombatSlots();
+        while (heroGrid.childCount < slots)
+        {
+            HeroCard card = Instantiate(heroCardPrefab);
+            card.transform.SetParent(heroGrid, false);
+            int index = heroGrid.childCount - 1;
+            card.GetComponent<TitanButton>().onClick.AddListener(() => SlotClicked(index));
+        }
+        List<Hero> activeHeroes = SceneController.Instance.PlayerShip.GetActiveHeroes();
+        for (int i = 0; i < heroGrid.childCount; i++)
+        {
+            Hero hero = i < activeHeroes.Count ? activeHeroes[i] : null;
+            HeroCard.HeroCardType type = hero != null && hero == slotHero ? HeroCard.HeroCardType.ACTIVE : HeroCard.HeroCardType.NORMAL;
+            heroGrid.GetChild(i).GetComponent<HeroCard>().UpdateUI(hero, type);
+            heroGrid.GetChild(i).gameObject.SetActive(i < slots);
+        }
+    }
+
+    /// <summary>
+    /// Opens the hero line to fill or replace the slot's hero.
+    /// </summary>
+    public void SlotClicked(int index)
+    {
+        List<Hero> activeHeroes = SceneController.Instance.PlayerShip.GetActiveHeroes();
+        slotHero = index < activeHeroes.Count ? activeHeroes[index] : null;
+        HeroSelectionLine.Instance.Init(HeroSelectionLine.HeroSelectionType.BATTLE_SELECTION, this, slotHero, gameObject, false);
+        UpdateSlots();
+    }
+
+    /// <summary>
+    /// The picked hero takes the slot: the slot's former hero leaves the active heroes.
+    /// </summary>
+    public void HeroSelected(Hero hero)
+    {
+        Ship ship = SceneController.Instance.PlayerShip;
+        if (slotHero != null && slotHero.GetHeroId() != hero.GetHeroId())
+        {
+            slotHero.data.active = false;
+            ship.RemoveActiveHero(slotHero);
+        }
+        if (!ship.GetActiveHeroes().Exists(h => h.GetHeroId() == hero.GetHeroId()))
+        {
+            hero.data.active = true;
+            ship.AddActiveHero(hero);
+        }
+        ship.FightShip.ReassignCrew();
+        slotHero = null;
+        HeroSelectionLine.Instance.gameObject.SetActive(false);
+        UpdateSlots();
+    }
+
+    public void HeroDeselected(Hero hero)
+    {
+    }
+
+    /// <summary>
+    /// Closes the screen; the battle goes on with the heroes in the slots.
+    /// </summary>
     public void AttackClicked()
     {
-        SceneController.Instance.StartFight();
+        if (HeroSelectionLine.Instance.gameObject.activeSelf)
+        {
+            HeroSelectionLine.Instance.gameObject.SetActive(false);
+        }
+        if (gameObject.activeSelf)
+        {
+            CommonUi.Instance.SwitchOverlay(gameObject);
+        }
     }
 
     /// <summary>

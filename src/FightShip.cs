@@ -84,7 +84,41 @@ public class FightShip : MonoBehaviour
         CrewManager = crewContainer.AddComponent<CrewManager>();
         CrewManager.Init(Ship);
         CrewPathfinder.MustUpdate();
+        AddCrew();
 
+        FightAi ai = FightAi;
+        if (ai != null && !Ship.isPlayer)
+        {
+            ShipData data = Ship.ShipController.ShipData;
+            ai.SetAiLevel(data.aiDifficultyLevel, data.aiDifficultyFactor);
+            if (data.aiDifficultyLevel == FightAi.AiDifficultyLevel.NIGHTMARE)
+            {
+                ai.CalculatePriorityRoomValues();
+            }
+            // The AI acts once the battle has started.
+            ai.enabled = false;
+        }
+    }
+
+    /// <summary>
+    /// The crew again after the active heroes changed before the battle: the heroes are assigned
+    /// to rooms anew and each assigned hero gets its crew member.
+    /// </summary>
+    public void ReassignCrew()
+    {
+        foreach (CrewHero crewHero in Crew)
+        {
+            if (crewHero != null)
+            {
+                Destroy(crewHero.gameObject);
+            }
+        }
+        Ship.AssignHeroesToRooms();
+        AddCrew();
+    }
+
+    private void AddCrew()
+    {
         List<CrewHero> crew = new List<CrewHero>();
         foreach (Hero hero in Ship.GetActiveHeroes())
         {
@@ -99,19 +133,6 @@ public class FightShip : MonoBehaviour
             crew.Add(crewHero);
         }
         Crew = crew.ToArray();
-
-        FightAi ai = FightAi;
-        if (ai != null && !Ship.isPlayer)
-        {
-            ShipData data = Ship.ShipController.ShipData;
-            ai.SetAiLevel(data.aiDifficultyLevel, data.aiDifficultyFactor);
-            if (data.aiDifficultyLevel == FightAi.AiDifficultyLevel.NIGHTMARE)
-            {
-                ai.CalculatePriorityRoomValues();
-            }
-            // The AI acts once the battle has started.
-            ai.enabled = false;
-        }
     }
 
     /// <summary>

@@ -360,6 +360,7 @@ public class SceneController : MonoBehaviour
         }
         ShipData enemyData = JsonConvert.DeserializeObject<ShipData>(request.answer.text);
         yield return SwitchToFightSceneRoutine(enemyData);
+        FightHeroSelectionUI.Instance.Show();
     }
 
     /// <summary>

@@ -1,5 +1,7 @@
+using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -15,6 +17,17 @@ namespace Tests
             return game;
         }
 
+        const string Sniper = "h0000000-0000-4000-8000-000000000004";
+
+        /// <summary>From the base to the star map, a location's enemy and its battle.</summary>
+        static Game ReachBattle()
+        {
+            Game game = new Game();
+            game.Run("click BuildUi/MapButton", "wait 2", "click StarmapUi/LocationContainer/location1/Floater",
+                "click StarmapUi/AttackPanel/AttackButton", "wait 2");
+            return game;
+        }
+
         static string[] HeroIds(Game game)
         {
             return game.Document("heroes")["heroes"].Select(h => (string)h["heroId"]).ToArray();
@@ -25,8 +38,8 @@ namespace Tests
         {
             Game game = OpenCommander();
             string strip = game.Run("show HeroSelectionLine");
-            Assert.Equal(3, HeroSelectionLine.Instance.HeroInventory.Count);
-            Assert.Contains("SlotsText \"3/10\"", strip);
+            Assert.Equal(5, HeroSelectionLine.Instance.HeroInventory.Count);
+            Assert.Contains("SlotsText \"5/10\"", strip);
             Assert.Contains("HeroCard ACTIVE (Gunner stars:2 level:2)", strip);
             string panel = game.Run("show HeroInfoPanel");
             Assert.Contains("HeroName \"Gunner\"", panel);
@@ -40,7 +53,7 @@ namespace Tests
         {
             Game game = OpenCommander();
             game.Run("click AddSlotsButton", "wait 1", "click confirmPremiumPanel/ConfirmButton", "wait 1");
-            Assert.Contains("SlotsText \"3/15\"", game.Run("show HeroSelectionLine"));
+            Assert.Contains("SlotsText \"5/15\"", game.Run("show HeroSelectionLine"));
             Assert.Equal(200, PlayerDataManager.Instance.CurrencyBag.gems);
             Assert.Equal(1, (int)game.Document("player")["HeroInventorySlotLevel"]);
         }
@@ -56,8 +69,8 @@ namespace Tests
             game.Run("click ConfirmFusionButton", "wait 1");
             Assert.Equal(4780, PlayerDataManager.Instance.Coins);
             Assert.DoesNotContain(HeroSelectionLine.Instance.HeroInventory, h => h.GetHeroType().heroTypeId == "miner_1");
-            Assert.Equal(2, HeroIds(game).Length);
-            Assert.Contains("SlotsText \"2/10\"", game.Run("show HeroSelectionLine"));
+            Assert.Equal(4, HeroIds(game).Length);
+            Assert.Contains("SlotsText \"4/10\"", game.Run("show HeroSelectionLine"));
         }
 
         [Fact]
@@ -79,7 +92,7 @@ namespace Tests
             Assert.Contains("Do you really want to sell this hero?", game.Run("show ConfirmWindow"));
             game.Run("click ConfirmWindow/YesButton", "wait 1");
             Assert.Equal(5903, PlayerDataManager.Instance.Coins);
-            Assert.Equal(2, HeroSelectionLine.Instance.HeroInventory.Count);
+            Assert.Equal(4, HeroSelectionLine.Instance.HeroInventory.Count);
             Assert.DoesNotContain("h0000000-0000-4000-8000-000000000003", HeroIds(game));
         }
 
@@ -87,12 +100,56 @@ namespace Tests
         public void SellingAHeroNeededForTheMinimumTeamIsRefused()
         {
             Game game = OpenCommander();
-            game.Run("click HeroInfoPanel/TabContainer/Sell");
+            game.Run("click HeroCard NORMAL (Engineer stars:1 level:1)", "click HeroInfoPanel/TabContainer/Sell");
             Assert.Contains("SellButton [button] (not interactable)", game.Run("show HeroInfoPanel/SellContainer"));
             game.Run("click SellButton", "wait 1");
             Assert.Contains("no single active object named ConfirmWindow", game.Run("show ConfirmWindow"));
             Assert.Equal(5000, PlayerDataManager.Instance.Coins);
-            Assert.Equal(3, HeroIds(game).Length);
+            Assert.Equal(5, HeroIds(game).Length);
+        }
+
+        [Fact]
+        public void FusingWithTooFewCoinsPaysTheRestInGemsAndKeepsTheXp()
+        {
+            Game game = OpenCommander();
+            PlayerDataManager.Instance.CurrencyBag.coins = 100;
+            game.Run("click HeroInfoPanel/TabContainer/Fusion", "click StartFusionButton", "click " + Miner, "wait 1",
+                "click ConfirmFusionPanel/ConfirmButton", "wait 1", "click ConfirmFusionButton", "wait 1");
+            Assert.Contains("confirmPremiumPanel", game.Run("show BuildUi"));
+            game.Run("click confirmPremiumPanel/ConfirmButton", "wait 1");
+            Hero gunner = HeroSelectionLine.Instance.HeroInventory[0];
+            Assert.Equal(0, PlayerDataManager.Instance.Coins);
+            Assert.True(PlayerDataManager.Instance.CurrencyBag.gems < 250);
+            Assert.True(gunner.data.xp > 120);
+            Assert.Equal(gunner.data.xp, (int)game.Document("heroes")["heroes"][0]["xp"]);
+            Assert.Equal(4, HeroIds(game).Length);
+        }
+
+        [Fact]
+        public void TheSniperPickedForTheGunnersSlotTakesTheLaserRoom()
+        {
+            Game game = ReachBattle();
+            game.Run("click HeroGrid/HeroCard NORMAL (Gunner stars:2 level:2)");
+            Assert.DoesNotContain("Trainer", game.Run("show HeroSelectionLine"));
+            game.Run("click HeroSelectionLine/Content/Grid/HeroCard NORMAL (Sniper stars:2 level:1)");
+            Ship ship = SceneController.Instance.PlayerShip;
+            Assert.Equal(Sniper, ship.Rooms.First(r => r.data.roomType == RoomType.LASER).data.heroId);
+            Assert.Contains(ship.FightShip.Crew, c => c.Hero.GetHeroId() == Sniper);
+            Assert.DoesNotContain(ship.GetActiveHeroes(), h => h.GetHeroType().heroTypeId == "gunner_1");
+            Assert.Contains("HeroCard NORMAL (Sniper stars:2 level:1)", game.Run("show HeroGrid"));
+            game.Run("click FightHeroSelectionUI(Clone)/AttackButton");
+            Assert.False(FightHeroSelectionUI.Instance.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void AVictoryGivesTheActiveHeroesTheEncountersXp()
+        {
+            Game game = ReachBattle();
+            Vector3 p = CameraControl.Instance.Camera.WorldToScreenPoint(SceneController.Instance.EnemyShip.Bridge.Center);
+            string tap = FormattableString.Invariant($"tap {p.x} {p.y}");
+            game.Run("wait 12", tap, "wait 0.5", tap, "wait 8");
+            Assert.Equal(140, HeroSelectionLine.Instance.HeroInventory[0].data.xp);
+            Assert.Equal(140, (int)game.Document("heroes")["heroes"][0]["xp"]);
         }
     }
 }

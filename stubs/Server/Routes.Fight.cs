@@ -27,6 +27,16 @@ namespace Server
                 location["encounter"] = null;
                 docs.Save("player");
             }
+            // The heroes' XP after the battle, as the client computed it.
+            foreach (JToken sent in body?["heroes"] ?? new JArray())
+            {
+                JObject hero = HeroList.OfType<JObject>().FirstOrDefault(h => (string)h["heroId"] == (string)sent["heroId"]);
+                if (hero != null)
+                {
+                    hero["xp"] = sent["xp"];
+                }
+            }
+            docs.Save("heroes");
             answer["treasureBoxLoot"] = null;
             return answer;
         }

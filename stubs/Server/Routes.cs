@@ -566,7 +566,8 @@ namespace Server
         }
 
         /// <summary>
-        /// The source heroes leave the inventory; the destination hero is answered as stored.
+        /// The source heroes leave the inventory; the destination hero takes the XP that the client
+        /// computed and is answered.
         /// </summary>
         private JToken Fuse(JToken body)
         {
@@ -582,6 +583,10 @@ namespace Server
                         Hero((string)id).Remove();
                     }
                 }
+            }
+            if (body?["xp"] != null)
+            {
+                target["xp"] = body["xp"];
             }
             docs.Save("heroes");
             return target;

@@ -184,6 +184,18 @@ public class SceneController : MonoBehaviour
         BuildUi.Instance.Init();
         // The fight's HUD is made once; the rooms' fight floaters read its health bar sprites.
         fightUi.Init();
+        // The level editor's test fight (LevelEditorUi.FightClicked): the two ships it wrote fight; the flag is read once.
+        if (PlayerPrefs.GetString("EditorFight") == "true")
+        {
+            PlayerPrefs.DeleteKey("EditorFight");
+            PlayerPrefs.Save();
+            PlayerShip.LoadLocal("EditorShips/EditorPlayerShip");
+            TextAsset enemy = ResourceLoader.Instance.Load<TextAsset>("EditorShips/EditorEnemyShip");
+            Loaded = true;
+            GoToBuildSceneAfterBattle = true;
+            yield return SwitchToFightSceneRoutine(JsonConvert.DeserializeObject<ShipData>(enemy.text));
+            yield break;
+        }
         yield return PlayerShip.LoadNetwork();
 
         Loaded = true;

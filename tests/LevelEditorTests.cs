@@ -115,16 +115,16 @@ namespace Tests
         }
 
         [Fact]
-        public void TheTestFightWritesBothShipsAndStartsTheGameWithTheEditorFight()
+        public void TheTestFightWritesBothShipsAndTheGameStartsWithTheirFight()
         {
-            string enemy = "s0000000-0000-4000-8000-000000000002";
             File.Delete("Assets/Resources/EditorShips/EditorEnemyShip.json");
             File.Delete("Assets/Resources/EditorShips/EditorPlayerShip.json");
-            game.Run("type fightPlayerShip " + (string)game.Document("ship")["shipId"], "type shipUuidInput " + enemy, "click FightButton", "wait 2");
-            Assert.Equal(enemy, (string)JObject.Parse(File.ReadAllText("Assets/Resources/EditorShips/EditorEnemyShip.json"))["shipId"]);
-            Assert.Equal(game.Document("ship")["shipId"], JObject.Parse(File.ReadAllText("Assets/Resources/EditorShips/EditorPlayerShip.json"))["shipId"]);
-            Assert.Equal("true", PlayerPrefs.GetString("EditorFight"));
-            Assert.Equal("Common", UnityEngine.SceneManagement.SceneManager.activeScene);
+            game.Run("type fightPlayerShip 483e08ca-ac87-4ddb-6d68-ee63260ecd5b", "type shipUuidInput s0000000-0000-4000-8000-000000000002",
+                "click FightButton", "wait 3");
+            Assert.Equal(Scene.FIGHT, SceneController.Instance.CurrentScene);
+            Assert.Equal("Scout Drone", SceneController.Instance.PlayerShip.ShipController.ShipData.name);
+            Assert.Equal("Vega's Ship", SceneController.Instance.EnemyShip.ShipController.ShipData.name);
+            Assert.Contains("PreparationPhaseCounter", game.Run("show FightUi"));
         }
     }
 }

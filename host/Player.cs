@@ -84,6 +84,16 @@ namespace Host
                     string[] nameText = rest.Split(' ', 2);
                     Type(nameText[0], nameText.Length > 1 ? nameText[1] : "");
                     break;
+                case "key":
+                    // A key of the keyboard: a digit is its key of the top row, else the key's name (R).
+                    if (!Enum.TryParse(rest.Length == 1 && char.IsDigit(rest[0]) ? "Alpha" + rest : rest, true, out KeyCode key))
+                    {
+                        screen.WriteLine("unknown key: " + rest);
+                        return;
+                    }
+                    Input.PressKey(key);
+                    PlayerLoop.Step();
+                    break;
                 case "wait":
                     PlayerLoop.Run(float.Parse(rest, CultureInfo.InvariantCulture));
                     break;

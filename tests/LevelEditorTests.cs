@@ -115,6 +115,35 @@ namespace Tests
         }
 
         [Fact]
+        public void TheDoorTurnsByButtonAndKeyAndTheRoomIsDowngradedByKey()
+        {
+            game.Run("click Build SHIELD Button");
+            Room shield = Room(RoomType.SHIELD);
+            game.Run(Tap(shield));
+            int door = shield.data.doorPlacement;
+            game.Run("click DoorButton");
+            int turned = shield.data.doorPlacement;
+            game.Run("key R", "key 1", "key 1");
+            Assert.NotEqual(door, turned);
+            Assert.NotEqual(turned, shield.data.doorPlacement);
+            Assert.Equal(3, shield.data.upgradeLevel);
+            string screen = game.Run("key 2", "show LevelEditorUi");
+            Assert.Equal(2, shield.data.upgradeLevel);
+            Assert.Contains("roomText \"Shield Generator - Level 2\"", screen);
+        }
+
+        [Fact]
+        public void TheBatchConvertsTheListedServerShipsAndSavesThemFitted()
+        {
+            const string scout = "type shipUuidInput 483e08ca-ac87-4ddb-6d68-ee63260ecd5b";
+            game.Run(scout, "click LoadServerButton", "wait 1");
+            MoveShieldOntoBridge();
+            game.Run("click SaveServerButton", "wait 1", "click BatchButton", "wait 3", scout, "click LoadServerButton", "wait 1", "click ValidateButton");
+            Assert.Contains(Data.rooms, r => r.roomType == RoomType.SHIELD);
+            Assert.All(Ship.Rooms, r => Assert.Equal(Color.white, r.GetComponentInChildren<Renderer>().material.color));
+        }
+
+        [Fact]
         public void TheTestFightWritesBothShipsAndTheGameStartsWithTheirFight()
         {
             File.Delete("Assets/Resources/EditorShips/EditorEnemyShip.json");

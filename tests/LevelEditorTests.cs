@@ -115,16 +115,45 @@ namespace Tests
         }
 
         [Fact]
-        public void TheTestFightWritesBothShipsAndStartsTheGameWithTheEditorFight()
+        public void TheDoorTurnsByButtonAndKeyAndTheRoomIsDowngradedByKey()
         {
-            string enemy = "s0000000-0000-4000-8000-000000000002";
+            game.Run("click Build SHIELD Button");
+            Room shield = Room(RoomType.SHIELD);
+            game.Run(Tap(shield));
+            int door = shield.data.doorPlacement;
+            game.Run("click DoorButton");
+            int turned = shield.data.doorPlacement;
+            game.Run("key R", "key 1", "key 1");
+            Assert.NotEqual(door, turned);
+            Assert.NotEqual(turned, shield.data.doorPlacement);
+            Assert.Equal(3, shield.data.upgradeLevel);
+            string screen = game.Run("key 2", "show LevelEditorUi");
+            Assert.Equal(2, shield.data.upgradeLevel);
+            Assert.Contains("roomText \"Shield Generator - Level 2\"", screen);
+        }
+
+        [Fact]
+        public void TheBatchConvertsTheListedServerShipsAndSavesThemFitted()
+        {
+            const string scout = "type shipUuidInput 483e08ca-ac87-4ddb-6d68-ee63260ecd5b";
+            game.Run(scout, "click LoadServerButton", "wait 1");
+            MoveShieldOntoBridge();
+            game.Run("click SaveServerButton", "wait 1", "click BatchButton", "wait 3", scout, "click LoadServerButton", "wait 1", "click ValidateButton");
+            Assert.Contains(Data.rooms, r => r.roomType == RoomType.SHIELD);
+            Assert.All(Ship.Rooms, r => Assert.Equal(Color.white, r.GetComponentInChildren<Renderer>().material.color));
+        }
+
+        [Fact]
+        public void TheTestFightWritesBothShipsAndTheGameStartsWithTheirFight()
+        {
             File.Delete("Assets/Resources/EditorShips/EditorEnemyShip.json");
             File.Delete("Assets/Resources/EditorShips/EditorPlayerShip.json");
-            game.Run("type fightPlayerShip " + (string)game.Document("ship")["shipId"], "type shipUuidInput " + enemy, "click FightButton", "wait 2");
-            Assert.Equal(enemy, (string)JObject.Parse(File.ReadAllText("Assets/Resources/EditorShips/EditorEnemyShip.json"))["shipId"]);
-            Assert.Equal(game.Document("ship")["shipId"], JObject.Parse(File.ReadAllText("Assets/Resources/EditorShips/EditorPlayerShip.json"))["shipId"]);
-            Assert.Equal("true", PlayerPrefs.GetString("EditorFight"));
-            Assert.Equal("Common", UnityEngine.SceneManagement.SceneManager.activeScene);
+            game.Run("type fightPlayerShip 483e08ca-ac87-4ddb-6d68-ee63260ecd5b", "type shipUuidInput s0000000-0000-4000-8000-000000000002",
+                "click FightButton", "wait 3");
+            Assert.Equal(Scene.FIGHT, SceneController.Instance.CurrentScene);
+            Assert.Equal("Scout Drone", SceneController.Instance.PlayerShip.ShipController.ShipData.name);
+            Assert.Equal("Vega's Ship", SceneController.Instance.EnemyShip.ShipController.ShipData.name);
+            Assert.Contains("PreparationPhaseCounter", game.Run("show FightUi"));
         }
     }
 }

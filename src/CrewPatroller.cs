@@ -35,8 +35,8 @@ public class CrewPatroller : CrewMember
 		// A random start time so that patrollers do not animate in step.
 		animator.Play(0, -1, Random.value);
 
-        // The integer Random.Range excludes its maximum: with 5 rooms this picks index 0 to 3.
-        int patrolTo = Random.Range(0, parentShip.Rooms.Length - 1);
+        // The integer Random.Range excludes its maximum: with 5 rooms this picks index 0 to 4.
+        int patrolTo = Random.Range(0, parentShip.Rooms.Length);
         Room r = parentShip.Rooms[patrolTo];
 
         if (r == null)
@@ -59,7 +59,7 @@ public class CrewPatroller : CrewMember
         if (currentState == null)
         {
             // Give the crew something to do at start of update
-            int patrolTo = Random.Range(0, ship.Rooms.Length - 1);
+            int patrolTo = Random.Range(0, ship.Rooms.Length);
             Room r = ship.Rooms[patrolTo];
 		    SetTask(r.FightRoom);
             // This overrides the state SetTask chose, so the patroller waits before its first
@@ -166,7 +166,7 @@ public class CrewPatroller : CrewMember
                 int patrolTo;
                 do
                 {
-                    patrolTo = Random.Range(0, ship.Rooms.Length - 1);
+                    patrolTo = Random.Range(0, ship.Rooms.Length);
                     r = ship.Rooms[patrolTo];
                     ++attempts;
                 } while (attempts <= 5 && walkingAroundRooms.Contains(r) && r.data.roomType.GetCategory() == RoomCategory.MODULE);

@@ -252,6 +252,7 @@ public class FightAi : TimedScript
         foreach (var room in assignedAbilityRoomList)
         {
             var toughRoomFactor = 1f;
+            traitLevelSum = 0;
             foreach (var trait in room.FightRoom.crewHero.Hero.GetTraits())
             {
                 // Levels of the three durability traits listed are not summed.

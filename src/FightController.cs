@@ -106,7 +106,7 @@ public class FightController : MonoBehaviour
 
     /// <summary>
     /// Called on every shot. The first call ends the preparation phase and starts the battle
-    /// clock and the enemy's AI; later calls end the pause after a revive.
+    /// clock, the enemy's AI and the fight music; later calls end the pause after a revive.
     /// </summary>
     public void StartFight(string reason)
     {
@@ -119,6 +119,10 @@ public class FightController : MonoBehaviour
             if (ai != null)
             {
                 ai.enabled = true;
+            }
+            if (MusicManager.Instance != null)
+            {
+                MusicManager.Instance.StartFight();
             }
         }
         FightStartedAfterRevive = true;
@@ -193,7 +197,7 @@ public class FightController : MonoBehaviour
     }
 
     /// <summary>
-    /// Ends the battle: sends the result with the combat log and the strike counters, then shows
+    /// Ends the battle: stops the music, sends the result with the combat log and the strike counters, then shows
     /// the victory panel with the rewards of the answer, or the defeat screen. A second call does
     /// nothing.
     /// </summary>
@@ -207,6 +211,10 @@ public class FightController : MonoBehaviour
         WaitingForRevive = false;
         Time.timeScale = 1f;
         SetAiEnabled(false);
+        if (MusicManager.Instance != null)
+        {
+            MusicManager.Instance.StopMusic();
+        }
 
         DiscoveredLocationData location = SceneController.Instance.CurrentLocation;
         WaitingForBattleFinishedRequest = true;

@@ -478,9 +478,14 @@ public class PlayerDataManager : MonoBehaviour
         StartCoroutine(CommunicationUtils.Instance.WaitForRequest(request));
     }
 
+    /// <summary>
+    /// The honor the won battle adds to the league score: its ranking points, as the battle-finished
+    /// answer granted them to the current location's encounter; none without one.
+    /// </summary>
     public int CalculateHonorPoints()
     {
-        throw new NotImplementedException();
+        DiscoveredLocationData location = SceneController.Instance.CurrentLocation;
+        return location != null && location.encounter != null ? location.encounter.rankingPointsReward : 0;
     }
 
     /// <summary>

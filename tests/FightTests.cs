@@ -98,6 +98,11 @@ namespace Tests
             Assert.Equal(coins + 300, PlayerDataManager.Instance.Coins);
             Assert.Equal(Newtonsoft.Json.Linq.JTokenType.Null, game.Document("player")["MapState"]["discoveredRegions"]["region1"][0]["encounter"].Type);
             Assert.Contains("Text \"Fight_VICTORY\"", game.Run("show EndgamePanel(Clone)"));
+
+            // Once the rewards are shown, the panel leads back to the star map.
+            game.Run("wait 6", "click EndgamePanel(Clone)/Other/GoToStarmapButton", "wait 3");
+            Assert.Equal(Scene.STARMAP, SceneController.Instance.CurrentScene);
+            Assert.Null(FightController.Instance);
         }
 
         [Fact]
@@ -114,6 +119,30 @@ namespace Tests
             Assert.Contains("DefeatTip_Upgrade_Title", screen);
         }
     
+        [Fact]
+        public void ARevivePaidInGemsDoublesItsCostAndALostBridgeThenLosesTheBattle()
+        {
+            Game game = ReachBattle();
+            int gems = PlayerDataManager.Instance.Premium;
+            // The enemy's fire does not sink the bridge within the battle's time: the time runs out.
+            string offer = game.Run("wait 195", "show RevivePanel(Clone)");
+            Assert.Equal(EndGameReason.TIME_OUT, UnityEngine.Object.FindObjectOfType<RevivePanel>().defeatReason);
+            Assert.Contains("costLabel \"10\"", offer);
+            // No ad is available: the ad revive cannot be taken.
+            Assert.Contains("Button [button] (not interactable)", offer);
+
+            game.Run("click RevivePanel(Clone)/ReviveButton", "click BuildUi/confirmPremiumPanel/ConfirmButton", "wait 4");
+            Assert.Equal(gems - 10, PlayerDataManager.Instance.Premium);
+            Assert.False(FightController.Instance.WaitingForRevive);
+
+            // The revived ship's bridge falls before the new time is out; the next revive costs twice as much.
+            Assert.Contains("costLabel \"20\"", game.Run("wait 150", "show RevivePanel(Clone)"));
+            Assert.True(SceneController.Instance.PlayerShip.Bridge.FightRoom.IsDestroyed);
+            game.Run("click RevivePanel(Clone)/RetreatButton", "wait 6");
+            Assert.True(FightController.Instance.Gameover);
+            Assert.Contains("Title \"Fight_DEFEAT\"", game.Run("show DefeatScreen(Clone)"));
+        }
+
         [Fact]
         public void AMegaBombOnTheEnemyUsesTheOwnedChargeAndHitsItsRooms()
         {

@@ -69,11 +69,11 @@ namespace UnityEngine
             SceneManager.LoadPending();
         }
 
-        /// <summary>Runs the loop for the given time of the game.</summary>
+        /// <summary>Runs the loop for the given time of the device: unscaled, so that it passes while the game is paused too.</summary>
         public static void Run(float seconds)
         {
-            float end = Time.time + seconds;
-            while (Time.time < end - 0.0001f)
+            float end = Time.unscaledTime + seconds;
+            while (Time.unscaledTime < end - 0.0001f)
             {
                 Step();
             }

@@ -163,7 +163,8 @@ public class AbilityButton : TimedScript
     {
         RoomType? roomType = CrewHero.CurrentTask != null ? CrewHero.CurrentTask.Room.data.roomType : (RoomType?)null;
 
-        TraitType traitType = CrewHero.Hero.GetTraitType();
+        // A repair station has no trait type: its icon goes by the room type.
+        string traitType = CrewHero.Hero.GetRoomType() == RoomType.REPAIR_STATION ? RoomType.REPAIR_STATION.ToString() : CrewHero.Hero.GetTraitType().ToString();
 
         Sprite sprite;
         if (roomType != null)

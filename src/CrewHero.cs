@@ -293,6 +293,11 @@ public class CrewHero : CrewMember
 		{
 			return 0f;
 		}
+		// A hero whose path to its room failed never arrives.
+		if (currentPath == null)
+		{
+			return float.MaxValue;
+		}
 
 		// We calculate the distance by adding each individual walking step distance + distance of position relative to next step in path, then divide by the last CrewState frame of walking's speed  
 		float dist = 0f;

@@ -150,7 +150,7 @@ public class FightRoom : TimedScript
 		float damageTypeFactor = 1;
 		
 		double allianceDamageFactor = 1;
-		AllianceData alliance = PlayerDataManager.Instance.Alliance;
+		AllianceData alliance = Room.ParentShip.isPlayer ? PlayerDataManager.Instance.Alliance : null;
 		GameSettings.AllianceProgression[] allianceProgression = GameSettingsManager.Instance.GameSettings.allianceSettings.allianceProgression;
 
 
@@ -310,7 +310,7 @@ public class FightRoom : TimedScript
 			charge = (int)(charge * gravitonBonusFactor);
 		}
 		double allianceShieldFactor = 1;
-		AllianceData alliance = PlayerDataManager.Instance.Alliance;
+		AllianceData alliance = Room.ParentShip.isPlayer ? PlayerDataManager.Instance.Alliance : null;
 		GameSettings.AllianceProgression[] allianceProgression = GameSettingsManager.Instance.GameSettings.allianceSettings.allianceProgression;
 		
 		if (alliance != null && PlayerDataManager.Instance.ActiveBoosts != null && PlayerDataManager.Instance.ActiveBoosts.ContainsKey(RoomType.SHIELD) ) {
@@ -612,8 +612,8 @@ public class FightRoom : TimedScript
 	}
 
 	void CheckForHealerAndApplyHealing() {
-		// This does nothing at full hp, and any running effect is left as it is.
-		if (this.CurrentHp < this.MaxHp) {
+		// This does nothing at full hp without a running effect; at full hp or destroyed, a running effect ends.
+		if (this.CurrentHp < this.MaxHp || currentHealEffect != null) {
 			bool isSelf = true;
 			float healthAmount = 0;
 
@@ -649,7 +649,7 @@ public class FightRoom : TimedScript
 					traitIndex++;
 				}
 			}
-			if (healthAmount > 0) {
+			if (healthAmount > 0 && this.CurrentHp < this.MaxHp && !IsDestroyed) {
 				if (currentHealEffect == null) {
 					currentHealEffect = this.gameObject.AddComponent<RepairAbilityEffect> ();
 					// The long duration keeps the effect running until it is ended by setting its

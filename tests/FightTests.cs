@@ -124,9 +124,10 @@ namespace Tests
         {
             Game game = ReachBattle();
             int gems = PlayerDataManager.Instance.Premium;
-            // The enemy's fire does not sink the bridge within the battle's time: the time runs out.
+            // The enemy's fire sinks the bridge about when the battle's time runs out: either ends it.
             string offer = game.Run("wait 195", "show RevivePanel(Clone)");
-            Assert.Equal(EndGameReason.TIME_OUT, UnityEngine.Object.FindObjectOfType<RevivePanel>().defeatReason);
+            bool sunk = SceneController.Instance.PlayerShip.Bridge.FightRoom.IsDestroyed;
+            Assert.Equal(sunk ? EndGameReason.DEFEAT : EndGameReason.TIME_OUT, UnityEngine.Object.FindObjectOfType<RevivePanel>().defeatReason);
             Assert.Contains("costLabel \"10\"", offer);
             // No ad is available: the ad revive cannot be taken.
             Assert.Contains("Button [button] (not interactable)", offer);

@@ -157,5 +157,18 @@ namespace Tests
             Assert.Equal(1, FightController.Instance.MegaBombCounter);
             Assert.True(bridge.FightRoom.CurrentHp < bridge.FightRoom.MaxHp);
         }
+
+        [Fact]
+        public void AThermalBeamOnTheEnemyUsesTheOwnedChargeAndBurnsItsRooms()
+        {
+            Game game = ReachBattle();
+            Room bridge = EnemyRoom(RoomType.BRIDGE);
+
+            game.Run("click FightUi/PremiumAbilityPanel/PremiumButton - THERMALBEAM", Tap(bridge.Center), "wait 6");
+
+            Assert.Equal(0, PlayerDataManager.Instance.ThermalBeamCharges);
+            Assert.Equal(1, FightController.Instance.ThermalBeamCounter);
+            Assert.Contains(SceneController.Instance.EnemyShip.Rooms, r => r.FightRoom.CurrentHp < r.FightRoom.MaxHp);
+        }
     }
 }

@@ -24,6 +24,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ABattlePlaysThePreparationThenTheBattleMusic()
+        {
+            Game game = new Game();
+            MusicManager music = MusicManager.Instance;
+            game.Run("click BuildUi/MapButton", "wait 2", "click StarmapUi/LocationContainer/location1/Floater",
+                "click StarmapUi/AttackPanel/AttackButton", "wait 2");
+            AudioSource[] sources = music.GetComponents<AudioSource>();
+            Assert.Contains(sources, s => s.clip == music.preparationLoop);
+            Assert.DoesNotContain(sources, s => s.clip == music.battleSequences[0].sequence[0]);
+            game.Run("wait " + (Properties.instance.preparationPhaseLength + 1));
+            Assert.Contains(sources, s => s.clip == music.battleSequences[0].sequence[0]);
+        }
+
+        [Fact]
         public void AFailedStartPopsTheErrorAndItsMessageFadesOut()
         {
             GameServer gone = GameServer.Start(0);

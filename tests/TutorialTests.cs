@@ -84,6 +84,7 @@ namespace Tests
         public void TheFusionTutorialLeadsFromItsGateThroughAFreeDrawToFusingTheDrawnHero()
         {
             Game game = new Game(player: p => p["FusionTutorialDone"] = false);
+            int heroes = ((JArray)game.Document("heroes")["heroes"]).Count;
             Assert.Contains(LocalizationController.instance.Localize("DIALOG_FUSIONTUTO_INTRO_0"), game.Run("wait 2", "show DialogController"));
             Assert.True((bool)game.Document("player")["FusionTutorialDone"]);
             game.Run("click DialogController", "wait 2");
@@ -98,7 +99,7 @@ namespace Tests
             game.Run("click DialogController", "wait 2");
             Assert.Null(FusionTutorial.Instance);
             Assert.DoesNotContain(game.Document("heroes")["heroes"], h => (string)h["heroId"] == drawn);
-            Assert.Equal(3, HeroSelectionLine.Instance.HeroInventory.Count);
+            Assert.Equal(heroes, HeroSelectionLine.Instance.HeroInventory.Count);
             Assert.True(HeroInfoPanel.Instance.transform.Find("TabContainer/Sell").GetComponent<Toggle>().interactable);
             Assert.True(GameObject.Find("BuildUi/BuildButton").GetComponent<TitanButton>().interactable);
         }
@@ -107,10 +108,11 @@ namespace Tests
         public void TheEvolutionTutorialLeadsFromItsGateThroughAMultiDrawToEvolvingTheNamedHero()
         {
             Game game = new Game(player: p => p["EvolutionTutorialDone"] = false);
+            int heroes = ((JArray)game.Document("heroes")["heroes"]).Count;
             Assert.Contains(LocalizationController.instance.Localize("DIALOG_EVOLUTION_SUPPLIES_0"), game.Run("wait 2", "show DialogController"));
             game.Run("click DialogController", "wait 2", "click BuildUi/GachaButton", "wait 2", "click GachaSelection(Clone)/Grid/Normal", "wait 1");
             game.Run("click GachaPreviewWindow(Clone)/MultiButton", "wait 3", "click GachaUi/RewardRecap/OkButton", "wait 2");
-            Assert.Equal(13, ((JArray)game.Document("heroes")["heroes"]).Count);
+            Assert.Equal(heroes + 10, ((JArray)game.Document("heroes")["heroes"]).Count);
             game.Run("click DialogController", "wait 2", "click GachaUi/HomeButton", "wait 2", "click BuildUi/CommanderButton", "wait 2");
             game.Run("click HeroInfoPanel/TabContainer/Evolution", "wait 1", "click EvolutionButton", "wait 6");
             Assert.Equal(3, (int)game.Document("heroes")["heroes"][0]["currentStars"]);

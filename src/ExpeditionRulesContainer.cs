@@ -24,7 +24,7 @@ public class ExpeditionRulesContainer : MonoBehaviour
 				continue;
 			}
 
-			GameObject ruleContainer = ObjectPoolManager.Instance.Get(ExpeditionUi.Instance.expeditionRoomTypeModifierPrefab);
+			GameObject ruleContainer = ObjectPoolManager.Instance.Get(SceneController.Instance.expeditionUi.expeditionRoomTypeModifierPrefab);
 			ruleContainer.transform.SetParent(transform);
 			// SetParent keeps world space here, so the scale is reset afterwards.
 			ruleContainer.transform.localScale = Vector3.one;

@@ -67,6 +67,10 @@ public class StarmapUi : MonoBehaviour
                 {
                     text.text = LocalizationController.instance.Localize("Starmap_Home");
                 }
+                else if (data.locationType == StarmapLocationType.EXPEDITION)
+                {
+                    text.text = LocalizationController.instance.Localize("ExpeditionName_" + ExpeditionIdAt(data.locationId));
+                }
                 else if (discovered != null && discovered.encounter != null)
                 {
                     text.text = discovered.encounter.GetLocalizedName() + " (" + discovered.encounter.level + ")";
@@ -99,6 +103,11 @@ public class StarmapUi : MonoBehaviour
             SceneController.Instance.SwitchToBuildScene();
             return;
         }
+        if (location.data.locationType == StarmapLocationType.EXPEDITION)
+        {
+            ExpeditionUi.ShowExpeditionWindow(ExpeditionIdAt(location.data.locationId));
+            return;
+        }
         DiscoveredLocationData discovered = StarmapManager.Instance.GetDiscoveredLocation(location.data.locationId);
         if (discovered == null || discovered.encounter == null)
         {
@@ -109,6 +118,21 @@ public class StarmapUi : MonoBehaviour
         Transform panel = transform.Find("AttackPanel");
         panel.Find("EnemyName").GetComponent<TextMeshProUGUI>().text = discovered.encounter.GetLocalizedName();
         panel.gameObject.SetActive(true);
+    }
+
+    /// <summary>
+    /// The expedition whose entrance is at the location (GameSettings.expeditions' locationId).
+    /// </summary>
+    private static string ExpeditionIdAt(string locationId)
+    {
+        foreach (var expedition in GameSettingsManager.Instance.GameSettings.expeditions)
+        {
+            if (expedition.Value.locationId == locationId)
+            {
+                return expedition.Key;
+            }
+        }
+        return null;
     }
 
     /// <summary>

@@ -24,6 +24,20 @@ namespace Tests
         }
 
         [Fact]
+        public void TheStarmapsExpeditionLocationOpensTheInfoWindowAndEnterLeadsIn()
+        {
+            Game game = new Game();
+            string window = game.Run("click BuildUi/MapButton", "wait 2", "click StarmapUi/LocationContainer/expedition1/Floater",
+                "wait 1", "show ExpeditionWindow");
+            Assert.True(CommonUi.Instance.expeditionWindow.gameObject.activeSelf);
+            Assert.Equal("expedition1", SceneController.Instance.CurrentExpeditionId);
+            Assert.Contains("EnterButton", window);
+            game.Run("click ExpeditionWindow/Window/DefaultPanel/Sidebar/EnterButton", "wait 2");
+            Assert.Equal(Scene.EXPEDITION, SceneController.Instance.CurrentScene);
+            Assert.True(ExpeditionUi.Instance.floaterContainer.childCount > 0);
+        }
+
+        [Fact]
         public void TheMapShowsTheStagesTheEntryDialogueOnceAndNoDuplicates()
         {
             Game game = InTheExpedition();

@@ -62,8 +62,8 @@ namespace Tests
         {
             Game game = InTheExpedition();
             game.Run("click DialogController", "click DialogController", "wait 1");
-            // The fight itself is the fight issue's (SceneController.StartFight).
-            Record.Exception(() => game.Run("click ExpeditionUi/floaterContainer/Stage2/Encounter/Image"));
+            game.Run("click ExpeditionUi/floaterContainer/Stage2/Encounter/Image", "wait 2");
+            Assert.Equal(Scene.FIGHT, SceneController.Instance.CurrentScene);
             Assert.False(ExpeditionUi.Instance.gameObject.activeSelf);
             Assert.Equal("Sky Guard", SceneController.Instance.CurrentLocation.encounter.name);
             Assert.True(SceneController.Instance.CurrentLocation.IsExpedition());

@@ -24,6 +24,20 @@ namespace Tests
         }
 
         [Fact]
+        public void TheStarmapsExpeditionLocationOpensTheInfoWindowAndEnterLeadsIn()
+        {
+            Game game = new Game();
+            string window = game.Run("click BuildUi/MapButton", "wait 2", "click StarmapUi/LocationContainer/expedition1/Floater",
+                "wait 1", "show ExpeditionWindow");
+            Assert.True(CommonUi.Instance.expeditionWindow.gameObject.activeSelf);
+            Assert.Equal("expedition1", SceneController.Instance.CurrentExpeditionId);
+            Assert.Contains("EnterButton", window);
+            game.Run("click ExpeditionWindow/Window/DefaultPanel/Sidebar/EnterButton", "wait 2");
+            Assert.Equal(Scene.EXPEDITION, SceneController.Instance.CurrentScene);
+            Assert.True(ExpeditionUi.Instance.floaterContainer.childCount > 0);
+        }
+
+        [Fact]
         public void TheMapShowsTheStagesTheEntryDialogueOnceAndNoDuplicates()
         {
             Game game = InTheExpedition();
@@ -48,8 +62,8 @@ namespace Tests
         {
             Game game = InTheExpedition();
             game.Run("click DialogController", "click DialogController", "wait 1");
-            // The fight itself is the fight issue's (SceneController.StartFight).
-            Record.Exception(() => game.Run("click ExpeditionUi/floaterContainer/Stage2/Encounter/Image"));
+            game.Run("click ExpeditionUi/floaterContainer/Stage2/Encounter/Image", "wait 2");
+            Assert.Equal(Scene.FIGHT, SceneController.Instance.CurrentScene);
             Assert.False(ExpeditionUi.Instance.gameObject.activeSelf);
             Assert.Equal("Sky Guard", SceneController.Instance.CurrentLocation.encounter.name);
             Assert.True(SceneController.Instance.CurrentLocation.IsExpedition());

@@ -47,6 +47,22 @@ namespace Tests
         }
 
         [Fact]
+        public void TheFirstFightStageIsWonByShootingTheEnemyBridgeAndShowsTheVictory()
+        {
+            Game game = NewPlayer("FIRST_FIGHT");
+            game.Run("wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3");
+            for (int i = 0; i < 40 && !FightController.Instance.Gameover; i++)
+            {
+                Vector3 p = CameraControl.Instance.Camera.WorldToScreenPoint(SceneController.Instance.EnemyShip.Bridge.Center);
+                game.Run(System.FormattableString.Invariant($"tap {p.x} {p.y}"), "wait 1");
+            }
+            Assert.Contains(LocalizationController.instance.Localize("DIALOG_FIRSTFIGHT_END_0"), game.Run("wait 3", "click DialogController", "wait 2", "show DialogController"));
+            game.Run("click DialogController", "wait 2");
+            Assert.Contains("Fight_VICTORY", game.Run("show EndgamePanel(Clone)"));
+            Assert.True(FightController.Instance.Gameover);
+        }
+
+        [Fact]
         public void TheFirstBuildStageBuildsASecondLaserAndDrawsAHeroThenPointsAtTheMap()
         {
             Game game = NewPlayer("FIRST_BUILD");

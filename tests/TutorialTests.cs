@@ -47,7 +47,7 @@ namespace Tests
         }
 
         [Fact]
-        public void TheFirstFightStageIsWonByShootingTheEnemyBridgeAndShowsTheVictory()
+        public void TheFirstFightStageIsWonByShootingTheEnemyBridgeAndLeadsHomeToTheFirstBuild()
         {
             Game game = NewPlayer("FIRST_FIGHT");
             game.Run("wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3");
@@ -59,7 +59,10 @@ namespace Tests
             Assert.Contains(LocalizationController.instance.Localize("DIALOG_FIRSTFIGHT_END_0"), game.Run("wait 3", "click DialogController", "wait 2", "show DialogController"));
             game.Run("click DialogController", "wait 2");
             Assert.Contains("Fight_VICTORY", game.Run("show EndgamePanel(Clone)"));
-            Assert.True(FightController.Instance.Gameover);
+            game.Run("wait 6", "click EndgamePanel(Clone)/Other/GoToStarmapButton", "wait 3");
+            Assert.Contains("home\n      Floater \"Starmap_Home\" [button]\n        Arrow", game.Run("show StarmapUi"));
+            game.Run("click StarmapUi/LocationContainer/home/Floater", "wait 3");
+            Assert.Equal("FIRST_BUILD", (string)game.Document("player")["TutorialState"]);
         }
 
         [Fact]

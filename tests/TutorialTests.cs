@@ -47,6 +47,25 @@ namespace Tests
         }
 
         [Fact]
+        public void TheFirstFightStageIsWonByShootingTheEnemyBridgeAndLeadsHomeToTheFirstBuild()
+        {
+            Game game = NewPlayer("FIRST_FIGHT");
+            game.Run("wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3");
+            for (int i = 0; i < 40 && !FightController.Instance.Gameover; i++)
+            {
+                Vector3 p = CameraControl.Instance.Camera.WorldToScreenPoint(SceneController.Instance.EnemyShip.Bridge.Center);
+                game.Run(System.FormattableString.Invariant($"tap {p.x} {p.y}"), "wait 1");
+            }
+            Assert.Contains(LocalizationController.instance.Localize("DIALOG_FIRSTFIGHT_END_0"), game.Run("wait 3", "click DialogController", "wait 2", "show DialogController"));
+            game.Run("click DialogController", "wait 2");
+            Assert.Contains("Fight_VICTORY", game.Run("show EndgamePanel(Clone)"));
+            game.Run("wait 6", "click EndgamePanel(Clone)/Other/GoToStarmapButton", "wait 3");
+            Assert.Contains("home\n      Floater \"Starmap_Home\" [button]\n        Arrow", game.Run("show StarmapUi"));
+            game.Run("click StarmapUi/LocationContainer/home/Floater", "wait 3");
+            Assert.Equal("FIRST_BUILD", (string)game.Document("player")["TutorialState"]);
+        }
+
+        [Fact]
         public void TheFirstBuildStageBuildsASecondLaserAndDrawsAHeroThenPointsAtTheMap()
         {
             Game game = NewPlayer("FIRST_BUILD");

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -48,6 +49,25 @@ namespace Tests
         }
 
         [Fact]
+        public void AResearchThatRanItsTimeIsKeptAfterARestart()
+        {
+            Game first = new Game();
+            first.Run(Tap(RoomType.ARMORY), "click ArmoryButton");
+            ResearchButton((int)ArmoryResearchType.SUPERCHARGE).onClick.Invoke();
+            first.Run("click UpgradeNormalButton", "wait 30");
+
+            Game game = new Game(serverAddress: first.Player.Server.Address);
+            Assert.Equal(ArmoryResearchType.SUPERCHARGE, PlayerDataManager.Instance.CurrentResearchType);
+            game.Run("wait 31");
+            Assert.Equal(1, Level(ArmoryResearchType.SUPERCHARGE));
+
+            new Game(serverAddress: first.Player.Server.Address);
+            Assert.Null(PlayerDataManager.Instance.CurrentResearchType);
+            Assert.Equal(1, Level(ArmoryResearchType.SUPERCHARGE));
+            Assert.Equal(1, (int)first.Document("ship")["researchLevels"]["supercharge"]);
+        }
+
+        [Fact]
         public void AResearchAtItsTopLevelCannotBeStarted()
         {
             Game game = new Game();
@@ -74,10 +94,9 @@ namespace Tests
             Assert.Contains(string.Format(LocalizationController.instance.Localize("TechLab_NeedPartsToFuse"), 3), game.Run("show MessageSystem"));
         }
 
-        [Fact]
-        public void AModuleBuiltFromTheTechLabIsPaidAndStartsBuilding()
+        /// <summary>The tech lab's first Damage Amplifier card clicked and its build confirmed.</summary>
+        static Room BuildDamageAmplifier(Game game)
         {
-            Game game = new Game();
             string grid = game.Run(Tap(RoomType.TECH_LAB), "click TechLabButton", "show GridContainer");
             Assert.Contains("Title \"Damage Amplifier 1\"", grid);
             // The module cards are copies of one name: the device names none of them alone.
@@ -86,9 +105,37 @@ namespace Tests
             Room module = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.MODULE_DAMAGE_AMPLIFIER)[0];
             Vector3 p = CameraControl.Instance.Camera.WorldToScreenPoint(module.WorldFloaterBuild.transform.Find("BuildMenu.buildConfirmPrefab(Clone)/BuildRoomConfirm").position);
             game.Run(FormattableString.Invariant($"tap {p.x} {p.y}"), "wait 1");
+            return module;
+        }
+
+        [Fact]
+        public void AModuleBuiltFromTheTechLabIsPaidAndStartsBuilding()
+        {
+            Game game = new Game();
+            Room module = BuildDamageAmplifier(game);
             Assert.Equal(4800, PlayerDataManager.Instance.Coins);
             Assert.Contains("MODULE_DAMAGE_AMPLIFIER", game.Document("ship")["rooms"].ToString());
             Assert.False(module.data.buildFinished);
+        }
+
+        [Fact]
+        public void AFinishedModuleGivesTheRoomsNearItItsBonusAndStardustRaisesIt()
+        {
+            Game game = new Game();
+            Room module = BuildDamageAmplifier(game);
+            game.Run("wait 35");
+            Room near = ExtensionMethods.Utils.GetRoomsTouchedByAOE(SceneController.Instance.PlayerShip, module.Center, GameSettingsManager.Instance.GameSettings.moduleSettings.moduleRadius).Find(r => r != module);
+            float factor = module.data.moduleData.moduleBonusFactor;
+            Assert.InRange(factor, 0.05f, 0.1f);
+            Assert.Equal(1 + factor, near.ModuleBonuses.damage, 4);
+            Assert.True(module.data.moduleData.moduleExpirationDate > TitanTime.TitanUtcNow().AddHours(23));
+
+            int stardust = PlayerDataManager.Instance.CurrencyBag.stardust;
+            game.Run(Tap(RoomType.MODULE_DAMAGE_AMPLIFIER), "click StardustButton", "click confirmPremiumPanel/ConfirmButton", "wait 1");
+            Assert.Equal(stardust - 1, PlayerDataManager.Instance.CurrencyBag.stardust);
+            Assert.Equal(1 + factor * 1.5f, near.ModuleBonuses.damage, 4);
+            DateTime stardustEnd = (DateTime)game.Document("ship")["rooms"].First(r => (string)r["roomId"] == module.data.roomId)["moduleData"]["stardustExpirationDate"];
+            Assert.True(stardustEnd.ToUniversalTime() > TitanTime.TitanUtcNow().AddMinutes(59));
         }
     }
 }

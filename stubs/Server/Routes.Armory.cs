@@ -1,12 +1,35 @@
 // Stand-in for the game's server: the armory research, module part and stardust urls.
 using System;
 using System.Globalization;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace Server
 {
     public partial class Routes
     {
+        /// <summary>The build time of the research's next level (the name in lower camel case).</summary>
+        private double ResearchTime(string research)
+        {
+            int level = (int?)Ship["researchLevels"]?[research] ?? 0;
+            return (double)docs.Get("armorydata")[CamelToEnum(research)][level + 1]["buildTime"];
+        }
+
+        /// <summary>
+        /// A running research whose time has passed is finished, as the client finishes it by
+        /// itself without telling the server.
+        /// </summary>
+        private void UpdateResearch()
+        {
+            string type = (string)Player["CurrentResearchType"];
+            if (type == null || Date(Player["CurrentResearchStartDate"]).AddSeconds((double?)Player["CurrentResearchTime"] ?? 0) > GameServer.Clock())
+            {
+                return;
+            }
+            string research = string.Concat(type.ToLowerInvariant().Split('_').Select((word, i) => i == 0 ? word : char.ToUpperInvariant(word[0]) + word.Substring(1)));
+            FinishResearchNow(research);
+        }
+
         private JToken CancelResearch()
         {
             Player["CurrentResearchType"] = null;
@@ -35,6 +58,37 @@ namespace Server
             return Ok();
         }
 
+        /// <summary>
+        /// A module being built draws its bonus factor within the effect range of the level it is
+        /// built at.
+        /// </summary>
+        private void ChooseModuleBonus(JObject room)
+        {
+            if (!(room["moduleData"] is JObject))
+            {
+                return;
+            }
+            JToken range = docs.Get("roomproperties")["properties"][(string)room["roomType"]]["upgradeValues"][(int)room["upgradeLevel"] + 1]["roomSpecificValues"];
+            double min = (double)range["minEffectRange"];
+            double max = (double)range["maxEffectRange"];
+            room["moduleData"]["moduleBonusFactor"] = min + random.NextDouble() * (max - min);
+        }
+
+        /// <summary>A module finished at that moment runs for moduleDuration seconds.</summary>
+        private void StartModule(JObject room, DateTime finished)
+        {
+            if (room["moduleData"] is JObject)
+            {
+                double duration = (double)docs.Get("gamesettings")["moduleSettings"]["moduleDuration"];
+                room["moduleData"]["moduleExpirationDate"] = Stamp(finished.AddSeconds(duration));
+            }
+        }
+
+        private static string Stamp(DateTime time)
+        {
+            return time.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
+        }
+
         private JToken ApplyStardust(string roomId)
         {
             JObject room = Room(roomId);
@@ -43,7 +97,7 @@ namespace Server
                 throw new ServerError(400, "not a module");
             }
             double duration = (double)docs.Get("gamesettings")["moduleSettings"]["stardustDuration"];
-            room["moduleData"]["stardustExpirationDate"] = DateTime.UtcNow.AddSeconds(duration).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
+            room["moduleData"]["stardustExpirationDate"] = Stamp(GameServer.Clock().AddSeconds(duration));
             docs.Save("ship");
             return Ok();
         }

@@ -25,7 +25,7 @@ namespace Server
             {
                 string which = type == "NORMAL" ? "Normal" : "Premium";
                 double seconds = (double?)settings["secondsBetweenFree" + which + "Rolls"] ?? 0;
-                Player["NextFree" + which + "GachaRoll"] = DateTime.UtcNow.AddSeconds(seconds).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
+                Player["NextFree" + which + "GachaRoll"] = Stamp(GameServer.Clock().AddSeconds(seconds));
                 docs.Save("player");
             }
             answer["NextFreeNormalGachaRoll"] = Player["NextFreeNormalGachaRoll"];

@@ -198,6 +198,7 @@ namespace Server
         /// </summary>
         private JToken PlayerAnswer()
         {
+            UpdateResearch();
             JObject answer = (JObject)Player.DeepClone();
             string allianceId = (string)Player["allianceId"];
             answer["Alliance"] = allianceId == null ? null : FindAlliance(allianceId)?.DeepClone();
@@ -235,6 +236,7 @@ namespace Server
         {
             Player["CurrentResearchType"] = CamelToEnum(research);
             Player["CurrentResearchStartDate"] = Now();
+            Player["CurrentResearchTime"] = ResearchTime(research);
             docs.Save("player");
             return Ok();
         }
@@ -320,6 +322,7 @@ namespace Server
         /// </summary>
         private JToken ShipAnswer()
         {
+            UpdateResearch();
             List<string> justFinished = UpdateBuilds();
             JObject answer = (JObject)Ship.DeepClone();
             foreach (JObject room in ((JArray)answer["rooms"]).OfType<JObject>())
@@ -361,6 +364,7 @@ namespace Server
                     room["upgradeLevel"] = next;
                     room["buildFinished"] = true;
                     room["speedupInSeconds"] = 0;
+                    StartModule(room, GameServer.Clock().AddSeconds(UpgradeTime((string)room["roomType"], next) - elapsed));
                     finished.Add((string)room["roomId"]);
                 }
             }
@@ -392,12 +396,13 @@ namespace Server
             room["shipId"] = Ship["shipId"];
             room["buildDate"] = Now();
             room["upgradeDate"] = Now();
-            room["upgradeLevel"] = 0;
+            room["upgradeLevel"] = (int?)body["upgradeLevel"] ?? 0;
             room["buildFinished"] = false;
             room["justFinished"] = false;
             room["speedupInSeconds"] = 0;
             room.Remove("secondsSinceBuild");
             room.Remove("secondsSinceUpgrade");
+            ChooseModuleBonus(room);
             Rooms.Add(room);
             docs.Save("ship");
             return new JObject { ["room"] = new JObject { ["roomId"] = room["roomId"], ["secondsSinceBuild"] = 0 } };
@@ -443,6 +448,7 @@ namespace Server
             room["buildFinished"] = true;
             room["speedupInSeconds"] = 0;
             room["upgradeDate"] = Now();
+            StartModule(room, GameServer.Clock());
             docs.Save("ship");
             return Ok();
         }

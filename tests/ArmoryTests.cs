@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -68,6 +69,43 @@ namespace Tests
         }
 
         [Fact]
+        public void AResearchStartedShortOfCoinsTakesAllCoinsAndGemsAndItsCancelGivesBothBack()
+        {
+            Game game = new Game(player: p => p["CurrencyBag"]["coins"] = 100);
+            game.Run(Tap(RoomType.ARMORY), "click ArmoryButton");
+            int gems = PlayerDataManager.Instance.Premium;
+            ResearchButton((int)ArmoryResearchType.SUPERCHARGE).onClick.Invoke();
+            game.Run("click UpgradeNormalButton", "click confirmPremiumPanel/ConfirmButton", "wait 1");
+            Assert.Equal(0, PlayerDataManager.Instance.Coins);
+            Assert.Equal(gems - GameSettingsManager.Instance.ConvertResourcesToPremium(400), PlayerDataManager.Instance.Premium);
+            Assert.Equal("SUPERCHARGE", (string)game.Document("player")["CurrentResearchType"]);
+
+            game.Run("click EditRoomPanel(Clone)/Buttons/CancelButton", "wait 1");
+            Assert.Null(PlayerDataManager.Instance.CurrentResearchType);
+            Assert.Equal(100, PlayerDataManager.Instance.Coins);
+            Assert.Equal(gems, PlayerDataManager.Instance.Premium);
+            Assert.Equal(JTokenType.Null, game.Document("player")["CurrentResearchType"].Type);
+            Assert.Equal(0, Level(ArmoryResearchType.SUPERCHARGE));
+        }
+
+        [Fact]
+        public void AnInstantResearchIsPaidInGemsOnlyAndRaisesTheLevelAtOnce()
+        {
+            Game game = new Game();
+            game.Run(Tap(RoomType.ARMORY), "click ArmoryButton");
+            int coins = PlayerDataManager.Instance.Coins;
+            int gems = PlayerDataManager.Instance.Premium;
+            ResearchButton((int)ArmoryResearchType.SUPERCHARGE).onClick.Invoke();
+            string price = game.Run("show PremiumCurrencyPanel");
+            game.Run("click UpgradeInstantButton", "click confirmPremiumPanel/ConfirmButton", "wait 1");
+            Assert.Contains("Text \"" + (gems - PlayerDataManager.Instance.Premium) + "\"", price);
+            Assert.Equal(coins, PlayerDataManager.Instance.Coins);
+            Assert.Null(PlayerDataManager.Instance.CurrentResearchType);
+            Assert.Equal(1, Level(ArmoryResearchType.SUPERCHARGE));
+            Assert.Equal(1, (int)game.Document("ship")["researchLevels"]["supercharge"]);
+        }
+
+        [Fact]
         public void AResearchAtItsTopLevelCannotBeStarted()
         {
             Game game = new Game();
@@ -116,6 +154,17 @@ namespace Tests
             Assert.Equal(4800, PlayerDataManager.Instance.Coins);
             Assert.Contains("MODULE_DAMAGE_AMPLIFIER", game.Document("ship")["rooms"].ToString());
             Assert.False(module.data.buildFinished);
+        }
+
+        [Fact]
+        public void AModuleCardsInfoShowsItsBoostRange()
+        {
+            Game game = new Game();
+            game.Run(Tap(RoomType.TECH_LAB), "click TechLabButton");
+            EditRoomPanel.Instance.TechLabWindowInstance.transform.Find("Window/MainContainer/GridContainer/Grid").GetChild(3).Find("InfoButton").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            string details = game.Run("wait 1", "show DetailsContainer");
+            Assert.Contains("ModuleName \"" + RoomType.MODULE_DAMAGE_AMPLIFIER.GetLocalizedName() + "\"", details);
+            Assert.Contains("CurrentValue \"5% - 10%\"", details);
         }
 
         [Fact]

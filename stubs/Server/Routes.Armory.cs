@@ -84,6 +84,19 @@ namespace Server
             }
         }
 
+        /// <summary>Modules past their end date leave the ship, as the client removes them.</summary>
+        private void DropExpiredModules()
+        {
+            foreach (JObject room in Rooms.OfType<JObject>().Where(r => r["moduleData"] is JObject && (bool?)r["buildFinished"] == true).ToList())
+            {
+                if (Date(room["moduleData"]["moduleExpirationDate"]) < GameServer.Clock())
+                {
+                    room.Remove();
+                    docs.Save("ship");
+                }
+            }
+        }
+
         private static string Stamp(DateTime time)
         {
             return time.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);

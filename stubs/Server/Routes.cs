@@ -323,6 +323,7 @@ namespace Server
         private JToken ShipAnswer()
         {
             UpdateResearch();
+            DropExpiredModules();
             List<string> justFinished = UpdateBuilds();
             JObject answer = (JObject)Ship.DeepClone();
             foreach (JObject room in ((JArray)answer["rooms"]).OfType<JObject>())

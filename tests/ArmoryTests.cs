@@ -132,13 +132,13 @@ namespace Tests
             Assert.Contains(string.Format(LocalizationController.instance.Localize("TechLab_NeedPartsToFuse"), 3), game.Run("show MessageSystem"));
         }
 
-        /// <summary>The tech lab's first Damage Amplifier card clicked and its build confirmed.</summary>
-        static Room BuildDamageAmplifier(Game game)
+        /// <summary>The tech lab's Damage Amplifier card of the level clicked and its build confirmed.</summary>
+        static Room BuildDamageAmplifier(Game game, int level = 1)
         {
             string grid = game.Run(Tap(RoomType.TECH_LAB), "click TechLabButton", "show GridContainer");
             Assert.Contains("Title \"Damage Amplifier 1\"", grid);
             // The module cards are copies of one name: the device names none of them alone.
-            EditRoomPanel.Instance.TechLabWindowInstance.transform.Find("Window/MainContainer/GridContainer/Grid").GetChild(3).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            EditRoomPanel.Instance.TechLabWindowInstance.transform.Find("Window/MainContainer/GridContainer/Grid").GetChild(2 + level).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             game.Run("wait 1");
             Room module = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.MODULE_DAMAGE_AMPLIFIER)[0];
             Vector3 p = CameraControl.Instance.Camera.WorldToScreenPoint(module.WorldFloaterBuild.transform.Find("BuildMenu.buildConfirmPrefab(Clone)/BuildRoomConfirm").position);
@@ -154,6 +154,21 @@ namespace Tests
             Assert.Equal(4800, PlayerDataManager.Instance.Coins);
             Assert.Contains("MODULE_DAMAGE_AMPLIFIER", game.Document("ship")["rooms"].ToString());
             Assert.False(module.data.buildFinished);
+        }
+
+        [Fact]
+        public void AModuleOfTheSecondLevelFinishedWithGemsKeepsItsLevelAndShowsItsBoost()
+        {
+            Game game = new Game();
+            Room module = BuildDamageAmplifier(game, 2);
+            game.Run(Tap(RoomType.MODULE_DAMAGE_AMPLIFIER), "click EditRoomPanel(Clone)/Buttons/FinishButton", "click confirmPremiumPanel/ConfirmButton", "wait 2");
+            module = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.MODULE_DAMAGE_AMPLIFIER)[0];
+            Assert.Equal(2, module.data.upgradeLevel);
+            Assert.Equal(2, (int)game.Document("ship")["rooms"].First(r => (string)r["roomId"] == module.data.roomId)["upgradeLevel"]);
+            float factor = module.data.moduleData.moduleBonusFactor;
+            Assert.InRange(factor, 0.1f, 0.2f);
+            string info = game.Run(Tap(RoomType.MODULE_DAMAGE_AMPLIFIER), "click EditRoomPanel(Clone)/Buttons/InfoButton", "wait 1", "show RoomInfoPanel(Clone)/Window/Info");
+            Assert.Contains(string.Format("CurrentValue \"+{0:0}%\"", factor * 100), info);
         }
 
         [Fact]

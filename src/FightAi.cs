@@ -412,9 +412,9 @@ public class FightAi : TimedScript
         }
         float durabilityFactorValue = CalculateDurabilityOfRoomFactor(room);
         float powerFactorValue = 0;
-        if (powerFactorCache.ContainsKey(room.data.roomId))
+        if (powerFactorCache.ContainsKey(room.data.roomId) && highestPowerFactor > 0)
         {
-            // Scaled so the strongest room gives 1.
+            // Scaled so the strongest room gives 1; with no power anywhere it stays 0.
             powerFactorValue = powerFactorCache[room.data.roomId]/highestPowerFactor;
         }
 
@@ -601,6 +601,8 @@ public class FightAi : TimedScript
         Room room = null;
         if (aiLevel == AiDifficultyLevel.NIGHTMARE)
         {
+            // The scores follow the fight: hp, crew and destroyed rooms change between shots.
+            CalculatePriorityRoomValues();
             if (singleTargeting)
             {
                 // Starting at 0 means only positive scores can be chosen. If none are positive,

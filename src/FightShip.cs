@@ -91,10 +91,6 @@ public class FightShip : MonoBehaviour
         {
             ShipData data = Ship.ShipController.ShipData;
             ai.SetAiLevel(data.aiDifficultyLevel, data.aiDifficultyFactor);
-            if (data.aiDifficultyLevel == FightAi.AiDifficultyLevel.NIGHTMARE)
-            {
-                ai.CalculatePriorityRoomValues();
-            }
             // The AI acts once the battle has started.
             ai.enabled = false;
         }

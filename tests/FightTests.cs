@@ -7,10 +7,11 @@ namespace Tests
 {
     public class FightTests
     {
-        /// <summary>From the base to the star map, a location's enemy and its battle.</summary>
-        static Game ReachBattle()
+        /// <summary>From the base to the star map, a location's enemy (at its AI level) and its battle.</summary>
+        static Game ReachBattle(string aiLevel = "EASY")
         {
             Game game = new Game();
+            game.Document("othership")[0]["aiDifficultyLevel"] = aiLevel;
             game.Run("click BuildUi/MapButton", "wait 2", "click StarmapUi/LocationContainer/location1/Floater",
                 "click StarmapUi/AttackPanel/AttackButton", "wait 2");
             return game;
@@ -169,6 +170,19 @@ namespace Tests
             Assert.Equal(0, PlayerDataManager.Instance.ThermalBeamCharges);
             Assert.Equal(1, FightController.Instance.ThermalBeamCounter);
             Assert.Contains(SceneController.Instance.EnemyShip.Rooms, r => r.FightRoom.CurrentHp < r.FightRoom.MaxHp);
+        }
+
+        [Fact]
+        public void ANightmareEnemyFocusesThePlayersWeakestCrewedAbilityRoom()
+        {
+            Game game = ReachBattle("NIGHTMARE");
+            game.Run("wait 28");
+
+            Ship player = SceneController.Instance.PlayerShip;
+            Assert.True(player.Rooms.First(r => r.data.roomType == RoomType.SHIELD).FightRoom.IsDestroyed);
+            // Only the shield and the bridge's share of its damage: no other room is hit.
+            Assert.All(player.Rooms.Where(r => r.data.roomType != RoomType.SHIELD && r.data.roomType != RoomType.BRIDGE),
+                r => Assert.Equal(r.FightRoom.MaxHp, r.FightRoom.CurrentHp));
         }
     }
 }

@@ -102,13 +102,7 @@ public class FightShip : MonoBehaviour
     /// </summary>
     public void ReassignCrew()
     {
-        foreach (CrewHero crewHero in Crew)
-        {
-            if (crewHero != null)
-            {
-                Destroy(crewHero.gameObject);
-            }
-        }
+        DestroyCrew();
         Ship.AssignHeroesToRooms();
         AddCrew();
     }
@@ -175,7 +169,8 @@ public class FightShip : MonoBehaviour
     }
 
     /// <summary>
-    /// Removes the crew and the shield of the last fight.
+    /// Removes the crew and the shield of the last fight. The crew stand in their rooms, outside
+    /// their container.
     /// </summary>
     private void Clear()
     {
@@ -185,6 +180,7 @@ public class FightShip : MonoBehaviour
             {
                 room.FightRoom.crewHero = null;
             }
+            DestroyCrew();
             Destroy(crewContainer);
             crewContainer = null;
         }
@@ -194,6 +190,17 @@ public class FightShip : MonoBehaviour
             ActiveShield = null;
         }
         Crew = new CrewHero[0];
+    }
+
+    private void DestroyCrew()
+    {
+        foreach (CrewHero crewHero in Crew)
+        {
+            if (crewHero != null)
+            {
+                Destroy(crewHero.gameObject);
+            }
+        }
     }
 
     public void switchShield(Shield.ShieldType shieldType)

@@ -104,6 +104,9 @@ namespace Tests
             game.Run("wait 6", "click EndgamePanel(Clone)/Other/GoToStarmapButton", "wait 3");
             Assert.Equal(Scene.STARMAP, SceneController.Instance.CurrentScene);
             Assert.Null(FightController.Instance);
+            // Back in the base, the battle's crew are gone: each active hero stands there once.
+            game.Run("click StarmapUi/HomeButton", "wait 3");
+            Assert.Equal(2, SceneController.Instance.PlayerShip.GetComponentsInChildren<CrewHero>().Length);
         }
 
         [Fact]

@@ -187,5 +187,22 @@ namespace Tests
             Assert.All(player.Rooms.Where(r => r.data.roomType != RoomType.SHIELD && r.data.roomType != RoomType.BRIDGE),
                 r => Assert.Equal(r.FightRoom.MaxHp, r.FightRoom.CurrentHp));
         }
+    
+        [Fact]
+        public void TheBasesPatrollerWaitsWhileTheBattleShowsEachCrewsFloaterAndTheBridgesHealth()
+        {
+            Game game = ReachBattle();
+            Ship player = SceneController.Instance.PlayerShip;
+            // One patroller for every two bridge levels, kept in the base while the battle runs.
+            Assert.Single(player.GetComponentsInChildren<CrewPatroller>(true));
+
+            string screen = game.Run("wait 12", "show CommonUi/worldFloaterContainer", "show FightUi/PlayerHealthBar");
+            Assert.Contains("Portrait [image Gunner_Red]", screen);
+            Assert.Contains("Portrait [image Gunner_Blue]", screen);
+            Assert.Contains("Portrait [image Engineer_Blue]", screen);
+            FightRoom bridge = player.Bridge.FightRoom;
+            Assert.True(bridge.CurrentHp < bridge.MaxHp);
+            Assert.Contains("Percentage \"" + Mathf.RoundToInt(bridge.CurrentHp / bridge.MaxHp * 100) + "%\"", screen);
+        }
     }
 }

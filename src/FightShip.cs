@@ -91,10 +91,6 @@ public class FightShip : MonoBehaviour
         {
             ShipData data = Ship.ShipController.ShipData;
             ai.SetAiLevel(data.aiDifficultyLevel, data.aiDifficultyFactor);
-            if (data.aiDifficultyLevel == FightAi.AiDifficultyLevel.NIGHTMARE)
-            {
-                ai.CalculatePriorityRoomValues();
-            }
             // The AI acts once the battle has started.
             ai.enabled = false;
         }
@@ -106,13 +102,7 @@ public class FightShip : MonoBehaviour
     /// </summary>
     public void ReassignCrew()
     {
-        foreach (CrewHero crewHero in Crew)
-        {
-            if (crewHero != null)
-            {
-                Destroy(crewHero.gameObject);
-            }
-        }
+        DestroyCrew();
         Ship.AssignHeroesToRooms();
         AddCrew();
     }
@@ -179,7 +169,8 @@ public class FightShip : MonoBehaviour
     }
 
     /// <summary>
-    /// Removes the crew and the shield of the last fight.
+    /// Removes the crew and the shield of the last fight. The crew stand in their rooms, outside
+    /// their container.
     /// </summary>
     private void Clear()
     {
@@ -189,6 +180,7 @@ public class FightShip : MonoBehaviour
             {
                 room.FightRoom.crewHero = null;
             }
+            DestroyCrew();
             Destroy(crewContainer);
             crewContainer = null;
         }
@@ -198,6 +190,17 @@ public class FightShip : MonoBehaviour
             ActiveShield = null;
         }
         Crew = new CrewHero[0];
+    }
+
+    private void DestroyCrew()
+    {
+        foreach (CrewHero crewHero in Crew)
+        {
+            if (crewHero != null)
+            {
+                Destroy(crewHero.gameObject);
+            }
+        }
     }
 
     public void switchShield(Shield.ShieldType shieldType)

@@ -7,10 +7,11 @@ namespace Tests
 {
     public class FightTests
     {
-        /// <summary>From the base to the star map, a location's enemy and its battle.</summary>
-        static Game ReachBattle()
+        /// <summary>From the base to the star map, a location's enemy (at its AI level) and its battle.</summary>
+        static Game ReachBattle(string aiLevel = "EASY")
         {
             Game game = new Game();
+            game.Document("othership")[0]["aiDifficultyLevel"] = aiLevel;
             game.Run("click BuildUi/MapButton", "wait 2", "click StarmapUi/LocationContainer/location1/Floater",
                 "click StarmapUi/AttackPanel/AttackButton", "wait 2");
             return game;
@@ -103,6 +104,9 @@ namespace Tests
             game.Run("wait 6", "click EndgamePanel(Clone)/Other/GoToStarmapButton", "wait 3");
             Assert.Equal(Scene.STARMAP, SceneController.Instance.CurrentScene);
             Assert.Null(FightController.Instance);
+            // Back in the base, the battle's crew are gone: each active hero stands there once.
+            game.Run("click StarmapUi/HomeButton", "wait 3");
+            Assert.Equal(2, SceneController.Instance.PlayerShip.GetComponentsInChildren<CrewHero>().Length);
         }
 
         [Fact]
@@ -169,6 +173,36 @@ namespace Tests
             Assert.Equal(0, PlayerDataManager.Instance.ThermalBeamCharges);
             Assert.Equal(1, FightController.Instance.ThermalBeamCounter);
             Assert.Contains(SceneController.Instance.EnemyShip.Rooms, r => r.FightRoom.CurrentHp < r.FightRoom.MaxHp);
+        }
+
+        [Fact]
+        public void ANightmareEnemyFocusesThePlayersWeakestCrewedAbilityRoom()
+        {
+            Game game = ReachBattle("NIGHTMARE");
+            game.Run("wait 28");
+
+            Ship player = SceneController.Instance.PlayerShip;
+            Assert.True(player.Rooms.First(r => r.data.roomType == RoomType.SHIELD).FightRoom.IsDestroyed);
+            // Only the shield and the bridge's share of its damage: no other room is hit.
+            Assert.All(player.Rooms.Where(r => r.data.roomType != RoomType.SHIELD && r.data.roomType != RoomType.BRIDGE),
+                r => Assert.Equal(r.FightRoom.MaxHp, r.FightRoom.CurrentHp));
+        }
+    
+        [Fact]
+        public void TheBasesPatrollerWaitsWhileTheBattleShowsEachCrewsFloaterAndTheBridgesHealth()
+        {
+            Game game = ReachBattle();
+            Ship player = SceneController.Instance.PlayerShip;
+            // One patroller for every two bridge levels, kept in the base while the battle runs.
+            Assert.Single(player.GetComponentsInChildren<CrewPatroller>(true));
+
+            string screen = game.Run("wait 12", "show CommonUi/worldFloaterContainer", "show FightUi/PlayerHealthBar");
+            Assert.Contains("Portrait [image Gunner_Red]", screen);
+            Assert.Contains("Portrait [image Gunner_Blue]", screen);
+            Assert.Contains("Portrait [image Engineer_Blue]", screen);
+            FightRoom bridge = player.Bridge.FightRoom;
+            Assert.True(bridge.CurrentHp < bridge.MaxHp);
+            Assert.Contains("Percentage \"" + Mathf.RoundToInt(bridge.CurrentHp / bridge.MaxHp * 100) + "%\"", screen);
         }
     }
 }

@@ -436,11 +436,13 @@ public class BuildMenu : MonoBehaviour, BuildConfirmReceiver
             {
                 current.transform.Find("Text").GetComponent<TextMeshProUGUI>().text = remaining[key].ToString();
                 current.SetActive(true);
-                if (!totalRemainingPerCategory.ContainsKey(key.GetCategory()))
+                // Turrets are counted on the Ability tab, where their button is.
+                RoomCategory category = key.GetCategory() == RoomCategory.TURRET ? RoomCategory.ABILITY : key.GetCategory();
+                if (!totalRemainingPerCategory.ContainsKey(category))
                 {
-                    totalRemainingPerCategory.Add(key.GetCategory(), 0);
+                    totalRemainingPerCategory.Add(category, 0);
                 }
-                totalRemainingPerCategory[key.GetCategory()] += remaining[key];
+                totalRemainingPerCategory[category] += remaining[key];
             }
             else
             {

@@ -119,6 +119,8 @@ public class Cargo : TimedScript {
             resources = PlayerDataManager.Instance.MapResources.coins;
             speed = PlayerDataManager.Instance.MapResources.speed;
         }
+        // The amounts just read are current: growth counts from now.
+        lastResourceUpdate = Time.time;
 
         // Update interactable cargo state based on resource production
         if (SceneController.Instance.CurrentScene == Scene.Build) {
@@ -137,7 +139,6 @@ public class Cargo : TimedScript {
 
     private void UpdateResources() {
         var now = Time.time;
-        // On the first call lastResourceUpdate is 0, so the delta covers all time since startup.
         var doubleTimeDelta = now - lastResourceUpdate;
         lastResourceUpdate = now;
 

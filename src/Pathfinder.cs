@@ -23,7 +23,14 @@ public abstract class Pathfinder
 		this.pathfinder = new SimplePathfinding();
 		this.ship = shipIn;
 		this.mustUpdate = true;
-		// Indexed [x][y], with every cell starting as WALL.
+		NewGrid();
+	}
+
+	/// <summary>
+	/// A grid of the ship's size, indexed [x][y], with every cell starting as WALL.
+	/// </summary>
+	private void NewGrid()
+	{
 		this.graphInputGrid = new Pathfinding.GraphNodeType[this.ship.GridWidth][];
 		for (int i = 0; i < this.ship.GridWidth; i++)
 		{
@@ -38,6 +45,11 @@ public abstract class Pathfinder
 	internal void UpdateGrid()
 	{
 		this.ResetCache();
+		// A new hull (the bridge's level changes the ship type) changes the grid's size.
+		if (this.graphInputGrid.Length != this.ship.GridWidth || this.graphInputGrid[0].Length != this.ship.GridHeight)
+		{
+			NewGrid();
+		}
 		this.UpdateInternal();
 		this.mustUpdate = false;
 	}

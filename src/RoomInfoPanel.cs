@@ -486,14 +486,16 @@ public class RoomInfoPanel : MonoBehaviour
     private static int GetPremiumCostForInstantUpgrade(UpgradeValue.RoomUpgradeValue upgradeValue)
     {
         int timeInSeconds = upgradeValue.upgradeTime;
-        // Titanium and uranium are converted separately, so each amount is rounded on its own.
+        // Coins, titanium and uranium are converted separately, so each amount is rounded on its own.
+        int coins = upgradeValue.cost.coins;
         int titanium = upgradeValue.cost.titanium;
         int uranium = upgradeValue.cost.uranium;
         int gems = upgradeValue.cost.gems;
 
-        // Instant price = listed gems + titanium and uranium converted to premium + full upgrade
-        // time converted to premium. Example: 5 gems plus the three conversions.
-        return gems + GameSettingsManager.Instance.ConvertResourcesToPremium(titanium) +
+        // Instant price = listed gems + coins, titanium and uranium converted to premium + full
+        // upgrade time converted to premium.
+        return gems + GameSettingsManager.Instance.ConvertResourcesToPremium(coins) +
+                   GameSettingsManager.Instance.ConvertResourcesToPremium(titanium) +
                    GameSettingsManager.Instance.ConvertResourcesToPremium(uranium) +
                    GameSettingsManager.Instance.ConvertSecondsToPremium(timeInSeconds);
     }

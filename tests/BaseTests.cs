@@ -72,6 +72,7 @@ namespace Tests
             Assert.Equal(4800, PlayerDataManager.Instance.Coins);
             Assert.Equal(2900, PlayerDataManager.Instance.Titanium);
             Assert.Equal(0, (int)ServerRoom(laser.data.roomId)["upgradeLevel"]);
+            Assert.Equal(4800, (int)game.Document("player")["CurrencyBag"]["coins"]);
             Assert.Contains("coinsText \"4800\"", game.Run("show ResourcesPanel"));
         }
 
@@ -125,6 +126,7 @@ namespace Tests
             game.Run(Tap(shield.Center), "wait 1", "click UpgradeButton", "click UpgradeNormalButton", "wait 1");
             game.Run("click EditRoomPanel(Clone)/Buttons/FinishButton", "click confirmPremiumPanel/ConfirmButton", "wait 1");
             Assert.Equal(248, PlayerDataManager.Instance.CurrencyBag.gems);
+            Assert.Equal(248, (int)game.Document("player")["CurrencyBag"]["gems"]);
             Assert.Equal(2, (int)ServerRoom(shield.data.roomId)["upgradeLevel"]);
             Assert.Equal(1470, PlayerDataManager.Instance.Xp);
         }
@@ -139,6 +141,7 @@ namespace Tests
             Assert.Equal(249, PlayerDataManager.Instance.CurrencyBag.gems);
             game.Run(Tap(laser.Center), "wait 1", "click EditRoomPanel(Clone)/Buttons/CancelButton", "wait 1");
             Assert.Equal(new[] { 100, 3000, 250 }, new[] { PlayerDataManager.Instance.Coins, PlayerDataManager.Instance.Titanium, PlayerDataManager.Instance.CurrencyBag.gems });
+            Assert.Equal(new[] { 100, 3000, 250 }, new[] { "coins", "titanium", "gems" }.Select(c => (int)game.Document("player")["CurrencyBag"][c]));
             Assert.Null(game.Document("ship")["rooms"].FirstOrDefault(r => (string)r["roomId"] == laser.data.roomId));
         }
 
@@ -152,6 +155,79 @@ namespace Tests
             Assert.InRange(titanium, 2004, 2010);
             Assert.Contains("titaniumText \"" + titanium + "\"", panel);
             Assert.Equal(titanium, (int)game.Document("player")["CurrencyBag"]["titanium"]);
+        }
+
+        [Fact]
+        public void ACancelledUpgradeIsRefundedAndTheRoomKeepsItsLevel()
+        {
+            Room shield = Room(RoomType.SHIELD);
+            game.Run(Tap(shield.Center), "wait 1", "click UpgradeButton", "click UpgradeNormalButton", "wait 1");
+            game.Run("click EditRoomPanel(Clone)/Buttons/CancelButton", "wait 1");
+            Assert.Equal(5000, PlayerDataManager.Instance.Coins);
+            Assert.Equal(5000, (int)game.Document("player")["CurrencyBag"]["coins"]);
+            Assert.True((bool)ServerRoom(shield.data.roomId)["buildFinished"]);
+            Assert.Equal(1, (int)ServerRoom(shield.data.roomId)["upgradeLevel"]);
+        }
+
+        [Fact]
+        public void AnUpgradeShortOfCoinsPaysTheRestInGems()
+        {
+            Start(p => p["CurrencyBag"]["coins"] = 100);
+            Room shield = Room(RoomType.SHIELD);
+            game.Run(Tap(shield.Center), "wait 1", "click UpgradeButton", "click UpgradeNormalButton", "wait 1", "click confirmPremiumPanel/ConfirmButton", "wait 1");
+            Assert.Equal(new[] { 0, 2600, 243 }, new[] { PlayerDataManager.Instance.Coins, PlayerDataManager.Instance.Titanium, PlayerDataManager.Instance.CurrencyBag.gems });
+            Assert.Equal(new[] { 0, 2600, 243 }, new[] { "coins", "titanium", "gems" }.Select(c => (int)game.Document("player")["CurrencyBag"][c]));
+            Assert.False((bool)ServerRoom(shield.data.roomId)["buildFinished"]);
+        }
+
+        [Fact]
+        public void AnInstantUpgradePaysItsResourcesAndTimeInGems()
+        {
+            Room shield = Room(RoomType.SHIELD);
+            game.Run(Tap(shield.Center), "wait 1", "click UpgradeButton", "click UpgradeInstantButton", "wait 1", "click confirmPremiumPanel/ConfirmButton", "wait 1");
+            // 8 gems for 800 coins, 4 for 400 titanium, 2 for 200 uranium, 2 for two minutes.
+            Assert.Equal(234, PlayerDataManager.Instance.CurrencyBag.gems);
+            Assert.Equal(234, (int)game.Document("player")["CurrencyBag"]["gems"]);
+            Assert.Equal(5000, PlayerDataManager.Instance.Coins);
+            Assert.Equal(2, (int)ServerRoom(shield.data.roomId)["upgradeLevel"]);
+        }
+
+        [Fact]
+        public void TheBridgeAtLevel6ChangesTheHull()
+        {
+            Start(p => { p["CurrencyBag"]["gems"] = 5000; p["Xp"] = 100000; p["Level"] = 20; });
+            Room bridge = Room(RoomType.BRIDGE);
+            for (int level = 4; level <= 6; level++)
+            {
+                game.Run(Tap(bridge.Center), "wait 1", "click UpgradeButton", "click UpgradeInstantButton", "wait 1", "click confirmPremiumPanel/ConfirmButton", "wait 1");
+            }
+            Assert.Equal(6, (int)ServerRoom(bridge.data.roomId)["upgradeLevel"]);
+            Assert.Equal(ShipType.USS_NINE_TAIL_SHIP, SceneController.Instance.PlayerShip.ShipController.ShipType);
+            Assert.Equal(30, SceneController.Instance.PlayerShip.GridWidth);
+            Assert.NotNull(SceneController.Instance.PlayerShip.transform.Find("PrefabUssNineTailShip(Clone)"));
+        }
+
+        [Fact]
+        public void TheCargoFloaterCollectsTheCoinsWaitingOnTheMap()
+        {
+            Start(p => { p["MapResources"]["coins"] = 50; p["CurrencyBag"]["coins"] = 1000; });
+            Cargo cargo = GameObject.Find("CargoContainerCoins").GetComponent<Cargo>();
+            game.Run(Tap(cargo.ResourceFloater.transform.position), "wait 1");
+            Assert.Equal(1050, PlayerDataManager.Instance.Coins);
+            Assert.Equal(1050, (int)game.Document("player")["CurrencyBag"]["coins"]);
+            Assert.Equal(0, (int)game.Document("player")["MapResources"]["coins"]);
+        }
+
+        [Fact]
+        public void CollectingIntoFullStorageShowsTheStorageDialogAndCollectsNothing()
+        {
+            // The player's 5000 coins are above the vaults' 4000.
+            Start(p => p["MapResources"]["coins"] = 50);
+            Cargo cargo = GameObject.Find("CargoContainerCoins").GetComponent<Cargo>();
+            string dialog = game.Run(Tap(cargo.ResourceFloater.transform.position), "wait 1", "show DialogController");
+            Assert.Contains(LocalizationController.instance.Localize("DIALOG_STORAGE_FULL_WARNING_0"), dialog);
+            Assert.Equal(5000, PlayerDataManager.Instance.Coins);
+            Assert.Equal(50, (int)game.Document("player")["MapResources"]["coins"]);
         }
 
         [Fact]

@@ -1,4 +1,6 @@
-// Stand-in for the game's server: the base's collect url.
+// Stand-in for the game's server: the base's collect urls and the payments of builds and upgrades.
+using System;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace Server
@@ -22,6 +24,117 @@ namespace Server
             }
             docs.Save("player");
             return Totals((int?)body["leftInRoom"] ?? 0);
+        }
+
+        /// <summary>
+        /// The cargo's resource waiting on the map moves into the player's, as much as the storage
+        /// (base storage plus the ship's storage rooms) takes.
+        /// </summary>
+        private JToken CollectCargo(string resource)
+        {
+            string storageType = resource == "coins" ? "VAULT" : resource.ToUpperInvariant() + "_STORAGE";
+            int capacity = (int?)docs.Get("gamesettings")["baseStorage"]?[storageType] ?? 0;
+            foreach (JObject room in Rooms.OfType<JObject>().Where(r => (string)r["roomType"] == storageType))
+            {
+                capacity += (int?)UpgradeValue(storageType, (int?)room["upgradeLevel"] ?? 0)["capacity"] ?? 0;
+            }
+            JObject bag = (JObject)Player["CurrencyBag"];
+            JObject map = (JObject)Player["MapResources"];
+            int held = (int?)bag[resource] ?? 0;
+            int moved = Math.Max(0, Math.Min((int?)map?[resource] ?? 0, capacity - held));
+            bag[resource] = held + moved;
+            if (map != null)
+            {
+                map[resource] = (int)map[resource] - moved;
+            }
+            docs.Save("player");
+            return Totals(null);
+        }
+
+        private JObject UpgradeValue(string roomType, int level)
+        {
+            JArray levels = docs.Get("roomproperties")["properties"]?[roomType]?["upgradeValues"] as JArray;
+            if (levels == null || level >= levels.Count)
+            {
+                throw new ServerError(409, roomType + " has no level " + level);
+            }
+            return (JObject)levels[level];
+        }
+
+        /// <summary>
+        /// Takes the cost of the room's next level from the player, with premium the part the
+        /// player lacks in gems (as the client converts it), and keeps it on the room for a cancel.
+        /// </summary>
+        private void PayNextLevel(JObject room, bool premium)
+        {
+            JObject cost = (JObject)UpgradeValue((string)room["roomType"], ((int?)room["upgradeLevel"] ?? 0) + 1)["cost"];
+            JObject bag = (JObject)Player["CurrencyBag"];
+            JObject payment = new JObject { ["gems"] = (int?)cost["gems"] ?? 0 };
+            foreach (JProperty currency in cost.Properties().Where(c => c.Name != "gems"))
+            {
+                int covered = premium ? Math.Min((int)currency.Value, (int?)bag[currency.Name] ?? 0) : (int)currency.Value;
+                payment[currency.Name] = covered;
+                payment["gems"] = (int)payment["gems"] + ResourcesToGems((int)currency.Value - covered);
+            }
+            Pay(payment);
+            room["paid"] = payment;
+        }
+
+        /// <summary>Takes the bag from the player's; refused, with nothing taken, when the player holds less.</summary>
+        private void Pay(JObject payment)
+        {
+            JObject bag = (JObject)Player["CurrencyBag"];
+            if (payment.Properties().Any(c => ((int?)bag[c.Name] ?? 0) < (int)c.Value))
+            {
+                throw new ServerError(409, "not enough resources");
+            }
+            foreach (JProperty currency in payment.Properties())
+            {
+                bag[currency.Name] = (int)bag[currency.Name] - (int)currency.Value;
+            }
+            docs.Save("player");
+        }
+
+        /// <summary>Gives back what the room's running build or upgrade was paid with.</summary>
+        private void RefundPaid(JObject room)
+        {
+            JObject bag = (JObject)Player["CurrencyBag"];
+            foreach (JProperty currency in ((JObject)room["paid"] ?? new JObject()).Properties())
+            {
+                bag[currency.Name] = ((int?)bag[currency.Name] ?? 0) + (int)currency.Value;
+            }
+            room.Remove("paid");
+            docs.Save("player");
+        }
+
+        /// <summary>
+        /// The gems of finishing the room's level now: for a running build or upgrade its time
+        /// left beyond the free seconds; for an instant upgrade the next level's gems, its
+        /// resources and its whole time.
+        /// </summary>
+        private int FinishGems(JObject room, bool running)
+        {
+            int next = ((int?)room["upgradeLevel"] ?? 0) + 1;
+            JObject value = UpgradeValue((string)room["roomType"], next);
+            int time = (int?)value["upgradeTime"] ?? 0;
+            if (running)
+            {
+                int elapsed = (int)(GameServer.Clock() - Date(room["upgradeDate"])).TotalSeconds + ((int?)room["speedupInSeconds"] ?? 0);
+                return time - elapsed <= (int)docs.Get("gamesettings")["freeFinishSeconds"] ? 0 : SecondsToGems(time - elapsed);
+            }
+            JObject cost = (JObject)value["cost"];
+            return ((int?)cost["gems"] ?? 0) + ResourcesToGems((int?)cost["coins"] ?? 0) + ResourcesToGems((int?)cost["titanium"] ?? 0)
+                + ResourcesToGems((int?)cost["uranium"] ?? 0) + SecondsToGems(time);
+        }
+
+        private int ResourcesToGems(int amount)
+        {
+            return amount <= 0 ? 0 : (int)Math.Ceiling(amount / (double)docs.Get("gamesettings")["resourcesPerPremium"]);
+        }
+
+        private int SecondsToGems(int seconds)
+        {
+            return seconds <= 0 ? 0 : (int)Math.Ceiling(seconds / (double)docs.Get("gamesettings")["secondsPerPremium"]);
         }
     }
 }

@@ -10,8 +10,8 @@ namespace Server
     /// <summary>
     /// Each url is "/group/.../name" followed by one path segment per argument, as the client's
     /// properties name them. Reads answer from the documents; actions store what they change and
-    /// answer success with the body the client reads. No game rules are computed here: nothing is
-    /// charged, produced or fought out.
+    /// answer success with the body the client reads. Beyond the payments of builds, upgrades and
+    /// purchases no game rules are computed here: nothing is produced or fought out.
     /// </summary>
     public partial class Routes
     {
@@ -33,7 +33,7 @@ namespace Server
 
             handlers["client/getShip"] = (a, b) => ShipAnswer();
             handlers["client/getOtherShip"] = (a, b) => OtherShip(Arg(a, 0));
-            handlers["client/collectCargo"] = (a, b) => Totals(null);
+            handlers["client/collectCargo"] = (a, b) => CollectCargo(Arg(a, 0));
             handlers["client/fuseModuleParts"] = (a, b) => FuseModuleParts(Arg(a, 0), Arg(a, 1));
             handlers["client/getSpecialOffersForShop"] = (a, b) => docs.Get("offers");
             handlers["client/shop/buyBuilder"] = (a, b) => BuyBuilder();
@@ -46,11 +46,11 @@ namespace Server
             handlers["client/setPlayerName"] = (a, b) => SetPlayerName(Arg(a, 0));
 
             handlers["client/rooms/getRoom"] = (a, b) => RoomAnswer(Room(Arg(a, 0)));
-            handlers["client/rooms/createRoom"] = (a, b) => CreateRoom(b);
-            handlers["client/rooms/createRoomRestWithPremium"] = (a, b) => CreateRoom(b);
+            handlers["client/rooms/createRoom"] = (a, b) => CreateRoom(b, false);
+            handlers["client/rooms/createRoomRestWithPremium"] = (a, b) => CreateRoom(b, true);
             handlers["client/rooms/moveRoom"] = (a, b) => MoveRoom(a);
-            handlers["client/rooms/upgradeRoom"] = (a, b) => StartUpgrade(Arg(a, 0));
-            handlers["client/rooms/upgradeRoomRestWithPremium"] = (a, b) => StartUpgrade(Arg(a, 0));
+            handlers["client/rooms/upgradeRoom"] = (a, b) => StartUpgrade(Arg(a, 0), false);
+            handlers["client/rooms/upgradeRoomRestWithPremium"] = (a, b) => StartUpgrade(Arg(a, 0), true);
             handlers["client/rooms/upgradeRoomInstantPremium"] = (a, b) => FinishNow(Arg(a, 0), true);
             handlers["client/rooms/finishUpgradePremium"] = (a, b) => FinishNow(Arg(a, 0), false);
             handlers["client/rooms/cancelBuild"] = (a, b) => CancelBuild(Arg(a, 0));
@@ -381,7 +381,7 @@ namespace Server
             return (int?)levels[level]["upgradeTime"] ?? 0;
         }
 
-        private JToken CreateRoom(JToken body)
+        private JToken CreateRoom(JToken body, bool premium)
         {
             if (!(body is JObject))
             {
@@ -398,6 +398,7 @@ namespace Server
             room["speedupInSeconds"] = 0;
             room.Remove("secondsSinceBuild");
             room.Remove("secondsSinceUpgrade");
+            PayNextLevel(room, premium);
             Rooms.Add(room);
             docs.Save("ship");
             return new JObject { ["room"] = new JObject { ["roomId"] = room["roomId"], ["secondsSinceBuild"] = 0 } };
@@ -413,13 +414,14 @@ namespace Server
             return Ok();
         }
 
-        private JToken StartUpgrade(string roomId)
+        private JToken StartUpgrade(string roomId, bool premium)
         {
             JObject room = Room(roomId);
             if (!((bool?)room["buildFinished"] ?? true))
             {
                 throw new ServerError(409, "room " + roomId + " is already being built");
             }
+            PayNextLevel(room, premium);
             room["upgradeDate"] = Now();
             room["buildFinished"] = false;
             room["speedupInSeconds"] = 0;
@@ -439,6 +441,8 @@ namespace Server
             {
                 throw new ServerError(409, "room " + roomId + " is not being built");
             }
+            Pay(new JObject { ["gems"] = FinishGems(room, running) });
+            room.Remove("paid");
             room["upgradeLevel"] = ((int?)room["upgradeLevel"] ?? 0) + 1;
             room["buildFinished"] = true;
             room["speedupInSeconds"] = 0;
@@ -450,6 +454,7 @@ namespace Server
         private JToken CancelBuild(string roomId)
         {
             JObject room = Room(roomId);
+            RefundPaid(room);
             room.Remove();
             docs.Save("ship");
             return Ok();
@@ -458,6 +463,7 @@ namespace Server
         private JToken CancelUpgrade(string roomId)
         {
             JObject room = Room(roomId);
+            RefundPaid(room);
             room["buildFinished"] = true;
             room["speedupInSeconds"] = 0;
             docs.Save("ship");

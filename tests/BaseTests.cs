@@ -203,6 +203,7 @@ namespace Tests
             }
             Assert.Equal(6, (int)ServerRoom(bridge.data.roomId)["upgradeLevel"]);
             Assert.Equal(ShipType.USS_NINE_TAIL_SHIP, SceneController.Instance.PlayerShip.ShipController.ShipType);
+            Assert.Equal("USS_NINE_TAIL_SHIP", (string)game.Document("ship")["shipType"]);
             Assert.Equal(30, SceneController.Instance.PlayerShip.GridWidth);
             Assert.NotNull(SceneController.Instance.PlayerShip.transform.Find("PrefabUssNineTailShip(Clone)"));
         }

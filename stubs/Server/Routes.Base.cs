@@ -127,6 +127,18 @@ namespace Server
                 + ResourcesToGems((int?)cost["uranium"] ?? 0) + SecondsToGems(time);
         }
 
+        /// <summary>
+        /// The hull that the bridge's level brings, as the client's scene sets its
+        /// ShipPropertiesManager: the larger one from level 6.
+        /// </summary>
+        private void UpdateShipType(JObject room)
+        {
+            if ((string)room["roomType"] == "BRIDGE")
+            {
+                Ship["shipType"] = (int)room["upgradeLevel"] >= 6 ? "USS_NINE_TAIL_SHIP" : "STAR";
+            }
+        }
+
         private int ResourcesToGems(int amount)
         {
             return amount <= 0 ? 0 : (int)Math.Ceiling(amount / (double)docs.Get("gamesettings")["resourcesPerPremium"]);

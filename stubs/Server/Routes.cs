@@ -359,6 +359,7 @@ namespace Server
                 if (elapsed >= UpgradeTime((string)room["roomType"], next))
                 {
                     room["upgradeLevel"] = next;
+                    UpdateShipType(room);
                     room["buildFinished"] = true;
                     room["speedupInSeconds"] = 0;
                     finished.Add((string)room["roomId"]);
@@ -444,6 +445,7 @@ namespace Server
             Pay(new JObject { ["gems"] = FinishGems(room, running) });
             room.Remove("paid");
             room["upgradeLevel"] = ((int?)room["upgradeLevel"] ?? 0) + 1;
+            UpdateShipType(room);
             room["buildFinished"] = true;
             room["speedupInSeconds"] = 0;
             room["upgradeDate"] = Now();

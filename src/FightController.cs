@@ -256,6 +256,11 @@ public class FightController : MonoBehaviour
         {
             BattleResult answer = JsonConvert.DeserializeObject<BattleResult>(request.answer.text, CommunicationUtils.converters);
             treasureBoxLoot = answer.treasureBoxLoot;
+            // An expedition's stage won: the next stage waits, or the chapter is done.
+            if (answer.expeditionState != null)
+            {
+                PlayerDataManager.Instance.ExpeditionState[SceneController.Instance.CurrentExpeditionId] = answer.expeditionState;
+            }
             if (victory && answer.reward != null)
             {
                 // The end panel shows the encounter's rewards: they are the ones granted.
@@ -347,5 +352,6 @@ public class FightController : MonoBehaviour
         public int heroXp;
         public int rankingPointsReward;
         public Loot treasureBoxLoot;
+        public ExpeditionState expeditionState;
     }
 }

@@ -103,6 +103,9 @@ public class FightHeroSelectionUI : MonoBehaviour, IHeroSelectionLineListener
             ship.AddActiveHero(hero);
         }
         ship.FightShip.ReassignCrew();
+        // The HUD's ability buttons follow the new crew.
+        FightUi.Instance.OnDisable();
+        FightUi.Instance.BuildFightUi();
         slotHero = null;
         HeroSelectionLine.Instance.gameObject.SetActive(false);
         UpdateSlots();

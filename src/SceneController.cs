@@ -488,11 +488,10 @@ public class SceneController : MonoBehaviour
             loadingScreenFade.FadeIn();
             yield return new WaitForSeconds(loadingScreenFade.fadeTime);
         }
-        CommonUi.Instance.CloseAllOverlays();
+        LeaveCurrentView();
         buildSceneContainer.SetActive(false);
         BuildUi.Instance.WorldInput.enabled = false;
         PlayerShip.gameObject.SetActive(false);
-        EnemyShip = null;
         CurrentScene = global::Scene.EXPEDITION;
         SceneContainer = expeditionUi.transform.Find("SceneContainer").gameObject;
         expeditionUi.gameObject.SetActive(false);

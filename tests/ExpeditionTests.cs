@@ -1,3 +1,6 @@
+using System;
+using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -51,22 +54,59 @@ namespace Tests
             game.Run("click ExpeditionUi/HomeButton", "wait 2");
             Assert.Contains("MapButton", game.Run("show BuildUi"));
             DialogController.Instance.gameObject.SetActive(false);
-            CommonUi.Instance.expeditionWindow.EnterClicked();
-            game.Run("wait 2");
+            game.Run("click BuildUi/MapButton", "wait 2", "click StarmapUi/LocationContainer/expedition1/Floater", "wait 1",
+                "click ExpeditionWindow/Window/DefaultPanel/Sidebar/EnterButton", "wait 2");
+            Assert.Equal(Scene.EXPEDITION, SceneController.Instance.CurrentScene);
             Assert.Equal(6, ExpeditionUi.Instance.floaterContainer.childCount);
             Assert.False(DialogController.Instance.gameObject.activeSelf);
         }
 
-        [Fact]
-        public void TheCurrentStageStartsItsFight()
+        static Game InTheStageFight()
         {
             Game game = InTheExpedition();
-            game.Run("click DialogController", "click DialogController", "wait 1");
-            game.Run("click ExpeditionUi/floaterContainer/Stage2/Encounter/Image", "wait 2");
+            game.Run("click DialogController", "click DialogController", "wait 1",
+                "click ExpeditionUi/floaterContainer/Stage2/Encounter/Image", "wait 2", "click HeroCard NORMAL (empty)#1");
+            return game;
+        }
+
+        const string Gunner = "HeroSelectionLine/Content/Grid/HeroCard NORMAL (Gunner stars:2 level:2)";
+
+        [Fact]
+        public void TheCurrentStageStartsItsFightUnderTheExpeditionsRules()
+        {
+            Game game = InTheStageFight();
             Assert.Equal(Scene.FIGHT, SceneController.Instance.CurrentScene);
             Assert.False(ExpeditionUi.Instance.gameObject.activeSelf);
             Assert.Equal("Sky Guard", SceneController.Instance.CurrentLocation.encounter.name);
             Assert.True(SceneController.Instance.CurrentLocation.IsExpedition());
+
+            // The expedition restricts the shield's heroes and halves the laser's damage.
+            game.Run("click HeroSelectionLine/Content/Grid/HeroCard NORMAL (Engineer stars:1 level:1)");
+            Assert.Contains(LocalizationController.instance.Localize("HeroSelection_HeroUnusableExpeditionForbidden"), game.Run("show MessageSystem"));
+            game.Run("click " + Gunner);
+            Ship ship = SceneController.Instance.PlayerShip;
+            Assert.Equal("gunner_1", ship.FightShip.Crew.Single().Hero.GetHeroType().heroTypeId);
+            Assert.Equal(0.5f, ship.Rooms.First(r => r.data.roomType == RoomType.LASER).FightRoom.GetExpeditionFactor());
+        }
+
+        [Fact]
+        public void AStageVictoryLeadsBackToTheMapWithTheNextStageCurrent()
+        {
+            Game game = InTheStageFight();
+            game.Run("click " + Gunner, "click FightHeroSelectionUI(Clone)/AttackButton");
+            Vector3 p = CameraControl.Instance.Camera.WorldToScreenPoint(SceneController.Instance.EnemyShip.Bridge.Center);
+            string tap = FormattableString.Invariant($"tap {p.x} {p.y}");
+            game.Run("wait 12", tap, "wait 10", tap, "wait 14", "click EndgamePanel(Clone)/Other/GoToStarmapButton", "wait 3");
+
+            Assert.Equal(Scene.EXPEDITION, SceneController.Instance.CurrentScene);
+            Assert.False(FightUi.Instance.gameObject.activeSelf);
+            Assert.Equal(2, PlayerDataManager.Instance.ExpeditionState["expedition1"].stage);
+            Assert.Equal(2, (int)game.Document("player")["MapState"]["multiExpeditionState"]["expedition1"]["stage"]);
+            string map = game.Run("show ExpeditionUi/floaterContainer");
+            Assert.Contains("Stage2\n    Marker [image ExpeditionUi.locationSpriteConquered]", map);
+            Assert.Contains("Stage3\n    CurrentStage", map);
+            Assert.Contains("Name \"Sky Warden\"", map);
+            Assert.True(ChestUIWindow.Instance.gameObject.activeSelf);
         }
 
         [Fact]
@@ -105,7 +145,8 @@ namespace Tests
         {
             Game game = InTheExpedition();
             PlayerDataManager.Instance.Premium = 0;
-            game.Run("click ExpeditionUi/resetButton", "wait 1", "click Chapter1/ActionButton", "wait 1", "click ConfirmButton", "wait 2");
+            string refused = game.Run("click ExpeditionUi/resetButton", "wait 1", "click Chapter1/ActionButton", "wait 1", "click ConfirmButton", "show MessageSystem", "wait 2");
+            Assert.Contains(LocalizationController.instance.Localize("MsgSystem_NotEnoughGems"), refused);
             Assert.Equal(2, PlayerDataManager.Instance.ExpeditionState["expedition1"].tier);
             Assert.Equal(1, PlayerDataManager.Instance.CurrencyBag.chronoSphere);
         }

@@ -1,4 +1,5 @@
-// Stand-in for the game's server: the expedition chests.
+// Stand-in for the game's server: the expedition chests and stages.
+using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace Server
@@ -26,6 +27,37 @@ namespace Server
             }
             docs.Save("player");
             return loot;
+        }
+
+        /// <summary>
+        /// The player's state of the expedition whose location this is (its id and state), or null.
+        /// </summary>
+        private JProperty ExpeditionAt(string locationId)
+        {
+            JObject expeditions = (JObject)docs.Get("gamesettings")["expeditions"];
+            JProperty expedition = expeditions?.Properties().FirstOrDefault(e => (string)e.Value["locationId"] == locationId);
+            JProperty state = expedition == null ? null : (Player["MapState"]?["multiExpeditionState"] as JObject)?.Property(expedition.Name);
+            return state?.Value is JObject ? state : null;
+        }
+
+        /// <summary>
+        /// The expedition's current stage is won: the next stage waits with its enemy (the
+        /// expedition's listed stageEncounters), or after the last one the chapter is done (stage -1).
+        /// </summary>
+        private JObject NextExpeditionStage(string expeditionId, JObject state)
+        {
+            JToken expedition = docs.Get("gamesettings")["expeditions"][expeditionId];
+            int stage = (int)state["stage"] + 1;
+            bool done = stage >= (int)expedition["maxStage"];
+            state["stage"] = done ? -1 : stage;
+            state["encounter"] = done ? null : StageEncounter(expedition, stage);
+            return state;
+        }
+
+        private static JToken StageEncounter(JToken expedition, int stage)
+        {
+            JArray encounters = expedition?["stageEncounters"] as JArray;
+            return encounters != null && stage < encounters.Count ? encounters[stage].DeepClone() : null;
         }
     }
 }

@@ -8,9 +8,9 @@ namespace Server
     {
         /// <summary>
         /// The result of a battle: a victory clears the encounter at the location in the player's
-        /// map state (expedition and league locations are not on the map, so nothing changes
-        /// there), and the answer carries what the encounter gives. The battle itself is not
-        /// checked: the client's word is taken.
+        /// map state, or at an expedition's location moves on to its next stage (the league
+        /// location is not on the map, so nothing changes there), and the answer carries what the
+        /// encounter gives. The battle itself is not checked: the client's word is taken.
         /// </summary>
         private JToken BattleFinished(JToken body)
         {
@@ -18,13 +18,21 @@ namespace Server
             bool victory = (bool?)body?["victory"] ?? false;
             JObject answer = Ok();
             JObject location = DiscoveredLocation(locationId);
-            JToken encounter = location?["encounter"];
+            JProperty expedition = location == null ? ExpeditionAt(locationId) : null;
+            JToken encounter = (location ?? expedition?.Value)?["encounter"];
             if (victory && encounter != null && encounter.Type == JTokenType.Object)
             {
                 answer["reward"] = encounter["reward"]?.DeepClone();
                 answer["heroXp"] = encounter["heroXp"]?.DeepClone();
                 answer["rankingPointsReward"] = encounter["rankingPointsReward"]?.DeepClone();
-                location["encounter"] = null;
+                if (expedition != null)
+                {
+                    answer["expeditionState"] = NextExpeditionStage(expedition.Name, (JObject)expedition.Value).DeepClone();
+                }
+                else
+                {
+                    location["encounter"] = null;
+                }
                 docs.Save("player");
             }
             // The heroes' XP after the battle, as the client computed it.

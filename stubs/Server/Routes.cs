@@ -874,7 +874,7 @@ namespace Server
             {
                 ["tier"] = int.Parse(tier, CultureInfo.InvariantCulture),
                 ["stage"] = 0,
-                ["encounter"] = null
+                ["encounter"] = StageEncounter(docs.Get("gamesettings")["expeditions"]?[expeditionId], 0)
             };
             states[expeditionId] = state;
             docs.Save("player");

@@ -109,7 +109,8 @@ namespace UnityEngine
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
-            if (parent == this)
+            // By reference: a destroyed transform, which leaves its parent, compares equal to null.
+            if (ReferenceEquals(parent, this))
             {
                 return;
             }

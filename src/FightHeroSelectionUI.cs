@@ -131,8 +131,8 @@ public class FightHeroSelectionUI : MonoBehaviour, IHeroSelectionLineListener
     }
 
     /// <summary>
-    /// Leaves the fight before it starts and goes back to the star map; a scout goes back to the
-    /// base.
+    /// Leaves the fight before it starts and goes back to the star map, or to the expedition's map
+    /// for its stage; a scout goes back to the base.
     /// </summary>
     public void StarmapClicked()
     {
@@ -143,6 +143,11 @@ public class FightHeroSelectionUI : MonoBehaviour, IHeroSelectionLineListener
         if (SceneController.Instance.CurrentScene == Scene.SCOUT)
         {
             SceneController.Instance.SwitchToBuildScene();
+            return;
+        }
+        if (SceneController.Instance.CurrentLocation != null && SceneController.Instance.CurrentLocation.IsExpedition())
+        {
+            SceneController.Instance.SwitchToExpeditionScene(false);
             return;
         }
         SceneController.Instance.SwitchToStarmapScene(false);

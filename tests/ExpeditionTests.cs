@@ -87,6 +87,10 @@ namespace Tests
             Ship ship = SceneController.Instance.PlayerShip;
             Assert.Equal("gunner_1", ship.FightShip.Crew.Single().Hero.GetHeroType().heroTypeId);
             Assert.Equal(0.5f, ship.Rooms.First(r => r.data.roomType == RoomType.LASER).FightRoom.GetExpeditionFactor());
+
+            // Leaving before the battle goes back to the expedition's map.
+            game.Run("click FightHeroSelectionUI(Clone)/StarmapButton", "wait 3");
+            Assert.Equal(Scene.EXPEDITION, SceneController.Instance.CurrentScene);
         }
 
         [Fact]

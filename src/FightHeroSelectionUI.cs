@@ -103,6 +103,9 @@ public class FightHeroSelectionUI : MonoBehaviour, IHeroSelectionLineListener
             ship.AddActiveHero(hero);
         }
         ship.FightShip.ReassignCrew();
+        // The HUD's ability buttons follow the new crew.
+        FightUi.Instance.OnDisable();
+        FightUi.Instance.BuildFightUi();
         slotHero = null;
         HeroSelectionLine.Instance.gameObject.SetActive(false);
         UpdateSlots();
@@ -128,8 +131,8 @@ public class FightHeroSelectionUI : MonoBehaviour, IHeroSelectionLineListener
     }
 
     /// <summary>
-    /// Leaves the fight before it starts and goes back to the star map; a scout goes back to the
-    /// base.
+    /// Leaves the fight before it starts and goes back to the star map, or to the expedition's map
+    /// for its stage; a scout goes back to the base.
     /// </summary>
     public void StarmapClicked()
     {
@@ -140,6 +143,11 @@ public class FightHeroSelectionUI : MonoBehaviour, IHeroSelectionLineListener
         if (SceneController.Instance.CurrentScene == Scene.SCOUT)
         {
             SceneController.Instance.SwitchToBuildScene();
+            return;
+        }
+        if (SceneController.Instance.CurrentLocation != null && SceneController.Instance.CurrentLocation.IsExpedition())
+        {
+            SceneController.Instance.SwitchToExpeditionScene(false);
             return;
         }
         SceneController.Instance.SwitchToStarmapScene(false);

@@ -17,6 +17,6 @@ public class AttackFloater : MonoBehaviour
     /// </summary>
     public void FightClicked()
     {
-        SceneController.Instance.StartFight();
+        StarmapUi.Instance.AttackClicked();
     }
 }

@@ -14,6 +14,11 @@ public class StarmapUi : MonoBehaviour
     public StarmapLocation[] Locations;
 
     /// <summary>
+    /// A location with its collider and its floater.
+    /// </summary>
+    public StarmapLocation locationPrefab;
+
+    /// <summary>
     /// The location whose attack panel is open; null when none is.
     /// </summary>
     public StarmapLocation SelectedLocation { get; private set; }
@@ -51,16 +56,9 @@ public class StarmapUi : MonoBehaviour
         {
             foreach (StarmapLocationData data in region.locations)
             {
-                GameObject go = new GameObject(data.locationId);
-                go.transform.SetParent(container, false);
-                StarmapLocation location = go.AddComponent<StarmapLocation>();
+                StarmapLocation location = Instantiate(locationPrefab, container, false);
+                location.name = data.locationId;
                 location.data = data;
-
-                if (location.Floater == null)
-                {
-                    location.Floater = new GameObject("Floater");
-                    location.Floater.transform.SetParent(go.transform, false);
-                }
                 TextMeshProUGUI text = location.Floater.GetComponent<TextMeshProUGUI>() ?? location.Floater.AddComponent<TextMeshProUGUI>();
                 DiscoveredLocationData discovered = StarmapManager.Instance.GetDiscoveredLocation(data.locationId);
                 if (data.locationType == StarmapLocationType.HOME)
@@ -94,10 +92,14 @@ public class StarmapUi : MonoBehaviour
 
     /// <summary>
     /// Home goes back to the base; a location with an enemy opens the attack panel; an empty one
-    /// tells so.
+    /// tells so. A floater without its LocationFloater cannot be selected.
     /// </summary>
     public void LocationClicked(StarmapLocation location)
     {
+        if (location.Floater.GetComponent<LocationFloater>() == null)
+        {
+            return;
+        }
         if (location.data.locationType == StarmapLocationType.HOME)
         {
             SceneController.Instance.SwitchToBuildScene();

@@ -1405,6 +1405,7 @@ public class TutorialController : MonoBehaviour
 
     private void SecondFight_StarmapSetup()
     {
+        ModifyMapstate();
         if (SceneController.Instance.CurrentScene != Scene.STARMAP)
         {
             // Switches only when not already on the star map; the scene listener below waits for
@@ -1787,8 +1788,9 @@ public class TutorialController : MonoBehaviour
 
     private void SecondFight_PostAssignHeroDialogEnd()
     {
-        // Hero selection is reopened as an overlay so the attack button becomes reachable.
-        CommonUi.Instance.SwitchOverlay(FightHeroSelectionUI.Instance.gameObject);
+        // Hero selection is reopened as an overlay, unless still open, so the attack button becomes reachable.
+        if (!FightHeroSelectionUI.Instance.gameObject.activeSelf)
+            CommonUi.Instance.SwitchOverlay(FightHeroSelectionUI.Instance.gameObject);
         var attackButton = FightHeroSelectionUI.Instance.transform.Find("AttackButton");
         attackButton.gameObject.SetActive(true);
         attackButton.GetComponent<TitanButton>().SetInteractable(true);

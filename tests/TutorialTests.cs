@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -46,54 +47,88 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// What the main tutorial asks for now: the dialog's click, the premium confirmation, the ship's name, the end
+        /// panel's star map button (it has no arrow), else a click on what the arrow points at, a tap on the room when it
+        /// points at a room's floater. Nothing when the tutorial waits.
+        /// </summary>
+        static string[] Next()
+        {
+            if (DialogController.Instance.gameObject.activeInHierarchy)
+            {
+                return new[] { "click DialogController" };
+            }
+            if (Host.Player.FindActive("BuildUi/confirmPremiumPanel/ConfirmButton") != null)
+            {
+                return new[] { "click BuildUi/confirmPremiumPanel/ConfirmButton" };
+            }
+            if (Host.Player.FindActive("nameInput") != null)
+            {
+                return new[] { "type nameInput Nebula", "click okButton" };
+            }
+            Transform target = Object.FindObjectsOfType<TutoArrowTwean>().Where(a => a.gameObject.activeInHierarchy).Select(a => a.transform.parent)
+                .LastOrDefault(t => t != null && t.GetComponent<TutorialController>() == null);
+            if (target == null)
+            {
+                bool over = FightController.Instance != null && FightController.Instance.Gameover && Host.Player.FindActive("EndgamePanel(Clone)") != null;
+                return over ? new[] { "wait 5", "click EndgamePanel(Clone)/Other/GoToStarmapButton" } : new string[0];
+            }
+            Room room = Object.FindObjectsOfType<Room>().FirstOrDefault(r => r.UiFloater != null && r.UiFloater.transform == target);
+            if (room != null)
+            {
+                Vector3 p = CameraControl.Instance.Camera.WorldToScreenPoint(room.Center);
+                return new[] { System.FormattableString.Invariant($"tap {p.x} {p.y}") };
+            }
+            string path = target.name;
+            for (Transform t = target.parent; t != null; t = t.parent)
+            {
+                path = t.name + "/" + path;
+            }
+            int n = 1;
+            while (Host.Player.FindActive(path + "#" + n) != target.gameObject)
+            {
+                n++;
+            }
+            return new[] { "click " + path + "#" + n };
+        }
+
         [Fact]
-        public void TheFirstFightStageIsWonByShootingTheEnemyBridgeAndLeadsHomeToTheFirstBuild()
+        public void TheMainTutorialIsWalkedByItsArrowsFromTheFirstFightToDone()
         {
             Game game = NewPlayer("FIRST_FIGHT");
-            game.Run("wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3", "click DialogController", "wait 3");
-            for (int i = 0; i < 40 && !FightController.Instance.Gameover; i++)
+            List<string> stages = new List<string>();
+            string map = null;
+            int fighters = 0;
+            for (int steps = 0; stages.LastOrDefault() != "DONE"; steps++)
             {
-                Vector3 p = CameraControl.Instance.Camera.WorldToScreenPoint(SceneController.Instance.EnemyShip.Bridge.Center);
-                game.Run(System.FormattableString.Invariant($"tap {p.x} {p.y}"), "wait 1");
+                string stage = (string)game.Document("player")["TutorialState"];
+                if (stages.LastOrDefault() != stage)
+                {
+                    stages.Add(stage);
+                }
+                string[] next = Next();
+                if (next.Contains("click StarmapUi/LocationContainer/location1/Floater#1"))
+                {
+                    map = game.Run("show StarmapUi/LocationContainer");
+                }
+                if (next.Any(c => c.EndsWith("/AttackButton#1")))
+                {
+                    fighters = SceneController.Instance.PlayerShip.GetActiveHeroes().Count;
+                }
+                game.Run(next.Append("wait 1").ToArray());
+                Assert.True(steps < 150, "stuck at " + stage);
             }
-            Assert.Contains(LocalizationController.instance.Localize("DIALOG_FIRSTFIGHT_END_0"), game.Run("wait 3", "click DialogController", "wait 2", "show DialogController"));
-            game.Run("click DialogController", "wait 2");
-            Assert.Contains("Fight_VICTORY", game.Run("show EndgamePanel(Clone)"));
-            game.Run("wait 6", "click EndgamePanel(Clone)/Other/GoToStarmapButton", "wait 3");
-            Assert.Contains("home\n      Floater \"Starmap_Home\" [button]\n        Arrow", game.Run("show StarmapUi"));
-            game.Run("click StarmapUi/LocationContainer/home/Floater", "wait 3");
-            Assert.Equal("FIRST_BUILD", (string)game.Document("player")["TutorialState"]);
-        }
-
-        [Fact]
-        public void TheFirstBuildStageBuildsASecondLaserAndDrawsAHeroThenPointsAtTheMap()
-        {
-            Game game = NewPlayer("FIRST_BUILD");
-            game.Run("wait 2", "click DialogController", "wait 2", "click BuildUi/BuildButton", "wait 1", "click Build LASER Button", "wait 1");
-            game.Run("click BuildRoomConfirm", "wait 2", "click FinishButton", "wait 2");
+            Assert.Equal(new[] { "FIRST_FIGHT", "FIRST_BUILD", "SECOND_FIGHT", "SECOND_BUILD", "DONE" }, stages);
+            // The second fight's star map holds home and the fight's location alone.
+            Assert.Contains("location1", map);
+            Assert.DoesNotContain("expedition1", map);
             Assert.Equal(2, game.Document("ship")["rooms"].Count(r => (string)r["roomType"] == "LASER" && (bool)r["buildFinished"]));
-            Assert.Contains(LocalizationController.instance.Localize("DIALOG_PREGACHA_0"), game.Run("show DialogController"));
-            game.Run("click DialogController", "wait 2", "click BuildUi/GachaButton", "wait 2", "click GachaSelection(Clone)/Grid/Normal", "wait 1", "click GachaPreviewWindow(Clone)/SingleButton", "wait 3");
             Assert.Equal(2, ((JArray)game.Document("heroes")["heroes"]).Count);
-            game.Run("click DialogController", "wait 2", "click GachaUi/HomeButton", "wait 2", "click DialogController", "wait 2");
-            // The map button leads to SECOND_FIGHT, whose star map is the fight's (issue 7).
-            Assert.Contains("MapButton [button]\n    Arrow", game.Run("show BuildUi"));
-            Assert.Equal("FIRST_BUILD", (string)game.Document("player")["TutorialState"]);
-        }
-
-        [Fact]
-        public void TheLastStageUpgradesTheBridgeTakesTheNameAndUnlocksTheBase()
-        {
-            Game game = NewPlayer("SECOND_BUILD", 2);
-            game.Run("wait 1", "click DialogController", "wait 2");
-            Assert.False(GameObject.Find("BuildUi/BuildButton") != null);
-            Vector3 bridge = CameraControl.Instance.Camera.WorldToScreenPoint(SceneController.Instance.PlayerShip.Bridge.Center);
-            game.Run(System.FormattableString.Invariant($"tap {bridge.x} {bridge.y}"), "wait 1", "click UpgradeButton", "wait 1", "click UpgradeNormalButton", "wait 2");
-            game.Run("click FinishButton", "wait 1", "click BuildUi/confirmPremiumPanel/ConfirmButton", "wait 2");
+            // The drawn hero joined the first one in the second fight.
+            Assert.Equal(2, fighters);
             Assert.Equal(2, (int)game.Document("ship")["rooms"][0]["upgradeLevel"]);
-            game.Run("click DialogController", "wait 2", "type nameInput Nebula", "click okButton", "wait 2", "click DialogController", "wait 2");
-            Assert.Equal("DONE", (string)game.Document("player")["TutorialState"]);
             Assert.Equal("Nebula", (string)game.Document("player")["PlayerName"]);
+            Assert.Equal("Nebula", (string)game.Document("ship")["name"]);
             Assert.NotNull(GameObject.Find("BuildUi/BuildButton"));
             Assert.True(CommonUi.Instance.MiscButtons.gameObject.activeSelf);
             Assert.True(CommonUi.Instance.AllianceButtons.gameObject.activeSelf);

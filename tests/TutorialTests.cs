@@ -132,6 +132,16 @@ namespace Tests
             Assert.NotNull(GameObject.Find("BuildUi/BuildButton"));
             Assert.True(CommonUi.Instance.MiscButtons.gameObject.activeSelf);
             Assert.True(CommonUi.Instance.AllianceButtons.gameObject.activeSelf);
+            Assert.True(GachaUi.Instance.enabled);
+        }
+
+        [Fact]
+        public void TheSecondFightsStarMapKeepsItsHomeLocationFromBeingSelected()
+        {
+            Game game = NewPlayer("SECOND_FIGHT");
+            game.Run("wait 2", "click StarmapUi/LocationContainer/home/Floater", "wait 2");
+            Assert.Equal(Scene.STARMAP, SceneController.Instance.CurrentScene);
+            Assert.Equal("SECOND_FIGHT", (string)game.Document("player")["TutorialState"]);
         }
 
         [Fact]

@@ -1647,6 +1647,14 @@ public class Ship : MonoBehaviour
         {
             NormalExhaustContainer.gameObject.SetActive(scene == Scene.FIGHT || scene == Scene.SCOUT);
         }
+        // The weapons, set up with the ship in its first scene, show in FIGHT and SCOUT only.
+        if (WeaponsC != null)
+        {
+            foreach (GameObject weapon in WeaponsC.Concat(WeaponsR).Concat(WeaponsL))
+            {
+                weapon.SetActive(scene == Scene.FIGHT || scene == Scene.SCOUT);
+            }
+        }
 
         // Every scene starts with the ship at the origin, unrotated.
         transform.position = Vector3.zero;

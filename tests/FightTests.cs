@@ -60,6 +60,14 @@ namespace Tests
         }
     
         [Fact]
+        public void ThePlayersCannonsSetUpInTheBaseShowInTheBattle()
+        {
+            ReachBattle();
+            // A hidden cannon could not show a shot's flash and hide it again.
+            Assert.True(SceneController.Instance.PlayerShip.FightShip.Canons[RoomType.LASER].gameObject.activeInHierarchy);
+        }
+
+        [Fact]
         public void ATapOutsideTheEnemyWithAWeaponQueuedFiresNothingAndSaysWhy()
         {
             Game game = ReachBattle();

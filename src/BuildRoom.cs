@@ -492,8 +492,8 @@ public class BuildRoom : TimedScript
                     return;
                 }
 
-                EditRoomPanel.Instance.UpdateButtons();
                 PlayerDataManager.Instance.FinishResearchLocal();
+                EditRoomPanel.Instance.UpdateButtons();
             }
 
             return;

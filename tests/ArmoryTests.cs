@@ -66,6 +66,7 @@ namespace Tests
             Assert.Null(PlayerDataManager.Instance.CurrentResearchType);
             Assert.Equal(1, Level(ArmoryResearchType.SUPERCHARGE));
             Assert.Equal(1, (int)first.Document("ship")["researchLevels"]["supercharge"]);
+            Assert.Null((string)first.Document("player")["ResearchJustFinished"]);
         }
 
         [Fact]

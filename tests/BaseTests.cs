@@ -97,6 +97,7 @@ namespace Tests
             Assert.True(laser.data.buildFinished);
             Assert.Equal(1, (int)ServerRoom(laser.data.roomId)["upgradeLevel"]);
             Assert.Equal(1460, PlayerDataManager.Instance.Xp);
+            Assert.Equal(1460, (int)game.Document("player")["Xp"]);
         }
 
         [Fact]
@@ -129,6 +130,7 @@ namespace Tests
             Assert.Equal(248, (int)game.Document("player")["CurrencyBag"]["gems"]);
             Assert.Equal(2, (int)ServerRoom(shield.data.roomId)["upgradeLevel"]);
             Assert.Equal(1470, PlayerDataManager.Instance.Xp);
+            Assert.Equal(1470, (int)game.Document("player")["Xp"]);
         }
 
         [Fact]

@@ -139,6 +139,27 @@ namespace Server
             }
         }
 
+        /// <summary>
+        /// The xp of the level the room has just reached, and the player level it brings, as the
+        /// client's PlayerDataManager.WinXp adds them.
+        /// </summary>
+        private void WinXp(JObject room)
+        {
+            long xp = ((long?)Player["Xp"] ?? 0) + ((int?)UpgradeValue((string)room["roomType"], (int)room["upgradeLevel"])["xpReward"] ?? 0);
+            int level = 1;
+            foreach (JToken progression in docs.Get("gamesettings")["playerProgression"])
+            {
+                if ((long)progression["requiredXpAbs"] > xp)
+                {
+                    break;
+                }
+                level = (int)progression["level"];
+            }
+            Player["Xp"] = xp;
+            Player["Level"] = level;
+            docs.Save("player");
+        }
+
         private int ResourcesToGems(int amount)
         {
             return amount <= 0 ? 0 : (int)Math.Ceiling(amount / (double)docs.Get("gamesettings")["resourcesPerPremium"]);

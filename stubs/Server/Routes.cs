@@ -322,6 +322,13 @@ namespace Server
         /// </summary>
         private JToken ShipAnswer()
         {
+            // The client sends the research's end event of the flag the player's answer brought
+            // when the ship comes, and clears it: so does this, before a research ends here.
+            if ((string)Player["ResearchJustFinished"] != null)
+            {
+                Player["ResearchJustFinished"] = null;
+                docs.Save("player");
+            }
             UpdateResearch();
             DropExpiredModules();
             List<string> justFinished = UpdateBuilds();
@@ -364,6 +371,7 @@ namespace Server
                 {
                     room["upgradeLevel"] = next;
                     UpdateShipType(room);
+                    WinXp(room);
                     room["buildFinished"] = true;
                     room["speedupInSeconds"] = 0;
                     StartModule(room, GameServer.Clock().AddSeconds(UpgradeTime((string)room["roomType"], next) - elapsed));
@@ -452,6 +460,7 @@ namespace Server
             room.Remove("paid");
             room["upgradeLevel"] = ((int?)room["upgradeLevel"] ?? 0) + 1;
             UpdateShipType(room);
+            WinXp(room);
             room["buildFinished"] = true;
             room["speedupInSeconds"] = 0;
             room["upgradeDate"] = Now();

@@ -101,7 +101,7 @@ namespace Tests
             Assert.Equal(3, Player.Alliance.level);
             Assert.Equal(1000, Player.Alliance.treasury);
             Assert.Equal(3, (int)game.Document("alliances")[0]["level"]);
-            Assert.Contains("InfoAlliance_AllianceLevel: 3", game.Run("show " + Window + "/InfoContainer/DonationBox"));
+            Assert.Contains(LocalizationController.instance.Localize("InfoAlliance_AllianceLevel") + ": 3", game.Run("show " + Window + "/InfoContainer/DonationBox"));
         }
 
         [Fact]

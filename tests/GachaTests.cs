@@ -38,7 +38,7 @@ namespace Tests
             Assert.Contains("Text \"Free\"", preview);
             Assert.Contains("Text \"300\"", preview);
             Assert.Contains("Hero [image Gunner]", preview);
-            Assert.Contains("topLine \"gachaShard4_", preview.Replace("Currency_gachaShard4", "gachaShard4_"));
+            Assert.Contains("topLine \"" + LocalizationController.instance.Localize("Currency_gachaShard4"), preview);
         }
 
         [Fact]

@@ -18,7 +18,7 @@ namespace Tests
             Assert.Matches("RankNumber \"3.\"\\s*PlayerLevel\\s*PlayerLevelText \"4\"\\s*Name\\s*PlayerName \"Vega\"", players);
             string alliances = game.Run("click SocialWindow/Tabs/AllianceRankingsTab", "show SocialWindow");
             Assert.DoesNotContain("Rigel", alliances);
-            Assert.Matches("PlayerName \"Iron Comets\"[^(]*\\(not interactable\\)\\s*Text \"AllianceWindow_ApplyAllianceButton\"", alliances);
+            Assert.Matches("PlayerName \"Iron Comets\"[^(]*\\(not interactable\\)\\s*Text \"" + LocalizationController.instance.Localize("AllianceWindow_ApplyAllianceButton") + "\"", alliances);
         }
 
         [Fact]

@@ -334,6 +334,7 @@ public class BuildRoom : TimedScript
                     // Research that has overrun its time is finished locally here as well as in
                     // CheckBuildState.
                     PlayerDataManager.Instance.FinishResearchLocal();
+                    EditRoomPanel.Instance.UpdateButtons();
                 }
             }
 

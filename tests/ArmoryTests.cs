@@ -70,6 +70,22 @@ namespace Tests
         }
 
         [Fact]
+        public void AResearchEndingWhileTheArmoryIsSelectedRaisesNoError()
+        {
+            Game game = new Game();
+            game.Run(Tap(RoomType.ARMORY), "click ArmoryButton");
+            ResearchButton((int)ArmoryResearchType.SUPERCHARGE).onClick.Invoke();
+            game.Run("click UpgradeNormalButton", "wait 1");
+            int errors = 0;
+            Application.LogCallback count = (text, trace, type) => errors += type == LogType.Exception ? 1 : 0;
+            Application.logMessageReceived += count;
+            game.Run("wait 61");
+            Application.logMessageReceived -= count;
+            Assert.Equal(0, errors);
+            Assert.Equal(1, Level(ArmoryResearchType.SUPERCHARGE));
+        }
+
+        [Fact]
         public void AResearchStartedShortOfCoinsTakesAllCoinsAndGemsAndItsCancelGivesBothBack()
         {
             Game game = new Game(player: p => p["CurrencyBag"]["coins"] = 100);

@@ -106,7 +106,7 @@ namespace Tests
             Assert.True(FightController.Instance.Gameover);
             Assert.Equal(coins + 300, PlayerDataManager.Instance.Coins);
             Assert.Equal(Newtonsoft.Json.Linq.JTokenType.Null, game.Document("player")["MapState"]["discoveredRegions"]["region1"][0]["encounter"].Type);
-            Assert.Contains("Text \"Fight_VICTORY\"", game.Run("show EndgamePanel(Clone)"));
+            Assert.Contains("Text \"" + LocalizationController.instance.Localize("Fight_VICTORY") + "\"", game.Run("show EndgamePanel(Clone)"));
 
             // Once the rewards are shown, the panel leads back to the star map.
             game.Run("wait 6", "click EndgamePanel(Clone)/Other/GoToStarmapButton", "wait 3");
@@ -127,8 +127,8 @@ namespace Tests
             game.Run("click FightUi/RetreatButton", "wait 6");
             Assert.True(FightController.Instance.Gameover);
             string screen = game.Run("show DefeatScreen(Clone)");
-            Assert.Contains("Fight_RETREAT", screen);
-            Assert.Contains("DefeatTip_Upgrade_Title", screen);
+            Assert.Contains(LocalizationController.instance.Localize("Fight_RETREAT"), screen);
+            Assert.Contains(LocalizationController.instance.Localize("DefeatTip_Upgrade_Title"), screen);
         }
     
         [Fact]
@@ -153,7 +153,7 @@ namespace Tests
             Assert.True(SceneController.Instance.PlayerShip.Bridge.FightRoom.IsDestroyed);
             game.Run("click RevivePanel(Clone)/RetreatButton", "wait 6");
             Assert.True(FightController.Instance.Gameover);
-            Assert.Contains("Title \"Fight_DEFEAT\"", game.Run("show DefeatScreen(Clone)"));
+            Assert.Contains("Title \"" + LocalizationController.instance.Localize("Fight_DEFEAT") + "\"", game.Run("show DefeatScreen(Clone)"));
         }
 
         [Fact]

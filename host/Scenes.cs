@@ -27,7 +27,8 @@ namespace Host
         static readonly HashSet<Type> madeByTheGame = new HashSet<Type>
         {
             typeof(Ship), typeof(Room), typeof(CrewHero), typeof(CrewMember), typeof(CrewPatroller), typeof(BuildRoom),
-            typeof(FightRoom), typeof(LevelEditorShip), typeof(StarmapLocation), typeof(ExpeditionLocation), typeof(ExpeditionTreasure)
+            typeof(FightRoom), typeof(LevelEditorShip), typeof(StarmapLocation), typeof(ExpeditionLocation), typeof(ExpeditionTreasure),
+            typeof(RevivePanel)
         };
 
         static readonly HashSet<string> building = new HashSet<string>();

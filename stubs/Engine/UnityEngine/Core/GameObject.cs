@@ -347,9 +347,15 @@ namespace UnityEngine
             {
                 go.Deactivated();
             }
+            DestroyDeactivated();
+        }
+
+        /// <summary>Destroys this object and its children, whose OnDisable has been sent once already.</summary>
+        void DestroyDeactivated()
+        {
             foreach (Transform child in transform.children.ToList())
             {
-                child.gameObject.DestroyNow();
+                child.gameObject.DestroyDeactivated();
             }
             foreach (Component c in components.ToList())
             {

@@ -118,6 +118,18 @@ namespace Tests
         }
 
         [Fact]
+        public void TheHeroPickedForTheBattleIsStillActiveWhenTheGameStartsAgain()
+        {
+            Game game = ReachBattle();
+            game.Run("click HeroGrid/HeroCard NORMAL (Gunner stars:2 level:2)",
+                "click HeroSelectionLine/Content/Grid/HeroCard NORMAL (Sniper stars:2 level:1)",
+                "click FightHeroSelectionUI(Clone)/AttackButton", "click FightUi/RetreatButton", "click FightUi/RetreatButton", "wait 6");
+
+            new Game(serverAddress: game.Player.Server.Address);
+            Assert.Equal(new[] { "Engineer", "Sniper" }, SceneController.Instance.PlayerShip.GetActiveHeroes().Select(h => h.GetSkinName()).OrderBy(n => n));
+        }
+
+        [Fact]
         public void RetreatTakesTwoTapsAndEndsTheBattleInDefeat()
         {
             Game game = ReachBattle();

@@ -1,4 +1,5 @@
 // Stand-in for the game's server: the star map and the end of a battle.
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -10,7 +11,8 @@ namespace Server
         /// The result of a battle: a victory clears the encounter at the location in the player's
         /// map state, or at an expedition's location moves on to its next stage (the league
         /// location is not on the map, so nothing changes there), and the answer carries what the
-        /// encounter gives. The battle itself is not checked: the client's word is taken.
+        /// encounter gives; the heroes who fought are the ship's active heroes from then on. The
+        /// battle itself is not checked: the client's word is taken.
         /// </summary>
         private JToken BattleFinished(JToken body)
         {
@@ -36,13 +38,26 @@ namespace Server
                 docs.Save("player");
             }
             // The heroes' XP after the battle, as the client computed it.
+            List<JObject> fought = new List<JObject>();
             foreach (JToken sent in body?["heroes"] ?? new JArray())
             {
                 JObject hero = HeroList.OfType<JObject>().FirstOrDefault(h => (string)h["heroId"] == (string)sent["heroId"]);
                 if (hero != null)
                 {
                     hero["xp"] = sent["xp"];
+                    fought.Add(hero);
                 }
+            }
+            // The heroes who fought are the ship's active heroes, as picked for the battle (an
+            // expedition's heroes are its own, kept by the client).
+            if (expedition == null && body?["heroes"] != null)
+            {
+                foreach (JObject hero in HeroList.OfType<JObject>())
+                {
+                    hero["active"] = fought.Contains(hero);
+                }
+                Ship["activeHeroes"] = new JArray(fought.Select(h => h.DeepClone()));
+                docs.Save("ship");
             }
             docs.Save("heroes");
             answer["treasureBoxLoot"] = null;

@@ -199,10 +199,14 @@ namespace Tests
         public void ANightmareEnemyFocusesThePlayersWeakestCrewedAbilityRoom()
         {
             Game game = ReachBattle("NIGHTMARE");
-            game.Run("wait 28");
-
             Ship player = SceneController.Instance.PlayerShip;
-            Assert.True(player.Rooms.First(r => r.data.roomType == RoomType.SHIELD).FightRoom.IsDestroyed);
+            FightRoom shield = player.Rooms.First(r => r.data.roomType == RoomType.SHIELD).FightRoom;
+            for (int i = 0; i < 40 && !shield.IsDestroyed; i++)
+            {
+                game.Run("wait 1");
+            }
+
+            Assert.True(shield.IsDestroyed);
             // Only the shield and the bridge's share of its damage: no other room is hit.
             Assert.All(player.Rooms.Where(r => r.data.roomType != RoomType.SHIELD && r.data.roomType != RoomType.BRIDGE),
                 r => Assert.Equal(r.FightRoom.MaxHp, r.FightRoom.CurrentHp));

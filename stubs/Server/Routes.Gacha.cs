@@ -13,6 +13,7 @@ namespace Server
         /// A draw of one hero or multiCount: each pick is an entry of the type's listed content
         /// (gachaPreview), or for the shard draws a listed hero type of 4 or 5 stars. A hero picked
         /// joins the inventory; a currency picked is one of it. A free draw stores the next free roll.
+        /// A player in the main tutorial's first build draws the pool's first hero for a laser.
         /// The payment itself is the client's.
         /// </summary>
         private JToken Gacha(string type, string payment, string multi)
@@ -20,6 +21,13 @@ namespace Server
             JObject settings = (JObject)docs.Get("gamesettings")["gacha"];
             int count = bool.Parse(multi) ? (int)settings["multiCount"] : 1;
             List<string> pool = GachaPool(type, settings);
+            if ((string)Player["TutorialState"] == "FIRST_BUILD")
+            {
+                // The main tutorial's draw is the hero for the laser it has just had built, so that
+                // the second fight can give that hero a slot.
+                string laserHero = pool.FirstOrDefault(p => Heroes["heroTypes"].Any(t => (string)t["heroTypeId"] == p && (string)t["roomType"] == "LASER"));
+                pool = laserHero == null ? pool : new List<string> { laserHero };
+            }
             JToken answer = GachaLoot(Enumerable.Range(0, count).Select(i => pool[random.Next(pool.Count)]));
             if (payment == "FREE")
             {

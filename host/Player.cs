@@ -57,7 +57,7 @@ namespace Host
                 Directory.SetCurrentDirectory(AppContext.BaseDirectory);
                 Directory.CreateDirectory(Path.Combine("Assets", "Resources", "EditorShips"));
             }
-            SceneManager.Load(scene);
+            SceneManager.Start(scene);
             PlayerLoop.Run(1f);
         }
 

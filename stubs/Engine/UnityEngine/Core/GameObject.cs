@@ -370,9 +370,9 @@ namespace UnityEngine
             all.Remove(this);
         }
 
-        internal static void DestroyScene()
+        internal static void DestroyScene(bool kept = false)
         {
-            foreach (GameObject go in all.Where(g => g.transform.parent == null && !g.keptOnLoad && !PlayerLoop.IsAssetHolder(g)).ToList())
+            foreach (GameObject go in all.Where(g => g.transform.parent == null && (kept || !g.keptOnLoad) && !PlayerLoop.IsAssetHolder(g)).ToList())
             {
                 go.DestroyNow();
             }

@@ -39,6 +39,13 @@ namespace UnityEngine.SceneManagement
             }
         }
 
+        /// <summary>The program's start: no object of an earlier run is left, those kept on load neither.</summary>
+        public static void Start(string sceneName)
+        {
+            GameObject.DestroyScene(kept: true);
+            Load(sceneName);
+        }
+
         /// <summary>Unloads the scene's objects (but those kept on load) and builds the scene now.</summary>
         public static void Load(string sceneName)
         {

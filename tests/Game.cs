@@ -16,6 +16,8 @@ namespace Tests
         public Game(string scene = Player.BootScene, string serverAddress = null, System.Action<JObject> player = null)
         {
             PlayerPrefs.DeleteAll();
+            // The same draws at each start, whatever the tests before drew.
+            Random.InitState(1);
             Player = new Player(Screen);
             if (player != null)
             {

@@ -12,7 +12,7 @@ using Newtonsoft.Json.Linq;
 namespace Server
 {
     /// <summary>
-    /// Listens on 127.0.0.1 and answers each request on a background thread: 200 with a JSON body,
+    /// Listens on 127.0.0.1 and answers each connection on its own background thread: 200 with a JSON body,
     /// or an error status with {"error": "..."}. The answers come from Routes over one player's
     /// Documents.
     /// </summary>
@@ -91,7 +91,8 @@ namespace Server
                 {
                     return;
                 }
-                ThreadPool.QueueUserWorkItem(_ => Serve(client));
+                // A connection kept alive blocks its own thread, not one of the pool that the client's requests answer on.
+                new Thread(() => Serve(client)) { IsBackground = true }.Start();
             }
         }
 

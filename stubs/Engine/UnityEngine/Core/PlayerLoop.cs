@@ -102,6 +102,13 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The game's start: no destroy of an earlier run is pending, and the time starts again.</summary>
+        internal static void Restart()
+        {
+            toDestroy.Clear();
+            Time.Restart();
+        }
+
         internal static void ScheduleDestroy(Object obj, float at)
         {
             toDestroy.Add((obj, at));

@@ -14,9 +14,13 @@ namespace UnityEngine
         /// <summary>The folder that holds the game's resources.</summary>
         public static string root = Path.Combine(AppContext.BaseDirectory, "Resources");
 
-        /// <summary>The host registers how a prefab is built (a path, or a pattern with one "*": "folder/*", "folder/*/name"); it is built once, out of the scene.</summary>
+        /// <summary>The host registers how a prefab is built (a path, or a pattern with one "*": "folder/*", "folder/*/name"); it is built once, out of the scene, and a path registered again keeps it.</summary>
         public static void AddPrefab(string path, Func<GameObject> build)
         {
+            if (prefabBuilders.ContainsKey(path))
+            {
+                return;
+            }
             prefabBuilders[path] = build;
             cache.Remove(path + "|" + typeof(GameObject));
         }

@@ -39,10 +39,11 @@ namespace UnityEngine.SceneManagement
             }
         }
 
-        /// <summary>The program's start: no object of an earlier run is left, those kept on load neither.</summary>
+        /// <summary>The program's start: no object of an earlier run is left, those kept on load neither; the time starts again.</summary>
         public static void Start(string sceneName)
         {
             GameObject.DestroyScene(kept: true);
+            PlayerLoop.Restart();
             Load(sceneName);
         }
 

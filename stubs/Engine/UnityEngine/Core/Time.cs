@@ -8,7 +8,13 @@ namespace UnityEngine
 
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float realtimeSinceStartup { get; private set; }
+        // The device's clock: it goes on over the game's starts in one process, kept in double so that it does not drift.
+        static double device;
+
+        public static float realtimeSinceStartup
+        {
+            get { return (float)device; }
+        }
         public static int frameCount { get; private set; }
 
         public static float deltaTime
@@ -32,7 +38,16 @@ namespace UnityEngine
             frameCount++;
             time += deltaTime;
             unscaledTime += frameTime;
-            realtimeSinceStartup += frameTime;
+            device += frameTime;
+        }
+
+        /// <summary>The game's start: its time and frames count from zero, at the normal scale.</summary>
+        internal static void Restart()
+        {
+            frameCount = 0;
+            time = 0f;
+            unscaledTime = 0f;
+            scale = 1f;
         }
     }
 }

@@ -97,6 +97,22 @@ namespace Tests
         }
 
         [Fact]
+        public void ASoldActiveHeroIsNoLongerActiveWhenTheGameStartsAgain()
+        {
+            Game first = new Game();
+            Server.Documents documents = first.Player.Server.Documents;
+            JObject miner = (JObject)documents.Get("heroes")["heroes"].First(h => (string)h["heroType"]["skinName"] == "Miner");
+            ((JArray)documents.Object("ship")["activeHeroes"]).Add(miner.DeepClone());
+            documents.Save("ship");
+            Game game = new Game(serverAddress: first.Player.Server.Address);
+            game.Run("click BuildUi/CommanderButton", "wait 1", "click " + Miner, "click HeroInfoPanel/TabContainer/Sell", "click SellButton", "wait 1",
+                "click ConfirmWindow/YesButton", "wait 1");
+
+            new Game(serverAddress: first.Player.Server.Address);
+            Assert.Equal(new[] { "Engineer", "Gunner" }, SceneController.Instance.PlayerShip.GetActiveHeroes().Select(h => h.GetSkinName()).OrderBy(n => n));
+        }
+
+        [Fact]
         public void SellingAHeroNeededForTheMinimumTeamIsRefused()
         {
             Game game = OpenCommander();

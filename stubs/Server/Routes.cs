@@ -607,7 +607,7 @@ namespace Server
                 {
                     if ((string)id != destination)
                     {
-                        Hero((string)id).Remove();
+                        RemoveHero((string)id);
                     }
                 }
             }
@@ -621,9 +621,23 @@ namespace Server
 
         private JToken SellHero(string heroId)
         {
-            Hero(heroId).Remove();
+            RemoveHero(heroId);
             docs.Save("heroes");
             return Ok();
+        }
+
+        /// <summary>The hero leaves the inventory and, as the client removes it there too, the ship's active heroes.</summary>
+        private void RemoveHero(string heroId)
+        {
+            Hero(heroId).Remove();
+            if (Ship["activeHeroes"] is JArray active)
+            {
+                foreach (JToken gone in active.Where(h => (string)h["heroId"] == heroId).ToList())
+                {
+                    gone.Remove();
+                }
+                docs.Save("ship");
+            }
         }
 
         /// <summary>

@@ -362,18 +362,27 @@ public class SceneController : MonoBehaviour
     private IEnumerator StartFightRoutine()
     {
         LoadingScene = true;
-        string url = string.Format(Properties.instance.urls.client.getOtherShip, CurrentLocation.encounter.shipId);
-        TitanWWW request = new TitanWWW(url);
+        ShipData enemyData = null;
+        yield return LoadOtherShipRoutine(CurrentLocation.encounter.shipId, "Failed to load the enemy ship", data => enemyData = data);
+        yield return SwitchToFightSceneRoutine(enemyData);
+        FightHeroSelectionUI.Instance.Show();
+    }
+
+    /// <summary>
+    /// Loads another player's ship (getOtherShip) and hands its data on; a failed request tells the
+    /// player, ends the loading and throws.
+    /// </summary>
+    private IEnumerator LoadOtherShipRoutine(string shipId, string failure, Action<ShipData> loaded)
+    {
+        TitanWWW request = new TitanWWW(string.Format(Properties.instance.urls.client.getOtherShip, shipId));
         yield return CommunicationUtils.Instance.WaitForRequest(request);
         if (!request.answer.isSuccess)
         {
             LoadingScene = false;
             MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_Load_EnemyShip"));
-            throw new TitanException("Failed to load the enemy ship", request.answer.statusCode);
+            throw new TitanException(failure, request.answer.statusCode);
         }
-        ShipData enemyData = JsonConvert.DeserializeObject<ShipData>(request.answer.text);
-        yield return SwitchToFightSceneRoutine(enemyData);
-        FightHeroSelectionUI.Instance.Show();
+        loaded(JsonConvert.DeserializeObject<ShipData>(request.answer.text));
     }
 
     /// <summary>
@@ -527,15 +536,8 @@ public class SceneController : MonoBehaviour
     private IEnumerator ScoutPlayerRoutine(string shipId, string name, int level, bool isFriend, int power, bool attackable)
     {
         LoadingScene = true;
-        TitanWWW request = new TitanWWW(string.Format(Properties.instance.urls.client.getOtherShip, shipId));
-        yield return CommunicationUtils.Instance.WaitForRequest(request);
-        if (!request.answer.isSuccess)
-        {
-            LoadingScene = false;
-            MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_Load_EnemyShip"));
-            throw new TitanException("Failed to load the scouted ship", request.answer.statusCode);
-        }
-        ShipData shipData = JsonConvert.DeserializeObject<ShipData>(request.answer.text);
+        ShipData shipData = null;
+        yield return LoadOtherShipRoutine(shipId, "Failed to load the scouted ship", data => shipData = data);
         if (loadingScreenFade != null)
         {
             loadingScreenFade.FadeIn();

@@ -51,9 +51,15 @@ namespace Server
             return Totals(null);
         }
 
+        /// <summary>The room type's levels in the room properties (null when it has none).</summary>
+        private JArray UpgradeLevels(string roomType)
+        {
+            return docs.Get("roomproperties")["properties"]?[roomType]?["upgradeValues"] as JArray;
+        }
+
         private JObject UpgradeValue(string roomType, int level)
         {
-            JArray levels = docs.Get("roomproperties")["properties"]?[roomType]?["upgradeValues"] as JArray;
+            JArray levels = UpgradeLevels(roomType);
             if (levels == null || level >= levels.Count)
             {
                 throw new ServerError(409, roomType + " has no level " + level);

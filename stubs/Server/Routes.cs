@@ -387,7 +387,7 @@ namespace Server
 
         private int UpgradeTime(string roomType, int level)
         {
-            JArray levels = docs.Get("roomproperties")["properties"]?[roomType]?["upgradeValues"] as JArray;
+            JArray levels = UpgradeLevels(roomType);
             if (levels == null || level >= levels.Count)
             {
                 return 0;

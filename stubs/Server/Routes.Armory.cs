@@ -68,7 +68,7 @@ namespace Server
             {
                 return;
             }
-            JToken range = docs.Get("roomproperties")["properties"][(string)room["roomType"]]["upgradeValues"][(int)room["upgradeLevel"] + 1]["roomSpecificValues"];
+            JToken range = UpgradeValue((string)room["roomType"], (int)room["upgradeLevel"] + 1)["roomSpecificValues"];
             double min = (double)range["minEffectRange"];
             double max = (double)range["maxEffectRange"];
             room["moduleData"]["moduleBonusFactor"] = min + random.NextDouble() * (max - min);
@@ -95,11 +95,6 @@ namespace Server
                     docs.Save("ship");
                 }
             }
-        }
-
-        private static string Stamp(DateTime time)
-        {
-            return time.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
         }
 
         private JToken ApplyStardust(string roomId)

@@ -1,7 +1,5 @@
 // Stand-in for the game's server: the gacha draws.
-using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 

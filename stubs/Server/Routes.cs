@@ -160,7 +160,12 @@ namespace Server
 
         private static string Now()
         {
-            return GameServer.Clock().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
+            return Stamp(GameServer.Clock());
+        }
+
+        private static string Stamp(DateTime time)
+        {
+            return time.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
         }
 
         private static DateTime Date(JToken value)
@@ -367,14 +372,15 @@ namespace Server
                 int next = ((int?)room["upgradeLevel"] ?? 0) + 1;
                 JToken started = next == 1 ? room["buildDate"] : room["upgradeDate"];
                 double elapsed = (GameServer.Clock() - Date(started)).TotalSeconds + ((int?)room["speedupInSeconds"] ?? 0);
-                if (elapsed >= UpgradeTime((string)room["roomType"], next))
+                int time = UpgradeTime((string)room["roomType"], next);
+                if (elapsed >= time)
                 {
                     room["upgradeLevel"] = next;
                     UpdateShipType(room);
                     WinXp(room);
                     room["buildFinished"] = true;
                     room["speedupInSeconds"] = 0;
-                    StartModule(room, GameServer.Clock().AddSeconds(UpgradeTime((string)room["roomType"], next) - elapsed));
+                    StartModule(room, GameServer.Clock().AddSeconds(time - elapsed));
                     finished.Add((string)room["roomId"]);
                 }
             }

@@ -567,10 +567,7 @@ public class BuildShip : MonoBehaviour
 
         room.requestPending = true;
 
-        // The game's server stand-in computes no production: it is told what is left in the room and
-        // the totals with what was collected.
-        TitanWWW request = new TitanWWW(string.Format(Properties.instance.urls.client.rooms.collectResources, resource),
-            new CollectAnswer { leftInRoom = (int)room.data.resources, titanium = PlayerDataManager.Instance.Titanium, uranium = PlayerDataManager.Instance.Uranium, coins = PlayerDataManager.Instance.Coins });
+        TitanWWW request = new TitanWWW(string.Format(Properties.instance.urls.client.rooms.collectResources, resource));
         yield return StartCoroutine(CommunicationUtils.Instance.WaitForRequest(request));
 
         // If something failed

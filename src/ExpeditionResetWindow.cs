@@ -109,7 +109,7 @@ public class ExpeditionResetWindow : MonoBehaviour
 
 		public void PremiumPaymentConfirmed(CurrencyBag cost)
 		{
-			if (!PlayerDataManager.Instance.PayLocal(cost, CurrencySink.RESET_EXPEDITION)) { MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_NotEnoughGems")); return; }
+			PlayerDataManager.Instance.PayLocal(cost, CurrencySink.RESET_EXPEDITION);
 			// The reset runs on SceneController so it keeps going when this window's overlay
 			// closes. A gem share in the paid cost selects the premium endpoint.
 			SceneController.Instance.StartCoroutine(parent.ResetExpeditionInternal(tier, cost.gems > 0, chronosphereResetCost));

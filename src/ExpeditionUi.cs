@@ -252,6 +252,8 @@ public class ExpeditionUi : MonoBehaviour
         if (!request.answer.isSuccess)
         {
             MessageSystem.Instance.Message(LocalizationController.instance.Localize("Expedition_ErrorOpeningChest"));
+            // The gems of a premium chest were taken here: the server's player replaces this one.
+            yield return PlayerDataManager.Instance.SyncWithServer();
             yield break;
         }
         Loot loot = JsonConvert.DeserializeObject<Loot>(request.answer.text);

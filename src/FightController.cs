@@ -280,6 +280,8 @@ public class FightController : MonoBehaviour
         else
         {
             MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_Battle_Result"));
+            // The strikes and revives paid here are the server's to take: its player replaces this one.
+            PlayerDataManager.Instance.StartCoroutine(PlayerDataManager.Instance.SyncWithServer());
         }
 
         FightUi.Instance.ShowGameEndPanel(victory, reason, endPanelDelay);

@@ -96,8 +96,11 @@ namespace Tests
             Room laser = Room(RoomType.LASER);
             Assert.True(laser.data.buildFinished);
             Assert.Equal(1, (int)ServerRoom(laser.data.roomId)["upgradeLevel"]);
-            Assert.Equal(1460, PlayerDataManager.Instance.Xp);
-            Assert.Equal(1460, (int)game.Document("player")["Xp"]);
+            Assert.Equal(2460, PlayerDataManager.Instance.Xp);
+            Assert.Equal(2460, (int)game.Document("player")["Xp"]);
+            // The seed's level is the one its XP reaches, and its coins lie within the vaults.
+            Assert.Equal(5, (int)game.Document("player")["Level"]);
+            Assert.True(PlayerDataManager.Instance.Coins <= SceneController.Instance.PlayerShip.BuildShip.GetTotalStorageCapacity(RoomType.VAULT));
         }
 
         [Fact]
@@ -129,8 +132,8 @@ namespace Tests
             Assert.Equal(248, PlayerDataManager.Instance.CurrencyBag.gems);
             Assert.Equal(248, (int)game.Document("player")["CurrencyBag"]["gems"]);
             Assert.Equal(2, (int)ServerRoom(shield.data.roomId)["upgradeLevel"]);
-            Assert.Equal(1470, PlayerDataManager.Instance.Xp);
-            Assert.Equal(1470, (int)game.Document("player")["Xp"]);
+            Assert.Equal(2470, PlayerDataManager.Instance.Xp);
+            Assert.Equal(2470, (int)game.Document("player")["Xp"]);
         }
 
         [Fact]
@@ -157,6 +160,7 @@ namespace Tests
             Assert.InRange(titanium, 2004, 2010);
             Assert.Contains("titaniumText \"" + titanium + "\"", panel);
             Assert.Equal(titanium, (int)game.Document("player")["CurrencyBag"]["titanium"]);
+            Assert.Equal((int)foundry.data.resources, (int)(double)ServerRoom(foundry.data.roomId)["resources"]);
         }
 
         [Fact]
@@ -213,23 +217,24 @@ namespace Tests
         [Fact]
         public void TheCargoFloaterCollectsTheCoinsWaitingOnTheMap()
         {
-            Start(p => { p["MapResources"]["coins"] = 50; p["CurrencyBag"]["coins"] = 1000; });
+            // The coins grow on the map by the cargo's speed: one a second.
+            Start(p => { p["MapResources"]["speed"] = 3600; p["CurrencyBag"]["coins"] = 1000; });
             Cargo cargo = GameObject.Find("CargoContainerCoins").GetComponent<Cargo>();
-            game.Run(Tap(cargo.ResourceFloater.transform.position), "wait 1");
-            Assert.Equal(1050, PlayerDataManager.Instance.Coins);
-            Assert.Equal(1050, (int)game.Document("player")["CurrencyBag"]["coins"]);
-            Assert.Equal(0, (int)game.Document("player")["MapResources"]["coins"]);
+            game.Run("wait 30", Tap(cargo.ResourceFloater.transform.position), "wait 1");
+            Assert.InRange(PlayerDataManager.Instance.Coins, 1030, 1034);
+            Assert.Equal(PlayerDataManager.Instance.Coins, (int)game.Document("player")["CurrencyBag"]["coins"]);
+            Assert.InRange((int)game.Document("player")["MapResources"]["coins"], 0, 2);
         }
 
         [Fact]
         public void CollectingIntoFullStorageShowsTheStorageDialogAndCollectsNothing()
         {
-            // The player's 5000 coins are above the vaults' 4000.
-            Start(p => p["MapResources"]["coins"] = 50);
+            // The vaults hold 7000 coins.
+            Start(p => { p["MapResources"]["coins"] = 50; p["CurrencyBag"]["coins"] = 7000; });
             Cargo cargo = GameObject.Find("CargoContainerCoins").GetComponent<Cargo>();
             string dialog = game.Run(Tap(cargo.ResourceFloater.transform.position), "wait 1", "show DialogController");
             Assert.Contains(LocalizationController.instance.Localize("DIALOG_STORAGE_FULL_WARNING_0"), dialog);
-            Assert.Equal(5000, PlayerDataManager.Instance.Coins);
+            Assert.Equal(7000, PlayerDataManager.Instance.Coins);
             Assert.Equal(50, (int)game.Document("player")["MapResources"]["coins"]);
         }
 

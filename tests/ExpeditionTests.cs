@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -9,9 +10,9 @@ namespace Tests
     {
         // The star map's expedition location opens the info window (the fight issue's star map);
         // its enter button takes the player in.
-        static Game InTheExpedition(string expeditionId = "expedition1", bool victory = false)
+        static Game InTheExpedition(string expeditionId = "expedition1", bool victory = false, Action<JObject> player = null)
         {
-            Game game = new Game();
+            Game game = new Game(player: player);
             SceneController.Instance.CurrentExpeditionId = expeditionId;
             if (victory)
             {
@@ -111,24 +112,30 @@ namespace Tests
             Assert.Contains("Stage3\n    CurrentStage", map);
             Assert.Contains("Name \"Sky Warden\"", map);
             Assert.True(ChestUIWindow.Instance.gameObject.activeSelf);
+
+            // The premium chest is refused without its 20 gems on the server; the chest won stays to open.
+            JObject bag = (JObject)game.Document("player")["CurrencyBag"];
+            bag["gems"] = 10;
+            string refused = game.Run("click ChestUIWindow/OpenPremiumChestButton", "click ConfirmButton", "wait 1", "show MessageSystem");
+            Assert.Contains(LocalizationController.instance.Localize("Expedition_ErrorOpeningChest"), refused);
+            Assert.Equal(10, PlayerDataManager.Instance.Premium);
+            bag["gems"] = 250;
+            PlayerDataManager.Instance.Premium = 250;
+            ExpeditionUi.Instance.ShowChestWindow();
+            game.Run("click ChestUIWindow/OpenPremiumChestButton", "click ConfirmButton", "wait 2");
+            Assert.Equal(250 - 20 + 40, PlayerDataManager.Instance.Premium);
+            Assert.Equal(250 - 20 + 40, (int)bag["gems"]);
+            Assert.True(ChestsRewardWindow.Instance.premiumChest.activeSelf);
         }
 
         [Fact]
-        public void AVictoryChestOpensWithItsLoot()
+        public void AChestThatNoBattleWonIsRefusedAndItsGemsStay()
         {
             Game game = InTheExpedition(victory: true);
-            int coins = PlayerDataManager.Instance.CurrencyBag.coins;
-            string reward = game.Run("click ChestUIWindow/OpenTreasureButton", "wait 2", "show ChestsRewardWindow");
-            Assert.Equal(coins + 300, PlayerDataManager.Instance.CurrencyBag.coins);
-            Assert.Contains("300", reward);
-            Assert.False(ChestUIWindow.Instance.gameObject.activeSelf);
-
-            int gems = PlayerDataManager.Instance.Premium;
-            game.Run("click ChestsRewardWindow/CloseButton", "wait 1");
-            SceneController.Instance.SwitchToExpeditionScene(true);
-            game.Run("wait 2", "click ChestUIWindow/OpenPremiumChestButton", "click ConfirmButton", "wait 2");
-            Assert.Equal(gems - 20 + 40, PlayerDataManager.Instance.Premium);
-            Assert.True(ChestsRewardWindow.Instance.premiumChest.activeSelf);
+            string refused = game.Run("click ChestUIWindow/OpenPremiumChestButton", "click ConfirmButton", "wait 1", "show MessageSystem");
+            Assert.Contains(LocalizationController.instance.Localize("Expedition_ErrorOpeningChest"), refused);
+            Assert.Equal(250, PlayerDataManager.Instance.Premium);
+            Assert.Equal(250, (int)game.Document("player")["CurrencyBag"]["gems"]);
         }
 
         [Fact]
@@ -141,18 +148,21 @@ namespace Tests
             game.Run("click Chapter1/ActionButton", "wait 1", "click ConfirmButton", "wait 2");
             Assert.Equal(1, PlayerDataManager.Instance.ExpeditionState["expedition1"].tier);
             Assert.Equal(1, (int)game.Document("player")["MapState"]["multiExpeditionState"]["expedition1"]["tier"]);
-            Assert.Equal(0, PlayerDataManager.Instance.CurrencyBag.chronoSphere);
+            // Two spheres: the one held and a gem for the other.
+            Assert.Equal((0, 249), (PlayerDataManager.Instance.CurrencyBag.chronoSphere, PlayerDataManager.Instance.Premium));
+            Assert.Equal((0, 249), ((int)game.Document("player")["CurrencyBag"]["chronoSphere"], (int)game.Document("player")["CurrencyBag"]["gems"]));
         }
 
         [Fact]
         public void AResetWithoutEnoughGemsIsRefused()
         {
-            Game game = InTheExpedition();
-            PlayerDataManager.Instance.Premium = 0;
-            string refused = game.Run("click ExpeditionUi/resetButton", "wait 1", "click Chapter1/ActionButton", "wait 1", "click ConfirmButton", "show MessageSystem", "wait 2");
-            Assert.Contains(LocalizationController.instance.Localize("MsgSystem_NotEnoughGems"), refused);
+            Game game = InTheExpedition(player: p => p["CurrencyBag"]["gems"] = 0);
+            string refused = game.Run("click ExpeditionUi/resetButton", "wait 1", "click Chapter1/ActionButton", "wait 1", "click ConfirmButton", "wait 1", "show MessageSystem");
+            Assert.Contains(LocalizationController.instance.Localize("Expedition_ErrorResetting"), refused);
             Assert.Equal(2, PlayerDataManager.Instance.ExpeditionState["expedition1"].tier);
+            Assert.Equal(2, (int)game.Document("player")["MapState"]["multiExpeditionState"]["expedition1"]["tier"]);
             Assert.Equal(1, PlayerDataManager.Instance.CurrencyBag.chronoSphere);
+            Assert.Equal(1, (int)game.Document("player")["CurrencyBag"]["chronoSphere"]);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -8,9 +9,9 @@ namespace Tests
     public class FightTests
     {
         /// <summary>From the base to the star map, a location's enemy (at its AI level) and its battle.</summary>
-        static Game ReachBattle(string aiLevel = "EASY")
+        static Game ReachBattle(string aiLevel = "EASY", Action<JObject> player = null)
         {
-            Game game = new Game();
+            Game game = new Game(player: player);
             game.Document("othership")[0]["aiDifficultyLevel"] = aiLevel;
             game.Run("click BuildUi/MapButton", "wait 2", "click StarmapUi/LocationContainer/location1/Floater",
                 "click StarmapUi/AttackPanel/AttackButton", "wait 2");
@@ -105,7 +106,9 @@ namespace Tests
 
             Assert.True(FightController.Instance.Gameover);
             Assert.Equal(coins + 300, PlayerDataManager.Instance.Coins);
-            Assert.Equal(Newtonsoft.Json.Linq.JTokenType.Null, game.Document("player")["MapState"]["discoveredRegions"]["region1"][0]["encounter"].Type);
+            Assert.Equal(coins + 300, (int)game.Document("player")["CurrencyBag"]["coins"]);
+            Assert.All(SceneController.Instance.PlayerShip.GetActiveHeroes(), h => Assert.Equal(h.data.xp, (int)game.Document("heroes")["heroes"].First(s => (string)s["heroId"] == h.GetHeroId())["xp"]));
+            Assert.Equal(JTokenType.Null, game.Document("player")["MapState"]["discoveredRegions"]["region1"][0]["encounter"].Type);
             Assert.Contains("Text \"" + LocalizationController.instance.Localize("Fight_VICTORY") + "\"", game.Run("show EndgamePanel(Clone)"));
 
             // Once the rewards are shown, the panel leads back to the star map.
@@ -193,6 +196,43 @@ namespace Tests
             Assert.Equal(0, PlayerDataManager.Instance.ThermalBeamCharges);
             Assert.Equal(1, FightController.Instance.ThermalBeamCounter);
             Assert.Contains(SceneController.Instance.EnemyShip.Rooms, r => r.FightRoom.CurrentHp < r.FightRoom.MaxHp);
+        }
+
+        [Fact]
+        public void AThermalBeamWithoutAChargeIsPaidInGemsAndTheEncountersTreasureBoxIsOffered()
+        {
+            Game game = ReachBattle(player: p =>
+            {
+                p["ThermalBeamCharges"] = 0;
+                p["MapState"]["discoveredRegions"]["region1"][0]["encounter"]["treasureBoxLoot"] = JObject.Parse("{'currency': {'gems': 5}}");
+            });
+            Room bridge = EnemyRoom(RoomType.BRIDGE);
+            // The beam sinks the bridge.
+            game.Run("click FightUi/PremiumAbilityPanel/PremiumButton - THERMALBEAM", Tap(bridge.Center), "wait 8");
+
+            Assert.True(FightController.Instance.Gameover);
+            Assert.Equal(230, PlayerDataManager.Instance.Premium);
+            Assert.Equal(230, (int)game.Document("player")["CurrencyBag"]["gems"]);
+            Assert.Equal(5, FightController.Instance.treasureBoxLoot.currency.gems);
+        }
+
+        [Fact]
+        public void ABattleWhoseStrikeTheServerCannotChargeIsRefusedAndWinsNothing()
+        {
+            Game game = ReachBattle();
+            int coins = PlayerDataManager.Instance.Coins;
+            Room bridge = EnemyRoom(RoomType.BRIDGE);
+            // The server holds neither the charge the client is to use nor the bomb's 30 gems.
+            game.Document("player")["MegaBombCharges"] = 0;
+            game.Document("player")["CurrencyBag"]["gems"] = 10;
+            // The bomb sinks the bridge.
+            string refused = game.Run("click FightUi/PremiumAbilityPanel/PremiumButton - MEGABOMB", Tap(bridge.Center), "wait 3", "show MessageSystem", "wait 6");
+
+            Assert.True(FightController.Instance.Gameover);
+            Assert.Contains(LocalizationController.instance.Localize("MsgSystem_Fail_Battle_Result"), refused);
+            Assert.Equal((coins, 10), (PlayerDataManager.Instance.Coins, PlayerDataManager.Instance.Premium));
+            Assert.Equal((coins, 10), ((int)game.Document("player")["CurrencyBag"]["coins"], (int)game.Document("player")["CurrencyBag"]["gems"]));
+            Assert.Equal(JTokenType.Object, game.Document("player")["MapState"]["discoveredRegions"]["region1"][0]["encounter"].Type);
         }
 
         [Fact]

@@ -106,6 +106,20 @@ namespace Tests
         }
 
         [Fact]
+        public void HeroesSavedTwiceKeepTheirOwnIdsSoTheOneDeletedIsTheOneThatGoes()
+        {
+            game.Run("click AddHeroButton", "click HeroCard NORMAL (Gunner stars:5 level:1)", "click AddHeroButton", "click HeroCard NORMAL (Engineer stars:5 level:1)",
+                "type shipNameInput Twins", "click SaveServerButton", "wait 1", "click SaveServerButton", "wait 1");
+            Transform grid = LevelEditorUi.Instance.transform.Find("HeroPanel/Content/Grid");
+            int engineer = 1 + Enumerable.Range(0, grid.childCount).First(i => grid.GetChild(i).GetComponentInChildren<TMPro.TextMeshProUGUI>().text == "Engineer");
+            game.Run("click DeleteButton#" + engineer, "click SaveServerButton", "wait 1");
+            JToken saved = game.Document("othership").Single(s => (string)s["name"] == "Twins")["activeHeroes"].Single();
+            Assert.Equal("gunner_1", (string)saved["heroType"]["heroTypeId"]);
+            Assert.Equal((string)saved["heroId"], Ship.GetActiveHeroes().Single().GetHeroId());
+            Assert.NotEmpty((string)saved["heroId"]);
+        }
+
+        [Fact]
         public void ConvertingABrokenShipFitsItsRoomsAgain()
         {
             MoveShieldOntoBridge();

@@ -1,5 +1,6 @@
-// Stand-in for the game's server: the base's collect urls and the payments of builds and upgrades.
+// Stand-in for the game's server: the base's production and collect urls and the payments of builds and upgrades.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -7,23 +8,87 @@ namespace Server
 {
     public partial class Routes
     {
-        /// <summary>
-        /// The client's totals after a collect are stored; the answer gives them back with what is
-        /// left in the room.
-        /// </summary>
-        private JToken Collect(JToken body)
+        /// <summary>The room type that produces each resource.</summary>
+        private static readonly Dictionary<string, string> Producers = new Dictionary<string, string>
         {
-            if (!(body is JObject))
+            ["titanium"] = "TITANIUM_FOUNDRY", ["uranium"] = "URANIUM_REACTOR", ["coins"] = "TRADE_CENTER"
+        };
+
+        /// <summary>
+        /// What the rooms producing the resource made moves into the player's, fullest room first,
+        /// as much as the storage takes (whole units, as the client collects them); the answer gives
+        /// the player's totals and what is left in those rooms.
+        /// </summary>
+        private JToken Collect(string resource)
+        {
+            string producer;
+            if (!Producers.TryGetValue(resource, out producer))
             {
-                throw new ServerError(400, "no collected amounts");
+                throw new ServerError(400, "nothing produces " + resource);
             }
+            UpdateProduction();
             JObject bag = (JObject)Player["CurrencyBag"];
-            foreach (string name in new[] { "titanium", "uranium", "coins" })
+            double left = 0;
+            foreach (JObject room in Rooms.OfType<JObject>().Where(r => (string)r["roomType"] == producer).OrderByDescending(r => (double)r["resources"]))
             {
-                bag[name] = (int)body[name];
+                int moved = (int)Math.Max(0, Math.Floor(Math.Min((double)room["resources"], StorageCapacity(resource) - (int)bag[resource])));
+                bag[resource] = (int)bag[resource] + moved;
+                room["resources"] = (double)room["resources"] - moved;
+                left += (double)room["resources"];
             }
+            docs.Save("ship");
             docs.Save("player");
-            return Totals((int?)body["leftInRoom"] ?? 0);
+            return Totals((int)left);
+        }
+
+        /// <summary>
+        /// Each production room's resources grow by its level's speed (per hour) since they were
+        /// last counted, up to its level's capacity, as the client's BuildRoom counts them.
+        /// </summary>
+        private void UpdateProduction()
+        {
+            foreach (JObject room in Rooms.OfType<JObject>().Where(r => Producers.ContainsValue((string)r["roomType"])))
+            {
+                JObject value = UpgradeValue((string)room["roomType"], (int?)room["upgradeLevel"] ?? 0);
+                double hours = (GameServer.Clock() - Date(room["resourcesDate"])).TotalHours;
+                room["resources"] = Math.Min((double)value["capacity"], ((double?)room["resources"] ?? 0) + hours * (double)value["speed"]);
+                room["resourcesDate"] = Now();
+            }
+            docs.Save("ship");
+        }
+
+        /// <summary>
+        /// The coins waiting on the map for the cargo grow by its speed (per hour) up to its
+        /// capacity, as the client's Cargo counts them (titanium and uranium don't grow); the time
+        /// of a coin not yet whole is kept for the next count.
+        /// </summary>
+        private void GrowMapResources()
+        {
+            JObject map = Player["MapResources"] as JObject;
+            if (map == null)
+            {
+                return;
+            }
+            DateTime counted = Date(map["coinsDate"]);
+            int speed = (int?)map["speed"] ?? 0;
+            int grown = speed <= 0 ? 0 : (int)((GameServer.Clock() - counted).TotalHours * speed);
+            int coins = (int?)map["coins"] ?? 0;
+            bool full = coins + grown >= ((int?)map["capacity"] ?? 0);
+            map["coins"] = full ? Math.Max(coins, (int)map["capacity"]) : coins + grown;
+            map["coinsDate"] = full ? Now() : Stamp(counted.AddHours(grown / (double)Math.Max(speed, 1)));
+            docs.Save("player");
+        }
+
+        /// <summary>The storage of the resource: the base storage plus the ship's storage rooms.</summary>
+        private int StorageCapacity(string resource)
+        {
+            string storageType = resource == "coins" ? "VAULT" : resource.ToUpperInvariant() + "_STORAGE";
+            int capacity = (int?)docs.Get("gamesettings")["baseStorage"]?[storageType] ?? 0;
+            foreach (JObject room in Rooms.OfType<JObject>().Where(r => (string)r["roomType"] == storageType))
+            {
+                capacity += (int?)UpgradeValue(storageType, (int?)room["upgradeLevel"] ?? 0)["capacity"] ?? 0;
+            }
+            return capacity;
         }
 
         /// <summary>
@@ -32,16 +97,11 @@ namespace Server
         /// </summary>
         private JToken CollectCargo(string resource)
         {
-            string storageType = resource == "coins" ? "VAULT" : resource.ToUpperInvariant() + "_STORAGE";
-            int capacity = (int?)docs.Get("gamesettings")["baseStorage"]?[storageType] ?? 0;
-            foreach (JObject room in Rooms.OfType<JObject>().Where(r => (string)r["roomType"] == storageType))
-            {
-                capacity += (int?)UpgradeValue(storageType, (int?)room["upgradeLevel"] ?? 0)["capacity"] ?? 0;
-            }
+            GrowMapResources();
             JObject bag = (JObject)Player["CurrencyBag"];
             JObject map = (JObject)Player["MapResources"];
             int held = (int?)bag[resource] ?? 0;
-            int moved = Math.Max(0, Math.Min((int?)map?[resource] ?? 0, capacity - held));
+            int moved = Math.Max(0, Math.Min((int?)map?[resource] ?? 0, StorageCapacity(resource) - held));
             bag[resource] = held + moved;
             if (map != null)
             {
@@ -74,16 +134,7 @@ namespace Server
         private void PayNextLevel(JObject room, bool premium)
         {
             JObject cost = (JObject)UpgradeValue((string)room["roomType"], ((int?)room["upgradeLevel"] ?? 0) + 1)["cost"];
-            JObject bag = (JObject)Player["CurrencyBag"];
-            JObject payment = new JObject { ["gems"] = (int?)cost["gems"] ?? 0 };
-            foreach (JProperty currency in cost.Properties().Where(c => c.Name != "gems"))
-            {
-                int covered = premium ? Math.Min((int)currency.Value, (int?)bag[currency.Name] ?? 0) : (int)currency.Value;
-                payment[currency.Name] = covered;
-                payment["gems"] = (int)payment["gems"] + ResourcesToGems((int)currency.Value - covered);
-            }
-            Pay(payment);
-            room["paid"] = payment;
+            room["paid"] = PayMissingInGems(cost, premium);
         }
 
         /// <summary>Takes the bag from the player's; refused, with nothing taken, when the player holds less.</summary>
@@ -104,13 +155,8 @@ namespace Server
         /// <summary>Gives back what the room's running build or upgrade was paid with.</summary>
         private void RefundPaid(JObject room)
         {
-            JObject bag = (JObject)Player["CurrencyBag"];
-            foreach (JProperty currency in ((JObject)room["paid"] ?? new JObject()).Properties())
-            {
-                bag[currency.Name] = ((int?)bag[currency.Name] ?? 0) + (int)currency.Value;
-            }
+            GainCurrency(room["paid"]);
             room.Remove("paid");
-            docs.Save("player");
         }
 
         /// <summary>

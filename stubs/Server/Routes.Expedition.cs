@@ -7,9 +7,10 @@ namespace Server
     public partial class Routes
     {
         /// <summary>
-        /// The chest a victory in the expedition won: one of the expedition's listed chest rewards
-        /// (chestLoot, or premiumChestLoot for the premium chest), its currency added to the player's.
-        /// The gems of the premium chest are the client's payment.
+        /// The chest that a victory in the expedition won: one of the expedition's listed chest
+        /// rewards (chestLoot, or premiumChestLoot for the premium chest, paid with its
+        /// premiumChestCost in gems), won by the player. Refused, with nothing taken, without a
+        /// chest won or without the gems.
         /// </summary>
         private JToken OpenExpeditionChest(string expeditionId, bool premium)
         {
@@ -19,14 +20,28 @@ namespace Server
             {
                 throw new ServerError(409, "no chest listed for expedition " + expeditionId);
             }
-            JObject loot = (JObject)rewards[random.Next(rewards.Count)].DeepClone();
-            JObject bag = (JObject)Player["CurrencyBag"];
-            foreach (JProperty currency in ((JObject)loot["currency"] ?? new JObject()).Properties())
+            JObject state = ExpeditionState(expeditionId);
+            if (!((bool?)state["chestWon"] ?? false))
             {
-                bag[currency.Name] = ((int?)bag[currency.Name] ?? 0) + (int)currency.Value;
+                throw new ServerError(409, "no chest won in expedition " + expeditionId);
             }
-            docs.Save("player");
-            return loot;
+            if (premium)
+            {
+                PayGems((int)expedition["premiumChestCost"]);
+            }
+            state.Remove("chestWon");
+            return GainLoot(rewards[random.Next(rewards.Count)]);
+        }
+
+        /// <summary>The player's state of the expedition; refused when the player has none.</summary>
+        private JObject ExpeditionState(string expeditionId)
+        {
+            JObject state = Player["MapState"]?["multiExpeditionState"]?[expeditionId] as JObject;
+            if (state == null)
+            {
+                throw new ServerError(409, "no state of expedition " + expeditionId);
+            }
+            return state;
         }
 
         /// <summary>
@@ -41,11 +56,13 @@ namespace Server
         }
 
         /// <summary>
-        /// The expedition's current stage is won: the next stage waits with its enemy (the
-        /// expedition's listed stageEncounters), or after the last one the chapter is done (stage -1).
+        /// The expedition's current stage is won, and with it a chest: the next stage waits with its
+        /// enemy (the expedition's listed stageEncounters), or after the last one the chapter is
+        /// done (stage -1).
         /// </summary>
         private JObject NextExpeditionStage(string expeditionId, JObject state)
         {
+            state["chestWon"] = true;
             JToken expedition = docs.Get("gamesettings")["expeditions"][expeditionId];
             int stage = (int)state["stage"] + 1;
             bool done = stage >= (int)expedition["maxStage"];

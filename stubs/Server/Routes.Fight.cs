@@ -1,4 +1,5 @@
 // Stand-in for the game's server: the star map and the end of a battle.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -8,23 +9,25 @@ namespace Server
     public partial class Routes
     {
         /// <summary>
-        /// The result of a battle: a victory clears the encounter at the location in the player's
-        /// map state, or at an expedition's location moves on to its next stage (the league
-        /// location is not on the map, so nothing changes there), and the answer carries what the
-        /// encounter gives; the heroes who fought are the ship's active heroes from then on. The
-        /// battle itself is not checked: the client's word is taken.
+        /// The result of a battle: the strikes and revives it used are paid first (refused, with
+        /// nothing changed, without the gems); a victory clears the encounter at the location in
+        /// the player's map state, or at an expedition's location moves on to its next stage (the
+        /// league location is not on the map, so nothing changes there), and the encounter's
+        /// reward and its heroes' XP are won and answered; the heroes who fought are the ship's
+        /// active heroes from then on. The battle itself is not checked: the client's word is taken.
         /// </summary>
         private JToken BattleFinished(JToken body)
         {
             string locationId = (string)body?["locationId"];
             bool victory = (bool?)body?["victory"] ?? false;
+            PayBattleStrikes(body);
             JObject answer = Ok();
             JObject location = DiscoveredLocation(locationId);
             JProperty expedition = location == null ? ExpeditionAt(locationId) : null;
             JToken encounter = (location ?? expedition?.Value)?["encounter"];
             if (victory && encounter != null && encounter.Type == JTokenType.Object)
             {
-                answer["reward"] = encounter["reward"]?.DeepClone();
+                answer["reward"] = GainLoot(encounter["reward"]);
                 answer["heroXp"] = encounter["heroXp"]?.DeepClone();
                 answer["rankingPointsReward"] = encounter["rankingPointsReward"]?.DeepClone();
                 if (expedition != null)
@@ -37,14 +40,15 @@ namespace Server
                 }
                 docs.Save("player");
             }
-            // The heroes' XP after the battle, as the client computed it.
+            // A victory's XP goes to each hero who fought.
+            int heroXp = victory && encounter is JObject ? (int?)encounter["heroXp"] ?? 0 : 0;
             List<JObject> fought = new List<JObject>();
             foreach (JToken sent in body?["heroes"] ?? new JArray())
             {
                 JObject hero = HeroList.OfType<JObject>().FirstOrDefault(h => (string)h["heroId"] == (string)sent["heroId"]);
                 if (hero != null)
                 {
-                    hero["xp"] = sent["xp"];
+                    GainHeroXp(hero, heroXp);
                     fought.Add(hero);
                 }
             }
@@ -60,8 +64,53 @@ namespace Server
                 docs.Save("ship");
             }
             docs.Save("heroes");
-            answer["treasureBoxLoot"] = null;
+            answer["treasureBoxLoot"] = victory && encounter is JObject ? encounter["treasureBoxLoot"]?.DeepClone() : null;
             return answer;
+        }
+
+        /// <summary>
+        /// Takes what the battle's strikes and revives cost, as the client paid them: each thermal
+        /// beam or mega bomb an owned charge while there is one, else its gems at the bridge's level
+        /// (premiumAbilities); each revive the revive's base cost, doubled at each one. Refused,
+        /// with nothing taken, without the gems.
+        /// </summary>
+        private void PayBattleStrikes(JToken body)
+        {
+            JToken settings = docs.Get("gamesettings");
+            int bridgeLevel = (int?)Rooms.FirstOrDefault(r => (string)r["roomType"] == "BRIDGE")?["upgradeLevel"] ?? 0;
+            JObject chargesLeft = new JObject();
+            int gems = 0;
+            foreach (string strike in new[] { "ThermalBeam", "MegaBomb" })
+            {
+                int used = Math.Max(0, (int?)body?[char.ToLowerInvariant(strike[0]) + strike.Substring(1) + "Counter"] ?? 0);
+                int owned = (int?)Player[strike + "Charges"] ?? 0;
+                chargesLeft[strike + "Charges"] = owned - Math.Min(used, owned);
+                gems += Math.Max(0, used - owned) * (int)settings["premiumAbilities"][strike.ToUpperInvariant()][bridgeLevel]["cost"];
+            }
+            for (int revive = 0; revive < ((int?)body?["reviveCounter"] ?? 0); revive++)
+            {
+                gems += (int)((double)settings["reviveBaseCost"] * Math.Pow(2, revive));
+            }
+            PayGems(gems);
+            Player.Merge(chargesLeft);
+            docs.Save("player");
+        }
+
+        /// <summary>
+        /// The hero's XP grows by the amount up to the XP of its maximum level (its stars' maxLevel,
+        /// or the player's level where the feature toggle says so), as the client's Hero.GainXp adds it.
+        /// </summary>
+        private void GainHeroXp(JObject hero, int amount)
+        {
+            JToken settings = docs.Get("gamesettings");
+            bool playerLevel = (bool?)settings["featureToggles"]?["usePlayerMaxLevelInsteadOfStarMaxLevelForHeroes"] ?? false;
+            int maxLevel = playerLevel ? (int)Player["Level"] : (int)settings["heroSettings"]["starProgression"][(int?)hero["currentStars"] ?? 1]["maxLevel"];
+            int maxXp = (int)settings["heroSettings"]["levelProgression"][maxLevel]["requiredXpAbs"];
+            int xp = (int?)hero["xp"] ?? 0;
+            if (xp < maxXp)
+            {
+                hero["xp"] = Math.Min(xp + amount, maxXp);
+            }
         }
 
         private JObject DiscoveredLocation(string locationId)

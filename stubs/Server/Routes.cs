@@ -10,8 +10,8 @@ namespace Server
     /// <summary>
     /// Each url is "/group/.../name" followed by one path segment per argument, as the client's
     /// properties name them. Reads answer from the documents; actions store what they change and
-    /// answer success with the body the client reads. Beyond the payments of builds, upgrades and
-    /// purchases no game rules are computed here: nothing is produced or fought out.
+    /// answer success with the body the client reads. Beyond the payments, the production and the
+    /// rewards no game rules are computed here: nothing is fought out.
     /// </summary>
     public partial class Routes
     {
@@ -55,7 +55,7 @@ namespace Server
             handlers["client/rooms/finishUpgradePremium"] = (a, b) => FinishNow(Arg(a, 0), false);
             handlers["client/rooms/cancelBuild"] = (a, b) => CancelBuild(Arg(a, 0));
             handlers["client/rooms/cancelUpgrade"] = (a, b) => CancelUpgrade(Arg(a, 0));
-            handlers["client/rooms/collectResources"] = (a, b) => Collect(b);
+            handlers["client/rooms/collectResources"] = (a, b) => Collect(Arg(a, 0));
             handlers["client/rooms/applyStardust"] = (a, b) => ApplyStardust(Arg(a, 0));
             handlers["client/rooms/applyStardustWithGems"] = (a, b) => ApplyStardust(Arg(a, 0));
 
@@ -100,8 +100,8 @@ namespace Server
             handlers["client/league/getLeagueData"] = (a, b) => docs.Get("league");
             handlers["client/league/claimLeagueRewards"] = (a, b) => ClaimLeagueRewards();
 
-            handlers["client/expeditions/expeditionReset"] = (a, b) => ResetExpedition(Arg(a, 0), Arg(a, 1));
-            handlers["client/expeditions/expeditionResetWithPremium"] = (a, b) => ResetExpedition(Arg(a, 0), Arg(a, 1));
+            handlers["client/expeditions/expeditionReset"] = (a, b) => ResetExpedition(Arg(a, 0), Arg(a, 1), false);
+            handlers["client/expeditions/expeditionResetWithPremium"] = (a, b) => ResetExpedition(Arg(a, 0), Arg(a, 1), true);
             handlers["client/expeditions/openChest"] = (a, b) => OpenExpeditionChest(Arg(a, 0), false);
             handlers["client/expeditions/openPremiumChest"] = (a, b) => OpenExpeditionChest(Arg(a, 0), true);
             handlers["client/fight/getStarmap"] = (a, b) => docs.Get("starmap");
@@ -204,6 +204,7 @@ namespace Server
         private JToken PlayerAnswer()
         {
             UpdateResearch();
+            GrowMapResources();
             JObject answer = (JObject)Player.DeepClone();
             string allianceId = (string)Player["allianceId"];
             answer["Alliance"] = allianceId == null ? null : FindAlliance(allianceId)?.DeepClone();
@@ -336,6 +337,7 @@ namespace Server
             }
             UpdateResearch();
             DropExpiredModules();
+            UpdateProduction();
             List<string> justFinished = UpdateBuilds();
             JObject answer = (JObject)Ship.DeepClone();
             foreach (JObject room in ((JArray)answer["rooms"]).OfType<JObject>())
@@ -348,6 +350,7 @@ namespace Server
 
         private JToken RoomAnswer(JObject room)
         {
+            UpdateProduction();
             UpdateBuilds();
             JObject answer = (JObject)room.DeepClone();
             AddSeconds(answer);
@@ -521,13 +524,15 @@ namespace Server
                 room["roomId"] = NewId();
                 room["shipId"] = ship["shipId"];
             }
+            NameNewHeroes(ship);
             docs.Array("othership").Add(ship);
             docs.Save("othership");
             return ship;
         }
 
         /// <summary>
-        /// Replaces the ship of the same id (the player's or another); rooms without an id get one.
+        /// Replaces the ship of the same id (the player's or another); rooms and active heroes
+        /// without an id get one.
         /// </summary>
         private JToken UpdateShip(JToken body)
         {
@@ -545,6 +550,7 @@ namespace Server
                 }
                 room["shipId"] = shipId;
             }
+            NameNewHeroes(ship);
             if (shipId == (string)Ship["shipId"])
             {
                 docs.Set("ship", ship);
@@ -559,6 +565,15 @@ namespace Server
             old.Replace(ship);
             docs.Save("othership");
             return ship;
+        }
+
+        /// <summary>The ship's active heroes without an id (new ones, as the editor sends them) get one.</summary>
+        private static void NameNewHeroes(JObject ship)
+        {
+            foreach (JObject hero in (ship["activeHeroes"] as JArray ?? new JArray()).OfType<JObject>().Where(h => string.IsNullOrEmpty((string)h["heroId"])))
+            {
+                hero["heroId"] = NewId();
+            }
         }
 
         // Heroes
@@ -910,17 +925,32 @@ namespace Server
             return league;
         }
 
-        private JToken ResetExpedition(string expeditionId, string tier)
+        /// <summary>
+        /// The expedition starts again at the chapter (tier) for the chrono spheres of the fights
+        /// undone (resetCostPerFight each, rounded up, as the client's reset window counts them),
+        /// with premium the spheres the player lacks in gems. Refused, with nothing taken, for a
+        /// chapter beyond the current one or without the payment.
+        /// </summary>
+        private JToken ResetExpedition(string expeditionId, string tier, bool premium)
         {
-            JObject mapState = (JObject)(Player["MapState"] ?? (Player["MapState"] = new JObject()));
-            JObject states = (JObject)(mapState["multiExpeditionState"] ?? (mapState["multiExpeditionState"] = new JObject()));
+            JToken expedition = docs.Get("gamesettings")["expeditions"]?[expeditionId];
+            JObject current = ExpeditionState(expeditionId);
+            int target = int.Parse(tier, CultureInfo.InvariantCulture);
+            int maxStage = (int)expedition["maxStage"];
+            int stage = (int)current["stage"] == -1 ? maxStage : (int)current["stage"];
+            if (target < 1 || target > (int)current["tier"])
+            {
+                throw new ServerError(400, "no chapter " + tier + " to go back to");
+            }
+            int spheres = (int)Math.Ceiling((double)expedition["resetCostPerFight"] * (((int)current["tier"] - target) * maxStage + stage));
+            PayMissingInGems(new JObject { ["chronoSphere"] = spheres }, premium);
             JObject state = new JObject
             {
-                ["tier"] = int.Parse(tier, CultureInfo.InvariantCulture),
+                ["tier"] = target,
                 ["stage"] = 0,
-                ["encounter"] = StageEncounter(docs.Get("gamesettings")["expeditions"]?[expeditionId], 0)
+                ["encounter"] = StageEncounter(expedition, 0)
             };
-            states[expeditionId] = state;
+            current.Replace(state);
             docs.Save("player");
             return state;
         }

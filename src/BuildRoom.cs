@@ -577,6 +577,8 @@ public class BuildRoom : TimedScript
         // update xp bar if player exists
         PlayerAvatar.Instance.UpdatePlayerInfos();
         MiscButtons.Instance.UpdateButtons();
+        // the builder is free again
+        ResourcesPanel.Instance.UpdateResources();
 
         // update league ranking if needed
         if (Room.data.roomType == RoomType.BRIDGE && Room.data.upgradeLevel == GameSettingsManager.Instance.GameSettings.leagueSettings.bridgeLevelRequired)

@@ -222,7 +222,7 @@ public class PlayerDataManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Gives back what the build or upgrade of the room cost.
+    /// Gives back what the build or upgrade of the room cost, and shows the amounts and builders.
     /// </summary>
     public void GetConstructionCancelResources(string roomId)
     {
@@ -231,6 +231,10 @@ public class PlayerDataManager : MonoBehaviour
         {
             buildCosts.Remove(roomId);
             CurrencyBag.Add(cost);
+        }
+        if (ResourcesPanel.Instance != null)
+        {
+            ResourcesPanel.Instance.UpdateResources();
         }
     }
 

@@ -174,6 +174,7 @@ public class SceneController : MonoBehaviour
 
         yield return PlayerDataManager.Instance.SyncWithServer();
         CommonUi.Instance.Init();
+        PlayerAvatar.Instance.UpdatePlayerInfos();
         PremiumShopMenu.Instance.SyncSpecialOffers();
         GachaUi.Instance.Init();
 

@@ -92,7 +92,8 @@ namespace Tests
         public void ABuildFinishesAfterItsTimeAndWinsXp()
         {
             PlaceLaser();
-            game.Run("wait 31");
+            Assert.Contains("buildersText \"1/2\"", game.Run("show ResourcesPanel"));
+            Assert.Contains("buildersText \"2/2\"", game.Run("wait 31", "show ResourcesPanel"));
             Room laser = Room(RoomType.LASER);
             Assert.True(laser.data.buildFinished);
             Assert.Equal(1, (int)ServerRoom(laser.data.roomId)["upgradeLevel"]);
@@ -125,7 +126,8 @@ namespace Tests
         {
             Room shield = Room(RoomType.SHIELD);
             game.Run(Tap(shield.Center), "wait 1", "click UpgradeButton", "click UpgradeNormalButton", "wait 1");
-            game.Run("click EditRoomPanel(Clone)/Buttons/FinishButton", "click confirmPremiumPanel/ConfirmButton", "wait 1");
+            Assert.Contains("amountText \"2 Gems\"", game.Run("click EditRoomPanel(Clone)/Buttons/FinishButton", "show confirmPremiumPanel"));
+            game.Run("click confirmPremiumPanel/ConfirmButton", "wait 1");
             Assert.Equal(248, PlayerDataManager.Instance.CurrencyBag.gems);
             Assert.Equal(248, (int)game.Document("player")["CurrencyBag"]["gems"]);
             Assert.Equal(2, (int)ServerRoom(shield.data.roomId)["upgradeLevel"]);
@@ -164,7 +166,7 @@ namespace Tests
         {
             Room shield = Room(RoomType.SHIELD);
             game.Run(Tap(shield.Center), "wait 1", "click UpgradeButton", "click UpgradeNormalButton", "wait 1");
-            game.Run("click EditRoomPanel(Clone)/Buttons/CancelButton", "wait 1");
+            Assert.Contains("coinsText \"5000\"", game.Run("click EditRoomPanel(Clone)/Buttons/CancelButton", "wait 1", "show ResourcesPanel"));
             Assert.Equal(5000, PlayerDataManager.Instance.Coins);
             Assert.Equal(5000, (int)game.Document("player")["CurrencyBag"]["coins"]);
             Assert.True((bool)ServerRoom(shield.data.roomId)["buildFinished"]);

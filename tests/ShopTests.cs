@@ -43,6 +43,15 @@ namespace Tests
         }
 
         [Fact]
+        public void TheResourcePanelsGemsAndBuildersOpenTheShopsGemAndCrewTabs()
+        {
+            Game game = new Game();
+            Assert.Contains("gems_large", game.Run("click CommonUi/ResourcesPanel/VerticalAlignment/Premium/PremiumPanel", "show " + Shop + "/Content"));
+            game.Run("click " + Shop + "/CloseButton", "click CommonUi/ResourcesPanel/VerticalAlignment/BasicResources/BuilderPanel");
+            Assert.Contains("crewButtonPrefab(Clone)", game.Run("show " + Shop + "/Content"));
+        }
+
+        [Fact]
         public void AGemPackBoughtThroughBillingIsNotPaidAndGrantsNothing()
         {
             Game game = new Game();

@@ -22,6 +22,7 @@ namespace Tests
             string panel = game.Run("show CommonUi/ResourcesPanel");
             Assert.Contains("coinsText \"" + (int)game.Document("player")["CurrencyBag"]["coins"] + "\"", panel);
             Assert.Contains("premiumText \"" + (int)game.Document("player")["CurrencyBag"]["gems"] + "\"", panel);
+            Assert.Contains("nameText \"" + game.Document("player")["PlayerName"] + "\"\n  levelText \"" + game.Document("player")["Level"] + "\"", game.Run("show CommonUi/PlayerAvatar"));
 
             Assert.Contains("BRIDGERoom", game.Run("show PlayerShip"));
             game.Run("click BuildUi/BuildButton");

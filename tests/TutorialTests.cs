@@ -36,10 +36,16 @@ namespace Tests
         /// <summary>A new player (the setting GAME_PLAYER=newplayer) at the given stage of the main tutorial.</summary>
         static Game NewPlayer(string stage, int level = 1)
         {
-            System.Environment.SetEnvironmentVariable("GAME_PLAYER", "newplayer");
+            return Seeded("newplayer", p => { p["TutorialState"] = stage; p["Level"] = level; });
+        }
+
+        /// <summary>The player that the setting GAME_PLAYER names.</summary>
+        static Game Seeded(string seed, System.Action<JObject> player = null)
+        {
+            System.Environment.SetEnvironmentVariable("GAME_PLAYER", seed);
             try
             {
-                return new Game(player: p => { p["TutorialState"] = stage; p["Level"] = level; });
+                return new Game(player: player);
             }
             finally
             {
@@ -147,7 +153,7 @@ namespace Tests
         [Fact]
         public void TheFusionTutorialLeadsFromItsGateThroughAFreeDrawToFusingTheDrawnHero()
         {
-            Game game = new Game(player: p => p["FusionTutorialDone"] = false);
+            Game game = Seeded("fusionplayer");
             int heroes = ((JArray)game.Document("heroes")["heroes"]).Count;
             Assert.Contains(LocalizationController.instance.Localize("DIALOG_FUSIONTUTO_INTRO_0"), game.Run("wait 2", "show DialogController"));
             Assert.True((bool)game.Document("player")["FusionTutorialDone"]);
@@ -171,7 +177,7 @@ namespace Tests
         [Fact]
         public void TheEvolutionTutorialLeadsFromItsGateThroughAMultiDrawToEvolvingTheNamedHero()
         {
-            Game game = new Game(player: p => p["EvolutionTutorialDone"] = false);
+            Game game = Seeded("evolutionplayer");
             int heroes = ((JArray)game.Document("heroes")["heroes"]).Count;
             Assert.Contains(LocalizationController.instance.Localize("DIALOG_EVOLUTION_SUPPLIES_0"), game.Run("wait 2", "show DialogController"));
             game.Run("click DialogController", "wait 2", "click BuildUi/GachaButton", "wait 2", "click GachaSelection(Clone)/Grid/Normal", "wait 1");

@@ -1074,8 +1074,6 @@ public class HeroInfoPanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumL
         var postData = new FusionPostData();
         postData.sourceHeroIDs = sourceIds.ToArray();
         postData.destinationHeroID = fusedHero.GetHeroId();
-        // The XP the fusion leaves the hero with (FusionLocal's GainXp, capped alike).
-        postData.xp = Math.Max(fusedHero.data.xp, Math.Min(fusedHero.data.xp + GetFusionXp(), GameSettingsManager.Instance.GameSettings.heroSettings.levelProgression[fusedHero.GetMaxLevel()].requiredXpAbs));
 
         string url = useGems ? Properties.instance.urls.client.heroes.fusionWithPremium : Properties.instance.urls.client.heroes.fusion;
 
@@ -1291,7 +1289,6 @@ public class HeroInfoPanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumL
 #pragma warning disable 649
         public string[] sourceHeroIDs;
         public string destinationHeroID;
-        public int xp;
 #pragma warning restore 649
     }
 }

@@ -45,6 +45,7 @@ namespace Tests
             game.Run("click EditRoomPanel(Clone)/Buttons/FinishButton", "click confirmPremiumPanel/ConfirmButton", "wait 1");
             Assert.Null(PlayerDataManager.Instance.CurrentResearchType);
             Assert.True(PlayerDataManager.Instance.Premium < gems);
+            Assert.Equal(PlayerDataManager.Instance.CurrencyBag.ToString(), game.Document("player")["CurrencyBag"].ToObject<CurrencyBag>().ToString());
             Assert.Equal(1, Level(ArmoryResearchType.SUPERCHARGE));
             Assert.Equal(1, (int)game.Document("ship")["researchLevels"]["supercharge"]);
         }
@@ -67,6 +68,33 @@ namespace Tests
             Assert.Equal(1, Level(ArmoryResearchType.SUPERCHARGE));
             Assert.Equal(1, (int)first.Document("ship")["researchLevels"]["supercharge"]);
             Assert.Null((string)first.Document("player")["ResearchJustFinished"]);
+        }
+
+        [Fact]
+        public void AResearchFinishedByWaitingIsKeptWhenTheNextStarts()
+        {
+            Game game = new Game();
+            game.Run(Tap(RoomType.ARMORY), "click ArmoryButton");
+            ResearchButton((int)ArmoryResearchType.SUPERCHARGE).onClick.Invoke();
+            game.Run("click UpgradeNormalButton", "wait 62", Tap(RoomType.ARMORY), "click ArmoryButton");
+            ResearchButton((int)ArmoryResearchType.SHIELD_PIERCING).onClick.Invoke();
+            game.Run("click UpgradeNormalButton", "wait 1");
+            Assert.Equal(1, (int)game.Document("ship")["researchLevels"]["supercharge"]);
+            Assert.Equal("SHIELD_PIERCING", (string)game.Document("player")["CurrentResearchType"]);
+            Assert.Equal(4000, (int)game.Document("player")["CurrencyBag"]["coins"]);
+        }
+
+        [Fact]
+        public void AGemFinishThePlayerCannotPayIsRefusedAndTheResearchRunsOn()
+        {
+            Game game = new Game(player: p => p["CurrencyBag"]["gems"] = 0);
+            game.Run(Tap(RoomType.ARMORY), "click ArmoryButton");
+            ResearchButton((int)ArmoryResearchType.SUPERCHARGE).onClick.Invoke();
+            game.Run("click UpgradeNormalButton", "wait 1", "click EditRoomPanel(Clone)/Buttons/FinishButton", "click confirmPremiumPanel/ConfirmButton", "wait 2");
+            Assert.Equal(0, Level(ArmoryResearchType.SUPERCHARGE));
+            Assert.Equal(ArmoryResearchType.SUPERCHARGE, PlayerDataManager.Instance.CurrentResearchType);
+            Assert.Equal("SUPERCHARGE", (string)game.Document("player")["CurrentResearchType"]);
+            Assert.Null(game.Document("ship")["researchLevels"]["supercharge"]);
         }
 
         [Fact]
@@ -101,6 +129,8 @@ namespace Tests
             Assert.Null(PlayerDataManager.Instance.CurrentResearchType);
             Assert.Equal(100, PlayerDataManager.Instance.Coins);
             Assert.Equal(gems, PlayerDataManager.Instance.Premium);
+            Assert.Equal(100, (int)game.Document("player")["CurrencyBag"]["coins"]);
+            Assert.Equal(gems, (int)game.Document("player")["CurrencyBag"]["gems"]);
             Assert.Equal(JTokenType.Null, game.Document("player")["CurrentResearchType"].Type);
             Assert.Equal(0, Level(ArmoryResearchType.SUPERCHARGE));
         }
@@ -116,6 +146,7 @@ namespace Tests
             string price = game.Run("show PremiumCurrencyPanel");
             game.Run("click UpgradeInstantButton", "click confirmPremiumPanel/ConfirmButton", "wait 1");
             Assert.Contains("Text \"" + (gems - PlayerDataManager.Instance.Premium) + "\"", price);
+            Assert.Equal(PlayerDataManager.Instance.Premium, (int)game.Document("player")["CurrencyBag"]["gems"]);
             Assert.Equal(coins, PlayerDataManager.Instance.Coins);
             Assert.Null(PlayerDataManager.Instance.CurrentResearchType);
             Assert.Equal(1, Level(ArmoryResearchType.SUPERCHARGE));
@@ -214,9 +245,22 @@ namespace Tests
             int stardust = PlayerDataManager.Instance.CurrencyBag.stardust;
             game.Run(Tap(RoomType.MODULE_DAMAGE_AMPLIFIER), "click StardustButton", "click confirmPremiumPanel/ConfirmButton", "wait 1");
             Assert.Equal(stardust - 1, PlayerDataManager.Instance.CurrencyBag.stardust);
+            Assert.Equal(stardust - 1, (int)game.Document("player")["CurrencyBag"]["stardust"]);
             Assert.Equal(1 + factor * 1.5f, near.ModuleBonuses.damage, 4);
             DateTime stardustEnd = (DateTime)game.Document("ship")["rooms"].First(r => (string)r["roomId"] == module.data.roomId)["moduleData"]["stardustExpirationDate"];
             Assert.True(stardustEnd.ToUniversalTime() > TitanTime.TitanUtcNow().AddMinutes(59));
+        }
+
+        [Fact]
+        public void StardustPaidWithGemsThePlayerLacksIsRefusedAndTheBoostIsNotKept()
+        {
+            Game game = new Game(player: p => { p["CurrencyBag"]["stardust"] = 0; p["CurrencyBag"]["gems"] = 5; });
+            BuildDamageAmplifier(game);
+            game.Run("wait 35", Tap(RoomType.MODULE_DAMAGE_AMPLIFIER), "click StardustButton", "click confirmPremiumPanel/ConfirmButton", "wait 2");
+            Assert.Contains(LocalizationController.instance.Localize("MsgSystem_Fail_Apply_Stardust"), game.Run("show MessageSystem"));
+            Assert.Equal(5, (int)game.Document("player")["CurrencyBag"]["gems"]);
+            Assert.Equal(5, PlayerDataManager.Instance.Premium);
+            Assert.True(SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.MODULE_DAMAGE_AMPLIFIER)[0].data.moduleData.stardustExpirationDate < TitanTime.TitanUtcNow());
         }
     }
 }

@@ -56,6 +56,7 @@ namespace Tests
             Assert.Equal(before + 2, Heroes(game));
             Assert.Contains(HeroSelectionLine.Instance.HeroInventory, h => h.GetHeroId() == (string)game.Document("heroes")["heroes"].Last["heroId"]);
             Assert.Equal(0, PlayerDataManager.Instance.CurrencyBag.normalGachaTicket);
+            Assert.Equal(0, (int)game.Document("player")["CurrencyBag"]["normalGachaTicket"]);
             game.Run("click GachaUi/RewardRecap/OkButton", "wait 1");
             Assert.DoesNotContain("RewardRecap", game.Run("show GachaUi"));
         }
@@ -72,6 +73,7 @@ namespace Tests
             Assert.Equal(before + 1, Heroes(game));
             Assert.Equal(4, (int)game.Document("heroes")["heroes"].Last["heroType"]["maxStars"]);
             Assert.Equal(2, PlayerDataManager.Instance.CurrencyBag.gachaShard4);
+            Assert.Equal(2, (int)game.Document("player")["CurrencyBag"]["gachaShard4"]);
         }
 
         [Fact]
@@ -98,6 +100,21 @@ namespace Tests
             Assert.Equal(250, PlayerDataManager.Instance.Premium);
             Assert.Equal(before, Heroes(game));
             Assert.Contains("MultiButton", game.Run("show GachaPreviewWindow(Clone)"));
+        }
+
+        [Fact]
+        public void ADrawTheServersPlayerCannotPayIsRefusedAndTheClientGivesThePaymentBack()
+        {
+            Game game = new Game(player: p => p["CurrencyBag"]["gems"] = 20);
+            // The client's copy holds gems that the server's player has not.
+            PlayerDataManager.Instance.CurrencyBag.gems = 300;
+            int before = Heroes(game);
+            game.Run("click BuildUi/GachaButton", "wait 2", "click GachaSelection(Clone)/Grid/Premium", "wait 1", "click GachaPreviewWindow(Clone)/MultiButton",
+                "click BuildUi/confirmPremiumPanel/ConfirmButton", "wait 2");
+            Assert.Contains(LocalizationController.instance.Localize("MsgSystem_Gacha_Failed"), game.Run("show MessageSystem"));
+            Assert.Equal(300, PlayerDataManager.Instance.Premium);
+            Assert.Equal(20, (int)game.Document("player")["CurrencyBag"]["gems"]);
+            Assert.Equal(before, Heroes(game));
         }
     }
 }

@@ -56,6 +56,7 @@ namespace Tests
             Assert.Contains("SlotsText \"5/15\"", game.Run("show HeroSelectionLine"));
             Assert.Equal(200, PlayerDataManager.Instance.CurrencyBag.gems);
             Assert.Equal(1, (int)game.Document("player")["HeroInventorySlotLevel"]);
+            Assert.Equal(200, (int)game.Document("player")["CurrencyBag"]["gems"]);
         }
 
         [Fact]
@@ -68,6 +69,9 @@ namespace Tests
             Assert.Contains("Cost \"220\"", game.Run("show HeroInfoPanel/FusionContainer"));
             game.Run("click ConfirmFusionButton", "wait 1");
             Assert.Equal(4780, PlayerDataManager.Instance.Coins);
+            Assert.Equal(4780, (int)game.Document("player")["CurrencyBag"]["coins"]);
+            Assert.Equal(340, HeroSelectionLine.Instance.HeroInventory[0].data.xp);
+            Assert.Equal(340, (int)game.Document("heroes")["heroes"][0]["xp"]);
             Assert.DoesNotContain(HeroSelectionLine.Instance.HeroInventory, h => h.GetHeroType().heroTypeId == "miner_1");
             Assert.Equal(4, HeroIds(game).Length);
             Assert.Contains("SlotsText \"4/10\"", game.Run("show HeroSelectionLine"));
@@ -81,6 +85,7 @@ namespace Tests
             Hero gunner = HeroSelectionLine.Instance.HeroInventory[0];
             Assert.Equal(3, gunner.GetCurrentStarLevel());
             Assert.Equal(3000, PlayerDataManager.Instance.Coins);
+            Assert.Equal(3000, (int)game.Document("player")["CurrencyBag"]["coins"]);
             Assert.Equal(3, (int)game.Document("heroes")["heroes"][0]["currentStars"]);
         }
 
@@ -92,6 +97,7 @@ namespace Tests
             Assert.Contains("Do you really want to sell this hero?", game.Run("show ConfirmWindow"));
             game.Run("click ConfirmWindow/YesButton", "wait 1");
             Assert.Equal(5903, PlayerDataManager.Instance.Coins);
+            Assert.Equal(5903, (int)game.Document("player")["CurrencyBag"]["coins"]);
             Assert.Equal(4, HeroSelectionLine.Instance.HeroInventory.Count);
             Assert.DoesNotContain("h0000000-0000-4000-8000-000000000003", HeroIds(game));
         }
@@ -127,18 +133,43 @@ namespace Tests
         [Fact]
         public void FusingWithTooFewCoinsPaysTheRestInGemsAndKeepsTheXp()
         {
-            Game game = OpenCommander();
-            PlayerDataManager.Instance.CurrencyBag.coins = 100;
-            game.Run("click HeroInfoPanel/TabContainer/Fusion", "click StartFusionButton", "click " + Miner, "wait 1",
+            Game game = new Game(player: p => p["CurrencyBag"]["coins"] = 100);
+            game.Run("click BuildUi/CommanderButton", "wait 1", "click HeroInfoPanel/TabContainer/Fusion", "click StartFusionButton", "click " + Miner, "wait 1",
                 "click ConfirmFusionPanel/ConfirmButton", "wait 1", "click ConfirmFusionButton", "wait 1");
             Assert.Contains("confirmPremiumPanel", game.Run("show BuildUi"));
             game.Run("click confirmPremiumPanel/ConfirmButton", "wait 1");
             Hero gunner = HeroSelectionLine.Instance.HeroInventory[0];
             Assert.Equal(0, PlayerDataManager.Instance.Coins);
-            Assert.True(PlayerDataManager.Instance.CurrencyBag.gems < 250);
+            Assert.Equal(250 - GameSettingsManager.Instance.ConvertResourcesToPremium(120), PlayerDataManager.Instance.CurrencyBag.gems);
+            Assert.Equal(PlayerDataManager.Instance.CurrencyBag.gems, (int)game.Document("player")["CurrencyBag"]["gems"]);
+            Assert.Equal(0, (int)game.Document("player")["CurrencyBag"]["coins"]);
             Assert.True(gunner.data.xp > 120);
             Assert.Equal(gunner.data.xp, (int)game.Document("heroes")["heroes"][0]["xp"]);
             Assert.Equal(4, HeroIds(game).Length);
+        }
+
+        [Fact]
+        public void SlotsAFusionAndAnEvolutionThePlayerCannotPayAreRefusedAndGrantNothing()
+        {
+            Game game = new Game(player: p => { p["CurrencyBag"]["coins"] = 0; p["CurrencyBag"]["gems"] = 2; });
+            game.Run("click BuildUi/CommanderButton", "wait 1", "click AddSlotsButton", "wait 1", "click confirmPremiumPanel/ConfirmButton", "wait 1");
+            Assert.Contains("The inventory slots could not be bought.", game.Run("show MessageSystem"));
+            Assert.Equal(0, PlayerDataManager.Instance.HeroInventorySlotLevel);
+
+            game.Run("click HeroInfoPanel/TabContainer/Fusion", "click StartFusionButton", "click " + Miner, "wait 1", "click ConfirmFusionPanel/ConfirmButton", "wait 1",
+                "click ConfirmFusionButton", "wait 1", "click confirmPremiumPanel/ConfirmButton", "wait 1");
+            Assert.Contains("The heroes could not be fused.", game.Run("show MessageSystem"));
+            Assert.Equal(5, HeroIds(game).Length);
+            Assert.Equal(120, (int)game.Document("heroes")["heroes"][0]["xp"]);
+
+            // The client's copy holds coins that the server's player has not.
+            PlayerDataManager.Instance.CurrencyBag.coins = 2000;
+            game.Run("click BuildUi/CommanderButton", "wait 1", "click HeroInfoPanel/TabContainer/Evolution", "click EvolutionButton", "wait 2");
+            Assert.Contains(LocalizationController.instance.Localize("MsgSystem_Evolution_Failed"), game.Run("show MessageSystem"));
+            Assert.Equal(2, (int)game.Document("heroes")["heroes"][0]["currentStars"]);
+            Assert.Equal(0, PlayerDataManager.Instance.Coins);
+            Assert.Equal(2, PlayerDataManager.Instance.Premium);
+            Assert.Equal(2, (int)game.Document("player")["CurrencyBag"]["gems"]);
         }
 
         [Fact]

@@ -8,11 +8,51 @@ namespace Server
 {
     public partial class Routes
     {
-        /// <summary>The build time of the research's next level (the name in lower camel case).</summary>
-        private double ResearchTime(string research)
+        /// <summary>The armory data of the research's next level (the name in lower camel case).</summary>
+        private JToken NextResearchLevel(string research)
         {
             int level = (int?)Ship["researchLevels"]?[research] ?? 0;
-            return (double)docs.Get("armorydata")[CamelToEnum(research)][level + 1]["buildTime"];
+            JArray levels = (JArray)docs.Get("armorydata")[CamelToEnum(research)];
+            if (levels == null || level + 1 >= levels.Count)
+            {
+                throw new ServerError(400, research + " has no level above " + level);
+            }
+            return levels[level + 1];
+        }
+
+        /// <summary>Finishes a research whose time has passed; refused when one still runs.</summary>
+        private void NoResearchRunning()
+        {
+            UpdateResearch();
+            if ((string)Player["CurrentResearchType"] != null)
+            {
+                throw new ServerError(409, "a research is running");
+            }
+        }
+
+        /// <summary>The research's next level paid in gems for its coins and its whole time, and finished at once.</summary>
+        private JToken StartResearchInstant(string research)
+        {
+            NoResearchRunning();
+            JToken next = NextResearchLevel(research);
+            PayGems(ResourcesToGems((int)next["coinCost"]) + SecondsToGems((int)Math.Ceiling((double)next["buildTime"])));
+            return FinishResearchNow(research);
+        }
+
+        /// <summary>
+        /// The running research finished now, paid in gems for the time it has left (the elapsed
+        /// time in whole seconds, as the client counts it); refused when it is not the one running.
+        /// </summary>
+        private JToken FinishResearchPremium(string research)
+        {
+            UpdateResearch();
+            if ((string)Player["CurrentResearchType"] != CamelToEnum(research))
+            {
+                throw new ServerError(409, research + " is not running");
+            }
+            int elapsed = (int)Math.Round((GameServer.Clock() - Date(Player["CurrentResearchStartDate"])).TotalSeconds);
+            PayGems(SecondsToGems((int)Math.Ceiling((double)Player["CurrentResearchTime"] - elapsed)));
+            return FinishResearchNow(research);
         }
 
         /// <summary>
@@ -30,9 +70,16 @@ namespace Server
             FinishResearchNow(research);
         }
 
+        /// <summary>The running research stops and what starting it was paid with is given back.</summary>
         private JToken CancelResearch()
         {
+            UpdateResearch();
+            if ((string)Player["CurrentResearchType"] != null)
+            {
+                Credit(Player["CurrentResearchPaid"] as JObject ?? new JObject());
+            }
             Player["CurrentResearchType"] = null;
+            Player.Remove("CurrentResearchPaid");
             docs.Save("player");
             return Ok();
         }
@@ -97,14 +144,20 @@ namespace Server
             }
         }
 
-        private JToken ApplyStardust(string roomId)
+        /// <summary>
+        /// The module's stardust boost runs for stardustDuration seconds, paid with one stardust or
+        /// the settings' stardustGemPrice in gems; refused without the payment.
+        /// </summary>
+        private JToken ApplyStardust(string roomId, bool withGems)
         {
             JObject room = Room(roomId);
             if (!(room["moduleData"] is JObject))
             {
                 throw new ServerError(400, "not a module");
             }
-            double duration = (double)docs.Get("gamesettings")["moduleSettings"]["stardustDuration"];
+            JToken settings = docs.Get("gamesettings")["moduleSettings"];
+            Pay(withGems ? new JObject { ["gems"] = settings["stardustGemPrice"] } : new JObject { ["stardust"] = 1 });
+            double duration = (double)settings["stardustDuration"];
             room["moduleData"]["stardustExpirationDate"] = Stamp(GameServer.Clock().AddSeconds(duration));
             docs.Save("ship");
             return Ok();

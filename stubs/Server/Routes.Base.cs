@@ -74,14 +74,7 @@ namespace Server
         private void PayNextLevel(JObject room, bool premium)
         {
             JObject cost = (JObject)UpgradeValue((string)room["roomType"], ((int?)room["upgradeLevel"] ?? 0) + 1)["cost"];
-            JObject bag = (JObject)Player["CurrencyBag"];
-            JObject payment = new JObject { ["gems"] = (int?)cost["gems"] ?? 0 };
-            foreach (JProperty currency in cost.Properties().Where(c => c.Name != "gems"))
-            {
-                int covered = premium ? Math.Min((int)currency.Value, (int?)bag[currency.Name] ?? 0) : (int)currency.Value;
-                payment[currency.Name] = covered;
-                payment["gems"] = (int)payment["gems"] + ResourcesToGems((int)currency.Value - covered);
-            }
+            JObject payment = premium ? MissingInGems(cost) : (JObject)cost.DeepClone();
             Pay(payment);
             room["paid"] = payment;
         }
@@ -104,13 +97,8 @@ namespace Server
         /// <summary>Gives back what the room's running build or upgrade was paid with.</summary>
         private void RefundPaid(JObject room)
         {
-            JObject bag = (JObject)Player["CurrencyBag"];
-            foreach (JProperty currency in ((JObject)room["paid"] ?? new JObject()).Properties())
-            {
-                bag[currency.Name] = ((int?)bag[currency.Name] ?? 0) + (int)currency.Value;
-            }
+            Credit((JObject)room["paid"] ?? new JObject());
             room.Remove("paid");
-            docs.Save("player");
         }
 
         /// <summary>

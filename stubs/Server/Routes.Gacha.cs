@@ -12,13 +12,14 @@ namespace Server
         /// (gachaPreview), or for the shard draws a listed hero type of 4 or 5 stars. A hero picked
         /// joins the inventory; a currency picked is one of it. A free draw stores the next free roll.
         /// A player in the main tutorial's first build draws the pool's first hero for a laser.
-        /// The payment itself is the client's.
+        /// The draw is paid as the client's GetGachaCost prices it; refused without the payment.
         /// </summary>
         private JToken Gacha(string type, string payment, string multi)
         {
             JObject settings = (JObject)docs.Get("gamesettings")["gacha"];
             int count = bool.Parse(multi) ? (int)settings["multiCount"] : 1;
             List<string> pool = GachaPool(type, settings);
+            Pay(GachaCost(type, payment, count, settings));
             if ((string)Player["TutorialState"] == "FIRST_BUILD")
             {
                 // The main tutorial's draw is the hero for the laser it has just had built, so that
@@ -51,6 +52,34 @@ namespace Server
             answer["NextFreeNormalGachaRoll"] = Player["NextFreeNormalGachaRoll"];
             answer["NextFreePremiumGachaRoll"] = Player["NextFreePremiumGachaRoll"];
             return answer;
+        }
+
+        /// <summary>
+        /// The price of a draw: a ticket of the draw's kind per hero, the single gem price per hero
+        /// of a premium or event draw, the 4- or 5-star shard cost, or nothing for a free normal or
+        /// premium draw whose time has come; refused for any other payment.
+        /// </summary>
+        private JObject GachaCost(string type, string payment, int count, JObject settings)
+        {
+            string kind = type.ToLowerInvariant();
+            bool ticketed = type == "NORMAL" || type == "PREMIUM" || type == "EVENT";
+            if (payment == "TICKET" && ticketed)
+            {
+                return new JObject { [kind + "GachaTicket"] = count };
+            }
+            if (payment == "GEMS" && (type == "PREMIUM" || type == "EVENT"))
+            {
+                return new JObject { ["gems"] = (int)settings[kind + "SingleGemPrice"] * count };
+            }
+            if (payment == "SHARDS" && (type == "GACHA4STAR" || type == "GACHA5STAR"))
+            {
+                return new JObject { ["gachaShard" + type[5]] = settings["gacha" + type[5] + "StarCost"] };
+            }
+            if (payment == "FREE" && (type == "NORMAL" || type == "PREMIUM") && Date(Player["NextFree" + type[0] + kind.Substring(1) + "GachaRoll"]) <= GameServer.Clock())
+            {
+                return new JObject();
+            }
+            throw new ServerError(400, "no " + payment + " draw of " + type + " now");
         }
 
         private List<string> GachaPool(string type, JObject settings)
@@ -98,6 +127,7 @@ namespace Server
                 HeroList.Add(hero);
                 heroes.Add(hero.DeepClone());
             }
+            Credit(currency);
             docs.Save("heroes");
             return new JObject { ["loot"] = new JObject { ["currency"] = currency, ["heroes"] = heroes } };
         }

@@ -1,4 +1,5 @@
 // Stand-in for the game's server: the premium shop's urls (builders and ship skins bought with gems, the skin worn).
+using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -57,6 +58,35 @@ namespace Server
                 throw new ServerError(400, "not enough gems");
             }
             bag["gems"] = held - gems;
+        }
+
+        /// <summary>
+        /// The payment of cost by a player who may lack some of it, as the client's
+        /// ConvertMissingToPremium makes it: each currency as far as the player holds it, and the
+        /// cost's gems plus the gems worth of each part missing.
+        /// </summary>
+        private JObject MissingInGems(JObject cost)
+        {
+            JObject bag = (JObject)Player["CurrencyBag"];
+            JObject payment = new JObject { ["gems"] = (int?)cost["gems"] ?? 0 };
+            foreach (JProperty currency in cost.Properties().Where(c => c.Name != "gems"))
+            {
+                int covered = Math.Min((int)currency.Value, (int?)bag[currency.Name] ?? 0);
+                payment[currency.Name] = covered;
+                payment["gems"] = (int)payment["gems"] + ResourcesToGems((int)currency.Value - covered);
+            }
+            return payment;
+        }
+
+        /// <summary>Adds the amounts to the player's currencies.</summary>
+        private void Credit(JObject amounts)
+        {
+            JObject bag = (JObject)Player["CurrencyBag"];
+            foreach (JProperty currency in amounts.Properties())
+            {
+                bag[currency.Name] = ((int?)bag[currency.Name] ?? 0) + (int)currency.Value;
+            }
+            docs.Save("player");
         }
     }
 }

@@ -56,21 +56,21 @@ namespace Server
             handlers["client/rooms/cancelBuild"] = (a, b) => CancelBuild(Arg(a, 0));
             handlers["client/rooms/cancelUpgrade"] = (a, b) => CancelUpgrade(Arg(a, 0));
             handlers["client/rooms/collectResources"] = (a, b) => Collect(b);
-            handlers["client/rooms/applyStardust"] = (a, b) => ApplyStardust(Arg(a, 0));
-            handlers["client/rooms/applyStardustWithGems"] = (a, b) => ApplyStardust(Arg(a, 0));
+            handlers["client/rooms/applyStardust"] = (a, b) => ApplyStardust(Arg(a, 0), false);
+            handlers["client/rooms/applyStardustWithGems"] = (a, b) => ApplyStardust(Arg(a, 0), true);
 
-            handlers["client/research/startResearch"] = (a, b) => StartResearch(Arg(a, 0));
-            handlers["client/research/startResearchRestWithPremium"] = (a, b) => StartResearch(Arg(a, 0));
-            handlers["client/research/startResearchInstantPremium"] = (a, b) => FinishResearchNow(Arg(a, 0));
-            handlers["client/research/finishResearchPremium"] = (a, b) => FinishResearchNow(Arg(a, 0));
+            handlers["client/research/startResearch"] = (a, b) => StartResearch(Arg(a, 0), false);
+            handlers["client/research/startResearchRestWithPremium"] = (a, b) => StartResearch(Arg(a, 0), true);
+            handlers["client/research/startResearchInstantPremium"] = (a, b) => StartResearchInstant(Arg(a, 0));
+            handlers["client/research/finishResearchPremium"] = (a, b) => FinishResearchPremium(Arg(a, 0));
             handlers["client/research/cancelResearch"] = (a, b) => CancelResearch();
 
             handlers["client/heroes/getHeroInventory"] = (a, b) => docs.Get("heroes");
             handlers["client/heroes/addInventorySlots"] = (a, b) => AddInventorySlots();
             handlers["client/heroes/evolution"] = (a, b) => Evolve(Arg(a, 0));
             handlers["client/heroes/evolutionTutorial"] = (a, b) => EvolutionTutorialAnswer();
-            handlers["client/heroes/fusion"] = (a, b) => Fuse(b);
-            handlers["client/heroes/fusionWithPremium"] = (a, b) => Fuse(b);
+            handlers["client/heroes/fusion"] = (a, b) => Fuse(b, false);
+            handlers["client/heroes/fusionWithPremium"] = (a, b) => Fuse(b, true);
             handlers["client/heroes/fusionTutorial"] = (a, b) => TutorialAnswer("FusionTutorialDone", "fusionDestinationId");
             handlers["client/heroes/sell"] = (a, b) => SellHero(Arg(a, 0));
             handlers["client/gacha/gacha"] = (a, b) => Gacha(Arg(a, 0), Arg(a, 1), Arg(a, 2));
@@ -237,11 +237,21 @@ namespace Server
             return Ok();
         }
 
-        private JToken StartResearch(string research)
+        /// <summary>
+        /// Pays the research's next level in coins (with premium the coins the player lacks in
+        /// gems) and starts it, once a research whose time has passed is finished; refused while
+        /// another runs or without the payment.
+        /// </summary>
+        private JToken StartResearch(string research, bool premium)
         {
+            NoResearchRunning();
+            JObject cost = new JObject { ["coins"] = NextResearchLevel(research)["coinCost"] };
+            JObject payment = premium ? MissingInGems(cost) : cost;
+            Pay(payment);
+            Player["CurrentResearchPaid"] = payment;
             Player["CurrentResearchType"] = CamelToEnum(research);
             Player["CurrentResearchStartDate"] = Now();
-            Player["CurrentResearchTime"] = ResearchTime(research);
+            Player["CurrentResearchTime"] = NextResearchLevel(research)["buildTime"];
             docs.Save("player");
             return Ok();
         }
@@ -252,6 +262,7 @@ namespace Server
             researchLevels[research] = ((int?)researchLevels[research] ?? 0) + 1;
             docs.Save("ship");
             Player["CurrentResearchType"] = null;
+            Player.Remove("CurrentResearchPaid");
             Player["ResearchJustFinished"] = research;
             docs.Save("player");
             return Ok();
@@ -583,50 +594,68 @@ namespace Server
             return hero;
         }
 
+        /// <summary>
+        /// Pays the next slot level's cost from the hero settings, the part the player lacks in
+        /// gems, and raises the level; refused at the last level or without the payment.
+        /// </summary>
         private JToken AddInventorySlots()
         {
-            Player["HeroInventorySlotLevel"] = ((int?)Player["HeroInventorySlotLevel"] ?? 0) + 1;
+            JArray levels = (JArray)HeroSettings["inventorySlotProgression"];
+            int next = ((int?)Player["HeroInventorySlotLevel"] ?? 0) + 1;
+            if (next >= levels.Count)
+            {
+                throw new ServerError(400, "no more hero slots to buy");
+            }
+            if (levels[next]["cost"] is JObject cost)
+            {
+                Pay(MissingInGems(cost));
+            }
+            Player["HeroInventorySlotLevel"] = next;
             docs.Save("player");
             return Heroes;
         }
 
+        /// <summary>Pays the hero type's evolution material of the stars held and adds a star; refused at the most stars or without the material.</summary>
         private JToken Evolve(string heroId)
         {
             JObject hero = Hero(heroId);
-            hero["currentStars"] = ((int?)hero["currentStars"] ?? 1) + 1;
+            int stars = (int?)hero["currentStars"] ?? 1;
+            if (stars >= (int)hero["heroType"]["maxStars"])
+            {
+                throw new ServerError(400, "the hero has its most stars");
+            }
+            Pay((JObject)hero["heroType"]["evolutionMaterial"][stars]);
+            hero["currentStars"] = stars + 1;
             docs.Save("heroes");
             return hero;
         }
 
         /// <summary>
-        /// The source heroes leave the inventory; the destination hero takes the XP that the client
-        /// computed and is answered.
+        /// Pays the coins of fusing each source hero into the destination (with premium the coins
+        /// the player lacks in gems); the sources leave the inventory and the destination gains
+        /// their XP and is answered. Refused without the payment.
         /// </summary>
-        private JToken Fuse(JToken body)
+        private JToken Fuse(JToken body, bool premium)
         {
-            JArray sources = body?["sourceHeroIDs"] as JArray;
             string destination = (string)body?["destinationHeroID"];
             JObject target = Hero(destination);
-            if (sources != null)
+            List<JObject> sources = (body?["sourceHeroIDs"] as JArray ?? new JArray()).Select(id => (string)id).Where(id => id != destination).Select(Hero).ToList();
+            JObject cost = new JObject { ["coins"] = sources.Sum(source => FusionCost(target, FusionXp(target, source))) };
+            Pay(premium ? MissingInGems(cost) : cost);
+            int xp = sources.Sum(source => FusionXp(target, source));
+            foreach (JObject source in sources)
             {
-                foreach (JToken id in sources)
-                {
-                    if ((string)id != destination)
-                    {
-                        RemoveHero((string)id);
-                    }
-                }
+                RemoveHero((string)source["heroId"]);
             }
-            if (body?["xp"] != null)
-            {
-                target["xp"] = body["xp"];
-            }
+            GainXp(target, xp);
             docs.Save("heroes");
             return target;
         }
 
+        /// <summary>The hero leaves the inventory and the player wins its sell reward.</summary>
         private JToken SellHero(string heroId)
         {
+            Credit(SellReward(Hero(heroId)));
             RemoveHero(heroId);
             docs.Save("heroes");
             return Ok();

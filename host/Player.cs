@@ -264,12 +264,19 @@ namespace Host
             }
         }
 
-        /// <summary>What an object shows: its texts, sprites, values, and whether it can be used.</summary>
+        /// <summary>
+        /// What an object shows: its texts, sprites, values, and whether it can be used; a model's tint, the clip that an
+        /// audio source plays, and the screen point where a tap hits the object. A disabled component shows nothing.
+        /// </summary>
         public static string Describe(GameObject go)
         {
             List<string> parts = new List<string>();
             foreach (Component c in go.GetComponents<Component>())
             {
+                if (c is Behaviour behaviour && !behaviour.enabled)
+                {
+                    continue;
+                }
                 switch (c)
                 {
                     case Text t:
@@ -293,6 +300,16 @@ namespace Host
                     case Button _:
                         parts.Add("[button]");
                         break;
+                    case Renderer r when r.enabled && r.sharedMaterial != null && r.sharedMaterial.color != Color.white:
+                        parts.Add("[tint " + r.sharedMaterial.color + "]");
+                        break;
+                    case AudioSource a when a.isPlaying:
+                        parts.Add("[plays " + a.clip.name + "]");
+                        break;
+                }
+                if (TapPoint(c) is Vector3 p)
+                {
+                    parts.Add(FormattableString.Invariant($"[tap {Mathf.RoundToInt(p.x)} {Mathf.RoundToInt(p.y)}]"));
                 }
                 if (c is Selectable sel && !sel.interactable)
                 {
@@ -300,6 +317,25 @@ namespace Host
                 }
             }
             return parts.Count == 0 ? "" : " " + string.Join(" ", parts);
+        }
+
+        /// <summary>
+        /// The screen point where a tap hits the object, as the world input finds it: a room by the cell under the point on
+        /// the ships' plane (its centre), a graphic of a world-space canvas by its rect seen by the canvas's camera (the event
+        /// system's raycast).
+        /// </summary>
+        static Vector3? TapPoint(Component c)
+        {
+            switch (c)
+            {
+                case Room room:
+                    return CameraControl.Instance.Camera.WorldToScreenPoint(new Vector3(room.Center.x, 0f, room.Center.z));
+                case Graphic g when g.raycastTarget && g.GetComponentInParent<Canvas>() is Canvas canvas && canvas.renderMode == RenderMode.WorldSpace:
+                    Vector3[] corners = new Vector3[4];
+                    g.rectTransform.GetWorldCorners(corners);
+                    return (canvas.worldCamera ?? Camera.main).WorldToScreenPoint((corners[0] + corners[2]) * 0.5f);
+            }
+            return null;
         }
 
         static string PathOf(GameObject go)

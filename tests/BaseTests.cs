@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
@@ -239,6 +240,14 @@ namespace Tests
             Room shield = Room(RoomType.SHIELD);
             game.Run(Tap(shield.Center), Drag(shield.Center, shield.Center + new Vector3(0, 0, 4)), "wait 1");
             Assert.Equal(11, (int)ServerRoom(shield.data.roomId)["gridY"]);
+        }
+
+        [Fact]
+        public void TheScreenPointThatShowPrintsForARoomSelectsIt()
+        {
+            string point = Regex.Match(game.Run("show SHIELDRoom"), @"\[tap (\d+ \d+)\]").Groups[1].Value;
+            game.Run("tap " + point);
+            Assert.Same(Room(RoomType.SHIELD).BuildRoom, BuildUi.Instance.WorldInput.Selected);
         }
 
         [Fact]

@@ -23,8 +23,10 @@ namespace UnityEngine
 
     public class AudioClip : Object
     {
+        // A clip that isn't there is a blank placeholder: a second of silence, so that a source plays it for a while.
         internal AudioClip()
         {
+            length = 1f;
         }
 
         // Seconds.

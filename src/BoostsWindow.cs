@@ -1,11 +1,12 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using ExtensionMethods;
 using UnityEngine;
 
 /// <summary>
 /// The alliance boosts. Each child of boostLineContainer is the line of one boost, named after its
-/// RoomType; its child "Active" shows while that boost runs.
+/// RoomType; its child "Active" shows while that boost runs (PlayerDataManager.ActiveBoosts).
 /// </summary>
 public class BoostsWindow : MonoBehaviour
 {
@@ -13,18 +14,29 @@ public class BoostsWindow : MonoBehaviour
 
     public Transform boostLineContainer;
 
-    // Boosts funded here that the player data does not hold yet.
-    private readonly HashSet<RoomType> addedBoosts = new HashSet<RoomType>();
-
     private void Awake()
     {
         Instance = this;
     }
 
+    /// <summary>
+    /// Shows the boosts, then the player's boosts as the server keeps them: one it refused no
+    /// longer shows.
+    /// </summary>
     public void Open()
     {
         UpdateWindow();
         CommonUi.Instance.SwitchOverlay(gameObject);
+        if (gameObject.activeSelf)
+        {
+            StartCoroutine(SyncBoosts());
+        }
+    }
+
+    private IEnumerator SyncBoosts()
+    {
+        yield return StartCoroutine(PlayerDataManager.Instance.SyncWithServer());
+        UpdateWindow();
     }
 
     public void UpdateWindow()
@@ -58,11 +70,16 @@ public class BoostsWindow : MonoBehaviour
     }
 
     /// <summary>
-    /// Marks a boost the player has just funded as running.
+    /// A boost the player has just funded runs for the settings' boostDuration, as the server
+    /// keeps it.
     /// </summary>
     public void addBoost(RoomType boostType)
     {
-        addedBoosts.Add(boostType);
+        if (PlayerDataManager.Instance.ActiveBoosts == null)
+        {
+            PlayerDataManager.Instance.ActiveBoosts = new Dictionary<RoomType, DateTime>();
+        }
+        PlayerDataManager.Instance.ActiveBoosts[boostType] = TitanTime.TitanUtcNow().AddSeconds(GameSettingsManager.Instance.GameSettings.allianceSettings.boostDuration);
     }
 
     /// <summary>
@@ -70,7 +87,6 @@ public class BoostsWindow : MonoBehaviour
     /// </summary>
     public void clearActiveBoosts()
     {
-        addedBoosts.Clear();
         if (PlayerDataManager.Instance.ActiveBoosts != null)
         {
             PlayerDataManager.Instance.ActiveBoosts.Clear();
@@ -81,6 +97,6 @@ public class BoostsWindow : MonoBehaviour
     private bool IsActive(RoomType type)
     {
         Dictionary<RoomType, DateTime> boosts = PlayerDataManager.Instance.ActiveBoosts;
-        return addedBoosts.Contains(type) || (boosts != null && boosts.ContainsKey(type));
+        return boosts != null && boosts.ContainsKey(type);
     }
 }

@@ -170,6 +170,8 @@ public class EditAllianceWindow : MonoBehaviour
             AllianceButtons.Instance.ResetChat();
         }
         AllianceButtons.Instance.UpdateButtons();
+        // The alliance window takes the place of this one and of the windows it was opened over.
+        CommonUi.Instance.CloseAllOverlays();
         AllianceWindow.Instance.Open(create);
     }
 }

@@ -235,6 +235,11 @@ public class GameSettings
         public int requiredBridgeLevel;
 
         /// <summary>
+        /// Seconds an alliance boost runs.
+        /// </summary>
+        public double boostDuration;
+
+        /// <summary>
         /// Resource bonus tiers by rising ranking points.
         /// </summary>
         public List<ResourceBonus> resourceBonuses;

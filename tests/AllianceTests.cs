@@ -1,5 +1,6 @@
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -18,6 +19,8 @@ namespace Tests
             Assert.Null(Player.Alliance);
             Assert.Equal(AllianceMemberType.NO_ALLIANCE, Player.AllianceRole);
             Assert.Null((string)game.Document("player")["allianceId"]);
+            // The leader who leaves leaves the lead to the officer.
+            Assert.Equal("LEADER", (string)game.Document("alliances")[0]["members"].Single()["allianceRole"]);
             game.Run("click CommonUi/AllianceButtons/joinAllianceButton", "wait 1");
             return game;
         }
@@ -56,6 +59,10 @@ namespace Tests
             Assert.Equal(AllianceType.REQUEST_ONLY, Player.Alliance.inviteType);
             Assert.Equal(AllianceMemberType.LEADER, Player.AllianceRole);
             Assert.Contains("Title \"Night Owls\"", game.Run("show " + Window));
+
+            // Edited at once, the alliance window comes back alone on top.
+            game.Run("click MembersContainer/InfoButton", "click InfoContainer/EditAllianceButton", "click EditAllianceWindow/SaveButton", "wait 1");
+            Assert.Equal(new[] { "AllianceWindow" }, Overlays());
         }
 
         [Fact]
@@ -101,6 +108,7 @@ namespace Tests
             Assert.Equal(3, Player.Alliance.level);
             Assert.Equal(1000, Player.Alliance.treasury);
             Assert.Equal(3, (int)game.Document("alliances")[0]["level"]);
+            Assert.Equal(1000, (int)game.Document("alliances")[0]["treasury"]);
             Assert.Contains(LocalizationController.instance.Localize("InfoAlliance_AllianceLevel") + ": 3", game.Run("show " + Window + "/InfoContainer/DonationBox"));
         }
 
@@ -121,16 +129,75 @@ namespace Tests
             Assert.Equal(1300, Player.Alliance.treasury);
         }
 
+        /// <summary>The alliance window's info view, as it shows after the window is opened again.</summary>
+        static string ReopenedDonationBox(Game game)
+        {
+            return game.Run("click AllianceWindow/CloseButton", "click CommonUi/AllianceButtons/allianceButton", "wait 1", "show " + Window + "/InfoContainer/DonationBox");
+        }
+
         [Fact]
-        public void FundingABoostWithGemsStartsIt()
+        public void DonationsAreKeptByTheirAmountsAndChargeThePlayer()
+        {
+            Game game = new Game(player: p => p["CurrencyBag"]["coins"] = 40);
+            // 100 coins with 40 held: the other 60 in gems (1), then the gem donation's 5 for 1 gem.
+            game.Run("click CommonUi/AllianceButtons/allianceButton", "wait 1", "click InfoContainer/DonationBox/DonateButton",
+                "click DonationButtonCoins/CostContainer/CoinButton", "click confirmPremiumPanel/ConfirmButton", "wait 1",
+                "click InfoContainer/DonationBox/DonateButton", "click DonationButtonGems/CostContainer/PremiumButton", "click confirmPremiumPanel/ConfirmButton", "wait 1");
+            JToken alliance = game.Document("alliances")[0], bag = game.Document("player")["CurrencyBag"];
+            Assert.Equal(1305, (int)alliance["treasury"]);
+            Assert.Equal(105, (int)alliance["members"][0]["donations"]);
+            Assert.Equal(new[] { 0, 248 }, new[] { (int)bag["coins"], (int)bag["gems"] });
+            Assert.Contains("PlayerDonationsText \"1305\"", ReopenedDonationBox(game));
+        }
+
+        [Fact]
+        public void AGemDonationOrBoostWithoutTheGemsIsRefusedAndGrantsNothing()
+        {
+            Game game = new Game(player: p => p["CurrencyBag"]["gems"] = 0);
+            game.Run("click CommonUi/AllianceButtons/allianceButton", "wait 1", "click InfoContainer/DonationBox/DonateButton",
+                "click DonationButtonGems/CostContainer/PremiumButton", "click confirmPremiumPanel/ConfirmButton", "wait 1",
+                "click InfoContainer/CancelButton", "click MembersContainer/BoostsButton", "wait 1", "click boostLineContainer/LASER/FundButton",
+                "click LargeWindowSize/DonationTypes/DonationButtonGems/CostContainer/PremiumButton", "click confirmPremiumPanel/ConfirmButton", "wait 1");
+            Assert.Equal(1200, (int)game.Document("alliances")[0]["treasury"]);
+            Assert.Empty((JObject)game.Document("player")["ActiveBoosts"]);
+            Assert.Contains("PlayerDonationsText \"1200\"", ReopenedDonationBox(game));
+            game.Run("click InfoContainer/CancelButton", "click MembersContainer/BoostsButton", "wait 1");
+            Assert.False(Player.ActiveBoosts.ContainsKey(RoomType.LASER));
+        }
+
+        [Fact]
+        public void ABoostFundedWithGemsIsKeptAndRaisesTheLasersDamageInAFight()
         {
             Game game = new Game();
-            int gems = Player.Premium;
             string boosts = game.Run("click CommonUi/AllianceButtons/allianceButton", "wait 1", "click InfoContainer/CancelButton", "click MembersContainer/BoostsButton",
-                "click boostLineContainer/TITANIUM_FOUNDRY/FundButton", "click LargeWindowSize/DonationTypes/DonationButtonGems/CostContainer/PremiumButton",
-                "click confirmPremiumPanel/ConfirmButton", "wait 1", "show BoostsWindow");
-            Assert.True(Player.Premium < gems);
-            Assert.Contains("TITANIUM_FOUNDRY\n      Active", boosts.Replace("\r", ""));
+                "click boostLineContainer/LASER/FundButton", "click LargeWindowSize/DonationTypes/DonationButtonGems/CostContainer/PremiumButton",
+                "click confirmPremiumPanel/ConfirmButton", "wait 1", "click BoostsWindow/CloseButton", "click MembersContainer/BoostsButton", "wait 1", "show BoostsWindow");
+            Assert.Contains("LASER\n      Active", boosts.Replace("\r", ""));
+            Assert.Equal(249, (int)game.Document("player")["CurrencyBag"]["gems"]);
+            Assert.NotNull(game.Document("player")["ActiveBoosts"]["LASER"]);
+
+            game.Run("click BoostsWindow/CloseButton", "click AllianceWindow/CloseButton", "click BuildUi/MapButton", "wait 2",
+                "click StarmapUi/LocationContainer/location1/Floater", "click StarmapUi/AttackPanel/AttackButton", "wait 2");
+            FightRoom laser = SceneController.Instance.PlayerShip.Rooms.First(r => r.data.roomType == RoomType.LASER).FightRoom;
+            int boosted = laser.GetFinalDamage(laser.crewHero?.Hero);
+            Player.ActiveBoosts.Clear();
+            int plain = laser.GetFinalDamage(laser.crewHero?.Hero);
+            Assert.InRange(boosted, plain * 1.2 - 1, plain * 1.2 + 1);
+        }
+
+        [Fact]
+        public void ALeaderWhoHandsOverBecomesAnOfficerAndNoLongerLevelsUp()
+        {
+            Game game = new Game();
+            game.Document("alliances")[0]["treasury"] = 5000;
+            game.Run("click CommonUi/AllianceButtons/allianceButton", "wait 1", "click InfoContainer/CancelButton", "click AllianceWindow.AllianceMemberLinePrefab(Clone)/EditMemberButton",
+                "click EditMemberPanel/Content/Grid/PromoteButton", "click ConfirmWindow/YesButton", "wait 1");
+            Assert.Equal(AllianceMemberType.OFFICER, Player.AllianceRole);
+            Assert.Equal(new[] { "OFFICER", "LEADER" }, game.Document("alliances")[0]["members"].Select(m => (string)m["allianceRole"]));
+            TitanWWW levelUp = new TitanWWW(Properties.instance.urls.client.alliance.levelUpAlliance);
+            levelUp.Wait();
+            Assert.Equal(403, levelUp.answer.statusCode);
+            Assert.Equal(5000, (int)game.Document("alliances")[0]["treasury"]);
         }
 
         [Fact]
@@ -140,6 +207,11 @@ namespace Tests
             string chat = game.Run("click CommonUi/AllianceButtons/chatButton", "show ChatOverlay");
             Assert.Contains("titleText \"Star Wanderers\"", chat);
             Assert.Contains("Captain, Vega", chat);
+        }
+
+        static string[] Overlays()
+        {
+            return GameObject.Find("CommonUi/OverlayContainer").transform.Cast<Transform>().Where(w => w.gameObject.activeSelf).Select(w => w.name).ToArray();
         }
 
         static int Occurrences(string text, string word)

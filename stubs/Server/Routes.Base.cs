@@ -74,14 +74,7 @@ namespace Server
         private void PayNextLevel(JObject room, bool premium)
         {
             JObject cost = (JObject)UpgradeValue((string)room["roomType"], ((int?)room["upgradeLevel"] ?? 0) + 1)["cost"];
-            JObject bag = (JObject)Player["CurrencyBag"];
-            JObject payment = new JObject { ["gems"] = (int?)cost["gems"] ?? 0 };
-            foreach (JProperty currency in cost.Properties().Where(c => c.Name != "gems"))
-            {
-                int covered = premium ? Math.Min((int)currency.Value, (int?)bag[currency.Name] ?? 0) : (int)currency.Value;
-                payment[currency.Name] = covered;
-                payment["gems"] = (int)payment["gems"] + ResourcesToGems((int)currency.Value - covered);
-            }
+            JObject payment = MissingInGems(cost, premium);
             Pay(payment);
             room["paid"] = payment;
         }

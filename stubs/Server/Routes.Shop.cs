@@ -1,4 +1,5 @@
 // Stand-in for the game's server: the premium shop's urls (builders and ship skins bought with gems, the skin worn).
+using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -57,6 +58,23 @@ namespace Server
                 throw new ServerError(400, "not enough gems");
             }
             bag["gems"] = held - gems;
+        }
+
+        /// <summary>
+        /// The payment of cost; with premium, as the client's ConvertMissingToPremium makes it: each
+        /// resource as far as the player holds it and the rest in gems.
+        /// </summary>
+        private JObject MissingInGems(JObject cost, bool premium)
+        {
+            JObject bag = (JObject)Player["CurrencyBag"];
+            JObject payment = new JObject { ["gems"] = (int?)cost["gems"] ?? 0 };
+            foreach (JProperty currency in cost.Properties().Where(c => c.Name != "gems"))
+            {
+                int covered = premium ? Math.Min((int)currency.Value, (int?)bag[currency.Name] ?? 0) : (int)currency.Value;
+                payment[currency.Name] = covered;
+                payment["gems"] = (int)payment["gems"] + ResourcesToGems((int)currency.Value - covered);
+            }
+            return payment;
         }
     }
 }

@@ -89,10 +89,10 @@ namespace Server
             handlers["client/alliance/kickAllianceMember"] = (a, b) => KickMember(Arg(a, 0));
             handlers["client/alliance/leaveAlliance"] = (a, b) => LeaveAlliance();
             handlers["client/alliance/levelUpAlliance"] = (a, b) => LevelUpAlliance();
-            handlers["client/alliance/activateBoostWithGems"] = (a, b) => Ok();
-            handlers["client/alliance/coinDonationToAlliance"] = (a, b) => Donate();
-            handlers["client/alliance/coinDonationToAllianceRestWithPremium"] = (a, b) => Donate();
-            handlers["client/alliance/gemDonationToAlliance"] = (a, b) => Ok();
+            handlers["client/alliance/activateBoostWithGems"] = (a, b) => ActivateBoost(Arg(a, 0));
+            handlers["client/alliance/coinDonationToAlliance"] = (a, b) => Donate(false);
+            handlers["client/alliance/coinDonationToAllianceRestWithPremium"] = (a, b) => Donate(true);
+            handlers["client/alliance/gemDonationToAlliance"] = (a, b) => GemDonation();
             handlers["client/alliance/skipDonationCooldownWithGems"] = (a, b) => SkipDonationCooldown();
             handlers["client/alliance/createAlliance"] = (a, b) => CreateAlliance(b);
             handlers["client/alliance/editAlliance"] = (a, b) => EditAlliance(b);
@@ -207,6 +207,7 @@ namespace Server
             JObject answer = (JObject)Player.DeepClone();
             string allianceId = (string)Player["allianceId"];
             answer["Alliance"] = allianceId == null ? null : FindAlliance(allianceId)?.DeepClone();
+            answer["ActiveBoosts"] = RunningBoosts();
             answer["League"] = docs.Get("league").DeepClone();
             return answer;
         }
@@ -828,19 +829,30 @@ namespace Server
 
         private static readonly string[] Roles = { "MEMBER", "OFFICER", "LEADER" };
 
+        /// <summary>The leader promotes or demotes another member; a new leader makes the old one an officer.</summary>
         private JToken ChangeRole(string playerId, int step)
         {
-            JObject member = Member(Members(OwnAlliance(), "members"), playerId);
+            JObject alliance = OwnAlliance();
+            JObject self = Member(Members(alliance, "members"), PlayerId);
+            if ((string)self?["allianceRole"] != "LEADER")
+            {
+                throw new ServerError(403, "only the leader changes roles");
+            }
+            JObject member = Member(Members(alliance, "members"), playerId);
             if (member == null)
             {
                 throw new ServerError(404, "no member " + playerId);
             }
             int index = Array.IndexOf(Roles, (string)member["allianceRole"]) + step;
-            if (index < 0 || index >= Roles.Length)
+            if (index < 0 || index >= Roles.Length || member == self)
             {
                 throw new ServerError(409, "no role beyond " + member["allianceRole"]);
             }
             member["allianceRole"] = Roles[index];
+            if (Roles[index] == "LEADER")
+            {
+                self["allianceRole"] = "OFFICER";
+            }
             docs.Save("alliances");
             return Ok();
         }
@@ -857,33 +869,65 @@ namespace Server
             return Ok();
         }
 
+        /// <summary>
+        /// The player leaves, with the boosts the client clears; a leader leaves the lead to the
+        /// first remaining member in the client's order (officers, then by donations), and the
+        /// last member leaves no alliance behind.
+        /// </summary>
         private JToken LeaveAlliance()
         {
             JObject alliance = OwnAlliance();
-            Member(Members(alliance, "members"), PlayerId)?.Remove();
+            JArray members = Members(alliance, "members");
+            Member(members, PlayerId)?.Remove();
+            if (members.Count == 0)
+            {
+                alliance.Remove();
+            }
+            else if (!members.Any(m => (string)m["allianceRole"] == "LEADER"))
+            {
+                members.OfType<JObject>().OrderByDescending(m => (string)m["allianceRole"] == "OFFICER").ThenByDescending(m => (int?)m["donations"] ?? 0).First()["allianceRole"] = "LEADER";
+            }
             Player["allianceId"] = null;
+            Player["ActiveBoosts"] = new JObject();
             docs.Save("alliances");
             docs.Save("player");
             return Ok();
         }
 
+        /// <summary>The leader pays the next level's levelUpCost (allianceProgression) from the treasury.</summary>
         private JToken LevelUpAlliance()
         {
             JObject alliance = OwnAlliance();
-            alliance["level"] = ((int?)alliance["level"] ?? 1) + 1;
+            JArray progression = (JArray)AllianceSettings["allianceProgression"];
+            int level = (int?)alliance["level"] ?? 1;
+            if (OwnRole(alliance) != "LEADER")
+            {
+                throw new ServerError(403, "only the leader levels up the alliance");
+            }
+            if (level + 1 >= progression.Count || (int)alliance["treasury"] < (int)progression[level + 1]["levelUpCost"])
+            {
+                throw new ServerError(409, "the treasury does not pay the next level");
+            }
+            alliance["treasury"] = (int)alliance["treasury"] - (int)progression[level + 1]["levelUpCost"];
+            alliance["level"] = level + 1;
             docs.Save("alliances");
             return Ok();
         }
 
-        private JToken Donate()
+        /// <summary>
+        /// The alliance center's coin donation, once the cooldown is over; with premium the coins
+        /// the player lacks are paid in gems.
+        /// </summary>
+        private JToken Donate(bool premium)
         {
             JObject alliance = OwnAlliance();
-            JObject self = Member(Members(alliance, "members"), PlayerId);
-            if (self != null)
+            if (Date(Player["LatestAllianceDonation"]).AddSeconds((double)AllianceSettings["donationCooldown"]) > GameServer.Clock())
             {
-                self["donations"] = ((int?)self["donations"] ?? 0) + 1;
-                self["recentlyDonated"] = true;
+                throw new ServerError(409, "the donation cooldown is not over");
             }
+            int coins = (int)DonationAmounts()["donationAmountCoins"];
+            Pay(MissingInGems(new JObject { ["coins"] = coins }, premium));
+            Donated(alliance, coins, 0);
             Player["LatestAllianceDonation"] = Now();
             docs.Save("alliances");
             docs.Save("player");

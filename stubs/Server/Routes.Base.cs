@@ -74,7 +74,7 @@ namespace Server
         private void PayNextLevel(JObject room, bool premium)
         {
             JObject cost = (JObject)UpgradeValue((string)room["roomType"], ((int?)room["upgradeLevel"] ?? 0) + 1)["cost"];
-            JObject payment = MissingInGems(cost, premium);
+            JObject payment = premium ? MissingInGems(cost) : (JObject)cost.DeepClone();
             Pay(payment);
             room["paid"] = payment;
         }

@@ -61,16 +61,17 @@ namespace Server
         }
 
         /// <summary>
-        /// The payment of cost; with premium, as the client's ConvertMissingToPremium makes it: each
-        /// resource as far as the player holds it and the rest in gems.
+        /// The payment of cost by a player who may lack some of it, as the client's
+        /// ConvertMissingToPremium makes it: each currency as far as the player holds it, and the
+        /// cost's gems plus the gems worth of each part missing.
         /// </summary>
-        private JObject MissingInGems(JObject cost, bool premium)
+        private JObject MissingInGems(JObject cost)
         {
             JObject bag = (JObject)Player["CurrencyBag"];
             JObject payment = new JObject { ["gems"] = (int?)cost["gems"] ?? 0 };
             foreach (JProperty currency in cost.Properties().Where(c => c.Name != "gems"))
             {
-                int covered = premium ? Math.Min((int)currency.Value, (int?)bag[currency.Name] ?? 0) : (int)currency.Value;
+                int covered = Math.Min((int)currency.Value, (int?)bag[currency.Name] ?? 0);
                 payment[currency.Name] = covered;
                 payment["gems"] = (int)payment["gems"] + ResourcesToGems((int)currency.Value - covered);
             }

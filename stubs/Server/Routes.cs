@@ -926,7 +926,8 @@ namespace Server
                 throw new ServerError(409, "the donation cooldown is not over");
             }
             int coins = (int)DonationAmounts()["donationAmountCoins"];
-            Pay(MissingInGems(new JObject { ["coins"] = coins }, premium));
+            JObject cost = new JObject { ["coins"] = coins };
+            Pay(premium ? MissingInGems(cost) : cost);
             Donated(alliance, coins, 0);
             Player["LatestAllianceDonation"] = Now();
             docs.Save("alliances");

@@ -97,13 +97,8 @@ namespace Server
         /// <summary>Gives back what the room's running build or upgrade was paid with.</summary>
         private void RefundPaid(JObject room)
         {
-            JObject bag = (JObject)Player["CurrencyBag"];
-            foreach (JProperty currency in ((JObject)room["paid"] ?? new JObject()).Properties())
-            {
-                bag[currency.Name] = ((int?)bag[currency.Name] ?? 0) + (int)currency.Value;
-            }
+            Credit((JObject)room["paid"] ?? new JObject());
             room.Remove("paid");
-            docs.Save("player");
         }
 
         /// <summary>

@@ -77,5 +77,16 @@ namespace Server
             }
             return payment;
         }
+
+        /// <summary>Adds the amounts to the player's currencies.</summary>
+        private void Credit(JObject amounts)
+        {
+            JObject bag = (JObject)Player["CurrencyBag"];
+            foreach (JProperty currency in amounts.Properties())
+            {
+                bag[currency.Name] = ((int?)bag[currency.Name] ?? 0) + (int)currency.Value;
+            }
+            docs.Save("player");
+        }
     }
 }

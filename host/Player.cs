@@ -61,8 +61,23 @@ namespace Host
             PlayerLoop.Run(1f);
         }
 
-        /// <summary>Carries out one command of the device.</summary>
+        /// <summary>
+        /// Carries out one command of the device. An exception that the game throws in its input
+        /// handlers is logged and the game goes on, as the engine's event system does.
+        /// </summary>
         public void Command(string line)
+        {
+            try
+            {
+                Carry(line);
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
+        }
+
+        void Carry(string line)
         {
             string[] words = line.Trim().Split(' ', 2);
             string rest = words.Length > 1 ? words[1].Trim() : "";

@@ -65,10 +65,11 @@ namespace UnityEngine
 
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
-        // True from Play until the clip has run its length (always, when looping), or until Stop.
+        // True from Play until the clip has run its length in real time, as sound plays whatever the
+        // time scale (always, when looping), or until Stop.
         public bool isPlaying
         {
-            get { return m_StopTime >= m_StartTime && (loop || Time.time < m_StopTime); }
+            get { return m_StopTime >= m_StartTime && (loop || Time.unscaledTime < m_StopTime); }
         }
 
         void Awake()
@@ -91,7 +92,7 @@ namespace UnityEngine
                 Stop();
                 return;
             }
-            m_StartTime = Time.time + delay;
+            m_StartTime = Time.unscaledTime + delay;
             m_StopTime = m_StartTime + clip.length;
         }
 

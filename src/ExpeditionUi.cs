@@ -144,6 +144,8 @@ public class ExpeditionUi : MonoBehaviour
         {
             resetButton.SetInteractable(state.tier > 1 || state.stage != 0);
         }
+        // The event's rewards are those of an event expedition only.
+        transform.Find("EventRewardsButton").gameObject.SetActive(settings.eventExpeditionSettings != null);
     }
 
     /// <summary>

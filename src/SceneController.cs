@@ -476,16 +476,22 @@ public class SceneController : MonoBehaviour
         EnemyShip = null;
     }
 
-    public void SwitchToExpeditionScene(bool victory)
+    /// <summary>
+    /// Shows the map of CurrentExpeditionId. onward is true where the player goes on into the
+    /// expedition (entering it from its window, or after a battle won there) and false where they
+    /// turn back to its map (a battle lost or left before it began): going on from a battle means
+    /// that its stage was won, and only then a chest waits.
+    /// </summary>
+    public void SwitchToExpeditionScene(bool onward)
     {
-        StartCoroutine(SwitchToExpeditionSceneRoutine(victory));
+        StartCoroutine(SwitchToExpeditionSceneRoutine(onward && CurrentScene == global::Scene.FIGHT));
     }
 
     /// <summary>
     /// Fades to black, puts the base away and shows the map of CurrentExpeditionId (its
-    /// controller builds it on enable); after a victory the chest it won waits to be opened.
+    /// controller builds it on enable); after a stage won the chest it won waits to be opened.
     /// </summary>
-    private IEnumerator SwitchToExpeditionSceneRoutine(bool victory)
+    private IEnumerator SwitchToExpeditionSceneRoutine(bool stageWon)
     {
         LoadingScene = true;
         if (MusicManager.Instance != null)
@@ -505,7 +511,7 @@ public class SceneController : MonoBehaviour
         SceneContainer = expeditionUi.transform.Find("SceneContainer").gameObject;
         expeditionUi.gameObject.SetActive(false);
         expeditionUi.gameObject.SetActive(true);
-        if (victory)
+        if (stageWon)
         {
             expeditionUi.ShowChestWindow();
         }

@@ -705,7 +705,6 @@ public class SocialWindow : TimedScript
             Debug.Log("fb login callback ");
             // After login, the tab toggle runs again with the current toggle state. This picks the
             // panel for the new login state and rebuilds it.
-            friendsPanelConnected.gameObject.SetActive(false);
             OnFriendsTabToggle(friendsButton.isOn);
         }));
     }

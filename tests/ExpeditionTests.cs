@@ -9,19 +9,19 @@ namespace Tests
     {
         // The star map's expedition location opens the info window (the fight issue's star map);
         // its enter button takes the player in.
-        static Game InTheExpedition(string expeditionId = "expedition1", bool victory = false)
+        static Game InTheExpedition(bool victory = false)
         {
-            Game game = new Game();
-            SceneController.Instance.CurrentExpeditionId = expeditionId;
             if (victory)
             {
                 // Where the fight's end panel leads after a victory in the expedition.
+                Game fight = InTheStageFight();
                 SceneController.Instance.SwitchToExpeditionScene(true);
+                fight.Run("wait 2");
+                return fight;
             }
-            else
-            {
-                CommonUi.Instance.expeditionWindow.EnterClicked();
-            }
+            Game game = new Game();
+            SceneController.Instance.CurrentExpeditionId = "expedition1";
+            CommonUi.Instance.expeditionWindow.EnterClicked();
             game.Run("wait 2");
             return game;
         }
@@ -35,9 +35,13 @@ namespace Tests
             Assert.True(CommonUi.Instance.expeditionWindow.gameObject.activeSelf);
             Assert.Equal("expedition1", SceneController.Instance.CurrentExpeditionId);
             Assert.Contains("EnterButton", window);
-            game.Run("click ExpeditionWindow/Window/DefaultPanel/Sidebar/EnterButton", "wait 2");
+            Assert.DoesNotContain("Info [button]", window);
+            string map = game.Run("click ExpeditionWindow/Window/DefaultPanel/Sidebar/EnterButton", "wait 2", "show ExpeditionUi");
             Assert.Equal(Scene.EXPEDITION, SceneController.Instance.CurrentScene);
             Assert.True(ExpeditionUi.Instance.floaterContainer.childCount > 0);
+            // Entering wins no chest, and a normal expedition has no event rewards.
+            Assert.False(ChestUIWindow.Instance.gameObject.activeSelf);
+            Assert.DoesNotContain("EventRewardsButton", map);
         }
 
         [Fact]
@@ -125,8 +129,8 @@ namespace Tests
 
             int gems = PlayerDataManager.Instance.Premium;
             game.Run("click ChestsRewardWindow/CloseButton", "wait 1");
-            SceneController.Instance.SwitchToExpeditionScene(true);
-            game.Run("wait 2", "click ChestUIWindow/OpenPremiumChestButton", "click ConfirmButton", "wait 2");
+            ExpeditionUi.Instance.ShowChestWindow();
+            game.Run("click ChestUIWindow/OpenPremiumChestButton", "click ConfirmButton", "wait 2");
             Assert.Equal(gems - 20 + 40, PlayerDataManager.Instance.Premium);
             Assert.True(ChestsRewardWindow.Instance.premiumChest.activeSelf);
         }
@@ -156,9 +160,13 @@ namespace Tests
         }
 
         [Fact]
-        public void TheEventRewardsShowTheTiersTheTokensUnlock()
+        public void TheStarmapsEventLeadsIntoTheEventExpeditionWhoseRewardsShowTheTiersTheTokensUnlock()
         {
-            Game game = InTheExpedition("event1");
+            Game game = new Game();
+            string map = game.Run("click BuildUi/MapButton", "wait 2", "click StarmapUi/LocationContainer/event1/Floater", "wait 1",
+                "click ExpeditionWindow/Window/DefaultPanel/Sidebar/EnterButton", "wait 2", "show ExpeditionUi/floaterContainer");
+            Assert.Equal("event1", SceneController.Instance.CurrentExpeditionId);
+            Assert.Contains("Name \"Rift Drone\"", map);
             string window = game.Run("click ExpeditionUi/EventRewardsButton", "wait 2", "show EventExpeditionRewardWindow");
             Assert.Contains("3/5", window);
             Assert.Contains("Unlocked", window);

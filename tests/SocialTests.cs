@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Server;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -22,27 +24,31 @@ namespace Tests
         }
 
         [Fact]
-        public void ConnectingToFacebookWithoutSignInLeavesTheFriendsTabOnItsConnectPanel()
+        public void ConnectingToFacebookOnTheFirstScreenWithoutSignInLeavesTheFriendsTabOnItsConnectPanel()
         {
             Game game = new Game();
-            string tab = game.Run("click CommonUi/MiscButtons/SocialButton", "wait 1", "click SocialWindow/Tabs/FriendRankingsTab",
+            string tab = game.Run("click CommonUi/MiscButtons/SocialButton", "wait 1",
                 "click SocialWindow/FriendsContainerDisconnected/ConnectPanel/ConnectButton", "wait 1", "show SocialWindow");
+            Assert.Contains("FriendRankingsTab [toggle on]", tab);
             Assert.Contains("Connect to Facebook and get 50 gems!", tab);
-            Assert.DoesNotContain("FriendsContainerConnected", tab);
             Assert.False(FacebookManager.Instance.isLoggedIn);
         }
 
         [Fact]
-        public void ANewSeasonShowsTheLeagueResultAtStartAndClosingItCreditsTheReward()
+        public void ASeasonsEndShowsTheLeagueResultAtStartAndJoiningTheNextCreditsTheReward()
         {
-            GameServer server = Server(docs => Season(docs, 1, 2));
+            GameServer server = Server(SeasonEnded);
             Game game = new Game(serverAddress: server.Address);
             string window = game.Run("show LeagueInfoOnLoginWindow");
+            // Second of two, within the promotion zone.
             Assert.Contains("You finished the season at rank 2.", window);
+            Assert.Contains("You were promoted to the SILVER LEAGUE!", window);
             Assert.Contains("CostLabel \"+50\"", window);
             game.Run("click LeagueInfoOnLoginWindow/LetsGoButton", "wait 1");
             Assert.Contains("premiumText \"300\"", game.Run("show CommonUi/ResourcesPanel"));
+            Assert.Equal(300, (int)server.Documents.Get("player")["CurrencyBag"]["gems"]);
             Assert.Equal(0, (int)server.Documents.Get("league")["previousLeagueRank"]);
+            Assert.Contains("HonorPoints\n            Text \"0\"", game.Run("click CommonUi/MiscButtons/leagueButton", "wait 1", "show LeagueRankingWindow"));
             Assert.True(PlayerDataManager.Instance.League.joined);
             server.Stop();
         }
@@ -62,7 +68,7 @@ namespace Tests
         {
             GameServer server = Server(docs =>
             {
-                Season(docs, 1, 2);
+                SeasonEnded(docs);
                 docs.Object("ship")["rooms"][0]["upgradeLevel"] = 2;
                 docs.Save("ship");
             });
@@ -101,6 +107,32 @@ namespace Tests
         }
 
         [Fact]
+        public void ALeagueBattleGivesItsHonorToItsWinnerAndTheRankingFollows()
+        {
+            GameServer server = Server(docs =>
+            {
+                docs.Object("league")["players"][0]["encounterData"]["rankingPointsReward"] = 300;
+                docs.Save("league");
+            });
+            string[] attack = { "click CommonUi/MiscButtons/leagueButton", "wait 1", "click Grid/LeagueRankingWindow.leagueRankingLinePrefab(Clone)/ActionButton",
+                "click PlayerActionPanel/Content/Grid/AttackButton", "wait 3", "click FightHeroSelectionUI(Clone)/AttackButton" };
+            Func<string[]> ranking = () => server.Documents.Get("league")["players"].Select(x => x["encounterData"]["name"] + ":" + x["honorPoints"]).ToArray();
+            // Won: the player's 320 + 300 pass Vega's 610, and the record is theirs.
+            Game game = new Game(serverAddress: server.Address);
+            game.Run(attack);
+            Vector3 p = CameraControl.Instance.Camera.WorldToScreenPoint(SceneController.Instance.EnemyShip.Bridge.Center);
+            string tap = FormattableString.Invariant($"tap {p.x} {p.y}");
+            game.Run("wait 10", tap, "wait 0.5", tap, "wait 8");
+            Assert.Equal(new[] { "Captain:620", "Vega:610" }, ranking());
+            Assert.Equal(620, (int)server.Documents.Get("league")["topPlayer"]["honorPoints"]);
+
+            // Lost: Vega wins the battle's honor.
+            new Game(serverAddress: server.Address).Run(attack.Concat(new[] { "click FightUi/RetreatButton", "click FightUi/RetreatButton", "wait 6" }).ToArray());
+            Assert.Equal(new[] { "Vega:910", "Captain:620" }, ranking());
+            server.Stop();
+        }
+
+        [Fact]
         public void AShipNotOnTheServerKeepsTheBaseAndAnAllianceMembersScoutShowsAFriend()
         {
             Game game = new Game();
@@ -126,12 +158,9 @@ namespace Tests
             return server;
         }
 
-        static void Season(Documents docs, int level, int rank)
+        static void SeasonEnded(Documents docs)
         {
-            JObject league = docs.Object("league");
-            league["joined"] = false;
-            league["previousLeagueLevel"] = level;
-            league["previousLeagueRank"] = rank;
+            docs.Object("league")["endDate"] = "2024-01-01T00:00:00Z";
             docs.Save("league");
         }
     }

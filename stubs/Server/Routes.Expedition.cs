@@ -1,4 +1,5 @@
-// Stand-in for the game's server: the expedition chests and stages.
+// Stand-in for the game's server: the expedition chests and stages, the event expedition.
+using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -52,6 +53,51 @@ namespace Server
             state["stage"] = done ? -1 : stage;
             state["encounter"] = done ? null : StageEncounter(expedition, stage);
             return state;
+        }
+
+        /// <summary>
+        /// The event expedition of the game settings that runs or comes next (its end not passed),
+        /// or null.
+        /// </summary>
+        private JProperty EventExpedition()
+        {
+            DateTime now = GameServer.Clock();
+            return ((JObject)docs.Get("gamesettings")["expeditions"])?.Properties()
+                .Where(e => e.Value["eventExpeditionSettings"] is JObject settings && Date(settings["availableUntil"]) > now)
+                .OrderBy(e => Date(e.Value["eventExpeditionSettings"]["availableAt"]))
+                .FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The star map, where the game settings hold an event expedition with its location in the
+        /// first region as the map's eventLocationID.
+        /// </summary>
+        private JToken Starmap()
+        {
+            JObject map = (JObject)docs.Get("starmap").DeepClone();
+            JProperty expedition = EventExpedition();
+            if (expedition != null)
+            {
+                map["eventLocationID"] = expedition.Value["locationId"];
+                ((JArray)map["regions"][0]["locations"]).Add(new JObject { ["locationId"] = expedition.Value["locationId"], ["locationType"] = "EXPEDITION" });
+            }
+            return map;
+        }
+
+        /// <summary>
+        /// A player who has expedition states and none yet for the event expedition begins it at
+        /// its first chapter's first stage.
+        /// </summary>
+        private void StartEventExpedition()
+        {
+            JProperty expedition = EventExpedition();
+            JObject states = (Player["MapState"] as JObject)?["multiExpeditionState"] as JObject;
+            if (expedition == null || states == null || states[expedition.Name] != null)
+            {
+                return;
+            }
+            states[expedition.Name] = new JObject { ["tier"] = 1, ["stage"] = 0, ["encounter"] = StageEncounter(expedition.Value, 0) };
+            docs.Save("player");
         }
 
         private static JToken StageEncounter(JToken expedition, int stage)

@@ -10,9 +10,9 @@ namespace Server
         /// <summary>
         /// The result of a battle: a victory clears the encounter at the location in the player's
         /// map state, or at an expedition's location moves on to its next stage (the league
-        /// location is not on the map, so nothing changes there), and the answer carries what the
-        /// encounter gives; the heroes who fought are the ship's active heroes from then on. The
-        /// battle itself is not checked: the client's word is taken.
+        /// location is not on the map: a league battle changes the league's scores), and the answer
+        /// carries what the encounter gives; the heroes who fought are the ship's active heroes from
+        /// then on. The battle itself is not checked: the client's word is taken.
         /// </summary>
         private JToken BattleFinished(JToken body)
         {
@@ -59,6 +59,7 @@ namespace Server
                 Ship["activeHeroes"] = new JArray(fought.Select(h => h.DeepClone()));
                 docs.Save("ship");
             }
+            ChangeLeagueScores(locationId, (string)body?["enemyShipId"], victory);
             docs.Save("heroes");
             answer["treasureBoxLoot"] = null;
             return answer;

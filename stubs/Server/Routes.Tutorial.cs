@@ -7,16 +7,16 @@ namespace Server
     public partial class Routes
     {
         /// <summary>
-        /// The setting GAME_PLAYER names the seed document the player starts from ("newplayer": a
-        /// player whose tutorial is not done, with the ship and heroes "newship" and "newheroes");
-        /// unset, the player document is kept as it is.
+        /// The setting GAME_PLAYER names the seed documents the player starts from, each one that
+        /// the seeds hold ("newplayer": a player whose tutorial is not done, with the ship and heroes
+        /// "newship" and "newheroes"; "seasonendedplayer": the league "seasonendedleague", whose
+        /// season has ended); unset, the documents are kept as they are.
         /// </summary>
         private void SelectPlayer(string seed)
         {
             if (!string.IsNullOrEmpty(seed) && seed != "player")
             {
-                docs.Set("player", docs.Get(seed).DeepClone());
-                foreach (string name in new[] { "ship", "heroes" })
+                foreach (string name in new[] { "player", "ship", "heroes", "league" })
                 {
                     string own = seed.Replace("player", name);
                     if (System.IO.File.Exists(System.IO.Path.Combine(docs.Folder, own + ".json")))

@@ -97,14 +97,14 @@ namespace Server
             handlers["client/alliance/createAlliance"] = (a, b) => CreateAlliance(b);
             handlers["client/alliance/editAlliance"] = (a, b) => EditAlliance(b);
 
-            handlers["client/league/getLeagueData"] = (a, b) => docs.Get("league");
+            handlers["client/league/getLeagueData"] = (a, b) => League();
             handlers["client/league/claimLeagueRewards"] = (a, b) => ClaimLeagueRewards();
 
             handlers["client/expeditions/expeditionReset"] = (a, b) => ResetExpedition(Arg(a, 0), Arg(a, 1));
             handlers["client/expeditions/expeditionResetWithPremium"] = (a, b) => ResetExpedition(Arg(a, 0), Arg(a, 1));
             handlers["client/expeditions/openChest"] = (a, b) => OpenExpeditionChest(Arg(a, 0), false);
             handlers["client/expeditions/openPremiumChest"] = (a, b) => OpenExpeditionChest(Arg(a, 0), true);
-            handlers["client/fight/getStarmap"] = (a, b) => docs.Get("starmap");
+            handlers["client/fight/getStarmap"] = (a, b) => Starmap();
             handlers["client/fight/battleFinished"] = (a, b) => BattleFinished(b);
 
             handlers["admin/createShip"] = (a, b) => CreateShip(b);
@@ -204,10 +204,11 @@ namespace Server
         private JToken PlayerAnswer()
         {
             UpdateResearch();
+            StartEventExpedition();
             JObject answer = (JObject)Player.DeepClone();
             string allianceId = (string)Player["allianceId"];
             answer["Alliance"] = allianceId == null ? null : FindAlliance(allianceId)?.DeepClone();
-            answer["League"] = docs.Get("league").DeepClone();
+            answer["League"] = League().DeepClone();
             return answer;
         }
 
@@ -901,7 +902,8 @@ namespace Server
 
         private JToken ClaimLeagueRewards()
         {
-            JObject league = docs.Object("league");
+            JObject league = League();
+            PayLeagueReward(league);
             league["previousLeagueRank"] = 0;
             league["previousLeagueLevel"] = 0;
             league["previousLeagueHighScore"] = false;

@@ -11,8 +11,9 @@ namespace Host
     /// <summary>
     /// Builds the child objects that the scripts find by path, from data files: Views/&lt;Name&gt;.txt holds one line per
     /// child, "relative/path Component Component ..." (a path with spaces in quotes); the path "." is the object itself. Words after the components:
-    /// "-Type" adds a component disabled; "inactive" makes the object start inactive, "tag=NAME" tags it, "name=value" sets a field of its components (JSON for the field's type), "click=Type.Method(arg,...)" adds the call that the
-    /// editor would have put on its Button's onClick (on Type.Instance, else the Type above the button or in the scene).
+    /// "-Type" adds a component disabled; "inactive" makes the object start inactive, "tag=NAME" tags it, "name=value" sets a field of its components (JSON for the field's type, a path for an object), "click=Type.Method(arg,...)" adds the call that the
+    /// editor would have put on its Button's onClick (on Type.Instance, else the Type above the button or in the scene), "shows=path" the
+    /// object of the view that its Toggle shows while on.
     /// A line "# ..." is a comment.
     /// </summary>
     public static class Views
@@ -53,13 +54,18 @@ namespace Host
                     {
                         Click(go, word.Substring(6));
                     }
+                    else if (word.StartsWith("shows="))
+                    {
+                        // The editor's GameObject.SetActive on the toggle's onValueChanged: that object of the view shows while the toggle is on.
+                        go.GetComponent<Toggle>().onValueChanged.AddListener(Child(root, word.Substring(6)).SetActive);
+                    }
                     else if (word.StartsWith("tag="))
                     {
                         go.tag = word.Substring(4);
                     }
                     else if (word.Contains('='))
                     {
-                        Set(go, word.Substring(0, word.IndexOf('=')), word.Substring(word.IndexOf('=') + 1));
+                        Set(root, go, word.Substring(0, word.IndexOf('=')), word.Substring(word.IndexOf('=') + 1));
                     }
                     else
                     {
@@ -69,8 +75,11 @@ namespace Host
             }
         }
 
-        /// <summary>A value the editor set on a component of the object: the first component with a field or property of that name.</summary>
-        static void Set(GameObject go, string name, string value)
+        /// <summary>
+        /// A value the editor set on a component of the object: the first component with a field or property of that name.
+        /// An object is named by its path in the view, an asset by its resources path.
+        /// </summary>
+        static void Set(GameObject root, GameObject go, string name, string value)
         {
             foreach (Component c in go.GetComponents<Component>())
             {
@@ -79,7 +88,10 @@ namespace Host
                 Type type = f?.FieldType ?? p?.PropertyType;
                 if (type != null)
                 {
-                    object parsed = type.IsEnum ? Enum.Parse(type, value) : Newtonsoft.Json.JsonConvert.DeserializeObject(type == typeof(string) ? Newtonsoft.Json.JsonConvert.ToString(value) : value, type);
+                    object parsed = type == typeof(GameObject) ? Child(root, value)
+                        : typeof(Component).IsAssignableFrom(type) ? Add(Child(root, value), type)
+                        : typeof(UnityEngine.Object).IsAssignableFrom(type) ? Resources.Load(value, type)
+                        : type.IsEnum ? Enum.Parse(type, value) : Newtonsoft.Json.JsonConvert.DeserializeObject(type == typeof(string) ? Newtonsoft.Json.JsonConvert.ToString(value) : value, type);
                     if (f != null)
                     {
                         f.SetValue(c, parsed);

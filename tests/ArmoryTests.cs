@@ -136,6 +136,21 @@ namespace Tests
         }
 
         [Fact]
+        public void TheModulesAndResearchFloatersAboveTheirRoomsOpenTheirWindows()
+        {
+            Game game = new Game();
+            foreach (RoomType type in new[] { RoomType.TECH_LAB, RoomType.ARMORY })
+            {
+                Room room = SceneController.Instance.PlayerShip.GetAllRoomsOfType(type)[0];
+                Vector3 floater = room.UiFloater.transform.Find("Build/TextFloater").position;
+                Assert.Equal(CameraControl.Instance.Camera.WorldToScreenPoint(room.Center).x, floater.x, 1);
+                game.Run(FormattableString.Invariant($"tap {floater.x} {floater.y}"));
+                MonoBehaviour window = type == RoomType.TECH_LAB ? EditRoomPanel.Instance.TechLabWindowInstance : EditRoomPanel.Instance.ArmoryWindowInstance;
+                Assert.True(window.gameObject.activeInHierarchy);
+            }
+        }
+
+        [Fact]
         public void PartsAreFusedOnlyFromEnoughOfTheLevelBelow()
         {
             Game game = new Game();
@@ -149,11 +164,11 @@ namespace Tests
             Assert.Contains(string.Format(LocalizationController.instance.Localize("TechLab_NeedPartsToFuse"), 3), game.Run("show MessageSystem"));
         }
 
-        /// <summary>The tech lab's Damage Amplifier card of the level clicked and its build confirmed.</summary>
+        /// <summary>The tech lab's Damage Amplifier card of the level clicked, its price in parts of that level shown, and its build confirmed.</summary>
         static Room BuildDamageAmplifier(Game game, int level = 1)
         {
             string grid = game.Run(Tap(RoomType.TECH_LAB), "click TechLabButton", "show GridContainer");
-            Assert.Contains("Title \"Damage Amplifier 1\"", grid);
+            Assert.Contains($"Icon [image Graphic_Currency_alloy{level}]\n          Text \"{level}\"", grid.Substring(grid.IndexOf("Title \"Damage Amplifier " + level)));
             // The module cards are copies of one name: the device names none of them alone.
             EditRoomPanel.Instance.TechLabWindowInstance.transform.Find("Window/MainContainer/GridContainer/Grid").GetChild(2 + level).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             game.Run("wait 1");
@@ -164,11 +179,13 @@ namespace Tests
         }
 
         [Fact]
-        public void AModuleBuiltFromTheTechLabIsPaidAndStartsBuilding()
+        public void AModuleBuiltFromTheTechLabIsPaidInPartsAndStartsBuilding()
         {
             Game game = new Game();
             Room module = BuildDamageAmplifier(game);
-            Assert.Equal(4800, PlayerDataManager.Instance.Coins);
+            JToken bag = game.Document("player")["CurrencyBag"];
+            Assert.Equal("1 0 2 5000", $"{bag["circuit1"]} {bag["crystal1"]} {bag["alloy1"]} {bag["coins"]}");
+            Assert.Equal(0, PlayerDataManager.Instance.CurrencyBag.crystal1);
             Assert.Contains("MODULE_DAMAGE_AMPLIFIER", game.Document("ship")["rooms"].ToString());
             Assert.False(module.data.buildFinished);
         }
@@ -178,6 +195,10 @@ namespace Tests
         {
             Game game = new Game();
             Room module = BuildDamageAmplifier(game, 2);
+            // The parts of the second level that the player lacks are paid in gems.
+            game.Run("click confirmPremiumPanel/ConfirmButton", "wait 1");
+            Assert.Equal(247, (int)game.Document("player")["CurrencyBag"]["gems"]);
+            Assert.Equal(247, PlayerDataManager.Instance.Premium);
             game.Run(Tap(RoomType.MODULE_DAMAGE_AMPLIFIER), "click EditRoomPanel(Clone)/Buttons/FinishButton", "click confirmPremiumPanel/ConfirmButton", "wait 2");
             module = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.MODULE_DAMAGE_AMPLIFIER)[0];
             Assert.Equal(2, module.data.upgradeLevel);

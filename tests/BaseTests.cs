@@ -57,11 +57,26 @@ namespace Tests
         [Fact]
         public void TheBuildMenuHasAButtonPerBuildableRoomWithItsCount()
         {
-            string menu = game.Run("click BuildUi/BuildButton", "show BuildMenu");
+            string menu = game.Run("click BuildUi/BuildButton", "click TabLayout/ResourcesTab", "show BuildMenu");
             Assert.Contains("Build TRADE_CENTER Button [button]", menu);
+            Assert.DoesNotContain("Build LASER", menu);
             Assert.DoesNotContain("Build BRIDGE", menu);
             Assert.DoesNotContain("Build REPAIR_STATION", menu);
             Assert.Contains("Notification\n          Text \"2\"", menu.Substring(menu.IndexOf("Build TRADE_CENTER")));
+        }
+
+        [Fact]
+        public void ARoomsConstructionPutsItsModelInPlaceAsTheBuildEnds()
+        {
+            PlaceLaser();
+            Construction construction = Room(RoomType.LASER).RoomModel.GetComponent<Construction>();
+            Assert.Equal(0f, construction.anim[construction.animClip.name].speed);
+            Assert.Null(construction.RoomModel);
+            game.Run("wait 29.5");
+            Assert.StartsWith("Laser_2x2_lvl01", construction.RoomModel.name);
+            Assert.Equal(construction.newRoomParent, construction.RoomModel.transform.parent);
+            game.Run("wait 2");
+            Assert.StartsWith("Laser_2x2_lvl01", Room(RoomType.LASER).RoomModel.name);
         }
 
         [Fact]

@@ -86,10 +86,33 @@ namespace Tests
         }
 
         [Fact]
+        public void TheDebugMenusTogglesHideAndShowPartsOfTheScene()
+        {
+            Properties.instance.debugEnabled = true;
+            try
+            {
+                Game game = new Game();
+                Assert.Contains("TouchCounter \"Touches :\n0\"", game.Run("show DebugCanvas/FpsPanel"));
+                game.Run("click DebugCanvas/DebugMenuToggleButton", "click ButtonContainer/SetUiFloaters", "click ButtonContainer/SetRenderers");
+                Renderer hull = SceneController.Instance.PlayerShip.Bridge.RoomModel.GetComponent<Renderer>();
+                Assert.False(CommonUi.Instance.uiFloaterContainer.gameObject.activeSelf);
+                Assert.False(hull.enabled);
+                game.Run("click ButtonContainer/SetRenderers", "click ButtonContainer/SortChildrenClicked");
+                Assert.True(hull.enabled);
+                Assert.Equal("AddRandomHero", GameObject.Find("DebugCanvas/DebugMenu/ButtonContainer").transform.GetChild(0).name);
+            }
+            finally
+            {
+                Properties.instance.debugEnabled = false;
+            }
+        }
+
+        [Fact]
         public void WithoutDebugTheMenuStaysHiddenAndCantBeOpened()
         {
             Game game = new Game();
             Assert.Contains("no single active object", game.Run("click DebugCanvas/DebugMenuToggleButton"));
+            Assert.Contains("no single active object", game.Run("show DebugCanvas/FpsPanel"));
             Assert.False(Object.FindObjectsOfType<DebugMenu>().Any());
         }
     }

@@ -8,7 +8,7 @@ namespace UnityEngine
     {
         internal readonly List<Transform> children = new List<Transform>();
         Transform parentTransform;
-        Vector3 local = Vector3.zero;
+        internal Vector3 local = Vector3.zero;
         Quaternion localRot = Quaternion.identity;
         Vector3 scale = Vector3.one;
 
@@ -28,7 +28,7 @@ namespace UnityEngine
             get { return children.Count; }
         }
 
-        public Vector3 localPosition
+        public virtual Vector3 localPosition
         {
             get { return local; }
             set { local = value; }
@@ -53,8 +53,8 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get { return parentTransform == null ? local : parentTransform.TransformPoint(local); }
-            set { local = parentTransform == null ? value : parentTransform.InverseTransformPoint(value); }
+            get { return parentTransform == null ? localPosition : parentTransform.TransformPoint(localPosition); }
+            set { localPosition = parentTransform == null ? value : parentTransform.InverseTransformPoint(value); }
         }
 
         public Quaternion rotation
@@ -256,16 +256,33 @@ namespace UnityEngine
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
 
+        // The anchors' point in the parent's rect (by the pivot) plus anchoredPosition.
+        public override Vector3 localPosition
+        {
+            get { return local + AnchorPoint(); }
+            set { local = value - AnchorPoint(); }
+        }
+
         public Vector2 anchoredPosition
         {
-            get { return localPosition; }
-            set { localPosition = new Vector3(value.x, value.y, localPosition.z); }
+            get { return local; }
+            set { local = new Vector3(value.x, value.y, local.z); }
         }
 
         public Vector3 anchoredPosition3D
         {
-            get { return localPosition; }
-            set { localPosition = value; }
+            get { return local; }
+            set { local = value; }
+        }
+
+        Vector3 AnchorPoint()
+        {
+            if (!(parent is RectTransform p))
+            {
+                return Vector3.zero;
+            }
+            Rect r = p.rect;
+            return new Vector3(r.x + (anchorMin.x + (anchorMax.x - anchorMin.x) * pivot.x) * r.width, r.y + (anchorMin.y + (anchorMax.y - anchorMin.y) * pivot.y) * r.height, 0f);
         }
 
         public Rect rect

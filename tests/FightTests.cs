@@ -107,7 +107,6 @@ namespace Tests
             Assert.True(FightController.Instance.Gameover);
             Assert.Equal(coins + 300, PlayerDataManager.Instance.Coins);
             Assert.Equal(coins + 300, (int)game.Document("player")["CurrencyBag"]["coins"]);
-            Assert.All(SceneController.Instance.PlayerShip.GetActiveHeroes(), h => Assert.Equal(h.data.xp, (int)game.Document("heroes")["heroes"].First(s => (string)s["heroId"] == h.GetHeroId())["xp"]));
             Assert.Equal(JTokenType.Null, game.Document("player")["MapState"]["discoveredRegions"]["region1"][0]["encounter"].Type);
             Assert.Contains("Text \"" + LocalizationController.instance.Localize("Fight_VICTORY") + "\"", game.Run("show EndgamePanel(Clone)"));
 

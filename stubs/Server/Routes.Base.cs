@@ -134,7 +134,9 @@ namespace Server
         private void PayNextLevel(JObject room, bool premium)
         {
             JObject cost = (JObject)UpgradeValue((string)room["roomType"], ((int?)room["upgradeLevel"] ?? 0) + 1)["cost"];
-            room["paid"] = PayMissingInGems(cost, premium);
+            JObject payment = premium ? MissingInGems(cost) : (JObject)cost.DeepClone();
+            Pay(payment);
+            room["paid"] = payment;
         }
 
         /// <summary>Takes the bag from the player's; refused, with nothing taken, when the player holds less.</summary>
@@ -155,7 +157,7 @@ namespace Server
         /// <summary>Gives back what the room's running build or upgrade was paid with.</summary>
         private void RefundPaid(JObject room)
         {
-            GainCurrency(room["paid"]);
+            Credit((JObject)room["paid"] ?? new JObject());
             room.Remove("paid");
         }
 

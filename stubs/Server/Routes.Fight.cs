@@ -12,9 +12,10 @@ namespace Server
         /// The result of a battle: the strikes and revives it used are paid first (refused, with
         /// nothing changed, without the gems); a victory clears the encounter at the location in
         /// the player's map state, or at an expedition's location moves on to its next stage (the
-        /// league location is not on the map, so nothing changes there), and the encounter's
-        /// reward and its heroes' XP are won and answered; the heroes who fought are the ship's
-        /// active heroes from then on. The battle itself is not checked: the client's word is taken.
+        /// league location is not on the map: a league battle changes the league's scores), and
+        /// the encounter's (or the league opponent's) reward and its heroes' XP are won and answered; the heroes who fought
+        /// are the ship's active heroes from then on. The battle itself is not checked: the
+        /// client's word is taken.
         /// </summary>
         private JToken BattleFinished(JToken body)
         {
@@ -24,17 +25,17 @@ namespace Server
             JObject answer = Ok();
             JObject location = DiscoveredLocation(locationId);
             JProperty expedition = location == null ? ExpeditionAt(locationId) : null;
-            JToken encounter = (location ?? expedition?.Value)?["encounter"];
+            JToken encounter = (location ?? expedition?.Value)?["encounter"] ?? LeagueOpponent(locationId, (string)body?["enemyShipId"])?["encounterData"];
             if (victory && encounter != null && encounter.Type == JTokenType.Object)
             {
                 answer["reward"] = GainLoot(encounter["reward"]);
-                answer["heroXp"] = encounter["heroXp"]?.DeepClone();
-                answer["rankingPointsReward"] = encounter["rankingPointsReward"]?.DeepClone();
+                answer["heroXp"] = (int?)encounter["heroXp"] ?? 0;
+                answer["rankingPointsReward"] = (int?)encounter["rankingPointsReward"] ?? 0;
                 if (expedition != null)
                 {
                     answer["expeditionState"] = NextExpeditionStage(expedition.Name, (JObject)expedition.Value).DeepClone();
                 }
-                else
+                else if (location != null)
                 {
                     location["encounter"] = null;
                 }
@@ -48,7 +49,7 @@ namespace Server
                 JObject hero = HeroList.OfType<JObject>().FirstOrDefault(h => (string)h["heroId"] == (string)sent["heroId"]);
                 if (hero != null)
                 {
-                    GainHeroXp(hero, heroXp);
+                    GainXp(hero, heroXp);
                     fought.Add(hero);
                 }
             }
@@ -63,6 +64,7 @@ namespace Server
                 Ship["activeHeroes"] = new JArray(fought.Select(h => h.DeepClone()));
                 docs.Save("ship");
             }
+            ChangeLeagueScores(locationId, (string)body?["enemyShipId"], victory);
             docs.Save("heroes");
             answer["treasureBoxLoot"] = victory && encounter is JObject ? encounter["treasureBoxLoot"]?.DeepClone() : null;
             return answer;
@@ -94,23 +96,6 @@ namespace Server
             PayGems(gems);
             Player.Merge(chargesLeft);
             docs.Save("player");
-        }
-
-        /// <summary>
-        /// The hero's XP grows by the amount up to the XP of its maximum level (its stars' maxLevel,
-        /// or the player's level where the feature toggle says so), as the client's Hero.GainXp adds it.
-        /// </summary>
-        private void GainHeroXp(JObject hero, int amount)
-        {
-            JToken settings = docs.Get("gamesettings");
-            bool playerLevel = (bool?)settings["featureToggles"]?["usePlayerMaxLevelInsteadOfStarMaxLevelForHeroes"] ?? false;
-            int maxLevel = playerLevel ? (int)Player["Level"] : (int)settings["heroSettings"]["starProgression"][(int?)hero["currentStars"] ?? 1]["maxLevel"];
-            int maxXp = (int)settings["heroSettings"]["levelProgression"][maxLevel]["requiredXpAbs"];
-            int xp = (int?)hero["xp"] ?? 0;
-            if (xp < maxXp)
-            {
-                hero["xp"] = Math.Min(xp + amount, maxXp);
-            }
         }
 
         private JObject DiscoveredLocation(string locationId)

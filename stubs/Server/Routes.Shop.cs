@@ -61,31 +61,30 @@ namespace Server
         }
 
         /// <summary>
-        /// Takes the cost from the player, with premium the part the player lacks in gems (as the
-        /// client's CurrencyBag.ConvertMissingToPremium converts it), and returns what was taken;
-        /// refused, with nothing taken, when the player holds less.
+        /// The payment of cost by a player who may lack some of it, as the client's
+        /// ConvertMissingToPremium makes it: each currency as far as the player holds it, and the
+        /// cost's gems plus the gems worth of each part missing.
         /// </summary>
-        private JObject PayMissingInGems(JObject cost, bool premium)
+        private JObject MissingInGems(JObject cost)
         {
             JObject bag = (JObject)Player["CurrencyBag"];
             JObject payment = new JObject { ["gems"] = (int?)cost["gems"] ?? 0 };
             foreach (JProperty currency in cost.Properties().Where(c => c.Name != "gems"))
             {
-                int covered = premium ? Math.Min((int)currency.Value, (int?)bag[currency.Name] ?? 0) : (int)currency.Value;
+                int covered = Math.Min((int)currency.Value, (int?)bag[currency.Name] ?? 0);
                 payment[currency.Name] = covered;
                 payment["gems"] = (int)payment["gems"] + ResourcesToGems((int)currency.Value - covered);
             }
-            Pay(payment);
             return payment;
         }
 
-        /// <summary>Adds each currency of the bag to the player's.</summary>
-        private void GainCurrency(JToken currency)
+        /// <summary>Adds the amounts to the player's currencies.</summary>
+        private void Credit(JObject amounts)
         {
             JObject bag = (JObject)Player["CurrencyBag"];
-            foreach (JProperty won in (currency as JObject ?? new JObject()).Properties())
+            foreach (JProperty currency in amounts.Properties())
             {
-                bag[won.Name] = ((int?)bag[won.Name] ?? 0) + (int)won.Value;
+                bag[currency.Name] = ((int?)bag[currency.Name] ?? 0) + (int)currency.Value;
             }
             docs.Save("player");
         }
@@ -101,7 +100,7 @@ namespace Server
                 return loot?.DeepClone();
             }
             JObject won = (JObject)loot.DeepClone();
-            GainCurrency(won["currency"]);
+            Credit(won["currency"] as JObject ?? new JObject());
             foreach (JObject hero in (won["heroes"] as JArray ?? new JArray()).OfType<JObject>())
             {
                 hero["heroId"] = NewId();

@@ -288,7 +288,8 @@ public class FightController : MonoBehaviour
     /// <summary>
     /// Brings the player's ship back after a defeat or a timeout: every room gets 1 hp if it was
     /// destroyed, the shield comes back, the gems are paid unless an ad was watched, and the
-    /// battle clock starts again once the revive pause is over.
+    /// battle goes back into preparation: the revive panel has set its start so that it ends
+    /// with the revive pause, and then the battle clock and the enemy's AI start again.
     /// </summary>
     public void Revive(bool adWatched)
     {
@@ -312,9 +313,8 @@ public class FightController : MonoBehaviour
         CombatLog.Instance.Log(CombatLog.EventType.REVIVE, true, adWatched ? "ad" : "gems");
 
         WaitingForRevive = false;
+        FightStarted = false;
         FightStartedAfterRevive = false;
-        FightStartTime = Time.time;
-        SetAiEnabled(true);
     }
 
     /// <summary>

@@ -36,15 +36,14 @@ public class FightHeroSelectionUI : MonoBehaviour, IHeroSelectionLineListener
     /// </summary>
     public void ShowScout(string playerName, int level, int power, bool attackable)
     {
-        transform.Find("Enemy/Name").GetComponent<TextMeshProUGUI>().text = playerName;
-        transform.Find("Enemy/Level").GetComponent<TextMeshProUGUI>().text = level.ToString();
-        transform.Find("Enemy/Power").GetComponent<TextMeshProUGUI>().text = power.ToString();
+        ShowEnemy(playerName, level, power);
         transform.Find("AttackButton").gameObject.SetActive(attackable);
         GetComponentInChildren<ScoutWorldInput>(true).enabled = true;
     }
 
     /// <summary>
-    /// Opens the screen with the ship's active heroes in their slots.
+    /// Opens the screen with the ship's active heroes in their slots, the encounter's enemy and
+    /// the attack.
     /// </summary>
     public void Show()
     {
@@ -52,7 +51,20 @@ public class FightHeroSelectionUI : MonoBehaviour, IHeroSelectionLineListener
         {
             CommonUi.Instance.SwitchOverlay(gameObject);
         }
+        EncounterData encounter = SceneController.Instance.CurrentLocation != null ? SceneController.Instance.CurrentLocation.encounter : null;
+        if (encounter != null)
+        {
+            ShowEnemy(encounter.GetLocalizedName(), encounter.level, encounter.power);
+        }
+        transform.Find("AttackButton").gameObject.SetActive(true);
         UpdateSlots();
+    }
+
+    private void ShowEnemy(string playerName, int level, int power)
+    {
+        transform.Find("Enemy/Name").GetComponent<TextMeshProUGUI>().text = playerName;
+        transform.Find("Enemy/Level").GetComponent<TextMeshProUGUI>().text = level.ToString();
+        transform.Find("Enemy/Power").GetComponent<TextMeshProUGUI>().text = power.ToString();
     }
 
     private void UpdateSlots()

@@ -141,7 +141,8 @@ public class Projectile : MonoBehaviour
         if (isDamageOverTime)
         {
             StayEffect stay = Owner.Room.ParentShip.FightShip.Canons[Owner.Room.data.roomType].getStay(effectType);
-            stay.Init(damageOverTimeDuration, damageOverTimeInterval, destination, OtherShip, target != null ? target.Room : null);
+            // The area is sized by the firing room's radius.
+            stay.Init(damageOverTimeDuration, damageOverTimeInterval, destination, OtherShip, Owner.Room);
             stay.DoDamageOverTime(touched, damage, overchargeFactor);
         }
 

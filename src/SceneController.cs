@@ -422,6 +422,9 @@ public class SceneController : MonoBehaviour
         EnemyShip.SetupForScene();
         PlayerShip.FightShip.Init();
         EnemyShip.FightShip.Init();
+        // Both ships' rooms charge from nothing in the battle, whatever the base's walking crew added.
+        PlayerShip.FightShip.SetChargeTime();
+        EnemyShip.FightShip.SetChargeTime();
 
         fightUi.SetEnabled(true);
         fightUi.BuildFightUi();

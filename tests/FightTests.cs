@@ -40,6 +40,8 @@ namespace Tests
             Assert.Equal("Scout Drone", SceneController.Instance.EnemyShip.ShipController.ShipData.name);
             Assert.Equal(2, SceneController.Instance.PlayerShip.FightShip.Crew.Length);
             Assert.False(FightController.Instance.FightStarted);
+            // The crew walking in the base charged nothing for the battle.
+            Assert.All(SceneController.Instance.PlayerShip.Rooms, r => Assert.True(r.FightRoom.Charge < 0.5f));
             string hud = game.Run("show FightUi");
             Assert.Contains("PlayerName \"Scout Drone\"", hud);
             Assert.Contains("PreparationPhaseCounter", hud);
@@ -159,6 +161,11 @@ namespace Tests
             game.Run("click RevivePanel(Clone)/ReviveButton", "click BuildUi/confirmPremiumPanel/ConfirmButton", "wait 4");
             Assert.Equal(gems - 10, PlayerDataManager.Instance.Premium);
             Assert.False(FightController.Instance.WaitingForRevive);
+            // The battle is back in its preparation: the enemy holds fire until it ends, 10 s after the revive.
+            float[] hp = SceneController.Instance.PlayerShip.Rooms.Select(r => r.FightRoom.CurrentHp).ToArray();
+            Assert.Contains("PreparationPhaseCounter \"1\"", game.Run("wait 5", "show FightUi"));
+            Assert.False(FightController.Instance.FightStarted);
+            Assert.Equal(hp, SceneController.Instance.PlayerShip.Rooms.Select(r => r.FightRoom.CurrentHp));
 
             // The revived ship's bridge falls before the new time is out; the next revive costs twice as much.
             Assert.Contains("costLabel \"20\"", game.Run("wait 150", "show RevivePanel(Clone)"));
@@ -227,6 +234,53 @@ namespace Tests
             FightRoom bridge = player.Bridge.FightRoom;
             Assert.True(bridge.CurrentHp < bridge.MaxHp);
             Assert.Contains("Percentage \"" + Mathf.RoundToInt(bridge.CurrentHp / bridge.MaxHp * 100) + "%\"", screen);
+        }
+
+        [Fact]
+        public void EachCrewedAbilityFiresWithItsEffectAndTheEnemysTurretAndGravitonShieldHitAndHeal()
+        {
+            // In the level editor: Vega's ship gets a turret and a graviton hero at its shield, a new ship a room and a hero
+            // of each other crewed ability; the editor's fight sets them against each other.
+            Game game = new Game(Host.Player.LevelEditorScene);
+            game.Run("click ServerBrowserButton", "wait 1", "click Ship Vega's Ship Button", "click LoadServerButton", "wait 1", "click Build TURRET Button",
+                "click AddHeroButton", "click HeroCard NORMAL (Guardian stars:3 level:1)", "click SaveServerButton", "wait 1", "type fileNameInput ", "click NewButton",
+                "click Build ROCKET Button", "click Build EMP Button", "click Build PLASMA Button", "click Build REPAIR_STATION Button");
+            foreach (string hero in new[] { "Bombardier", "Jammer", "Blaster", "Mechanic" })
+            {
+                game.Run("click AddHeroButton", "click HeroCard NORMAL (" + hero + " stars:3 level:1)");
+            }
+            game.Run("type shipUuidInput ", "type shipNameInput Raider", "click SaveServerButton", "wait 1");
+            game.Run("type fightPlayerShip " + LevelEditorUi.Instance.editorShip.Ship.ShipController.ShipId, "type shipUuidInput s0000000-0000-4000-8000-000000000002",
+                "click FightButton", "wait 25");
+            Ship player = SceneController.Instance.PlayerShip;
+            // The enemy's turret alone fires at the player's ship; its graviton shield heals every room of its ship.
+            Room hit = player.Rooms.OrderBy(r => r.FightRoom.CurrentHp / r.FightRoom.MaxHp).First();
+            Assert.True(hit.FightRoom.CurrentHp < hit.FightRoom.MaxHp);
+            Assert.Equal(Shield.ShieldType.GRAVITON, SceneController.Instance.EnemyShip.FightShip.ActiveShield.shieldType);
+            Assert.All(SceneController.Instance.EnemyShip.Rooms, r => Assert.NotNull(r.GetComponent<RepairAbilityEffect>()));
+
+            // The queue's first ability each time: the weapons at an enemy room, the repair at a damaged room of the player's.
+            for (int shot = 0; shot < 4; shot++)
+            {
+                FightRoom room = UnityEngine.Object.FindObjectsOfType<AbilityButton>().Single(b => b.Selected).CrewHero.CurrentTask;
+                RoomType type = room.Room.data.roomType;
+                Room target = type == RoomType.REPAIR_STATION ? hit : EnemyRoom(type == RoomType.ROCKET ? RoomType.LASER : type == RoomType.EMP ? RoomType.SHIELD : RoomType.TURRET);
+                if (type == RoomType.REPAIR_STATION)
+                {
+                    Assert.Contains(Localize("MsgSystem_No_Friendly_Room"), game.Run(Tap(EnemyRoom(RoomType.LASER).Center), "show MessageSystem"));
+                    Assert.Contains(Localize("MsgSystem_Target_Room_Full_HP"), game.Run(Tap(player.Rooms.First(r => r.FightRoom.CurrentHp == r.FightRoom.MaxHp).Center), "show MessageSystem"));
+                }
+                game.Run(Tap(target.Center), "wait 1.5");
+                Assert.True(room.Charge < 0.5f, type + " did not fire");
+                Assert.True(type != RoomType.ROCKET || target.GetComponent<DisruptorMissileEffect>() != null);
+                Assert.True(type != RoomType.EMP || target.FightRoom.IsDisabled);
+                Assert.True(type != RoomType.REPAIR_STATION || target.GetComponent<RepairAbilityEffect>() != null);
+            }
+        }
+
+        static string Localize(string key)
+        {
+            return LocalizationController.instance.Localize(key);
         }
     }
 }

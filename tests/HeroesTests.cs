@@ -38,8 +38,8 @@ namespace Tests
         {
             Game game = OpenCommander();
             string strip = game.Run("show HeroSelectionLine");
-            Assert.Equal(5, HeroSelectionLine.Instance.HeroInventory.Count);
-            Assert.Contains("SlotsText \"5/10\"", strip);
+            Assert.Equal(9, HeroSelectionLine.Instance.HeroInventory.Count);
+            Assert.Contains("SlotsText \"9/10\"", strip);
             Assert.Contains("HeroCard ACTIVE (Gunner stars:2 level:2)", strip);
             string panel = game.Run("show HeroInfoPanel");
             Assert.Contains("HeroName \"Gunner\"", panel);
@@ -53,7 +53,7 @@ namespace Tests
         {
             Game game = OpenCommander();
             game.Run("click AddSlotsButton", "wait 1", "click confirmPremiumPanel/ConfirmButton", "wait 1");
-            Assert.Contains("SlotsText \"5/15\"", game.Run("show HeroSelectionLine"));
+            Assert.Contains("SlotsText \"9/15\"", game.Run("show HeroSelectionLine"));
             Assert.Equal(200, PlayerDataManager.Instance.CurrencyBag.gems);
             Assert.Equal(1, (int)game.Document("player")["HeroInventorySlotLevel"]);
         }
@@ -69,8 +69,8 @@ namespace Tests
             game.Run("click ConfirmFusionButton", "wait 1");
             Assert.Equal(4780, PlayerDataManager.Instance.Coins);
             Assert.DoesNotContain(HeroSelectionLine.Instance.HeroInventory, h => h.GetHeroType().heroTypeId == "miner_1");
-            Assert.Equal(4, HeroIds(game).Length);
-            Assert.Contains("SlotsText \"4/10\"", game.Run("show HeroSelectionLine"));
+            Assert.Equal(8, HeroIds(game).Length);
+            Assert.Contains("SlotsText \"8/10\"", game.Run("show HeroSelectionLine"));
         }
 
         [Fact]
@@ -92,7 +92,7 @@ namespace Tests
             Assert.Contains("Do you really want to sell this hero?", game.Run("show ConfirmWindow"));
             game.Run("click ConfirmWindow/YesButton", "wait 1");
             Assert.Equal(5903, PlayerDataManager.Instance.Coins);
-            Assert.Equal(4, HeroSelectionLine.Instance.HeroInventory.Count);
+            Assert.Equal(8, HeroSelectionLine.Instance.HeroInventory.Count);
             Assert.DoesNotContain("h0000000-0000-4000-8000-000000000003", HeroIds(game));
         }
 
@@ -121,7 +121,7 @@ namespace Tests
             game.Run("click SellButton", "wait 1");
             Assert.Contains("no single active object named ConfirmWindow", game.Run("show ConfirmWindow"));
             Assert.Equal(5000, PlayerDataManager.Instance.Coins);
-            Assert.Equal(5, HeroIds(game).Length);
+            Assert.Equal(9, HeroIds(game).Length);
         }
 
         [Fact]
@@ -138,7 +138,7 @@ namespace Tests
             Assert.True(PlayerDataManager.Instance.CurrencyBag.gems < 250);
             Assert.True(gunner.data.xp > 120);
             Assert.Equal(gunner.data.xp, (int)game.Document("heroes")["heroes"][0]["xp"]);
-            Assert.Equal(4, HeroIds(game).Length);
+            Assert.Equal(8, HeroIds(game).Length);
         }
 
         [Fact]

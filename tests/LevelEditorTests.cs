@@ -153,7 +153,17 @@ namespace Tests
             Assert.Equal(Scene.FIGHT, SceneController.Instance.CurrentScene);
             Assert.Equal("Scout Drone", SceneController.Instance.PlayerShip.ShipController.ShipData.name);
             Assert.Equal("Vega's Ship", SceneController.Instance.EnemyShip.ShipController.ShipData.name);
-            Assert.Contains("PreparationPhaseCounter", game.Run("show FightUi"));
+            string hud = game.Run("show FightUi");
+            Assert.Contains("PreparationPhaseCounter", hud);
+            Assert.Contains("PlayerName \"Vega's Ship\"", hud);
+        }
+
+        [Fact]
+        public void TheTestFightWithAShipNotOnTheServerStaysInTheEditor()
+        {
+            game.Run("type fightPlayerShip nosuchship", "type shipUuidInput s0000000-0000-4000-8000-000000000002", "click FightButton", "wait 3");
+            Assert.Equal(Scene.LEVELEDITOR, SceneController.Instance.CurrentScene);
+            Assert.NotNull(LevelEditorUi.Instance);
         }
     }
 }

@@ -117,6 +117,25 @@ namespace Tests
             Assert.Contains("Name \"Vega\"", game.Run("show " + ScoutView));
         }
 
+        [Fact]
+        public void AfterAScoutTheAttackScreenOpensTheLeagueFightWhoseWinShowsItsRewardAndLeadsBack()
+        {
+            Game game = new Game();
+            game.Run("click CommonUi/MiscButtons/leagueButton", "wait 1", "click LeagueRankingWindow/HeaderHighscore/ActionButton",
+                "click PlayerActionPanel/Content/Grid/ScoutButton", "wait 2", "click " + ScoutView + "/StarmapButton", "wait 2",
+                "click CommonUi/MiscButtons/leagueButton", "wait 1", "click Grid/LeagueRankingWindow.leagueRankingLinePrefab(Clone)/ActionButton",
+                "click PlayerActionPanel/Content/Grid/AttackButton", "wait 3");
+            Assert.Matches("Name \"Vega\"\\s*Level \"4\"\\s*Power \"400\"\\s*AttackButton \\[button\\]", game.Run("show " + ScoutView));
+            game.Run("click " + ScoutView + "/AttackButton");
+            Assert.False(FightHeroSelectionUI.Instance.gameObject.activeSelf);
+
+            UnityEngine.Vector3 bridge = CameraControl.Instance.Camera.WorldToScreenPoint(SceneController.Instance.EnemyShip.Bridge.Center);
+            string tap = FormattableString.Invariant($"tap {bridge.x} {bridge.y}");
+            Assert.Contains("bottomText \"200\"", game.Run("wait 12", tap, "wait 0.5", tap, "wait 14", "show EndgamePanel(Clone)/Other/RewardPanel"));
+            game.Run("click EndgamePanel(Clone)/Other/GoToStarmapButton", "wait 3");
+            Assert.Equal(Scene.STARMAP, SceneController.Instance.CurrentScene);
+        }
+
         const string ScoutView = "FightHeroSelectionUI(Clone)";
 
         static GameServer Server(Action<Documents> change)

@@ -99,8 +99,11 @@ namespace Tests
             List<string> stages = new List<string>();
             string map = null;
             int fighters = 0;
+            bool hurt = false;
             for (int steps = 0; stages.LastOrDefault() != "DONE"; steps++)
             {
+                // The enemy's lasers do their damage.
+                hurt |= FightController.Instance != null && SceneController.Instance.PlayerShip.Rooms.Any(r => r.FightRoom.CurrentHp < r.FightRoom.MaxHp);
                 string stage = (string)game.Document("player")["TutorialState"];
                 if (stages.LastOrDefault() != stage)
                 {
@@ -119,6 +122,7 @@ namespace Tests
                 Assert.True(steps < 150, "stuck at " + stage);
             }
             Assert.Equal(new[] { "FIRST_FIGHT", "FIRST_BUILD", "SECOND_FIGHT", "SECOND_BUILD", "DONE" }, stages);
+            Assert.True(hurt);
             // The second fight's star map holds home and the fight's location alone.
             Assert.Contains("location1", map);
             Assert.DoesNotContain("expedition1", map);

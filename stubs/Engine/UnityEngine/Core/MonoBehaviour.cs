@@ -151,6 +151,9 @@ namespace UnityEngine
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal string methodName;
         internal bool done;
+        /// <summary>Ended by an exception: the coroutines waiting on it end too.</summary>
+        bool failed;
+        Coroutine awaited;
         Func<bool> waiting;
         internal System.Threading.Tasks.Task pendingTask;
         internal bool atEndOfFrame;
@@ -185,6 +188,13 @@ namespace UnityEngine
             waiting = null;
             pendingTask = null;
             atEndOfFrame = false;
+            if (awaited != null && awaited.failed)
+            {
+                failed = true;
+                Stop();
+                return;
+            }
+            awaited = null;
             while (!done)
             {
                 IEnumerator top = stack.Peek();
@@ -196,6 +206,7 @@ namespace UnityEngine
                 catch (Exception e)
                 {
                     Debug.LogException(e);
+                    failed = true;
                     Stop();
                     return;
                 }
@@ -237,6 +248,7 @@ namespace UnityEngine
                     atEndOfFrame = true;
                     break;
                 case Coroutine other:
+                    awaited = other;
                     waiting = () => !other.done;
                     break;
                 case CustomYieldInstruction custom:

@@ -25,6 +25,15 @@ namespace UnityEngine
             cache.Remove(path + "|" + typeof(GameObject));
         }
 
+        /// <summary>A new start reads the files again (the level editor writes its ships while the game runs); the prefabs built stay.</summary>
+        internal static void Restart()
+        {
+            foreach (string key in cache.Where(c => !(c.Value is GameObject || c.Value is Component)).Select(c => c.Key).ToList())
+            {
+                cache.Remove(key);
+            }
+        }
+
         public static Object Load(string path)
         {
             return Load(path, typeof(Object));

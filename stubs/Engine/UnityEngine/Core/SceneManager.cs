@@ -44,6 +44,7 @@ namespace UnityEngine.SceneManagement
         {
             GameObject.DestroyScene(kept: true);
             PlayerLoop.Restart();
+            Resources.Restart();
             Load(sceneName);
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
@@ -57,11 +58,26 @@ namespace Tests
         [Fact]
         public void TheBuildMenuHasAButtonPerBuildableRoomWithItsCount()
         {
-            string menu = game.Run("click BuildUi/BuildButton", "show BuildMenu");
+            string menu = game.Run("click BuildUi/BuildButton", "click TabLayout/ResourcesTab", "show BuildMenu");
             Assert.Contains("Build TRADE_CENTER Button [button]", menu);
+            Assert.DoesNotContain("Build LASER", menu);
             Assert.DoesNotContain("Build BRIDGE", menu);
             Assert.DoesNotContain("Build REPAIR_STATION", menu);
             Assert.Contains("Notification\n          Text \"2\"", menu.Substring(menu.IndexOf("Build TRADE_CENTER")));
+        }
+
+        [Fact]
+        public void ARoomsConstructionPutsItsModelInPlaceAsTheBuildEnds()
+        {
+            PlaceLaser();
+            Construction construction = Room(RoomType.LASER).RoomModel.GetComponent<Construction>();
+            Assert.Equal(0f, construction.anim[construction.animClip.name].speed);
+            Assert.Null(construction.RoomModel);
+            game.Run("wait 29.5");
+            Assert.StartsWith("Laser_2x2_lvl01", construction.RoomModel.name);
+            Assert.Equal(construction.newRoomParent, construction.RoomModel.transform.parent);
+            game.Run("wait 2");
+            Assert.StartsWith("Laser_2x2_lvl01", Room(RoomType.LASER).RoomModel.name);
         }
 
         [Fact]
@@ -92,7 +108,8 @@ namespace Tests
         public void ABuildFinishesAfterItsTimeAndWinsXp()
         {
             PlaceLaser();
-            game.Run("wait 31");
+            Assert.Contains("buildersText \"1/2\"", game.Run("show ResourcesPanel"));
+            Assert.Contains("buildersText \"2/2\"", game.Run("wait 31", "show ResourcesPanel"));
             Room laser = Room(RoomType.LASER);
             Assert.True(laser.data.buildFinished);
             Assert.Equal(1, (int)ServerRoom(laser.data.roomId)["upgradeLevel"]);
@@ -125,7 +142,8 @@ namespace Tests
         {
             Room shield = Room(RoomType.SHIELD);
             game.Run(Tap(shield.Center), "wait 1", "click UpgradeButton", "click UpgradeNormalButton", "wait 1");
-            game.Run("click EditRoomPanel(Clone)/Buttons/FinishButton", "click confirmPremiumPanel/ConfirmButton", "wait 1");
+            Assert.Contains("amountText \"2 Gems\"", game.Run("click EditRoomPanel(Clone)/Buttons/FinishButton", "show confirmPremiumPanel"));
+            game.Run("click confirmPremiumPanel/ConfirmButton", "wait 1");
             Assert.Equal(248, PlayerDataManager.Instance.CurrencyBag.gems);
             Assert.Equal(248, (int)game.Document("player")["CurrencyBag"]["gems"]);
             Assert.Equal(2, (int)ServerRoom(shield.data.roomId)["upgradeLevel"]);
@@ -164,7 +182,7 @@ namespace Tests
         {
             Room shield = Room(RoomType.SHIELD);
             game.Run(Tap(shield.Center), "wait 1", "click UpgradeButton", "click UpgradeNormalButton", "wait 1");
-            game.Run("click EditRoomPanel(Clone)/Buttons/CancelButton", "wait 1");
+            Assert.Contains("coinsText \"5000\"", game.Run("click EditRoomPanel(Clone)/Buttons/CancelButton", "wait 1", "show ResourcesPanel"));
             Assert.Equal(5000, PlayerDataManager.Instance.Coins);
             Assert.Equal(5000, (int)game.Document("player")["CurrencyBag"]["coins"]);
             Assert.True((bool)ServerRoom(shield.data.roomId)["buildFinished"]);
@@ -239,6 +257,14 @@ namespace Tests
             Room shield = Room(RoomType.SHIELD);
             game.Run(Tap(shield.Center), Drag(shield.Center, shield.Center + new Vector3(0, 0, 4)), "wait 1");
             Assert.Equal(11, (int)ServerRoom(shield.data.roomId)["gridY"]);
+        }
+
+        [Fact]
+        public void TheScreenPointThatShowPrintsForARoomSelectsIt()
+        {
+            string point = Regex.Match(game.Run("show SHIELDRoom"), @"\[tap (\d+ \d+)\]").Groups[1].Value;
+            game.Run("tap " + point);
+            Assert.Same(Room(RoomType.SHIELD).BuildRoom, BuildUi.Instance.WorldInput.Selected);
         }
 
         [Fact]

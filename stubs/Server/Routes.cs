@@ -56,21 +56,21 @@ namespace Server
             handlers["client/rooms/cancelBuild"] = (a, b) => CancelBuild(Arg(a, 0));
             handlers["client/rooms/cancelUpgrade"] = (a, b) => CancelUpgrade(Arg(a, 0));
             handlers["client/rooms/collectResources"] = (a, b) => Collect(b);
-            handlers["client/rooms/applyStardust"] = (a, b) => ApplyStardust(Arg(a, 0));
-            handlers["client/rooms/applyStardustWithGems"] = (a, b) => ApplyStardust(Arg(a, 0));
+            handlers["client/rooms/applyStardust"] = (a, b) => ApplyStardust(Arg(a, 0), false);
+            handlers["client/rooms/applyStardustWithGems"] = (a, b) => ApplyStardust(Arg(a, 0), true);
 
-            handlers["client/research/startResearch"] = (a, b) => StartResearch(Arg(a, 0));
-            handlers["client/research/startResearchRestWithPremium"] = (a, b) => StartResearch(Arg(a, 0));
-            handlers["client/research/startResearchInstantPremium"] = (a, b) => FinishResearchNow(Arg(a, 0));
-            handlers["client/research/finishResearchPremium"] = (a, b) => FinishResearchNow(Arg(a, 0));
+            handlers["client/research/startResearch"] = (a, b) => StartResearch(Arg(a, 0), false);
+            handlers["client/research/startResearchRestWithPremium"] = (a, b) => StartResearch(Arg(a, 0), true);
+            handlers["client/research/startResearchInstantPremium"] = (a, b) => StartResearchInstant(Arg(a, 0));
+            handlers["client/research/finishResearchPremium"] = (a, b) => FinishResearchPremium(Arg(a, 0));
             handlers["client/research/cancelResearch"] = (a, b) => CancelResearch();
 
             handlers["client/heroes/getHeroInventory"] = (a, b) => docs.Get("heroes");
             handlers["client/heroes/addInventorySlots"] = (a, b) => AddInventorySlots();
             handlers["client/heroes/evolution"] = (a, b) => Evolve(Arg(a, 0));
             handlers["client/heroes/evolutionTutorial"] = (a, b) => EvolutionTutorialAnswer();
-            handlers["client/heroes/fusion"] = (a, b) => Fuse(b);
-            handlers["client/heroes/fusionWithPremium"] = (a, b) => Fuse(b);
+            handlers["client/heroes/fusion"] = (a, b) => Fuse(b, false);
+            handlers["client/heroes/fusionWithPremium"] = (a, b) => Fuse(b, true);
             handlers["client/heroes/fusionTutorial"] = (a, b) => TutorialAnswer("FusionTutorialDone", "fusionDestinationId");
             handlers["client/heroes/sell"] = (a, b) => SellHero(Arg(a, 0));
             handlers["client/gacha/gacha"] = (a, b) => Gacha(Arg(a, 0), Arg(a, 1), Arg(a, 2));
@@ -89,22 +89,22 @@ namespace Server
             handlers["client/alliance/kickAllianceMember"] = (a, b) => KickMember(Arg(a, 0));
             handlers["client/alliance/leaveAlliance"] = (a, b) => LeaveAlliance();
             handlers["client/alliance/levelUpAlliance"] = (a, b) => LevelUpAlliance();
-            handlers["client/alliance/activateBoostWithGems"] = (a, b) => Ok();
-            handlers["client/alliance/coinDonationToAlliance"] = (a, b) => Donate();
-            handlers["client/alliance/coinDonationToAllianceRestWithPremium"] = (a, b) => Donate();
-            handlers["client/alliance/gemDonationToAlliance"] = (a, b) => Ok();
+            handlers["client/alliance/activateBoostWithGems"] = (a, b) => ActivateBoost(Arg(a, 0));
+            handlers["client/alliance/coinDonationToAlliance"] = (a, b) => Donate(false);
+            handlers["client/alliance/coinDonationToAllianceRestWithPremium"] = (a, b) => Donate(true);
+            handlers["client/alliance/gemDonationToAlliance"] = (a, b) => GemDonation();
             handlers["client/alliance/skipDonationCooldownWithGems"] = (a, b) => SkipDonationCooldown();
             handlers["client/alliance/createAlliance"] = (a, b) => CreateAlliance(b);
             handlers["client/alliance/editAlliance"] = (a, b) => EditAlliance(b);
 
-            handlers["client/league/getLeagueData"] = (a, b) => docs.Get("league");
+            handlers["client/league/getLeagueData"] = (a, b) => League();
             handlers["client/league/claimLeagueRewards"] = (a, b) => ClaimLeagueRewards();
 
             handlers["client/expeditions/expeditionReset"] = (a, b) => ResetExpedition(Arg(a, 0), Arg(a, 1));
             handlers["client/expeditions/expeditionResetWithPremium"] = (a, b) => ResetExpedition(Arg(a, 0), Arg(a, 1));
             handlers["client/expeditions/openChest"] = (a, b) => OpenExpeditionChest(Arg(a, 0), false);
             handlers["client/expeditions/openPremiumChest"] = (a, b) => OpenExpeditionChest(Arg(a, 0), true);
-            handlers["client/fight/getStarmap"] = (a, b) => docs.Get("starmap");
+            handlers["client/fight/getStarmap"] = (a, b) => Starmap();
             handlers["client/fight/battleFinished"] = (a, b) => BattleFinished(b);
 
             handlers["admin/createShip"] = (a, b) => CreateShip(b);
@@ -204,10 +204,12 @@ namespace Server
         private JToken PlayerAnswer()
         {
             UpdateResearch();
+            StartEventExpedition();
             JObject answer = (JObject)Player.DeepClone();
             string allianceId = (string)Player["allianceId"];
             answer["Alliance"] = allianceId == null ? null : FindAlliance(allianceId)?.DeepClone();
-            answer["League"] = docs.Get("league").DeepClone();
+            answer["ActiveBoosts"] = RunningBoosts();
+            answer["League"] = League().DeepClone();
             return answer;
         }
 
@@ -237,11 +239,21 @@ namespace Server
             return Ok();
         }
 
-        private JToken StartResearch(string research)
+        /// <summary>
+        /// Pays the research's next level in coins (with premium the coins the player lacks in
+        /// gems) and starts it, once a research whose time has passed is finished; refused while
+        /// another runs or without the payment.
+        /// </summary>
+        private JToken StartResearch(string research, bool premium)
         {
+            NoResearchRunning();
+            JObject cost = new JObject { ["coins"] = NextResearchLevel(research)["coinCost"] };
+            JObject payment = premium ? MissingInGems(cost) : cost;
+            Pay(payment);
+            Player["CurrentResearchPaid"] = payment;
             Player["CurrentResearchType"] = CamelToEnum(research);
             Player["CurrentResearchStartDate"] = Now();
-            Player["CurrentResearchTime"] = ResearchTime(research);
+            Player["CurrentResearchTime"] = NextResearchLevel(research)["buildTime"];
             docs.Save("player");
             return Ok();
         }
@@ -252,6 +264,7 @@ namespace Server
             researchLevels[research] = ((int?)researchLevels[research] ?? 0) + 1;
             docs.Save("ship");
             Player["CurrentResearchType"] = null;
+            Player.Remove("CurrentResearchPaid");
             Player["ResearchJustFinished"] = research;
             docs.Save("player");
             return Ok();
@@ -583,50 +596,68 @@ namespace Server
             return hero;
         }
 
+        /// <summary>
+        /// Pays the next slot level's cost from the hero settings, the part the player lacks in
+        /// gems, and raises the level; refused at the last level or without the payment.
+        /// </summary>
         private JToken AddInventorySlots()
         {
-            Player["HeroInventorySlotLevel"] = ((int?)Player["HeroInventorySlotLevel"] ?? 0) + 1;
+            JArray levels = (JArray)HeroSettings["inventorySlotProgression"];
+            int next = ((int?)Player["HeroInventorySlotLevel"] ?? 0) + 1;
+            if (next >= levels.Count)
+            {
+                throw new ServerError(400, "no more hero slots to buy");
+            }
+            if (levels[next]["cost"] is JObject cost)
+            {
+                Pay(MissingInGems(cost));
+            }
+            Player["HeroInventorySlotLevel"] = next;
             docs.Save("player");
             return Heroes;
         }
 
+        /// <summary>Pays the hero type's evolution material of the stars held and adds a star; refused at the most stars or without the material.</summary>
         private JToken Evolve(string heroId)
         {
             JObject hero = Hero(heroId);
-            hero["currentStars"] = ((int?)hero["currentStars"] ?? 1) + 1;
+            int stars = (int?)hero["currentStars"] ?? 1;
+            if (stars >= (int)hero["heroType"]["maxStars"])
+            {
+                throw new ServerError(400, "the hero has its most stars");
+            }
+            Pay((JObject)hero["heroType"]["evolutionMaterial"][stars]);
+            hero["currentStars"] = stars + 1;
             docs.Save("heroes");
             return hero;
         }
 
         /// <summary>
-        /// The source heroes leave the inventory; the destination hero takes the XP that the client
-        /// computed and is answered.
+        /// Pays the coins of fusing each source hero into the destination (with premium the coins
+        /// the player lacks in gems); the sources leave the inventory and the destination gains
+        /// their XP and is answered. Refused without the payment.
         /// </summary>
-        private JToken Fuse(JToken body)
+        private JToken Fuse(JToken body, bool premium)
         {
-            JArray sources = body?["sourceHeroIDs"] as JArray;
             string destination = (string)body?["destinationHeroID"];
             JObject target = Hero(destination);
-            if (sources != null)
+            List<JObject> sources = (body?["sourceHeroIDs"] as JArray ?? new JArray()).Select(id => (string)id).Where(id => id != destination).Select(Hero).ToList();
+            JObject cost = new JObject { ["coins"] = sources.Sum(source => FusionCost(target, FusionXp(target, source))) };
+            Pay(premium ? MissingInGems(cost) : cost);
+            int xp = sources.Sum(source => FusionXp(target, source));
+            foreach (JObject source in sources)
             {
-                foreach (JToken id in sources)
-                {
-                    if ((string)id != destination)
-                    {
-                        RemoveHero((string)id);
-                    }
-                }
+                RemoveHero((string)source["heroId"]);
             }
-            if (body?["xp"] != null)
-            {
-                target["xp"] = body["xp"];
-            }
+            GainXp(target, xp);
             docs.Save("heroes");
             return target;
         }
 
+        /// <summary>The hero leaves the inventory and the player wins its sell reward.</summary>
         private JToken SellHero(string heroId)
         {
+            Credit(SellReward(Hero(heroId)));
             RemoveHero(heroId);
             docs.Save("heroes");
             return Ok();
@@ -828,19 +859,30 @@ namespace Server
 
         private static readonly string[] Roles = { "MEMBER", "OFFICER", "LEADER" };
 
+        /// <summary>The leader promotes or demotes another member; a new leader makes the old one an officer.</summary>
         private JToken ChangeRole(string playerId, int step)
         {
-            JObject member = Member(Members(OwnAlliance(), "members"), playerId);
+            JObject alliance = OwnAlliance();
+            JObject self = Member(Members(alliance, "members"), PlayerId);
+            if ((string)self?["allianceRole"] != "LEADER")
+            {
+                throw new ServerError(403, "only the leader changes roles");
+            }
+            JObject member = Member(Members(alliance, "members"), playerId);
             if (member == null)
             {
                 throw new ServerError(404, "no member " + playerId);
             }
             int index = Array.IndexOf(Roles, (string)member["allianceRole"]) + step;
-            if (index < 0 || index >= Roles.Length)
+            if (index < 0 || index >= Roles.Length || member == self)
             {
                 throw new ServerError(409, "no role beyond " + member["allianceRole"]);
             }
             member["allianceRole"] = Roles[index];
+            if (Roles[index] == "LEADER")
+            {
+                self["allianceRole"] = "OFFICER";
+            }
             docs.Save("alliances");
             return Ok();
         }
@@ -857,33 +899,66 @@ namespace Server
             return Ok();
         }
 
+        /// <summary>
+        /// The player leaves, with the boosts the client clears; a leader leaves the lead to the
+        /// first remaining member in the client's order (officers, then by donations), and the
+        /// last member leaves no alliance behind.
+        /// </summary>
         private JToken LeaveAlliance()
         {
             JObject alliance = OwnAlliance();
-            Member(Members(alliance, "members"), PlayerId)?.Remove();
+            JArray members = Members(alliance, "members");
+            Member(members, PlayerId)?.Remove();
+            if (members.Count == 0)
+            {
+                alliance.Remove();
+            }
+            else if (!members.Any(m => (string)m["allianceRole"] == "LEADER"))
+            {
+                members.OfType<JObject>().OrderByDescending(m => (string)m["allianceRole"] == "OFFICER").ThenByDescending(m => (int?)m["donations"] ?? 0).First()["allianceRole"] = "LEADER";
+            }
             Player["allianceId"] = null;
+            Player["ActiveBoosts"] = new JObject();
             docs.Save("alliances");
             docs.Save("player");
             return Ok();
         }
 
+        /// <summary>The leader pays the next level's levelUpCost (allianceProgression) from the treasury.</summary>
         private JToken LevelUpAlliance()
         {
             JObject alliance = OwnAlliance();
-            alliance["level"] = ((int?)alliance["level"] ?? 1) + 1;
+            JArray progression = (JArray)AllianceSettings["allianceProgression"];
+            int level = (int?)alliance["level"] ?? 1;
+            if (OwnRole(alliance) != "LEADER")
+            {
+                throw new ServerError(403, "only the leader levels up the alliance");
+            }
+            if (level + 1 >= progression.Count || (int)alliance["treasury"] < (int)progression[level + 1]["levelUpCost"])
+            {
+                throw new ServerError(409, "the treasury does not pay the next level");
+            }
+            alliance["treasury"] = (int)alliance["treasury"] - (int)progression[level + 1]["levelUpCost"];
+            alliance["level"] = level + 1;
             docs.Save("alliances");
             return Ok();
         }
 
-        private JToken Donate()
+        /// <summary>
+        /// The alliance center's coin donation, once the cooldown is over; with premium the coins
+        /// the player lacks are paid in gems.
+        /// </summary>
+        private JToken Donate(bool premium)
         {
             JObject alliance = OwnAlliance();
-            JObject self = Member(Members(alliance, "members"), PlayerId);
-            if (self != null)
+            if (Date(Player["LatestAllianceDonation"]).AddSeconds((double)AllianceSettings["donationCooldown"]) > GameServer.Clock())
             {
-                self["donations"] = ((int?)self["donations"] ?? 0) + 1;
-                self["recentlyDonated"] = true;
+                throw new ServerError(409, "the donation cooldown is not over");
             }
+            int coins = (int)DonationAmounts()["donationAmountCoins"];
+            JObject cost = new JObject { ["coins"] = coins };
+            Pay(premium ? MissingInGems(cost) : cost);
+            Donated(alliance, coins, 0);
             Player["LatestAllianceDonation"] = Now();
             docs.Save("alliances");
             docs.Save("player");
@@ -901,7 +976,8 @@ namespace Server
 
         private JToken ClaimLeagueRewards()
         {
-            JObject league = docs.Object("league");
+            JObject league = League();
+            PayLeagueReward(league);
             league["previousLeagueRank"] = 0;
             league["previousLeagueLevel"] = 0;
             league["previousLeagueHighScore"] = false;

@@ -289,6 +289,12 @@ namespace Tests
                 game.Run("click AddHeroButton", "click HeroCard NORMAL (" + hero + " stars:3 level:1)");
             }
             game.Run("type shipUuidInput ", "type shipNameInput Raider", "click SaveServerButton", "wait 1");
+            // Heroes of equal power line up by their ids, highest first: fixed ids give the same queue at each run.
+            int id = 4;
+            foreach (JToken hero in game.Document("othership").Single(s => (string)s["name"] == "Raider")["activeHeroes"])
+            {
+                hero["heroId"] = "hero" + id--;
+            }
             game.Run("type fightPlayerShip " + LevelEditorUi.Instance.editorShip.Ship.ShipController.ShipId, "type shipUuidInput s0000000-0000-4000-8000-000000000002",
                 "click FightButton", "wait 25");
             Ship player = SceneController.Instance.PlayerShip;

@@ -112,6 +112,7 @@ namespace Tests
             GameServer server = Server(docs =>
             {
                 docs.Object("league")["players"][0]["encounterData"]["rankingPointsReward"] = 300;
+                docs.Object("league")["players"][0]["encounterData"]["reward"] = JObject.Parse("{'currency': {'coins': 100}}");
                 docs.Save("league");
             });
             string[] attack = { "click CommonUi/MiscButtons/leagueButton", "wait 1", "click Grid/LeagueRankingWindow.leagueRankingLinePrefab(Clone)/ActionButton",
@@ -125,6 +126,8 @@ namespace Tests
             game.Run("wait 10", tap, "wait 0.5", tap, "wait 8");
             Assert.Equal(new[] { "Captain:620", "Vega:610" }, ranking());
             Assert.Equal(620, (int)server.Documents.Get("league")["topPlayer"]["honorPoints"]);
+            // The opponent's reward is won on both sides.
+            Assert.Equal((5100, 5100), (PlayerDataManager.Instance.Coins, (int)server.Documents.Get("player")["CurrencyBag"]["coins"]));
 
             // Lost: Vega wins the battle's honor.
             new Game(serverAddress: server.Address).Run(attack.Concat(new[] { "click FightUi/RetreatButton", "click FightUi/RetreatButton", "wait 6" }).ToArray());

@@ -80,6 +80,16 @@ namespace Server
             docs.Save("player");
         }
 
+        /// <summary>The league player whose ship was fought at the star map's league location (null at another location).</summary>
+        private JObject LeagueOpponent(string locationId, string enemyShipId)
+        {
+            if (locationId == null || locationId != (string)docs.Get("starmap")["leagueFakeLocationID"])
+            {
+                return null;
+            }
+            return ((JArray)League()["players"]).OfType<JObject>().FirstOrDefault(p => (string)p["encounterData"]?["shipId"] == enemyShipId);
+        }
+
         /// <summary>
         /// A league battle (at the star map's league location) gives its winner the honor that the
         /// client's end panel shows for it, the opponent's encounter's rankingPointsReward: the
@@ -89,12 +99,8 @@ namespace Server
         /// </summary>
         private void ChangeLeagueScores(string locationId, string enemyShipId, bool victory)
         {
-            if (locationId == null || locationId != (string)docs.Get("starmap")["leagueFakeLocationID"])
-            {
-                return;
-            }
+            JObject opponent = LeagueOpponent(locationId, enemyShipId);
             JObject league = League();
-            JObject opponent = ((JArray)league["players"]).OfType<JObject>().FirstOrDefault(p => (string)p["encounterData"]?["shipId"] == enemyShipId);
             JObject winner = victory ? LeagueSelf(league) : opponent;
             if (opponent == null || winner == null)
             {

@@ -1,4 +1,4 @@
-// Stand-in for the game's server: the premium shop's urls (builders and ship skins bought with gems, the skin worn).
+// Stand-in for the game's server: the premium shop's urls (builders and ship skins bought with gems, the skin worn), and the payments and winnings other urls share.
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -87,6 +87,28 @@ namespace Server
                 bag[currency.Name] = ((int?)bag[currency.Name] ?? 0) + (int)currency.Value;
             }
             docs.Save("player");
+        }
+
+        /// <summary>
+        /// A loot won (a reward or a chest): its currency joins the player's and each hero it lists
+        /// the inventory, as a new hero of the player's. The loot as won is returned for the answer.
+        /// </summary>
+        private JToken GainLoot(JToken loot)
+        {
+            if (!(loot is JObject))
+            {
+                return loot?.DeepClone();
+            }
+            JObject won = (JObject)loot.DeepClone();
+            Credit(won["currency"] as JObject ?? new JObject());
+            foreach (JObject hero in (won["heroes"] as JArray ?? new JArray()).OfType<JObject>())
+            {
+                hero["heroId"] = NewId();
+                hero["playerid"] = PlayerId;
+                HeroList.Add(hero.DeepClone());
+                docs.Save("heroes");
+            }
+            return won;
         }
     }
 }

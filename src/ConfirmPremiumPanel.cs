@@ -69,10 +69,18 @@ public class ConfirmPremiumPanel : MonoBehaviour
     }
 
     /// <summary>
-    /// The panel closes before the listener runs, so the listener can open its window again.
+    /// The panel closes before the listener runs, so the listener can open its window again. A
+    /// player without the gems is told so and the payment is cancelled: the listeners count on
+    /// the player having them once confirmed.
     /// </summary>
     public void ConfirmClicked()
     {
+        if (!PlayerDataManager.Instance.CanPay(cost))
+        {
+            MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_NotEnoughPremium"));
+            CancelClicked();
+            return;
+        }
         Close();
         if (listener != null)
         {

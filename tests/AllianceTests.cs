@@ -154,15 +154,19 @@ namespace Tests
         public void AGemDonationOrBoostWithoutTheGemsIsRefusedAndGrantsNothing()
         {
             Game game = new Game(player: p => p["CurrencyBag"]["gems"] = 0);
+            // The client's copy holds gems that the server's player has not: the server refuses.
+            Player.CurrencyBag.gems = 250;
             game.Run("click CommonUi/AllianceButtons/allianceButton", "wait 1", "click InfoContainer/DonationBox/DonateButton",
-                "click DonationButtonGems/CostContainer/PremiumButton", "click confirmPremiumPanel/ConfirmButton", "wait 1",
-                "click InfoContainer/CancelButton", "click MembersContainer/BoostsButton", "wait 1", "click boostLineContainer/LASER/FundButton",
-                "click LargeWindowSize/DonationTypes/DonationButtonGems/CostContainer/PremiumButton", "click confirmPremiumPanel/ConfirmButton", "wait 1");
+                "click DonationButtonGems/CostContainer/PremiumButton", "click confirmPremiumPanel/ConfirmButton", "wait 1");
             Assert.Equal(1200, (int)game.Document("alliances")[0]["treasury"]);
-            Assert.Empty((JObject)game.Document("player")["ActiveBoosts"]);
             Assert.Contains("PlayerDonationsText \"1200\"", ReopenedDonationBox(game));
-            game.Run("click InfoContainer/CancelButton", "click MembersContainer/BoostsButton", "wait 1");
-            Assert.False(Player.ActiveBoosts.ContainsKey(RoomType.LASER));
+            // Without the gems the premium panel refuses: no boost runs, not even in the client.
+            Player.CurrencyBag.gems = 0;
+            string refused = game.Run("click InfoContainer/CancelButton", "click MembersContainer/BoostsButton", "wait 1", "click boostLineContainer/LASER/FundButton",
+                "click LargeWindowSize/DonationTypes/DonationButtonGems/CostContainer/PremiumButton", "click confirmPremiumPanel/ConfirmButton", "show MessageSystem");
+            Assert.Contains(LocalizationController.instance.Localize("MsgSystem_NotEnoughPremium"), refused);
+            Assert.False(Player.ActiveBoosts != null && Player.ActiveBoosts.ContainsKey(RoomType.LASER));
+            Assert.Empty((JObject)game.Document("player")["ActiveBoosts"]);
         }
 
         [Fact]

@@ -277,6 +277,8 @@ namespace Tests
         {
             Game game = new Game(player: p => { p["CurrencyBag"]["stardust"] = 0; p["CurrencyBag"]["gems"] = 5; });
             BuildDamageAmplifier(game);
+            // The client's copy holds gems that the server's player has not.
+            PlayerDataManager.Instance.CurrencyBag.gems = 250;
             game.Run("wait 35", Tap(RoomType.MODULE_DAMAGE_AMPLIFIER), "click StardustButton", "click confirmPremiumPanel/ConfirmButton", "wait 2");
             Assert.Contains(LocalizationController.instance.Localize("MsgSystem_Fail_Apply_Stardust"), game.Run("show MessageSystem"));
             Assert.Equal(5, (int)game.Document("player")["CurrencyBag"]["gems"]);

@@ -161,6 +161,7 @@ namespace Tests
         public void AResetWithoutEnoughGemsIsRefused()
         {
             Game game = InTheExpedition(player: p => p["CurrencyBag"]["gems"] = 0);
+            PlayerDataManager.Instance.CurrencyBag.gems = 250;
             string refused = game.Run("click ExpeditionUi/resetButton", "wait 1", "click Chapter1/ActionButton", "wait 1", "click ConfirmButton", "wait 1", "show MessageSystem");
             Assert.Contains(LocalizationController.instance.Localize("Expedition_ErrorResetting"), refused);
             Assert.Equal(2, PlayerDataManager.Instance.ExpeditionState["expedition1"].tier);

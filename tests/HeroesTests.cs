@@ -152,17 +152,19 @@ namespace Tests
         public void SlotsAFusionAndAnEvolutionThePlayerCannotPayAreRefusedAndGrantNothing()
         {
             Game game = new Game(player: p => { p["CurrencyBag"]["coins"] = 0; p["CurrencyBag"]["gems"] = 2; });
+            // The client's copy holds gems, then coins, that the server's player has not.
+            PlayerDataManager.Instance.CurrencyBag.gems = 250;
             game.Run("click BuildUi/CommanderButton", "wait 1", "click AddSlotsButton", "wait 1", "click confirmPremiumPanel/ConfirmButton", "wait 1");
             Assert.Contains("The inventory slots could not be bought.", game.Run("show MessageSystem"));
             Assert.Equal(0, PlayerDataManager.Instance.HeroInventorySlotLevel);
 
+            PlayerDataManager.Instance.CurrencyBag.gems = 250;
             game.Run("click HeroInfoPanel/TabContainer/Fusion", "click StartFusionButton", "click " + Miner, "wait 1", "click ConfirmFusionPanel/ConfirmButton", "wait 1",
                 "click ConfirmFusionButton", "wait 1", "click confirmPremiumPanel/ConfirmButton", "wait 1");
             Assert.Contains("The heroes could not be fused.", game.Run("show MessageSystem"));
             Assert.Equal(9, HeroIds(game).Length);
             Assert.Equal(120, (int)game.Document("heroes")["heroes"][0]["xp"]);
 
-            // The client's copy holds coins that the server's player has not.
             PlayerDataManager.Instance.CurrencyBag.coins = 2000;
             game.Run("click BuildUi/CommanderButton", "wait 1", "click HeroInfoPanel/TabContainer/Evolution", "click EvolutionButton", "wait 2");
             Assert.Contains(LocalizationController.instance.Localize("MsgSystem_Evolution_Failed"), game.Run("show MessageSystem"));

@@ -28,7 +28,7 @@ namespace Host
         {
             typeof(Ship), typeof(Room), typeof(CrewHero), typeof(CrewMember), typeof(CrewPatroller), typeof(BuildRoom),
             typeof(FightRoom), typeof(LevelEditorShip), typeof(StarmapLocation), typeof(ExpeditionLocation), typeof(ExpeditionTreasure),
-            typeof(RevivePanel)
+            typeof(RevivePanel), typeof(EndgamePanel)
         };
 
         static readonly HashSet<string> building = new HashSet<string>();

@@ -88,9 +88,12 @@ namespace Tests
         public void AGemFinishThePlayerCannotPayIsRefusedAndTheResearchRunsOn()
         {
             Game game = new Game(player: p => p["CurrencyBag"]["gems"] = 0);
+            // The client's copy holds gems that the server's player has not.
+            PlayerDataManager.Instance.CurrencyBag.gems = 250;
             game.Run(Tap(RoomType.ARMORY), "click ArmoryButton");
             ResearchButton((int)ArmoryResearchType.SUPERCHARGE).onClick.Invoke();
             game.Run("click UpgradeNormalButton", "wait 1", "click EditRoomPanel(Clone)/Buttons/FinishButton", "click confirmPremiumPanel/ConfirmButton", "wait 2");
+            Assert.Equal((0, 0), (PlayerDataManager.Instance.Premium, (int)game.Document("player")["CurrencyBag"]["gems"]));
             Assert.Equal(0, Level(ArmoryResearchType.SUPERCHARGE));
             Assert.Equal(ArmoryResearchType.SUPERCHARGE, PlayerDataManager.Instance.CurrentResearchType);
             Assert.Equal("SUPERCHARGE", (string)game.Document("player")["CurrentResearchType"]);

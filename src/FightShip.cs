@@ -98,13 +98,17 @@ public class FightShip : MonoBehaviour
 
     /// <summary>
     /// The crew again after the active heroes changed before the battle: the heroes are assigned
-    /// to rooms anew and each assigned hero gets its crew member.
+    /// to rooms anew, each assigned hero gets its crew member and the cannons load the new heroes' effects.
     /// </summary>
     public void ReassignCrew()
     {
         DestroyCrew();
         Ship.AssignHeroesToRooms();
         AddCrew();
+        foreach (CanonController canon in Canons.Values)
+        {
+            canon.InitialiseEffectsForCurrentHeroes();
+        }
     }
 
     private void AddCrew()

@@ -9,9 +9,10 @@ namespace Tests
     public class FightTests
     {
         /// <summary>From the base to the star map, a location's enemy (at its AI level) and its battle.</summary>
-        static Game ReachBattle(string aiLevel = "EASY", Action<JObject> player = null)
+        static Game ReachBattle(string aiLevel = "EASY", Action<JObject> player = null, Action<Game> inBase = null)
         {
             Game game = new Game(player: player);
+            inBase?.Invoke(game);
             game.Document("othership")[0]["aiDifficultyLevel"] = aiLevel;
             game.Run("click BuildUi/MapButton", "wait 2", "click StarmapUi/LocationContainer/location1/Floater",
                 "click StarmapUi/AttackPanel/AttackButton", "wait 2");
@@ -131,6 +132,31 @@ namespace Tests
 
             new Game(serverAddress: game.Player.Server.Address);
             Assert.Equal(new[] { "Engineer", "Sniper" }, SceneController.Instance.PlayerShip.GetActiveHeroes().Select(h => h.GetSkinName()).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void AHeroSwappedInBeforeTheBattleFiresItsRoomsWeaponAtTheEnemy()
+        {
+            // A rocket room built in the base; its hero takes the gunner's place on the screen before the battle.
+            Game game = ReachBattle(inBase: g =>
+            {
+                g.Run("click BuildUi/BuildButton", "click Build ROCKET Button", "wait 1");
+                Room rocket = SceneController.Instance.PlayerShip.Rooms.First(r => r.data.roomType == RoomType.ROCKET);
+                g.Run(Tap(rocket.WorldFloaterBuild.transform.Find("BuildMenu.buildConfirmPrefab(Clone)/BuildRoomConfirm").position), "wait 31");
+            });
+            game.Run("click HeroGrid/HeroCard NORMAL (Gunner stars:2 level:2)", "click HeroSelectionLine/Content/Grid/HeroCard NORMAL (Bombardier stars:1 level:1)",
+                "click FightHeroSelectionUI(Clone)/AttackButton");
+            int errors = 0;
+            Application.LogCallback count = (text, trace, type) => errors += type == LogType.Exception ? 1 : 0;
+            Application.logMessageReceived += count;
+            Room laser = EnemyRoom(RoomType.LASER);
+            // The shield, queued first, takes the first tap; the rocket the second.
+            game.Run("wait 15", Tap(laser.Center), "wait 0.5", Tap(laser.Center), "wait 2");
+            Application.logMessageReceived -= count;
+
+            Assert.Equal(0, errors);
+            Assert.NotNull(laser.GetComponent<DisruptorMissileEffect>());
+            Assert.True(laser.FightRoom.CurrentHp < laser.FightRoom.MaxHp);
         }
 
         [Fact]

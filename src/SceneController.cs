@@ -187,12 +187,17 @@ public class SceneController : MonoBehaviour
         // The fight's HUD is made once; the rooms' fight floaters read its health bar sprites.
         fightUi.Init();
         // The level editor's test fight (LevelEditorUi.FightClicked): the two ships it wrote fight; the flag is read once.
+        // Without both ships (the editor could not fetch one), the start goes on as usual.
+        TextAsset enemy = null;
         if (PlayerPrefs.GetString("EditorFight") == "true")
         {
             PlayerPrefs.DeleteKey("EditorFight");
             PlayerPrefs.Save();
+            enemy = ResourceLoader.Instance.Load<TextAsset>("EditorShips/EditorEnemyShip");
+        }
+        if (enemy != null && ResourceLoader.Instance.Load<TextAsset>("EditorShips/EditorPlayerShip") != null)
+        {
             PlayerShip.LoadLocal("EditorShips/EditorPlayerShip");
-            TextAsset enemy = ResourceLoader.Instance.Load<TextAsset>("EditorShips/EditorEnemyShip");
             Loaded = true;
             GoToBuildSceneAfterBattle = true;
             yield return SwitchToFightSceneRoutine(JsonConvert.DeserializeObject<ShipData>(enemy.text));

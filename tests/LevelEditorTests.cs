@@ -173,11 +173,19 @@ namespace Tests
         }
 
         [Fact]
-        public void TheTestFightWithAShipNotOnTheServerStaysInTheEditor()
+        public void TheTestFightWithAShipNotOnTheServerStaysInTheEditorAndTheNextStartReachesTheBase()
         {
+            File.Delete("Assets/Resources/EditorShips/EditorEnemyShip.json");
+            File.Delete("Assets/Resources/EditorShips/EditorPlayerShip.json");
             game.Run("type fightPlayerShip nosuchship", "type shipUuidInput s0000000-0000-4000-8000-000000000002", "click FightButton", "wait 3");
             Assert.Equal(Scene.LEVELEDITOR, SceneController.Instance.CurrentScene);
             Assert.NotNull(LevelEditorUi.Instance);
+
+            // The editor's fight flag is still set when the game starts next, without the ships.
+            game.Player.Start(Host.Player.BootScene, game.Player.Server.Address);
+            game.Run("wait 2");
+            Assert.Equal(Scene.BUILD, SceneController.Instance.CurrentScene);
+            Assert.Contains("coinsText \"5000\"", game.Run("show CommonUi/ResourcesPanel"));
         }
     }
 }

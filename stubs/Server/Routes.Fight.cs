@@ -13,8 +13,8 @@ namespace Server
         /// nothing changed, without the gems); a victory clears the encounter at the location in
         /// the player's map state, or at an expedition's location moves on to its next stage (the
         /// league location is not on the map: a league battle changes the league's scores), and
-        /// the encounter's (or the league opponent's) reward and its heroes' XP are won and
-        /// answered; the heroes who fought are the ship's active heroes from then on. The battle
+        /// the encounter's (or the league opponent's) reward, its ranking points (the player's
+        /// Score) and its heroes' XP are won and answered; the heroes who fought are the ship's active heroes from then on. The battle
         /// itself is not checked: the client's word is taken.
         /// </summary>
         private JToken BattleFinished(JToken body)
@@ -31,6 +31,7 @@ namespace Server
                 answer["reward"] = GainLoot(encounter["reward"]);
                 answer["heroXp"] = (int?)encounter["heroXp"] ?? 0;
                 answer["rankingPointsReward"] = (int?)encounter["rankingPointsReward"] ?? 0;
+                Player["Score"] = (int)Player["Score"] + (int)answer["rankingPointsReward"];
                 if (expedition != null)
                 {
                     answer["expeditionState"] = NextExpeditionStage(expedition.Name, (JObject)expedition.Value).DeepClone();

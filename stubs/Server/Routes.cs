@@ -980,8 +980,14 @@ namespace Server
             return Ok();
         }
 
+        /// <summary>
+        /// The coin donation's cooldown skipped for the gems of its time left, as the client prices
+        /// a time skipped (GameSettingsManager.ConvertSecondsToPremium); refused without the gems.
+        /// </summary>
         private JToken SkipDonationCooldown()
         {
+            DateTime end = Date(Player["LatestAllianceDonation"]).AddSeconds((double)AllianceSettings["donationCooldown"]);
+            PayGems(SecondsToGems((int)Math.Ceiling((end - GameServer.Clock()).TotalSeconds)));
             Player["LatestAllianceDonation"] = "2000-01-01T00:00:00Z";
             docs.Save("player");
             return Ok();

@@ -337,16 +337,19 @@ namespace Host
         /// <summary>
         /// The screen point where a tap hits the object, as the world input finds it: a room by the cell under the point on
         /// the ships' plane (its centre), a graphic of a world-space canvas by its rect seen by the canvas's camera (the event
-        /// system's raycast).
+        /// system's raycast), a room's floater of the screen's canvas by the middle of its rect.
         /// </summary>
         static Vector3? TapPoint(Component c)
         {
+            Vector3[] corners = new Vector3[4];
             switch (c)
             {
                 case Room room:
                     return CameraControl.Instance.Camera.WorldToScreenPoint(new Vector3(room.Center.x, 0f, room.Center.z));
+                case TextFloater floater:
+                    ((RectTransform)floater.transform).GetWorldCorners(corners);
+                    return (corners[0] + corners[2]) * 0.5f;
                 case Graphic g when g.raycastTarget && g.GetComponentInParent<Canvas>() is Canvas canvas && canvas.renderMode == RenderMode.WorldSpace:
-                    Vector3[] corners = new Vector3[4];
                     g.rectTransform.GetWorldCorners(corners);
                     return (canvas.worldCamera ?? Camera.main).WorldToScreenPoint((corners[0] + corners[2]) * 0.5f);
             }

@@ -32,6 +32,12 @@ namespace Tests
             Assert.Contains("FriendRankingsTab [toggle on]", tab);
             Assert.Contains("Connect to Facebook and get 50 gems!", tab);
             Assert.False(FacebookManager.Instance.isLoggedIn);
+            // The tabs are one group: back from the players' tab, the friends' tab is on again.
+            tab = game.Run("click SocialWindow/Tabs/PlayerRankingsTab", "click SocialWindow/Tabs/FriendRankingsTab",
+                "click SocialWindow/FriendsContainerDisconnected/ConnectPanel/ConnectButton", "wait 1", "show SocialWindow");
+            Assert.Contains("FriendRankingsTab [toggle on]", tab);
+            Assert.DoesNotContain("PlayersContainer", tab);
+            Assert.Contains("Connect to Facebook and get 50 gems!", tab);
         }
 
         [Fact]

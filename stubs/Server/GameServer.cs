@@ -181,6 +181,7 @@ namespace Server
             {
                 case 200: return "OK";
                 case 400: return "Bad Request";
+                case 403: return "Forbidden";
                 case 404: return "Not Found";
                 case 405: return "Method Not Allowed";
                 case 409: return "Conflict";

@@ -21,6 +21,7 @@ namespace Billing
             { "gems_large", 499 },
             { "loyalty_card_month", 499 },
             { "offer_starter", 299 },
+            { "offer_materials", 199 },
         };
 
         /// <summary>The product of that id, or null when the store does not sell it.</summary>

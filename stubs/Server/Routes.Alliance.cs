@@ -86,6 +86,14 @@ namespace Server
             return UpgradeValue("ALLIANCE_CENTER", (int?)center["upgradeLevel"] ?? 0)["roomSpecificValues"];
         }
 
+        /// <summary>The player pays the alliance center's gem donation, which goes to the alliance less what it pays for.</summary>
+        private void DonateGems(JObject alliance, int spent)
+        {
+            int amount = (int)DonationAmounts()["donationAmountGems"];
+            PayGems(ResourcesToGems(amount));
+            Donated(alliance, amount, spent);
+        }
+
         /// <summary>The donation goes to the player's donations and, less what it pays for, to the treasury.</summary>
         private void Donated(JObject alliance, int amount, int spent)
         {
@@ -98,10 +106,7 @@ namespace Server
         /// <summary>The alliance center's gem donation: its amount in gems as the client converts it.</summary>
         private JToken GemDonation()
         {
-            JObject alliance = OwnAlliance();
-            int amount = (int)DonationAmounts()["donationAmountGems"];
-            PayGems(ResourcesToGems(amount));
-            Donated(alliance, amount, 0);
+            DonateGems(OwnAlliance(), 0);
             docs.Save("alliances");
             docs.Save("player");
             return Ok();
@@ -119,9 +124,7 @@ namespace Server
             {
                 throw new ServerError(400, "no boost for " + roomType);
             }
-            int amount = (int)DonationAmounts()["donationAmountGems"];
-            PayGems(ResourcesToGems(amount));
-            Donated(alliance, amount, (int)progression["boostCost"]);
+            DonateGems(alliance, (int)progression["boostCost"]);
             JObject boosts = Player["ActiveBoosts"] as JObject ?? (JObject)(Player["ActiveBoosts"] = new JObject());
             boosts[roomType] = Stamp(GameServer.Clock().AddSeconds((double)AllianceSettings["boostDuration"]));
             docs.Save("alliances");

@@ -134,9 +134,18 @@ namespace Server
         private void PayNextLevel(JObject room, bool premium)
         {
             JObject cost = (JObject)UpgradeValue((string)room["roomType"], ((int?)room["upgradeLevel"] ?? 0) + 1)["cost"];
-            JObject payment = premium ? MissingInGems(cost) : (JObject)cost.DeepClone();
+            room["paid"] = Pay(cost, premium);
+        }
+
+        /// <summary>
+        /// Takes cost from the player, with missingInGems the part the player lacks in gems
+        /// (MissingInGems); the payment taken is returned.
+        /// </summary>
+        private JObject Pay(JObject cost, bool missingInGems)
+        {
+            JObject payment = missingInGems ? MissingInGems(cost) : (JObject)cost.DeepClone();
             Pay(payment);
-            room["paid"] = payment;
+            return payment;
         }
 
         /// <summary>Takes the bag from the player's; refused, with nothing taken, when the player holds less.</summary>

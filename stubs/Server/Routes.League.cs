@@ -75,9 +75,7 @@ namespace Server
             }
             JToken level = docs.Get("gamesettings")["leagueSettings"]["leagueLevels"][(int)league["previousLeagueLevel"] - 1];
             int gems = (int)level["rankingRewards"][rank - 1] + ((bool)league["previousLeagueHighScore"] ? (int)level["recordBreakRewards"] : 0);
-            JObject bag = (JObject)Player["CurrencyBag"];
-            bag["gems"] = (int)bag["gems"] + gems;
-            docs.Save("player");
+            Credit(new JObject { ["gems"] = gems });
         }
 
         /// <summary>The league player whose ship was fought at the star map's league location (null at another location).</summary>

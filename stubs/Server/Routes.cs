@@ -248,13 +248,11 @@ namespace Server
         private JToken StartResearch(string research, bool premium)
         {
             NoResearchRunning();
-            JObject cost = new JObject { ["coins"] = NextResearchLevel(research)["coinCost"] };
-            JObject payment = premium ? MissingInGems(cost) : cost;
-            Pay(payment);
-            Player["CurrentResearchPaid"] = payment;
+            JToken next = NextResearchLevel(research);
+            Player["CurrentResearchPaid"] = Pay(new JObject { ["coins"] = next["coinCost"] }, premium);
             Player["CurrentResearchType"] = CamelToEnum(research);
             Player["CurrentResearchStartDate"] = Now();
-            Player["CurrentResearchTime"] = NextResearchLevel(research)["buildTime"];
+            Player["CurrentResearchTime"] = next["buildTime"];
             docs.Save("player");
             return Ok();
         }
@@ -625,7 +623,7 @@ namespace Server
             }
             if (levels[next]["cost"] is JObject cost)
             {
-                Pay(MissingInGems(cost));
+                Pay(cost, true);
             }
             Player["HeroInventorySlotLevel"] = next;
             docs.Save("player");
@@ -657,14 +655,13 @@ namespace Server
             string destination = (string)body?["destinationHeroID"];
             JObject target = Hero(destination);
             List<JObject> sources = (body?["sourceHeroIDs"] as JArray ?? new JArray()).Select(id => (string)id).Where(id => id != destination).Select(Hero).ToList();
-            JObject cost = new JObject { ["coins"] = sources.Sum(source => FusionCost(target, FusionXp(target, source))) };
-            Pay(premium ? MissingInGems(cost) : cost);
-            int xp = sources.Sum(source => FusionXp(target, source));
+            List<int> xps = sources.Select(source => FusionXp(target, source)).ToList();
+            Pay(new JObject { ["coins"] = xps.Sum(xp => FusionCost(target, xp)) }, premium);
             foreach (JObject source in sources)
             {
                 RemoveHero((string)source["heroId"]);
             }
-            GainXp(target, xp);
+            GainXp(target, xps.Sum());
             docs.Save("heroes");
             return target;
         }
@@ -966,18 +963,23 @@ namespace Server
         private JToken Donate(bool premium)
         {
             JObject alliance = OwnAlliance();
-            if (Date(Player["LatestAllianceDonation"]).AddSeconds((double)AllianceSettings["donationCooldown"]) > GameServer.Clock())
+            if (DonationCooldownEnd() > GameServer.Clock())
             {
                 throw new ServerError(409, "the donation cooldown is not over");
             }
             int coins = (int)DonationAmounts()["donationAmountCoins"];
-            JObject cost = new JObject { ["coins"] = coins };
-            Pay(premium ? MissingInGems(cost) : cost);
+            Pay(new JObject { ["coins"] = coins }, premium);
             Donated(alliance, coins, 0);
             Player["LatestAllianceDonation"] = Now();
             docs.Save("alliances");
             docs.Save("player");
             return Ok();
+        }
+
+        /// <summary>When the coin donation's cooldown after the player's last donation ends.</summary>
+        private DateTime DonationCooldownEnd()
+        {
+            return Date(Player["LatestAllianceDonation"]).AddSeconds((double)AllianceSettings["donationCooldown"]);
         }
 
         /// <summary>
@@ -986,8 +988,7 @@ namespace Server
         /// </summary>
         private JToken SkipDonationCooldown()
         {
-            DateTime end = Date(Player["LatestAllianceDonation"]).AddSeconds((double)AllianceSettings["donationCooldown"]);
-            PayGems(SecondsToGems((int)Math.Ceiling((end - GameServer.Clock()).TotalSeconds)));
+            PayGems(SecondsToGems((int)Math.Ceiling((DonationCooldownEnd() - GameServer.Clock()).TotalSeconds)));
             Player["LatestAllianceDonation"] = "2000-01-01T00:00:00Z";
             docs.Save("player");
             return Ok();
@@ -1025,8 +1026,7 @@ namespace Server
                 throw new ServerError(400, "no chapter " + tier + " to go back to");
             }
             int spheres = (int)Math.Ceiling((double)expedition["resetCostPerFight"] * (((int)current["tier"] - target) * maxStage + stage));
-            JObject cost = new JObject { ["chronoSphere"] = spheres };
-            Pay(premium ? MissingInGems(cost) : cost);
+            Pay(new JObject { ["chronoSphere"] = spheres }, premium);
             JObject state = new JObject
             {
                 ["tier"] = target,

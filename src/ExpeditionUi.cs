@@ -224,7 +224,8 @@ public class ExpeditionUi : MonoBehaviour
     }
 
     /// <summary>
-    /// Opens the premium chest for gems, after the premium panel confirms them.
+    /// Opens the premium chest for gems, after the premium panel confirms them. The panel takes
+    /// the chest window's place, which comes back whatever the answer.
     /// </summary>
     public void PremiumChestOpenClicked()
     {
@@ -233,6 +234,7 @@ public class ExpeditionUi : MonoBehaviour
             LocalizationController.instance.Localize("ConfirmPremium_PremiumChestMessage"), new CurrencyBag { gems = gems }, null, CurrencySink.OPEN_PREMIUM_CHEST,
             (confirmed, cost) =>
             {
+                ShowChestWindow();
                 if (!confirmed)
                 {
                     return;

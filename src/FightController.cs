@@ -198,6 +198,7 @@ public class FightController : MonoBehaviour
             return;
         }
         WaitingForRevive = true;
+        FightStartedAfterRevive = false;
         SetAiEnabled(false);
         FreezeScene(0f, false);
         FightUi.Instance.ShowRevivePanel(reason);

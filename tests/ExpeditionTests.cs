@@ -98,14 +98,20 @@ namespace Tests
             Assert.Equal(Scene.EXPEDITION, SceneController.Instance.CurrentScene);
         }
 
-        [Fact]
-        public void AStageVictoryLeadsBackToTheMapWithTheNextStageCurrent()
+        static Game AStageWon()
         {
             Game game = InTheStageFight();
             game.Run("click " + Gunner, "click FightHeroSelectionUI(Clone)/AttackButton");
             Vector3 p = CameraControl.Instance.Camera.WorldToScreenPoint(SceneController.Instance.EnemyShip.Bridge.Center);
             string tap = FormattableString.Invariant($"tap {p.x} {p.y}");
             game.Run("wait 12", tap, "wait 10", tap, "wait 14", "click EndgamePanel(Clone)/Other/GoToStarmapButton", "wait 3");
+            return game;
+        }
+
+        [Fact]
+        public void AStageVictoryLeadsBackToTheMapWithTheNextStageCurrent()
+        {
+            Game game = AStageWon();
 
             Assert.Equal(Scene.EXPEDITION, SceneController.Instance.CurrentScene);
             Assert.False(FightUi.Instance.gameObject.activeSelf);
@@ -123,13 +129,30 @@ namespace Tests
             string refused = game.Run("click ChestUIWindow/OpenPremiumChestButton", "click ConfirmButton", "wait 1", "show MessageSystem");
             Assert.Contains(LocalizationController.instance.Localize("Expedition_ErrorOpeningChest"), refused);
             Assert.Equal(10, PlayerDataManager.Instance.Premium);
+            Assert.True(ChestUIWindow.Instance.gameObject.activeSelf);
             bag["gems"] = 250;
             PlayerDataManager.Instance.Premium = 250;
-            ExpeditionUi.Instance.ShowChestWindow();
             game.Run("click ChestUIWindow/OpenPremiumChestButton", "click ConfirmButton", "wait 2");
             Assert.Equal(250 - 20 + 40, PlayerDataManager.Instance.Premium);
             Assert.Equal(250 - 20 + 40, (int)bag["gems"]);
             Assert.True(ChestsRewardWindow.Instance.premiumChest.activeSelf);
+        }
+
+        [Fact]
+        public void APremiumChestCancelledOrUnpaidBringsTheChestWindowBackAndTheChestWonOpens()
+        {
+            Game game = AStageWon();
+            game.Run("click ChestUIWindow/OpenPremiumChestButton", "click CancelButton");
+            Assert.True(ChestUIWindow.Instance.gameObject.activeSelf);
+            PlayerDataManager.Instance.Premium = 10;
+            string refused = game.Run("click ChestUIWindow/OpenPremiumChestButton", "click ConfirmButton", "wait 1", "show MessageSystem");
+            Assert.Contains(LocalizationController.instance.Localize("MsgSystem_NotEnoughPremium"), refused);
+            Assert.True(ChestUIWindow.Instance.gameObject.activeSelf);
+
+            game.Run("click ChestUIWindow/OpenTreasureButton", "wait 3");
+            Assert.True(ChestsRewardWindow.Instance.gameObject.activeSelf);
+            Assert.False(ChestsRewardWindow.Instance.premiumChest.activeSelf);
+            Assert.Equal(10, PlayerDataManager.Instance.Premium);
         }
 
         [Fact]

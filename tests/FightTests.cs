@@ -204,6 +204,24 @@ namespace Tests
         }
 
         [Fact]
+        public void AnEnemysTurretsHoldFireInTheRevivesCountdownSoTheRevivedBridgeStands()
+        {
+            // In the level editor: the Scout Drone gets three turrets and sinks the bridge of Vega's Ship.
+            Game game = new Game(Host.Player.LevelEditorScene);
+            game.Run("type shipUuidInput 483e08ca-ac87-4ddb-6d68-ee63260ecd5b", "click LoadServerButton", "wait 1", "click Build TURRET Button",
+                "click Build TURRET Button", "click Build TURRET Button", "click SaveServerButton", "wait 1",
+                "type fightPlayerShip s0000000-0000-4000-8000-000000000002", "click FightButton", "wait 60");
+            Assert.True(FightController.Instance.WaitingForRevive);
+            int gems = PlayerDataManager.Instance.Premium;
+
+            game.Run("click RevivePanel(Clone)/ReviveButton", "click BuildUi/confirmPremiumPanel/ConfirmButton");
+            Assert.Contains("PreparationPhaseCounter \"2\"", game.Run("wait 8", "show FightUi"));
+            Assert.Equal(gems - 10, PlayerDataManager.Instance.Premium);
+            Assert.False(FightController.Instance.FightStarted);
+            Assert.Equal(1, SceneController.Instance.PlayerShip.Bridge.FightRoom.CurrentHp);
+        }
+
+        [Fact]
         public void AMegaBombOnTheEnemyUsesTheOwnedChargeAndHitsItsRooms()
         {
             Game game = ReachBattle();

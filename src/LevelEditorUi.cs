@@ -316,14 +316,6 @@ public class LevelEditorUi : MonoBehaviour
                 }
             }
 
-            // researchLevels is rebuilt from ArmoryUpgrades on every save, so keys no longer
-            // present do not survive. Keys are the enum names in camel case starting lower.
-            editorShip.Ship.ShipController.ShipData.researchLevels = new Dictionary<string, int>();
-            foreach (ArmoryResearchType readKey in editorShip.Ship.ShipController.ShipData.ArmoryUpgrades.Keys)
-            {
-                editorShip.Ship.ShipController.ShipData.researchLevels.Add(readKey.ToString().EnumNameToCamelCaseStartingLower(), editorShip.Ship.ShipController.ShipData.ArmoryUpgrades[readKey]);
-            }
-
             editorShip.SaveNetwork();
         }
         else
@@ -387,6 +379,14 @@ public class LevelEditorUi : MonoBehaviour
         // so the two match on one machine.
         editorShip.Ship.ShipController.ShipDifficulty = int.Parse(difficultyInput.text);
         editorShip.Ship.ShipController.ShipData.aiDifficultyFactor = float.Parse(aiFactorInput.text);
+
+        // researchLevels is rebuilt from ArmoryUpgrades on every save, so keys no longer
+        // present do not survive. Keys are the enum names in camel case starting lower.
+        editorShip.Ship.ShipController.ShipData.researchLevels = new Dictionary<string, int>();
+        foreach (ArmoryResearchType readKey in editorShip.Ship.ShipController.ShipData.ArmoryUpgrades.Keys)
+        {
+            editorShip.Ship.ShipController.ShipData.researchLevels.Add(readKey.ToString().EnumNameToCamelCaseStartingLower(), editorShip.Ship.ShipController.ShipData.ArmoryUpgrades[readKey]);
+        }
     }
 
     public void LoadServerClicked()

@@ -5,9 +5,9 @@ using UnityEngine.EventSystems;
 
 /// <summary>
 /// The world input of the level editor: a tap selects the room under it on the edited ship (or
-/// nothing), a drag that begins on the selected room moves it cell by cell (anywhere: the
-/// validation tells the invalid rooms), other drags move the camera, and roomText names the
-/// selected room.
+/// nothing), a drag that begins on the selected room moves it cell by cell (kept inside the
+/// ship: the validation tells the invalid rooms), other drags move the camera, and roomText names
+/// the selected room.
 /// </summary>
 public class LevelEditorWorldInput : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler, IPointerDownHandler, IPointerUpHandler
 {
@@ -56,8 +56,10 @@ public class LevelEditorWorldInput : MonoBehaviour, IBeginDragHandler, IDragHand
             return;
         }
         isDraggingRoom = false;
-        // The room's data and the ship's cells follow the room to its new cell.
+        // The room's data and the ship's cells follow the room to its new cell, which is then
+        // kept inside the ship as the base's drag does.
         Selected.UpdateGridPosition();
+        editorShip.Ship.SnapRoomInsideShip(Selected);
         editorShip.Ship.CorridorPathfinder.MustUpdate();
     }
 

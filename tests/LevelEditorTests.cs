@@ -93,6 +93,16 @@ namespace Tests
         }
 
         [Fact]
+        public void TheArmoryResearchSavedLocallyComesBackWithTheShip()
+        {
+            File.Delete("Assets/Resources/EditorShips/raider.json");
+            game.Run("type fileNameInput raider", "click NewButton", "click PlusButton#1", "click PlusButton#1", "click PlusButton#4", "click SaveLocalButton",
+                "type fileNameInput ", "click NewButton", "type fileNameInput raider", "click LoadLocalButton");
+            Assert.Equal((2, 1), (Data.ArmoryUpgrades[ArmoryResearchType.EXPLOSIVE_SHELLS], Data.ArmoryUpgrades[ArmoryResearchType.HULLBREAKER]));
+            Assert.Contains("powerText \"25\"", game.Run("show powerText"));
+        }
+
+        [Fact]
         public void AServerShipPickedInTheBrowserIsSavedWithItsNewRoomAndANewShipCreated()
         {
             game.Run("click ServerBrowserButton", "wait 1", "click Ship Scout Drone Button", "click LoadServerButton", "wait 1", "click Build SHIELD Button",
@@ -117,6 +127,18 @@ namespace Tests
             Assert.Equal("gunner_1", (string)saved["heroType"]["heroTypeId"]);
             Assert.Equal((string)saved["heroId"], Ship.GetActiveHeroes().Single().GetHeroId());
             Assert.NotEmpty((string)saved["heroId"]);
+        }
+
+        [Fact]
+        public void ARoomDraggedOffTheGridIsKeptInsideTheShipAndTintedWhereItOverlaps()
+        {
+            game.Run("click Build SHIELD Button");
+            Room shield = Room(RoomType.SHIELD);
+            // Beside the laser, ten cells left of the ship's first column.
+            Vector3 from = Screen(shield), to = CameraControl.Instance.Camera.WorldToScreenPoint(Ship.GetWorldPosition(new IntVector2(-10, Room(RoomType.LASER).data.gridY)));
+            game.Run(Tap(shield), FormattableString.Invariant($"drag {from.x} {from.y} {to.x} {to.y}"), "click ValidateButton");
+            Assert.All(shield.GetWorldPositions(), p => Assert.True(Ship.IsWithinShip(p)));
+            Assert.Equal(Color.red, shield.GetComponentInChildren<Renderer>().material.color);
         }
 
         [Fact]

@@ -271,6 +271,7 @@ public class FightController : MonoBehaviour
                     location.encounter.rankingPointsReward = answer.rankingPointsReward;
                 }
                 PlayerDataManager.Instance.WinLootLocal(answer.reward, CurrencySource.BATTLE_REWARD);
+                PlayerDataManager.Instance.Score += answer.rankingPointsReward;
                 if (ResourcesPanel.Instance != null)
                 {
                     ResourcesPanel.Instance.UpdateResources();

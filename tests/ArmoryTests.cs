@@ -98,6 +98,10 @@ namespace Tests
             Assert.Equal(ArmoryResearchType.SUPERCHARGE, PlayerDataManager.Instance.CurrentResearchType);
             Assert.Equal("SUPERCHARGE", (string)game.Document("player")["CurrentResearchType"]);
             Assert.Null(game.Document("ship")["researchLevels"]["supercharge"]);
+            // The refusal reloaded the ship: its armory's room still ends the research on time.
+            game.Run("wait 60");
+            Assert.Null(PlayerDataManager.Instance.CurrentResearchType);
+            Assert.Equal(1, Level(ArmoryResearchType.SUPERCHARGE));
         }
 
         [Fact]

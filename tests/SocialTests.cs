@@ -132,9 +132,9 @@ namespace Tests
             game.Run("wait 10", tap, "wait 0.5", tap, "wait 8");
             Assert.Equal(new[] { "Captain:620", "Vega:610" }, ranking());
             Assert.Equal(620, (int)server.Documents.Get("league")["topPlayer"]["honorPoints"]);
-            // The opponent's reward is won on both sides, its ranking points on the server's player.
+            // The opponent's reward and its ranking points are won on both sides.
             Assert.Equal((5100, 5100), (PlayerDataManager.Instance.Coins, (int)server.Documents.Get("player")["CurrencyBag"]["coins"]));
-            Assert.Equal(620, (int)server.Documents.Get("player")["Score"]);
+            Assert.Equal((620, 620), (PlayerDataManager.Instance.Score, (int)server.Documents.Get("player")["Score"]));
 
             // Lost: Vega wins the battle's honor.
             new Game(serverAddress: server.Address).Run(attack.Concat(new[] { "click FightUi/RetreatButton", "click FightUi/RetreatButton", "wait 6" }).ToArray());

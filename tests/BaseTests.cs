@@ -182,6 +182,31 @@ namespace Tests
         }
 
         [Fact]
+        public void ACollectBesideAResourceMultiplierKeepsTheCountWithItsBonusAfterAResync()
+        {
+            Game first = new Game();
+            first.Player.Server.Documents.Object("player")["CurrencyBag"]["titanium"] = 2000;
+            first.Player.Server.Documents.Save("player");
+            started = new Game(serverAddress: first.Player.Server.Address);
+            // The tech lab's Resource Multiplier 1, built where the build menu places it: beside the foundry.
+            game.Run(Tap(Room(RoomType.TECH_LAB).Center), "click TechLabButton", "click TechLabWindow.moduleButtonPrefab(Clone)#10", "wait 1");
+            Room module = Room(RoomType.MODULE_RESOURCE_MULTIPLIER);
+            game.Run(Tap(module.WorldFloaterBuild.transform.Find("BuildMenu.buildConfirmPrefab(Clone)/BuildRoomConfirm").position), "wait 35");
+            Room foundry = Room(RoomType.TITANIUM_FOUNDRY);
+            float bonus = 1 + module.data.moduleData.moduleBonusFactor;
+            Assert.Equal(bonus, foundry.ModuleBonuses.production, 4);
+            game.Run("wait 600", Tap(foundry.WorldFloaterBuild.transform.Find("TitaniumFloater").position));
+            // 720 titanium an hour: 120 in the 600 s with the bonus, 7 to 8 before it.
+            int counted = PlayerDataManager.Instance.Titanium;
+            Assert.InRange(counted, 2127 + (int)(120 * (bonus - 1)), 2129 + (int)(120 * (bonus - 1)));
+            game.Run("wait 1");
+            Assert.Equal(counted, PlayerDataManager.Instance.Titanium);
+
+            new Game(serverAddress: first.Player.Server.Address);
+            Assert.Equal(counted, PlayerDataManager.Instance.Titanium);
+        }
+
+        [Fact]
         public void ACancelledUpgradeIsRefundedAndTheRoomKeepsItsLevel()
         {
             Room shield = Room(RoomType.SHIELD);

@@ -78,6 +78,20 @@ namespace Tests
         }
 
         [Fact]
+        public void FusingTheTrainerIntoTheSniperRaisesItsTraitAfterReopening()
+        {
+            Game game = OpenCommander();
+            game.Run("click HeroCard NORMAL (Sniper stars:2 level:1)", "click HeroInfoPanel/TabContainer/Fusion", "click StartFusionButton",
+                "click HeroCard NORMAL (Trainer stars:1 level:1)", "wait 1", "click ConfirmFusionPanel/ConfirmButton", "wait 1");
+            Assert.Contains("PlusValue \"+1 level\"", game.Run("show HeroInfoPanel/StatsContainer/Traits"));
+            game.Run("click ConfirmFusionButton", "wait 1", "click BuildUi/CommanderButton", "wait 1", "click HeroCard NORMAL (Sniper stars:2 level:1)",
+                "click HeroInfoPanel/StatsContainer/Traits/TraitContainer/Trait1");
+            Assert.Contains("Level 2/2", game.Run("show Tooltip"));
+            Assert.Equal(2, (int)game.Document("heroes")["heroes"].First(h => (string)h["heroId"] == Sniper)["traitLevels"][0]);
+            Assert.Equal(8, HeroIds(game).Length);
+        }
+
+        [Fact]
         public void EvolvingTheGunnerPaysItsMaterialAndAddsAStar()
         {
             Game game = OpenCommander();

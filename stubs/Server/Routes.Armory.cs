@@ -158,6 +158,8 @@ namespace Server
             JToken settings = docs.Get("gamesettings")["moduleSettings"];
             Pay(withGems ? new JObject { ["gems"] = settings["stardustGemPrice"] } : new JObject { ["stardust"] = 1 });
             double duration = (double)settings["stardustDuration"];
+            // What was made before the stardust is counted without it.
+            UpdateProduction();
             room["moduleData"]["stardustExpirationDate"] = Stamp(GameServer.Clock().AddSeconds(duration));
             docs.Save("ship");
             return Ok();

@@ -42,19 +42,70 @@ namespace Server
         }
 
         /// <summary>
-        /// Each production room's resources grow by its level's speed (per hour) since they were
-        /// last counted, up to its level's capacity, as the client's BuildRoom counts them.
+        /// Each production room's resources grow by its level's speed (per hour), raised by the
+        /// production bonus of the modules around it (BonusHours), since they were last counted, up
+        /// to its level's capacity, as the client's BuildRoom counts them.
         /// </summary>
         private void UpdateProduction()
         {
             foreach (JObject room in Rooms.OfType<JObject>().Where(r => Producers.ContainsValue((string)r["roomType"])))
             {
                 JObject value = UpgradeValue((string)room["roomType"], (int?)room["upgradeLevel"] ?? 0);
-                double hours = (GameServer.Clock() - Date(room["resourcesDate"])).TotalHours;
+                double hours = BonusHours(room, Date(room["resourcesDate"]), GameServer.Clock());
                 room["resources"] = Math.Min((double)value["capacity"], ((double?)room["resources"] ?? 0) + hours * (double)value["speed"]);
                 room["resourcesDate"] = Now();
             }
             docs.Save("ship");
+        }
+
+        /// <summary>
+        /// The hours from one moment to the other, each weighed by the room's production bonus then,
+        /// as the client's Room.SetModuleBonuses sets it: of the finished resource multipliers
+        /// running then whose radius reaches the room, the last in the ship's order gives 1 plus its
+        /// bonus factor, times the stardust factor while its stardust runs. A module runs for the
+        /// module duration up to its expiration date.
+        /// </summary>
+        private double BonusHours(JObject room, DateTime from, DateTime to)
+        {
+            JToken settings = docs.Get("gamesettings")["moduleSettings"];
+            double radius = (double)settings["moduleRadius"];
+            Func<JObject, DateTime> end = m => Date(m["moduleData"]["moduleExpirationDate"]);
+            List<JObject> modules = Rooms.OfType<JObject>().Where(m => (string)m["roomType"] == "MODULE_RESOURCE_MULTIPLIER" && (bool?)m["buildFinished"] == true
+                && end(m) > from && Distance(m, room) <= radius).ToList();
+            Func<JObject, DateTime> start = m => end(m).AddSeconds(-(double)settings["moduleDuration"]);
+            Func<JObject, DateTime> stardustEnd = m => Date(m["moduleData"]["stardustExpirationDate"]);
+            List<DateTime> moments = modules.SelectMany(m => new[] { start(m), end(m), stardustEnd(m) }).Where(t => t > from && t < to)
+                .Concat(new[] { from, to }).Distinct().OrderBy(t => t).ToList();
+            double hours = 0;
+            for (int i = 1; i < moments.Count; i++)
+            {
+                DateTime moment = moments[i - 1];
+                JObject module = modules.LastOrDefault(m => start(m) <= moment && moment < end(m));
+                double bonus = module == null ? 1
+                    : 1 + (double)module["moduleData"]["moduleBonusFactor"] * (stardustEnd(module) > moment ? (double)settings["stardustBonusFactor"] : 1);
+                hours += (moments[i] - moment).TotalHours * bonus;
+            }
+            return hours;
+        }
+
+        /// <summary>The room's corner and size on the ship's grid, a unit a cell, as the client places rooms.</summary>
+        private double[] Footprint(JObject room)
+        {
+            JToken size = docs.Get("roomproperties")["properties"][(string)room["roomType"]]["roomSize"];
+            return new[] { (double)room["gridX"], (double)room["gridY"], (double)size["x"], (double)size["y"] };
+        }
+
+        /// <summary>
+        /// How far the module's center is from the room's footprint, as the client's
+        /// Utils.GetRoomsTouchedByAOE measures it.
+        /// </summary>
+        private double Distance(JObject module, JObject room)
+        {
+            double[] from = Footprint(module);
+            double[] to = Footprint(room);
+            double dx = Math.Max(Math.Max(to[0] - (from[0] + from[2] / 2), 0), from[0] + from[2] / 2 - (to[0] + to[2]));
+            double dy = Math.Max(Math.Max(to[1] - (from[1] + from[3] / 2), 0), from[1] + from[3] / 2 - (to[1] + to[3]));
+            return Math.Sqrt(dx * dx + dy * dy);
         }
 
         /// <summary>

@@ -66,6 +66,27 @@ namespace Server
             }
         }
 
+        /// <summary>
+        /// The hero's trait levels with one more per trait hero fused, each on the first trait below
+        /// its maximum at the hero's stars, as the client's CanUpgradeTrait counts the room; refused
+        /// when the traits lack the room.
+        /// </summary>
+        private JArray RaisedTraitLevels(JToken hero, int levels)
+        {
+            JArray traitLevels = (JArray)hero["traitLevels"].DeepClone();
+            JToken maxLevels = HeroSettings["starProgression"][(int)hero["currentStars"]]["traitMaxLevels"];
+            for (; levels > 0; levels--)
+            {
+                int below = Enumerable.Range(0, traitLevels.Count).FirstOrDefault(i => (int)traitLevels[i] < (int)maxLevels[i], -1);
+                if (below < 0)
+                {
+                    throw new ServerError(409, "the hero's traits are at their maximum");
+                }
+                traitLevels[below] = (int)traitLevels[below] + 1;
+            }
+            return traitLevels;
+        }
+
         /// <summary>The coins of a fusion granting xp, by the target's level's cost factor.</summary>
         private int FusionCost(JToken target, int xp)
         {

@@ -347,8 +347,8 @@ namespace Server
                 docs.Save("player");
             }
             UpdateResearch();
-            DropExpiredModules();
             UpdateProduction();
+            DropExpiredModules();
             List<string> justFinished = UpdateBuilds();
             JObject answer = (JObject)Ship.DeepClone();
             foreach (JObject room in ((JArray)answer["rooms"]).OfType<JObject>())
@@ -442,6 +442,8 @@ namespace Server
         private JToken MoveRoom(string[] args)
         {
             JObject room = Room(Arg(args, 0));
+            // What was made where the modules' bonus reached is counted before the room moves.
+            UpdateProduction();
             room["gridX"] = int.Parse(Arg(args, 1), CultureInfo.InvariantCulture);
             room["gridY"] = int.Parse(Arg(args, 2), CultureInfo.InvariantCulture);
             room["doorPlacement"] = int.Parse(Arg(args, 3), CultureInfo.InvariantCulture);
@@ -648,7 +650,8 @@ namespace Server
         /// <summary>
         /// Pays the coins of fusing each source hero into the destination (with premium the coins
         /// the player lacks in gems); the sources leave the inventory and the destination gains
-        /// their XP and is answered. Refused without the payment.
+        /// their XP and the trait levels of the trait heroes, and is answered. Refused without the
+        /// payment or the room for those trait levels.
         /// </summary>
         private JToken Fuse(JToken body, bool premium)
         {
@@ -656,12 +659,14 @@ namespace Server
             JObject target = Hero(destination);
             List<JObject> sources = (body?["sourceHeroIDs"] as JArray ?? new JArray()).Select(id => (string)id).Where(id => id != destination).Select(Hero).ToList();
             List<int> xps = sources.Select(source => FusionXp(target, source)).ToList();
+            JArray traitLevels = RaisedTraitLevels(target, sources.Count(source => (string)source["heroType"]["category"] == "TRAIT_HERO"));
             Pay(new JObject { ["coins"] = xps.Sum(xp => FusionCost(target, xp)) }, premium);
             foreach (JObject source in sources)
             {
                 RemoveHero((string)source["heroId"]);
             }
             GainXp(target, xps.Sum());
+            target["traitLevels"] = traitLevels;
             docs.Save("heroes");
             return target;
         }

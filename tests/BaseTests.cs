@@ -199,8 +199,10 @@ namespace Tests
             // 720 titanium an hour: 120 in the 600 s with the bonus, 7 to 8 before it.
             int counted = PlayerDataManager.Instance.Titanium;
             Assert.InRange(counted, 2127 + (int)(120 * (bonus - 1)), 2129 + (int)(120 * (bonus - 1)));
+            // The server counts the frames that pass while the request is on its way: at most a unit more.
             game.Run("wait 1");
-            Assert.Equal(counted, PlayerDataManager.Instance.Titanium);
+            Assert.InRange(PlayerDataManager.Instance.Titanium, counted, counted + 1);
+            counted = PlayerDataManager.Instance.Titanium;
 
             new Game(serverAddress: first.Player.Server.Address);
             Assert.Equal(counted, PlayerDataManager.Instance.Titanium);

@@ -192,6 +192,12 @@ public class Room : MonoBehaviour
                 uiFloaterBuildTransform = trans as RectTransform;
             }
         }
+        else
+        {
+            // The level editor keeps no build state: its rooms' BuildRoom stays off, as
+            // Ship.SetupForScene leaves it there.
+            BuildRoom.enabled = false;
+        }
 
         UpdateFloaterPosition(true, true);
         // Grid cells are registered with the ship from the world position just set.

@@ -67,6 +67,9 @@ namespace Tests
             Assert.Equal((4, 2), (gunner.GetLevel(), gunner.data.currentStars));
             Assert.DoesNotContain(Data.rooms, r => r.roomType == RoomType.LASER);
             Assert.Null(GameObject.Find("LASERRoom"));
+            // The editor's rooms keep no build state, which would need the player's research.
+            game.Run("click Build ARMORY Button");
+            Assert.False(Room(RoomType.ARMORY).BuildRoom.enabled);
         }
 
         [Fact]

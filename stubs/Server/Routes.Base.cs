@@ -44,16 +44,24 @@ namespace Server
         /// <summary>
         /// Each production room's resources grow by its level's speed (per hour), raised by the
         /// production bonus of the modules around it (BonusHours), since they were last counted, up
-        /// to its level's capacity, as the client's BuildRoom counts them.
+        /// to its level's capacity, as the client's BuildRoom counts them, up to now or to the
+        /// moment given (a build's end); a room counted up to a later moment waits for it.
         /// </summary>
-        private void UpdateProduction()
+        private void UpdateProduction(DateTime? until = null)
         {
+            DateTime to = until ?? GameServer.Clock();
             foreach (JObject room in Rooms.OfType<JObject>().Where(r => Producers.ContainsValue((string)r["roomType"])))
             {
+                // A room not counted yet starts now.
+                DateTime from = room["resourcesDate"] == null ? to : Date(room["resourcesDate"]);
+                if (from > to)
+                {
+                    continue;
+                }
                 JObject value = UpgradeValue((string)room["roomType"], (int?)room["upgradeLevel"] ?? 0);
-                double hours = BonusHours(room, Date(room["resourcesDate"]), GameServer.Clock());
+                double hours = BonusHours(room, from, to);
                 room["resources"] = Math.Min((double)value["capacity"], ((double?)room["resources"] ?? 0) + hours * (double)value["speed"]);
-                room["resourcesDate"] = Now();
+                room["resourcesDate"] = Stamp(to);
             }
             docs.Save("ship");
         }

@@ -347,9 +347,9 @@ namespace Server
                 docs.Save("player");
             }
             UpdateResearch();
+            List<string> justFinished = UpdateBuilds();
             UpdateProduction();
             DropExpiredModules();
-            List<string> justFinished = UpdateBuilds();
             JObject answer = (JObject)Ship.DeepClone();
             foreach (JObject room in ((JArray)answer["rooms"]).OfType<JObject>())
             {
@@ -361,8 +361,8 @@ namespace Server
 
         private JToken RoomAnswer(JObject room)
         {
-            UpdateProduction();
             UpdateBuilds();
+            UpdateProduction();
             JObject answer = (JObject)room.DeepClone();
             AddSeconds(answer);
             return answer;
@@ -377,24 +377,23 @@ namespace Server
         private List<string> UpdateBuilds()
         {
             List<string> finished = new List<string>();
-            foreach (JObject room in Rooms.OfType<JObject>())
+            Func<JObject, double> elapsed = room => (GameServer.Clock() - Date(((int?)room["upgradeLevel"] ?? 0) == 0 ? room["buildDate"] : room["upgradeDate"])).TotalSeconds
+                + ((int?)room["speedupInSeconds"] ?? 0);
+            Func<JObject, double> left = room => UpgradeTime((string)room["roomType"], ((int?)room["upgradeLevel"] ?? 0) + 1) - elapsed(room);
+            // In the order they end, each after the production up to its end, which it may change.
+            foreach (JObject room in Rooms.OfType<JObject>().Where(r => !((bool?)r["buildFinished"] ?? true)).OrderBy(left).ToList())
             {
-                if ((bool?)room["buildFinished"] ?? true)
-                {
-                    continue;
-                }
                 int next = ((int?)room["upgradeLevel"] ?? 0) + 1;
-                JToken started = next == 1 ? room["buildDate"] : room["upgradeDate"];
-                double elapsed = (GameServer.Clock() - Date(started)).TotalSeconds + ((int?)room["speedupInSeconds"] ?? 0);
-                int time = UpgradeTime((string)room["roomType"], next);
-                if (elapsed >= time)
+                double remaining = left(room);
+                if (remaining <= 0)
                 {
+                    UpdateProduction(GameServer.Clock().AddSeconds(remaining));
                     room["upgradeLevel"] = next;
                     UpdateShipType(room);
                     WinXp(room);
                     room["buildFinished"] = true;
                     room["speedupInSeconds"] = 0;
-                    StartModule(room, GameServer.Clock().AddSeconds(time - elapsed));
+                    StartModule(room, GameServer.Clock().AddSeconds(remaining));
                     finished.Add((string)room["roomId"]);
                 }
             }

@@ -192,12 +192,10 @@ public class Room : MonoBehaviour
                 uiFloaterBuildTransform = trans as RectTransform;
             }
         }
-        else
-        {
-            // The level editor keeps no build state: its rooms' BuildRoom stays off, as
-            // Ship.SetupForScene leaves it there.
-            BuildRoom.enabled = false;
-        }
+        // BuildRoom runs in the base only: a room made in another scene (the start-up, the level
+        // editor, a fight) gets it when Ship.SetupForScene brings its ship into the base, which
+        // shows its floaters.
+        BuildRoom.enabled = SceneController.Instance.CurrentScene == Scene.BUILD;
 
         UpdateFloaterPosition(true, true);
         // Grid cells are registered with the ship from the world position just set.

@@ -204,12 +204,6 @@ public class SceneController : MonoBehaviour
             yield break;
         }
         yield return PlayerShip.LoadNetwork();
-        // Loaded before the base shows, the rooms enter it as from another view: SetupForScene
-        // enables their BuildRoom again, which shows their floaters.
-        foreach (Room room in PlayerShip.Rooms)
-        {
-            room.BuildRoom.enabled = false;
-        }
 
         Loaded = true;
         SwitchToBuildScene();

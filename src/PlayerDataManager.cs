@@ -90,6 +90,10 @@ public class PlayerDataManager : MonoBehaviour
     public ArmoryResearchType? CurrentResearchType { get; set; }
     public DateTime CurrentResearchStartDate { get; set; }
     /// <summary>
+    /// What starting the running research was paid with, given back when it is cancelled.
+    /// </summary>
+    public CurrencyBag CurrentResearchCost { get; set; }
+    /// <summary>
     /// Seconds.
     /// </summary>
     public float CurrentResearchTime { get; set; }
@@ -120,7 +124,6 @@ public class PlayerDataManager : MonoBehaviour
 
     // Cost paid for the running build or upgrade of each room, refunded when it is cancelled.
     private readonly Dictionary<string, CurrencyBag> buildCosts = new Dictionary<string, CurrencyBag>();
-    private CurrencyBag currentResearchCost;
 
     internal void Awake()
     {
@@ -248,7 +251,7 @@ public class PlayerDataManager : MonoBehaviour
 
     public void SetCurrentResearchCost(CurrencyBag cost)
     {
-        currentResearchCost = cost;
+        CurrentResearchCost = cost;
     }
 
     /// <summary>
@@ -265,7 +268,7 @@ public class PlayerDataManager : MonoBehaviour
         SceneController.Instance.PlayerShip.ShipController.ShipData.ArmoryUpgrades[researchType]++;
         ResearchJustFinished = researchType.ToString().EnumNameToCamelCase();
         CurrentResearchType = null;
-        currentResearchCost = null;
+        CurrentResearchCost = null;
     }
 
     public bool CoinDonationReady()
@@ -499,12 +502,12 @@ public class PlayerDataManager : MonoBehaviour
             return;
         }
         string research = CurrentResearchType.Value.ToString().EnumNameToCamelCaseStartingLower();
-        if (currentResearchCost != null)
+        if (CurrentResearchCost != null)
         {
-            CurrencyBag.Add(currentResearchCost);
+            CurrencyBag.Add(CurrentResearchCost);
         }
         CurrentResearchType = null;
-        currentResearchCost = null;
+        CurrentResearchCost = null;
         if (ResourcesPanel.Instance != null)
         {
             ResourcesPanel.Instance.UpdateResources();

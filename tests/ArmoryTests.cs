@@ -25,6 +25,16 @@ namespace Tests
             return SceneController.Instance.PlayerShip.ShipController.ShipData.ArmoryUpgrades[type];
         }
 
+        /// <summary>A game in which the supercharge research was started with coins, run on for the wait.</summary>
+        static Game SuperchargeStarted(string wait)
+        {
+            Game game = new Game();
+            game.Run(Tap(RoomType.ARMORY), "click ArmoryButton");
+            ResearchButton((int)ArmoryResearchType.SUPERCHARGE).onClick.Invoke();
+            game.Run("click UpgradeNormalButton", wait);
+            return game;
+        }
+
         [Fact]
         public void AResearchStartedWithCoinsRunsOnTheArmoryAndRaisesItsLevelWhenFinishedWithGems()
         {
@@ -53,10 +63,7 @@ namespace Tests
         [Fact]
         public void AResearchThatRanItsTimeIsKeptAfterARestart()
         {
-            Game first = new Game();
-            first.Run(Tap(RoomType.ARMORY), "click ArmoryButton");
-            ResearchButton((int)ArmoryResearchType.SUPERCHARGE).onClick.Invoke();
-            first.Run("click UpgradeNormalButton", "wait 30");
+            Game first = SuperchargeStarted("wait 30");
 
             Game game = new Game(serverAddress: first.Player.Server.Address);
             Assert.Equal(ArmoryResearchType.SUPERCHARGE, PlayerDataManager.Instance.CurrentResearchType);
@@ -68,6 +75,17 @@ namespace Tests
             Assert.Equal(1, Level(ArmoryResearchType.SUPERCHARGE));
             Assert.Equal(1, (int)first.Document("ship")["researchLevels"]["supercharge"]);
             Assert.Null((string)first.Document("player")["ResearchJustFinished"]);
+        }
+
+        [Fact]
+        public void AResearchCancelledAfterARestartGivesItsCostBack()
+        {
+            Game first = SuperchargeStarted("wait 1");
+
+            Game game = new Game(serverAddress: first.Player.Server.Address);
+            int coins = PlayerDataManager.Instance.Coins;
+            game.Run(Tap(RoomType.ARMORY), "click EditRoomPanel(Clone)/Buttons/CancelButton", "wait 1");
+            Assert.Equal((coins + 500, coins + 500), (PlayerDataManager.Instance.Coins, (int)first.Document("player")["CurrencyBag"]["coins"]));
         }
 
         [Fact]

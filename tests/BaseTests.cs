@@ -56,6 +56,22 @@ namespace Tests
         }
 
         [Fact]
+        public void AShipClearedByTheDebugMenuKeepsItsBridgeInsideAndTakesANewRoom()
+        {
+            Properties.instance.debugEnabled = true;
+            try
+            {
+                game.Run("click DebugCanvas/DebugMenuToggleButton", "click ButtonContainer/ClearShipClicked", "wait 1", "click DebugCanvas/DebugMenuToggleButton");
+                PlaceLaser();
+                Assert.Equal(new[] { "BRIDGE", "LASER" }, game.Document("ship")["rooms"].Select(r => (string)r["roomType"]));
+            }
+            finally
+            {
+                Properties.instance.debugEnabled = false;
+            }
+        }
+
+        [Fact]
         public void TheBuildMenuHasAButtonPerBuildableRoomWithItsCount()
         {
             string menu = game.Run("click BuildUi/BuildButton", "click TabLayout/ResourcesTab", "show BuildMenu");

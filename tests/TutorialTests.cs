@@ -105,11 +105,8 @@ namespace Tests
             List<string> stages = new List<string>();
             string map = null;
             int fighters = 0;
-            bool hurt = false;
             for (int steps = 0; stages.LastOrDefault() != "DONE"; steps++)
             {
-                // The enemy's lasers do their damage.
-                hurt |= FightController.Instance != null && SceneController.Instance.PlayerShip.Rooms.Any(r => r.FightRoom.CurrentHp < r.FightRoom.MaxHp);
                 string stage = (string)game.Document("player")["TutorialState"];
                 if (stages.LastOrDefault() != stage)
                 {
@@ -128,7 +125,6 @@ namespace Tests
                 Assert.True(steps < 150, "stuck at " + stage);
             }
             Assert.Equal(new[] { "FIRST_FIGHT", "FIRST_BUILD", "SECOND_FIGHT", "SECOND_BUILD", "DONE" }, stages);
-            Assert.True(hurt);
             // The second fight's star map holds home and the fight's location alone.
             Assert.Contains("location1", map);
             Assert.DoesNotContain("expedition1", map);
@@ -143,6 +139,20 @@ namespace Tests
             Assert.True(CommonUi.Instance.MiscButtons.gameObject.activeSelf);
             Assert.True(CommonUi.Instance.AllianceButtons.gameObject.activeSelf);
             Assert.True(GachaUi.Instance.enabled);
+        }
+
+        [Fact]
+        public void TheSecondFightsEnemyLaserDoesItsDamage()
+        {
+            Game game = NewPlayer("SECOND_FIGHT");
+            for (int steps = 0; FightController.Instance == null || !FightController.Instance.FightStarted; steps++)
+            {
+                game.Run(Next().Append("wait 1").ToArray());
+                Assert.True(steps < 30, "no fight");
+            }
+            // Unanswered, the enemy's laser charges and fires.
+            game.Run("wait 15");
+            Assert.Contains(SceneController.Instance.PlayerShip.Rooms, r => r.FightRoom.CurrentHp < r.FightRoom.MaxHp);
         }
 
         [Fact]

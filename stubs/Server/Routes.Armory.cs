@@ -76,10 +76,10 @@ namespace Server
             UpdateResearch();
             if ((string)Player["CurrentResearchType"] != null)
             {
-                Credit(Player["CurrentResearchPaid"] as JObject ?? new JObject());
+                Credit(Player["CurrentResearchCost"] as JObject ?? new JObject());
             }
             Player["CurrentResearchType"] = null;
-            Player.Remove("CurrentResearchPaid");
+            Player["CurrentResearchCost"] = null;
             docs.Save("player");
             return Ok();
         }

@@ -249,7 +249,7 @@ namespace Server
         {
             NoResearchRunning();
             JToken next = NextResearchLevel(research);
-            Player["CurrentResearchPaid"] = Pay(new JObject { ["coins"] = next["coinCost"] }, premium);
+            Player["CurrentResearchCost"] = Pay(new JObject { ["coins"] = next["coinCost"] }, premium);
             Player["CurrentResearchType"] = CamelToEnum(research);
             Player["CurrentResearchStartDate"] = Now();
             Player["CurrentResearchTime"] = next["buildTime"];
@@ -263,7 +263,7 @@ namespace Server
             researchLevels[research] = ((int?)researchLevels[research] ?? 0) + 1;
             docs.Save("ship");
             Player["CurrentResearchType"] = null;
-            Player.Remove("CurrentResearchPaid");
+            Player["CurrentResearchCost"] = null;
             Player["ResearchJustFinished"] = research;
             docs.Save("player");
             return Ok();

@@ -272,6 +272,8 @@ namespace Tests
             Assert.Equal(ShipType.USS_NINE_TAIL_SHIP, SceneController.Instance.PlayerShip.ShipController.ShipType);
             Assert.Equal("USS_NINE_TAIL_SHIP", (string)game.Document("ship")["shipType"]);
             Assert.Equal(30, SceneController.Instance.PlayerShip.GridWidth);
+            // Both hulls share the grid's width, so the rooms keep their cells.
+            Assert.All(SceneController.Instance.PlayerShip.Rooms, r => Assert.True(SceneController.Instance.PlayerShip.ValidateSingleRoom(r), r.name));
             Assert.NotNull(SceneController.Instance.PlayerShip.transform.Find("PrefabUssNineTailShip(Clone)"));
         }
 

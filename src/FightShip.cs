@@ -12,7 +12,7 @@ public class FightShip : MonoBehaviour
     private GameObject crewContainer;
 
     /// <summary>
-    /// Units between the two ships' grids in a fight.
+    /// Units between the two ships' rooms in a fight.
     /// </summary>
     private const float BattleGap = 6f;
 
@@ -130,17 +130,38 @@ public class FightShip : MonoBehaviour
     }
 
     /// <summary>
-    /// The ships face each other across the origin: the player's on the left, the enemy's on the
-    /// right, a gap between their grids.
+    /// The enemy's ship stands at the origin, where the tutorial's first fight flies it in; the
+    /// player's stands on its left, its rooms BattleGap units short of the enemy's rooms.
     /// </summary>
     public void PositionShipForBattle()
     {
-        float offset = Ship.GridWidth / 2f + BattleGap / 2f;
-        transform.position = new Vector3(Ship.isPlayer ? -offset : offset, 0, 0);
+        float x = 0;
+        if (Ship.isPlayer && Ship.otherShip != null)
+        {
+            x = RoomsEdge(Ship.otherShip, false) - BattleGap - RoomsEdge(Ship, true);
+        }
+        transform.position = new Vector3(x, 0, 0);
         foreach (Room room in Ship.Rooms)
         {
             room.UpdateFloaterPosition();
         }
+    }
+
+    /// <summary>
+    /// The right or left edge of a ship's rooms, in units from the ship's position.
+    /// </summary>
+    private static float RoomsEdge(Ship ship, bool right)
+    {
+        float edge = 0;
+        bool first = true;
+        foreach (Room room in ship.Rooms)
+        {
+            float left = ship.GetWorldPosition(new IntVector2(room.data.gridX, room.data.gridY)).x - ship.transform.position.x;
+            float roomEdge = right ? left + room.data.roomType.Size().x : left;
+            edge = first ? roomEdge : right ? Mathf.Max(edge, roomEdge) : Mathf.Min(edge, roomEdge);
+            first = false;
+        }
+        return edge;
     }
 
     /// <summary>

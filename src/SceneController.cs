@@ -256,10 +256,7 @@ public class SceneController : MonoBehaviour
         PlayerShip.SetupForScene();
         PlayerShip.BuildShip.Init();
         BuildUi.Instance.Show();
-        if (CameraControl.Instance != null)
-        {
-            CameraControl.Instance.CenterOnPos(PlayerShip.transform.position);
-        }
+        PlaceCamera(global::Scene.BUILD, PlayerShip.transform.position);
         if (ResourcesPanel.Instance != null)
         {
             ResourcesPanel.Instance.UpdateResources();
@@ -363,6 +360,29 @@ public class SceneController : MonoBehaviour
     }
 
     /// <summary>
+    /// Sets the camera rig at once where the scene starts: the first default position of the
+    /// scene's entry in CameraControl.sceneParameters (the last one, as the tutorial reads them),
+    /// or the given position where the scene has none.
+    /// </summary>
+    private static void PlaceCamera(global::Scene scene, Vector3 position)
+    {
+        if (CameraControl.Instance == null)
+        {
+            return;
+        }
+        var parameters = CameraControl.Instance.sceneParameters;
+        for (int i = 0; i < parameters.scenes.Length; i++)
+        {
+            if (parameters.scenes[i] == scene)
+            {
+                position = parameters.sceneParameters[i].defaultPositions[0];
+            }
+        }
+        CameraControl.Instance.transform.position = position;
+        CameraControl.Instance.CenterOnPos(position);
+    }
+
+    /// <summary>
     /// Loads the enemy ship of CurrentLocation's encounter and sets the fight up against it.
     /// </summary>
     private IEnumerator StartFightRoutine()
@@ -434,10 +454,7 @@ public class SceneController : MonoBehaviour
 
         fightUi.SetEnabled(true);
         fightUi.BuildFightUi();
-        if (CameraControl.Instance != null)
-        {
-            CameraControl.Instance.CenterOnPos((PlayerShip.transform.position + EnemyShip.transform.position) / 2f);
-        }
+        PlaceCamera(global::Scene.FIGHT, (PlayerShip.transform.position + EnemyShip.transform.position) / 2f);
         if (MusicManager.Instance != null)
         {
             MusicManager.Instance.SwitchToScene(global::Scene.FIGHT);

@@ -48,6 +48,23 @@ namespace Tests
             Assert.Contains("PlayerName \"Scout Drone\"", hud);
             Assert.Contains("PreparationPhaseCounter", hud);
             Assert.Contains("PremiumButton - MEGABOMB", hud);
+
+            // The first frame shows every room of both ships, and a drag pans the view.
+            Ship player = SceneController.Instance.PlayerShip;
+            AssertOnScreen(player.Rooms.Concat(SceneController.Instance.EnemyShip.Rooms));
+            Vector3 bridge = CameraControl.Instance.Camera.WorldToScreenPoint(player.Bridge.Center);
+            game.Run(FormattableString.Invariant($"drag {bridge.x} {bridge.y} {bridge.x + 200} {bridge.y}"), "wait 1");
+            Assert.InRange(CameraControl.Instance.Camera.WorldToScreenPoint(player.Bridge.Center).x, bridge.x + 190, bridge.x + 210);
+        }
+
+        /// <summary>Each room's centre is within the 1280x720 screen.</summary>
+        internal static void AssertOnScreen(System.Collections.Generic.IEnumerable<Room> rooms)
+        {
+            foreach (Room room in rooms)
+            {
+                Vector3 p = CameraControl.Instance.Camera.WorldToScreenPoint(room.Center);
+                Assert.True(p.x > 0 && p.x < Screen.width && p.y > 0 && p.y < Screen.height, room.data + " at " + p);
+            }
         }
     
         [Fact]

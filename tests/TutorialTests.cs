@@ -105,9 +105,16 @@ namespace Tests
             List<string> stages = new List<string>();
             string map = null;
             int fighters = 0;
+            bool framed = false;
             for (int steps = 0; stages.LastOrDefault() != "DONE"; steps++)
             {
                 string stage = (string)game.Document("player")["TutorialState"];
+                if (stage == "FIRST_FIGHT" && !framed && FightController.Instance.FightStarted)
+                {
+                    // The enemy has flown in: the view shows both ships.
+                    FightTests.AssertOnScreen(SceneController.Instance.PlayerShip.Rooms.Concat(SceneController.Instance.EnemyShip.Rooms));
+                    framed = true;
+                }
                 if (stages.LastOrDefault() != stage)
                 {
                     stages.Add(stage);
@@ -125,6 +132,7 @@ namespace Tests
                 Assert.True(steps < 150, "stuck at " + stage);
             }
             Assert.Equal(new[] { "FIRST_FIGHT", "FIRST_BUILD", "SECOND_FIGHT", "SECOND_BUILD", "DONE" }, stages);
+            Assert.True(framed);
             // The second fight's star map holds home and the fight's location alone.
             Assert.Contains("location1", map);
             Assert.DoesNotContain("expedition1", map);

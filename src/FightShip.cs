@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -138,7 +139,8 @@ public class FightShip : MonoBehaviour
         float x = 0;
         if (Ship.isPlayer && Ship.otherShip != null)
         {
-            x = RoomsEdge(Ship.otherShip, false) - BattleGap - RoomsEdge(Ship, true);
+            Ship enemy = Ship.otherShip;
+            x = enemy.Rooms.Min(room => RoomLeft(enemy, room)) - BattleGap - Ship.Rooms.Max(room => RoomLeft(Ship, room) + room.data.roomType.Size().x);
         }
         transform.position = new Vector3(x, 0, 0);
         foreach (Room room in Ship.Rooms)
@@ -148,20 +150,11 @@ public class FightShip : MonoBehaviour
     }
 
     /// <summary>
-    /// The right or left edge of a ship's rooms, in units from the ship's position.
+    /// The left edge of a room, in units from its ship's position.
     /// </summary>
-    private static float RoomsEdge(Ship ship, bool right)
+    private static float RoomLeft(Ship ship, Room room)
     {
-        float edge = 0;
-        bool first = true;
-        foreach (Room room in ship.Rooms)
-        {
-            float left = ship.GetWorldPosition(new IntVector2(room.data.gridX, room.data.gridY)).x - ship.transform.position.x;
-            float roomEdge = right ? left + room.data.roomType.Size().x : left;
-            edge = first ? roomEdge : right ? Mathf.Max(edge, roomEdge) : Mathf.Min(edge, roomEdge);
-            first = false;
-        }
-        return edge;
+        return ship.GetWorldPosition(new IntVector2(room.data.gridX, room.data.gridY)).x - ship.transform.position.x;
     }
 
     /// <summary>

@@ -924,7 +924,6 @@ public class AllianceWindow : MonoBehaviour
             if (!allianceRequestListRequest.answer.isSuccess)
             {
                 MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_Get_Requests"));
-                yield return SceneController.Instance.StartCoroutine(SyncAllianceData());
             }
             else
             {

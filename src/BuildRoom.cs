@@ -386,10 +386,13 @@ public class BuildRoom : TimedScript
         Room.data.buildFinished = false;
 
         // show / hide progress bar & timer
-        progressBar.SetActive(true);
+        if (progressBar != null)
+        {
+            progressBar.SetActive(true);
 
-        upgradeIcon.SetActive(true);
-        timerText.gameObject.SetActive(true);
+            upgradeIcon.SetActive(true);
+            timerText.gameObject.SetActive(true);
+        }
         UpdateProgressSlider();
         UpdateUpgradeFloater();
 

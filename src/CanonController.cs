@@ -191,7 +191,7 @@ public class CanonController : MonoBehaviour
         {            
             Debug.LogWarning(effectName + " effect not found for " + effectType);
             enabled = false;
-            return null;
+            return new ParticleSystem[0];
         }
 
         Transform systemLocator = transform.Find(effectName + "Locator");
@@ -333,6 +333,10 @@ public class CanonController : MonoBehaviour
         effectType et = specialAbilityEffectPrefabs[traitType];
         // Returns the position of the locator that fires next. Call it before Shoot, because Shoot
         // moves the index forward.
+        if (et.flash.Length == 0)
+        {
+            return transform.position;
+        }
         return et.flash[et.flashAndReadyIndex].transform.position;
     }
 

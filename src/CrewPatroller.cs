@@ -113,7 +113,7 @@ public class CrewPatroller : CrewMember
                         }
                     }
 
-                    if (!isIdling)
+                    else if (!isIdling)
                     {
                         isIdling = true;
                         animator.SetTrigger("Idle");

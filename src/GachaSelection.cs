@@ -97,8 +97,8 @@ public class GachaSelection:TimedScript
 
     /// <summary>
     /// Polls every 0.1 s until settings, hero types and map state are all loaded, with no timeout.
-    /// eventGachaImagesToDisable is only built at the end of this method, so the event branch of
-    /// TriggerAtInterval depends on this having completed.
+    /// eventGachaImagesToDisable is only built at the end of this method, so TriggerAtInterval skips
+    /// its event branch until this has completed.
     /// </summary>
     IEnumerator InitAfterSettingsLoaded()
     {
@@ -226,7 +226,7 @@ public class GachaSelection:TimedScript
             premiumCostTimerText.transform.parent.gameObject.SetActive(false);
         }
 
-        if (GameSettingsManager.Instance.GameSettings.gacha.eventEnabled && PlayerDataManager.Instance.MapState != null && PlayerDataManager.Instance.MapState.multiExpeditionState != null)
+        if (eventGachaImagesToDisable != null && GameSettingsManager.Instance.GameSettings.gacha.eventEnabled && PlayerDataManager.Instance.MapState != null && PlayerDataManager.Instance.MapState.multiExpeditionState != null)
         {
             GameSettings.ExpeditionSettings eventExp = GameSettingsManager.Instance.GameSettings.GetCurrentOrNextEventExpeditionForGacha();
             if (eventExp != null)

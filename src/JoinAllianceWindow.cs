@@ -86,9 +86,11 @@ public class JoinAllianceWindow : MonoBehaviour {
 
 				allianceLine.Find("AllianceLevel/AllianceLevelText").GetComponent<TextMeshProUGUI>().text = alliance.level.ToString();
 				allianceLine.Find("AllianceName").GetComponent<TextMeshProUGUI>().text = alliance.name;
-				// Ranking points are optional and the text is written only when present.
+				// Ranking points are optional; the text is cleared when they are absent.
 				if (alliance.rankingPoints != null) {
 					allianceLine.Find("RankingPoints/RankingPointsText").GetComponent<TextMeshProUGUI>().text = alliance.rankingPoints.Value.ToString();
+				} else {
+					allianceLine.Find("RankingPoints/RankingPointsText").GetComponent<TextMeshProUGUI>().text = string.Empty;
 				}
 				// Capacity comes from the progression entry at index alliance.level; a level past
 				// the end of the table throws.

@@ -30,8 +30,11 @@ namespace Tests
         {
             Game game = LeftAlliance();
             Assert.Equal(3, Occurrences(game.Run("show JoinAllianceWindow/ScrollRect"), "JoinAllianceButton ["));
+            // The line that showed the first alliance's points shows none for one without them.
+            game.Document("alliances")[2]["rankingPoints"] = null;
             string found = game.Run("type JoinAllianceWindow/SearchBox  quiet ", "click JoinAllianceWindow/SearchButton", "wait 1", "show JoinAllianceWindow/ScrollRect");
             Assert.Contains("AllianceName \"Quiet Nebula\"", found);
+            Assert.DoesNotContain("RankingPointsText \"450\"", found);
             Assert.Equal(1, Occurrences(found, "JoinAllianceButton ["));
             game.Run("click JoinAllianceButton", "wait 2");
             Assert.Equal("Quiet Nebula", Player.Alliance.name);

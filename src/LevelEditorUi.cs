@@ -1012,6 +1012,7 @@ public class LevelEditorUi : MonoBehaviour
     {
         editorShip.RemoveCommander(c);
         Destroy(heroLines[c]);
+        heroLines.Remove(c);
         UpdateUi();
     }
 

@@ -21,9 +21,9 @@ public class LoadingScreenFade : MonoBehaviour {
 		if (status == 0) return;
 
 		Color loadingScreenColor = loadingScreen.color;
-		// Dividing by timeScale makes the fade take fadeTime real seconds whatever the time scale.
+		// Using unscaled time makes the fade take fadeTime real seconds whatever the time scale.
 		// With fadeTime 2, alpha changes by 0.5 per second.
-		loadingScreenColor.a += status * Time.deltaTime / Time.timeScale / fadeTime;
+		loadingScreenColor.a += status * Time.unscaledDeltaTime / fadeTime;
 		loadingScreenColor.a = Mathf.Clamp01(loadingScreenColor.a);
 
 		loadingScreen.color = loadingScreenColor;
@@ -41,7 +41,7 @@ public class LoadingScreenFade : MonoBehaviour {
 	}
 
 	public void FadeOut() {
-		// Ignored while paused, since a zero timeScale would divide by zero in Update.
+		// Ignored while paused.
 		if (Time.timeScale == 0.0F) return;
 		fadeOutDone = false;
 		status = -1;

@@ -124,19 +124,23 @@ public class PremiumShopMenu : TimedScript {
 	}
 
 	private IEnumerator syncSpecialOffersInternal() {
+		syncingSpecialOffers = true;
 		string url = Properties.instance.urls.client.getSpecialOffersForShop;
 		TitanWWW www = new TitanWWW (url, null, false, false, string.Empty);
 		yield return SceneController.Instance.StartCoroutine (CommunicationUtils.Instance.WaitForRequest (www, false));
 		if (!www.answer.isSuccess) {
 			MessageSystem.Instance.Message (LocalizationController.instance.Localize ("MsgSystem_Fail_Snyc_SpecialOffers"));
 			// The message is shown before the throw; specialOffers keeps its previous value.
+			syncingSpecialOffers = false;
 			throw new TitanException ("Failed to load special offers from server.", www.answer.statusCode);
 		}
 		specialOffers = new List<SpecialOffer> (JsonConvert.DeserializeObject<SpecialOffer[]> (www.answer.text));
+		syncingSpecialOffers = false;
 
 	}
 
 	public List<SpecialOffer> specialOffers;
+	private bool syncingSpecialOffers = false;
 
 	void UpdateBuilderButton(GameObject buttonGo) {
 		TitanButton commandButton = buttonGo.GetComponent<TitanButton>();
@@ -404,14 +408,17 @@ public class PremiumShopMenu : TimedScript {
 
 	private IEnumerator updateOfferButtonsAfterLoadingOfferData() {
 		bool waitingForSpecialOfferLoading = false;
-		// specialOffers stays null until a sync succeeds, so the loading wheel spins until then.
-		while (specialOffers == null) {
+		// specialOffers stays null until a sync succeeds, so the loading wheel spins while a sync runs.
+		while (specialOffers == null && syncingSpecialOffers) {
 			waitingForSpecialOfferLoading = true;
 			CommonUi.Instance.ToggleServerRequestLoadingWheel (true);
 			yield return new WaitForSeconds(0.1f);
 		}
 		if (waitingForSpecialOfferLoading) {
 			CommonUi.Instance.ToggleServerRequestLoadingWheel (false);
+		}
+		if (specialOffers == null) {
+			yield break;
 		}
 		updateOfferButtons ();
 	}

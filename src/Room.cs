@@ -54,6 +54,8 @@ public class Room : MonoBehaviour
 
     private List<Coroutine> coroutines;
 
+    private readonly List<Coroutine> sceneControllerCoroutines = new List<Coroutine>();
+
     /// <summary>
     /// The ship this room belongs to
     /// </summary>
@@ -381,7 +383,7 @@ public class Room : MonoBehaviour
             {
                 // 5 * 0.1f puts each point at the middle of its cell. Cell (1, 0) maps to position
                 // + (1.5, 0, 0.5).
-                worldPositions[(x * occupency.x) + y] = transform.position + new Vector3(5 * 0.1f, 0, 5 * 0.1f) + new Vector3(x, 0, y);
+                worldPositions[(x * occupency.y) + y] = transform.position + new Vector3(5 * 0.1f, 0, 5 * 0.1f) + new Vector3(x, 0, y);
             }
         }
 
@@ -639,6 +641,11 @@ public class Room : MonoBehaviour
             StopCoroutine(coroutine);
         }
         coroutines.Clear();
+        foreach (var coroutine in sceneControllerCoroutines)
+        {
+            SceneController.Instance.StopCoroutine(coroutine);
+        }
+        sceneControllerCoroutines.Clear();
     }
 
     internal void OnDestroy()
@@ -681,7 +688,7 @@ public class Room : MonoBehaviour
     public void CheckConsistencyWithServer()
     {
         // Started on SceneController, so it keeps running while this room's object is inactive.
-        coroutines.Add(SceneController.Instance.StartCoroutine(CheckConsistencyWithServerInternal()));
+        sceneControllerCoroutines.Add(SceneController.Instance.StartCoroutine(CheckConsistencyWithServerInternal()));
     }
 
     private IEnumerator CheckConsistencyWithServerInternal()

@@ -642,6 +642,7 @@ public class Ship : MonoBehaviour
         List<RoomData> roomDatas = ShipController.RoomDatas;
         if (roomDatas != null)
         {
+            bool bridgeBuilt = false;
             for (int i = 0; i < roomDatas.Count; i++)
             {
                 var room = roomDatas[i];
@@ -663,10 +664,10 @@ public class Ship : MonoBehaviour
 
                 // The first bridge entry is built before every other room. The second pass skips
                 // all bridge entries.
-                if (room.roomType == RoomType.BRIDGE)
+                if (room.roomType == RoomType.BRIDGE && !bridgeBuilt)
                 {
                     BuildNewRoom(room);
-                    break;
+                    bridgeBuilt = true;
                 }
             }
 
@@ -2635,7 +2636,8 @@ public class Ship : MonoBehaviour
         idealRatioMap.Bridge +
         idealRatioMap.AssignedRooms +
         idealRatioMap.UnassignedRooms +
-        idealRatioMap.Armory;
+        idealRatioMap.Armory +
+        idealRatioMap.AutoTurret;
 
         float idealHeroesRatio = idealRatioMap.Heroes / idealRatioTotal;
         float idealBridgeRatio = idealRatioMap.Bridge / idealRatioTotal;

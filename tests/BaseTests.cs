@@ -56,6 +56,19 @@ namespace Tests
         }
 
         [Fact]
+        public void ARoomStoredDestroyedBehindTheBridgeIsRepairedWhenTheShipLoads()
+        {
+            Server.GameServer server = Server.GameServer.Start(0);
+            JToken laser = server.Documents.Object("ship")["rooms"].First(r => (string)r["roomType"] == "LASER");
+            laser["destroyed"] = true;
+            laser["health"] = 0;
+            server.Documents.Save("ship");
+            started = new Game(serverAddress: server.Address);
+            Assert.Equal((false, 100f), (Room(RoomType.LASER).data.destroyed, Room(RoomType.LASER).data.health));
+            server.Stop();
+        }
+
+        [Fact]
         public void AShipClearedByTheDebugMenuKeepsItsBridgeInsideAndTakesANewRoom()
         {
             Properties.instance.debugEnabled = true;

@@ -102,7 +102,7 @@ namespace Tests
             game.Run("type fileNameInput raider", "click NewButton", "click PlusButton#1", "click PlusButton#1", "click PlusButton#4", "click SaveLocalButton",
                 "type fileNameInput ", "click NewButton", "type fileNameInput raider", "click LoadLocalButton");
             Assert.Equal((2, 1), (Data.ArmoryUpgrades[ArmoryResearchType.EXPLOSIVE_SHELLS], Data.ArmoryUpgrades[ArmoryResearchType.HULLBREAKER]));
-            Assert.Contains("powerText \"25\"", game.Run("show powerText"));
+            Assert.Contains("powerText \"28\"", game.Run("show powerText"));
         }
 
         [Fact]

@@ -886,7 +886,7 @@ public class AllianceWindow : MonoBehaviour
             // The iterator body only runs when the coroutine is first advanced, so this exception
             // comes out of StartCoroutine or the enclosing yield, not out of the
             // SyncAllianceData() call itself.
-            throw new TitanException("syncing alliance data although player is not in an alliance!", -1);
+            throw new TitanException("syncing alliance data although player is not in an alliance!", TitanErrorCode.UNKNOWN);
         }
 
         TitanWWW allianceInfoRequest = new TitanWWW(url);

@@ -293,7 +293,7 @@ public class ArmoryWindow : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumLi
         // target is 4.
         if (targetLevel >= researchUpgrades.Length)
         {
-            throw new TitanException("Trying to research past max level : " + selectedType + ", target level : " + targetLevel, -1);
+            throw new TitanException("Trying to research past max level : " + selectedType + ", target level : " + targetLevel, TitanErrorCode.UNKNOWN);
         }
         ArmoryResearchUpgrade nextResearch = researchUpgrades[targetLevel];
 
@@ -334,7 +334,7 @@ public class ArmoryWindow : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumLi
         int targetLevel = SceneController.Instance.PlayerShip.ShipController.ShipData.ArmoryUpgrades[selectedType] + 1;
         if (targetLevel >= researchUpgrades.Length)
         {
-            throw new TitanException("Trying to research past max level : " + selectedType + ", target level : " + targetLevel, -1);
+            throw new TitanException("Trying to research past max level : " + selectedType + ", target level : " + targetLevel, TitanErrorCode.UNKNOWN);
         }
         ArmoryResearchUpgrade nextResearch = researchUpgrades[targetLevel];
 
@@ -432,7 +432,7 @@ public class ArmoryWindow : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumLi
                 baseUrl = Properties.instance.urls.client.research.startResearchInstantPremium;
                 break;
             default:
-                throw new TitanException("Unknow research start type : " + type, -1);
+                throw new TitanException("Unknow research start type : " + type, TitanErrorCode.UNKNOWN);
         }
 
         // The URL template receives the research name as argument {0}.

@@ -445,7 +445,7 @@ public class BuildRoom : TimedScript
         }
         else
         {
-            throw new TitanException("Unknown room size for room xp effect : " + room.data.roomType.Size(), -1);
+            throw new TitanException("Unknown room size for room xp effect : " + room.data.roomType.Size(), TitanErrorCode.UNKNOWN);
         }
 
         ParticleSystem effect = Instantiate(prefab);
@@ -696,7 +696,7 @@ public class BuildRoom : TimedScript
                         default:
                             // Only reached for production rooms, since resourceFloater exists only
                             // for them.
-                            throw new TitanException("Unknown resource production room : " + Room.data, -1);
+                            throw new TitanException("Unknown resource production room : " + Room.data, TitanErrorCode.UNKNOWN);
                     }
                     resourceFloaterImage.overrideSprite = sprite;
                 }
@@ -760,7 +760,7 @@ public class BuildRoom : TimedScript
         if (roomPropertyData == null)
         {
             // Properties are required for every room type; a missing entry is treated as an error.
-            throw new TitanException("No upgrade values for " + room.data.roomType, -1);
+            throw new TitanException("No upgrade values for " + room.data.roomType, TitanErrorCode.UNKNOWN);
         }
 
         // the 0 level data contains info only about the build cost, the first upgrade level 0->1 is the 1-index instance, meaning
@@ -1038,7 +1038,7 @@ public class BuildRoom : TimedScript
 
             default:
                 // Only the three production rooms have collection sounds; any other type throws.
-                throw new TitanException("Trying to play collection sound on not production room", -1);
+                throw new TitanException("Trying to play collection sound on not production room", TitanErrorCode.UNKNOWN);
         }
     }
 

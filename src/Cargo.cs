@@ -187,7 +187,7 @@ public class Cargo : TimedScript {
                         break;
                     default:
                         // This is reached only for a value outside the three enum members.
-                        throw new TitanException("Unknown cargo type : " + type, -1);
+                        throw new TitanException("Unknown cargo type : " + type, TitanErrorCode.UNKNOWN);
                 }
 
                 resourceFloaterImage.overrideSprite = overrideSprite;

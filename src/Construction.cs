@@ -116,7 +116,7 @@ public class Construction : MonoBehaviour {
                     modelLevel.ToString("00"),
                     doortype);
                 if (modelLevel < 0)
-                    throw new TitanException(modelLevel + " No model found for " + model_room_name + " at level " + level + ", key : " + name, -1);
+                    throw new TitanException(modelLevel + " No model found for " + model_room_name + " at level " + level + ", key : " + name, TitanErrorCode.UNKNOWN);
                 modelLevel--;
             } while (!ResourceLoader.Instance.Exists<GameObject>(name));
             roomModels.Add(ResourceLoader.Instance.Load<GameObject>(name));

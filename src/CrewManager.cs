@@ -133,7 +133,7 @@ public class CrewManager : MonoBehaviour
         if (fr.crewHero != null)
         {
             MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Assign_Crew_ToRoom"));
-            throw new TitanException( string.Format("Trying to assign to already occupied room, crew :{0}, current task : {1},  new task : {2}", cm.name, cm.CurrentTask, fr.Room.data), -1);
+            throw new TitanException( string.Format("Trying to assign to already occupied room, crew :{0}, current task : {1},  new task : {2}", cm.name, cm.CurrentTask, fr.Room.data), TitanErrorCode.UNKNOWN);
         }
 
         // The old room is released before the new one is claimed. This lets a hero move between

@@ -94,7 +94,7 @@ public class EditRoomPanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumL
 			UpdateButtons();
 			MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Construction_Already_Finished"));
 
-			throw new TitanException("Trying to finishButton a room that is already finished", -1);
+			throw new TitanException("Trying to finishButton a room that is already finished", TitanErrorCode.UNKNOWN);
 		}
 
 		if (!PlayerDataManager.Instance.CanPay(cost))
@@ -161,7 +161,7 @@ public class EditRoomPanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumL
 			UpdateButtons();
 			MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Room_Already_Finished"));
 			
-			throw new TitanException("Trying to finishButton a room that is already finished", -1);
+			throw new TitanException("Trying to finishButton a room that is already finished", TitanErrorCode.UNKNOWN);
 		}
 
 		int cost = GetFinishCost();
@@ -225,7 +225,7 @@ public class EditRoomPanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumL
 				UpdateButtons();
 				room.CheckConsistencyWithServer();
 
-				throw new TitanException("Trying to cancelButton a room that has nothing in progress.", -1);
+				throw new TitanException("Trying to cancelButton a room that has nothing in progress.", TitanErrorCode.UNKNOWN);
 			}
 
 			if (room.data.upgradeLevel == 0)
@@ -414,7 +414,7 @@ public class EditRoomPanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumL
 		
 		if (r.data.buildFinished && !researching) {
 			Instance.UpdateButtons();
-			throw new TitanException("Trying to get finishButton cost of already finished room.", -1);
+			throw new TitanException("Trying to get finishButton cost of already finished room.", TitanErrorCode.UNKNOWN);
 		}
 
 		if (researching) {
@@ -429,7 +429,7 @@ public class EditRoomPanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumL
 			// highest researchable level is 4.
 			if (nextLevel >= researchUpgrades.Length) {
 				throw new TitanException("Trying to research past max level : " 
-				                         + currentResearchType + ", target level : " + nextLevel, -1);
+				                         + currentResearchType + ", target level : " + nextLevel, TitanErrorCode.UNKNOWN);
 			}
 
 			// Elapsed research time is rounded to whole seconds.

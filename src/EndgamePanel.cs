@@ -125,7 +125,7 @@ public class EndgamePanel : MonoBehaviour
 				UpdateAdChestButton();
 				// The panel and button are restored before the throw, because the throw ends this
 				// coroutine.
-				throw new TitanException("Client catch - TreasureBox reward was null just before it was supposed to open. Need to find out why this happens!", -1);
+				throw new TitanException("Client catch - TreasureBox reward was null just before it was supposed to open. Need to find out why this happens!", TitanErrorCode.UNKNOWN);
 			} 
 			ExpeditionUi.Instance.treasureModelContainer.SetActive(true);
 			ExpeditionUi.Instance.treasureModelContainer.transform.Find("TreasureChests").GetComponent<Animation>().Play();
@@ -139,7 +139,7 @@ public class EndgamePanel : MonoBehaviour
 			MessageSystem.Instance.Message(LocalizationController.instance.Localize("VideoAds_FailedToCompleteAd"));
 			CommonUi.Instance.SwitchOverlay(gameObject, true);
 			UpdateAdChestButton();
-			throw new TitanException("VideoAD for TreasureBox was watched but returned unsuccsessful ", -1);
+			throw new TitanException("VideoAD for TreasureBox was watched but returned unsuccsessful ", TitanErrorCode.UNKNOWN);
 		}
 	}
 	IEnumerator OpenTreasureInternal()

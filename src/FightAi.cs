@@ -694,7 +694,7 @@ public class FightAi : TimedScript
                 break;
             default:
                 // Every new room type needs a case here, or charging it makes the AI throw.
-                throw new TitanException("No AI behaviour defined for " + fightRoom.Room.data.roomType, -1);
+                throw new TitanException("No AI behaviour defined for " + fightRoom.Room.data.roomType, TitanErrorCode.UNKNOWN);
         }
     }
 
@@ -747,7 +747,7 @@ public class FightAi : TimedScript
         if (notDestroyedRooms.Count == 0)
         {
             // Thrown when every room is destroyed.
-            throw new TitanException("Can't find not destroyed room", -1);
+            throw new TitanException("Can't find not destroyed room", TitanErrorCode.UNKNOWN);
         }
 
         return notDestroyedRooms.RandomElement();

@@ -398,7 +398,7 @@ public class GachaSelection:TimedScript
     {
         // The event tile is hidden when eventEnabled is false, so reaching this click with it
         // disabled is treated as an error.
-        if(!GameSettingsManager.Instance.GameSettings.gacha.eventEnabled) throw new TitanException("Event GachaSettings is disabled, this button should not be shown", -1);
+        if(!GameSettingsManager.Instance.GameSettings.gacha.eventEnabled) throw new TitanException("Event GachaSettings is disabled, this button should not be shown", TitanErrorCode.UNKNOWN);
         GachaUi.Instance.GachaPreviewInstance.Setup(GachaUi.GachaType.EVENT);
         CommonUi.Instance.SwitchOverlay(GachaUi.Instance.GachaPreviewInstance.gameObject,true);
         GachaUi.Instance.SetBackground(GachaUi.GachaType.EVENT);

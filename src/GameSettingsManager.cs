@@ -120,6 +120,6 @@ public class GameSettingsManager : MonoBehaviour
                 return skin.cost;
             }
         }
-        throw new TitanException("No offered ship skin " + skinId, -1);
+        throw new TitanException("No offered ship skin " + skinId, TitanErrorCode.UNKNOWN);
     }
 }

@@ -301,7 +301,7 @@ public class HeroSelectionLine : MonoBehaviour, ConfirmPremiumPanel.IConfirmPrem
 			}
 		}
 		if (HeroInventory.Count != heroCards.Count) {
-			throw new TitanException("Messed up card count, inventory:" + HeroInventory.Count + " cards:" + heroCards.Count, -1);
+			throw new TitanException("Messed up card count, inventory:" + HeroInventory.Count + " cards:" + heroCards.Count, TitanErrorCode.UNKNOWN);
 		}
 		int num3 = 0;
 		foreach (Hero item in HeroInventory) {
@@ -386,7 +386,7 @@ public class HeroSelectionLine : MonoBehaviour, ConfirmPremiumPanel.IConfirmPrem
 		if (!titanWww.answer.isSuccess) {
 			MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_BuyingHeroInventorySlots"));
 			SceneController.Instance.StartCoroutine(PlayerDataManager.Instance.SyncWithServer(false, false));
-			throw new TitanException("Failed to buy hero inventory slots on server.", -1);
+			throw new TitanException("Failed to buy hero inventory slots on server.", TitanErrorCode.UNKNOWN);
 		}
 	}
 

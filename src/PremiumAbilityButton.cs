@@ -307,7 +307,7 @@ public class PremiumAbilityButton : TimedScript, IPointerClickHandler
                 StartCoroutine(ExecuteMegaBomb(source, destination, Ability.radius, 0f, Ability.damage));
                 break;
             default:
-                throw new TitanException("Undefined behaviour for ability " + AbilityType, -1);
+                throw new TitanException("Undefined behaviour for ability " + AbilityType, TitanErrorCode.UNKNOWN);
         }
 
         // The charge empties only after a shot is actually started; both early returns leave it

@@ -292,7 +292,7 @@ public class PremiumShopMenu : TimedScript {
 			OpenOffers();
 			break;
 		default:
-			throw new TitanException("Unknown shop tab " + lastTab, -1);
+			throw new TitanException("Unknown shop tab " + lastTab, TitanErrorCode.UNKNOWN);
 		}
 	}
 

@@ -21,7 +21,7 @@ public class RoomPropertiesManager : MonoBehaviour, IRoomPropertiesManager {
   /// </summary>
   public RoomProperties GetRoomProperties(RoomType type) {
     if (!allRooms.properties.ContainsKey(type.ToString())) {
-      throw new TitanException("No room properties for : " + type, -1);
+      throw new TitanException("No room properties for : " + type, TitanErrorCode.UNKNOWN);
     }
 
     return allRooms.properties[type.ToString()];

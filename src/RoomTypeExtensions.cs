@@ -73,7 +73,7 @@ public static class RoomTypeExtensions {
 		case RoomType.TURRET:
 			return RoomCategory.TURRET;
 		default:
-			throw new TitanException("Room category not defined for " + type, -1);
+			throw new TitanException("Room category not defined for " + type, TitanErrorCode.UNKNOWN);
 		}
 	}
 
@@ -143,7 +143,7 @@ public static class RoomTypeExtensions {
 		case RoomType.SHIELD:
 			return TraitType.SHIELD;
 		default:
-			throw new TitanException("No ConvertedEffectType defined for " + type, -1);
+			throw new TitanException("No ConvertedEffectType defined for " + type, TitanErrorCode.UNKNOWN);
 		}
 	}
 
@@ -757,7 +757,7 @@ public static class RoomTypeExtensions {
 		// lost with the exception.
 		default:
 			MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_Load_Room_Stats"));
-			throw new TitanException("No format defined for " + type, -1);
+			throw new TitanException("No format defined for " + type, TitanErrorCode.UNKNOWN);
 		}
 	}
 
@@ -789,7 +789,7 @@ public static class RoomTypeExtensions {
 				moduleMaxHp = techLabProps.module3maxHp;
 				break;
 			default:
-				throw new TitanException ("Unknown module level : " + moduleLevel, -1);
+				throw new TitanException ("Unknown module level : " + moduleLevel, TitanErrorCode.UNKNOWN);
 		}
 		currentValuesString.Add(string.Format("{0:0}", moduleMaxHp));
 

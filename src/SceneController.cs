@@ -180,7 +180,7 @@ public class SceneController : MonoBehaviour
 
         if (PlayerShip == null)
         {
-            throw new TitanException("The scene has no player ship", -1);
+            throw new TitanException("The scene has no player ship", TitanErrorCode.UNKNOWN);
         }
         // The build menu counts the rooms still to build as soon as the ship is loaded.
         BuildUi.Instance.Init();

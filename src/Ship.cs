@@ -102,7 +102,7 @@ public class Ship : MonoBehaviour
                     return t.GetComponent<MeshRenderer>().bounds;
                 }
             }
-            throw new TitanException("Could not find ship body", -1);
+            throw new TitanException("Could not find ship body", TitanErrorCode.UNKNOWN);
         }
     }
 
@@ -181,7 +181,7 @@ public class Ship : MonoBehaviour
 
             if (bridge == null)
             {
-                throw new TitanException("No bridge found in ship " + (isPlayer ? "player" : "enemy"), -1);
+                throw new TitanException("No bridge found in ship " + (isPlayer ? "player" : "enemy"), TitanErrorCode.UNKNOWN);
             }
 
             return bridge;
@@ -774,7 +774,7 @@ public class Ship : MonoBehaviour
             // when the inventory is not loaded.
             if (!HeroSelectionLine.Instance.Loaded)
             {
-                throw new TitanException("Hero inventory not loaded", -1);
+                throw new TitanException("Hero inventory not loaded", TitanErrorCode.UNKNOWN);
             }
 
             expeditionActiveHeroes.Add(expeditionId, new List<Hero>());
@@ -2273,7 +2273,7 @@ public class Ship : MonoBehaviour
     {
         if (!type.IsResourceProduction())
         {
-            throw new TitanException("Trying to get production speed for non production room type", -1);
+            throw new TitanException("Trying to get production speed for non production room type", TitanErrorCode.UNKNOWN);
         }
 
         // Sums each room's speed times its module production bonus. Example: speeds 10 and 20 with
@@ -2629,7 +2629,7 @@ public class Ship : MonoBehaviour
         if (idealRatioMap == null)
         {
             string strErrorMessage = "GetAdjustedPowerComparedToIdealRatio - Did not find an ideal ratio for bridge level : " + bridgeLevel;
-            throw new TitanException(strErrorMessage, -1);
+            throw new TitanException(strErrorMessage, TitanErrorCode.UNKNOWN);
         }
 
         float idealRatioTotal = idealRatioMap.Heroes +

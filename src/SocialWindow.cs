@@ -390,7 +390,7 @@ public class SocialWindow : TimedScript
                     }
                     else
                     {
-                        throw new TitanException("Unexpected alliance invite type " + ranking.inviteType, -1);
+                        throw new TitanException("Unexpected alliance invite type " + ranking.inviteType, TitanErrorCode.UNKNOWN);
                     }
 
                     // Pooled lines keep their old listeners. Without this reset, one click would

@@ -2,7 +2,7 @@ using UnityEngine;
 
 public class TitanException : UnityException
 {
-    public TitanException(string message, int code = -1) : base(message)
+    public TitanException(string message, int code = TitanErrorCode.UNKNOWN) : base(message)
     {
         // The error window pops up as soon as the exception is built, even if it is never thrown.
         if (TutorialController.Instance != null)

@@ -48,7 +48,7 @@ public class VideoAdPanel : MonoBehaviour
         }
         else
         {
-            throw new TitanException("VideoPanel initialized with unsupported ad type: " + this.adType, -1);
+            throw new TitanException("VideoPanel initialized with unsupported ad type: " + this.adType, TitanErrorCode.UNKNOWN);
         }
     }
 
@@ -64,7 +64,7 @@ public class VideoAdPanel : MonoBehaviour
             }
             else
             {
-                throw new TitanException("VideoPanel initialized with unsupported ad type: " + this.adType, -1);
+                throw new TitanException("VideoPanel initialized with unsupported ad type: " + this.adType, TitanErrorCode.UNKNOWN);
             }
         }
         else if(!Initialized)
@@ -103,7 +103,7 @@ public class VideoAdPanel : MonoBehaviour
             
             MessageSystem.Instance.Message(LocalizationController.instance.Localize("VideoAds_FailedToCompleteAd"));
             // The exception comes after the message, so the player still sees it.
-            throw new TitanException("VideoAD for revive was watched but returned unsuccsessful", -1);
+            throw new TitanException("VideoAD for revive was watched but returned unsuccsessful", TitanErrorCode.UNKNOWN);
         }
     }
 }

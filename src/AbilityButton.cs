@@ -190,14 +190,14 @@ public class AbilityButton : TimedScript
 
     private void UpdateBackground()
     {
-        bool currentTask = CrewHero.CurrentTask != null;
+        bool hasTask = CrewHero.CurrentTask != null;
 
         Sprite newSprite;
-        if (currentTask && Selected)
+        if (hasTask && Selected)
             newSprite = backgroundActiveSelected;
-        else if (currentTask && !Selected)
+        else if (hasTask && !Selected)
             newSprite = backgroundActiveUnselected;
-        else if (!currentTask && Selected)
+        else if (!hasTask && Selected)
             newSprite = backgroundInactiveSelected;
         else
             newSprite = backgroundInactiveUnselected;

@@ -136,8 +136,7 @@ public class BuildMenu : MonoBehaviour, BuildConfirmReceiver
                 // fills {0}.
                 if (requiredLevel == -1)
                 {
-                    string localized = LocalizationController.instance.Localize("BuildMenu_MaxAmountBuilt");
-                    message = localized;
+                    message = LocalizationController.instance.Localize("BuildMenu_MaxAmountBuilt");
                 }
                 else
                 {
@@ -283,8 +282,8 @@ public class BuildMenu : MonoBehaviour, BuildConfirmReceiver
             CurrencyBag missingResourcesAsPremium = PlayerDataManager.Instance.CurrencyBag.ConvertMissingToPremium(prop.upgradeValues[1].cost, CurrencySink.BUILD_UPGRADE_ROOM);
             // The cost with the player's holdings removed is what is still missing, shown next to
             // the gem price.
-            CurrencyBag missingRurea = new CurrencyBag(prop.upgradeValues[1].cost);
-            missingRurea.Remove(PlayerDataManager.Instance.CurrencyBag);
+            CurrencyBag missingResources = new CurrencyBag(prop.upgradeValues[1].cost);
+            missingResources.Remove(PlayerDataManager.Instance.CurrencyBag);
             if (!SceneController.Instance.PlayerShip.BuildShip.CanBuildMore())
             {
                 //* finish other build and buy missing stuff with premium currency
@@ -307,7 +306,7 @@ public class BuildMenu : MonoBehaviour, BuildConfirmReceiver
                 //* ask user if he wants to pay the rest with premium
                 BuildUi.Instance.ShowConfirmPremiumPanel(LocalizationController.instance.Localize("ConfirmPremium_InsufficientResourcesTitle"),
                     LocalizationController.instance.Localize("ConfirmPremium_InsufficientResourcesMessage"),
-                    missingResourcesAsPremium.gems, missingRurea,
+                    missingResourcesAsPremium.gems, missingResources,
                     new BuildRoomWithPremiumListener(type, this),
                    CurrencySink.BUILD_UPGRADE_ROOM);
             }

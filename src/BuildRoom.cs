@@ -977,7 +977,7 @@ public class BuildRoom : TimedScript
     private List<GraphNode> GetFullPathTo(KeyValuePair<Room, List<GraphNode>> pair)
     {
         var nodeList = new List<GraphNode>(pair.Value);
-        var roomData = pair.Key;
+        var targetRoom = pair.Key;
 
         // add node of start door position and front-door position
         IntVector2 doorPosition = room.data.GetDoorPositionInGrid();
@@ -988,7 +988,7 @@ public class BuildRoom : TimedScript
         nodeList.Insert(1, new GraphNode(doorFrontPosition.x, doorFrontPosition.y, GraphNodeType.OPEN));
 
         // add last door position
-        IntVector2 targetDoorPosition = roomData.data.GetDoorPositionInGrid();
+        IntVector2 targetDoorPosition = targetRoom.data.GetDoorPositionInGrid();
         nodeList.Add(new GraphNode(targetDoorPosition.x, targetDoorPosition.y, GraphNodeType.OPEN));
 
         return nodeList;

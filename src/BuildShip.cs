@@ -99,11 +99,11 @@ public class BuildShip : MonoBehaviour
         }
 
         // Position the ship
-        float z1 = SceneController.Instance.SceneContainer.transform.Find("RampPosition").position.z;
+        float rampZ = SceneController.Instance.SceneContainer.transform.Find("RampPosition").position.z;
         float shipLength = Ship.FloorBounds.size.z;
         // The ship's centre goes half its length past the ramp, so its near end meets the ramp.
         // For example, ramp z 10.3 and length 8 give 14.3, rounded to 14.
-        transform.position = new Vector3(0f, 0f, Mathf.Round(z1 + shipLength / 2f));
+        transform.position = new Vector3(0f, 0f, Mathf.Round(rampZ + shipLength / 2f));
 
         // Update module floaters
         foreach (Room room in Ship.Rooms)
@@ -160,9 +160,9 @@ public class BuildShip : MonoBehaviour
     public void RepositionShip()
     {
         // Position the ship
-        float z1 = SceneController.Instance.SceneContainer.transform.Find("RampPosition").position.z;
+        float rampZ = SceneController.Instance.SceneContainer.transform.Find("RampPosition").position.z;
         float shipLength = Ship.FloorBounds.size.z;
-        transform.position = new Vector3(0f, 0f, Mathf.Round(z1 + shipLength / 2f));
+        transform.position = new Vector3(0f, 0f, Mathf.Round(rampZ + shipLength / 2f));
 
         // Update module floaters
         foreach (Room room in Ship.Rooms)
@@ -702,8 +702,8 @@ public class BuildShip : MonoBehaviour
         {
             var buildTile = buildTiles[buildTilesKey];
             List<Room> rooms = selected.ParentShip.GetRoomsAtPosition(buildTilesKey);
-            bool putCarginInside = rooms != null && rooms.Contains(selected);
-            if (putCarginInside)
+            bool coveredBySelected = rooms != null && rooms.Contains(selected);
+            if (coveredBySelected)
             {
                     // sharedMaterial swaps the asset on the renderer without creating a per-tile
                     // material instance.
@@ -777,8 +777,7 @@ public class BuildShip : MonoBehaviour
         int premiumCost = GameSettingsManager.Instance.ConvertSecondsToPremium(upgradeTotalTime, elapsedTime, true);
 
         // Subtract premiums from player (if the player doesn't, server will discard the forceFinish call later)
-        PlayerDataManager player = PlayerDataManager.Instance;
-        bool successSub = player.PayLocal(new CurrencyBag {gems = premiumCost}, CurrencySink.FORCEFINISH_UPGRADE, false);
+        bool successSub = PlayerDataManager.Instance.PayLocal(new CurrencyBag {gems = premiumCost}, CurrencySink.FORCEFINISH_UPGRADE, false);
 
         if (!successSub)
         {

@@ -139,11 +139,11 @@ public class Cargo : TimedScript {
 
     private void UpdateResources() {
         var now = Time.time;
-        var doubleTimeDelta = now - lastResourceUpdate;
+        var timeDelta = now - lastResourceUpdate;
         lastResourceUpdate = now;
 
         // Update resources with delta time
-        resources += doubleTimeDelta * speed / 3600;
+        resources += timeDelta * speed / 3600;
         // Speed is in units per hour: at speed 360, a 10 s delta adds 360*10/3600 = 1. The total
         // never exceeds capacity.
         resources = Mathf.Min(capacity, resources);

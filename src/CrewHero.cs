@@ -136,8 +136,8 @@ public class CrewHero : CrewMember
 		// fight has started.
 		if ((SceneController.Instance.CurrentScene == Scene.TEST || SceneController.Instance.CurrentScene == Scene.FIGHT || SceneController.Instance.CurrentScene == Scene.SCOUT) && !SceneController.Instance.LoadingScene)
 		{
-		    bool isDebugTest = FightController.Instance != null && !FightController.Instance.FightStarted && Hero != null && !Hero.GetAssignedRoom().ParentShip.isPlayer;
-		    WorldFloater.SetActive(FightController.currentlyAnimating ? isDebugTest : true);
+		    bool enemyBeforeFightStart = FightController.Instance != null && !FightController.Instance.FightStarted && Hero != null && !Hero.GetAssignedRoom().ParentShip.isPlayer;
+		    WorldFloater.SetActive(FightController.currentlyAnimating ? enemyBeforeFightStart : true);
         }
 		else if (WorldFloater.activeSelf)
 		{

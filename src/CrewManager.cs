@@ -14,7 +14,7 @@ public class CrewManager : MonoBehaviour
     /// </summary>
     public void Init(Ship ship)
     {
-        Dictionary<RoomType, List<FightRoom>> ty = new Dictionary<RoomType, List<FightRoom>>();
+        Dictionary<RoomType, List<FightRoom>> roomsByType = new Dictionary<RoomType, List<FightRoom>>();
         abilities = new List<RoomType>();
         foreach (Room r in ship.Rooms)
         {
@@ -23,20 +23,20 @@ public class CrewManager : MonoBehaviour
                 continue;
             }
 
-            if (!ty.ContainsKey(r.data.roomType))
+            if (!roomsByType.ContainsKey(r.data.roomType))
             {
-                ty.Add(r.data.roomType, new List<FightRoom>());
+                roomsByType.Add(r.data.roomType, new List<FightRoom>());
                 abilities.Add(r.data.roomType);
             }
 
-            ty[r.data.roomType].Add(r.FightRoom);
+            roomsByType[r.data.roomType].Add(r.FightRoom);
         }
 
         rooms = new Dictionary<RoomType, FightRoom[]>();
 
-        foreach (RoomType roomType in ty.Keys)
+        foreach (RoomType roomType in roomsByType.Keys)
         {
-            rooms[roomType] = ty[roomType].ToArray();
+            rooms[roomType] = roomsByType[roomType].ToArray();
         }
 
         crewPathfinder = ship.FightShip.CrewPathfinder;

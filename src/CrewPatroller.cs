@@ -49,7 +49,7 @@ public class CrewPatroller : CrewMember
 
 		Vector3 pos = parentShip.GetWorldPosition(r.data.GetDoorPositionInGrid());
 		// Half a tile added to the door cell puts the patroller at the cell centre.
-		transform.position = pos + new Vector3(0.5f, 0, 0.5f);
+		transform.position = pos + halfTile;
         SetTask(r.FightRoom);
         r.FightRoom.UpdateExternalInfluence();
 	}

@@ -405,11 +405,11 @@ public class DebugMenu : MonoBehaviour
 	public void AddRandomHero()
 	{
 		string url = string.Format(Properties.instance.urls.admin.addRandomHero, PlayerDataManager.Instance.Uuid);
-		var log = new TitanWWW(url);
-		CommunicationUtils.WaitForAdminRequest(log);	
-		if(log.answer.isSuccess)
+		var request = new TitanWWW(url);
+		CommunicationUtils.WaitForAdminRequest(request);	
+		if(request.answer.isSuccess)
 		{
-			var hero = JsonConvert.DeserializeObject<Hero.HeroData>(log.answer.text);
+			var hero = JsonConvert.DeserializeObject<Hero.HeroData>(request.answer.text);
 			Debug.Log("Hero received : \n" + JsonConvert.SerializeObject(hero));
 			HeroSelectionLine.Instance.SyncHeroInventory(0.0f);
 		}

@@ -80,7 +80,7 @@ public class DialogController : MonoBehaviour {
 		GetComponent<TitanButton>().EnableButtonSound();
 		string[] rawLines = LoadLines(key);
 		lines = new DialogueLine[rawLines.Length];
-		Sprite leftCharacter = null;
+		Sprite speakerSprite = null;
 		bool left = false;
 		for (int i = 0; i < rawLines.Length; i++) {
 			string lineText = rawLines[i];
@@ -88,13 +88,13 @@ public class DialogController : MonoBehaviour {
 				// this is a hero
 				string hero = rawLines[i].Substring(1, rawLines[i].IndexOf(']') -1);
 				left = hero.Split(':')[0] == "L";
-				leftCharacter = ResourceLoader.Instance.Load<Sprite>("Heroes/Skins/" + hero.Split(':')[1]);
+				speakerSprite = ResourceLoader.Instance.Load<Sprite>("Heroes/Skins/" + hero.Split(':')[1]);
 				lineText = lineText.Substring(rawLines[i].IndexOf(']')+1);
 			}
 			lines[i] = new DialogueLine();
 			lines[i].text = lineText;
 			lines[i].left = left;
-			lines[i].character = leftCharacter;
+			lines[i].character = speakerSprite;
 		}
 		onEnd = onEndIn;
 		startDialog();

@@ -36,9 +36,9 @@ public class DonationWindow : MonoBehaviour, IPointerDownHandler, ConfirmPremium
 	{
 		// Index 0 requires the player ship to have at least one alliance center room, or this
 		// throws. Donation amounts scale with that room's upgrade level.
-		var serverAlliance = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.ALLIANCE_CENTER)[0].data;
+		var allianceCenter = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.ALLIANCE_CENTER)[0].data;
 		var allianceUpgradeValues =
-			RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.AllianceCenterRoomUpgradeValue>(RoomType.ALLIANCE_CENTER, serverAlliance.upgradeLevel);
+			RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.AllianceCenterRoomUpgradeValue>(RoomType.ALLIANCE_CENTER, allianceCenter.upgradeLevel);
 		var donationAmountCoins = allianceUpgradeValues.donationAmountCoins;
 		var donationAmountGems = allianceUpgradeValues.donationAmountGems;
 		var donationAmountPurchase = allianceUpgradeValues.donationAmountPurchase;
@@ -136,9 +136,9 @@ public class DonationWindow : MonoBehaviour, IPointerDownHandler, ConfirmPremium
 
 	public void CoinDonationClicked()
 	{
-		var serverAlliance = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.ALLIANCE_CENTER)[0].data;
+		var allianceCenter = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.ALLIANCE_CENTER)[0].data;
 		var allianceUpgradeValues =
-			RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.AllianceCenterRoomUpgradeValue>(RoomType.ALLIANCE_CENTER, serverAlliance.upgradeLevel);
+			RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.AllianceCenterRoomUpgradeValue>(RoomType.ALLIANCE_CENTER, allianceCenter.upgradeLevel);
 
 		var cost = new CurrencyBag
 		{
@@ -171,9 +171,9 @@ public class DonationWindow : MonoBehaviour, IPointerDownHandler, ConfirmPremium
 
 	public void GemDonationClicked()
 	{
-		var serverAlliance = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.ALLIANCE_CENTER)[0].data;
+		var allianceCenter = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.ALLIANCE_CENTER)[0].data;
 		var allianceUpgradeValues =
-			RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.AllianceCenterRoomUpgradeValue>(RoomType.ALLIANCE_CENTER, serverAlliance.upgradeLevel);
+			RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.AllianceCenterRoomUpgradeValue>(RoomType.ALLIANCE_CENTER, allianceCenter.upgradeLevel);
 		var donationAmountGems = allianceUpgradeValues.donationAmountGems;
 		var itemCostInPremium = GameSettingsManager.Instance.ConvertResourcesToPremium(allianceUpgradeValues.donationAmountGems);
 
@@ -192,9 +192,9 @@ public class DonationWindow : MonoBehaviour, IPointerDownHandler, ConfirmPremium
 
 	public void GemDonationForBoostClicked()
 	{
-		var serverAlliance = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.ALLIANCE_CENTER)[0].data;
+		var allianceCenter = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.ALLIANCE_CENTER)[0].data;
 		var allianceUpgradeValues =
-			RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.AllianceCenterRoomUpgradeValue>(RoomType.ALLIANCE_CENTER, serverAlliance.upgradeLevel);
+			RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.AllianceCenterRoomUpgradeValue>(RoomType.ALLIANCE_CENTER, allianceCenter.upgradeLevel);
 		
 		var itemCostInPremium = GameSettingsManager.Instance.ConvertResourcesToPremium(allianceUpgradeValues.donationAmountGems);
 		var cost = new CurrencyBag
@@ -215,9 +215,9 @@ public class DonationWindow : MonoBehaviour, IPointerDownHandler, ConfirmPremium
 			// get Pricing based on the Room Level
 			// Add all that Gold to the server Alliance Variable
 			// set the Boost on the server Alliance Variable
-			var serverAlliance = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.ALLIANCE_CENTER)[0].data;
+			var allianceCenter = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.ALLIANCE_CENTER)[0].data;
 			var allianceUpgradeValues =
-				RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.AllianceCenterRoomUpgradeValue>(RoomType.ALLIANCE_CENTER, serverAlliance.upgradeLevel);
+				RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.AllianceCenterRoomUpgradeValue>(RoomType.ALLIANCE_CENTER, allianceCenter.upgradeLevel);
 
 			// The alliance level indexes allianceProgression directly, so every reachable level
 			// needs an entry.
@@ -277,10 +277,9 @@ public class DonationWindow : MonoBehaviour, IPointerDownHandler, ConfirmPremium
 
 	private IEnumerator CoinDonationAlliance(bool usePremiumForMissingResources)
 	{
-		var serverAlliance = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.ALLIANCE_CENTER)[0].data;
-		var roomLevel = serverAlliance.upgradeLevel;
+		var allianceCenter = SceneController.Instance.PlayerShip.GetAllRoomsOfType(RoomType.ALLIANCE_CENTER)[0].data;
 		var allianceUpgradeValues =
-			RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.AllianceCenterRoomUpgradeValue>(RoomType.ALLIANCE_CENTER, roomLevel);
+			RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.AllianceCenterRoomUpgradeValue>(RoomType.ALLIANCE_CENTER, allianceCenter.upgradeLevel);
 
 		// Local state changes before the request, so the UI reflects the donation at once. On
 		// failure, the player data is synced from the server instead.

@@ -149,10 +149,10 @@ public class EvolutionTutorial : MonoBehaviour
 
     private void DialogPostGachaDone()
     {
-        Transform gachaTransform = GachaUi.Instance.transform.Find("HomeButton");
+        Transform homeButton = GachaUi.Instance.transform.Find("HomeButton");
         // EnableButton also drops the home button from the restore list.
-        EnableButton(gachaTransform);
-        arrow.SetParent(gachaTransform, false);
+        EnableButton(homeButton);
+        arrow.SetParent(homeButton, false);
 
         gameObject.AddComponent<TutoSceneListener>().Init(Scene.BUILD, "", BuildSceneLoaded);
     }

@@ -26,9 +26,8 @@ public class ExpeditionController : MonoBehaviour
 	private void Init()
 	{
 		SceneController.Instance.CurrentLocation = null;
-		var state = PlayerDataManager.Instance.ExpeditionState;
 
-		if (state == null)
+		if (PlayerDataManager.Instance.ExpeditionState == null)
 		{
 			throw new TitanException("Accessing Expedition scene without expedition data!");
 		}

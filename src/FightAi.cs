@@ -457,8 +457,7 @@ public class FightAi : TimedScript
                 // Rooms in the area that have no score add nothing.
                 if (roomPriorityFactors.ContainsKey(touchedRoom.data.roomId))
                 {
-                    var factorValue = roomPriorityFactors[touchedRoom.data.roomId].FactorValue;
-                    roomFactorValue.FactorValue += factorValue;
+                    roomFactorValue.FactorValue += roomPriorityFactors[touchedRoom.data.roomId].FactorValue;
                 }
             }
             if (roomFactorValue.FactorValue > bestRoom.FactorValue)

@@ -282,8 +282,7 @@ public class FightRoom : TimedScript
 		// expedition factors multiply, and the trait bonuses add up inside the last bracket. For
 		// example, (100 + 10 × 2) × 1.2 × 1 × 1 × 1 × (1 + 0.1 + 0.05) = 165.6, which rounds to
 		// 166.
-		int finalDamage = Mathf.RoundToInt((float)((damage + (skillFactor * commanderDamageFactor)) * damageTypeFactor * Room.ModuleBonuses.damage * allianceDamageFactor * expeditionFactor * (1 + commanderAllDamageFactor + individualSkillBonus + commanderTypeDamageFactor)));
-		return finalDamage;
+		return Mathf.RoundToInt((float)((damage + (skillFactor * commanderDamageFactor)) * damageTypeFactor * Room.ModuleBonuses.damage * allianceDamageFactor * expeditionFactor * (1 + commanderAllDamageFactor + individualSkillBonus + commanderTypeDamageFactor)));
 	}
 
 	public int GetFinalShieldHp (Hero hero) {
@@ -355,19 +354,19 @@ public class FightRoom : TimedScript
 			if (techLabRoom == null) {
 				throw new TitanException("Looking for module max hp but the parent ship has no tech lab", TitanErrorCode.UNKNOWN);
 			}
-			UpgradeValue.TechLabRoomUpgradeValue myValue = RoomPropertiesManager.Instance.GetRoomUpgradeValues <UpgradeValue.TechLabRoomUpgradeValue> (RoomType.TECH_LAB, techLabRoom.data.upgradeLevel);
+			UpgradeValue.TechLabRoomUpgradeValue techLabValue = RoomPropertiesManager.Instance.GetRoomUpgradeValues <UpgradeValue.TechLabRoomUpgradeValue> (RoomType.TECH_LAB, techLabRoom.data.upgradeLevel);
 			// The module's own upgrade level picks which of the tech lab's module hp values
 			// applies; level 0 is treated like level 1.
 			switch(Room.data.upgradeLevel) {
 			case 0: //FALLTHROUGH
 			case 1:
-				hp = myValue.module1maxHp;
+				hp = techLabValue.module1maxHp;
 				break;
 			case 2:
-				hp = myValue.module2maxHp;
+				hp = techLabValue.module2maxHp;
 				break;
 			case 3:
-				hp = myValue.module3maxHp;
+				hp = techLabValue.module3maxHp;
 				break;
 			default:
 				throw new TitanException("Unknown module upgrade level : " + Room.data.upgradeLevel, TitanErrorCode.UNKNOWN);
@@ -412,33 +411,31 @@ public class FightRoom : TimedScript
 
 	float GetEnergyWeaponDamageFactor() {
 		int armoryLevel = Room.ParentShip.ShipController.ShipData.ArmoryUpgrades [ArmoryResearchType.SUPERCHARGE];
-		 float factor = ArmoryManager.GetResearchArmoryData () [ArmoryResearchType.SUPERCHARGE] [armoryLevel].values ["energy_damage_factor"];
-		return factor;
+		return ArmoryManager.GetResearchArmoryData () [ArmoryResearchType.SUPERCHARGE] [armoryLevel].values ["energy_damage_factor"];
 	}
 
 	float GetPhysicalWeaponDamageFactor() {
 		int armoryLevel = Room.ParentShip.ShipController.ShipData.ArmoryUpgrades [ArmoryResearchType.EXPLOSIVE_SHELLS];
-		float factor = ArmoryManager.GetResearchArmoryData () [ArmoryResearchType.EXPLOSIVE_SHELLS] [armoryLevel].values ["physical_damage_factor"];
-		return factor;
+		return ArmoryManager.GetResearchArmoryData () [ArmoryResearchType.EXPLOSIVE_SHELLS] [armoryLevel].values ["physical_damage_factor"];
 	}
 
 	public void InitFloaters() {
 		Room = GetComponent<Room> ();
 		healthBarGo = Room.WorldFloaterFight.transform.Find("HealthBar").gameObject;
 		healthBarGo.SetActive(false);
-		Vector3 hbloc;
+		Vector3 healthBarPosition;
 		// Only room widths 2 and 3 have a health bar position; any other width throws.
 		switch (Room.data.roomType.Size().x) {
 			case 2:
-				hbloc = new Vector3(-13.5f, -13.9f, 42f);
+				healthBarPosition = new Vector3(-13.5f, -13.9f, 42f);
 				break;
 			case 3:
-				hbloc = new Vector3(-39f, 14f, 42f);
+				healthBarPosition = new Vector3(-39f, 14f, 42f);
 				break;
 			default:
 				throw new TitanException("No health bar position defined for room size " + Room.data.roomType.Size().x, TitanErrorCode.UNKNOWN);
 		}
-		healthBarGo.GetComponent<RectTransform>().anchoredPosition = hbloc;
+		healthBarGo.GetComponent<RectTransform>().anchoredPosition = healthBarPosition;
 		healthBar = healthBarGo.GetComponentsInChildren<Slider> (true) [0];
 		healthBar.transform.Find ("Fill Area/Fill").GetComponent<Image> ().sprite = Room.ParentShip.isPlayer ? FightUi.Instance.playerRoomHealthBar : FightUi.Instance.enemyRoomHealthBar;
 	}
@@ -726,11 +723,11 @@ public class FightRoom : TimedScript
 					// logged.
 					break;
 				case TraitType.ROCKETDISRUPTORTORPEDO:
-					Vector3 dest = new Vector3(0,0.3f,0);
+					Vector3 torpedoOffset = new Vector3(0,0.3f,0);
 					float radiusTorpedo = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
 					// Torpedo and area shots pass a null target and hit by radius around the
 					// point.
-					StartCoroutine(FireOneProjectile(destination + dest, null, radiusTorpedo, 0, false, true, false, TraitType.ROCKETDISRUPTORTORPEDO, charge));
+					StartCoroutine(FireOneProjectile(destination + torpedoOffset, null, radiusTorpedo, 0, false, true, false, TraitType.ROCKETDISRUPTORTORPEDO, charge));
 					break;
 				default:
 					switch (traitType) {
@@ -742,14 +739,14 @@ public class FightRoom : TimedScript
 						Trait specialAbilityTrait = crewHero.Hero.getSpecialAbilityTrait();
 
 						float radiusDestination = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(this.Room.data.roomType, this.Room.data.upgradeLevel).radius * specialAbilityTrait.values[2][crewHero.Hero.GetTraitLevels()[specialAbilityTrait.GetTraitIndex()] - 1];
-						float toTheLeftOrRight = specialAbilityTrait.values[3][crewHero.Hero.GetTraitLevels()[specialAbilityTrait.GetTraitIndex()] - 1];
+						float scatterRadius = specialAbilityTrait.values[3][crewHero.Hero.GetTraitLevels()[specialAbilityTrait.GetTraitIndex()] - 1];
 
 						int numberOfRockets = (int)specialAbilityTrait.values[1][crewHero.Hero.GetTraitLevels()[specialAbilityTrait.GetTraitIndex()] - 1];
 
 						for (int i = 0; i < numberOfRockets; i++) {
 							// Each rocket lands at a random offset within this distance of the aim
 							// point and picks its own target. Launches are staggered by 0.1 s.
-							Vector2 randomPointInsideCircle = UnityEngine.Random.insideUnitCircle * toTheLeftOrRight;
+							Vector2 randomPointInsideCircle = UnityEngine.Random.insideUnitCircle * scatterRadius;
 							Vector3 targetDestination = new Vector3(destination.x + randomPointInsideCircle.x, destination.y, destination.z + randomPointInsideCircle.y);
 							
 							Room targetRoomSB = this.Room.ParentShip.otherShip.GetRoomAtPosition(targetDestination);
@@ -839,13 +836,13 @@ public class FightRoom : TimedScript
 					Trait specialAbilityTrait2 = crewHero.Hero.getSpecialAbilityTrait();
 
 					float heroTraitValue = specialAbilityTrait2.values[2][crewHero.Hero.GetTraitLevels()[specialAbilityTrait2.GetTraitIndex()] - 1];
-					float toBeInTheRadiusOrNotToBe = radiusTachyonBeam * heroTraitValue;
+					float scatterRadius = radiusTachyonBeam * heroTraitValue;
 
 					int numberOfPlasmaCannonShots = (int)specialAbilityTrait2.values[1][crewHero.Hero.GetTraitLevels()[specialAbilityTrait2.GetTraitIndex()] - 1];
 
 					for (int i = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.PlasmaRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).numberOfShots + numberOfPlasmaCannonShots, j = 0; j < i; j++) {
 
-						Vector2 randomPointInsideCircle = UnityEngine.Random.insideUnitCircle * toBeInTheRadiusOrNotToBe;
+						Vector2 randomPointInsideCircle = UnityEngine.Random.insideUnitCircle * scatterRadius;
 						Vector3 targetDestination = new Vector3(destination.x + randomPointInsideCircle.x, destination.y, destination.z + randomPointInsideCircle.y);
 						
 						Room targetRoom = this.Room.ParentShip.otherShip.GetRoomAtPosition(targetDestination);

@@ -533,16 +533,16 @@ public class FightUi : MonoBehaviour {
 		}
 		//sort ready rooms to place in sorted order.
 		readyRooms = readyRooms.OrderBy(o => o.FullyChargedIn()).ToList();
-		List<AbilityButton> near = new List<AbilityButton>();
+		List<AbilityButton> orderedButtons = new List<AbilityButton>();
 		foreach (FightRoom r in readyRooms) {
 			AbilityButton a = fRoomAButtonMapping[r];
 			//insert the ability button to keep the fully charged sort while expanding the charge bar in queue order
 			bool inserted = false;
-			if (near.Count > 0 && r.FullyChargedIn() == near[near.Count - 1].CrewHero.CurrentTask.FullyChargedIn()) {
-				for (int i = near.Count - 1; i >= 0; i--) {
+			if (orderedButtons.Count > 0 && r.FullyChargedIn() == orderedButtons[orderedButtons.Count - 1].CrewHero.CurrentTask.FullyChargedIn()) {
+				for (int i = orderedButtons.Count - 1; i >= 0; i--) {
 					//insert in front of rooms that are ready LATER or SAME time AND HAVE HIGHER index
-					if (near[i].index >= a.index || near[i].CrewHero.CurrentTask.FullyChargedIn() < r.FullyChargedIn()) {
-						near.Insert(i, a);
+					if (orderedButtons[i].index >= a.index || orderedButtons[i].CrewHero.CurrentTask.FullyChargedIn() < r.FullyChargedIn()) {
+						orderedButtons.Insert(i, a);
 						inserted = true;
 						break;
 					}
@@ -551,12 +551,12 @@ public class FightUi : MonoBehaviour {
 			//if all rooms before this room have smaller indexes or are ready earlier, then just place it after
 			//rooms ready earlier or at same time, but with lower index (this is likely, as the sort is stable)
 			if (!inserted) {
-				near.Add(a);
+				orderedButtons.Add(a);
 			}
 		}
 		foreach (var abilityButton in abilityButtons) {
-			if (!near.Contains(abilityButton))
-				near.Add(abilityButton);
+			if (!orderedButtons.Contains(abilityButton))
+				orderedButtons.Add(abilityButton);
 		}
 		//now sorted list should have all the ability buttons..
 
@@ -566,7 +566,7 @@ public class FightUi : MonoBehaviour {
 		// button.
 		posX = abilitySize * 0.6f;
 		int sortIndex = 0;
-		foreach (AbilityButton ability in near) {
+		foreach (AbilityButton ability in orderedButtons) {
 			float scale = 1f;
 			// A running move for this button is stopped first, otherwise two coroutines would add
 			// their deltas to the same rect.

@@ -304,12 +304,12 @@ public class GachaPreviewWindow : MonoBehaviour, ConfirmPremiumPanel.IConfirmPre
 
 	/// <summary>
 	/// Endless auto-scroll moves the content left by autoScrollSpeed per second. Delta time is
-	/// capped at 0.1 s, so a frame hitch cannot make it jump. num is one card's share of the
+	/// capped at 0.1 s, so a frame hitch cannot make it jump. cardShare is one card's share of the
 	/// normalized range; 10 cards give 0.1.
 	/// </summary>
 	private void Update()
 	{
-		float num = 1f / (float)rewardGrid.childCount;
+		float cardShare = 1f / (float)rewardGrid.childCount;
 		// An open tooltip turns auto-scroll off until the next Setup.
 		if (Tooltip.Instance.gameObject.activeSelf)
 		{
@@ -323,7 +323,7 @@ public class GachaPreviewWindow : MonoBehaviour, ConfirmPremiumPanel.IConfirmPre
 		// Once the view is within two cards of the right end, the first card moves to the end. The
 		// content then shifts right by one step, so the visible cards stay where they are and the
 		// strip never runs out. With 10 cards the threshold is 0.8.
-		if (scrollRect.horizontalNormalizedPosition > 1f - num * 2f)
+		if (scrollRect.horizontalNormalizedPosition > 1f - cardShare * 2f)
 		{
 			rewardGrid.GetChild(0).SetAsLastSibling();
 			scrollRect.content.anchoredPosition += new Vector2((float)autoScrollStep, 0f);

@@ -133,8 +133,7 @@ public class GachaRewardPreviewCard : MonoBehaviour
 		bottomLine.color = new Color(1f, 1f, 1f, 0f);
 		// includeInactive means hidden stars are also faded out here and later restored.
 		Image[] starImages = starContainer.transform.GetComponentsInChildren<Image>(includeInactive: true);
-		Image[] array = starImages;
-		foreach (Image image in array)
+		foreach (Image image in starImages)
 		{
 			image.color = new Color(1f, 1f, 1f, 0f);
 		}
@@ -163,8 +162,7 @@ public class GachaRewardPreviewCard : MonoBehaviour
 		hero.transform.localScale = Vector3.one;
 		background.transform.localScale = Vector3.one;
 		currency.transform.localScale = Vector3.one;
-		Image[] array2 = starImages;
-		foreach (Image image2 in array2)
+		foreach (Image image2 in starImages)
 		{
 			// Each star gets its own timer, so the stars appear one by one. Together they take
 			// about the star count times starDuration.
@@ -216,8 +214,7 @@ public class GachaRewardPreviewCard : MonoBehaviour
 		background.transform.localScale = Vector3.one;
 		currency.transform.localScale = Vector3.one;
 		Image[] componentsInChildren = starContainer.transform.GetComponentsInChildren<Image>(includeInactive: true);
-		Image[] array = componentsInChildren;
-		foreach (Image image in array)
+		foreach (Image image in componentsInChildren)
 		{
 			image.color = Color.white;
 			image.transform.localScale = Vector3.one;

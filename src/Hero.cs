@@ -105,11 +105,9 @@ public class Hero
     /// </summary>
     public static int GetSkill(int heroLevel, int starLevel)
     {
-        int skill = GameSettingsManager.Instance.GameSettings.heroSettings.starProgression[starLevel].bonusSkill 
+        return GameSettingsManager.Instance.GameSettings.heroSettings.starProgression[starLevel].bonusSkill 
             + Mathf.RoundToInt(GameSettingsManager.Instance.GameSettings.heroSettings.levelProgression[heroLevel].skill
             * GameSettingsManager.Instance.GameSettings.heroSettings.starProgression[starLevel].skillFactor);
-
-        return skill;
     }
 
     public int GetSkill(int xpDiff = 0)
@@ -347,7 +345,7 @@ public class Hero
                 float starLevelFusionBoost = source.GetStarProgression().fusionStarBonusFactor;
 
                 // "Same type" means source's id starts with this hero's id up to its first '_'.
-                float factorBonusForSameTypeOrRoom =
+                float factorBonusForSameHeroType =
                     source.data.heroType.heroTypeId.StartsWith(data.heroType.heroTypeId.Split('_')[0])
                         ? heroSettings.sameHeroTypeFactor
                         : 0;
@@ -362,15 +360,13 @@ public class Hero
                     : 0;
 
                 float factor = heroSettings.fusionBaseXpFactor
-                               + factorBonusForSameTypeOrRoom
+                               + factorBonusForSameHeroType
                                + factorBonusForSameRoomType
                                + factorBonusForMaxedOut;
 
                 // Example: base 100, xp 300, star bonus 1.5, factor 1.5 gives round(400 * 1.5 *
                 // 1.5) = 900.
-                int xp = Mathf.RoundToInt((baseXp + heroXp) * starLevelFusionBoost * factor);
-
-                return xp;
+                return Mathf.RoundToInt((baseXp + heroXp) * starLevelFusionBoost * factor);
             case HeroCategory.TRAIT_HERO:
                 // Trait heroes add trait levels instead of xp (see FusionPossible).
                 return 0;

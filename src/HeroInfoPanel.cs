@@ -670,7 +670,7 @@ public class HeroInfoPanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumL
         }
         else if (hero.GetHeroType().category == HeroCategory.XP_HERO)
         {
-            reward.coins = (int)GameSettingsManager.Instance.GameSettings.heroSettings.starProgression[hero.GetHeroType().maxStars].xpHeroSellPrice;
+            reward.coins = GameSettingsManager.Instance.GameSettings.heroSettings.starProgression[hero.GetHeroType().maxStars].xpHeroSellPrice;
         }
         else if (hero.GetHeroType().category == HeroCategory.TRAIT_HERO)
         {
@@ -1095,9 +1095,7 @@ public class HeroInfoPanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumL
         }
         // A successful answer carries the hero's updated data, which replaces the locally fused
         // state.
-        Hero.HeroData newData = Newtonsoft.Json.JsonConvert.DeserializeObject<Hero.HeroData>(www.answer.text);
-
-        fusedHero.data = newData;
+        fusedHero.data = Newtonsoft.Json.JsonConvert.DeserializeObject<Hero.HeroData>(www.answer.text);
         fusedHero.UpdateTraitLevels();
         fusedHero.ResetPower();
 

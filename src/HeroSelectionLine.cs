@@ -69,16 +69,16 @@ public class HeroSelectionLine : MonoBehaviour, ConfirmPremiumPanel.IConfirmPrem
 				}
 				// Swapping with the current hero of the same room type frees that room, so this
 				// counts as a usable room.
-				bool flag = Instance.activeHero != null && hero.GetRoomType() == Instance.activeHero.GetRoomType();
-				foreach (Room allRoomsOfType in SceneController.Instance.PlayerShip.GetAllRoomsOfType(hero.GetRoomType())) {
+				bool hasUsableRoom = Instance.activeHero != null && hero.GetRoomType() == Instance.activeHero.GetRoomType();
+				foreach (Room room in SceneController.Instance.PlayerShip.GetAllRoomsOfType(hero.GetRoomType())) {
 					// Otherwise a finished room of the hero's type must be empty or already hold
 					// this hero.
-					if (allRoomsOfType.data.buildFinished && (string.IsNullOrEmpty(allRoomsOfType.data.heroId) || allRoomsOfType.data.heroId == hero.GetHeroId())) {
-						flag = true;
+					if (room.data.buildFinished && (string.IsNullOrEmpty(room.data.heroId) || room.data.heroId == hero.GetHeroId())) {
+						hasUsableRoom = true;
 						break;
 					}
 				}
-				if (!flag) {
+				if (!hasUsableRoom) {
 					notSelectableErrorLocaKey = "HeroSelection_HeroUnusableWeaponType";
 					return false;
 				}
@@ -124,13 +124,12 @@ public class HeroSelectionLine : MonoBehaviour, ConfirmPremiumPanel.IConfirmPrem
 			if (heroCard == null) {
 				heroCard = GetComponent<HeroCard>();
 			}
-			bool flag = Instance.selectionType == HeroSelectionType.FUSION_MULTI_SELECT;
+			bool isMultiSelect = Instance.selectionType == HeroSelectionType.FUSION_MULTI_SELECT;
 			if (IsActiveHero()) {
 				heroCard.UpdateUI(hero, HeroCard.HeroCardType.ACTIVE, true, false);
 				return;
 			}
-			bool flag2 = isSelected && flag;
-			if (flag2) {
+			if (isSelected && isMultiSelect) {
 				heroCard.UpdateUI(hero, HeroCard.HeroCardType.SELECTED, true, false);
 			}
 		}

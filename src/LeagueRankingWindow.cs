@@ -270,8 +270,7 @@ public class LeagueRankingWindow : MonoBehaviour {
 		// Clicking the same button again closes the panel; the same row is recognised by the panel
 		// sitting at the button's y position.
 		if (editPlayerPanel.activeSelf) {
-			var tempPtr = editPlayerPanel.transform.position;
-			if (tempPtr.y == editButton.transform.position.y) {
+			if (editPlayerPanel.transform.position.y == editButton.transform.position.y) {
 				editPlayerPanel.SetActive(false);
 				return;
 			}

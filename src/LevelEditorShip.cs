@@ -130,8 +130,8 @@ public class LevelEditorShip : MonoBehaviour
 		validDoors.Add(7);
 		validDoors.Add(10);
 
-		var roomsThreeMany = new List<RoomData>();
-		var roomsTwoMany = new List<RoomData>();
+		var roomsThreeWide = new List<RoomData>();
+		var roomsTwoWide = new List<RoomData>();
 
 		foreach (var room in Ship.Rooms)
 		{
@@ -150,9 +150,9 @@ public class LevelEditorShip : MonoBehaviour
 			{
 				if (!validDoors.Contains(room.data.doorPlacement))
 					room.data.doorPlacement = 1;
-				roomsThreeMany.Add(room.data);
+				roomsThreeWide.Add(room.data);
 			} else
-				roomsTwoMany.Add(room.data);
+				roomsTwoWide.Add(room.data);
 			Ship.ShipController.ShipData.rooms.Remove(room.data);
 			UnityEngine.Object.DestroyImmediate(room.gameObject);
 		}
@@ -160,7 +160,7 @@ public class LevelEditorShip : MonoBehaviour
 		Ship.Rooms = null;
 
 		// Three-wide rooms are fitted before two-wide ones.
-		foreach (var roomData in roomsThreeMany)
+		foreach (var roomData in roomsThreeWide)
 		{
 			// add new room to ship in editor
 			var newRoomData = new RoomData(roomData);
@@ -170,7 +170,7 @@ public class LevelEditorShip : MonoBehaviour
 				return false; // can not fit any more rooms
 		}
 
-		foreach (var roomData in roomsTwoMany)
+		foreach (var roomData in roomsTwoWide)
 		{
 			// add new room to ship in editor
 			var newRoomData = new RoomData(roomData);

@@ -194,20 +194,20 @@ public class LevelEditorUi : MonoBehaviour
         // for each hero card add a button to add to miniship
         for (int index = 0; index < heroes.Count; index++)
         {
-            Hero heroType = heroes[index];
+            Hero hero = heroes[index];
          
             HeroCard card = Instantiate(heroCardPrefab);
 
             card.transform.SetParent(heroTypesList);
-            card.gameObject.name = $"HeroCard_{heroType.GetHeroType().GetLocalizedName()}";
-            card.UpdateUI(heroType, HeroCard.HeroCardType.NORMAL, false);
+            card.gameObject.name = $"HeroCard_{hero.GetHeroType().GetLocalizedName()}";
+            card.UpdateUI(hero, HeroCard.HeroCardType.NORMAL, false);
             // One copy is made per card and captured by the listener, so every click on this card
             // passes that same Hero instance.
-            Hero temp = new Hero(new Hero.HeroData(heroType.data));
-            TitanButton newB = card.gameObject.GetComponent<TitanButton>();
+            Hero temp = new Hero(new Hero.HeroData(hero.data));
+            TitanButton titanButton = card.gameObject.GetComponent<TitanButton>();
             // The TitanButton is removed immediately, not at end of frame, so it is gone before
             // the plain Button is added.
-            DestroyImmediate(newB);
+            DestroyImmediate(titanButton);
             
             Button card_button = card.gameObject.AddComponent<Button>();
             
@@ -1167,17 +1167,17 @@ public class LevelEditorUi : MonoBehaviour
             return false;
         }
 
-        foreach (Hero.HeroData aHeroes in a.activeHeroes)
+        foreach (Hero.HeroData aHero in a.activeHeroes)
         {
             bool bFound = false;
 
-            foreach (Hero.HeroData bHeroes in b.activeHeroes)
+            foreach (Hero.HeroData bHero in b.activeHeroes)
             {
-                if (aHeroes.heroId != bHeroes.heroId) continue;
+                if (aHero.heroId != bHero.heroId) continue;
 
                 bFound = true;
 
-                if (!CheckConversionCommander(aHeroes, bHeroes))
+                if (!CheckConversionCommander(aHero, bHero))
                 {
                     Debug.LogError("Different activeHeroes");
                     return false;

@@ -59,17 +59,17 @@ public class MusicManager : MonoBehaviour
 		MusicManager.Instance = this;
 		// There is one source per clip index, sized to the longest sequence, so PlaySequence can
 		// schedule every clip of any sequence up front.
-		int num = 0;
+		int longestSequence = 0;
 		for (int i = 0; i < this.battleSequences.Length; i++)
 		{
-			num = Mathf.Max(this.battleSequences[i].sequence.Length, num);
+			longestSequence = Mathf.Max(this.battleSequences[i].sequence.Length, longestSequence);
 		}
 		for (int j = 0; j < this.otherSequences.Length; j++)
 		{
-			num = Mathf.Max(this.otherSequences[j].sequence.Length, num);
+			longestSequence = Mathf.Max(this.otherSequences[j].sequence.Length, longestSequence);
 		}
-		this.musicSources = new AudioSource[num];
-		for (int k = 0; k < num; k++)
+		this.musicSources = new AudioSource[longestSequence];
+		for (int k = 0; k < longestSequence; k++)
 		{
 			this.musicSources[k] = base.gameObject.AddComponent<AudioSource>();
 			this.musicSources[k].playOnAwake = false;
@@ -166,16 +166,16 @@ public class MusicManager : MonoBehaviour
 		{
 			return;
 		}
-		bool flag = false;
+		bool anyPlaying = false;
 		for (int i = 0; i < this.musicSources.Length; i++)
 		{
 			if (this.musicSources[i].isPlaying)
 			{
-				flag = true;
+				anyPlaying = true;
 				break;
 			}
 		}
-		if (!flag)
+		if (!anyPlaying)
 		{
 			if (this.currentScene != null && this.currentScene.Value == Scene.FIGHT)
 			{

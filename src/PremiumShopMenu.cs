@@ -328,7 +328,7 @@ public class PremiumShopMenu : TimedScript {
 			// Buttons are pooled by index and reused on later opens; new ones are only made when
 			// there are more packs than buttons.
 			if (standardPackageIndex >= premiumPackageButtons.Count) {
-				buttonGo = Instantiate(premiumPackageButtonPrefab) as GameObject;
+				buttonGo = Instantiate(premiumPackageButtonPrefab);
 				buttonGo.transform.SetParent(buttonContainerGems, false);
 				premiumPackageButtons.Add(buttonGo);
 			} else {
@@ -349,7 +349,7 @@ public class PremiumShopMenu : TimedScript {
 
 				TitanButton button;
 				if (standardPackageIndex >= loyaltyCardButtons.Count) {
-					button = (Instantiate(loyaltyCardButtonPrefab) as GameObject).GetComponent<TitanButton>();
+					button = Instantiate(loyaltyCardButtonPrefab).GetComponent<TitanButton>();
 					button.transform.SetParent(buttonContainerGems, false);
 					loyaltyCardButtons.Add(button);
 				}
@@ -502,7 +502,7 @@ public class PremiumShopMenu : TimedScript {
 			if (specialOffer.offerCategory == OfferCategory.DISCOUNT) {
 				float mostDiscounted = 0f;
 		        foreach(var discountEntry in specialOffer.discounts.Values) {
-					float discountFloat = (float) discountEntry;
+					float discountFloat = discountEntry;
 					if (discountFloat > mostDiscounted) mostDiscounted = discountFloat;
 				}
 				// The best multiplier sets the label: 1.5 gives 50%. With an empty discounts map,
@@ -545,7 +545,7 @@ public class PremiumShopMenu : TimedScript {
 		string outpostLockedError = string.Empty;
 
 		if (buildBuilderButton == null) {
-			buildBuilderButton = (Instantiate(crewButtonPrefab) as GameObject).GetComponent<TitanButton>();
+			buildBuilderButton = Instantiate(crewButtonPrefab).GetComponent<TitanButton>();
 			buildBuilderButton.transform.SetParent(buttonContainerCrew, false);
 		}
 		buildBuilderButton.gameObject.SetActive(true);
@@ -555,10 +555,8 @@ public class PremiumShopMenu : TimedScript {
 		bool builderButtonAvailable = PlayerDataManager.Instance.BuilderCount < GameSettingsManager.Instance.GameSettings.builderCost.Length;
 		outpostLockedError = string.Empty;
 		if (builderButtonAvailable) {
-			Transform buttonBuildBuilder = buildBuilderButton.transform;
-			SetButtonPrices(buttonBuildBuilder, new CurrencyBag {gems = GameSettingsManager.Instance.GameSettings.builderCost[PlayerDataManager.Instance.BuilderCount] });
-			Transform buildBuilderButtonTransform2 = buildBuilderButton.transform;
-			SetButtonCostColor(buildBuilderButtonTransform2, new CurrencyBag {gems = GameSettingsManager.Instance.GameSettings.builderCost[PlayerDataManager.Instance.BuilderCount] });
+			SetButtonPrices(buildBuilderButton.transform, new CurrencyBag {gems = GameSettingsManager.Instance.GameSettings.builderCost[PlayerDataManager.Instance.BuilderCount] });
+			SetButtonCostColor(buildBuilderButton.transform, new CurrencyBag {gems = GameSettingsManager.Instance.GameSettings.builderCost[PlayerDataManager.Instance.BuilderCount] });
 		} else {
 			outpostLockedError = LocalizationController.instance.Localize("BuildMenu_MaxAmountBuilt");
 		}

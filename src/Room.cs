@@ -191,7 +191,7 @@ public class Room : MonoBehaviour
             var trans = floaterBuildtransform as RectTransform;
             if (trans != null)
             {
-                uiFloaterBuildTransform = trans as RectTransform;
+                uiFloaterBuildTransform = trans;
             }
         }
         // BuildRoom runs in the base only: a room made in another scene (the start-up, the level
@@ -518,8 +518,7 @@ public class Room : MonoBehaviour
 
         if (SceneController.Instance.CurrentScene == Scene.PLAYER)
         {
-            var crewList = SceneController.Instance.PlayerShip.BuildShip.crewHeroes;
-            foreach (var crew in crewList)
+            foreach (var crew in SceneController.Instance.PlayerShip.BuildShip.crewHeroes)
             {
                 crew.RepositionHeroInAbilityRoom();
                 crew.UpdateHeroFloaterPosition(true);
@@ -545,23 +544,23 @@ public class Room : MonoBehaviour
     {
         int oldValue = data.doorPlacement;
         int tryiesCount = 0;
-        IntVector2 ratio = data.roomType.Size();
+        IntVector2 size = data.roomType.Size();
         bool isValidPlacement;
         do
         {
-            if (ratio.x == 3)
+            if (size.x == 3)
             {
                 // For rooms three cells wide the door jumps between fixed slots: the placement is
                 // rounded down to a multiple of 3, then 4 is added, wrapping on the perimeter.
                 // With a perimeter of 12 this gives 0 → 4 → 7 → 10 → 1 → 4, so after the first
                 // step only 4, 7, 10 and 1 are visited.
-                data.doorPlacement = ((data.doorPlacement / 3 * 3) + 4) % (2 * (ratio.x + ratio.y));
+                data.doorPlacement = ((data.doorPlacement / 3 * 3) + 4) % (2 * (size.x + size.y));
             }
             else
             {
                 // Other rooms step one slot along the perimeter, 2 * (x + y) slots in all. For a
                 // 2x2 room that is 8, so placement 7 wraps to 0.
-                data.doorPlacement = (data.doorPlacement + 1) % (2 * (ratio.x + ratio.y));
+                data.doorPlacement = (data.doorPlacement + 1) % (2 * (size.x + size.y));
             }
 
             isValidPlacement = ParentShip.ValidateSingleRoom(this);
@@ -577,7 +576,7 @@ public class Room : MonoBehaviour
             // Gives up once the count passes the perimeter length, after the ninth candidate for a
             // 2x2 room. The original placement is restored, so a failed toggle leaves the room
             // unchanged and returns false.
-            if (tryiesCount > (ratio.x + ratio.y) * 2)
+            if (tryiesCount > (size.x + size.y) * 2)
             {
                 data.doorPlacement = oldValue;
                 return false;

@@ -81,9 +81,7 @@ public class RoomData {
   }
 
   public override string ToString() {
-    string bla =
-      string.Format("{0}: <{1},{2}>", roomType, gridX, gridY);
-    return bla;
+    return string.Format("{0}: <{1},{2}>", roomType, gridX, gridY);
   }
 
   /// <summary>
@@ -126,8 +124,7 @@ public class RoomData {
   }
 
   public IntVector2 GetBottomLeftCornerPositionOfRoom() {
-    var bottomLeftPos = new IntVector2(gridX, gridY);
-    return bottomLeftPos;
+    return new IntVector2(gridX, gridY);
   }
 
   /// <summary>

@@ -260,7 +260,7 @@ public class RoomInfoPanel : MonoBehaviour
             }
             upgradedValueText.color = upgradeStatColor;
 
-            newLine.Find("Icon").GetComponent<Image>().overrideSprite = (Sprite)ResourceLoader.Instance.Load<Sprite>("StatIcons/Graphic_Stat_" + statType[i]);
+            newLine.Find("Icon").GetComponent<Image>().overrideSprite = ResourceLoader.Instance.Load<Sprite>("StatIcons/Graphic_Stat_" + statType[i]);
         }
 
         // For non-bridge rooms the parent is upgradeValues; for the bridge it is Bridge, so this
@@ -304,7 +304,7 @@ public class RoomInfoPanel : MonoBehaviour
                     // A type unavailable until now is labelled "New"; otherwise the label is the
                     // increase. Example: 2 to 3 rooms shows "x1".
                     newIcon.transform.Find("Text").GetComponent<TextMeshProUGUI>().text = availableRoomsCurrent == 0 ? LocalizationController.instance.Localize("UpgradeWindow_New") : "x" + (availableRoomsNext - availableRoomsCurrent);
-                    newIcon.transform.Find("Image").GetComponent<Image>().overrideSprite = (Sprite)ResourceLoader.Instance.Load<Sprite>("Rooms/Textures/ShopIcons/Graphic_Shop_" + Utils.EnumNameToCamelCase(roomType.ToString()));
+                    newIcon.transform.Find("Image").GetComponent<Image>().overrideSprite = ResourceLoader.Instance.Load<Sprite>("Rooms/Textures/ShopIcons/Graphic_Shop_" + Utils.EnumNameToCamelCase(roomType.ToString()));
                 }
             }
 
@@ -408,7 +408,7 @@ public class RoomInfoPanel : MonoBehaviour
                 upgradedValueText.color = armoryStatColor;
             }
 
-            newLine.Find("Icon").GetComponent<Image>().overrideSprite = (Sprite)ResourceLoader.Instance.Load<Sprite>("StatIcons/Graphic_Stat_" + statType[i]);
+            newLine.Find("Icon").GetComponent<Image>().overrideSprite = ResourceLoader.Instance.Load<Sprite>("StatIcons/Graphic_Stat_" + statType[i]);
         }
 
         infoStatsContainer.parent.Find("Text").gameObject.SetActive(room.data.roomType.GetCategory() != RoomCategory.MODULE && anyUpgradedValue);

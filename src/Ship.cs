@@ -307,14 +307,13 @@ public class Ship : MonoBehaviour
                 crewableRooms.Add(room);
             }
         }
-        var list = crewableRooms;
-        list.Sort((r1, r2) =>
+        crewableRooms.Sort((r1, r2) =>
         {
             return r1.data.upgradeLevel == r2.data.upgradeLevel ?
                 r1.data.roomId.CompareTo(r2.data.roomId) :
                 r1.data.upgradeLevel.CompareTo(r2.data.upgradeLevel);
         });
-        // list and crewableRooms are the same list, so this reverses the sorted order.
+        // This reverses the sorted order.
         crewableRooms.Reverse();
 
 
@@ -796,8 +795,7 @@ public class Ship : MonoBehaviour
         // missing key reads as an empty list.
         var prefKey = string.Format(EXPEDITION_ACTIVE_HERO_KEY, expeditionId, PlayerDataManager.Instance.playerUUID);
         var jsonString = PlayerPrefs.GetString(prefKey, "[]");
-        var result = JsonConvert.DeserializeObject<List<string>>(jsonString);
-        return result;
+        return JsonConvert.DeserializeObject<List<string>>(jsonString);
     }
 
     private void SaveExpeditionheroesIds(string expeditionId)
@@ -851,7 +849,7 @@ public class Ship : MonoBehaviour
         }
         string name = ExtensionMethods.Utils.EnumNameToCamelCase(ShipController.ShipType.ToString());
         GameObject prefab = ResourceLoader.Instance.Load<GameObject>("Ships/Prefabs/Prefab" + name);
-        model = (GameObject) Instantiate(prefab);
+        model = Instantiate(prefab);
      
         model.transform.position = transform.position - Vector3.up*0.01f;
 		model.transform.rotation = Quaternion.Euler (new Vector3(0,90,0));
@@ -2294,9 +2292,7 @@ public class Ship : MonoBehaviour
     /// </summary>
     public void SetupCanons()
     {
-        var list = new Dictionary<RoomType, CanonController>();
-
-        this.FightShip.Canons = list;
+        this.FightShip.Canons = new Dictionary<RoomType, CanonController>();
 
         UnityEngine.Transform container = model.transform.Find("WeaponsC");
         WeaponsC = new List<GameObject>();
@@ -2365,7 +2361,7 @@ public class Ship : MonoBehaviour
                 Debug.LogWarning("No canon prefab found for " + roomType);
                 continue;
             }
-            GameObject canon = (GameObject)Instantiate(canonPrefab);
+            GameObject canon = Instantiate(canonPrefab);
             canon.transform.SetParent(weaponSide);
             canon.transform.localPosition = Vector3.zero;
             canon.transform.localRotation = Quaternion.identity;

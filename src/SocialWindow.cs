@@ -168,8 +168,8 @@ public class SocialWindow : TimedScript
 
         AllianceData alliance = PlayerDataManager.Instance.Alliance;
 
-        var logo1 = transform.Find("PlayersContainer/HeaderHighscore/AllianceLogo");
-        var logo2 = transform.Find("AlliancesContainer/HeaderHighscore/AllianceLogo");
+        var playersHeaderLogo = transform.Find("PlayersContainer/HeaderHighscore/AllianceLogo");
+        var alliancesHeaderLogo = transform.Find("AlliancesContainer/HeaderHighscore/AllianceLogo");
 
         //Player part
         playerScoreLabel.text = PlayerDataManager.Instance.Level.ToString();
@@ -181,7 +181,7 @@ public class SocialWindow : TimedScript
         {
             transform.Find("AlliancesContainer/HeaderHighscore").gameObject.SetActive(false);
             transform.Find("AlliancesContainer/HeaderHighscoreNA").gameObject.SetActive(true);
-            logo1.gameObject.SetActive(false);
+            playersHeaderLogo.gameObject.SetActive(false);
             allianceTopPlayers.text = string.Empty;
         }
         else
@@ -194,8 +194,8 @@ public class SocialWindow : TimedScript
             transform.Find("AlliancesContainer/HeaderHighscore/AllianceLevel/Text").GetComponent<TextMeshProUGUI>().text = alliance.level.ToString();
             transform.Find("AlliancesContainer/HeaderHighscore/RewardText").gameObject.SetActive(false);
             transform.Find("AlliancesContainer/HeaderHighscore/PlayerPower").gameObject.SetActive(false);
-            alliance.FillCompleteIcon(logo1);
-            alliance.FillCompleteIcon(logo2);
+            alliance.FillCompleteIcon(playersHeaderLogo);
+            alliance.FillCompleteIcon(alliancesHeaderLogo);
 
             allianceTopPlayers.text = alliance.name;
             allianceName.text = alliance.name;
@@ -396,8 +396,7 @@ public class SocialWindow : TimedScript
                     // Pooled lines keep their old listeners. Without this reset, one click would
                     // fire the handler of every earlier binding.
                     button.onClick.RemoveAllListeners();
-                    AllianceData tmp = ranking;
-                    button.onClick.AddListener(()=>JoinOrApplyToAllianceClicked(tmp, button));
+                    button.onClick.AddListener(()=>JoinOrApplyToAllianceClicked(ranking, button));
 
                     index++;
                 }
@@ -480,8 +479,7 @@ public class SocialWindow : TimedScript
                     var allianceLogo = line.Find("AllianceLogo");
                     if (friend.allianceData != null)
                     {
-                        Transform logo = line.Find("AllianceLogo");
-                        friend.allianceData.FillCompleteIcon(logo);
+                        friend.allianceData.FillCompleteIcon(allianceLogo);
 
                         alliance.text = friend.allianceData.name;
                         allianceLogo.gameObject.SetActive(true);

@@ -48,10 +48,10 @@ public class StayEffect : TimedScript {
         float scale = 1f;
         if (room.data.roomType == RoomType.EMP)
         {
-            scale = (float)(RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.EmpRoomUpgradeValue>(room.data.roomType, room.data.upgradeLevel) as UpgradeValue.EmpRoomUpgradeValue).radius;
+            scale = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.EmpRoomUpgradeValue>(room.data.roomType, room.data.upgradeLevel).radius;
         } else if (room.data.roomType == RoomType.ROCKET)
         {
-            scale = (float)(RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(room.data.roomType, room.data.upgradeLevel) as UpgradeValue.RocketRoomUpgradeValue).radius;
+            scale = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(room.data.roomType, room.data.upgradeLevel).radius;
         }
         int transformChildren = 0;
         foreach (Transform child in transform)

@@ -88,8 +88,7 @@ public class TechLabWindow : MonoBehaviour, BuildConfirmReceiver, ConfirmPremium
                 TitanButton button = ObjectPoolManager.Instance.Get(moduleButtonPrefab).GetComponent<TitanButton>();
                 button.transform.SetParent(mainContainerGrid, false);
 
-                RoomType tempType = moduleType;
-                SetupBuildButton(button, tempType, moduleProperties, i);
+                SetupBuildButton(button, moduleType, moduleProperties, i);
             }
         }
 
@@ -173,7 +172,7 @@ public class TechLabWindow : MonoBehaviour, BuildConfirmReceiver, ConfirmPremium
 
         GameObject cantBuild = button.transform.Find("CantBuildPanel").gameObject;
         GameObject costContainer = button.transform.Find("CostContainer").gameObject;
-        GameObject detailsContainer = button.transform.Find("EffectText").gameObject;
+        GameObject effectText = button.transform.Find("EffectText").gameObject;
 
         // A module type can be built only while none of that type is on the ship and its level
         // requirement is within the tech lab level.
@@ -181,7 +180,7 @@ public class TechLabWindow : MonoBehaviour, BuildConfirmReceiver, ConfirmPremium
 
         cantBuild.SetActive(!canBuildModule);
         costContainer.SetActive(canBuildModule);
-        detailsContainer.SetActive(canBuildModule);
+        effectText.SetActive(canBuildModule);
 
         button.SetInteractable(canBuildModule);
 

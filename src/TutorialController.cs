@@ -755,10 +755,10 @@ public class TutorialController : MonoBehaviour
     /// </summary>
     private void FirstBuild_PostGachaDialogEnd()
     {
-        var hunt = GachaUi.Instance.transform.Find("HomeButton");
-        hunt.GetComponent<TitanButton>().SetInteractable(true);
+        var homeButton = GachaUi.Instance.transform.Find("HomeButton");
+        homeButton.GetComponent<TitanButton>().SetInteractable(true);
         ;
-        arrow.SetParent(hunt, false);
+        arrow.SetParent(homeButton, false);
         this.gameObject.AddComponent<TutoSceneListener>()
             .Init(Scene.BUILD, "FirstBuild-PostGachaBuildLoaded", FirstBuild_Progress);
     }
@@ -1328,10 +1328,10 @@ public class TutorialController : MonoBehaviour
                 info.Find("Window/Common/CloseButton").gameObject.SetActive(false);
                 info.Find("Window/Upgrade/UpgradePossible/UpgradeInstantButton").gameObject.SetActive(false);
                 info.Find("Window/Upgrade/UpgradePossible/InstantCostContainer").gameObject.SetActive(false);
-                var newPos = info.Find("Window/Upgrade/UpgradePossible/UpgradeNormalButton");
-                newPos.gameObject.AddComponent<TutoClickListener>()
+                var upgradeNormalButton = info.Find("Window/Upgrade/UpgradePossible/UpgradeNormalButton");
+                upgradeNormalButton.gameObject.AddComponent<TutoClickListener>()
                     .Init("Upgrade-UpgradeClicked", SecondBuild_Progress);
-                arrow.SetParent(newPos, false);
+                arrow.SetParent(upgradeNormalButton, false);
                 break;
             case "Upgrade-UpgradeClicked":
                 Destroy(sender);
@@ -1665,12 +1665,12 @@ public class TutorialController : MonoBehaviour
                 CommonUi.Instance.MiscButtons.gameObject.SetActive(false); 
                 CommonUi.Instance.AllianceButtons.gameObject.SetActive(false); 
                 StarmapUi.Instance.transform.Find("HomeButton").gameObject.SetActive(false);
-                var locsa = StarmapUi.Instance.Locations;
-                for (int i = 0; i < locsa.Length; i++)
+                var locations = StarmapUi.Instance.Locations;
+                for (int i = 0; i < locations.Length; i++)
                 {
-                    if (locsa[i].data.locationType != StarmapLocationType.HOME)
+                    if (locations[i].data.locationType != StarmapLocationType.HOME)
                     {
-                        locsa[i].gameObject.SetActive(false);
+                        locations[i].gameObject.SetActive(false);
                     }
                 }              
                 FightUi.Instance.endGamePanel.watchAdForChestButton.gameObject.SetActive(true);

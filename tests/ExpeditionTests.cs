@@ -8,7 +8,7 @@ namespace Tests
 {
     public class ExpeditionTests
     {
-        // The star map's expedition location opens the info window (the fight issue's star map);
+        // The star map's expedition location opens the info window;
         // its enter button takes the player in.
         static Game InTheExpedition(bool victory = false, Action<JObject> player = null)
         {

@@ -1,4 +1,4 @@
-// Stand-in for the game's server: the star map and the end of a battle.
+// Stand-in for the game's server: the end of a battle.
 using System;
 using System.Collections.Generic;
 using System.Linq;

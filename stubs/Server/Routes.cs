@@ -327,12 +327,6 @@ namespace Server
             return room;
         }
 
-        private JToken RoomExists(string roomId)
-        {
-            Room(roomId);
-            return Ok();
-        }
-
         /// <summary>
         /// The ship with each running build or upgrade that has run its time marked finished (one
         /// level up, justFinished in this answer only) and the seconds since each build and upgrade.
@@ -733,7 +727,7 @@ namespace Server
                 HeroList.Add(last);
             }
             docs.Save("heroes");
-            return oneRandom ? (JToken)last : Ok();
+            return oneRandom ? last : Ok();
         }
 
         // Alliance

@@ -325,8 +325,7 @@ namespace UnityEngine
             copy.transform.CopyFrom(transform);
             foreach (Component c in components.Skip(1).Where(c => !c.destroyed))
             {
-                Component cc = copy.AddComponentOfType(c.GetType());
-                map[c] = cc;
+                map[c] = copy.AddComponentOfType(c.GetType());
             }
             foreach (Transform child in transform.children)
             {
@@ -342,8 +341,7 @@ namespace UnityEngine
             {
                 return;
             }
-            List<GameObject> tree = ActiveTree();
-            foreach (GameObject go in tree)
+            foreach (GameObject go in ActiveTree())
             {
                 go.Deactivated();
             }

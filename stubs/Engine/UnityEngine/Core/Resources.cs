@@ -82,8 +82,7 @@ namespace UnityEngine
             }
             if (typeof(Component).IsAssignableFrom(type))
             {
-                GameObject prefab = Prefab(path);
-                return prefab.GetComponent(type);
+                return Prefab(path).GetComponent(type);
             }
             if (file == null && !type.IsAbstract && type != typeof(Object) && type != typeof(TextAsset) && type != typeof(Texture2D))
             {
@@ -95,14 +94,13 @@ namespace UnityEngine
 
         static GameObject Prefab(string path)
         {
-            GameObject prefab = PlayerLoop.Load(() =>
+            return PlayerLoop.Load(() =>
             {
                 GameObject go = Builder(path)?.Invoke() ?? new GameObject(Path.GetFileName(path));
                 go.name = Path.GetFileName(path);
                 go.transform.SetParent(PlayerLoop.AssetHolder.transform, false);
                 return go;
             });
-            return prefab;
         }
 
         /// <summary>The builder registered for the path, else for the longest pattern that holds it: "folder/*" for all below it, "folder/*/name" for that name in each folder below it.</summary>

@@ -150,8 +150,8 @@ public class GachaRewardPreviewCard : MonoBehaviour
 			// Each tick applies the fraction measured on the previous tick, so the end values are
 			// set explicitly after the loop.
 			hero.color = new Color(1f, 1f, 1f, imageStartAlpha + timeElapsed * (1f - imageStartAlpha));
-			float num = imageStartScale + timeElapsed * (1f - imageStartScale);
-			hero.transform.localScale = new Vector3(num, num, num);
+			float imageScale = imageStartScale + timeElapsed * (1f - imageStartScale);
+			hero.transform.localScale = new Vector3(imageScale, imageScale, imageScale);
 			timeElapsed = (Time.time - startTime) / imageDuration;
 			background.color = (currency.color = hero.color);
 			background.transform.localScale = (currency.transform.localScale = hero.transform.localScale);
@@ -176,8 +176,8 @@ public class GachaRewardPreviewCard : MonoBehaviour
 					yield break;
 				}
 				image2.color = new Color(1f, 1f, 1f, timeElapsed);
-				float num2 = starStartScale + timeElapsed * (1f - starStartScale);
-				image2.transform.localScale = new Vector3(num2, num2, num2);
+				float starScale = starStartScale + timeElapsed * (1f - starStartScale);
+				image2.transform.localScale = new Vector3(starScale, starScale, starScale);
 				timeElapsed = (Time.time - startTime) / starDuration;
 			}
 			image2.color = Color.white;

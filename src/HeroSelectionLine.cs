@@ -221,16 +221,16 @@ public class HeroSelectionLine : MonoBehaviour, ConfirmPremiumPanel.IConfirmPrem
 	/// result is 2/10 = 0.2. An unknown hero gives Count/(Count+3).
 	/// </summary>
 	private float GetHeroScrollPosition(Hero scrollToHero) {
-		float num = 0f;
+		float scrollPosition = 0f;
 		if (scrollToHero != null) {
 			foreach (Hero item in HeroInventory) {
 				if (item.GetHeroId() == scrollToHero.GetHeroId()) {
 					break;
 				}
-				num += 1f / (float)(HeroInventory.Count + 3);
+				scrollPosition += 1f / (float)(HeroInventory.Count + 3);
 			}
 		}
-		return num;
+		return scrollPosition;
 	}
 
 	private IEnumerator ScrollSmoothlyTo(float scrollPos) {
@@ -270,8 +270,8 @@ public class HeroSelectionLine : MonoBehaviour, ConfirmPremiumPanel.IConfirmPrem
 		// index below. A pooled card that already has a button is not added, and the count check
 		// then throws.
 		if (HeroInventory.Count > heroCards.Count) {
-			int num = HeroInventory.Count - heroCards.Count;
-			for (int i = 0; i < num; i++) {
+			int missingCards = HeroInventory.Count - heroCards.Count;
+			for (int i = 0; i < missingCards; i++) {
 				Transform transform = ObjectPoolManager.Instance.Get(heroCardPrefab.gameObject).transform;
 				transform.gameObject.SetActive(true);
 				transform.SetParent(cardContainer);
@@ -285,8 +285,8 @@ public class HeroSelectionLine : MonoBehaviour, ConfirmPremiumPanel.IConfirmPrem
 			}
 		}
 		if (HeroInventory.Count < heroCards.Count) {
-			int num2 = heroCards.Count - HeroInventory.Count;
-			for (int j = 0; j < num2; j++) {
+			int surplusCards = heroCards.Count - HeroInventory.Count;
+			for (int j = 0; j < surplusCards; j++) {
 				GameObject gameObject = heroCards[0].gameObject;
 				heroCards.RemoveAt(0);
 				UnityEngine.Object.Destroy(gameObject.GetComponent<HeroSelectionButton>());
@@ -302,36 +302,36 @@ public class HeroSelectionLine : MonoBehaviour, ConfirmPremiumPanel.IConfirmPrem
 		if (HeroInventory.Count != heroCards.Count) {
 			throw new TitanException("Messed up card count, inventory:" + HeroInventory.Count + " cards:" + heroCards.Count, TitanErrorCode.UNKNOWN);
 		}
-		int num3 = 0;
+		int cardIndex = 0;
 		foreach (Hero item in HeroInventory) {
-			HeroSelectionButton heroSelectionButton = heroCards[num3];
-			Transform transform2 = heroSelectionButton.transform;
+			HeroSelectionButton heroSelectionButton = heroCards[cardIndex];
+			Transform cardTransform = heroSelectionButton.transform;
 			// Reorders the grid to inventory order, whatever order the pool returned the cards in.
-			transform2.SetAsLastSibling();
-			transform2.GetComponent<HeroCard>().UpdateUI(item, HeroCard.HeroCardType.NORMAL, true, markNewHeroes && PlayerDataManager.Instance.newlyWonHeroIds.Contains(item.GetHeroId()));
+			cardTransform.SetAsLastSibling();
+			cardTransform.GetComponent<HeroCard>().UpdateUI(item, HeroCard.HeroCardType.NORMAL, true, markNewHeroes && PlayerDataManager.Instance.newlyWonHeroIds.Contains(item.GetHeroId()));
 			heroSelectionButton.hero = item;
 			heroSelectionButton.UpdateGraphics();
-			bool flag = false;
+			bool grayedOut = false;
 			switch (selectionType) {
 			case HeroSelectionType.FUSION_MULTI_SELECT:
 				// Selected fusion cards are never greyed, so they stay visibly removable.
-				flag = !heroSelectionButton.isSelected && !Hero.FusionPossible(item, activeHero, HeroInfoPanel.Instance.GetFusionXp(), HeroInfoPanel.Instance.GetFusionTraitLevels(), HeroInfoPanel.Instance.SelectedHeroes);
+				grayedOut = !heroSelectionButton.isSelected && !Hero.FusionPossible(item, activeHero, HeroInfoPanel.Instance.GetFusionXp(), HeroInfoPanel.Instance.GetFusionTraitLevels(), HeroInfoPanel.Instance.SelectedHeroes);
 				break;
 			case HeroSelectionType.BATTLE_SELECTION:
-				flag = !heroSelectionButton.IsSelectable();
+				grayedOut = !heroSelectionButton.IsSelectable();
 				break;
 			}
-			Image[] componentsInChildren2 = transform2.GetComponentsInChildren<Image>(true);
+			Image[] componentsInChildren2 = cardTransform.GetComponentsInChildren<Image>(true);
 			foreach (Image image in componentsInChildren2) {
-				image.material = (flag ? BuildUi.Instance.uiGrayscaleMaterial : null);
+				image.material = (grayedOut ? BuildUi.Instance.uiGrayscaleMaterial : null);
 			}
 			// Non-battle heroes are hidden in battle mode but keep their card and index.
 			if (selectionType == HeroSelectionType.BATTLE_SELECTION && item.GetCategory() != HeroCategory.NORMAL_HERO) {
-				transform2.gameObject.SetActive(false);
+				cardTransform.gameObject.SetActive(false);
 			} else {
-				transform2.gameObject.SetActive(true);
+				cardTransform.gameObject.SetActive(true);
 			}
-			num3++;
+			cardIndex++;
 		}
 		inventoryLimit.SetAsLastSibling();
 		cardContainer.Find("InventoryLimitPlaceholder1").SetAsLastSibling();

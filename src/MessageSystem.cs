@@ -90,9 +90,9 @@ public class MessageSystem : MonoBehaviour
 			// At capacity, the oldest line is recycled and keeps the colour it was created with.
 			if (this.messages.Count >= this.maxMessages)
 			{
-				KeyValuePair<float, TextMeshProUGUI> item2 = this.messages[0];
-				this.messages.Remove(item2);
-				textMeshProUGUI = item2.Value;
+				KeyValuePair<float, TextMeshProUGUI> oldest = this.messages[0];
+				this.messages.Remove(oldest);
+				textMeshProUGUI = oldest.Value;
 			}
 			else
 			{
@@ -118,11 +118,11 @@ public class MessageSystem : MonoBehaviour
 		// Keeps the list at maxMessages by destroying the oldest line's object and its material.
 		if (this.messages.Count > this.maxMessages)
 		{
-			KeyValuePair<float, TextMeshProUGUI> item3 = this.messages[0];
-			UnityEngine.Object.Destroy(item3.Value.gameObject);
-			UnityEngine.Object.Destroy(this.materials[item3.Value]);
-			this.materials.Remove(item3.Value);
-			this.messages.Remove(item3);
+			KeyValuePair<float, TextMeshProUGUI> oldest = this.messages[0];
+			UnityEngine.Object.Destroy(oldest.Value.gameObject);
+			UnityEngine.Object.Destroy(this.materials[oldest.Value]);
+			this.materials.Remove(oldest.Value);
+			this.messages.Remove(oldest);
 		}
 	}
 

@@ -191,15 +191,15 @@ public class MusicManager : MonoBehaviour
 		// time adds its length and a random gap from ambientSoundTimeRange (x to y).
 		if (Time.time > this.nextAmbientSoundTime && this.currentScene != null && this.currentScene.Value != Scene.FIGHT)
 		{
-			float num = 0f;
+			float clipLength = 0f;
 			if (!this.ambientSource.isPlaying)
 			{
 				AudioClip audioClip = this.ambientSounds.RandomElement<AudioClip>();
 				this.ambientSource.clip = audioClip;
 				this.ambientSource.Play();
-				num += audioClip.length;
+				clipLength += audioClip.length;
 			}
-			this.nextAmbientSoundTime = Time.time + num + UnityEngine.Random.Range(this.ambientSoundTimeRange.x, this.ambientSoundTimeRange.y);
+			this.nextAmbientSoundTime = Time.time + clipLength + UnityEngine.Random.Range(this.ambientSoundTimeRange.x, this.ambientSoundTimeRange.y);
 		}
 	}
 

@@ -127,14 +127,14 @@ public abstract class Pathfinder
 				{
 					if (SceneController.Instance.CurrentScene != Scene.FIGHT || room2.FightRoom.CanWork)
 					{
-						List<GraphNode> list2 = this.Search(start, room2.data.GetDoorFrontPositionInGrid());
+						List<GraphNode> path = this.Search(start, room2.data.GetDoorFrontPositionInGrid());
 						// Nearest means fewest path nodes. Rooms without a path are skipped, and
 						// on a tie the earlier room wins. If nothing qualifies, both the room and
 						// the path are null.
-						if (list2 != null && (list == null || list2.Count < list.Count))
+						if (path != null && (list == null || path.Count < list.Count))
 						{
 							room = room2;
-							list = list2;
+							list = path;
 						}
 					}
 				}
@@ -156,13 +156,13 @@ public abstract class Pathfinder
 				{
 					if (SceneController.Instance.CurrentScene != Scene.FIGHT || room2.FightRoom.CanWork)
 					{
-						List<GraphNode> list2 = this.Search(start, room2.data.GetDoorFrontPositionInGrid());
+						List<GraphNode> path = this.Search(start, room2.data.GetDoorFrontPositionInGrid());
 						// Same rule as GetClosestRoomOfType; during a fight, only rooms whose
 						// FightRoom can work count.
-						if (list2 != null && (list == null || list2.Count < list.Count))
+						if (path != null && (list == null || path.Count < list.Count))
 						{
 							room = room2;
-							list = list2;
+							list = path;
 						}
 					}
 				}

@@ -251,7 +251,7 @@ public class FusionTutorial : MonoBehaviour
 				if (card.hero.GetHeroId() == fusionDestinationId)
 				{
 					EnableButton(card);
-					arrow.transform.SetParent(card.transform, false);
+					arrow.SetParent(card.transform, false);
 					TutoClickListener listener = card.gameObject.AddComponent<TutoClickListener>();
 					listener.Init(string.Empty, DestinationHeroSelected);
 				}

@@ -554,7 +554,7 @@ public class HeroInfoPanel : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremiumL
         else
         {
             float nextLevelMaxXp = GameSettingsManager.Instance.GameSettings.heroSettings.levelProgression[finalLevel + 1].requiredXp;
-            statsExperienceValueText.text = statsExperienceValueText.text = string.Format(LocalizationController.instance.Localize("HeroInfo_Experience_Bar"), hero.GetLevelRelativeXp(finalXp), nextLevelMaxXp);
+            statsExperienceValueText.text = string.Format(LocalizationController.instance.Localize("HeroInfo_Experience_Bar"), hero.GetLevelRelativeXp(finalXp), nextLevelMaxXp);
         }
 
         string experienceLabel = LocalizationController.instance.Localize("HeroInfoPanel_Experience");

@@ -296,7 +296,7 @@ public class HeroSelectionLine : MonoBehaviour, ConfirmPremiumPanel.IConfirmPrem
 					// reused card does not stay greyed.
 					componentsInChildren[k].material = null;
 				}
-				ObjectPoolManager.Instance.Reset(gameObject.gameObject);
+				ObjectPoolManager.Instance.Reset(gameObject);
 			}
 		}
 		if (HeroInventory.Count != heroCards.Count) {

@@ -116,7 +116,6 @@ public class LootDisplayContainer : MonoBehaviour
 		string tooltipText = displayInfo.toolTip;
 		TitanClickable titanClickable = newDisplay.GetComponent<TitanClickable>();
 		titanClickable.SetText(tooltipText);
-		newDisplay.GetComponent<TitanClickable>().SetText(tooltipText);
 		if (extraPrefabsNeeded != null)
 		{
 			GameObject gameObject = UnityEngine.Object.Instantiate(extraPrefabsNeeded);

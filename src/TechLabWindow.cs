@@ -338,7 +338,7 @@ public class TechLabWindow : MonoBehaviour, BuildConfirmReceiver, ConfirmPremium
             // named Part1 to Part3 and Fuse1 to Fuse2.
             for (int level = 0; level < nbModulePartsLevel; ++level)
             {
-                Transform item = arrow.transform.transform.Find("Part" + (level + 1));
+                Transform item = arrow.transform.Find("Part" + (level + 1));
 
                 CurrencyBag bag = new CurrencyBag();
                 bag.SetPartCount(type, level + 1, 1);
@@ -349,7 +349,7 @@ public class TechLabWindow : MonoBehaviour, BuildConfirmReceiver, ConfirmPremium
 
                 if (level < nbModulePartsLevel - 1)
                 {
-                    TitanButton fuse = arrow.transform.transform.Find("Fuse" + (level + 1)).GetComponent<TitanButton>();
+                    TitanButton fuse = arrow.transform.Find("Fuse" + (level + 1)).GetComponent<TitanButton>();
                     // Fusing is enabled only when the player owns at least modulePartsFuse parts
                     // of this tier.
                     fuse.SetInteractable(PlayerDataManager.Instance.CurrencyBag.GetPartCount(type, level + 1) >= GameSettingsManager.Instance.GameSettings.moduleSettings.modulePartsFuse);

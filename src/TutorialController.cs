@@ -1555,7 +1555,7 @@ public class TutorialController : MonoBehaviour
                         else
                         {
                             // do the others
-                            arrow.transform.SetParent(card.transform, false);
+                            arrow.SetParent(card.transform, false);
                             card.gameObject.AddComponent<TutoClickListener>()
                                 .Init("SecondFight-HeroAssigned", SecondFight_FightProgress);
                         }

@@ -91,6 +91,7 @@ public class LevelEditorShip : MonoBehaviour
 		}
 
 		// Try again and rebuild all rooms with the same data
+		var shipBefore = new ShipData(Ship.ShipController.ShipData);
 		var hard = ReplaceAllRooms();
 		if (hard)
 		{
@@ -98,7 +99,8 @@ public class LevelEditorShip : MonoBehaviour
 			return LevelEditorUi.FixType.HARD;
 		}
 
-		// Ship not fixable :(
+		// Ship not fixable :( The rooms that the rebuild took out come back as they were.
+		Ship.LoadFromData(shipBefore);
 		return LevelEditorUi.FixType.FAILED;
 	}
 

@@ -607,10 +607,10 @@ public class SocialWindow : TimedScript
 
         if (panelTransform.parent != container)
         {
-            // Passing false keeps the prefab's local layout. Lines moved in rank order are
-            // appended last each time, so they end up in rank order.
+            // Passing false keeps the prefab's local layout. A moved line takes its rank's place,
+            // so the lines that stayed keep their ranks' order around it.
             panelTransform.SetParent(container, false);
-            panelTransform.SetAsLastSibling();
+            panelTransform.SetSiblingIndex(rank - 1);
         }
 
 

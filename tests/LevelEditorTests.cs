@@ -151,6 +151,11 @@ namespace Tests
             game.Run("click ConvertButton", "click ValidateButton");
             Assert.All(Ship.Rooms, r => Assert.Equal(Color.white, r.GetComponentInChildren<Renderer>().material.color));
             Assert.Equal(3, Data.rooms.Count);
+            // More radars than the ship holds: the rebuild fails and keeps every room.
+            game.Run(Enumerable.Repeat("click Build RADAR Button", 34).ToArray());
+            game.Run("click ConvertButton");
+            Assert.Equal(37, Data.rooms.Count);
+            Assert.Equal(37, Ship.Rooms.Length);
         }
 
         [Fact]

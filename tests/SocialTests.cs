@@ -12,7 +12,13 @@ namespace Tests
         [Fact]
         public void TheSocialButtonShowsThePlayerAndAllianceLeaderboards()
         {
-            Game game = new Game();
+            // One player more than alliances: the tabs share their lines.
+            GameServer server = Server(docs =>
+            {
+                docs.Array("toplist").Add(new JObject { ["name"] = "Deneb", ["level"] = 2, ["score"] = 50, ["ship"] = "none", ["power"] = 100 });
+                docs.Save("toplist");
+            });
+            Game game = new Game(serverAddress: server.Address);
             game.Run("click CommonUi/MiscButtons/SocialButton", "wait 1");
             string players = game.Run("click SocialWindow/Tabs/PlayerRankingsTab", "show SocialWindow/PlayersContainer");
             Assert.Contains("PlayerName \"Captain\"", players);
@@ -21,6 +27,10 @@ namespace Tests
             string alliances = game.Run("click SocialWindow/Tabs/AllianceRankingsTab", "show SocialWindow");
             Assert.DoesNotContain("Rigel", alliances);
             Assert.Matches("PlayerName \"Iron Comets\"[^(]*\\(not interactable\\)\\s*Text \"" + LocalizationController.instance.Localize("AllianceWindow_ApplyAllianceButton") + "\"", alliances);
+            // Back on the players' tab, the lines the alliances took come back in rank order.
+            players = game.Run("click SocialWindow/Tabs/PlayerRankingsTab", "show SocialWindow/PlayersContainer");
+            Assert.Matches("RankNumber \"1.\"[\\s\\S]*RankNumber \"2.\"[\\s\\S]*RankNumber \"3.\"[\\s\\S]*RankNumber \"4.\"\\s*PlayerLevel\\s*PlayerLevelText \"2\"\\s*Name\\s*PlayerName \"Deneb\"", players);
+            server.Stop();
         }
 
         [Fact]
